@@ -1,0 +1,26 @@
+using Godot;
+
+public partial class GameRenderer : Control
+{
+    /// <summary>
+    /// Godot generates the ReturnToMainMenu signal from this delegate; the name must keep the
+    /// EventHandler suffix.
+    /// </summary>
+    [Signal]
+    public delegate void ReturnToMainMenuEventHandler();
+
+    // One display-only particle for clear and impact effects.
+    private struct JuiceParticle
+    {
+        public Vector2 Pos;
+        public Vector2 Vel;
+        /// <summary>
+        /// Life counts down toward zero, with MaxLife as its starting value.
+        /// </summary>
+        public float Life;
+        public float MaxLife;
+        public float Size;
+        public Color Col;
+        public bool PullToLine;
+    }
+}

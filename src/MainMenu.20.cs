@@ -1,0 +1,545 @@
+using Godot;
+using System;
+using System.Text;
+using GodotArray = Godot.Collections.Array;
+using GodotDictionary = Godot.Collections.Dictionary;
+
+public partial class MainMenu : Control
+{
+	/// <summary>Turnier-Lobby: zeichnet Teilnehmer, Runden und den eigenen nächsten Schritt aus dem Serverstand.</summary>
+	private sealed partial class gy
+	{
+		/// <summary>
+		/// Rebuilds the lobby from a full server snapshot each time, so the old rows and buttons
+		/// are freed first. Does nothing once the lobby is closed or its dialog is gone, so late
+		/// poll or start replies cannot draw into a freed window.
+		/// </summary>
+		internal void Render(GodotDictionary tour)
+		{
+			// Without this guard a reply that arrives after Leave or after the match started would
+			// add controls to a dialog already queued for freeing.
+			if (closed || !GodotObject.IsInstanceValid(dialog))
+				return;
+			foreach (Node child in content.GetChildren())
+				child.QueueFree();
+			foreach (Node child in actionWrap.GetChildren())
+				child.QueueFree();
+
+			// Numbers arrive as JSON doubles and are cast down to int or long; the tournament
+			// fields are read without checks, so the snapshot must contain all of them.
+			string status = tour["status"].AsString();
+			bool isHost = tour["host_voter"].AsString() == myVoter;
+			GodotArray players = tour["players"].AsGodotArray();
+			GodotArray matches = tour["matches"].AsGodotArray();
+			int round = (int)tour["round"].AsDouble();
+			GodotDictionary rules = tour["rules"].AsGodotDictionary();
+
+			// While the lobby is open only the participant list, the rules and the host's start
+			// button are shown. No rounds or matches are drawn, and the method returns early.
+			if (status == "open")
+			{
+				Label header = new Label();
+				header.Text = string.Format(aoo.Tr("Lobby — {0} von {1} Teilnehmern"),
+					players.Count, (int)tour["size_cap"].AsDouble());
+				header.AddThemeFontSizeOverride("font_size", 15);
+				content.AddChild(header);
+				foreach (Variant playerVar in players)
+				{
+					GodotDictionary player = playerVar.AsGodotDictionary();
+					bool isMe = player["voter"].AsString() == myVoter;
+					Label row = new Label();
+					row.Text = string.Format(aoo.Tr("{0}  ·  Duo {1} · Best {2:N0} · {3:N0} L"),
+						player["name"].AsString(),
+						(int)player["duo_avg"].AsDouble(),
+						(long)player["best_score"].AsDouble(),
+						(long)player["total_lines"].AsDouble());
+					row.ClipText = true;
+					row.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
+					if (isMe)
+						row.AddThemeColorOverride("font_color", new Color(1f, 0.9f, 0.5f));
+					content.AddChild(row);
+				}
+				statusLabel.Text = string.Format(
+					aoo.Tr("Regeln: {0} min pro Match · Start-Takt {1} · Auslosung zufällig, Freilose füllen auf."),
+					RoomVal(rules, "time_limit_min", 5).AsInt32(),
+					RoomVal(rules, "start_takt", 1).AsInt32());
+				if (isHost)
+				{
+					Button startButton = new Button { Text = aoo.Tr("🎲 Auslosen & starten") };
+					startButton.CustomMinimumSize = new Vector2(280f, 44f);
+					startButton.ThemeTypeVariation = "PrimaryButton";
+					// At least two players are needed to draw pairings, so the button stays
+					// disabled below that.
+					startButton.Disabled = players.Count < 2;
+					startButton.Pressed += () =>
+					{
+						// Disabled at once so a second press cannot send a second start request.
+						// It is enabled again only if the request or the server reply fails; on
+						// success the new snapshot replaces the button.
+						startButton.Disabled = true;
+						aoo.TournamentPost(new GodotDictionary { ["action"] = "start", ["code"] = code },
+							(ok, d) =>
+							{
+								if (ok && RoomOk(d))
+								{
+									Render(d["tournament"].AsGodotDictionary());
+									return;
+								}
+								startButton.Disabled = false;
+							});
+					};
+					actionWrap.AddChild(startButton);
+				}
+				return;
+			}
+
+			// Rounds run from 1 up to the current round. With round 0 no round headers are drawn.
+			// Only the current round gets the "running" suffix, and only while the status is
+			// "running".
+			for (int roundNo = 1; roundNo <= round; roundNo++)
+			{
+				Label roundLabel = new Label
+				{
+					Text = roundNo == round && status == "running"
+						? string.Format(aoo.Tr("Runde {0} — läuft"), roundNo)
+						: string.Format(aoo.Tr("Runde {0}"), roundNo)
+				};
+				roundLabel.AddThemeFontSizeOverride("font_size", 15);
+				roundLabel.AddThemeColorOverride("font_color", new Color(1f, 0.84f, 0.42f));
+				content.AddChild(roundLabel);
+				// Every match is scanned once per round and filtered by its round number. With 3
+				// rounds and 7 matches that is 21 checks, which is fine at lobby sizes.
+				foreach (Variant matchVar in matches)
+				{
+					GodotDictionary match = matchVar.AsGodotDictionary();
+					if ((int)match["round"].AsDouble() != roundNo)
+						continue;
+					string winner = match["winner"].AsString();
+					bool mine = match["p1"].AsString() == myVoter || match["p2"].AsString() == myVoter;
+					string p1Name = match["p1_name"].AsString();
+					string p2Name = match["p2_name"].AsString();
+					long p1Score = (long)match["p1_score"].AsDouble();
+					long p2Score = (long)match["p2_score"].AsDouble();
+					// An empty winner means the match is still open, so neither side gets a
+					// checkmark.
+					string leftMark = winner != "" && winner == match["p1"].AsString() ? "✓ " : "";
+					string rightMark = winner != "" && winner == match["p2"].AsString() ? " ✓" : "";
+					Label row = new Label
+					{
+						Text = $"{leftMark}{p1Name}  {p1Score:N0} : {p2Score:N0}  {p2Name}{rightMark}",
+						ClipText = true,
+						TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis
+					};
+					if (mine)
+						row.AddThemeColorOverride("font_color", new Color(1f, 0.9f, 0.5f));
+					content.AddChild(row);
+				}
+			}
+
+			// For a finished tournament the stored lobby is forgotten here, so the next start does
+			// not rejoin it. The leave button then only closes the dialog.
+			if (status == "done")
+			{
+				string winnerVoter = tour["winner_voter"].AsString();
+				// If the winner is missing from the player list, the raw voter id is shown instead
+				// of a name.
+				string winnerName = winnerVoter;
+				foreach (Variant playerVar in players)
+				{
+					GodotDictionary player = playerVar.AsGodotDictionary();
+					if (player["voter"].AsString() == winnerVoter)
+					{
+						winnerName = player["name"].AsString();
+						break;
+					}
+				}
+				statusLabel.Text = winnerVoter == myVoter
+					? aoo.Tr("🏆 DU bist Turniersieger! Die Linien aller Matches gehen als dein Community-Beitrag ein.")
+					: string.Format(aoo.Tr("🏆 Turniersieger: {0}"), winnerName);
+				TournamentMemory.Forget();
+				leaveButton.Text = aoo.Tr("Schließen");
+				return;
+			}
+
+			// Only a match in the current round counts as this player's next step. An earlier
+			// match that this player won does not count.
+			GodotDictionary myMatch = null;
+			foreach (Variant matchVar in matches)
+			{
+				GodotDictionary match = matchVar.AsGodotDictionary();
+				if ((int)match["round"].AsDouble() == round
+					&& (match["p1"].AsString() == myVoter || match["p2"].AsString() == myVoter))
+				{
+					myMatch = match;
+					break;
+				}
+			}
+			// A decided match, or no match at all, gets no play button.
+			if (myMatch != null && myMatch["winner"].AsString() == "")
+			{
+				// Each side reports its own state, so the side is chosen by which slot holds this
+				// voter.
+				Variant myState = myMatch["p1"].AsString() == myVoter ? myMatch["p1_state"] : myMatch["p2_state"];
+				if (myState.AsString() != "done")
+				{
+					Button playButton = new Button
+					{
+						Text = string.Format(aoo.Tr("▶\uFE0F Dein Match spielen (Runde {0})"), round)
+					};
+					playButton.CustomMinimumSize = new Vector2(300f, 46f);
+					playButton.ThemeTypeVariation = "PrimaryButton";
+					// Read as a double and passed on as int. Seeds beyond the int range wrap
+					// around instead of failing.
+					long seed = (long)myMatch["seed"].AsDouble();
+					playButton.Pressed += () =>
+					{
+						// Marks the lobby closed before the match starts, so a poll reply still in
+						// flight cannot redraw the freed dialog.
+						closed = true;
+						if (GodotObject.IsInstanceValid(dialog))
+						{
+							dialog.Hide();
+							dialog.QueueFree();
+						}
+						aoo.StartTournamentMatch(code, (int)seed, rules);
+					};
+					actionWrap.AddChild(playButton);
+					statusLabel.Text = aoo.Tr("Dein Gegner wartet — gleiche Steine, der Score entscheidet.");
+					return;
+				}
+				statusLabel.Text = aoo.Tr("Endmeldung abgegeben — warte auf den Gegner.");
+				return;
+			}
+			// An unset status text stays as it was for a player whose match in this round is
+			// already decided. That case only shows the round results.
+			if (myMatch == null)
+				statusLabel.Text = aoo.Tr("Du bist nicht mehr im Rennen — zuschauen oder verlassen.");
+		}
+
+		/// <summary>Fragt den Turnierstand ab, solange die Lobby offen und sichtbar ist.</summary>
+		internal void Poll()
+		{
+			// Only one state request is in flight at a time. A hidden or closed lobby is not
+			// polled.
+			if (busy || closed || !GodotObject.IsInstanceValid(dialog) || !dialog.Visible)
+				return;
+			busy = true;
+			aoo.TournamentPost(new GodotDictionary { ["action"] = "state", ["code"] = code },
+				(ok, d) =>
+				{
+					// Cleared before the ok check, so a failed request does not stop later polls.
+					busy = false;
+					if (ok && RoomOk(d))
+						Render(d["tournament"].AsGodotDictionary());
+				});
+		}
+
+		internal void Leave()
+		{
+			// Set before the leave request, so state replies that arrive afterwards are ignored by
+			// Render. The leave request's reply is ignored.
+			closed = true;
+			aoo.TournamentPost(new GodotDictionary { ["action"] = "leave", ["code"] = code },
+				(_, _) => { });
+			TournamentMemory.Forget();
+			if (GodotObject.IsInstanceValid(dialog))
+			{
+				dialog.Hide();
+				dialog.QueueFree();
+			}
+		}
+
+		internal void OnDialogVisibilityChanged()
+		{
+			if (!dialog.Visible)
+			{
+				// Closing the dialog any other way counts as closing the lobby. Unlike Leave, this
+				// sends no leave request and keeps the stored lobby.
+				closed = true;
+				dialog.QueueFree();
+			}
+		}
+	}
+
+	/// <summary>Rotierender Tipp unter dem Titel.</summary>
+	private sealed class TipRotation
+	{
+		public MainMenu menu;
+		public string[] tips;
+		public Timer tipTimer;
+
+		internal void OpenHowToPlay()
+		{
+			menu.ShowHowToPlayDialog(false, null, 5);
+		}
+
+		internal void Advance()
+		{
+			// Wraps to the first tip after the last. An empty tips array would throw a division by
+			// zero here.
+			_tipTickerIndex = (_tipTickerIndex + 1) % tips.Length;
+			menu._tipTicker.Text = "💡 " + tips[_tipTickerIndex];
+		}
+
+		internal void OnTimeout()
+		{
+			if (menu.Visible)
+				Advance();
+		}
+
+		internal void AdvanceNow()
+		{
+			if (menu.Visible && menu._tipTicker != null)
+			{
+				Advance();
+				// Restarts the timer so a manual skip gets a full interval before the next
+				// automatic change.
+				tipTimer.Start();
+			}
+		}
+	}
+
+	/// <summary>Antwort der Marathon-Rangliste: nennt den nächsten Rivalen.</summary>
+	private sealed class RivalLookup
+	{
+		public HttpRequest http;
+		public string voter;
+		public MainMenu menu;
+
+		internal void OnRequestCompleted(long result, long code, string[] headers, byte[] body)
+		{
+			// The one-shot request node is freed first, so it is released even when the reply is
+			// rejected below.
+			http.QueueFree();
+			if (result != 0 || code != 200)
+				return;
+			Variant parsed = Json.ParseString(Encoding.UTF8.GetString(body));
+			if (parsed.VariantType != Variant.Type.Dictionary)
+				return;
+			GodotDictionary data = parsed.AsGodotDictionary();
+			if (!data.TryGetValue("entries", out Variant entriesVar))
+				return;
+			hg board = default;
+			board.entries = entriesVar.AsGodotArray();
+			// With fewer than two entries there is no rival to name.
+			if (board.entries.Count < 2)
+				return;
+			// A missing rank or a rank of 0 means this voter is not on the list, so no line is
+			// shown.
+			int myRank = data.TryGetValue("my_rank", out Variant rankVar) ? (int)rankVar.AsDouble() : 0;
+			if (myRank <= 0)
+				return;
+			// Stays 0 if this voter's own entry is not in the returned entries, even when a rank
+			// is given.
+			long myBest = 0;
+			foreach (Variant entryVar in board.entries)
+			{
+				GodotDictionary entry = entryVar.AsGodotDictionary();
+				if (entry["voter"].AsString() == voter)
+					myBest = Math.Max(myBest, entry["score"].AsInt64());
+			}
+			string line;
+			// The leader is compared with the runner-up at index 1. Otherwise index myRank - 2 is
+			// the entry just above this player; rank 4 compares with index 2, which is place 3.
+			if (myRank == 1)
+			{
+				line = string.Format(menu.Tr("🏅 Du führst den Marathon mit {0:N0} an — {1} ist dir mit {2:N0} auf den Fersen."),
+					myBest, NameAt(1, ref board), nz(1, ref board));
+			}
+			else if (myRank >= 2 && myRank - 2 < board.entries.Count)
+			{
+				line = string.Format(menu.Tr("🏅 {0} ist im Marathon besser als du — hol dir Platz {1} mit über {2:N0} Punkten!"),
+					NameAt(myRank - 2, ref board), myRank - 1, nz(myRank - 2, ref board));
+			}
+			else
+			{
+				line = string.Format(menu.Tr("🏅 {0} ist im Marathon besser als du — ein Listenplatz braucht über {1:N0} Punkte!"),
+					NameAt(board.entries.Count - 1, ref board), nz(board.entries.Count - 1, ref board));
+			}
+			menu._rivalLine.Text = line;
+			menu._rivalLine.Visible = true;
+		}
+
+		internal string NameAt(int idx, ref hg board)
+		{
+			string name = board.entries[idx].AsGodotDictionary().TryGetValue("name", out Variant nameVar)
+				? nameVar.AsString()
+				: "";
+			// Blank or missing names are shown as a generic placeholder.
+			if (!string.IsNullOrWhiteSpace(name))
+				return name;
+			return menu.Tr("Jemand");
+		}
+	}
+
+	/// <summary>Ranglisten-Dialog: Liste laden, Zellen füllen, Eintragskarte zeigen.</summary>
+	private sealed partial class hh
+	{
+		public AcceptDialog dialog;
+		public MainMenu menu;
+		public VBoxContainer dailyHead;
+		public string[] modeKeys;
+		public OptionButton modeSelect;
+		public GridContainer list;
+		public Label statusLabel;
+		public HttpRequest http;
+		public string myVoter;
+		public bool fetchingReplay;
+		public bool verifyAfterFetch;
+		public string pendingVerifyMode;
+		public string pendingVerifyVoter;
+		public bool duelAfterFetch;
+		public string pendingDuelName;
+
+		internal void StartDailyFromBoard()
+		{
+			dialog.QueueFree();
+			menu.StartDailyChallenge();
+		}
+
+		internal void UpdateDailyHead()
+		{
+			// The clamp keeps an unselected option (-1) or an out-of-range index inside modeKeys;
+			// the same clamp is used wherever the mode is read.
+			dailyHead.Visible = modeKeys[Mathf.Clamp(modeSelect.Selected, 0, modeKeys.Length - 1)] == "DailyChallenge";
+		}
+
+		internal void AddCell(string text, Color? color, int minX, HorizontalAlignment align = HorizontalAlignment.Left, bool clip = false)
+		{
+			Label cell = new Label { Text = text, HorizontalAlignment = align };
+			cell.AddThemeFontSizeOverride("font_size", 14);
+			if (color.HasValue)
+				cell.AddThemeColorOverride("font_color", color.Value);
+			cell.CustomMinimumSize = new Vector2(minX, 0f);
+			if (clip)
+			{
+				cell.ClipText = true;
+				cell.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
+				cell.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+			}
+			list.AddChild(cell);
+		}
+
+		internal void LoadList()
+		{
+			// Old cells are freed before the new request so a slow reply does not show stale rows
+			// beside the loading text.
+			foreach (Node child in list.GetChildren())
+				child.QueueFree();
+			statusLabel.Text = menu.Tr("Lade Liste...");
+			string mode = modeKeys[Mathf.Clamp(modeSelect.Selected, 0, modeKeys.Length - 1)];
+			// Mode and voter are appended to the query string as they are, without escaping.
+			http.Request("https://duoblock.example/api/leaderboard.php?action=list&mode=" + mode + "&voter=" + myVoter);
+		}
+
+		internal void ShowEntryCard(string name, bool assistRun, long score, long entryLines, int durS, long duo,
+			int entryRules, string entryVersion, string createdAt, int verifyState, int serverCheck, long replayId,
+			string entryVoter, bool isMe)
+		{
+			hi entry = new hi();
+			entry.aqc = this;
+			entry.isMe = isMe;
+			entry.entryVoter = entryVoter;
+			entry.name = name;
+			entry.card = new AcceptDialog();
+			entry.card.Title = entry.name;
+			entry.card.OkButtonText = menu.Tr("Schließen");
+			StyleMenuDialog(entry.card);
+			menu.AddChild(entry.card);
+
+			VBoxContainer box = new VBoxContainer();
+			box.CustomMinimumSize = new Vector2(380f, 0f);
+			box.AddThemeConstantOverride("separation", 10);
+			entry.card.AddChild(box);
+
+			Label title = new Label
+			{
+				Text = (entry.isMe ? "⭐ " : "👤 ") + entry.name + (assistRun ? " 🌊" : ""),
+				HorizontalAlignment = HorizontalAlignment.Center
+			};
+			title.AddThemeFontSizeOverride("font_size", 20);
+			title.AddThemeColorOverride("font_color", new Color(1f, 0.84f, 0.42f));
+			box.AddChild(title);
+
+			entry.grid = new GridContainer();
+			entry.grid.Columns = 2;
+			entry.grid.AddThemeConstantOverride("h_separation", 16);
+			entry.grid.AddThemeConstantOverride("v_separation", 4);
+			CenterContainer gridWrap = new CenterContainer();
+			gridWrap.AddChild(entry.grid);
+			box.AddChild(gridWrap);
+
+			entry.aqd(menu.Tr("🏆 Punkte"), $"{score:N0}");
+			entry.aqd(menu.Tr("📏 Linien"), $"{entryLines:N0}");
+			// Play time is shown as m:ss; 125 s gives "2:05". Zero or unknown time is left out.
+			if (durS > 0)
+				entry.aqd(menu.Tr("⏱\uFE0F Spielzeit"), $"{durS / 60}:{durS % 60:D2}");
+			if (duo > 0)
+				entry.aqd(menu.Tr("💠 Duo-Wert des Laufs"), $"{duo}");
+
+			string verifyLabel = menu.Tr("Prüfstatus");
+			string verifyText;
+			// States 1 and 3 count as independently verified. A server check counts only while
+			// verifyState is 0; any other state shows as open.
+			if (verifyState == 1 || verifyState == 3)
+				verifyText = menu.Tr("✅ unabhängig nachgeprüft");
+			else if (serverCheck == 1 && verifyState == 0)
+				verifyText = menu.Tr("☑ Server-geprüft");
+			else
+				verifyText = menu.Tr("⏳ offen — prüf ihn mit ⚡!");
+			entry.aqd(verifyLabel, verifyText);
+
+			if (!string.IsNullOrEmpty(entryVersion))
+				entry.aqd(menu.Tr("Version"), $"v{entryVersion} · rules {entryRules}");
+			// Only the date part, the first 10 characters, is shown. Shorter values are skipped to
+			// avoid an out-of-range Substring.
+			if (!string.IsNullOrEmpty(createdAt) && createdAt.Length >= 10)
+				entry.aqd(menu.Tr("📅 Gespielt am"), createdAt.Substring(0, 10));
+			if (assistRun)
+				entry.aqd("🌊", menu.Tr("mit Ruhigem Start gespielt"));
+
+			// Watch, verify and challenge all need a stored replay, so without one the card shows
+			// only statistics.
+			if (replayId > 0)
+			{
+				hj replay = new hj();
+				replay.aqf = entry;
+				HBoxContainer actions = new HBoxContainer();
+				actions.AddThemeConstantOverride("separation", 8);
+				CenterContainer actionsWrap = new CenterContainer();
+				actionsWrap.AddChild(actions);
+				box.AddChild(actionsWrap);
+				replay.fetchId = replayId;
+
+				Button watchButton = new Button { Text = menu.Tr("▶ Ansehen") };
+				watchButton.CustomMinimumSize = new Vector2(110f, 38f);
+				watchButton.Pressed += replay.aqg;
+				actions.AddChild(watchButton);
+
+				Button verifyButton = new Button { Text = menu.Tr("⚡ Prüfen") };
+				verifyButton.CustomMinimumSize = new Vector2(100f, 38f);
+				// The mode is captured when the card opens, so changing the selector afterwards
+				// does not change which board a check reports to.
+				replay.modeForReport = modeKeys[Mathf.Clamp(modeSelect.Selected, 0, modeKeys.Length - 1)];
+				verifyButton.Pressed += replay.aqh;
+				actions.AddChild(verifyButton);
+
+				Button duelButton = new Button
+				{
+					Text = replay.aqf.isMe
+						? menu.Tr("⚔\uFE0F Nochmal schlagen")
+						: menu.Tr("⚔\uFE0F Herausfordern")
+				};
+				duelButton.TooltipText = menu.Tr("Exakt dieselben Steine — sein Lauf läuft sichtbar als Geist mit. Schlag die Punktzahl!");
+				duelButton.CustomMinimumSize = new Vector2(150f, 38f);
+				duelButton.ThemeTypeVariation = "PrimaryButton";
+				duelButton.Pressed += replay.aqi;
+				actions.AddChild(duelButton);
+			}
+
+			// Hooked up before the popup so closing the card runs the handler.
+			entry.card.VisibilityChanged += entry.aqe;
+			entry.card.PopupCentered();
+		}
+	}
+}
