@@ -6,6 +6,11 @@ public partial class GameBoard : RefCounted
 {
     public const int BOARD_WIDTH = 13;
     public const int BOARD_HEIGHT = 34;
+    public const int BoardWidth = BOARD_WIDTH;
+    public const int BoardHeight = BOARD_HEIGHT;
+    // Hauptfeld ohne Spawn-Zonen (Erweiterungssysteme)
+    public const int TotalWidth = BOARD_WIDTH;
+    public const int TotalHeight = BOARD_HEIGHT;
     
     // Spawn zones extend beyond main board for spawning and shifting
     public const int TOP_SPAWN_START = -4;    // 4 rows above board top (for spawning)

@@ -625,7 +625,7 @@ public partial class TutorialDirector : Node
         }
         // The tutorial ends itself when the match ends or the main menu is reached; Cleanup resets
         // input to both sides.
-        if (_gameManager.CurrentState == GameState.GameEnded || _gameManager.CurrentState == GameState.MainMenu)
+        if (_gameManager.CurrentState == GameState.GameEnded || _gameManager.CurrentState == GameState.Menu)
         {
             Cleanup();
             return;
