@@ -272,6 +272,12 @@ public partial class GameManager
         var piece = isTop ? TopTetromino : BottomTetromino;
         if (piece == null || Board == null || CurrentState != GameState.Playing) return;
         int side = isTop ? 1 : 2;
+        if (!IsReplayPlayback && !_restoring)
+        {
+            // Takt-Uhr auf den Zeitpunkt bringen, den das lk in der Aufnahme trägt
+            SyncRecorderClock();
+            AdvanceClockTo(LiveClockMs());
+        }
 
         // Lock-Timing: Stille (≥ 4 s seit dem letzten Stein), Gleichklang (andere Seite binnen 1,5 s)
         bool slow, pair;

@@ -16,7 +16,8 @@ public partial class GameManager
         if (CurrentState != GameState.Playing) return;
         float dt = seconds - GameTime;
         GameTime = seconds;
-        if (dt > 0f) AdvanceClock(dt);
+        if (dt > 0f) TrackMaxSpeed(dt);
+        AdvanceClockTo((long)Math.Round(seconds * 1000.0));
         if (IsSprintMode) SprintTimeRemaining = Mathf.Max(0f, SprintTimeLimit - GameTime);
     }
 

@@ -181,7 +181,7 @@ public partial class GameManager : Node
     private int _lastLockSide;
     private (bool slow, bool pair)? _replayTiming;
     private int _linesSinceTakt;
-    private float _timeSinceTakt;
+    private long _clockMs, _sinceTaktMs;
     private float _maxSpeedRun, _maxSpeedBest;
     // Duo-Wert-Zutaten
     private float _balanceSum;
@@ -261,7 +261,7 @@ public partial class GameManager : Node
         _lastRotateTop = _lastRotateBottom = false;
         _swappedThisPiece = false; _round = 0;
         _lastLockTime = 0f; _lastLockSide = 0; _replayTiming = null;
-        _linesSinceTakt = 0; _timeSinceTakt = 0f;
+        _linesSinceTakt = 0; _clockMs = 0; _sinceTaktMs = 0;
         _maxSpeedRun = _maxSpeedBest = 0f;
         _balanceSum = 0f;
         _clearsThisRun = _harmonicClears = _maxHarmonieStreak = _keystoneClears = _drehmomentClears = 0;
@@ -393,8 +393,9 @@ public partial class GameManager : Node
         if (IsReplayPlayback) return;
         float dt = (float)delta;
         GameTime += dt;
+        TrackMaxSpeed(dt);
         SyncRecorderClock();
-        AdvanceClock(dt);
+        AdvanceClockTo(LiveClockMs());
         if (CurrentState != GameState.Playing) return;
 
         if (IsSprintMode)
@@ -434,19 +435,34 @@ public partial class GameManager : Node
         return interval;
     }
 
-    /// <summary>Takt-Uhr: alle 90 s ein Takt höher, die Uhr allein höchstens bis Takt 7.</summary>
-    private void AdvanceClock(float dt)
+    /// <summary>
+    /// Takt-Uhr in ganzen Millisekunden: alle 90 s ein Takt höher, die Uhr allein höchstens bis
+    /// Takt 7. Live zählt sie auf der Aufnahme-Uhr (dieselben ms, die die Ops tragen), in der
+    /// Wiedergabe auf der Zeit der Op — so steigt der Takt in beiden beim selben Zug.
+    /// </summary>
+    private void AdvanceClockTo(long nowMs)
     {
-        _timeSinceTakt += dt;
-        while (_timeSinceTakt >= SecondsPerTakt)
+        if (nowMs <= _clockMs) return;
+        _sinceTaktMs += nowMs - _clockMs;
+        _clockMs = nowMs;
+        while (_sinceTaktMs >= (long)(SecondsPerTakt * 1000f))
         {
-            _timeSinceTakt -= SecondsPerTakt;
+            _sinceTaktMs -= (long)(SecondsPerTakt * 1000f);
             if (Level < ClockTaktCap)
             {
                 _linesSinceTakt = 0;
                 RaiseTakt();
             }
         }
+    }
+
+    private long LiveClockMs() => _recording && ReplayRecorderV2.IsActive
+        ? (long)(Time.GetTicksMsec() - _recordStartTicks)
+        : (long)(GameTime * 1000f);
+
+    /// <summary>Längste Zeit am Stück auf Takt 21 (Statistik, Duo-Turm).</summary>
+    private void TrackMaxSpeed(float dt)
+    {
         if (IsAtMaxSpeed)
         {
             _maxSpeedRun += dt;
@@ -458,7 +474,7 @@ public partial class GameManager : Node
     private void RaiseTakt()
     {
         Level++;
-        _timeSinceTakt = 0f;
+        _sinceTaktMs = 0;
         EmitSignal(SignalName.LevelChanged, Level);
         if (Name == "GameManager" && !IsReplayPlayback) MusicManager.Instance?.SetTakt(Level);
         if (Level == MaxSpeedTakt) DiscoveryManager.Trigger(this, "maxspeed");
