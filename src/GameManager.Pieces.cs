@@ -1,5 +1,6 @@
 using Godot;
 using System;
+using DuoBlock2.Scripts;
 using System.Collections.Generic;
 
 /// <summary>

@@ -100,6 +100,7 @@ public partial class GameManager
     private void RestorePendingLines()
     {
         var lines = PendingRestoreLines;
+        int total = PendingRestoreTotal;
         PendingRestoreLines = null;
         PendingRestoreTotal = 0;
         var ops = new List<(long t, string code, int[] n)>();
@@ -149,6 +150,8 @@ public partial class GameManager
         Board.PendingRecordedLine = -1;
         _restoring = false;
         ReplayRecorderV2.RestoreFrom(lines, lastMs);
+        // Der Server kennt diese Zeilen schon: der Live-Strom geht ab dort weiter
+        LiveMatchManager.Instance?.PrimeOpsStream(total);
         _recordStartTicks = Time.GetTicksMsec() - (ulong)Math.Max(0L, lastMs);
         GameTime = lastMs / 1000f;
         GD.Print($"🔁 Wiedereinstieg: {ops.Count} Züge nachgespielt — Score {Score}, Linien {Lines}");

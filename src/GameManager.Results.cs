@@ -1,5 +1,6 @@
 using Godot;
 using System;
+using DuoBlock2.Scripts;
 
 /// <summary>
 /// GameManager: Laufende, Duo-Wert und die Meldung des Ergebnisses an Statistik, Erfolge,

@@ -1,5 +1,6 @@
 using Godot;
 using System;
+using DuoBlock2.Scripts;
 using System.Collections.Generic;
 
 /// <summary>
@@ -523,7 +524,7 @@ public partial class GameManager : Node
 
     private void PlaySfx(string key)
     {
-        if (MuteOwnSfx || IsPuppet || IsReplayPlayback && SfxManager.Muted) return;
+        if (MuteOwnSfx || IsPuppet) return;
         SfxManager.Instance?.Play(key, 1f);
     }
 
