@@ -1,5 +1,216 @@
-// The host: runs the game on the engine stand-in (stubs/Godot) with a text screen on stdin/stdout.
+// The host: runs the game on the engine stand-in (stubs/Godot) in place of the Godot engine, with a text screen.
+// It creates the scene tree with the main scene's script `Main` under /root, passes its arguments to OS.GetCmdlineArgs(),
+// runs the main loop on the simulated clock and reads commands on stdin (ARCHITECTURE.md, "The host's text screen"):
+//   key NAME | press NAME-OR-TEXT | type TEXT | select NAME INDEX | wait SECONDS | screen | quit
+// GetTree().Quit(code) ends the process with that exit code; end of input quits too (after letting the game run on for
+// up to 10 simulated seconds, so that a run that ends by itself, e.g. --duoverify, can finish).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Godot;
+
 public static class HostProgram
 {
-    public static int Main(string[] args) => 0;
+    const double Frame = 1.0 / 60.0;
+    static SceneTree _tree;
+
+    public static int Main(string[] args)
+    {
+        StandIn.CmdlineArgs = args;
+        var mainType = typeof(HostProgram).Assembly.GetType("Main")
+            ?? typeof(HostProgram).Assembly.GetTypes().FirstOrDefault(t => t.Name == "Main" && typeof(Node).IsAssignableFrom(t));
+        if (mainType == null)
+        {
+            Console.Error.WriteLine("[host] The game's class Main is not in this build (src/Main.cs is not compiled yet).");
+            return 1;
+        }
+        _tree = new SceneTree();
+        var main = (Node)Activator.CreateInstance(mainType);
+        main.Name = "Main";
+        _tree.Root.AddChild(main);
+        _tree.CurrentScene = main;
+        if (Step(2)) return Exit();
+
+        string line;
+        while ((line = Console.In.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            int sp = line.IndexOf(' ');
+            string cmd = sp < 0 ? line : line.Substring(0, sp), arg = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+            switch (cmd)
+            {
+                case "key": if (Key(arg)) return Exit(); break;
+                case "press": if (Press(arg)) return Exit(); break;
+                case "type": if (Type(arg)) return Exit(); break;
+                case "select": if (Select(arg)) return Exit(); break;
+                case "wait":
+                    if (!double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) || s < 0) { Say($"wait: not a number of seconds: '{arg}'"); break; }
+                    if (Step(Math.Max(1, (int)Math.Round(s * 60)))) return Exit();
+                    break;
+                case "screen": Screen(); break;
+                case "quit": return 0;
+                default: Say($"unknown command '{cmd}' (key, press, type, select, wait, screen, quit)"); break;
+            }
+        }
+        // End of input: let the game run on for a while in case it ends by itself.
+        Step(600);
+        return _tree.QuitRequested ? Exit() : 0;
+    }
+
+    static void Say(string s) { Console.Out.WriteLine("[host] " + s); Console.Out.Flush(); }
+    static int Exit() { Console.Out.Flush(); Console.Error.Flush(); return _tree.ExitCode; }
+
+    /// <summary>Runs frames on the simulated clock; true once the game asked to quit.</summary>
+    static bool Step(int frames)
+    {
+        for (int i = 0; i < frames && !_tree.QuitRequested; i++) _tree.Step(Frame);
+        return _tree.QuitRequested;
+    }
+
+    // ---- commands ----
+
+    static bool Key(string name)
+    {
+        var key = ParseKey(name);
+        if (key == null) { Say($"key: unknown key '{name}'"); return false; }
+        foreach (var pressed in new[] { true, false })
+        {
+            var k = key.Value;
+            Input.ParseInputEvent(new InputEventKey
+            {
+                Keycode = k, PhysicalKeycode = k, KeyLabel = k, Pressed = pressed,
+                Unicode = k >= Godot.Key.Space && k <= Godot.Key.Asciitilde ? (long)k : 0,
+            });
+            if (Step(1)) return true;
+        }
+        return false;
+    }
+
+    static Key? ParseKey(string name)
+    {
+        var n = name.Trim();
+        var alias = n.ToLowerInvariant() switch { "esc" => "Escape", "return" => "Enter", "pgup" => "Pageup", "pgdn" => "Pagedown", "del" => "Delete", _ => n };
+        if (alias.Length == 1 && char.IsDigit(alias[0])) alias = "Key" + alias;
+        return Enum.TryParse<Key>(alias, true, out var k) && Enum.IsDefined(k) ? k : null;
+    }
+
+    /// <summary>The nodes the player can reach now: inside the exclusive dialog that holds input, else the whole tree.</summary>
+    static IEnumerable<Node> Reachable()
+    {
+        var scope = Input.InputScope(_tree);
+        return Walk(scope).Where(n => n is not CanvasItem c || c.IsVisibleInTree());
+    }
+    static IEnumerable<Node> Walk(Node n)
+    {
+        yield return n;
+        foreach (var c in n.GetChildren(true))
+        {
+            if (c is CanvasItem ci && !ci.Visible) continue;
+            if (c is Window w && !w.Visible) continue;
+            foreach (var d in Walk(c)) yield return d;
+        }
+    }
+    static T Find<T>(string nameOrText, Func<T, string> text) where T : Node
+    {
+        var all = Reachable().OfType<T>().ToList();
+        return all.FirstOrDefault(n => n.Name == nameOrText) ?? all.FirstOrDefault(n => text(n) == nameOrText)
+            ?? all.FirstOrDefault(n => string.Equals(n.Name, nameOrText, StringComparison.OrdinalIgnoreCase) || string.Equals(text(n)?.Trim(), nameOrText, StringComparison.OrdinalIgnoreCase));
+    }
+    static bool Held(string what)
+    {
+        var scope = Input.InputScope(_tree);
+        Say(scope != _tree.Root ? $"{what} (input is held by {scope.GetClass()} '{scope.Name}')" : what);
+        return false;
+    }
+
+    static bool Press(string target)
+    {
+        var b = Find<BaseButton>(target, x => x is Button bt ? bt.Text : x is LinkButton lb ? lb.Text : "");
+        if (b == null) return Held($"press: no visible button '{target}'");
+        if (b.Disabled) { Say($"press: button '{target}' is disabled"); return false; }
+        if (b.ToggleMode) b.ButtonPressed = !b.ButtonPressed;
+        b.EmitSignal(BaseButton.SignalName.Pressed);
+        return Step(1);
+    }
+
+    static bool Type(string text)
+    {
+        var edits = Reachable().OfType<LineEdit>().Where(e => e.Editable).ToList();
+        var focus = _tree.Root.GuiGetFocusOwner() as LineEdit;
+        var edit = focus != null && edits.Contains(focus) ? focus : edits.Count == 1 ? edits[0] : null;
+        if (edit == null) return Held(edits.Count == 0 ? "type: no visible text field" : "type: several text fields and none has the focus");
+        if (edit.MaxLength > 0 && text.Length > edit.MaxLength) text = text.Substring(0, edit.MaxLength);
+        edit.Text = text;
+        edit.EmitSignal(LineEdit.SignalName.TextChanged, text);
+        if (Step(1)) return true;
+        edit.EmitSignal(LineEdit.SignalName.TextSubmitted, text);
+        return Step(1);
+    }
+
+    static bool Select(string arg)
+    {
+        int sp = arg.LastIndexOf(' ');
+        if (sp < 0 || !int.TryParse(arg.Substring(sp + 1), out var index)) { Say("select: usage 'select NAME INDEX'"); return false; }
+        var name = arg.Substring(0, sp).Trim();
+        var node = Find<Control>(name, _ => "");
+        switch (node)
+        {
+            case OptionButton ob when index >= 0 && index < ob.ItemCount:
+                ob.Select(index);
+                ob.EmitSignal(OptionButton.SignalName.ItemSelected, index);
+                break;
+            case ItemList il when index >= 0 && index < il.ItemCount:
+                il.Select(index);
+                il.EmitSignal("item_selected", index);
+                break;
+            case OptionButton or ItemList: Say($"select: index {index} out of range"); return false;
+            default: return Held($"select: no visible OptionButton or ItemList '{name}'");
+        }
+        return Step(1);
+    }
+
+    // ---- screen ----
+
+    static void Screen()
+    {
+        var lines = new List<string>();
+        Print(_tree.Root, 0, lines);
+        foreach (var l in lines) Console.Out.WriteLine(l);
+        Console.Out.Flush();
+    }
+    static void Print(Node n, int depth, List<string> lines)
+    {
+        bool shown = n is Control || n is Window;
+        if (shown)
+        {
+            var desc = Describe(n);
+            lines.Add(new string(' ', depth * 2) + n.GetClass() + " " + n.Name + (desc.Length > 0 ? " " + desc : ""));
+        }
+        foreach (var c in n.GetChildren(true))
+        {
+            if (c is CanvasItem ci && !ci.Visible) continue;
+            if (c is Window w && !w.Visible) continue;
+            Print(c, shown ? depth + 1 : depth, lines);
+        }
+    }
+    static string Q(string s) => "\"" + (s ?? "").Replace("\n", "\\n") + "\"";
+    static string Describe(Node n) => n switch
+    {
+        AcceptDialog d => $"title={Q(d.Title)} text={Q(d.DialogText)}" + (d.Exclusive ? " (exclusive)" : ""),
+        Window w => w.Title is { Length: > 0 } t ? $"title={Q(t)}" : "",
+        OptionButton ob => $"selected={ob.Selected} {Q(ob.Selected >= 0 ? ob.GetItemText(ob.Selected) : "")} items=[{string.Join(", ", Enumerable.Range(0, ob.ItemCount).Select(i => Q(ob.GetItemText(i))))}]",
+        CheckBox cb => $"{Q(cb.Text)} pressed={cb.ButtonPressed.ToString().ToLowerInvariant()}",
+        Button b => Q(b.Text) + (b.Disabled ? " (disabled)" : "") + (b.ToggleMode ? $" pressed={b.ButtonPressed.ToString().ToLowerInvariant()}" : ""),
+        LinkButton lb => Q(lb.Text),
+        Label l => Q(l.Text),
+        RichTextLabel r => Q(r.Text),
+        LineEdit e => $"text={Q(e.Text)}" + (e.PlaceholderText is { Length: > 0 } p ? $" placeholder={Q(p)}" : "") + (e.HasFocus() ? " (focus)" : ""),
+        TextEdit te => $"text={Q(te.Text)}",
+        ItemList il => $"items=[{string.Join(", ", Enumerable.Range(0, il.ItemCount).Select(i => Q(il.GetItemText(i))))}]",
+        Godot.Range r => $"value={r.Value.ToString(CultureInfo.InvariantCulture)}",
+        TabContainer tc => $"tab={tc.CurrentTab}",
+        _ => "",
+    };
 }

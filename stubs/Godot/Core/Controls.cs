@@ -357,3 +357,26 @@ namespace Godot
         public int[] GetPeers() => System.Array.Empty<int>();
     }
 }
+
+namespace Godot
+{
+    public partial class StyleBox
+    {
+        public void SetContentMarginAll(float offset) { ContentMarginLeft = ContentMarginTop = ContentMarginRight = ContentMarginBottom = offset; }
+    }
+
+    public partial class StyleBoxFlat
+    {
+        public void SetBorderWidth(Side margin, int width)
+        {
+            switch (margin) { case Side.Left: BorderWidthLeft = width; break; case Side.Top: BorderWidthTop = width; break; case Side.Right: BorderWidthRight = width; break; default: BorderWidthBottom = width; break; }
+        }
+        public void SetBorderWidthAll(int width) { BorderWidthLeft = BorderWidthTop = BorderWidthRight = BorderWidthBottom = width; }
+        public void SetCornerRadiusAll(int radius) { CornerRadiusTopLeft = CornerRadiusTopRight = CornerRadiusBottomRight = CornerRadiusBottomLeft = radius; }
+        public int GetBorderWidth(Side margin) => margin switch { Side.Left => BorderWidthLeft, Side.Top => BorderWidthTop, Side.Right => BorderWidthRight, _ => BorderWidthBottom };
+        public void SetCornerRadius(Corner corner, int radius)
+        {
+            switch (corner) { case Corner.TopLeft: CornerRadiusTopLeft = radius; break; case Corner.TopRight: CornerRadiusTopRight = radius; break; case Corner.BottomRight: CornerRadiusBottomRight = radius; break; default: CornerRadiusBottomLeft = radius; break; }
+        }
+    }
+}
