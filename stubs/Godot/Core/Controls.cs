@@ -100,7 +100,7 @@ namespace Godot
         }
         public void Show() => Visible = true;
         public void Hide() => Visible = false;
-        public void Popup() { EmitSignal("about_to_popup"); Visible = true; }
+        public void Popup(Rect2I? rect = null) { EmitSignal("about_to_popup"); Visible = true; }
         public void PopupCentered(Vector2I? minsize = null) { if (minsize is Vector2I m && (m.X > 0 || m.Y > 0)) Size = new(Math.Max(Size.X, m.X), Math.Max(Size.Y, m.Y)); Popup(); }
         public void PopupCenteredRatio(float ratio = 0.8f) => Popup();
         public void PopupCenteredClamped(Vector2I? minsize = null, float fallbackRatio = 0.75f) => Popup();

@@ -162,6 +162,31 @@ namespace Godot
         public override readonly string ToString() => $"[P: {_position}, S: {_size}]";
     }
 
+    public partial struct Rect2I : IEquatable<Rect2I>
+    {
+        Vector2I _position, _size;
+        public Rect2I(Vector2I position, Vector2I size) { _position = position; _size = size; }
+        public Rect2I(int x, int y, int width, int height) : this(new Vector2I(x, y), new Vector2I(width, height)) { }
+        public Rect2I(Vector2I position, int width, int height) : this(position, new Vector2I(width, height)) { }
+        public Rect2I(int x, int y, Vector2I size) : this(new Vector2I(x, y), size) { }
+        public Vector2I Position { readonly get => _position; set => _position = value; }
+        public Vector2I Size { readonly get => _size; set => _size = value; }
+        public Vector2I End { readonly get => _position + _size; set => _size = value - _position; }
+        public readonly int Area => _size.X * _size.Y;
+        public readonly bool HasPoint(Vector2I point) => point.X >= _position.X && point.Y >= _position.Y && point.X < End.X && point.Y < End.Y;
+        public readonly Vector2I GetCenter() => _position + _size / 2;
+        public readonly Rect2I Grow(int by) => new(_position - new Vector2I(by, by), _size + new Vector2I(by, by) * 2);
+        public readonly bool Intersects(Rect2I b) => _position.X < b.End.X && End.X > b._position.X && _position.Y < b.End.Y && End.Y > b._position.Y;
+        public static implicit operator Rect2(Rect2I r) => new(r._position, r._size);
+        public static explicit operator Rect2I(Rect2 r) => new((Vector2I)r.Position, (Vector2I)r.Size);
+        public static bool operator ==(Rect2I l, Rect2I r) => l.Equals(r);
+        public static bool operator !=(Rect2I l, Rect2I r) => !l.Equals(r);
+        public readonly bool Equals(Rect2I o) => _position == o._position && _size == o._size;
+        public override readonly bool Equals(object obj) => obj is Rect2I r && Equals(r);
+        public override readonly int GetHashCode() => HashCode.Combine(_position, _size);
+        public override readonly string ToString() => $"[P: {_position}, S: {_size}]";
+    }
+
     public partial struct Transform2D : IEquatable<Transform2D>
     {
         public Vector2 X, Y, Origin;

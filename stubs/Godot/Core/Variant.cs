@@ -19,7 +19,7 @@ namespace Godot
         public Type VariantType => _o switch
         {
             null => Type.Nil, bool => Type.Bool, long => Type.Int, double => Type.Float, string => Type.String,
-            Vector2 => Type.Vector2, Vector2I => Type.Vector2I, Rect2 => Type.Rect2, Vector3 => Type.Vector3, Transform2D => Type.Transform2D,
+            Vector2 => Type.Vector2, Vector2I => Type.Vector2I, Rect2 => Type.Rect2, Rect2I => Type.Rect2I, Vector3 => Type.Vector3, Transform2D => Type.Transform2D,
             Vector4 => Type.Vector4, Color => Type.Color, StringName => Type.StringName, NodePath => Type.NodePath, GodotObject => Type.Object,
             Callable => Type.Callable, Collections.Dictionary => Type.Dictionary, Collections.Array => Type.Array, byte[] => Type.PackedByteArray,
             int[] => Type.PackedInt32Array, long[] => Type.PackedInt64Array, float[] => Type.PackedFloat32Array, double[] => Type.PackedFloat64Array,
@@ -177,6 +177,7 @@ namespace Godot
         public static implicit operator Variant(Vector3 from) => new(from);
         public static implicit operator Variant(Vector4 from) => new(from);
         public static implicit operator Variant(Rect2 from) => new(from);
+        public static implicit operator Variant(Rect2I from) => new(from);
         public static implicit operator Variant(Transform2D from) => new(from);
         public static implicit operator Variant(Color from) => new(from);
         public static implicit operator Variant(Callable from) => new(from);
@@ -215,6 +216,7 @@ namespace Godot
         public static explicit operator Vector3(Variant from) => (Vector3)from.ConvertTo(typeof(Vector3));
         public static explicit operator Vector4(Variant from) => (Vector4)from.ConvertTo(typeof(Vector4));
         public static explicit operator Rect2(Variant from) => from.AsRect2();
+        public static explicit operator Rect2I(Variant from) => (Rect2I)from.ConvertTo(typeof(Rect2I));
         public static explicit operator Transform2D(Variant from) => (Transform2D)from.ConvertTo(typeof(Transform2D));
         public static explicit operator Color(Variant from) => from.AsColor();
         public static explicit operator Callable(Variant from) => from.AsCallable();
