@@ -654,6 +654,7 @@ namespace Godot
                 {
                     r = (Resource)Activator.CreateInstance(t);
                     r.ResourcePath = path;
+                    if (r is Texture2D tex && ext == ".png") tex._texSize = Image.PngSize(ProjectSettingsPaths.Globalize(path));
                 }
             }
             if (r == null) { GD.PrintErr($"ERROR: Resource file not found: {path} (expected type: {typeof(T).Name})"); return null; }

@@ -320,7 +320,7 @@ namespace Godot
             if (_tree != null)
             {
                 node.PropagateEnterTree(_tree);
-                node.PropagateReady();
+                if (_readyNotified && node._tree != null) node.PropagateReady();
             }
         }
         public void AddSibling(Node sibling, bool forceReadableName = false) => _parent?.AddChild(sibling, forceReadableName);
@@ -360,12 +360,15 @@ namespace Godot
             var p = _parent;
             if (p != null) StandIn.Guard(() => p.ChildEnteredTree?.Invoke(this));
             foreach (var c in _children.ToList()) if (c._parent == this) c.PropagateEnterTree(tree);
-            StandIn.Guard(() => _Notification((int)NotificationPostEnterTree));
         }
+        bool _readyNotified;
         void PropagateReady()
         {
+            _readyNotified = true;
             foreach (var c in _children.ToList()) if (c._parent == this && c._tree != null) c.PropagateReady();
-            if (_readyDone || _tree == null) return;
+            if (_tree == null) return;
+            StandIn.Guard(() => _Notification((int)NotificationPostEnterTree));
+            if (_readyDone) return;
             _readyDone = true;
             StandIn.Guard(() => _Notification((int)NotificationReady));
             StandIn.Guard(_Ready);
@@ -384,6 +387,7 @@ namespace Godot
             var vp = GetViewport();
             if (vp != null && vp._focus == this) vp._focus = null;
             _tree = null;
+            _readyNotified = false;
             _exitedPending = true;
         }
         void FireTreeExited() { foreach (var c in _children) if (c._exitedPending) { c._exitedPending = false; c.FireTreeExited(); } StandIn.Guard(() => TreeExited?.Invoke()); }
