@@ -47,6 +47,7 @@ namespace Godot
                 var v = new Vector2(Math.Max(value.X, CustomMinimumSize.X), Math.Max(value.Y, CustomMinimumSize.Y));
                 if (_size == v) return;
                 _size = v;
+                RelayoutChildren();
                 StandIn.Guard(() => _Notification((int)NotificationResized));
                 EmitSignal(SignalName.Resized);
             }
@@ -86,7 +87,18 @@ namespace Godot
         public event Action CloseRequested;
         public event Action AboutToPopup;
         public bool Exclusive { get; set; }
-        public Vector2I Size { get => _wsize; set { if (_wsize == value) return; _wsize = value; EmitSignal(Viewport.SignalName.SizeChanged); } }
+        public Vector2I Size
+        {
+            get => _wsize;
+            set
+            {
+                if (_wsize == value) return;
+                _wsize = value;
+                foreach (var c in GetChildren(true))
+                    if (c is Control ctl && ctl._laidOut && (ctl.AnchorLeft != ctl.AnchorRight || ctl.AnchorTop != ctl.AnchorBottom)) ctl.Layout(0);
+                EmitSignal(Viewport.SignalName.SizeChanged);
+            }
+        }
         public bool Visible
         {
             get => _wvisible;
@@ -377,6 +389,52 @@ namespace Godot
         public void SetCornerRadius(Corner corner, int radius)
         {
             switch (corner) { case Corner.TopLeft: CornerRadiusTopLeft = radius; break; case Corner.TopRight: CornerRadiusTopRight = radius; break; case Corner.BottomRight: CornerRadiusBottomRight = radius; break; default: CornerRadiusBottomLeft = radius; break; }
+        }
+    }
+}
+
+namespace Godot
+{
+    // Anchors: a control set to a preset takes its place and size from its parent (or the window) as the engine lays it
+    // out; a stretched one follows its parent's size. Containers do not arrange their children here.
+    public partial class Control
+    {
+        internal bool _laidOut;
+        static (float L, float T, float R, float B) Anchors(LayoutPreset p) => p switch
+        {
+            LayoutPreset.TopLeft => (0, 0, 0, 0), LayoutPreset.TopRight => (1, 0, 1, 0), LayoutPreset.BottomLeft => (0, 1, 0, 1), LayoutPreset.BottomRight => (1, 1, 1, 1),
+            LayoutPreset.CenterLeft => (0, .5f, 0, .5f), LayoutPreset.CenterTop => (.5f, 0, .5f, 0), LayoutPreset.CenterRight => (1, .5f, 1, .5f), LayoutPreset.CenterBottom => (.5f, 1, .5f, 1),
+            LayoutPreset.Center => (.5f, .5f, .5f, .5f), LayoutPreset.LeftWide => (0, 0, 0, 1), LayoutPreset.TopWide => (0, 0, 1, 0), LayoutPreset.RightWide => (1, 0, 1, 1),
+            LayoutPreset.BottomWide => (0, 1, 1, 1), LayoutPreset.VcenterWide => (0, .5f, 1, .5f), LayoutPreset.HcenterWide => (.5f, 0, .5f, 1), _ => (0, 0, 1, 1),
+        };
+        Vector2 ParentSize() => GetParent() is Control c ? c.Size : GetViewport()?.GetVisibleRect().Size ?? new Vector2(1280, 720);
+        public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
+        {
+            (AnchorLeft, AnchorTop, AnchorRight, AnchorBottom) = Anchors(preset);
+            if (!keepOffsets) Layout(0);
+        }
+        public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
+        {
+            (AnchorLeft, AnchorTop, AnchorRight, AnchorBottom) = Anchors(preset);
+            Layout(margin);
+        }
+        internal void Layout(float margin)
+        {
+            _laidOut = true;
+            var ps = ParentSize();
+            var min = new Vector2(Math.Max(Size.X, CustomMinimumSize.X), Math.Max(Size.Y, CustomMinimumSize.Y));
+            static (float Pos, float Len) Axis(float a0, float a1, float parent, float len, float m) =>
+                a0 != a1 ? (a0 * parent + m, (a1 - a0) * parent - 2 * m) : a0 == 0 ? (m, len) : a0 == 1 ? (parent - len - m, len) : (parent * a0 - len / 2, len);
+            var (x, w) = Axis(AnchorLeft, AnchorRight, ps.X, min.X, margin);
+            var (y, h) = Axis(AnchorTop, AnchorBottom, ps.Y, min.Y, margin);
+            Position = new Vector2(x, y);
+            Size = new Vector2(w, h);
+        }
+        /// <summary>Stand-in: stretched children follow a new parent size.</summary>
+        internal void RelayoutChildren()
+        {
+            foreach (var c in GetChildren(true))
+                if (c is Control ctl && ctl._laidOut && (ctl.AnchorLeft != ctl.AnchorRight || ctl.AnchorTop != ctl.AnchorBottom)) ctl.Layout(0);
         }
     }
 }

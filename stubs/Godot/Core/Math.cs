@@ -301,7 +301,7 @@ namespace Godot
 
     internal static class Fmt
     {
-        internal static string F(float f) => Variant.Num(Math.Round(f, 6));
+        internal static string F(float f) => f.ToString(CultureInfo.InvariantCulture);
     }
 
     public static partial class Mathf
