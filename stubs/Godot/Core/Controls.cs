@@ -62,6 +62,13 @@ namespace Godot
             StandIn.Guard(() => _Notification((int)NotificationFocusEnter));
         }
         public bool HasFocus() => GetViewport()?._focus == this;
+        FocusModeEnum? _focusMode;
+        /// <summary>As in the engine: buttons, text fields, lists, sliders and tab bars take focus by default.</summary>
+        public FocusModeEnum FocusMode
+        {
+            get => _focusMode ?? (this is BaseButton or LineEdit or TextEdit or ItemList or Slider or TabContainer ? FocusModeEnum.All : FocusModeEnum.None);
+            set => _focusMode = value;
+        }
         public void ReleaseFocus() { var vp = GetViewport(); if (vp != null && vp._focus == this) vp._focus = null; }
         public Rect2 GetRect() => new(Position, Size);
         public Rect2 GetGlobalRect() { var p = Position; for (var n = GetParent(); n != null; n = n.GetParent()) if (n is Control c) p += c.Position; return new(p, Size); }
@@ -70,6 +77,16 @@ namespace Godot
 
     public partial class Viewport
     {
+        /// <summary>Stand-in of the engine's focus moves (ui_up/down/left/right, ui_focus_next/prev): the next focusable visible control in tree order.</summary>
+        internal bool MoveFocus(Node scope, int dir)
+        {
+            if (_focus is not Control cur || !cur.IsInsideTree()) return false;
+            var list = scope.Walk().OfType<Control>().Where(c => c == cur || (c.FocusMode != Control.FocusModeEnum.None && c.IsVisibleInTree() && !(c is BaseButton b && b.Disabled))).ToList();
+            int i = list.IndexOf(cur);
+            if (i < 0 || list.Count < 2) return false;
+            list[(i + dir + list.Count) % list.Count].GrabFocus();
+            return true;
+        }
         internal Node _focus;
         internal bool _inputHandled;
         public Control GuiGetFocusOwner() => _focus is Control c && GodotObject.IsInstanceValid(c) && c.IsInsideTree() ? c : null;

@@ -110,6 +110,9 @@ namespace Godot
             if (!e.IsPressed()) return;
             if (scope is AcceptDialog dlg && dlg.DialogCloseOnEscape && e.IsActionPressed("ui_cancel")) { dlg.EmitSignal(Window.SignalName.CloseRequested); tree.Root._inputHandled = true; return; }
             var focus = tree.Root.GuiGetFocusOwner();
+            int dir = e.IsActionPressed("ui_down", true) || e.IsActionPressed("ui_right", true) || e.IsActionPressed("ui_focus_next", true, true) ? 1
+                : e.IsActionPressed("ui_up", true) || e.IsActionPressed("ui_left", true) || e.IsActionPressed("ui_focus_prev", true, true) ? -1 : 0;
+            if (dir != 0 && focus != null && focus is not LineEdit && focus is not Godot.Range && tree.Root.MoveFocus(scope, dir)) { tree.Root._inputHandled = true; return; }
             if (focus is BaseButton b && !b.Disabled && b.IsVisibleInTree() && e.IsActionPressed("ui_accept"))
             {
                 if (b.ToggleMode) b.ButtonPressed = !b.ButtonPressed;
