@@ -152,7 +152,7 @@ namespace Godot
         public static string Globalize(string path)
         {
             if (path == null) return null;
-            if (path.StartsWith("user://")) return Path.Combine(StandIn.UserDir, path.Substring(7));
+            if (path.StartsWith("user://")) { Directory.CreateDirectory(StandIn.UserDir); return Path.Combine(StandIn.UserDir, path.Substring(7)); }
             if (path.StartsWith("res://")) return Path.Combine(StandIn.ResDir, path.Substring(6));
             return path;
         }

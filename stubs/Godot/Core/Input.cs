@@ -62,6 +62,7 @@ namespace Godot
         }
         public static void FlushBufferedEvents() { }
 
+        internal static void ResetState() { s_keys.Clear(); s_mouse.Clear(); s_actions.Clear(); lock (s_events) s_events.Clear(); s_inFrame = false; }
         internal static void BeginFrame() => s_inFrame = true;
         internal static void EndFrame() => s_inFrame = false;
 

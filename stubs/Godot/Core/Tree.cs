@@ -51,6 +51,15 @@ namespace Godot
             return Environment.CurrentDirectory;
         }
 
+        /// <summary>Stand-in driver: forgets queued deferred calls, input state and the clock (between tests that make a new SceneTree).</summary>
+        public static void Reset()
+        {
+            lock (Lock) { Deferred.Clear(); MainThreadPosts.Clear(); }
+            Input.ResetState();
+            Clock = 0; Frames = 0;
+            SceneTree.Current = null;
+        }
+
         internal static readonly Queue<Action> Deferred = new();
         internal static readonly object Lock = new();
         internal static readonly List<Action> MainThreadPosts = new();
@@ -172,7 +181,7 @@ namespace Godot
         }
         public Error ReloadCurrentScene() => CurrentScene?.SceneFilePath is { Length: > 0 } p ? ChangeSceneToFile(p) : Error.Unconfigured;
 
-        internal void OnNodeAdded(Node n) { NodeAdded?.Invoke(n); TreeChanged?.Invoke(); }
+        internal void OnNodeAdded(Node n) { EmitSignal("node_added", n); EmitSignal("tree_changed"); }
 
         // ---------------- driver (stand-in, not Godot's API) ----------------
 
@@ -188,9 +197,9 @@ namespace Godot
             Input.FlushEvents(this);
             StandIn.FlushDeferred();
             foreach (var n in Root.Walk().ToList()) if (n.IsInsideTree() && n.CanProcess()) n.DoPhysicsProcess(delta);
-            StandIn.Guard(() => PhysicsFrame?.Invoke());
+            EmitSignal("physics_frame");
             StandIn.FlushDeferred();
-            StandIn.Guard(() => ProcessFrame?.Invoke());
+            EmitSignal("process_frame");
             foreach (var n in Root.Walk().ToList()) if (n.IsInsideTree() && n.CanProcess()) n.DoProcess(delta);
             foreach (var t in _timers.ToList())
             {
@@ -243,7 +252,7 @@ namespace Godot
                 if (_parent != null) n = _parent.UniqueChildName(n, this);
                 if (_name == n) return;
                 _name = n;
-                if (_tree != null) StandIn.Guard(() => Renamed?.Invoke());
+                if (_tree != null) EmitSignal("renamed");
             }
         }
         public event Action Renamed;
@@ -355,10 +364,10 @@ namespace Godot
             if (_groups != null) foreach (var g in _groups) tree.AddToGroupList(g, this);
             StandIn.Guard(() => _Notification((int)NotificationEnterTree));
             StandIn.Guard(_EnterTree);
-            StandIn.Guard(() => TreeEntered?.Invoke());
+            EmitSignal("tree_entered");
             tree.OnNodeAdded(this);
             var p = _parent;
-            if (p != null) StandIn.Guard(() => p.ChildEnteredTree?.Invoke(this));
+            p?.EmitSignal("child_entered_tree", this);
             foreach (var c in _children.ToList()) if (c._parent == this) c.PropagateEnterTree(tree);
         }
         bool _readyNotified;
@@ -372,17 +381,17 @@ namespace Godot
             _readyDone = true;
             StandIn.Guard(() => _Notification((int)NotificationReady));
             StandIn.Guard(_Ready);
-            StandIn.Guard(() => Ready?.Invoke());
+            EmitSignal("ready");
         }
         bool _exitedPending;
         void PropagateExitTree()
         {
             foreach (var c in _children.AsEnumerable().Reverse().ToList()) c.PropagateExitTree();
             StandIn.Guard(_ExitTree);
-            StandIn.Guard(() => TreeExiting?.Invoke());
+            EmitSignal("tree_exiting");
             StandIn.Guard(() => _Notification((int)NotificationExitTree));
             var p = _parent;
-            if (p != null) StandIn.Guard(() => p.ChildExitingTree?.Invoke(this));
+            p?.EmitSignal("child_exiting_tree", this);
             if (_groups != null) foreach (var g in _groups) _tree.RemoveFromGroupList(g, this);
             var vp = GetViewport();
             if (vp != null && vp._focus == this) vp._focus = null;
@@ -390,7 +399,7 @@ namespace Godot
             _readyNotified = false;
             _exitedPending = true;
         }
-        void FireTreeExited() { foreach (var c in _children) if (c._exitedPending) { c._exitedPending = false; c.FireTreeExited(); } StandIn.Guard(() => TreeExited?.Invoke()); }
+        void FireTreeExited() { foreach (var c in _children) if (c._exitedPending) { c._exitedPending = false; c.FireTreeExited(); } EmitSignal("tree_exited"); }
 
         public void QueueFree()
         {

@@ -76,12 +76,12 @@ namespace Godot
                 foreach (var t in step) { var u = t.Step(rem); used = Math.Max(used, u); done &= t._done; }
                 if (!done) break;
                 rem -= used;
-                StandIn.Guard(() => StepFinished?.Invoke(_current));
+                EmitSignal("step_finished", _current);
                 _current++;
                 if (_current >= _steps.Count)
                 {
                     _loopsDone++;
-                    StandIn.Guard(() => LoopFinished?.Invoke(_loopsDone));
+                    EmitSignal("loop_finished", _loopsDone);
                     if (_loops > 0 && _loopsDone >= _loops)
                     {
                         _valid = false; _running = false;
