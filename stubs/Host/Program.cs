@@ -2,8 +2,9 @@
 // It creates the scene tree with the main scene's script `Main` under /root, passes its arguments to OS.GetCmdlineArgs(),
 // runs the main loop on the simulated clock and reads commands on stdin (ARCHITECTURE.md, "The host's text screen"):
 //   key NAME | press NAME-OR-TEXT | type TEXT | select NAME INDEX | wait SECONDS | screen | quit
-// GetTree().Quit(code) ends the process with that exit code; end of input quits too (after letting the game run on for
-// up to 10 simulated seconds, so that a run that ends by itself, e.g. --duoverify, can finish).
+// GetTree().Quit(code) ends the process with that exit code; `quit` and the end of input close the window (after the end
+// of input the game first runs on for up to 10 simulated seconds, so that a run that ends by itself, e.g. --duoverify,
+// can finish). On exit every node leaves the tree (_ExitTree), as in the engine.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -50,17 +51,27 @@ public static class HostProgram
                     if (Step(Math.Max(1, (int)Math.Round(s * 60)))) return Exit();
                     break;
                 case "screen": Screen(); break;
-                case "quit": return 0;
+                case "quit":
+                    // The player closes the window: the game hears NotificationWMCloseRequest and quits unless it keeps the window open.
+                    _tree.CloseRequest();
+                    if (_tree.QuitRequested || Step(1)) return Exit();
+                    break;
                 default: Say($"unknown command '{cmd}' (key, press, type, select, wait, screen, quit)"); break;
             }
         }
-        // End of input: let the game run on for a while in case it ends by itself.
-        Step(600);
-        return _tree.QuitRequested ? Exit() : 0;
+        // End of input: let the game run on for a while in case it ends by itself, then close the window.
+        if (!Step(600)) _tree.CloseRequest();
+        return Exit();
     }
 
     static void Say(string s) { Console.Out.WriteLine("[host] " + s); Console.Out.Flush(); }
-    static int Exit() { Console.Out.Flush(); Console.Error.Flush(); return _tree.ExitCode; }
+    /// <summary>Ends the tree as the engine does on exit (every node's _ExitTree runs) and gives the game's exit code.</summary>
+    static int Exit()
+    {
+        _tree.Finish();
+        Console.Out.Flush(); Console.Error.Flush();
+        return _tree.QuitRequested ? _tree.ExitCode : 0;
+    }
 
     /// <summary>Runs frames on the simulated clock; true once the game asked to quit.</summary>
     static bool Step(int frames)

@@ -220,6 +220,32 @@ namespace Godot
             Input.EndFrame();
         }
 
+        /// <summary>Whether the game quits when the window is closed (the host's quit); when false the game decides on NotificationWMCloseRequest.</summary>
+        public bool AutoAcceptQuit { get; set; } = true;
+        public bool QuitOnGoBack { get; set; } = true;
+
+        /// <summary>
+        /// Stand-in driver: ends the tree as the engine does on exit: queued frees run, every node leaves the tree
+        /// (_ExitTree, children first) and is freed.
+        /// </summary>
+        public void Finish()
+        {
+            foreach (var n in _deleteQueue.ToList()) if (GodotObject.IsInstanceValid(n)) n.FreeNow();
+            _deleteQueue.Clear();
+            if (Root == null || !GodotObject.IsInstanceValid(Root)) return;
+            if (Root.IsInsideTree()) Root.PropagateExitTree();
+            StandIn.FlushDeferred();
+            Root.FreeNow();
+        }
+
+        /// <summary>Stand-in driver: the player closes the window (NotificationWMCloseRequest to every node; quits unless AutoAcceptQuit is off).</summary>
+        public void CloseRequest()
+        {
+            Root.PropagateNotification((int)Node.NotificationWMCloseRequest);
+            Root.EmitSignal(Window.SignalName.CloseRequested);
+            if (AutoAcceptQuit) Quit();
+        }
+
         /// <summary>Stand-in driver: runs <paramref name="frames"/> frames (stops early once Quit was called).</summary>
         public void RunFrames(int frames, double delta = 1.0 / 60.0) { for (int i = 0; i < frames && !QuitRequested; i++) Step(delta); }
 
@@ -384,7 +410,7 @@ namespace Godot
             EmitSignal("ready");
         }
         bool _exitedPending;
-        void PropagateExitTree()
+        internal void PropagateExitTree()
         {
             foreach (var c in _children.AsEnumerable().Reverse().ToList()) c.PropagateExitTree();
             StandIn.Guard(_ExitTree);
