@@ -141,7 +141,7 @@ public static class HostProgram
         var b = Find<BaseButton>(target, x => x is Button bt ? bt.Text : x is LinkButton lb ? lb.Text : "");
         if (b == null) return Held($"press: no visible button '{target}'");
         if (b.Disabled) { Say($"press: button '{target}' is disabled"); return false; }
-        if (b.ToggleMode) b.ButtonPressed = !b.ButtonPressed;
+        if (b.ToggleMode && !(b.ButtonGroup != null && b.ButtonPressed)) b.ButtonPressed = !b.ButtonPressed;
         b.EmitSignal(BaseButton.SignalName.Pressed);
         return Step(1);
     }

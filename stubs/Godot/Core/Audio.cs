@@ -68,3 +68,13 @@ namespace Godot
         public Rect2 GetViewportRect() => GetViewport()?.GetVisibleRect() ?? new Rect2(0, 0, 1280, 720);
     }
 }
+
+namespace Godot
+{
+    public partial class AudioStreamPlayer
+    {
+        /// <summary>No sound is played; the player only keeps that it is playing.</summary>
+        public void Play(float fromPosition = 0) { if (Stream != null) Playing = true; }
+        public void Stop() => Playing = false;
+    }
+}

@@ -146,10 +146,18 @@ namespace Godot
             {
                 if (_pressed == value) return;
                 _pressed = value;
+                if (value && ButtonGroup != null && GetTree() is SceneTree tree)
+                    foreach (var other in tree.Root.Walk().OfType<BaseButton>().Where(o => o != this && o.ButtonGroup == ButtonGroup && o._pressed).ToList())
+                        other.ButtonPressed = false;
                 if (ToggleMode) EmitSignal(SignalName.Toggled, value);
             }
         }
         public void SetPressedNoSignal(bool pressed) => _pressed = pressed;
+    }
+
+    public partial class Popup
+    {
+        public Popup() { Visible = false; }
     }
 
     public partial class Range
