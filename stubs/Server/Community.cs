@@ -1,0 +1,440 @@
+// STAND-IN (see Program.cs): replays, leaderboard, duels, community goal, goal votes, suggestions,
+// guest link, accounts (auth.php, user_settings.php), version/news, and the geo-IP and weather services.
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+
+static partial class Server
+{
+    // ===== replays.php ===========================================================================
+    class SharedReplay { public long Id; public string Voter, Name, Mode, Version, Data, At; public long Score, Lines, Duo, Rules; public bool Public; }
+    static readonly List<SharedReplay> SharedReplays = new();
+
+    static Reply Replays(string action, JsonObject b)
+    {
+        switch (action)
+        {
+            case "upload":
+                var r = new SharedReplay
+                {
+                    Id = SharedReplays.Count + 1, Voter = S(b, "voter"), Name = S(b, "name", "Spieler"), Mode = S(b, "mode"),
+                    Version = S(b, "version"), Data = S(b, "data"), At = Stamp(DateTime.UtcNow),
+                    Score = L(b, "score"), Lines = L(b, "lines"), Duo = L(b, "duo"), Rules = L(b, "rules"), Public = B(b, "public", true),
+                };
+                if (r.Data == "") return Fail("no data");
+                SharedReplays.Add(r);
+                return R(new JsonObject { ["ok"] = true, ["id"] = r.Id });
+            case "list":
+                // "mode" here is the kind of run the list offers (0 = watch along, 1 = time race);
+                // uploads are plain runs, so it is 0 and "ms" (the race band) is empty.
+                return R(new JsonObject
+                {
+                    ["ok"] = true,
+                    ["replays"] = Arr(Enumerable.Reverse(SharedReplays).Where(x => x.Public).Take(100).Select(x => (JsonNode)new JsonObject
+                    {
+                        ["id"] = x.Id, ["name"] = x.Name, ["score"] = x.Score, ["duo"] = x.Duo, ["lines"] = x.Lines,
+                        ["mode"] = 0, ["ms"] = "", ["at"] = x.At, ["rules"] = x.Rules, ["version"] = x.Version,
+                    })),
+                });
+            case "replay":
+            case "fetch":
+                return ReplayData(L(b, "id"));
+        }
+        return Fail("unknown action");
+    }
+
+    static Reply ReplayData(long id)
+    {
+        var r = SharedReplays.Find(x => x.Id == id);
+        return r == null ? Fail("not found", 404) : R(new JsonObject { ["ok"] = true, ["id"] = r.Id, ["data"] = r.Data });
+    }
+
+    // ===== leaderboard.php =======================================================================
+    class Entry { public string Mode, Voter, Name, Version, At; public long Score, Lines, Duo, ReplayId, Dur, Rules, Assist, Won; public int Vs; public DateTime When; }
+    static readonly List<Entry> Entries = new();
+
+    static Reply Leaderboard(string action, JsonObject b)
+    {
+        string mode = S(b, "mode", "Marathon"), voter = S(b, "voter");
+        switch (action)
+        {
+            case "submit":
+            {
+                var e = new Entry
+                {
+                    Mode = mode, Voter = voter, Name = S(b, "name", "Spieler"), Version = S(b, "version"), At = Stamp(DateTime.UtcNow), When = DateTime.UtcNow,
+                    Score = L(b, "score"), Lines = L(b, "lines"), Duo = L(b, "duo"), ReplayId = L(b, "replay_id"), Dur = L(b, "dur"),
+                    Rules = L(b, "rules"), Assist = L(b, "assist"), Won = L(b, "won"),
+                };
+                // One row per player and mode: the best run counts.
+                var old = Entries.Find(x => x.Mode == mode && x.Voter == voter && voter != "");
+                if (old == null || e.Score > old.Score) { Entries.Remove(old); Entries.Add(e); }
+                return R(new JsonObject { ["ok"] = true, ["rank"] = Ranked(mode).FindIndex(x => x.Voter == voter) + 1 });
+            }
+            case "list":
+            {
+                var rows = Ranked(mode);
+                int you = voter == "" ? 0 : rows.FindIndex(x => x.Voter == voter) + 1;
+                var neighbors = new JsonArray();
+                for (int i = Math.Max(0, you - 2); you > 0 && i < Math.Min(rows.Count, you + 1); i++)
+                {
+                    var n = new JsonObject { ["rank"] = i + 1, ["score"] = (int)rows[i].Score, ["name"] = rows[i].Name };
+                    if (i + 1 == you) n["you"] = true;
+                    neighbors.Add(n);
+                }
+                return R(new JsonObject
+                {
+                    ["ok"] = true, ["mode"] = mode, ["you"] = you, ["neighbors"] = neighbors,
+                    ["entries"] = Arr(rows.Take(100).Select(e => (JsonNode)new JsonObject
+                    {
+                        ["name"] = e.Name, ["score"] = e.Score, ["duo"] = e.Duo, ["replay_id"] = e.ReplayId, ["voter"] = e.Voter,
+                        ["vs"] = e.Vs, ["sc"] = 1, ["lines"] = e.Lines, ["dur"] = e.Dur, ["assist"] = e.Assist,
+                        ["rules"] = e.Rules, ["version"] = e.Version, ["created_at"] = e.At,
+                    })),
+                });
+            }
+            case "verify":
+                // A player's replay check of someone's entry: vs 1 = passed, 2 = failed.
+                foreach (var e in Entries.Where(x => x.Mode == mode && x.Voter == S(b, "target")))
+                    e.Vs = B(b, "pass") ? 1 : 2;
+                return R(new JsonObject { ["ok"] = true });
+            case "replay":
+                return ReplayData(L(b, "id"));
+        }
+        return Fail("unknown action");
+    }
+
+    static List<Entry> Ranked(string mode) => Entries.Where(e => e.Mode == mode).OrderByDescending(e => e.Score).ThenBy(e => e.When).ToList();
+
+    // ===== duel.php: asynchronous duels on a finished run ========================================
+    class DuelRec
+    {
+        public string Code, CreatorVoter, CreatorName, OpponentVoter = "", OpponentName = "";
+        public long CreatorScore, OpponentScore, CreatorReplayId, Stake, DuoAvg;
+        public int Seed, Layout, Stl, Status, Winner;   // status 0 open / 1 done; winner 0 draw, 1 creator, 2 opponent
+        public bool Public;
+    }
+    static readonly Dictionary<string, DuelRec> Duels = new();
+
+    static Reply Duel(string action, JsonObject b)
+    {
+        string voter = S(b, "voter");
+        string code = S(b, "code").ToUpperInvariant().Replace("DUEL-", "");
+        switch (action)
+        {
+            case "create":
+            {
+                long stake = L(b, "stake", 5);
+                var d = new DuelRec
+                {
+                    Code = NewCode(6, Duels.ContainsKey), CreatorVoter = voter, CreatorName = S(b, "name", "Spieler"),
+                    CreatorScore = L(b, "score"), CreatorReplayId = L(b, "replay_id"), Stake = stake is 5 or 10 or 25 ? stake : 5,
+                    DuoAvg = L(b, "duo_avg"), Seed = I(b, "seed"), Layout = I(b, "layout"), Stl = Math.Clamp(I(b, "stl", 1), 1, 20), Public = B(b, "public", true),
+                };
+                Duels[d.Code] = d;
+                return R(new JsonObject
+                {
+                    ["ok"] = true, ["code"] = d.Code,
+                    ["card"] = $"Duell-Code DUEL-{d.Code} weitergeben: gleiche Steine, wer mehr Punkte holt, gewinnt {d.Stake} Linien.",
+                    ["reason"] = "",
+                });
+            }
+            case "get":
+                if (!Duels.TryGetValue(code, out var g)) return Fail("not found");
+                return R(new JsonObject
+                {
+                    ["ok"] = true, ["code"] = g.Code, ["status"] = g.Status, ["seed"] = g.Seed, ["layout"] = g.Layout, ["stl"] = g.Stl,
+                    ["creator_score"] = g.CreatorScore, ["stake"] = g.Stake, ["creator_name"] = g.CreatorName, ["creator_voter"] = g.CreatorVoter,
+                    ["creator_replay_id"] = g.CreatorReplayId,
+                });
+            case "open":
+                return R(new JsonObject
+                {
+                    ["ok"] = true,
+                    ["duels"] = Arr(Duels.Values.Where(d => d.Status == 0 && d.Public && d.CreatorVoter != voter).Select(d => (JsonNode)new JsonObject
+                    {
+                        ["code"] = d.Code, ["creator_name"] = d.CreatorName, ["creator_voter"] = d.CreatorVoter, ["creator_score"] = d.CreatorScore,
+                        ["stake"] = d.Stake, ["duo_avg"] = d.DuoAvg, ["start_takt"] = d.Stl,
+                    })),
+                });
+            case "result":
+            {
+                if (!Duels.TryGetValue(code, out var d)) return Fail("not found");
+                if (d.Status != 0) return Fail("already resolved");
+                if (d.CreatorVoter == voter) return Fail("own duel");
+                d.OpponentVoter = voter; d.OpponentName = S(b, "name", "Spieler"); d.OpponentScore = L(b, "score"); d.Status = 1;
+                d.Winner = d.OpponentScore > d.CreatorScore ? 2 : (d.OpponentScore < d.CreatorScore ? 1 : 0);
+                return R(new JsonObject
+                {
+                    ["ok"] = true, ["winner"] = d.Winner == 2 ? "you" : (d.Winner == 1 ? "creator" : "draw"),
+                    ["premium"] = 0, ["premium_note"] = "", ["stake"] = d.Stake, ["creator_name"] = d.CreatorName, ["creator_score"] = d.CreatorScore,
+                });
+            }
+            case "my":
+                return R(new JsonObject
+                {
+                    ["ok"] = true,
+                    ["duels"] = Arr(Duels.Values.Where(d => d.CreatorVoter == voter || d.OpponentVoter == voter).Select(d => (JsonNode)new JsonObject
+                    {
+                        ["am_creator"] = d.CreatorVoter == voter ? 1 : 0, ["status"] = d.Status, ["winner"] = d.Winner, ["stake"] = d.Stake,
+                        ["premium_paid"] = 0, ["code"] = d.Code, ["opponent_name"] = d.OpponentName, ["creator_name"] = d.CreatorName,
+                        ["creator_score"] = d.CreatorScore, ["opponent_score"] = d.OpponentScore,
+                    })),
+                });
+        }
+        return Fail("unknown action");
+    }
+
+    // ===== community_goal.php: shared line goal, contributors, daily stats ========================
+    const long GoalLines = 10000;
+    class Contributor { public string Name = "Spieler"; public long Lines; }
+    static readonly Dictionary<string, Contributor> Contributors = new();
+
+    static Reply CommunityGoal(string action, JsonObject b)
+    {
+        string voter = S(b, "voter");
+        long global = Contributors.Values.Sum(c => c.Lines);
+        var ranked = Contributors.OrderByDescending(kv => kv.Value.Lines).ToList();
+        int myRank = ranked.FindIndex(kv => kv.Key == voter) + 1;
+        JsonObject Status() => new()
+        {
+            ["ok"] = true, ["goal"] = GoalLines, ["global_lines"] = global, ["progress"] = Math.Min(1.0, global / (double)GoalLines),
+            ["my_contribution"] = Contributors.TryGetValue(voter, out var me) ? me.Lines : 0, ["my_rank"] = myRank,
+            ["server_unix"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+        };
+        switch (action)
+        {
+            case "add":
+            {
+                if (voter == "") return Fail("no voter");
+                if (!Contributors.TryGetValue(voter, out var c)) Contributors[voter] = c = new Contributor();
+                if (S(b, "name") != "") c.Name = S(b, "name");
+                c.Lines += Math.Max(0, L(b, "lines"));
+                return CommunityGoal("status", b);
+            }
+            case "status":
+                return R(Status());
+            case "rename":
+                if (Contributors.TryGetValue(voter, out var rc) && S(b, "name") != "") rc.Name = S(b, "name");
+                foreach (var e in Entries.Where(x => x.Voter == voter && S(b, "name") != "")) e.Name = S(b, "name");
+                return R(new JsonObject { ["ok"] = true });
+            case "contributors":
+            {
+                var o = Status();
+                o["contributors"] = Arr(ranked.Take(100).Select((kv, i) => (JsonNode)new JsonObject
+                {
+                    ["rank"] = i + 1, ["voter"] = kv.Key, ["name"] = kv.Value.Name, ["lines"] = kv.Value.Lines,
+                    ["pct"] = Math.Round(kv.Value.Lines * 100.0 / GoalLines, 1),
+                }));
+                return R(o);
+            }
+            case "daily":
+            {
+                // Today's daily challenge, read off the leaderboard's DailyChallenge submissions.
+                var today = Entries.Where(e => e.Mode == "DailyChallenge" && e.When.Date == DateTime.UtcNow.Date).OrderByDescending(e => e.Score).ToList();
+                return R(new JsonObject
+                {
+                    ["ok"] = true, ["players"] = today.Count, ["winners"] = today.Count(e => e.Won == 1),
+                    ["top"] = Arr(today.Take(10).Select(e => (JsonNode)new JsonObject { ["name"] = e.Name, ["score"] = e.Score, ["won"] = e.Won, ["dur"] = e.Dur })),
+                });
+            }
+        }
+        return Fail("unknown action");
+    }
+
+    // ===== goal_votes.php and suggestions.php ====================================================
+    static readonly (string Id, string Icon, string Name)[] Candidates =
+    {
+        ("tower", "🏰", "Duo-Turm: neue Etagen"), ("themes", "🎨", "Neue Farbthemen"), ("music", "🎵", "Neue Musikstücke"),
+        ("modes", "🧩", "Neuer Spielmodus"), ("coop", "🤝", "Mehr Koop-Modi"),
+    };
+    static readonly Dictionary<string, string> Votes = new();   // voter -> candidate id (one vote per round)
+    static readonly List<JsonObject> SuggestionBox = new();
+
+    static Reply GoalVotes(string action, JsonObject b)
+    {
+        if (action == "vote")
+        {
+            string cand = S(b, "candidate"), voter = S(b, "voter");
+            if (voter == "" || !Candidates.Any(c => c.Id == cand)) return Fail("bad vote");
+            Votes[voter] = cand;
+        }
+        else if (action != "list") return Fail("unknown action");
+        return R(new JsonObject
+        {
+            ["ok"] = true, ["round"] = "vote_round_1",
+            ["candidates"] = Arr(Candidates.Select(c => (JsonNode)new JsonObject
+            {
+                ["id"] = c.Id, ["icon"] = c.Icon, ["name"] = c.Name, ["votes"] = Votes.Values.Count(v => v == c.Id),
+            })),
+        });
+    }
+
+    static Reply Suggestions(string action, JsonObject b)
+    {
+        if (action != "submit") return Fail("unknown action");
+        string text = S(b, "text").Trim();
+        if (text == "") return Fail("empty");
+        SuggestionBox.Add(new JsonObject { ["id"] = SuggestionBox.Count + 1, ["kind"] = S(b, "kind", "suggestion"), ["name"] = S(b, "name"), ["text"] = text, ["version"] = S(b, "version"), ["at"] = Stamp(DateTime.UtcNow) });
+        Console.WriteLine($"📨 {S(b, "kind")} von {S(b, "name")}: {text}");
+        return R(new JsonObject { ["ok"] = true, ["id"] = SuggestionBox.Count });
+    }
+
+    // ===== auth.php and user_settings.php: accounts ==============================================
+    class Account { public string Email, PassHash, Name, VoterId, ResetCode = ""; public int DasMs, ArrMs; }
+    static readonly Dictionary<string, Account> Accounts = new();      // by lower-case email
+    static readonly Dictionary<string, Account> Sessions = new();      // token -> account
+
+    static string Hash(string pw) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("duoblock-standin:" + pw)));
+    static Reply AuthOk(JsonObject extra) { extra["success"] = true; return R(extra); }
+    static Reply AuthFail(string error, int status = 200) => R(new JsonObject { ["success"] = false, ["error"] = error }, status);
+    static string NewSession(Account a) { string t = Hex(24); Sessions[t] = a; return t; }
+
+    static Reply Auth(string action, JsonObject b)
+    {
+        string email = S(b, "email").Trim().ToLowerInvariant();
+        Accounts.TryGetValue(email, out var acc);
+        Sessions.TryGetValue(S(b, "token"), out var sess);
+        switch (action)
+        {
+            case "register":
+            {
+                if (acc != null) return AuthFail("email in use");
+                if (!email.Contains('@') || !email.Contains('.') || email.Length < 5) return AuthFail("bad email");
+                if (S(b, "password").Length < 8) return AuthFail("password too short");
+                string name = S(b, "name").Trim();
+                if (name.Length < 3) return AuthFail("name too short");
+                string voter = S(b, "voter");
+                var a = new Account { Email = email, PassHash = Hash(S(b, "password")), Name = name, VoterId = voter.Length >= 8 ? voter : "v-" + Hex(12) };
+                Accounts[email] = a;
+                return AuthOk(new JsonObject { ["token"] = NewSession(a), ["voter_id"] = a.VoterId, ["name"] = a.Name, ["email"] = a.Email });
+            }
+            case "login":
+                if (acc == null || acc.PassHash != Hash(S(b, "password"))) return AuthFail("login failed");
+                return AuthOk(new JsonObject { ["token"] = NewSession(acc), ["voter_id"] = acc.VoterId, ["name"] = acc.Name, ["email"] = acc.Email });
+            case "validate":
+                if (sess == null) return AuthFail("invalid token", 401);
+                return AuthOk(new JsonObject { ["name"] = sess.Name, ["email"] = sess.Email, ["voter_id"] = sess.VoterId });
+            case "change_name":
+            {
+                if (sess == null) return AuthFail("invalid token", 401);
+                string name = S(b, "name").Trim();
+                if (name.Length < 3) return AuthFail("name too short");
+                sess.Name = name;
+                return AuthOk(new JsonObject { ["name"] = name });
+            }
+            case "request_reset":
+                // Stands in for the e-mail: the code is printed on the server's console.
+                if (acc != null) { acc.ResetCode = RandomNumberGenerator.GetInt32(100000, 1000000).ToString(); Console.WriteLine($"📧 reset code for {email}: {acc.ResetCode}"); }
+                return AuthOk(new JsonObject());
+            case "do_reset":
+                if (acc == null || acc.ResetCode == "" || acc.ResetCode != S(b, "code").Trim()) return AuthFail("reset failed");
+                if (S(b, "new_password").Length < 8) return AuthFail("password too short");
+                acc.PassHash = Hash(S(b, "new_password")); acc.ResetCode = "";
+                return AuthOk(new JsonObject());
+            case "logout":
+                Sessions.Remove(S(b, "token"));
+                return AuthOk(new JsonObject());
+        }
+        return AuthFail("unknown action");
+    }
+
+    static Reply UserSettings(string action, JsonObject b)
+    {
+        if (!Sessions.TryGetValue(S(b, "token"), out var a)) return AuthFail("invalid token", 401);
+        if (action == "set") { a.DasMs = I(b, "das_ms"); a.ArrMs = I(b, "arr_ms"); return AuthOk(new JsonObject()); }
+        if (action == "get") return AuthOk(new JsonObject { ["das_ms"] = a.DasMs, ["arr_ms"] = a.ArrMs, ["name"] = a.Name, ["voter_id"] = a.VoterId });
+        return AuthFail("unknown action");
+    }
+
+    // ===== guest_link.php (game) and join.php (the phone's side) ===================================
+    static readonly Dictionary<string, JsonArray> GuestLinks = new();
+
+    static Reply GuestLink(string action, JsonObject b, HttpListenerRequest req)
+    {
+        if (action == "create")
+        {
+            string code = NewCode(6, GuestLinks.ContainsKey);
+            GuestLinks[code] = new JsonArray();
+            return AuthOk(new JsonObject { ["code"] = code, ["url"] = $"http://{req.UserHostName}/api/join.php?code={code}" });
+        }
+        if (action == "poll")
+            return GuestLinks.TryGetValue(S(b, "code").ToUpperInvariant(), out var members)
+                ? AuthOk(new JsonObject { ["members"] = members.DeepClone() }) : AuthFail("not found");
+        return AuthFail("unknown action");
+    }
+
+    /// <summary>The phone signs in to an account and so joins the link's guest list.</summary>
+    static Reply GuestJoin(JsonObject b)
+    {
+        if (!GuestLinks.TryGetValue(S(b, "code").ToUpperInvariant(), out var members)) return AuthFail("not found");
+        if (!Accounts.TryGetValue(S(b, "email").Trim().ToLowerInvariant(), out var a) || a.PassHash != Hash(S(b, "password"))) return AuthFail("login failed");
+        if (!members.Any(m => S(m as JsonObject, "voter_id") == a.VoterId))
+            members.Add(new JsonObject { ["name"] = a.Name, ["voter_id"] = a.VoterId, ["das_ms"] = a.DasMs, ["arr_ms"] = a.ArrMs });
+        return AuthOk(new JsonObject { ["name"] = a.Name });
+    }
+
+    // ===== version.json and announcements.php ====================================================
+    static readonly DateTime Started = DateTime.UtcNow;
+
+    static Reply Version() => R(new JsonObject
+    {
+        ["latest"] = "0.1.23-alpha", ["min_supported"] = "0.1.0", ["note"] = "Stand-in server", ["url"] = "", ["url_mac"] = "", ["url_linux"] = "",
+    });
+
+    static Reply Announcements() => R(new JsonObject
+    {
+        ["messages"] = new JsonArray(
+            new JsonObject { ["title"] = "Server läuft", ["text"] = "Live-Matches, Räume, Turniere und Duelle sind erreichbar.", ["date"] = Started.ToString("yyyy-MM-dd") },
+            new JsonObject { ["title"] = "Willkommen", ["text"] = "Neuigkeiten erscheinen hier.", ["date"] = Started.AddDays(-1).ToString("yyyy-MM-dd") }),
+    });
+
+    // ===== geo-IP ("/") and weather ("/v1/forecast"): computed from the request ===================
+    static readonly (string City, string Country, double Lat, double Lon)[] Places =
+    {
+        ("Berlin", "Germany", 52.52, 13.40), ("Hamburg", "Germany", 53.55, 9.99), ("München", "Germany", 48.14, 11.58),
+        ("Wien", "Austria", 48.21, 16.37), ("Zürich", "Switzerland", 47.37, 8.54), ("Köln", "Germany", 50.94, 6.96),
+        ("Leipzig", "Germany", 51.34, 12.37), ("Graz", "Austria", 47.07, 15.44),
+    };
+
+    static uint Mix(string s) { uint h = 2166136261; foreach (char c in s) h = (h ^ c) * 16777619; return h; }
+
+    static Reply GeoIp(JsonObject b, HttpListenerRequest req)
+    {
+        // The caller's address (or the first forwarded one) picks the place, so one address always gets one answer.
+        string addr = (req.Headers["X-Forwarded-For"] ?? req.RemoteEndPoint.Address.ToString()).Split(',')[0].Trim();
+        var p = Places[Mix(addr) % Places.Length];
+        var all = new JsonObject { ["success"] = true, ["ip"] = addr, ["country"] = p.Country, ["city"] = p.City, ["latitude"] = p.Lat, ["longitude"] = p.Lon };
+        string fields = S(b, "fields");
+        if (fields == "") return R(all);
+        var o = new JsonObject();
+        foreach (var f in fields.Split(',')) if (all.TryGetPropertyValue(f.Trim(), out var v)) o[f.Trim()] = v?.DeepClone();
+        return R(o);
+    }
+
+    static Reply Weather(JsonObject b)
+    {
+        double lat = D(b, "latitude", double.NaN), lon = D(b, "longitude", double.NaN);
+        if (double.IsNaN(lat) || double.IsNaN(lon)) return R(new JsonObject { ["error"] = true, ["reason"] = "latitude and longitude required" }, 400);
+        var now = DateTime.UtcNow;
+        uint h = Mix($"{lat:0.0}|{lon:0.0}|{now:yyyy-MM-dd-HH}");
+        double noise(int shift) => ((h >> shift) & 0xFF) / 255.0;
+        // Season from the day of the year (warmest in late July north of the equator), plus a bit of chance.
+        double season = Math.Cos(2 * Math.PI * (now.DayOfYear - 200) / 365.0) * (lat >= 0 ? 1 : -1);
+        double temp = Math.Round(28 - 0.45 * Math.Abs(lat) + season * 0.25 * Math.Abs(lat) + (noise(0) - 0.5) * 6, 1);
+        int cloud = (int)(noise(8) * 100), humidity = 40 + (int)(noise(16) * 60);
+        int code = cloud < 20 ? 0 : cloud < 45 ? 1 : cloud < 65 ? 2 : cloud < 80 ? 3
+            : humidity > 95 ? 45 : temp < 0.5 ? 71 : noise(24) > 0.8 ? 95 : 61;
+        return R(new JsonObject
+        {
+            ["latitude"] = lat, ["longitude"] = lon, ["timezone"] = "GMT",
+            ["current"] = new JsonObject
+            {
+                ["time"] = now.ToString("yyyy-MM-ddTHH:00"), ["interval"] = 900, ["temperature_2m"] = temp, ["relative_humidity_2m"] = humidity,
+                ["surface_pressure"] = Math.Round(1013 + (noise(4) - 0.5) * 30, 1), ["weather_code"] = code,
+                ["wind_speed_10m"] = Math.Round(noise(12) * 40, 1), ["cloud_cover"] = cloud,
+            },
+        });
+    }
+}
