@@ -422,7 +422,7 @@ static partial class Server
         double noise(int shift) => ((h >> shift) & 0xFF) / 255.0;
         // Season from the day of the year (warmest in late July north of the equator), plus a bit of chance.
         double season = Math.Cos(2 * Math.PI * (now.DayOfYear - 200) / 365.0) * (lat >= 0 ? 1 : -1);
-        double temp = Math.Round(28 - 0.45 * Math.Abs(lat) + season * 0.25 * Math.Abs(lat) + (noise(0) - 0.5) * 6, 1);
+        double temp = Math.Round(27 - 0.32 * Math.Abs(lat) + season * 0.18 * Math.Abs(lat) + (noise(0) - 0.5) * 6, 1);
         int cloud = (int)(noise(8) * 100), humidity = 40 + (int)(noise(16) * 60);
         int code = cloud < 20 ? 0 : cloud < 45 ? 1 : cloud < 65 ? 2 : cloud < 80 ? 3
             : humidity > 95 ? 45 : temp < 0.5 ? 71 : noise(24) > 0.8 ? 95 : 61;

@@ -15,6 +15,7 @@ using System.Text.Json.Nodes;
 static partial class Server
 {
     static readonly object Gate = new();
+    static readonly JsonSerializerOptions JsonOut = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     static void Main(string[] args)
     {
@@ -56,7 +57,7 @@ static partial class Server
             Console.WriteLine($"error: {e}");
             reply = R(new JsonObject { ["ok"] = false, ["success"] = false, ["error"] = "server error" }, 500);
         }
-        byte[] bytes = Encoding.UTF8.GetBytes(reply.Body.ToJsonString());
+        byte[] bytes = Encoding.UTF8.GetBytes(reply.Body.ToJsonString(JsonOut));
         ctx.Response.StatusCode = reply.Status;
         ctx.Response.ContentType = "application/json; charset=utf-8";
         ctx.Response.ContentLength64 = bytes.Length;
