@@ -99,8 +99,6 @@ static partial class Server
                 foreach (var e in Entries.Where(x => x.Mode == mode && x.Voter == S(b, "target")))
                     e.Vs = B(b, "pass") ? 1 : 2;
                 return R(new JsonObject { ["ok"] = true });
-            case "replay":
-                return ReplayData(L(b, "id"));
         }
         return Fail("unknown action");
     }
@@ -276,8 +274,7 @@ static partial class Server
         if (action != "submit") return Fail("unknown action");
         string text = S(b, "text").Trim();
         if (text == "") return Fail("empty");
-        SuggestionBox.Add(new JsonObject { ["id"] = SuggestionBox.Count + 1, ["kind"] = S(b, "kind", "suggestion"), ["name"] = S(b, "name"), ["text"] = text, ["version"] = S(b, "version"), ["at"] = Stamp(DateTime.UtcNow) });
-        Console.WriteLine($"📨 {S(b, "kind")} von {S(b, "name")}: {text}");
+        SuggestionBox.Add(new JsonObject { ["kind"] = S(b, "kind", "suggestion"), ["name"] = S(b, "name"), ["text"] = text, ["version"] = S(b, "version") });
         return R(new JsonObject { ["ok"] = true, ["id"] = SuggestionBox.Count });
     }
 
@@ -428,10 +425,10 @@ static partial class Server
             : humidity > 95 ? 45 : temp < 0.5 ? 71 : noise(24) > 0.8 ? 95 : 61;
         return R(new JsonObject
         {
-            ["latitude"] = lat, ["longitude"] = lon, ["timezone"] = "GMT",
+            ["latitude"] = lat, ["longitude"] = lon,
             ["current"] = new JsonObject
             {
-                ["time"] = now.ToString("yyyy-MM-ddTHH:00"), ["interval"] = 900, ["temperature_2m"] = temp, ["relative_humidity_2m"] = humidity,
+                ["time"] = now.ToString("yyyy-MM-ddTHH:00"), ["temperature_2m"] = temp, ["relative_humidity_2m"] = humidity,
                 ["surface_pressure"] = Math.Round(1013 + (noise(4) - 0.5) * 30, 1), ["weather_code"] = code,
                 ["wind_speed_10m"] = Math.Round(noise(12) * 40, 1), ["cloud_cover"] = cloud,
             },

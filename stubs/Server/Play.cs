@@ -22,6 +22,7 @@ static partial class Server
         public long StartAt;                     // unix ms of the agreed start, 0 = not yet
         public MPlayer Host, Guest;
         public HashSet<string> RematchWanted = new();
+        public MatchRecord Record;               // the history row of the last finished round
     }
     class MatchRecord { public string[] Voters, Names, PStates; public int[] Scores; public long[] Replays; public int Seed, Winner; public DateTime When; }
 
@@ -91,6 +92,8 @@ static partial class Server
                     StoreOps(self.Ops, b);
                     SettleMatch(mt);
                 }
+                else if (mt.Status == "done" && L(b, "replay_id") > 0 && mt.Record != null)
+                    mt.Record.Replays[self == mt.Host ? 0 : 1] = self.ReplayId = L(b, "replay_id");   // archived after the end
                 var view = MatchView(mt, self);
                 var ev = other == null ? null : OpsEvent(other.Ops, I(b, "after_idx"));
                 view["events"] = ev == null ? new JsonArray() : new JsonArray(ev);
@@ -141,7 +144,7 @@ static partial class Server
         else if (h.PState == "finished" && g.PState == "finished") w = h.Score > g.Score ? 1 : (g.Score > h.Score ? 2 : 3);
         if (w == 0) return;
         m.Status = "done"; m.Winner = w; m.RematchWanted.Clear();
-        MatchHistory.Add(new MatchRecord
+        MatchHistory.Add(m.Record = new MatchRecord
         {
             Voters = new[] { h.Voter, g.Voter }, Names = new[] { h.Name, g.Name }, PStates = new[] { h.PState, g.PState },
             Scores = new[] { h.Score, g.Score }, Replays = new[] { h.ReplayId, g.ReplayId }, Seed = m.Seed, Winner = w, When = DateTime.UtcNow,
