@@ -37,9 +37,9 @@ static partial class Server
             return (t, exp);
         }
 
-        public static bool TryRoute(string endpoint, string method, JsonObject b, HttpListenerRequest req, out Reply reply)
+        public static bool TryRoute(string endpoint, string method, JsonObject b, HttpRequest req, out Reply reply)
         {
-            string auth = req.Headers["Authorization"] ?? "";
+            string auth = req.Headers.Authorization.ToString();
             Tokens.TryGetValue(auth.StartsWith("Bearer ") ? auth.Substring(7).Trim() : "", out var me);
             reply = null;
             bool needsUser = endpoint.StartsWith("user/") || endpoint is "auth/verify.php" or "auth/refresh.php" or "game/session.php";

@@ -348,13 +348,13 @@ static partial class Server
     // ===== guest_link.php (game) and join.php (the phone's side) ===================================
     static readonly Dictionary<string, JsonArray> GuestLinks = new();
 
-    static Reply GuestLink(string action, JsonObject b, HttpListenerRequest req)
+    static Reply GuestLink(string action, JsonObject b, HttpRequest req)
     {
         if (action == "create")
         {
             string code = NewCode(6, GuestLinks.ContainsKey);
             GuestLinks[code] = new JsonArray();
-            return AuthOk(new JsonObject { ["code"] = code, ["url"] = $"http://{req.UserHostName}/api/join.php?code={code}" });
+            return AuthOk(new JsonObject { ["code"] = code, ["url"] = $"http://{req.Host.Value}/api/join.php?code={code}" });
         }
         if (action == "poll")
             return GuestLinks.TryGetValue(S(b, "code").ToUpperInvariant(), out var members)
@@ -397,10 +397,11 @@ static partial class Server
 
     static uint Mix(string s) { uint h = 2166136261; foreach (char c in s) h = (h ^ c) * 16777619; return h; }
 
-    static Reply GeoIp(JsonObject b, HttpListenerRequest req)
+    static Reply GeoIp(JsonObject b, HttpRequest req)
     {
         // The caller's address (or the first forwarded one) picks the place, so one address always gets one answer.
-        string addr = (req.Headers["X-Forwarded-For"] ?? req.RemoteEndPoint.Address.ToString()).Split(',')[0].Trim();
+        string fwd = req.Headers["X-Forwarded-For"].ToString();
+        string addr = (fwd != "" ? fwd : req.HttpContext.Connection.RemoteIpAddress?.ToString() ?? "").Split(',')[0].Trim();
         var p = Places[Mix(addr) % Places.Length];
         var all = new JsonObject { ["success"] = true, ["ip"] = addr, ["country"] = p.Country, ["city"] = p.City, ["latitude"] = p.Lat, ["longitude"] = p.Lon };
         string fields = S(b, "fields");

@@ -19,16 +19,15 @@ static partial class Server
 
     static void Main(string[] args)
     {
-        string port = args.Length > 0 ? args[0] : (Environment.GetEnvironmentVariable("PORT") ?? "8787");
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        int port = int.Parse(args.Length > 0 ? args[0] : (Environment.GetEnvironmentVariable("PORT") ?? "8787"));
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port));
+        var app = builder.Build();
+        app.Run(Serve);
+        app.Start();
         Console.WriteLine($"listening on http://127.0.0.1:{port}");
-        while (true)
-        {
-            var ctx = listener.GetContext();
-            Task.Run(() => Serve(ctx));
-        }
+        app.WaitForShutdown();
     }
 
     /// <summary>A reply: HTTP status and a JSON body.</summary>
@@ -36,37 +35,33 @@ static partial class Server
 
     static Reply R(JsonNode body, int status = 200) => new(status, body);
 
-    static void Serve(HttpListenerContext ctx)
+    static async Task Serve(HttpContext ctx)
     {
         Reply reply;
+        var req = ctx.Request;
         try
         {
-            var req = ctx.Request;
-            string raw = new StreamReader(req.InputStream, Encoding.UTF8).ReadToEnd();
+            string raw = await new StreamReader(req.Body, Encoding.UTF8).ReadToEndAsync();
             JsonObject body = null;
             try { body = JsonNode.Parse(raw) as JsonObject; } catch (JsonException) { }
             body ??= new JsonObject();
-            var q = System.Web.HttpUtility.ParseQueryString(req.Url.Query);
-            foreach (string k in q.AllKeys)
-                if (k != null && !body.ContainsKey(k)) body[k] = q[k];
-            string path = req.Url.AbsolutePath.TrimEnd('/');
-            lock (Gate) reply = Route(path, req.HttpMethod, body, req);
+            foreach (var (k, v) in req.Query)
+                if (!body.ContainsKey(k)) body[k] = v.ToString();
+            string path = req.Path.Value.TrimEnd('/');
+            lock (Gate) reply = Route(path, req.Method, body, req);
         }
         catch (Exception e)
         {
             Console.WriteLine($"error: {e}");
             reply = R(new JsonObject { ["ok"] = false, ["success"] = false, ["error"] = "server error" }, 500);
         }
-        byte[] bytes = Encoding.UTF8.GetBytes(reply.Body.ToJsonString(JsonOut));
         ctx.Response.StatusCode = reply.Status;
         ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.ContentLength64 = bytes.Length;
-        ctx.Response.OutputStream.Write(bytes);
-        ctx.Response.Close();
-        Console.WriteLine($"{ctx.Request.HttpMethod} {ctx.Request.Url.PathAndQuery} -> {reply.Status}");
+        await ctx.Response.WriteAsync(reply.Body.ToJsonString(JsonOut));
+        Console.WriteLine($"{req.Method} {req.Path}{req.QueryString} -> {reply.Status}");
     }
 
-    static Reply Route(string path, string method, JsonObject b, HttpListenerRequest req)
+    static Reply Route(string path, string method, JsonObject b, HttpRequest req)
     {
         string action = S(b, "action");
         if (path.StartsWith("/api/") && Backend.TryRoute(path.Substring(5), method, b, req, out var br)) return br;
