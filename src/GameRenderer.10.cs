@@ -7,47 +7,10 @@ using System.Linq;
 /// </summary>
 public partial class GameRenderer : Control
 {
-    [Signal] public delegate void ReturnToMainMenuEventHandler();
-    private GameManager _gameManager;
-    private ThemeManager _themeManager;
-    private WeatherEffects _weatherEffects;
-    private HorizonBackground _backgroundRenderer;
-    private SwapEffectManager _swapEffectManager;
-    private EnhancedGameRenderer _enhancedRenderer;
-    private bool _enhancedGraphicsEnabled;
-    private ResponsiveLayoutManager _responsiveLayoutManager;
-    
-    // Layout constants
-    private float _cellSize = 20f;
-    private float _boardOffsetX = 50f;
-    private float _boardOffsetY = 50f;
-    
-    // UI panels
-    private Control _topPanel;
-    private Control _leftPanel;
-    private Control _rightPanel;
-    private Control _gameFieldContainer;
-    private BankBlockVisualizer _bankBlockVisualizer;
-    
-    // Labels
-    private Label _scoreLabel;
-    private Label _linesLabel;
-    private Label _levelLabel;
-    private Label _timeLabel;
-    
-    // Next piece preview
-    private VBoxContainer _nextPieceContainer;
-    private GridContainer _nextPieceGrid;
-    private int _nextPiecesCount = 3;
-    
-    // Middle line indicator
-    private Control _middleLineIndicator;
-    private ProgressBar _middleLineProgress;
     /// <summary>
     /// -1 is never a real middle-line value, so the first reading always counts as a change.
     /// </summary>
     private int _lastSeenMiddleLine = -1;
-    private Label _balanceValueLabel;
     
     // Tetromino colours (I/O/T/S/Z/J/L)
     private readonly Dictionary<TetrominoType, Color> _tetrominoColors = new Dictionary<TetrominoType, Color>
@@ -60,98 +23,22 @@ public partial class GameRenderer : Control
         { TetrominoType.J, DuoBlockColors.JBlock },
         { TetrominoType.L, DuoBlockColors.LBlock }
     };
-    
-    // Game state UI
-    private ColorRect _gameOverOverlay;
-    private Label _gameOverLabel;
-    private Label _debugLabel;
-    private Label _themeLabel;
-    private Label _weatherLabel;
-    private bool _showDebugHud = false;
-    private bool _relayoutQueued = false;
-    private Texture2D _pillarTex;
-    private bool _pillarTexChecked = false;
-    private float _attackFlashUntil = 0f;
-
-    // HUD statistics
-    private Label _hudStatsLabel;
-    
-    // Mouse cursor auto-hide when idle
-    private float _mouseIdleTime = 0f;
-
-    // TRT/ML accents
-    private float _mlShiftFlash = 0f;
-    private bool _cursorHidden = false;
-    
-    // Restart-hold indicator
-    private PanelContainer _restartHoldPanel;
-    private ProgressBar _restartHoldBar;
-    private InputManager _restartInputRef;
-    
-    // Live opponent panel
-    private PanelContainer _livePanel;
-    private Label _liveTitleLabel;
-    private Label _liveScoreLabel;
-    private Label _liveStatusLabel;
-    private LiveOpponentView _liveOppView;
     /// <summary>
     /// Starts at 2.0, presumably so the first beacon check is due at once.
     /// </summary>
     private double _liveBeaconAccum = 2.0;
-    private bool _liveDone;
-    private string _liveCodeSeen = "";
-    private int _lastPressureSide;
-    private bool _lastGoldPhaseFull;
-
-    // Side stat panel
-    private PanelContainer _sideStats;
-    private Label _sideStatsText;
-    private double _sideStatsAccum;
-
-    // Multiplayer panels
-    private RoomPlayPanel _roomPanel;
-    private TournamentPlayPanel _tournamentPanel;
-    private ulong _lastLiveDebugMs;
-
-    // Ghost opponent state
-    private LiveOpponentView _ghostView;
-    private string _ghostSeenRef;
-
-    // Live pause controls
-    private int _livePausesUsed;
-    private float _livePauseLeft;
-    private bool _livePauseTracking;
-    private ulong _livePauseExitMs;
-    private Label _livePauseCountdown;
-    private int _lastPauseTickSecond = -1;
     private Color _liveScoreColor = new Color(1f, 0.84f, 0.42f);
     private int _balanceStyleState = -1;
 
     // Feedback effects state
     private readonly List<int> _resonanceFlashRows = new List<int>();
-    private float _resonanceFlashUntil;
-    private float _shakeX, _shakeY;
-    private float _midlinePulse;
 
     // Juice particles
     private readonly List<JuiceParticle> _juice = new List<JuiceParticle>();
 
-    // Focus state
-    private float _taktTint;
-    private float _focusDimTop, _focusDimBottom;
-    private bool _calmToastShown;
-    
-    // Toasts
-    private Label _infoToast;
-    private Label _swapToast;
-
     // Flashing rows
     private readonly List<float[]> _flashRows = new List<float[]>();
     private string _liveResultText = "";
-    
-    // Game over live result and rematch state
-    private Label _gameOverLiveResult;
-    private bool _rematchPolling;
     
     /// <summary>
     /// Cursor shapes swapped out when the idle mouse cursor is hidden.

@@ -2,13 +2,6 @@ using Godot;
 
 public partial class GameRenderer : Control
 {
-    /// <summary>
-    /// Godot generates the ReturnToMainMenu signal from this delegate; the name must keep the
-    /// EventHandler suffix.
-    /// </summary>
-    [Signal]
-    public delegate void ReturnToMainMenuEventHandler();
-
     // One display-only particle for clear and impact effects.
     private struct JuiceParticle
     {

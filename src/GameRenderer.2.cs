@@ -595,7 +595,6 @@ public partial class GameRenderer : Control
 
     // Width of one pillar image for layout.
     private float PillarImageWidth => Mathf.Max(14f, _cellSize * 1.05f);
-    private float PillarSpan => PillarImageWidth + 6f;
 
     private void PositionOpponentView(LiveOpponentView view)
     {
