@@ -2,17 +2,6 @@ using Godot;
 using System;
 using System.Collections.Generic;
 
-public enum MultiplayerState
-{
-    Offline,
-    HostingLobby,
-    JoiningLobby,
-    InLobby,
-    InGame,
-    Disconnected,
-    Reconnecting
-}
-
 public partial class MultiplayerManager : Node
 {
     private const int DEFAULT_PORT = 7777;
