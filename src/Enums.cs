@@ -315,5 +315,10 @@ public enum WeatherIntensity
 {
     Light,
     Moderate,
-    Heavy
+    Heavy,
+    /// <summary>
+    /// No precipitation to speak of (HorizonBackground's starting value); drawn like Light. Last, so the
+    /// values of the others stay as they were.
+    /// </summary>
+    Calm
 }
