@@ -245,9 +245,9 @@ public partial class GameRenderer : Control
             var target = d.GetValueOrDefault("target", new Godot.Collections.Dictionary()).AsGodotDictionary();
             string status = target.GetValueOrDefault("status", "").AsString();
 
-            // Only a "created" or "started" status that also carries an integer mode_id counts as
+            // Only a "created" or "started" status that also carries a mode_id counts as
             // ready. Any other answer falls through to the next poll instead of switching scenes.
-            if ((status == "created" || status == "started") && target.GetValueOrDefault("mode_id").VariantType == Variant.Type.Int)
+            if ((status == "created" || status == "started") && target.GetValueOrDefault("mode_id").VariantType != Variant.Type.Nil)
             {
                 int modeId = target.GetValueOrDefault("mode_id").AsInt32();
                 // Pace-Konfiguration aus den neuen Match-Settings übernehmen — sonst greift die
