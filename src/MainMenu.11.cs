@@ -8,8 +8,6 @@ using System.Collections.Generic;
 
 public partial class MainMenu : Control
 {
-    private const string TournamentApiUrl = "https://tournament.example/api/tournament.php";
-
     // =====================================================================
     // 🏟️ RAUM-MATCH (0.479): Gruppen bis 16 Spieler, gleicher Seed.
     // Host erstellt → 5-Stelligen Code teilen → alle tetrisen parallel →

@@ -2,45 +2,6 @@ using Godot;
 
 public partial class MainMenu : Control
 {
-    [Signal]
-    public delegate void PlayReplayRequestedEventHandler(string path);
-
-    [Signal]
-    public delegate void QuitGameEventHandler();
-
-    [Signal]
-    public delegate void ShowAchievementsEventHandler();
-
-    [Signal]
-    public delegate void ShowHotSeatEventHandler();
-
-    [Signal]
-    public delegate void ShowLocalMultiplayerEventHandler();
-
-    [Signal]
-    public delegate void ShowOnlineMenuEventHandler();
-
-    [Signal]
-    public delegate void ShowProfileMenuEventHandler();
-
-    [Signal]
-    public delegate void ShowSettingsEventHandler();
-
-    [Signal]
-    public delegate void ShowStatsEventHandler();
-
-    [Signal]
-    public delegate void ShowTournamentSetupEventHandler();
-
-    [Signal]
-    public delegate void StartGameEventHandler(GameMode mode);
-
-    [Signal]
-    public delegate void TutorialRequestedEventHandler();
-
-    [Signal]
-    public delegate void VerifyReplayRequestedEventHandler(string path);
-
     // === BESTENLISTE (V2): alle Modi in einer Ansicht, Dropdown wählt welche ===
     private void ShowGlobalLeaderboard()
     {

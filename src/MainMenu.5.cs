@@ -18,7 +18,6 @@ public partial class MainMenu : Control
 	private Godot.Label _communityLiveDot; // phosphore puls while collector reachable
 	private Godot.PanelContainer _dailyStamp; // "done today" stamp on the daily card
 	private Godot.VBoxContainer _cornerStack;
-	private int _dailyStatsPlayers;
 	private int _dailyStatsWinners;
 	private Godot.Collections.Array _dailyTopToday;
 	private ulong _lastDailyStatsFetchMs;

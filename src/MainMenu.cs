@@ -20,7 +20,6 @@ public partial class MainMenu : Control
     private Button _marathonButton;
     private Button _sprintButton;
     private Button _challengeButton;
-    private Button _dailyButton;
     private Button _multiplayerButton;
     private Button _localMultiplayerButton; // Lokaler 2-Spieler Modus
     private Button _tournamentButton;
@@ -63,30 +62,17 @@ public partial class MainMenu : Control
     public static bool PendingOpenManual;
 
     #region News-/Feedback-Button
-    private Button _voteButton;
     private Button _newsContactButton;
     private Button _newsHeadlineButton;
     private PanelContainer _newsPanel;
-    private PanelContainer _dailyStamp;
-    private int _dailyStatsWinners;
-    private Godot.Collections.Array _dailyTopToday;
-    private ulong _lastDailyStatsFetchMs;
     #endregion
-    private static Theme _menuDialogTheme;
-    private const string HowToFlagPath = "user://howto_seen.cfg";
     private const int HelpPageTips = 5;
     #region Community-Ziel-Leiste
-    private ProgressBar _communityProgressBar;
-    private Label _communityProgressLabel;
-    private Label _communityContributionLabel;
-    private Label _communityStatusLabel;
-    private Label _communityLiveDot;
     private int _communityMyRank;
     private ulong _communityRankFetchedMs;
     #endregion
 
     #region Live-Anwesenheit
-    private VBoxContainer _cornerStack;
     private const string PresenceUrl = "https://duoblock.example/api/presence.php";
     private Timer _presenceTimer;
     private bool _inviteDialogOpen;
@@ -117,22 +103,6 @@ public partial class MainMenu : Control
     private Button _tipTicker;
     private Button _rivalLine;
     private ulong _rivalFetchedMs;
-    #endregion
-    #region Signale
-
-    [Signal] public delegate void StartGameEventHandler();
-    [Signal] public delegate void TutorialRequestedEventHandler();
-    [Signal] public delegate void ShowSettingsEventHandler();
-    [Signal] public delegate void ShowStatsEventHandler();
-    [Signal] public delegate void ShowOnlineMenuEventHandler();
-    [Signal] public delegate void ShowLocalMultiplayerEventHandler(); // Lokaler 2-Spieler Modus
-    [Signal] public delegate void ShowAchievementsEventHandler();
-    [Signal] public delegate void PlayReplayRequestedEventHandler();
-    [Signal] public delegate void VerifyReplayRequestedEventHandler();
-    [Signal] public delegate void ShowProfileMenuEventHandler();
-    [Signal] public delegate void ShowHotSeatEventHandler();
-    [Signal] public delegate void ShowTournamentSetupEventHandler();
-    [Signal] public delegate void QuitGameEventHandler();
     #endregion
 
     #region Spielerstreifen + Duo-Turm
