@@ -193,6 +193,9 @@ public partial class MainMenu : Control
 
         var statusLabel = MakeWrapLabel(Tr("Warte auf Mitspieler ..."), 420, 13, new Color(0.55f, 0.8f, 1f));
         root.AddChild(statusLabel);
+        // The chat is sent and drawn by gr.SendChat, the waiting room's chat, on this lobby's fields.
+        var lobbyChat = new gr { menu = this, code = code, myVoter = myVoter, chatBox = chatBox, chatScroll = chatScroll, chatEdit = chatEdit };
+        void SendLobbyChat() => lobbyChat.SendChat();
         chatSend.Pressed += SendLobbyChat;
         chatEdit.TextSubmitted += (_) => SendLobbyChat();
 
@@ -226,7 +229,7 @@ public partial class MainMenu : Control
                     420, 14, host ? new Color(1f, 0.84f, 0.42f) : new Color(0.85f, 0.8f, 1f));
                 playersBox.AddChild(line);
             }
-            bool running = rm["state"].AsString() == "running";
+            bool running = rm["status"].AsString() == "running";
             statusLabel.Text = running
                 ? Tr("Los! Alle spielen den selben Seed gleichzeitig.")
                 : string.Format(Tr("{0} / {1} Spieler · Wartet auf alle Aufstehenden ..."), plist.Count, rm["max_players"].AsInt32());
@@ -239,7 +242,7 @@ public partial class MainMenu : Control
             }
             if (running && !started) {
                 // The flag makes the game start only once per lobby, even though every 1.5 s poll
-                // calls refresh again with state "running".
+                // calls refresh again with status "running".
                 started = true;
                 // The finish check runs 3000 ms after the local start, not at the end of the
                 // room's time limit; the 0.25 s tick timer fires FinishRoomMatch once and then
@@ -283,6 +286,11 @@ public partial class MainMenu : Control
                 }
             });
         };
+        // Once the run is under way the lobby closes; its poll and tick timers go with it.
+        void FinishRoomMatch(string roomCode) {
+            GD.Print($"🏟️ Raum-Match {roomCode} läuft — Lobby geschlossen");
+            if (GodotObject.IsInstanceValid(dialog)) dialog.QueueFree();
+        }
         dialog.VisibilityChanged += () => {
             // Only the poll timer is stopped here. The tick timer keeps running until the dialog
             // itself is freed.
@@ -328,13 +336,13 @@ public partial class MainMenu : Control
         RoomPost(new Godot.Collections.Dictionary { ["action"] = "state", ["code"] = code }, (ok, data) => {
             if (!ok || !RoomOk(data)) return;
             var rm = data["room"].AsGodotDictionary();
-            // Running rooms start straight away and lobby rooms reopen the lobby. Any other state,
+            // Running rooms start straight away and open rooms reopen the lobby. Any other state,
             // such as a finished room, forgets the code so the check stops.
-            switch (rm["state"].AsString()) {
+            switch (rm["status"].AsString()) {
                 case "running":
                     StartRoomGame(code, (int)rm["seed"].AsInt64(), rm["rules"].AsGodotDictionary());
                     break;
-                case "lobby":
+                case "open":
                     ShowRoomLobbyDialog(rm);
                     break;
                 default:
@@ -372,5 +380,34 @@ public partial class MainMenu : Control
             http.QueueFree();
             done(false, null);
         }
+    }
+
+    /// <summary>
+    /// The awaitable form of TournamentPost for the hub and board: it returns the server's reply
+    /// and always adds "res" = {status: HTTP code} (0 when no answer came), so callers can tell a
+    /// paused service (503) from other failures.
+    /// </summary>
+    private System.Threading.Tasks.Task<Godot.Collections.Dictionary> TournamentPost(Godot.Collections.Dictionary payload) {
+        payload["app_key"] = "YOUR_APP_KEY";
+        payload["voter"] = CommunityGoalManager.Instance?.VoterId ?? "";
+        var reply = new System.Threading.Tasks.TaskCompletionSource<Godot.Collections.Dictionary>();
+        var http = new HttpRequest { Timeout = 10.0 };
+        AddChild(http);
+        http.RequestCompleted += (result, code, headers, body) => {
+            http.QueueFree();
+            var data = new Godot.Collections.Dictionary();
+            if (result == (long)HttpRequest.Result.Success && code == 200) {
+                var parsed = Json.ParseString(Encoding.UTF8.GetString(body));
+                if (parsed.VariantType == Variant.Type.Dictionary) data = parsed.AsGodotDictionary();
+            }
+            data["res"] = new Godot.Collections.Dictionary { ["status"] = code };
+            reply.SetResult(data);
+        };
+        if (http.Request(TournamentApiUrl, new[] { "Content-Type: application/json" },
+                HttpClient.Method.Post, Json.Stringify(payload)) != Error.Ok) {
+            http.QueueFree();
+            reply.SetResult(new Godot.Collections.Dictionary { ["res"] = new Godot.Collections.Dictionary { ["status"] = 0 } });
+        }
+        return reply.Task;
     }
 }

@@ -169,4 +169,22 @@ public partial class MainMenu : Control
         if (http.Request(url) != Error.Ok)
             http.QueueFree();
     }
+
+    // Opens the manual at the named chapter; "tipp" is the tactics page, as the tip rotation opens it.
+    private void OpenGuideChapter(string chapter) => ShowHowToPlayDialog(false, null, chapter == "tipp" ? HelpPageTips : 0);
+
+    /// <summary>The tip system the ticker last drew its tip for.</summary>
+    private int appliedSystem;
+
+    // Now by the server clock; its UTC day picks the tip.
+    private DateTime NowUtc() => ServerTime.UtcNow;
+
+    /// <summary>
+    /// Today's tip system: the count of UTC days since 1970-01-01 (2026-12-13 gives 20800), so it
+    /// moves on once a day.
+    /// </summary>
+    private int TodaysDoubleBlockSystem() => (int)(NowUtc().Date - DateTime.UnixEpoch).TotalDays;
+
+    // The tip system in force is today's.
+    private int CurrentSystem() => TodaysDoubleBlockSystem();
 }

@@ -26,4 +26,31 @@ public partial class MainMenu : Control
         // Expects idx in range and every entry to hold a "score" key.
         return entries[idx].AsGodotDictionary()["score"].AsInt64();
     }
+
+    /// <summary>The rival line's board reply: the "entries" array of the Marathon list.</summary>
+    private struct hg
+    {
+        public Godot.Collections.Array entries;
+    }
+
+    /// <summary>The grid that the daily top list fills row by row.</summary>
+    private struct gg
+    {
+        public GridContainer grid;
+    }
+
+    // Score of the board entry at idx, as ScoreAt reads it.
+    private static long nz(int idx, ref hg board) => ScoreAt(board.entries, idx);
+
+    // One cell of the daily top list, as AddGridLabel builds it.
+    private static void no(string text, int minX, HorizontalAlignment align, bool clip, ref gg cells) => AddGridLabel(cells.grid, text, minX, align, clip);
+
+    // A whole-number field of a community replay entry, read as ReadLong does (missing key gives 0).
+    private static long mg(Godot.Collections.Dictionary entry, string key) => ReadLong(entry, key);
+
+    // A number field of a lobby player, read as ReadInt does (missing key gives the fallback).
+    private static int DictNum(Godot.Collections.Dictionary d, string key, int fallback) => ReadInt(d, key, fallback);
+
+    // The lobby player's shown name, as DisplayNameOf reads it.
+    private string DictName(Godot.Collections.Dictionary d) => DisplayNameOf(d);
 }

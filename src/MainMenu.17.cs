@@ -489,4 +489,65 @@ public partial class MainMenu : Control
 		public string duelGhostName;
 		public AcceptDialog dialog;
 	}
+
+	/// <summary>
+	/// Zustand des Abstimmungsdialogs: Felder und Kandidatenliste.
+	/// </summary>
+	private sealed partial class eq
+	{
+		public MainMenu agn;
+		public CommunityGoalManager mgr;
+		public AcceptDialog dialog;
+		public HttpRequest http;
+		public Label statusLabel;
+		public VBoxContainer listBox;
+		public LineEdit filterInput;
+		/// <summary>One request at a time: set while a vote is in flight.</summary>
+		public bool busy;
+		/// <summary>Candidate id of the vote in flight, saved once the server answers.</summary>
+		public string pendingVote;
+		public Godot.Collections.Array lastCandidates;
+
+		/// <summary>
+		/// Draws the candidates ({id, icon, name, votes}) whose name holds the filter text, each
+		/// with its own vote button.
+		/// </summary>
+		internal void agp(Godot.Collections.Array candidates)
+		{
+			lastCandidates = candidates;
+			foreach (Node child in listBox.GetChildren())
+			{
+				child.QueueFree();
+			}
+			string filter = filterInput.Text.Trim().ToLowerInvariant();
+			int shown = 0;
+			foreach (Variant entry in candidates)
+			{
+				var candidate = entry.AsGodotDictionary();
+				string name = candidate.TryGetValue("name", out Variant nameValue) ? nameValue.AsString() : "";
+				if (filter.Length > 0 && !name.ToLowerInvariant().Contains(filter))
+				{
+					continue;
+				}
+				string icon = candidate.TryGetValue("icon", out Variant iconValue) ? iconValue.AsString() : "";
+				var row = new HBoxContainer();
+				row.AddThemeConstantOverride("separation", 8);
+				listBox.AddChild(row);
+				var label = MakeWrapLabel($"{icon} {name}".Trim(), 320f, 14);
+				label.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+				row.AddChild(label);
+				row.AddChild(MakeWrapLabel(string.Format(agn.Tr("{0} Stimmen"), ReadInt(candidate, "votes", 0)), 80f, 12, new Color(0.7f, 0.76f, 0.86f, 1f)));
+				var voteButton = new Button();
+				voteButton.Text = agn.Tr("🗳\uFE0F Abstimmen");
+				voteButton.CustomMinimumSize = new Vector2(120f, 32f);
+				voteButton.Pressed += new VoteButtonState { candidateId = candidate.TryGetValue("id", out Variant idValue) ? idValue.AsString() : "", vote = this }.SendVote;
+				row.AddChild(voteButton);
+				shown++;
+			}
+			if (shown == 0 && candidates.Count > 0)
+			{
+				statusLabel.Text = agn.Tr("Kein Treffer für diese Suche.");
+			}
+		}
+	}
 }

@@ -105,6 +105,21 @@ public partial class MainMenu : Control
             }
             dialog.QueueFree();
         }
+
+        // This half names the waiting room's parts differently from the half in MainMenu.18.cs:
+        // amx is the menu, ani draws the room, anc the chat.
+        internal MainMenu amx => menu;
+
+        internal void ani(Godot.Collections.Dictionary room) => RenderRoom(room);
+
+        internal void anc(Variant chat) => RenderChat(chat);
+
+        /// <summary>Reply handlers kept once and passed to every start or kick request.</summary>
+        internal Action<bool, Godot.Collections.Dictionary> ana;
+        internal Action<bool, Godot.Collections.Dictionary> amy;
+
+        // Reply of the state poll from OnTick: room and chat are drawn as OnRoomUpdate does.
+        internal void anl(bool ok, Godot.Collections.Dictionary d) => OnRoomUpdate(ok, d);
     }
 
     // ── Gruppen-Raum: Mitspieler entfernen ──

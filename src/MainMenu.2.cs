@@ -115,7 +115,7 @@ public partial class MainMenu : Control
             // Cleared before any other check, so a failed or unreadable response never leaves the
             // flag set.
             busy = false;
-            if (result != (long)HttpRequest.ResultEnum.Success || responseCode != 200)
+            if (result != (long)HttpRequest.Result.Success || responseCode != 200)
             {
                 statusLabel.Text = Tr("Konnte die Kandidatenliste gerade nicht laden.");
                 // A non-null pendingVote means the failed request was a vote. Its message replaces
@@ -172,6 +172,75 @@ public partial class MainMenu : Control
         dialog.VisibilityChanged += () => { if (!dialog.Visible) dialog.QueueFree(); };
         dialog.PopupCentered();
         ClampDialogToViewport(dialog);
+
+        // Draws the candidates whose name holds the search text, each with a vote button. A vote
+        // is sent through this dialog's request node and busy flag; when its answer has come in
+        // (vote still set, flag cleared) the vote is saved and thanked for here.
+        void RenderVoteCandidates(VBoxContainer box, Label status, System.Collections.Generic.List<(string id, string icon, string name, int votes)> candidates,
+            string filter, ref Godot.Collections.Dictionary vote, ref bool requestBusy)
+        {
+            foreach (Node child in box.GetChildren()) child.QueueFree();
+            int shown = 0;
+            foreach (var (id, icon, name, votes) in candidates ?? new System.Collections.Generic.List<(string id, string icon, string name, int votes)>())
+            {
+                if (filter.Length > 0 && !name.ToLowerInvariant().Contains(filter)) continue;
+                var row = new HBoxContainer();
+                row.AddThemeConstantOverride("separation", 8);
+                box.AddChild(row);
+                var nameLabel = MakeWrapLabel((icon + " " + name).Trim(), 320, 14);
+                nameLabel.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+                row.AddChild(nameLabel);
+                row.AddChild(MakeWrapLabel(string.Format(Tr("{0} Stimmen"), votes), 80, 12, new Color(0.7f, 0.76f, 0.86f)));
+                var voteBtn = new Button();
+                voteBtn.Text = Tr("🗳️ Abstimmen");
+                voteBtn.CustomMinimumSize = new Vector2(120, 32);
+                voteBtn.Pressed += () =>
+                {
+                    // One request at a time, shared with the list fetches.
+                    if (busy || string.IsNullOrEmpty(id)) return;
+                    busy = true;
+                    pendingVote = new Godot.Collections.Dictionary
+                    {
+                        { "action", "vote" },
+                        { "app_key", "YOUR_APP_KEY" },
+                        { "round", "vote_round_1" },
+                        { "candidate", id },
+                        { "voter", mgr.VoterId }
+                    };
+                    status.Text = Tr("Sende...");
+                    if (http.Request("https://api.duoblock.example/api/goal_votes.php", new string[] { "Content-Type: application/json" },
+                            HttpClient.Method.Post, Json.Stringify(pendingVote)) != Error.Ok)
+                    {
+                        busy = false;
+                        pendingVote = null;
+                        status.Text = Tr("Abstimmung fehlgeschlagen — bitte später erneut versuchen.");
+                    }
+                };
+                row.AddChild(voteBtn);
+                shown++;
+            }
+            status.Text = shown > 0 ? "" : (candidates == null || candidates.Count == 0 ? Tr("Noch keine Kandidaten.") : Tr("Kein Treffer für diese Suche."));
+            if (vote != null && !requestBusy)
+            {
+                mgr.SaveVote(vote["candidate"].AsString());
+                vote = null;
+                status.Text = Tr("Danke für deine Stimme! 🗳️");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Fetches the candidate list again, filtered on the server by the search text. Nothing is sent
+    /// while another request of the dialog is running.
+    /// </summary>
+    private static void RequestVoteList(HttpRequest http, ref bool busy, string search)
+    {
+        if (busy) return;
+        busy = true;
+        string url = "https://api.duoblock.example/api/goal_votes.php?action=list&app_key=YOUR_APP_KEY";
+        if (search.Length > 0) url += "&search=" + Uri.EscapeDataString(search);
+        // A request that cannot start never completes, so the flag is cleared here.
+        if (http.Request(url) != Error.Ok) busy = false;
     }
 
     /// <summary>Free-text suggestions from the community (server: action=submit).</summary>
@@ -232,7 +301,7 @@ public partial class MainMenu : Control
 
         http.RequestCompleted += (long result, long responseCode, string[] headers, byte[] body) =>
         {
-            bool ok = result == (long)HttpRequest.ResultEnum.Success && responseCode == 200;
+            bool ok = result == (long)HttpRequest.Result.Success && responseCode == 200;
             statusLabel.Text = ok
                 ? (isFeedback ? Tr("Danke! Dein Feedback ist angekommen. 🎉") : Tr("Danke! Dein Vorschlag ist angekommen. 🎉"))
                 : Tr("Senden fehlgeschlagen — bitte später erneut versuchen.");
@@ -297,7 +366,7 @@ public partial class MainMenu : Control
             // Freed first, so the node goes away on every completion path, including early
             // returns.
             http.QueueFree();
-            if (result != (long)HttpRequest.ResultEnum.Success || responseCode != 200) return;
+            if (result != (long)HttpRequest.Result.Success || responseCode != 200) return;
             Variant parsed = Json.ParseString(System.Text.Encoding.UTF8.GetString(body));
             // Bodies that are not a JSON object are ignored.
             if (parsed.VariantType != Variant.Type.Dictionary) return;

@@ -542,4 +542,315 @@ public partial class MainMenu : Control
 			entry.card.PopupCentered();
 		}
 	}
+
+	/// <summary>Ranglisten-Dialog: Antworten auswerten, Modus wechseln, schließen.</summary>
+	private sealed partial class hh
+	{
+		/// <summary>
+		/// Reply of the one request node: a replay fetched for ▶, ⚡ or ⚔ while fetchingReplay is
+		/// set and the reply carries "data", otherwise the list of the selected mode.
+		/// </summary>
+		internal void OnEntriesLoaded(long result, long code, string[] headers, byte[] body)
+		{
+			// A failure clears all three fetch flags, so the next button press is not blocked.
+			if (result != (long)HttpRequest.Result.Success || code != 200)
+			{
+				statusLabel.Text = menu.Tr("Bestenliste derzeit nicht erreichbar.");
+				fetchingReplay = false;
+				verifyAfterFetch = false;
+				duelAfterFetch = false;
+				return;
+			}
+			Variant parsed = Json.ParseString(Encoding.UTF8.GetString(body));
+			if (parsed.VariantType != Variant.Type.Dictionary)
+			{
+				fetchingReplay = false;
+				return;
+			}
+			GodotDictionary dict = parsed.AsGodotDictionary();
+
+			if (fetchingReplay && dict.TryGetValue("data", out Variant data))
+			{
+				fetchingReplay = false;
+				DirAccess.MakeDirRecursiveAbsolute("user://replays_v2");
+				if (duelAfterFetch)
+				{
+					duelAfterFetch = false;
+					// Fixed file name, so each duel download overwrites the previous one. The file
+					// is closed before TryBuildDuelCodeFromReplay opens it again by path.
+					string duelPath = "user://replays_v2/_lb_duel.duoreplay";
+					using (var duelFile = FileAccess.Open(duelPath, FileAccess.ModeFlags.Write))
+					{
+						if (duelFile == null)
+							return;
+						duelFile.StoreString(data.AsString());
+					}
+					string duelCode = TryBuildDuelCodeFromReplay(duelPath);
+					// The ghost is set only once the code builds, so an unusable replay leaves the
+					// previous ghost untouched.
+					if (duelCode == null)
+					{
+						statusLabel.Text = menu.Tr("Dieses Replay trägt noch nicht alle Duell-Daten (zu altes Format).");
+						return;
+					}
+					GameManager.ActiveGhostReplayText = data.AsString();
+					GameManager.ActiveGhostName = pendingDuelName;
+					dialog.Hide();
+					menu.JoinChallenge(duelCode);
+					return;
+				}
+				string path = "user://replays_v2/_leaderboard.duoreplay";
+				using var file = FileAccess.Open(path, FileAccess.ModeFlags.Write);
+				if (file != null)
+				{
+					file.StoreString(data.AsString());
+					// Flushed so the file is complete before the player opens it.
+					file.Flush();
+					dialog.Hide();
+					// Plain playback clears the report target, so only a ⚡ check reports a verdict.
+					ReplayPlayerV2.PendingReportMode = verifyAfterFetch ? pendingVerifyMode : "";
+					ReplayPlayerV2.PendingReportVoter = verifyAfterFetch ? pendingVerifyVoter : "";
+					menu.EmitSignal(verifyAfterFetch ? MainMenu.SignalName.VerifyReplayRequested : MainMenu.SignalName.PlayReplayRequested, path);
+				}
+				return;
+			}
+
+			// A reply without an entries array leaves the loading text in place.
+			if (!dict.TryGetValue("entries", out Variant entriesVar) || entriesVar.VariantType != Variant.Type.Array)
+				return;
+			GodotArray entries = entriesVar.AsGodotArray();
+			statusLabel.Text = entries.Count == 0
+				? menu.Tr("Noch keine Einträge — spiel dich auf Platz 1!")
+				: menu.Tr("✅ = unabhängig nachgeprüft · ☑ = Server-geprüft · ⏳ = offen (jedes ⚡ hilft!) · 🌊 = Ruhiger Start");
+			// A rank of 0 or below means not ranked; the rank goes above the legend.
+			if (dict.TryGetValue("my_rank", out Variant rankVar) && (int)rankVar.AsDouble() > 0)
+				statusLabel.Text = string.Format(menu.Tr("Dein Rang: #{0}"), (int)rankVar.AsDouble()) + "\n" + statusLabel.Text;
+
+			// Eight cells per row, as the grid has eight columns: rank, name, score, lines, time,
+			// duo, badge and the replay buttons.
+			Color head = new Color(0.65f, 0.7f, 0.8f);
+			AddCell("", head, 30);
+			AddCell(menu.Tr("Name"), head, 140, HorizontalAlignment.Left, true);
+			AddCell(menu.Tr("Punkte"), head, 85, HorizontalAlignment.Right);
+			AddCell(menu.Tr("Linien"), head, 50, HorizontalAlignment.Right);
+			AddCell(menu.Tr("Zeit"), head, 50, HorizontalAlignment.Right);
+			AddCell("💠", head, 42, HorizontalAlignment.Right);
+			AddCell("", head, 24);
+			AddCell("", head, 88);
+
+			// The rank is the position in the reply, so the server's order decides the medals.
+			int rank = 0;
+			foreach (Variant entryVar in entries)
+			{
+				rank++;
+				GodotDictionary row = entryVar.AsGodotDictionary();
+				// JSON numbers arrive as doubles; missing fields become 0 or "".
+				string name = row.TryGetValue("name", out Variant n) ? n.AsString() : "?";
+				long score = ReadLong(row, "score");
+				long duo = ReadLong(row, "duo");
+				long replayId = ReadLong(row, "replay_id");
+				string entryVoter = row.TryGetValue("voter", out Variant vo) ? vo.AsString() : "";
+				int verifyState = ReadInt(row, "vs", 0);
+				int serverCheck = ReadInt(row, "sc", 0);
+				long entryLines = ReadLong(row, "lines");
+				int durS = ReadInt(row, "dur", 0);
+				bool assistRun = ReadInt(row, "assist", 0) == 1;
+				int entryRules = ReadInt(row, "rules", 0);
+				string entryVersion = row.TryGetValue("version", out Variant ver) ? ver.AsString() : "";
+				string createdAt = row.TryGetValue("created_at", out Variant ca) ? ca.AsString() : "";
+				bool isMe = entryVoter == myVoter;
+				string medal = rank == 1 ? "🥇" : rank == 2 ? "🥈" : rank == 3 ? "🥉" : $"{rank}.";
+				// Same badge rules as the entry card: vs 1 or 3 is ✅, a server check with vs 0 is ☑.
+				string badge = (verifyState == 1 || verifyState == 3) ? "✅" : (serverCheck == 1 && verifyState == 0) ? "☑" : "⏳";
+				Color? rc = isMe ? new Color(1f, 0.9f, 0.5f) : (Color?)null;
+
+				AddCell(medal, rc, 30);
+				Button nameButton = new Button
+				{
+					Text = name + (assistRun ? " 🌊" : ""),
+					Flat = true,
+					ClipText = true,
+					TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis,
+					Alignment = HorizontalAlignment.Left,
+					TooltipText = menu.Tr("Spieler-Karte öffnen (ansehen · prüfen · herausfordern)"),
+					CustomMinimumSize = new Vector2(140f, 0f),
+					SizeFlagsHorizontal = SizeFlags.ExpandFill
+				};
+				nameButton.AddThemeFontSizeOverride("font_size", 14);
+				nameButton.AddThemeColorOverride("font_color", isMe ? new Color(1f, 0.9f, 0.5f) : new Color(0.62f, 0.8f, 1f));
+				nameButton.Pressed += () => ShowEntryCard(name, assistRun, score, entryLines, durS, duo, entryRules, entryVersion, createdAt, verifyState, serverCheck, replayId, entryVoter, isMe);
+				list.AddChild(nameButton);
+				AddCell($"{score:N0}", rc, 85, HorizontalAlignment.Right);
+				AddCell($"{entryLines:N0}", rc, 50, HorizontalAlignment.Right);
+				AddCell(durS > 0 ? $"{durS / 60}:{durS % 60:D2}" : "—", rc, 50, HorizontalAlignment.Right);
+				AddCell(duo > 0 ? $"{duo}" : "—", rc, 42, HorizontalAlignment.Right);
+				AddCell(badge, rc, 24);
+				// Rows without a replay still add the empty box, keeping the grid aligned.
+				HBoxContainer actions = new HBoxContainer();
+				actions.AddThemeConstantOverride("separation", 4);
+				list.AddChild(actions);
+				if (replayId > 0)
+				{
+					// The row's buttons fetch through the same handlers as the entry card.
+					hj replay = new hj
+					{
+						aqf = new hi { aqc = this, isMe = isMe, entryVoter = entryVoter, name = name },
+						fetchId = replayId,
+						modeForReport = modeKeys[Mathf.Clamp(modeSelect.Selected, 0, modeKeys.Length - 1)]
+					};
+					Button playButton = new Button { Text = "▶", TooltipText = menu.Tr("Beleg-Replay ansehen"), CustomMinimumSize = new Vector2(40f, 30f) };
+					playButton.Pressed += replay.aqg;
+					actions.AddChild(playButton);
+					Button verifyButton = new Button
+					{
+						Text = "⚡",
+						TooltipText = menu.Tr("DuoVerify: Lauf in Sekunden nachsimulieren und prüfen — dein Urteil wird automatisch an die Liste gemeldet (✅)"),
+						CustomMinimumSize = new Vector2(40f, 30f)
+					};
+					verifyButton.Pressed += replay.aqh;
+					actions.AddChild(verifyButton);
+				}
+			}
+		}
+
+		internal void OnModeSelected(long index)
+		{
+			UpdateDailyHead();
+			LoadList();
+		}
+
+		/// <summary>
+		/// Reply of the contributors request: one row per contributor (rank, name, lines, share of
+		/// the 10 000-line goal), the own row tinted.
+		/// </summary>
+		internal void OnContributorsLoaded(long result, long code, string[] headers, byte[] body)
+		{
+			if (!GodotObject.IsInstanceValid(dialog))
+				return;
+			Variant parsed = result == (long)HttpRequest.Result.Success && code == 200
+				? Json.ParseString(Encoding.UTF8.GetString(body))
+				: new Variant();
+			if (parsed.VariantType != Variant.Type.Dictionary
+				|| !parsed.AsGodotDictionary().TryGetValue("contributors", out Variant contributorsVar)
+				|| contributorsVar.VariantType != Variant.Type.Array)
+			{
+				statusLabel.Text = menu.Tr("Beitragende derzeit nicht erreichbar.");
+				return;
+			}
+			GodotArray contributors = contributorsVar.AsGodotArray();
+			statusLabel.Text = contributors.Count == 0 ? menu.Tr("Noch keine Beiträge — jede geklärte Linie zählt!") : "";
+			int myRank = ReadInt(parsed.AsGodotDictionary(), "my_rank", 0);
+			if (myRank > 0)
+				statusLabel.Text = string.Format(menu.Tr("Dein Platz: #{0}"), myRank);
+			int rank = 0;
+			foreach (Variant contributorVar in contributors)
+			{
+				rank++;
+				GodotDictionary contributor = contributorVar.AsGodotDictionary();
+				long lines = ReadLong(contributor, "lines");
+				bool isMe = (contributor.TryGetValue("voter", out Variant voterVar) ? voterVar.AsString() : "") == myVoter;
+				Color? rc = isMe ? new Color(1f, 0.9f, 0.5f) : (Color?)null;
+				AddCell(rank == 1 ? "🥇" : rank == 2 ? "🥈" : rank == 3 ? "🥉" : $"{rank}.", rc, 36);
+				AddCell(menu.DisplayNameOf(contributor), rc, 150, HorizontalAlignment.Left, true);
+				AddCell($"{lines:N0}", rc, 80, HorizontalAlignment.Right);
+				// Share of the goal of 10 000 lines, e.g. 250 lines give 2.5 %.
+				AddCell($"{lines * 100.0 / 10000.0:0.#} %", rc, 90, HorizontalAlignment.Right);
+			}
+		}
+
+		internal void OnDialogVisibilityChanged()
+		{
+			// Hiding counts as closing: the dialog frees itself and its request node.
+			if (!dialog.Visible)
+				dialog.QueueFree();
+		}
+	}
+
+	/// <summary>Eintragskarte eines Ranglisten-Eintrags: Werte-Zeilen und Schließen.</summary>
+	private sealed class hi
+	{
+		public hh aqc;
+		public bool isMe;
+		public string entryVoter;
+		public string name;
+		public AcceptDialog card;
+		public GridContainer grid;
+
+		/// <summary>One row of the card's two-column grid: label left, value right.</summary>
+		internal void aqd(string label, string value)
+		{
+			Label labelCell = new Label { Text = label };
+			labelCell.AddThemeFontSizeOverride("font_size", 13);
+			labelCell.AddThemeColorOverride("font_color", new Color(0.65f, 0.7f, 0.8f));
+			grid.AddChild(labelCell);
+			Label valueCell = new Label { Text = value };
+			valueCell.AddThemeFontSizeOverride("font_size", 13);
+			grid.AddChild(valueCell);
+		}
+
+		internal void aqe()
+		{
+			if (!card.Visible)
+				card.QueueFree();
+		}
+	}
+
+	/// <summary>Replay-Knöpfe eines Eintrags: ansehen, prüfen, herausfordern.</summary>
+	private sealed class hj
+	{
+		public hi aqf;
+		public long fetchId;
+		public string modeForReport;
+
+		/// <summary>▶: fetches the replay to play it.</summary>
+		internal void aqg()
+		{
+			hh board = aqf.aqc;
+			// One fetch at a time, as the board's single request node serves every reply.
+			if (board.fetchingReplay)
+				return;
+			board.fetchingReplay = true;
+			board.verifyAfterFetch = false;
+			board.duelAfterFetch = false;
+			RequestReplay();
+		}
+
+		/// <summary>⚡: fetches the replay to verify it; the verdict is reported for this entry.</summary>
+		internal void aqh()
+		{
+			hh board = aqf.aqc;
+			if (board.fetchingReplay)
+				return;
+			board.fetchingReplay = true;
+			board.verifyAfterFetch = true;
+			board.duelAfterFetch = false;
+			board.pendingVerifyMode = modeForReport;
+			// The own entry is reported with an empty voter.
+			board.pendingVerifyVoter = aqf.isMe ? "" : aqf.entryVoter;
+			RequestReplay();
+		}
+
+		/// <summary>⚔: fetches the replay to play the same pieces against it as a ghost.</summary>
+		internal void aqi()
+		{
+			hh board = aqf.aqc;
+			if (board.fetchingReplay)
+				return;
+			board.fetchingReplay = true;
+			board.verifyAfterFetch = false;
+			board.duelAfterFetch = true;
+			board.pendingDuelName = aqf.name;
+			RequestReplay();
+		}
+
+		private void RequestReplay()
+		{
+			hh board = aqf.aqc;
+			board.statusLabel.Text = board.menu.Tr("Lade Replay...");
+			// The card closes before the request; the list dialog handles the reply.
+			if (aqf.card != null && GodotObject.IsInstanceValid(aqf.card))
+				aqf.card.QueueFree();
+			board.http.Request("https://duoblock.example/api/leaderboard.php?action=replay&id=" + fetchId);
+		}
+	}
 }

@@ -381,4 +381,32 @@ public partial class MainMenu : Control
         RequestMaster();
         DisplayServer.WindowSetTitle(Tr("🏆 Bestenliste"));
     }
+
+    // A text shown in a dialog of its own, as ShowAlert shows it.
+    private void ShowUiDialog(string text) => ShowAlert(text);
+
+    // Asks the version master (version.json) once per session, as CheckForUpdate does; a build
+    // below min_supported gets the expiry dialog there.
+    private void RequestMaster() => CheckForUpdate();
+
+    /// <summary>
+    /// Shows dialog centred at the size last saved under key (defaultSize the first time), kept
+    /// inside the window, and saves its size again when it is closed.
+    /// </summary>
+    private void AnchorAndSave(AcceptDialog dialog, string key, Vector2 defaultSize)
+    {
+        const string sizesPath = "user://dialog_sizes.cfg";
+        var cfg = new ConfigFile();
+        // A missing file leaves the config empty, so the default size is used.
+        cfg.Load(sizesPath);
+        Vector2 size = cfg.GetValue("sizes", key, defaultSize).AsVector2();
+        dialog.PopupCentered(new Vector2I((int)size.X, (int)size.Y));
+        ClampDialogToViewport(dialog);
+        dialog.VisibilityChanged += () =>
+        {
+            if (dialog.Visible) return;
+            cfg.SetValue("sizes", key, new Vector2(dialog.Size.X, dialog.Size.Y));
+            cfg.Save(sizesPath);
+        };
+    }
 }

@@ -196,7 +196,7 @@ public partial class MainMenu : Control
 				var watch = new Button();
 				watch.Text = Tr("Ansehen");
 				watch.CustomMinimumSize = new Vector2(120, 30);
-				watch.Focusable = false;
+				watch.FocusMode = FocusModeEnum.None;
 				watchActions.AddChild(watch);
 				// A per-row copy so each lambda keeps its own entry.
 				Godot.Collections.Dictionary dialogEntry = e;
@@ -220,7 +220,7 @@ public partial class MainMenu : Control
 					var race = new Button();
 					race.Text = Tr("Vom Tipp-Band…");
 					race.CustomMinimumSize = new Vector2(150, 30);
-					race.Focusable = false;
+					race.FocusMode = FocusModeEnum.None;
 					race.TooltipText = Tr("Zeit-Wettlauf: exakt gleiche Steinfolge. Nach dem Klick kurz warten und im Dialog antreffen.");
 					watchActions.AddChild(race);
 					// A per-row copy of the "ms" string for the race button lambda.
@@ -243,8 +243,8 @@ public partial class MainMenu : Control
 						else
 							ReplayForm.UnpackExportedBoard(msCap, byBrdIdxL);
 						// With a running TechVirusRunner the ghost is loaded into it directly.
-						// Otherwise the state goes to StartGame with mode 5, the same id as
-						// DirectFight2.
+						// Otherwise StartGame gets mode 5, the same id as DirectFight2; the signal
+						// carries only the mode, so the launch state built below goes nowhere.
 						var techRace = (TechVirusRunner)TechVirusRunner.Instance;
 						TechVirus.challengeGhostRace = replayRace != null;
 						TechVirus.challengeGhostExportedBoardIdx = byBrdIdxL;
@@ -271,7 +271,7 @@ public partial class MainMenu : Control
 							var ghostBytes = msCap.ToUtf8Buffer();
 							launchState["ghost_len"] = ghostBytes.Length;
 							launchState["ghost_data_b64"] = Convert.ToBase64String(ghostBytes);
-							EmitSignal(SignalName.StartGame, 5, launchState);
+							EmitSignal(SignalName.StartGame, 5);
 						}
 						// The dialog may already be freed by the time the button is pressed.
 						if (GodotObject.IsInstanceValid(dialog)) dialog.Hide();

@@ -403,11 +403,6 @@ public partial class MainMenu : Control
         boardFilter.TextChanged += filter =>
             RenderOpenDuelBoard(boardList, boardStatus, openDuels, filter, myVoterForBoard, joinByCode);
         refreshButton.Pressed += RefreshBoard;
-        // With online use turned off, no board request is ever sent, and the status says why.
-        if (PrivacySettings.OnlineAllowed)
-            RefreshBoard();
-        else
-            boardStatus.Text = Tr("Online-Funktionen aus — Brett nicht verfügbar.");
 
         content.AddChild(MakeWrapLabel(Tr("— oder Code direkt eingeben: —"), 430f, 12, new Color(0.6f, 0.66f, 0.76f)));
         var input = new LineEdit();
@@ -425,6 +420,13 @@ public partial class MainMenu : Control
         // Assigned here, after the hint label exists, because joining reports its errors into that
         // hint.
         joinByCode = code => JoinDuelByCode(dialog, hint, code);
+        // The first load runs once joinByCode is set, because the board's rows get its value at
+        // load time. With online use turned off, no board request is ever sent, and the status
+        // says why.
+        if (PrivacySettings.OnlineAllowed)
+            RefreshBoard();
+        else
+            boardStatus.Text = Tr("Online-Funktionen aus — Brett nicht verfügbar.");
 
         var duelsLabel = MakeWrapLabel("", 430f, 12, new Color(0.7f, 0.76f, 0.86f));
         content.AddChild(duelsLabel);
@@ -456,5 +458,79 @@ public partial class MainMenu : Control
         dialog.PopupCentered();
         // Focus goes to the code field, so a pasted code can be entered at once.
         input.GrabFocus();
+    }
+
+    /// <summary>
+    /// Reports the closed manual back: on a first run it records whether the manual shows again
+    /// (closing without a choice counts as seen, a choice follows the checkbox), then starts the
+    /// tutorial if it was chosen, otherwise runs onClosed.
+    /// </summary>
+    private void OnHowToPlayClosed(bool firstRun, bool hideNextTime, bool tutorialChosen, bool confirmed, Action onClosed)
+    {
+        if (firstRun)
+            SetHowToSeen(!(tutorialChosen || confirmed) || hideNextTime);
+        if (tutorialChosen)
+            EmitSignal(SignalName.TutorialRequested);
+        else
+            onClosed?.Invoke();
+    }
+
+    /// <summary>
+    /// Loads the open duels into openDuels (the array the filter field draws from as well) and
+    /// draws the board as the duel dialog's DuelDialogState does.
+    /// </summary>
+    private void LoadOpenDuelBoard(AcceptDialog dialog, VBoxContainer boardList, Label boardStatus, LineEdit boardFilter,
+        Godot.Collections.Array openDuels, string myVoter, Action<string> joinByCode)
+    {
+        var board = new DuelDialogState
+        {
+            menu = this, dialog = dialog, boardList = boardList, boardStatus = boardStatus, boardFilter = boardFilter,
+            openDuels = openDuels, myVoterForBoard = myVoter, joinByCode = joinByCode
+        };
+        boardStatus.Text = Tr("Lade offene Duelle...");
+        CommunityGoalManager.Instance?.FetchOpenDuels((ok, duels) =>
+        {
+            // A reply after the dialog closed has nothing left to draw into.
+            if (!GodotObject.IsInstanceValid(dialog)) return;
+            bool loaded = ok && duels != null;
+            if (loaded)
+            {
+                openDuels.Clear();
+                foreach (Variant duel in duels) openDuels.Add(duel);
+            }
+            board.OnBoardLoaded(loaded, loaded ? openDuels : null);
+        });
+    }
+
+    /// <summary>Draws the loaded duels that match the filter text, as DuelDialogState.RebuildBoard does.</summary>
+    private void RenderOpenDuelBoard(VBoxContainer boardList, Label boardStatus, Godot.Collections.Array openDuels, string filter,
+        string myVoter, Action<string> joinByCode)
+    {
+        // RebuildBoard reads the filter from a field; this one only carries the text and is freed.
+        var filterText = new LineEdit { Text = filter };
+        new DuelDialogState
+        {
+            menu = this, boardList = boardList, boardStatus = boardStatus, boardFilter = filterText,
+            openDuels = openDuels, myVoterForBoard = myVoter, joinByCode = joinByCode
+        }.RebuildBoard();
+        filterText.Free();
+    }
+
+    /// <summary>
+    /// Starts a duel from a board entry or a typed code (DUEL-XXXXXX, the bare six characters, or
+    /// DUO1:...), with the checks and start of DuelDialogState.OnStartPressed. Errors go to hint.
+    /// </summary>
+    private void JoinDuelByCode(AcceptDialog dialog, Label hint, string code)
+    {
+        // OnStartPressed reads the code from a field; this one only carries the text and is freed.
+        var codeText = new LineEdit { Text = code };
+        new DuelDialogState { menu = this, dialog = dialog, hint = hint, input = codeText }.OnStartPressed();
+        codeText.Free();
+    }
+
+    /// <summary>Shows the reply of duel.php?action=my in duelsLabel, as DuelDialogState.OnMyDuelsLoaded does.</summary>
+    private void ShowMyDuels(Label duelsLabel, long result, long code, byte[] body)
+    {
+        new DuelDialogState { menu = this, duelsLabel = duelsLabel }.OnMyDuelsLoaded(result, code, null, body);
     }
 }

@@ -638,7 +638,75 @@ public partial class MainMenu : Control
 
 		dialog.PopupCentered();
 		startBtn.GrabFocus();
+
+		// Sets the run up from the choices above and starts it, as ChallengeDialog.Start does. It
+		// runs in the same frame as the start button, before the freed dialog's fields go away.
+		void ShowLiveMatchSetupDialog()
+		{
+			new ChallengeDialog
+			{
+				menu = this,
+				dialog = dialog,
+				seedEdit = seedEdit,
+				rebalanceCheck = rebalanceCheck,
+				selectedLevel = selectedLevel,
+				selectedLayout = selectedLayout,
+				selectedTime = selectedTime,
+				selectedWeather = selectedWeather,
+				selectedIntensity = selectedIntensity
+			}.Start();
+		}
 	}
+
+	// The duel-code prompt of the challenge dialog: the same one as "Herausforderung annehmen".
+	private void ShowDuelRedeemDialog() => JoinChallenge();
+
+	// A word seed turns into the same number on every device, as ParseSeed hashes it.
+	private static int GetStableHashCode(string text) => ParseSeed(text);
+
+	/// <summary>
+	/// Adds today's best runs to box: rank, name and score per row, the player's own row (myIndex
+	/// in the full daily list) starred.
+	/// </summary>
+	private void AddLeaderboardRows(VBoxContainer box, List<LeaderboardEntry> top, int myIndex)
+	{
+		if (!GodotObject.IsInstanceValid(box) || top.Count == 0)
+			return;
+		var title = new Label { Text = Tr("🏆 Heute vorn"), HorizontalAlignment = HorizontalAlignment.Center };
+		title.LabelSettings = new LabelSettings { FontSize = 12, FontColor = new Color(1f, 0.84f, 0.42f) };
+		box.AddChild(title);
+		var grid = new GridContainer { Columns = 3 };
+		grid.AddThemeConstantOverride("h_separation", 12);
+		grid.AddThemeConstantOverride("v_separation", 2);
+		var center = new CenterContainer();
+		center.AddChild(grid);
+		box.AddChild(center);
+		for (int i = 0; i < top.Count; i++)
+		{
+			var entry = top[i];
+			string name = string.IsNullOrWhiteSpace(entry.DisplayName) ? entry.Username ?? "" : entry.DisplayName;
+			AddGridLabel(grid, i == 0 ? "🥇" : i == 1 ? "🥈" : "🥉", 30);
+			AddGridLabel(grid, (i == myIndex ? "⭐ " : "") + (name.Trim().Length > 0 ? name.Trim() : Tr("Anonym")), 150, HorizontalAlignment.Left, true);
+			// The preformatted score is used when the entry has one.
+			AddGridLabel(grid, string.IsNullOrEmpty(entry.FormattedScore) ? $"{entry.Score:N0} P." : entry.FormattedScore, 80, HorizontalAlignment.Right);
+		}
+	}
+
+	/// <summary>A short message in a dialog that frees itself when closed.</summary>
+	private void ShowAlert(string text)
+	{
+		var alert = new AcceptDialog();
+		alert.Title = Tr("Hinweis");
+		alert.OkButtonText = Tr("OK");
+		AddChild(alert);
+		StyleMenuDialog(alert);
+		alert.AddChild(MakeWrapLabel(text, 380f, 14, new Color(0.88f, 0.92f, 1f)));
+		alert.VisibilityChanged += () => { if (!alert.Visible) alert.QueueFree(); };
+		alert.PopupCentered();
+	}
+
+	// Translates key and fills its {0} and {1} with the two texts of args.
+	private string TrArgs(string key, (string, string) args) => string.Format(Tr(key), args.Item1, args.Item2);
 
 	// =========================================================================
 	// 📢 NEWS

@@ -355,12 +355,12 @@ public partial class MainMenu : Control
     }
 
     /// <summary>
-    /// Builds a new leaderboard dialog per call. Its state lives in a LeaderboardView, so several
-    /// openings do not share fields.
+    /// Builds a new leaderboard dialog per call. Its state lives in an hh (the twin of
+    /// LeaderboardView that holds the methods), so several openings do not share fields.
     /// </summary>
     private void ShowLeaderboardDialog()
     {
-        var view = new LeaderboardView { menu = this };
+        var view = new hh { menu = this };
         view.dialog = new AcceptDialog
         {
             Title = Tr("🏆 Bestenliste"),
@@ -409,7 +409,7 @@ public partial class MainMenu : Control
         var center = new CenterContainer();
         center.AddChild(playButton);
         view.dailyHead.AddChild(center);
-        playButton.Pressed += view.PlayTodaysDaily;
+        playButton.Pressed += view.StartDailyFromBoard;
 
         // A viewport height of 720 gives 380, which is used as is. A height of 500 gives 160,
         // raised to 180.
@@ -444,12 +444,12 @@ public partial class MainMenu : Control
         view.pendingDuelName = "";
         view.myVoter = CommunityGoalManager.Instance?.VoterId ?? "";
 
-        // Handlers are wired before LoadEntries sends the first request, so its completion is not
+        // Handlers are wired before LoadList sends the first request, so its completion is not
         // missed.
         view.http.RequestCompleted += view.OnEntriesLoaded;
         view.modeSelect.ItemSelected += view.OnModeSelected;
         view.UpdateDailyHead();
-        view.LoadEntries();
+        view.LoadList();
         view.dialog.VisibilityChanged += view.OnDialogVisibilityChanged;
         view.dialog.PopupCentered();
         ClampDialogToViewport(view.dialog);
@@ -461,7 +461,7 @@ public partial class MainMenu : Control
     /// </summary>
     private void ShowContributorsDialog()
     {
-        var view = new ContributorsView { menu = this };
+        var view = new hh { menu = this };
         view.dialog = new AcceptDialog
         {
             Title = Tr("🏅 Beitragende — Community-Ziel"),
