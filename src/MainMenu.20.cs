@@ -727,9 +727,12 @@ public partial class MainMenu : Control
 		{
 			if (!GodotObject.IsInstanceValid(dialog))
 				return;
-			Variant parsed = result == (long)HttpRequest.Result.Success && code == 200
-				? Json.ParseString(Encoding.UTF8.GetString(body))
-				: new Variant();
+			if (result != (long)HttpRequest.Result.Success || code != 200)
+			{
+				statusLabel.Text = menu.Tr("Beitragende derzeit nicht erreichbar.");
+				return;
+			}
+			Variant parsed = Json.ParseString(Encoding.UTF8.GetString(body));
 			if (parsed.VariantType != Variant.Type.Dictionary
 				|| !parsed.AsGodotDictionary().TryGetValue("contributors", out Variant contributorsVar)
 				|| contributorsVar.VariantType != Variant.Type.Array)

@@ -399,13 +399,15 @@ public partial class MainMenu : Control
         var cfg = new ConfigFile();
         // A missing file leaves the config empty, so the default size is used.
         cfg.Load(sizesPath);
-        Vector2 size = cfg.GetValue("sizes", key, defaultSize).AsVector2();
-        dialog.PopupCentered(new Vector2I((int)size.X, (int)size.Y));
+        int width = cfg.GetValue(key, "width", (int)defaultSize.X).AsInt32();
+        int height = cfg.GetValue(key, "height", (int)defaultSize.Y).AsInt32();
+        dialog.PopupCentered(new Vector2I(width, height));
         ClampDialogToViewport(dialog);
         dialog.VisibilityChanged += () =>
         {
             if (dialog.Visible) return;
-            cfg.SetValue("sizes", key, new Vector2(dialog.Size.X, dialog.Size.Y));
+            cfg.SetValue(key, "width", dialog.Size.X);
+            cfg.SetValue(key, "height", dialog.Size.Y);
             cfg.Save(sizesPath);
         };
     }
