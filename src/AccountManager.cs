@@ -23,6 +23,10 @@ public partial class AccountManager : Node
     public string AccountName { get; private set; } = "";
     public string AccountEmail { get; private set; } = "";
     private string _token = "";
+    /// <summary>Token der angemeldeten Sitzung; null ohne Anmeldung.</summary>
+    public string SessionToken => IsLoggedIn ? _token : null;
+    /// <summary>Kennung des Spielers: die (vom Konto übernommene) Stimmen-ID.</summary>
+    public string UserId => CommunityGoalManager.Instance?.VoterId ?? "";
 
     public override void _Ready()
     {

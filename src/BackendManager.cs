@@ -1190,7 +1190,7 @@ public partial class BackendManager : Node
                 }
                 if (queryParams.Count > 0)
                 {
-                    url += "?" + string.Join("&", queryParams);
+                    url += (url.Contains("?") ? "&" : "?") + string.Join("&", queryParams);
                 }
             }
             else

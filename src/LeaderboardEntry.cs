@@ -19,4 +19,6 @@ public struct LeaderboardEntry
     public bool IsCurrentUser { get; set; }
     public string FormattedScore { get; set; }
     public string FormattedSecondaryValue { get; set; }
+    /// <summary>Id of the player the row belongs to (the voter id), matched against the own id.</summary>
+    public string ownerId { get; set; }
 }

@@ -230,7 +230,7 @@ public partial class LiveMatchManager : Node {
         // With online play disallowed, every call fails at once through its callback and nothing
         // is sent.
         if (!PrivacySettings.OnlineAllowed) { done?.Invoke(false, null); return; }
-        string vid = DeviceId();
+        string vid = CommunityGoalManager.Instance?.VoterId ?? DeviceId(); // dieselbe Stimmen-ID wie Lobby-Aufrufe
         // Without a device identity nothing is sent.
         if (string.IsNullOrEmpty(vid)) { done?.Invoke(false, null); return; }
         var http = new HttpRequest();

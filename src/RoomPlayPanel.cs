@@ -151,7 +151,7 @@ public partial class RoomPlayPanel : PanelContainer
             UpdateGhosts(room, full);
             // _finished stops _Process, so after the room result nothing is reported any more. The
             // overlay and RoomMemory.Forget run exactly once.
-            if (room.TryGetValue("status", out var sv) && sv.AsString() == "done" && !_finished)
+            if (room.TryGetValue("state", out var sv) && sv.AsString() == "done" && !_finished)
             {
                 _finished = true;
                 RoomMemory.Forget();

@@ -17,7 +17,7 @@ public class SteamTournamentData
     public ulong OrganizerSteamId { get; set; } = 0;
 
     // Tournament configuration using game's tournament types
-    public SteamTournamentType Type { get; set; } = SteamTournamentType.SingleElimination;
+    public SteamTournamentType Type { get; set; } = SteamTournamentType.Casual;
     public TournamentType BracketType { get; set; } = TournamentType.SingleElimination; // Game's tournament type
     public int MaxPlayers { get; set; } = 16;
     public TournamentFormat Format { get; set; } = TournamentFormat.BestOf3;
