@@ -252,7 +252,7 @@ public partial class LiveMatchManager : Node {
             bool ok = code >= 200 && code < 300 && dict != null && dict.TryGetValue("ok", out Variant okv) && okv.AsBool();
             done?.Invoke(ok, dict);
         };
-        // Key and device id are written into the caller's dictionary itself, so a reused payload
+        // Key and voter id are written into the caller's dictionary itself, so a reused payload
         // carries them too.
         payload["app_key"] = "YOUR_APP_KEY";
         payload["voter"] = vid;
