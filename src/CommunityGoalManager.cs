@@ -314,9 +314,8 @@ public partial class CommunityGoalManager : Node
     // === HTTP =================================================================
     private string DisplayName()
     {
-        var pm = GetNodeOrNull<ProfileManager>("/root/Main/ProfileManager");
-        string n = ((pm?.CurrentUser?.DisplayName ?? "") + " " + PlayerTag).Trim();
-        return n == "" ? "Spieler" : n;
+        // Name + Tag wie bei den Live-Matches.
+        return LiveMatchManager.Instance?.PlayerDisplayName() ?? "Spieler";
     }
 
     private void Get(string url, Action<bool, Dictionary> done)

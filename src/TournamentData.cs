@@ -37,6 +37,7 @@ public class TournamentData
     private readonly List<TournamentPlayer> _players = new List<TournamentPlayer>();
     // Reihenfolge des Ausscheidens: wer später ausscheidet, steht in der Wertung weiter vorn.
     private readonly List<TournamentPlayer> _eliminated = new List<TournamentPlayer>();
+    private readonly HashSet<TournamentPlayer> _hadBye = new HashSet<TournamentPlayer>();
     private int _nextMatchId = 1;
     private int _stage = 0;
 
@@ -131,9 +132,18 @@ public class TournamentData
         WinnerBracket.Add(Pair(alive));
     }
 
-    /// <summary>Paart der Reihe nach; ein übriger Teilnehmer kommt per Freilos weiter.</summary>
+    /// <summary>
+    /// Paart der Reihe nach; ein übriger Teilnehmer kommt per Freilos weiter, möglichst einer,
+    /// der noch keins hatte.
+    /// </summary>
     private Round Pair(List<TournamentPlayer> players)
     {
+        if (players.Count % 2 == 1)
+        {
+            var bye = players.LastOrDefault(p => !_hadBye.Contains(p)) ?? players[players.Count - 1];
+            players = players.Where(p => p != bye).Append(bye).ToList();
+            _hadBye.Add(bye);
+        }
         var round = new Round { RoundName = string.Format(Localization.T("Runde {0}"), _stage) };
         for (int i = 0; i < players.Count; i += 2)
         {
