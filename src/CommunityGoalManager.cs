@@ -168,12 +168,11 @@ public partial class CommunityGoalManager : Node
             IsOnline = ok;
             if (ok) {
                 _pendingLines = Math.Max(0, _pendingLines - sending);
-                if (d.TryGetValue("global_lines", out Variant g)) GlobalLines = (long)g.AsDouble();
                 // Noch nicht gemeldete Linien zählen lokal schon mit.
+                if (d.TryGetValue("global_lines", out Variant g)) GlobalLines = (long)g.AsDouble() + _pendingLines;
                 if (d.TryGetValue("my_contribution", out Variant m)) MyContribution = (long)m.AsDouble() + _pendingLines;
                 if (d.TryGetValue("duo_percentile", out Variant p)) DuoPercentile = (int)p.AsDouble();
                 if (d.TryGetValue("unlocked", out Variant u)) _unlocked = u.AsBool();
-                GlobalLines += _pendingLines;
                 SaveState();
             }
             EmitSignal(SignalName.ProgressChanged);
