@@ -35,7 +35,7 @@ public partial class CommunityGoalManager : Node
     public string PlayerTag => VoterId.Length >= 6 ? "#" + VoterId.Substring(0, 6).ToUpperInvariant() : "";
     /// <summary>Letzte Server-Antwort kam an.</summary>
     public bool IsOnline { get; private set; } = false;
-    public bool IsUnlocked => _unlocked || GlobalLines >= GoalLines;
+    public bool IsUnlocked => GlobalLines >= GoalLines;
     public long GlobalLines { get; private set; } = 0;
     public float Progress => Math.Min(1f, GlobalLines / (float)GoalLines);
     public long MyContribution { get; private set; } = 0;
@@ -50,7 +50,6 @@ public partial class CommunityGoalManager : Node
     /// <summary>Grund der letzten Ablehnung; null, wenn der Dienst nicht erreichbar war.</summary>
     public string LastParticipationReason { get; private set; } = null;
 
-    private bool _unlocked = false;
     private long _pendingLines = 0;
     private bool _reportBusy = false;
     private string _votedCandidate = "";
@@ -148,8 +147,8 @@ public partial class CommunityGoalManager : Node
     }
 
     /// <summary>
-    /// Meldet ausstehende Linien und den Duo-Wert-Schnitt und holt den Stand des Ziels
-    /// (auch mit 0 Linien: dann nur Abruf). Höchstens ein Aufruf zugleich.
+    /// Meldet ausstehende Linien (mit Spielername und Duo-Wert-Schnitt für den Vergleich) und
+    /// holt den Stand des Ziels (auch mit 0 Linien: dann nur Abruf). Höchstens ein Aufruf zugleich.
     /// </summary>
     private void Report()
     {
@@ -162,7 +161,7 @@ public partial class CommunityGoalManager : Node
         long sending = _pendingLines;
         int duoAvg = GetNodeOrNull<UserStatisticsService>("/root/Main/UserStatisticsService")?.GetStat<int>("duo_wert_avg", 0) ?? 0;
         Post(GoalUrl, new Dictionary {
-            {"action","report"}, {"lines",sending}, {"duo_avg",duoAvg},
+            {"action","add"}, {"lines",sending}, {"name",DisplayName()}, {"duo_avg",duoAvg},
         }, (ok, d) => {
             _reportBusy = false;
             IsOnline = ok;
@@ -172,7 +171,6 @@ public partial class CommunityGoalManager : Node
                 if (d.TryGetValue("global_lines", out Variant g)) GlobalLines = (long)g.AsDouble() + _pendingLines;
                 if (d.TryGetValue("my_contribution", out Variant m)) MyContribution = (long)m.AsDouble() + _pendingLines;
                 if (d.TryGetValue("duo_percentile", out Variant p)) DuoPercentile = (int)p.AsDouble();
-                if (d.TryGetValue("unlocked", out Variant u)) _unlocked = u.AsBool();
                 SaveState();
             }
             EmitSignal(SignalName.ProgressChanged);
@@ -181,7 +179,11 @@ public partial class CommunityGoalManager : Node
         });
     }
 
-    // === Archiv + Duell-Ergebnis am Laufende =================================
+    // === Archiv, Bestenliste + Duell-Ergebnis am Laufende ====================
+    /// <summary>
+    /// Legt den Lauf ins Archiv, trägt ihn (mit Archiv-ID als Beleg) in die Bestenliste seines
+    /// Modus ein (nicht Zen, nicht im Tutorial) und meldet ein angenommenes Duell.
+    /// </summary>
     private void OnGameEnded()
     {
         var gm = _gameManager;
@@ -193,12 +195,22 @@ public partial class CommunityGoalManager : Node
         string duelCode = GameManager.ActiveOnlineDuelCode ?? "";
         // Ein Duell zählt genau diesen Lauf, auch wenn das Archiv scheitert.
         GameManager.ActiveOnlineDuelCode = "";
-        int score = gm.Score, lines = gm.Lines;
+        int score = gm.Score, lines = gm.Lines, duo = gm.LastDuoWert, dur = (int)gm.GameTime;
+        string mode = gm.CurrentMode.ToString();
+        bool ranked = gm.CurrentMode != GameMode.Zen && !gm.TutorialRunActive;
+        bool assist = gm.AnyAssistActive;
+        bool won = gm.CurrentMode == GameMode.DailyChallenge && gm.CurrentDailyObjective?.Status == DailyObjectiveStatus.Won;
         if (string.IsNullOrEmpty(path)) return;
-        UploadReplayFile(path, gm.CurrentMode.ToString(), score, lines, gm.LastDuoWert, false, (ok, id) => {
+        UploadReplayFile(path, mode, score, lines, duo, false, (ok, id) => {
             if (!ok) return;
             LastArchivedReplayId = id;
             GD.Print("🌍 Community: Lauf archiviert #" + id);
+            if (ranked)
+                Post(LeaderboardUrl, new Dictionary {
+                    {"action","submit"}, {"mode",mode}, {"name",DisplayName()}, {"score",score}, {"lines",lines},
+                    {"duo",duo}, {"replay_id",id}, {"dur",dur}, {"rules",10}, {"assist",assist ? 1 : 0},
+                    {"won",won ? 1 : 0}, {"version","0.1.23-alpha"},
+                }, null);
             if (duelCode.Length > 0) ResolveDuel(duelCode, score, lines, id);
         });
     }
@@ -206,7 +218,7 @@ public partial class CommunityGoalManager : Node
     private void ResolveDuel(string code, int score, int lines, long replayId)
     {
         Post(DuelUrl, new Dictionary {
-            {"action","resolve"}, {"code",code}, {"score",score}, {"lines",lines},
+            {"action","result"}, {"code",code}, {"score",score}, {"lines",lines},
             {"replay_id",replayId}, {"name",DisplayName()},
         }, (ok, d) => {
             if (!ok) { GD.Print("🌍 Duell " + code + ": Ergebnis nicht gemeldet"); return; }
@@ -241,21 +253,25 @@ public partial class CommunityGoalManager : Node
 
     // === Duelle ===============================================================
     /// <summary>
-    /// Legt zum archivierten Lauf ein Online-Duell an (kind "duel", Einsatz 5/10/25 Linien).
-    /// Danach stehen LastParticipationCode/Card bzw. LastParticipationReason bereit.
+    /// Legt zum archivierten letzten Lauf ein Online-Duell an (kind "duel", Einsatz 5/10/25
+    /// Linien) mit dessen Seed, Layout, Start-Takt und Punkten, damit der Gegner dieselben
+    /// Steine spielt. Danach stehen LastParticipationCode/Card bzw. LastParticipationReason bereit.
     /// </summary>
     public ParticipationRequest ActiveCommunityGoalRunParticipateAsync(long replayId, string kind, bool isPublic, int stake)
     {
         var request = new ParticipationRequest();
         LastParticipationReason = null;
+        var gm = _gameManager;
+        int duoAvg = GetNodeOrNull<UserStatisticsService>("/root/Main/UserStatisticsService")?.GetStat<int>("duo_wert_avg", 0) ?? 0;
         Post(DuelUrl, new Dictionary {
             {"action","create"}, {"kind",kind}, {"replay_id",replayId}, {"public",isPublic ? 1 : 0},
-            {"stake",stake}, {"name",DisplayName()},
+            {"stake",stake}, {"name",DisplayName()}, {"score",LastScore}, {"duo_avg",duoAvg},
+            {"seed",gm?.CurrentRunSeed ?? 0}, {"layout",(int)GameManager.GlobalLevelLayout}, {"stl",gm?.StartTaktThisRun ?? 1},
         }, (ok, d) => {
             string code = ok && d.TryGetValue("code", out Variant c) ? c.AsString() : "";
             if (ok && code.Length > 0) {
                 LastParticipationCode = "DUEL-" + code;
-                LastParticipationCard = "Einlösen: Hauptmenü → Herausforderung → Duell-Code einlösen";
+                LastParticipationCard = d.TryGetValue("card", out Variant card) ? card.AsString() : "";
                 GD.Print("🌍 Duell angelegt: " + LastParticipationCode + " Einsatz " + stake);
                 request.Complete(true);
                 return;
@@ -274,20 +290,17 @@ public partial class CommunityGoalManager : Node
         });
     }
 
-    /// <summary>Holt ein Duell per 6-stelligem Code (ohne "DUEL-").</summary>
+    /// <summary>Holt ein Duell per 6-stelligem Code (ohne "DUEL-"): seed, layout, stl, creator_*, stake.</summary>
     public void FetchDuel(string code, Action<bool, Dictionary> done)
     {
-        Get(DuelUrl + "?action=get&code=" + Uri.EscapeDataString(code), (ok, d) => {
-            if (!ok || !d.TryGetValue("duel", out Variant v) || v.VariantType != Variant.Type.Dictionary) { done?.Invoke(false, null); return; }
-            done?.Invoke(true, v.AsGodotDictionary());
-        });
+        Get(DuelUrl + "?action=get&code=" + Uri.EscapeDataString(code), (ok, d) => done?.Invoke(ok, ok ? d : null));
     }
 
     // === Daily, Umbenennen, Prüfurteile =======================================
     /// <summary>Heutige Daily-Challenge-Zahlen: Spieler, Schaffer, Spitze [{name,score,won,dur}].</summary>
     public void FetchDailyStats(Action<bool, int, int, Godot.Collections.Array> done)
     {
-        Get(GoalUrl + "?action=daily_stats", (ok, d) => {
+        Get(GoalUrl + "?action=daily", (ok, d) => {
             if (!ok) { done?.Invoke(false, 0, 0, null); return; }
             int players = d.TryGetValue("players", out Variant p) ? (int)p.AsDouble() : 0;
             int winners = d.TryGetValue("winners", out Variant w) ? (int)w.AsDouble() : 0;

@@ -33,17 +33,23 @@ public partial class NakamaManager : Node
     public List<LeaderboardEntry> DailyLeaderboardPlayers { get; private set; } = new List<LeaderboardEntry>();
 
     /// <summary>
-    /// Stand eines Live-Match-Codes: "playing" (läuft), "finished" (vorbei), "open" (wartet auf
-    /// den Eingeladenen), "" (unbekannt oder nicht erreichbar).
+    /// Stand eines Live-Match-Codes aus Sicht des Eingeladenen: "open" (er ist noch nicht drin),
+    /// "waiting" (schon beigetreten, Lobby), "playing" (läuft), "finished" (vorbei),
+    /// "" (unbekannter Code oder Server nicht erreichbar).
     /// </summary>
     public void ChallengeStatus(string code, Action<string> done)
     {
         var lmm = LiveMatchManager.Instance;
         if (lmm == null) { done?.Invoke(""); return; }
         lmm.State(code, (ok, d) => {
-            if (!ok || d == null) { done?.Invoke(""); return; }
+            if (d == null) { done?.Invoke(""); return; }
+            if (!ok) {
+                string error = d.TryGetValue("error", out Variant e) ? e.AsString() : "";
+                done?.Invoke(error == "not found" ? "" : "open");
+                return;
+            }
             string status = d.TryGetValue("status", out Variant s) ? s.AsString() : "";
-            done?.Invoke(status == "running" ? "playing" : status == "done" ? "finished" : "open");
+            done?.Invoke(status == "running" ? "playing" : status == "done" ? "finished" : "waiting");
         });
     }
 
