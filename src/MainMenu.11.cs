@@ -229,7 +229,7 @@ public partial class MainMenu : Control
                     420, 14, host ? new Color(1f, 0.84f, 0.42f) : new Color(0.85f, 0.8f, 1f));
                 playersBox.AddChild(line);
             }
-            bool running = rm["status"].AsString() == "running";
+            bool running = rm["state"].AsString() == "running";
             statusLabel.Text = running
                 ? Tr("Los! Alle spielen den selben Seed gleichzeitig.")
                 : string.Format(Tr("{0} / {1} Spieler · Wartet auf alle Aufstehenden ..."), plist.Count, rm["max_players"].AsInt32());
@@ -242,7 +242,7 @@ public partial class MainMenu : Control
             }
             if (running && !started) {
                 // The flag makes the game start only once per lobby, even though every 1.5 s poll
-                // calls refresh again with status "running".
+                // calls refresh again with state "running".
                 started = true;
                 // The finish check runs 3000 ms after the local start, not at the end of the
                 // room's time limit; the 0.25 s tick timer fires FinishRoomMatch once and then
@@ -336,13 +336,13 @@ public partial class MainMenu : Control
         RoomPost(new Godot.Collections.Dictionary { ["action"] = "state", ["code"] = code }, (ok, data) => {
             if (!ok || !RoomOk(data)) return;
             var rm = data["room"].AsGodotDictionary();
-            // Running rooms start straight away and open rooms reopen the lobby. Any other state,
+            // Running rooms start straight away and lobby rooms reopen the lobby. Any other state,
             // such as a finished room, forgets the code so the check stops.
-            switch (rm["status"].AsString()) {
+            switch (rm["state"].AsString()) {
                 case "running":
                     StartRoomGame(code, (int)rm["seed"].AsInt64(), rm["rules"].AsGodotDictionary());
                     break;
-                case "open":
+                case "lobby":
                     ShowRoomLobbyDialog(rm);
                     break;
                 default:

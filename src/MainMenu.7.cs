@@ -364,7 +364,7 @@ private void CheckOpenLiveMatch()
 					{
 						var evd = e.AsGodotDictionary();
 						int from = (int)evd["from"].AsInt64();
-						var evLines = evd["lines"].AsGodotArray();
+						var evLines = evd["ops"].AsGodotArray();
 						for (int i = 0; i < evLines.Count; i++)
 						{
 							int takt = from + i;

@@ -396,8 +396,8 @@ public partial class MainMenu : Control
 				child.QueueFree();
 
 			var nakama2 = GetNodeOrNull<NakamaManager>("/root/Main/NakamaManager");
-			var auth = GetNodeOrNull<AuthClient>("/root/Main/AuthClient");
-			// The Nakama session user id is preferred. Without a session, the AuthClient user id
+			var auth = GetNodeOrNull<AccountManager>("/root/Main/AccountManager");
+			// The Nakama session user id is preferred. Without a session, the account user id
 			// is used if it holds a token; otherwise the id is empty.
 			string myId = nakama2?.session != null ? nakama2.session.user_id : (auth?.SessionToken != null ? auth.UserId : "");
 			int myIndex = -1;
