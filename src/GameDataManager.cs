@@ -2,6 +2,9 @@
 using Godot;
 using System;
 using System.Collections.Generic;
+using DuoBlock2.Classic.Core.Managers;
+
+namespace DuoBlock2.Scripts;
 
 public partial class GameDataManager : Node
 {

@@ -1,4 +1,5 @@
 using Godot;
+using DuoBlock2.Classic.Core.Managers;
 using System.Collections.Generic;
 
 public partial class GameResultManager : Node

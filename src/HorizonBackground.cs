@@ -9,7 +9,7 @@ public partial class HorizonBackground : Control
     // ---- Eingangs-Felder ----
     private TimeOfDay _timeOfDay = TimeOfDay.Evening;
     private WeatherCondition _weather = WeatherCondition.Clear;
-    private WeatherIntensity _intensity = WeatherIntensity.Calm;
+    private WeatherIntensity _intensity = WeatherIntensity.Light;
 
     private ColorRect _rect;
     private ShaderMaterial _mat;

@@ -980,8 +980,8 @@ public partial class LocalMultiplayerMenu : Control
 
         // Portrait device detection for mobile layout optimization
         var isPortraitMobile = screenSize == ResponsiveLayoutManager.ScreenSize.Mobile
-                               && _responsiveLayoutManager?.CurrentOrientation ==
-                               ResponsiveLayoutManager.Orientation.Portrait;
+                               && _responsiveLayoutManager?.CurrentAspectRatio ==
+                               ResponsiveLayoutManager.AspectRatio.Portrait;
 
         Vector2 scrollSize;
         // Portrait mobile gets a narrower, shorter area than any other size.

@@ -61,11 +61,11 @@ public partial class LocalStatsManager : Node
         // Any number other than 1 is treated as player 2.
         if (playerNumber == 1)
         {
-            _currentMatch.SetPlayer1Stats(score, lines, level, gameTime, 0f);
+            _currentMatch.SetPlayer1Stats(score, lines, level, gameTime, 0);
         }
         else
         {
-            _currentMatch.SetPlayer2Stats(score, lines, level, gameTime, 0f);
+            _currentMatch.SetPlayer2Stats(score, lines, level, gameTime, 0);
         }
     }
 

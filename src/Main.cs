@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using GameState = DuoBlock2.Logic.Core.GameState;
 using DuoBlock2.Scripts;
 
 public partial class Main : Node
@@ -248,6 +247,13 @@ public partial class Main : Node
         
         // Show main menu initially
         ShowMainMenu();
+        // Revanche nach Szenenwechsel: den vom Server gemeldeten Modus gleich starten
+        if (NewRunSettings.PreselectModeId >= 0)
+        {
+            var preselected = (GameMode)NewRunSettings.PreselectModeId;
+            NewRunSettings.PreselectModeId = -1;
+            Callable.From(() => StartGameNow(preselected)).CallDeferred();
+        }
     }
     
     /// <summary>
@@ -1163,7 +1169,7 @@ public partial class Main : Node
 
         // Frage 4: Echtwetter-Hintergrund
         var weatherCheck = new CheckBox() { Text = Tr("Echtwetter-Hintergrund (nutzt grobe IP-Ortung)") };
-        weatherCheck.ButtonPressed = DuoBlock2.Scripts.PrivacySettings.LiveWeatherEnabled;
+        weatherCheck.ButtonPressed = PrivacySettings.LiveWeatherEnabled;
         weatherCheck.TooltipText = Tr("Fragt Standort (per IP) und Wetter bei externen Diensten ab,\num den Spielhintergrund ans echte Wetter anzupassen. Standard: aus.");
         content.AddChild(weatherCheck);
         var weatherNote = new Label() { Text = Tr("Dein Spielhintergrund folgt dann Tageszeit und echtem Wetter."), AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(440, 0) };
@@ -1198,7 +1204,7 @@ public partial class Main : Node
             if (name.Length >= 2)
                 GetNodeOrNull<ProfileManager>("ProfileManager")?.UpdateProfile(name);
             // Echtwetter-Hintergrund übernehmen
-            DuoBlock2.Scripts.PrivacySettings.SetLiveWeather(weatherCheck.ButtonPressed);
+            PrivacySettings.SetLiveWeather(weatherCheck.ButtonPressed);
             MusicManager.Instance?.SetStyle(choice);
             // With style 2 the style is set but the menu track isn't started here.
             if (choice != 2) // Stille: Musik bewusst NICHT starten (U8)

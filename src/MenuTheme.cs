@@ -143,6 +143,9 @@ public static class MenuTheme
 		back.ZIndex = 50; // ganz vorn, falls doch etwas drüber liegt
 	}
 
+	/// <summary>Kartenfläche für eine Listenzeile (z. B. Community-Replays): Navy mit feiner Kante in Section-Blau.</summary>
+	public static StyleBoxFlat RowBg() => Box(new Color(0.11f, 0.15f, 0.24f, 0.92f), new Color(Accent, 0.25f), 1, 8, 8);
+
 	private static StyleBoxFlat Box(Color bg, Color border, int borderW, int radius, int contentMargin = 8)
 	{
 		StyleBoxFlat s = new StyleBoxFlat { BgColor = bg, BorderColor = border };

@@ -1,4 +1,3 @@
-using DuoBlock2.Classic.Core.Models;
 using System;
 using System.Collections.Generic;
 

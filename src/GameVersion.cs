@@ -1,0 +1,7 @@
+/// <summary>
+/// Installierte Version für den Update-Abgleich mit version.json. Dieselbe Versionsmarke wie Main.Version.
+/// </summary>
+public static class GameVersion
+{
+    public const string Version = Main.Version;
+}
