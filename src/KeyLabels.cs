@@ -20,7 +20,7 @@ public static class KeyLabels
                $"{K(InputAction.TopRotateLeft,"Q")}/{K(InputAction.TopRotateRight,"E")}";
     }
 
-    public static string AreaFromProfile(string profile, bool top)
+    public static string AreaFromProfile(string profile, bool isUpper)
     {
         // The settings file is reloaded on every call, so a hint always reflects the latest saved
         // profile at the cost of file access.
@@ -32,7 +32,7 @@ public static class KeyLabels
                 d.TryGetValue(action,out var v) && !string.IsNullOrEmpty(v)) return Pretty(v);
             return fb;
         }
-        if (!top)
+        if (!isUpper)
             return $"{K("BottomMoveLeft","J")}/{K("BottomMoveRight","L")}/{K("BottomSoftDrop","K")}/{K("BottomHardDrop","I")} · " +
                    $"{K("BottomRotateLeft","U")}/{K("BottomRotateRight","O")}";
         return $"{K("TopMoveLeft","A")}/{K("TopMoveRight","D")}/{K("TopSoftDrop","S")}/{K("TopHardDrop","W")} · " +
