@@ -11,10 +11,10 @@ public partial class HotSeatManager : Control
     private HotSeatMode _currentMode;
     private GameMode _gameMode;
     private string[] _playerNames = new string[2];
-    private int[] _playerScores = new int[2];
-    private int[] _playerLines = new int[2];
-    private int[] _playerLevels = new int[2];
-    private float[] _playerTimes = new float[2];
+    private int[] _playerScores = new int[4];
+    private int[] _playerLines = new int[4];
+    private int[] _playerLevels = new int[4];
+    private float[] _playerTimes = new float[4];
     private int _totalPlayers = 2;
 
     // The single global switch interval, shared across hotseat presets.
@@ -206,8 +206,6 @@ public partial class HotSeatManager : Control
         _currentMode = mode;
         _gameMode = gameMode;
         _playerNames = playerNames;
-        // The stat arrays are fixed at two entries. More than two names will overflow them in the
-        // reset loop below, even though PlayerColors holds four colours.
         _totalPlayers = playerNames.Length;
 
         // Reset switch timer
@@ -257,8 +255,8 @@ public partial class HotSeatManager : Control
         // Check if we should switch based on mode
         switch (_currentMode)
         {
-            case HotSeatMode.AlternateEveryRound:
-                // Switch after each piece spawn (every round)
+            case HotSeatMode.AlternateEveryPiece:
+                // Switch after each piece spawn
                 SaveCurrentPlayerStats();
                 SwitchToNextPlayer();
                 break;
