@@ -1,7 +1,7 @@
 /// <summary>
-/// Installierte Version für den Update-Abgleich mit version.json. Dieselbe Versionsmarke wie Main.Version.
+/// Installierte Version für den Update-Abgleich mit version.json (auch Main.Version).
 /// </summary>
 public static class GameVersion
 {
-    public const string Version = Main.Version;
+    public const string Version = "0.1.23-alpha";
 }
