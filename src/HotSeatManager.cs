@@ -528,7 +528,7 @@ public partial class HotSeatManager : Control
     {
         // While the handover countdown runs, gameplay timing is skipped entirely. The countdown
         // reaches zero either by ticking down or through the Space skip in _Input.
-        if (_waitingForSwitch && _switchCountdown > 0)
+        if (_waitingForSwitch)
         {
             _switchCountdown -= (float)delta;
 
