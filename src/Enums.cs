@@ -315,10 +315,5 @@ public enum WeatherIntensity
 {
     Light,
     Moderate,
-    Heavy,
-    /// <summary>
-    /// No precipitation to speak of (HorizonBackground's starting value); drawn like Light. Last, so the
-    /// values of the others stay as they were.
-    /// </summary>
-    Calm
+    Heavy
 }

@@ -192,6 +192,20 @@ public partial class Main : Node
         var liveMatchManager = new LiveMatchManager();
         liveMatchManager.Name = "LiveMatchManager";
         AddChild(liveMatchManager);
+        var nakamaManager = new NakamaManager();
+        nakamaManager.Name = "NakamaManager";
+        AddChild(nakamaManager);
+        var scoreDataManager = new ScoreDataManager();
+        scoreDataManager.Name = "ScoreDataManager";
+        AddChild(scoreDataManager);
+
+        // Standort + Live-Wetter (WeatherManager findet LocationManager als Geschwister)
+        var locationManager = new LocationManager();
+        locationManager.Name = "LocationManager";
+        AddChild(locationManager);
+        var weatherManager = new WeatherManager();
+        weatherManager.Name = "WeatherManager";
+        AddChild(weatherManager);
         
         // Create achievement manager
         _achievementManager = new AchievementManager();
