@@ -14,7 +14,7 @@ static partial class Server
             public int Id; public string Username, Email, DisplayName, PassHash, AvatarUrl = ""; public DateTime LastLogin = DateTime.UtcNow;
             public Dictionary<string, JsonNode> Stats = new(); public Dictionary<string, int> Progress = new(); public Dictionary<string, string> Unlocked = new();
         }
-        class Session { public string Mode, Username, Display; public long Score; public DateTime When; }
+        class Session { public string Mode, Username, Display; public long Score, Lines, PlayTime; public bool Completed; public DateTime When; }
         static readonly List<User> Users = new();
         static readonly Dictionary<string, User> Tokens = new();
         static readonly List<Session> Sessions = new();
@@ -47,7 +47,7 @@ static partial class Server
             switch (endpoint)
             {
                 case "ping.php":
-                    reply = Res(true, "pong", new JsonObject { ["server_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
+                    reply = Res(true, "pong");
                     break;
                 case "auth/register.php":
                 {
@@ -127,19 +127,27 @@ static partial class Server
                     });
                     break;
                 case "game/session.php":
-                    Sessions.Add(new Session { Mode = S(b, "game_mode"), Username = me.Username, Display = me.DisplayName, Score = L(b, "score"), When = DateTime.UtcNow });
-                    reply = Res(true, "Session saved", new JsonObject { ["session_id"] = Sessions.Count });
+                    Sessions.Add(new Session
+                    {
+                        Mode = S(b, "game_mode"), Username = me.Username, Display = me.DisplayName, Score = L(b, "score"),
+                        Lines = L(b, "lines_cleared"), PlayTime = L(b, "play_time"), Completed = B(b, "completed", true), When = DateTime.UtcNow,
+                    });
+                    reply = Res(true, "Session saved");
                     break;
                 case "leaderboards.php":
                 {
-                    string mode = S(b, "game_mode");
+                    // The board's value per type: sprint_time is the play time of a completed run in
+                    // seconds (lowest first), marathon_lines the lines, every other type the score.
+                    string type = S(b, "type"), mode = S(b, "game_mode");
                     int page = Math.Max(1, I(b, "page", 1)), per = Math.Clamp(I(b, "per_page", 50), 1, 100);
-                    var best = Sessions.Where(s => mode == "" || s.Mode == mode).GroupBy(s => s.Username)
-                        .Select(g => g.OrderByDescending(s => s.Score).First()).OrderByDescending(s => s.Score).ToList();
+                    bool lowFirst = type == "sprint_time";
+                    Func<Session, long> value = type switch { "sprint_time" => s => s.PlayTime, "marathon_lines" => s => s.Lines, _ => s => s.Score };
+                    var best = Sessions.Where(s => (mode == "" || s.Mode == mode) && (!lowFirst || s.Completed)).GroupBy(s => s.Username)
+                        .Select(g => lowFirst ? g.MinBy(value) : g.MaxBy(value)).ToList();
+                    best = (lowFirst ? best.OrderBy(value) : best.OrderByDescending(value)).ToList();
                     reply = Res(true, "Leaderboard", Arr(best.Skip((page - 1) * per).Take(per).Select((s, i) => (JsonNode)new JsonObject
                     {
-                        ["rank"] = (page - 1) * per + i + 1, ["username"] = s.Username, ["display_name"] = s.Display, ["score"] = s.Score,
-                        ["game_mode"] = s.Mode, ["type"] = S(b, "type"), ["created_at"] = s.When.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                        ["rank"] = (page - 1) * per + i + 1, ["username"] = s.Username, ["display_name"] = s.Display, ["score"] = value(s),
                     })));
                     break;
                 }

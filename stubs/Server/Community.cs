@@ -67,13 +67,14 @@ static partial class Server
                     Score = L(b, "score"), Lines = L(b, "lines"), Duo = L(b, "duo"), ReplayId = L(b, "replay_id"), Dur = L(b, "dur"),
                     Rules = L(b, "rules"), Assist = L(b, "assist"), Won = L(b, "won"),
                 };
-                // One row per player and mode: the best run counts.
-                var old = Entries.Find(x => x.Mode == mode && x.Voter == voter && voter != "");
+                // One row per player and mode (the daily challenge: per day), the best run counts.
+                var old = Ranked(mode).Find(x => x.Voter == voter && voter != "");
                 if (old == null || e.Score > old.Score) { Entries.Remove(old); Entries.Add(e); }
-                return R(new JsonObject { ["ok"] = true, ["rank"] = Ranked(mode).FindIndex(x => x.Voter == voter) + 1 });
+                return R(new JsonObject { ["ok"] = true });
             }
             case "list":
             {
+                // The rival line reads "you" and "neighbors" with System.Text.Json as Int32, so they are whole numbers.
                 var rows = Ranked(mode);
                 int you = voter == "" ? 0 : rows.FindIndex(x => x.Voter == voter) + 1;
                 var neighbors = new JsonArray();
@@ -85,7 +86,7 @@ static partial class Server
                 }
                 return R(new JsonObject
                 {
-                    ["ok"] = true, ["mode"] = mode, ["you"] = you, ["neighbors"] = neighbors,
+                    ["ok"] = true, ["you"] = you, ["my_rank"] = you, ["neighbors"] = neighbors,
                     ["entries"] = Arr(rows.Take(100).Select(e => (JsonNode)new JsonObject
                     {
                         ["name"] = e.Name, ["score"] = e.Score, ["duo"] = e.Duo, ["replay_id"] = e.ReplayId, ["voter"] = e.Voter,
@@ -94,23 +95,29 @@ static partial class Server
                     })),
                 });
             }
+            case "replay":
+                // The proof replay of an entry: its archive id in replays.php.
+                return ReplayData(L(b, "id"));
             case "verify":
-                // A player's replay check of someone's entry: vs 1 = passed, 2 = failed.
-                foreach (var e in Entries.Where(x => x.Mode == mode && x.Voter == S(b, "target")))
+                // A player's replay check of someone else's entry: vs 1 = passed, 2 = failed.
+                foreach (var e in Ranked(mode).Where(x => x.Voter == S(b, "target") && x.Voter != voter))
                     e.Vs = B(b, "pass") ? 1 : 2;
                 return R(new JsonObject { ["ok"] = true });
         }
         return Fail("unknown action");
     }
 
-    static List<Entry> Ranked(string mode) => Entries.Where(e => e.Mode == mode).OrderByDescending(e => e.Score).ThenBy(e => e.When).ToList();
+    /// <summary>The board of a mode, best first; the daily challenge's board holds today's runs only.</summary>
+    static List<Entry> Ranked(string mode) => Entries
+        .Where(e => e.Mode == mode && (mode != "DailyChallenge" || e.When.Date == DateTime.UtcNow.Date))
+        .OrderByDescending(e => e.Score).ThenBy(e => e.When).ToList();
 
     // ===== duel.php: asynchronous duels on a finished run ========================================
     class DuelRec
     {
         public string Code, CreatorVoter, CreatorName, OpponentVoter = "", OpponentName = "";
-        public long CreatorScore, OpponentScore, CreatorReplayId, Stake, DuoAvg;
-        public int Seed, Layout, Stl, Status, Winner;   // status 0 open / 1 done; winner 0 draw, 1 creator, 2 opponent
+        public long CreatorScore, CreatorReplayId, Stake, DuoAvg;
+        public int Seed, Layout, Stl, Status, Winner, PremiumPaid;   // status 0 open / 1 done; winner 0 draw, 1 creator, 2 opponent
         public bool Public;
     }
     static readonly Dictionary<string, DuelRec> Duels = new();
@@ -135,22 +142,21 @@ static partial class Server
                 {
                     ["ok"] = true, ["code"] = d.Code,
                     ["card"] = $"Duell-Code DUEL-{d.Code} weitergeben: gleiche Steine, wer mehr Punkte holt, gewinnt {d.Stake} Linien.",
-                    ["reason"] = "",
                 });
             }
             case "get":
-                if (!Duels.TryGetValue(code, out var g)) return Fail("not found");
+                // A decided duel is no longer open to anyone.
+                if (!Duels.TryGetValue(code, out var g) || g.Status != 0) return Fail("not found");
                 return R(new JsonObject
                 {
-                    ["ok"] = true, ["code"] = g.Code, ["status"] = g.Status, ["seed"] = g.Seed, ["layout"] = g.Layout, ["stl"] = g.Stl,
-                    ["creator_score"] = g.CreatorScore, ["stake"] = g.Stake, ["creator_name"] = g.CreatorName, ["creator_voter"] = g.CreatorVoter,
-                    ["creator_replay_id"] = g.CreatorReplayId,
+                    ["ok"] = true, ["seed"] = g.Seed, ["layout"] = g.Layout, ["stl"] = g.Stl, ["creator_score"] = g.CreatorScore,
+                    ["stake"] = g.Stake, ["creator_name"] = g.CreatorName, ["creator_replay_id"] = g.CreatorReplayId,
                 });
             case "open":
                 return R(new JsonObject
                 {
                     ["ok"] = true,
-                    ["duels"] = Arr(Duels.Values.Where(d => d.Status == 0 && d.Public && d.CreatorVoter != voter).Select(d => (JsonNode)new JsonObject
+                    ["duels"] = Arr(Duels.Values.Where(d => d.Status == 0 && d.Public).Select(d => (JsonNode)new JsonObject
                     {
                         ["code"] = d.Code, ["creator_name"] = d.CreatorName, ["creator_voter"] = d.CreatorVoter, ["creator_score"] = d.CreatorScore,
                         ["stake"] = d.Stake, ["duo_avg"] = d.DuoAvg, ["start_takt"] = d.Stl,
@@ -158,15 +164,26 @@ static partial class Server
                 });
             case "result":
             {
-                if (!Duels.TryGetValue(code, out var d)) return Fail("not found");
-                if (d.Status != 0) return Fail("already resolved");
+                if (!Duels.TryGetValue(code, out var d) || d.Status != 0) return Fail("not found");
                 if (d.CreatorVoter == voter) return Fail("own duel");
-                d.OpponentVoter = voter; d.OpponentName = S(b, "name", "Spieler"); d.OpponentScore = L(b, "score"); d.Status = 1;
-                d.Winner = d.OpponentScore > d.CreatorScore ? 2 : (d.OpponentScore < d.CreatorScore ? 1 : 0);
+                d.OpponentVoter = voter; d.OpponentName = S(b, "name", "Spieler"); d.Status = 1;
+                long score = L(b, "score");
+                d.Winner = score > d.CreatorScore ? 2 : (score < d.CreatorScore ? 1 : 0);
+                // The winner gets the stake as a premium on the community goal, but only if the
+                // winning run covers it: at least twice the stake in lines.
+                long winnerLines = d.Winner == 2 ? L(b, "lines") : SharedReplays.Find(x => x.Id == d.CreatorReplayId)?.Lines ?? 0;
+                string note = "";
+                if (d.Winner != 0)
+                {
+                    d.PremiumPaid = winnerLines >= 2 * d.Stake ? 1 : 0;
+                    note = d.PremiumPaid == 1 ? $"gedeckt: {winnerLines} Linien" : $"verfallen: nur {winnerLines} von {2 * d.Stake} Linien";
+                    if (d.PremiumPaid == 1) Contribute(d.Winner == 2 ? voter : d.CreatorVoter, d.Winner == 2 ? d.OpponentName : d.CreatorName, d.Stake);
+                }
                 return R(new JsonObject
                 {
                     ["ok"] = true, ["winner"] = d.Winner == 2 ? "you" : (d.Winner == 1 ? "creator" : "draw"),
-                    ["premium"] = 0, ["premium_note"] = "", ["stake"] = d.Stake, ["creator_name"] = d.CreatorName, ["creator_score"] = d.CreatorScore,
+                    ["premium"] = d.Winner == 2 ? d.PremiumPaid : 0, ["premium_note"] = note, ["stake"] = d.Stake,
+                    ["creator_name"] = d.CreatorName, ["creator_score"] = d.CreatorScore,
                 });
             }
             case "my":
@@ -176,8 +193,7 @@ static partial class Server
                     ["duels"] = Arr(Duels.Values.Where(d => d.CreatorVoter == voter || d.OpponentVoter == voter).Select(d => (JsonNode)new JsonObject
                     {
                         ["am_creator"] = d.CreatorVoter == voter ? 1 : 0, ["status"] = d.Status, ["winner"] = d.Winner, ["stake"] = d.Stake,
-                        ["premium_paid"] = 0, ["code"] = d.Code, ["opponent_name"] = d.OpponentName, ["creator_name"] = d.CreatorName,
-                        ["creator_score"] = d.CreatorScore, ["opponent_score"] = d.OpponentScore,
+                        ["premium_paid"] = d.PremiumPaid, ["code"] = d.Code, ["opponent_name"] = d.OpponentName, ["creator_name"] = d.CreatorName,
                     })),
                 });
         }
@@ -185,52 +201,57 @@ static partial class Server
     }
 
     // ===== community_goal.php: shared line goal, contributors, daily stats ========================
-    const long GoalLines = 10000;
-    class Contributor { public string Name = "Spieler"; public long Lines; }
+    class Contributor { public string Name = "Spieler"; public long Lines, DuoAvg; }
     static readonly Dictionary<string, Contributor> Contributors = new();
+
+    static Contributor Contribute(string voter, string name, long lines)
+    {
+        if (!Contributors.TryGetValue(voter, out var c)) Contributors[voter] = c = new Contributor();
+        if (name != "") c.Name = name;
+        c.Lines += Math.Max(0, lines);
+        return c;
+    }
 
     static Reply CommunityGoal(string action, JsonObject b)
     {
         string voter = S(b, "voter");
-        long global = Contributors.Values.Sum(c => c.Lines);
-        var ranked = Contributors.OrderByDescending(kv => kv.Value.Lines).ToList();
-        int myRank = ranked.FindIndex(kv => kv.Key == voter) + 1;
-        JsonObject Status() => new()
-        {
-            ["ok"] = true, ["goal"] = GoalLines, ["global_lines"] = global, ["progress"] = Math.Min(1.0, global / (double)GoalLines),
-            ["my_contribution"] = Contributors.TryGetValue(voter, out var me) ? me.Lines : 0, ["my_rank"] = myRank,
-            ["server_unix"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-        };
+        var ranked = Contributors.Where(kv => kv.Value.Lines > 0).OrderByDescending(kv => kv.Value.Lines).ToList();
         switch (action)
         {
             case "add":
             {
                 if (voter == "") return Fail("no voter");
-                if (!Contributors.TryGetValue(voter, out var c)) Contributors[voter] = c = new Contributor();
-                if (S(b, "name") != "") c.Name = S(b, "name");
-                c.Lines += Math.Max(0, L(b, "lines"));
-                return CommunityGoal("status", b);
-            }
-            case "status":
-                return R(Status());
-            case "rename":
-                if (Contributors.TryGetValue(voter, out var rc) && S(b, "name") != "") rc.Name = S(b, "name");
-                foreach (var e in Entries.Where(x => x.Voter == voter && S(b, "name") != "")) e.Name = S(b, "name");
-                return R(new JsonObject { ["ok"] = true });
-            case "contributors":
-            {
-                var o = Status();
-                o["contributors"] = Arr(ranked.Take(100).Select((kv, i) => (JsonNode)new JsonObject
+                var me = Contribute(voter, S(b, "name"), L(b, "lines"));
+                if (L(b, "duo_avg") > 0) me.DuoAvg = L(b, "duo_avg");
+                // Share of the other players with a smaller Duo-Wert average; compared from 5 players on.
+                var others = Contributors.Where(kv => kv.Key != voter && kv.Value.DuoAvg > 0).Select(kv => kv.Value.DuoAvg).ToList();
+                int pct = me.DuoAvg > 0 && others.Count >= 4 ? others.Count(x => x < me.DuoAvg) * 100 / others.Count : -1;
+                return R(new JsonObject
                 {
-                    ["rank"] = i + 1, ["voter"] = kv.Key, ["name"] = kv.Value.Name, ["lines"] = kv.Value.Lines,
-                    ["pct"] = Math.Round(kv.Value.Lines * 100.0 / GoalLines, 1),
-                }));
-                return R(o);
+                    ["ok"] = true, ["global_lines"] = Contributors.Values.Sum(c => c.Lines), ["my_contribution"] = me.Lines, ["duo_percentile"] = pct,
+                });
             }
+            case "rename":
+            {
+                string name = S(b, "name").Trim();
+                if (name == "") return Fail("name too short");
+                if (Contributors.TryGetValue(voter, out var rc)) rc.Name = name;
+                foreach (var e in Entries.Where(x => x.Voter == voter)) e.Name = name;
+                return R(new JsonObject { ["ok"] = true });
+            }
+            case "contributors":
+                return R(new JsonObject
+                {
+                    ["ok"] = true, ["my_rank"] = ranked.FindIndex(kv => kv.Key == voter) + 1,
+                    ["contributors"] = Arr(ranked.Take(100).Select(kv => (JsonNode)new JsonObject
+                    {
+                        ["voter"] = kv.Key, ["name"] = kv.Value.Name, ["lines"] = kv.Value.Lines,
+                    })),
+                });
             case "daily":
             {
-                // Today's daily challenge, read off the leaderboard's DailyChallenge submissions.
-                var today = Entries.Where(e => e.Mode == "DailyChallenge" && e.When.Date == DateTime.UtcNow.Date).OrderByDescending(e => e.Score).ToList();
+                // Today's daily challenge, read off the leaderboard's DailyChallenge board.
+                var today = Ranked("DailyChallenge");
                 return R(new JsonObject
                 {
                     ["ok"] = true, ["players"] = today.Count, ["winners"] = today.Count(e => e.Won == 1),
@@ -247,24 +268,27 @@ static partial class Server
         ("tower", "🏰", "Duo-Turm: neue Etagen"), ("themes", "🎨", "Neue Farbthemen"), ("music", "🎵", "Neue Musikstücke"),
         ("modes", "🧩", "Neuer Spielmodus"), ("coop", "🤝", "Mehr Koop-Modi"),
     };
-    static readonly Dictionary<string, string> Votes = new();   // voter -> candidate id (one vote per round)
+    static readonly Dictionary<(string Round, string Voter), string> Votes = new();   // one vote per voter and round
     static readonly List<JsonObject> SuggestionBox = new();
 
     static Reply GoalVotes(string action, JsonObject b)
     {
+        string round = S(b, "round", "vote_round_1");
         if (action == "vote")
         {
             string cand = S(b, "candidate"), voter = S(b, "voter");
-            if (voter == "" || !Candidates.Any(c => c.Id == cand)) return Fail("bad vote");
-            Votes[voter] = cand;
+            // A refused vote is not a 200: the dialog shows its failure text on anything else.
+            if (voter == "" || !Candidates.Any(c => c.Id == cand)) return Fail("bad vote", 400);
+            Votes[(round, voter)] = cand;
         }
         else if (action != "list") return Fail("unknown action");
+        string search = S(b, "search").Trim().ToLowerInvariant();
         return R(new JsonObject
         {
-            ["ok"] = true, ["round"] = "vote_round_1",
-            ["candidates"] = Arr(Candidates.Select(c => (JsonNode)new JsonObject
+            ["ok"] = true,
+            ["candidates"] = Arr(Candidates.Where(c => search == "" || c.Name.ToLowerInvariant().Contains(search)).Select(c => (JsonNode)new JsonObject
             {
-                ["id"] = c.Id, ["icon"] = c.Icon, ["name"] = c.Name, ["votes"] = Votes.Values.Count(v => v == c.Id),
+                ["id"] = c.Id, ["icon"] = c.Icon, ["name"] = c.Name, ["votes"] = Votes.Count(v => v.Key.Round == round && v.Value == c.Id),
             })),
         });
     }
@@ -279,7 +303,7 @@ static partial class Server
     }
 
     // ===== auth.php and user_settings.php: accounts ==============================================
-    class Account { public string Email, PassHash, Name, VoterId, ResetCode = ""; public int DasMs, ArrMs; }
+    class Account { public string Email, PassHash, Name, VoterId, ResetCode = ""; public int DasMs, ArrMs; public DateTime RenamedAt = DateTime.MinValue; }
     static readonly Dictionary<string, Account> Accounts = new();      // by lower-case email
     static readonly Dictionary<string, Account> Sessions = new();      // token -> account
 
@@ -303,13 +327,13 @@ static partial class Server
                 string name = S(b, "name").Trim();
                 if (name.Length < 3) return AuthFail("name too short");
                 string voter = S(b, "voter");
-                var a = new Account { Email = email, PassHash = Hash(S(b, "password")), Name = name, VoterId = voter.Length >= 8 ? voter : "v-" + Hex(12) };
+                var a = new Account { Email = email, PassHash = Hash(S(b, "password")), Name = name, VoterId = voter != "" && !Accounts.Values.Any(x => x.VoterId == voter) ? voter : Hex(16) };
                 Accounts[email] = a;
-                return AuthOk(new JsonObject { ["token"] = NewSession(a), ["voter_id"] = a.VoterId, ["name"] = a.Name, ["email"] = a.Email });
+                return AuthOk(new JsonObject { ["token"] = NewSession(a), ["voter_id"] = a.VoterId, ["name"] = a.Name });
             }
             case "login":
                 if (acc == null || acc.PassHash != Hash(S(b, "password"))) return AuthFail("login failed");
-                return AuthOk(new JsonObject { ["token"] = NewSession(acc), ["voter_id"] = acc.VoterId, ["name"] = acc.Name, ["email"] = acc.Email });
+                return AuthOk(new JsonObject { ["token"] = NewSession(acc), ["voter_id"] = acc.VoterId, ["name"] = acc.Name });
             case "validate":
                 if (sess == null) return AuthFail("invalid token", 401);
                 return AuthOk(new JsonObject { ["name"] = sess.Name, ["email"] = sess.Email, ["voter_id"] = sess.VoterId });
@@ -318,8 +342,10 @@ static partial class Server
                 if (sess == null) return AuthFail("invalid token", 401);
                 string name = S(b, "name").Trim();
                 if (name.Length < 3) return AuthFail("name too short");
-                sess.Name = name;
-                return AuthOk(new JsonObject { ["name"] = name });
+                // At most one rename in 30 days.
+                if (DateTime.UtcNow - sess.RenamedAt < TimeSpan.FromDays(30)) return AuthFail("rename limited");
+                sess.Name = name; sess.RenamedAt = DateTime.UtcNow;
+                return AuthOk(new JsonObject());
             }
             case "request_reset":
                 // Stands in for the e-mail: the code is printed on the server's console.
@@ -366,10 +392,13 @@ static partial class Server
     static Reply GuestJoin(JsonObject b)
     {
         if (!GuestLinks.TryGetValue(S(b, "code").ToUpperInvariant(), out var members)) return AuthFail("not found");
-        if (!Accounts.TryGetValue(S(b, "email").Trim().ToLowerInvariant(), out var a) || a.PassHash != Hash(S(b, "password"))) return AuthFail("login failed");
+        // Signed in with the e-mail or the player tag (#ABC123, the first six characters of the voter id).
+        string id = S(b, "email").Trim().ToLowerInvariant();
+        var a = Accounts.Values.FirstOrDefault(x => x.Email == id || (id.StartsWith('#') && x.VoterId.Length >= 6 && "#" + x.VoterId[..6].ToLowerInvariant() == id));
+        if (a == null || a.PassHash != Hash(S(b, "password"))) return AuthFail("login failed");
         if (!members.Any(m => S(m as JsonObject, "voter_id") == a.VoterId))
             members.Add(new JsonObject { ["name"] = a.Name, ["voter_id"] = a.VoterId, ["das_ms"] = a.DasMs, ["arr_ms"] = a.ArrMs });
-        return AuthOk(new JsonObject { ["name"] = a.Name });
+        return AuthOk(new JsonObject());
     }
 
     // ===== version.json and announcements.php ====================================================

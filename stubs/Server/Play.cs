@@ -22,6 +22,7 @@ static partial class Server
         public long StartAt;                     // unix ms of the agreed start, 0 = not yet
         public MPlayer Host, Guest;
         public HashSet<string> RematchWanted = new();
+        public bool Rematched;                   // the running round was started by a rematch
         public MatchRecord Record;               // the history row of the last finished round
     }
     class MatchRecord { public string[] Voters, Names, PStates; public int[] Scores; public long[] Replays; public int Seed, Winner; public DateTime When; }
@@ -66,7 +67,9 @@ static partial class Server
             }
             return R(MatchView(mt, self));
         }
-        if (self == null) return Fail("not in match");
+        // A player who is not in the match (an invited one asking first) hears "not in match" only while
+        // the seat is free; a taken or finished match is "not found" to him.
+        if (self == null) return Fail(mt.Status == "lobby" && mt.Guest == null ? "not in match" : "not found");
         self.LastSeen = NowMs;
         MPlayer other = self == mt.Host ? mt.Guest : mt.Host;
         switch (action)
@@ -111,21 +114,20 @@ static partial class Server
                 return R(new JsonObject { ["ok"] = true });
             case "rematch":
                 if (other == null) return Fail("no opponent");
-                mt.RematchWanted.Add(voter);
-                if (mt.Status == "done" && mt.RematchWanted.Count == 2)
+                if (mt.Status == "done")
                 {
-                    // Both asked: the same code starts over with a new seed, back in the lobby.
-                    mt.Seed = NewSeed(); mt.Status = "lobby"; mt.Winner = 0; mt.StartAt = 0;
-                    foreach (var p in new[] { mt.Host, mt.Guest })
-                    { p.Ready = false; p.PState = "lobby"; p.Score = p.Lines = p.Takt = 0; p.ReplayId = 0; p.Ops.Clear(); }
+                    mt.RematchWanted.Add(voter);
+                    if (mt.RematchWanted.Count == 2)
+                    {
+                        // Both asked: the same code and seed start the next round right away.
+                        mt.Status = "running"; mt.Winner = 0; mt.StartAt = NowMs; mt.Rematched = true;
+                        foreach (var p in new[] { mt.Host, mt.Guest })
+                        { p.Ready = true; p.PState = "playing"; p.Score = p.Lines = p.Takt = 0; p.ReplayId = 0; p.LastSeen = NowMs; p.Ops.Clear(); }
+                    }
                 }
-                string st = mt.Status == "done" ? "waiting" : (mt.Status == "lobby" ? "created" : "started");
-                if (mt.Status == "running" && !mt.RematchWanted.Contains(voter)) st = "waiting";
-                return R(new JsonObject
-                {
-                    ["ok"] = true,
-                    ["target"] = new JsonObject { ["status"] = st, ["code"] = mt.Code, ["seed"] = mt.Seed, ["role"] = self == mt.Host ? "host" : "guest", ["mode_id"] = 3, ["launch_ms"] = 0, ["step_period_ms"] = 0 },
-                });
+                bool go = mt.Rematched && mt.Status == "running" && mt.RematchWanted.Contains(voter);
+                // mode_id 3 is the mode a live match runs in (GameMode.Challenge).
+                return R(new JsonObject { ["ok"] = true, ["target"] = new JsonObject { ["status"] = go ? "started" : "waiting", ["mode_id"] = 3 } });
         }
         return Fail("unknown action");
     }
@@ -143,7 +145,7 @@ static partial class Server
         else if (g.PState == "left") w = 1;
         else if (h.PState == "finished" && g.PState == "finished") w = h.Score > g.Score ? 1 : (g.Score > h.Score ? 2 : 3);
         if (w == 0) return;
-        m.Status = "done"; m.Winner = w; m.RematchWanted.Clear();
+        m.Status = "done"; m.Winner = w; m.RematchWanted.Clear(); m.Rematched = false;
         MatchHistory.Add(m.Record = new MatchRecord
         {
             Voters = new[] { h.Voter, g.Voter }, Names = new[] { h.Name, g.Name }, PStates = new[] { h.PState, g.PState },
@@ -186,16 +188,19 @@ static partial class Server
                 foreach (var (v, p) in Present)
                 {
                     if (v == voter || !Online(p)) continue;
-                    var recs = MatchHistory.Where(r => r.Names.Contains(p.Name)).ToList();
-                    int wins = recs.Count(r => r.Winner == Array.IndexOf(r.Names, p.Name) + 1);
-                    int fin = recs.Count(r => r.PStates[Array.IndexOf(r.Names, p.Name)] == "finished");
-                    bool playing = Matches.Values.Any(m => m.Status == "running" && (m.Host.Name == p.Name || m.Guest?.Name == p.Name));
-                    online.Add(new JsonObject
+                    // Record of the player's finished live matches; duo is the Duo-Wert average he reports to the community goal.
+                    var recs = MatchHistory.Where(r => r.Voters.Contains(v)).ToList();
+                    int wins = recs.Count(r => r.Winner == Array.IndexOf(r.Voters, v) + 1);
+                    int fin = recs.Count(r => r.PStates[Array.IndexOf(r.Voters, v)] == "finished");
+                    bool playing = Matches.Values.Any(m => m.Status == "running" && (m.Host.Voter == v || m.Guest?.Voter == v));
+                    var row = new JsonObject
                     {
                         ["voter"] = v, ["name"] = p.Name, ["status"] = playing ? "playing" : p.Status,
                         ["wins"] = wins, ["losses"] = recs.Count(r => r.Winner != 3) - wins, ["total"] = recs.Count,
-                        ["fin_pct"] = recs.Count == 0 ? 0 : fin * 100 / recs.Count,
-                    });
+                    };
+                    if (recs.Count > 0) row["fin_pct"] = fin * 100 / recs.Count;
+                    if (Contributors.TryGetValue(v, out var contrib) && contrib.DuoAvg > 0) row["duo"] = contrib.DuoAvg;
+                    online.Add(row);
                 }
                 var reply = new JsonObject { ["ok"] = true, ["online"] = online };
                 if (me.Invite != null) { reply["invite"] = me.Invite; me.Invite = null; }
@@ -204,7 +209,9 @@ static partial class Server
                 Present.Remove(voter);
                 return R(new JsonObject { ["ok"] = true });
             case "invite":
-                bool delivered = Present.TryGetValue(S(b, "target"), out var t) && Online(t) && t.Status != "playing";
+                string target = S(b, "target");
+                bool delivered = Present.TryGetValue(target, out var t) && Online(t)
+                    && !Matches.Values.Any(m => m.Status == "running" && (m.Host.Voter == target || m.Guest?.Voter == target));
                 if (delivered) t.Invite = new JsonObject { ["from"] = S(b, "name", "Spieler"), ["code"] = S(b, "code") };
                 return R(new JsonObject { ["ok"] = true, ["delivered"] = delivered });
             case "clear":
@@ -350,7 +357,7 @@ static partial class Server
     class TMatch
     {
         public int Round, Seed;
-        public string P1 = "", P2 = "", P1Name = "", P2Name = "", P1State = "playing", P2State = "playing", Winner = "";
+        public string P1 = "", P2 = "", P1Name = "", P2Name = "", P1State = "", P2State = "", Winner = "";   // state "" not started / playing / done
         public long P1Score, P2Score;
         public Dictionary<string, Dictionary<int, string>> Ops = new();
     }
@@ -419,8 +426,14 @@ static partial class Server
                 }
                 return R(new JsonObject { ["ok"] = true });
             case "beacon":
+            {
                 if (self == null) return Fail("not in tournament");
+                // A beacon belongs to the player's match of the current round once he plays it; an end
+                // beacon for a match he never started (or with none this round) is about his previous match.
+                if (mine == null || S(b, "pstate", "playing") != "playing" && (mine.P1 == voter ? mine.P1State : mine.P2State) == "")
+                    mine = tr.Matches.LastOrDefault(m => m.Round < tr.Round && (m.P1 == voter || m.P2 == voter));
                 var events = new JsonObject();
+                var view = TourneyView(tr);
                 if (mine != null)
                 {
                     bool p1 = mine.P1 == voter;
@@ -436,7 +449,10 @@ static partial class Server
                             mine.Winner = mine.P2Score > mine.P1Score ? mine.P2 : mine.P1;
                             AdvanceTourney(tr);
                         }
+                        view = TourneyView(tr);
                     }
+                    // The answer shows the round of the match this beacon is about, so its result is seen.
+                    if (tr.Status != "done") view["round"] = mine.Round;
                     string opp = p1 ? mine.P2 : mine.P1;
                     if (opp != "" && mine.Ops.TryGetValue(opp, out var oppOps))
                     {
@@ -444,7 +460,8 @@ static partial class Server
                         if (ev != null) events[opp] = new JsonArray(ev);
                     }
                 }
-                return R(new JsonObject { ["ok"] = true, ["tournament"] = TourneyView(tr), ["events"] = events });
+                return R(new JsonObject { ["ok"] = true, ["tournament"] = view, ["events"] = events });
+            }
         }
         return Fail("unknown action");
     }
