@@ -11,7 +11,7 @@ static partial class Server
     {
         class User
         {
-            public int Id; public string Username, Email, DisplayName, PassHash, AvatarUrl = ""; public DateTime LastLogin = DateTime.UtcNow;
+            public int Id; public string Username, Email, DisplayName, PassHash; public DateTime LastLogin = DateTime.UtcNow;
             public Dictionary<string, JsonNode> Stats = new(); public Dictionary<string, int> Progress = new(); public Dictionary<string, string> Unlocked = new();
         }
         class Session { public string Mode, Username, Display; public long Score, Lines, PlayTime; public bool Completed; public DateTime When; }
@@ -25,7 +25,7 @@ static partial class Server
         static JsonObject UserJson(User u) => new()
         {
             ["user_id"] = u.Id, ["username"] = u.Username, ["display_name"] = u.DisplayName, ["email"] = u.Email,
-            ["avatar_url"] = u.AvatarUrl, ["last_login"] = u.LastLogin.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            ["last_login"] = u.LastLogin.ToString("yyyy-MM-ddTHH:mm:ssZ"),
         };
 
         static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
@@ -82,7 +82,6 @@ static partial class Server
                     if (method == "PUT")
                     {
                         if (S(b, "display_name") != "") me.DisplayName = S(b, "display_name");
-                        if (b.ContainsKey("avatar_url")) me.AvatarUrl = S(b, "avatar_url");
                     }
                     reply = Res(true, "Profile", UserJson(me));
                     break;

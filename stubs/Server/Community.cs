@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 static partial class Server
 {
     // ===== replays.php ===========================================================================
-    class SharedReplay { public long Id; public string Voter, Name, Mode, Version, Data, At; public long Score, Lines, Duo, Rules; public bool Public; }
+    class SharedReplay { public long Id; public string Name, Data, At; public long Score, Lines, Duo, Rules; public bool Public; }
     static readonly List<SharedReplay> SharedReplays = new();
 
     static Reply Replays(string action, JsonObject b)
@@ -18,11 +18,13 @@ static partial class Server
             case "upload":
                 var r = new SharedReplay
                 {
-                    Id = SharedReplays.Count + 1, Voter = S(b, "voter"), Name = S(b, "name", "Spieler"), Mode = S(b, "mode"),
-                    Version = S(b, "version"), Data = S(b, "data"), At = Stamp(DateTime.UtcNow),
+                    Id = SharedReplays.Count + 1, Name = S(b, "name", "Spieler"), Data = S(b, "data"), At = Stamp(DateTime.UtcNow),
                     Score = L(b, "score"), Lines = L(b, "lines"), Duo = L(b, "duo"), Rules = L(b, "rules"), Public = B(b, "public", true),
                 };
                 if (r.Data == "") return Fail("no data");
+                // Sharing a run the archive already holds (every run is archived privately at its end) publishes that one.
+                var known = SharedReplays.Find(x => x.Data == r.Data);
+                if (known != null) { known.Public |= r.Public; return R(new JsonObject { ["ok"] = true, ["id"] = known.Id }); }
                 SharedReplays.Add(r);
                 return R(new JsonObject { ["ok"] = true, ["id"] = r.Id });
             case "list":
@@ -33,8 +35,8 @@ static partial class Server
                     ["ok"] = true,
                     ["replays"] = Arr(Enumerable.Reverse(SharedReplays).Where(x => x.Public).Take(100).Select(x => (JsonNode)new JsonObject
                     {
-                        ["id"] = x.Id, ["name"] = x.Name, ["score"] = x.Score, ["duo"] = x.Duo, ["lines"] = x.Lines,
-                        ["mode"] = 0, ["ms"] = "", ["at"] = x.At, ["rules"] = x.Rules, ["version"] = x.Version,
+                        ["id"] = x.Id, ["name"] = x.Name, ["score"] = x.Score, ["duo"] = x.Duo,
+                        ["mode"] = 0, ["ms"] = "", ["at"] = x.At, ["rules"] = x.Rules,
                     })),
                 });
             case "replay":
@@ -44,10 +46,20 @@ static partial class Server
         return Fail("unknown action");
     }
 
+    /// <summary>Server check of a proof replay: its last line is the SHA-256 of the text before it plus the game's salt.</summary>
+    static bool HashOk(long replayId)
+    {
+        string text = SharedReplays.Find(x => x.Id == replayId)?.Data ?? "";
+        int idx = text.LastIndexOf("hash=", StringComparison.Ordinal);
+        if (idx < 0) return false;
+        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text[..idx] + "duoblocks-alpha-2026"))).ToLowerInvariant();
+        return hash == text[(idx + 5)..].Trim();
+    }
+
     static Reply ReplayData(long id)
     {
         var r = SharedReplays.Find(x => x.Id == id);
-        return r == null ? Fail("not found", 404) : R(new JsonObject { ["ok"] = true, ["id"] = r.Id, ["data"] = r.Data });
+        return r == null ? Fail("not found", 404) : R(new JsonObject { ["ok"] = true, ["data"] = r.Data });
     }
 
     // ===== leaderboard.php =======================================================================
@@ -90,7 +102,7 @@ static partial class Server
                     ["entries"] = Arr(rows.Take(100).Select(e => (JsonNode)new JsonObject
                     {
                         ["name"] = e.Name, ["score"] = e.Score, ["duo"] = e.Duo, ["replay_id"] = e.ReplayId, ["voter"] = e.Voter,
-                        ["vs"] = e.Vs, ["sc"] = 1, ["lines"] = e.Lines, ["dur"] = e.Dur, ["assist"] = e.Assist,
+                        ["vs"] = e.Vs, ["sc"] = HashOk(e.ReplayId) ? 1 : 0, ["lines"] = e.Lines, ["dur"] = e.Dur, ["assist"] = e.Assist,
                         ["rules"] = e.Rules, ["version"] = e.Version, ["created_at"] = e.At,
                     })),
                 });

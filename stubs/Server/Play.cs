@@ -37,7 +37,7 @@ static partial class Server
         {
             var m = new LiveMatch { Code = NewCode(5, Matches.ContainsKey), Seed = NewSeed(), Host = new MPlayer { Voter = voter, Name = S(b, "name", "Spieler") } };
             Matches[m.Code] = m;
-            return R(new JsonObject { ["ok"] = true, ["code"] = m.Code, ["seed"] = m.Seed, ["role"] = "host" });
+            return R(new JsonObject { ["ok"] = true, ["code"] = m.Code, ["seed"] = m.Seed });
         }
         if (action == "history")
         {
@@ -159,9 +159,9 @@ static partial class Server
         var other = self == m.Host ? m.Guest : m.Host;
         var o = new JsonObject
         {
-            ["ok"] = true, ["code"] = m.Code, ["seed"] = m.Seed, ["status"] = m.Status, ["winner"] = m.Winner,
+            ["ok"] = true, ["seed"] = m.Seed, ["status"] = m.Status, ["winner"] = m.Winner,
             ["role"] = self == m.Host ? "host" : "guest",
-            ["my_pstate"] = self.PState, ["my_score"] = self.Score, ["my_lines"] = self.Lines,
+            ["my_pstate"] = self.PState, ["my_score"] = self.Score,
             ["opp_joined"] = other != null, ["opp_name"] = other?.Name ?? "", ["opp_ready"] = other != null && other.Ready ? 1 : 0,
             ["opp_score"] = other?.Score ?? 0, ["opp_lines"] = other?.Lines ?? 0, ["opp_pstate"] = other?.PState ?? "lobby",
             ["opp_stale_s"] = other == null ? 0 : (int)((NowMs - other.LastSeen) / 1000),
@@ -374,7 +374,12 @@ static partial class Server
     static Reply Tournament(string action, JsonObject b)
     {
         string voter = S(b, "voter");
-        RPlayer Entrant() => new() { Voter = voter, Name = S(b, "player_name", "Spieler"), DuoAvg = L(b, "duo_avg"), BestScore = L(b, "best_score"), TotalLines = L(b, "total_lines") };
+        // The board shows each entrant's Duo-Wert average: the one he reports to the community goal.
+        RPlayer Entrant() => new()
+        {
+            Voter = voter, Name = S(b, "player_name", "Spieler"), BestScore = L(b, "best_score"), TotalLines = L(b, "total_lines"),
+            DuoAvg = L(b, "duo_avg", Contributors.TryGetValue(voter, out var c) ? c.DuoAvg : 0),
+        };
         if (action == "create")
         {
             int size = I(b, "size", 8);
