@@ -263,6 +263,7 @@ public partial class MainMenu : Control
                 // The validity check is repeated in the callback because the dialog can be freed
                 // while the request is pending.
                 if (ok && RoomOk(data) && GodotObject.IsInstanceValid(dialog)) refresh(data["room"].AsGodotDictionary());
+                if (ok && RoomOk(data) && GodotObject.IsInstanceValid(dialog) && data.ContainsKey("chat")) lobbyChat.RenderChat(data["chat"]);
             });
         };
         var tickTimer = new Timer { WaitTime = 0.25, Autostart = true };

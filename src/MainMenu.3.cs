@@ -699,4 +699,11 @@ public partial class MainMenu : Control
 		GD.Print("Middle line pulse animation created with 3 tracks");
 	}
 	#endregion
+	/// <summary>Sortiert geteilte Läufe absteigend nach einem Zahlenfeld ("at", "score" oder "duo").</summary>
+	private sealed class LbCompareP : IComparer<Godot.Collections.Dictionary>
+	{
+		private readonly string _key;
+		public LbCompareP(string key) { _key = key; }
+		public int Compare(Godot.Collections.Dictionary a, Godot.Collections.Dictionary b) => ReadLong(b, _key).CompareTo(ReadLong(a, _key));
+	}
 }

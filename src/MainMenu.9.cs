@@ -88,12 +88,12 @@ public partial class MainMenu : Control
 			GetTree().Root.PropagateNotification((int)NotificationTranslationChanged);
 			LoadingOverlay.ShowSpinner();
 			var nakama = GetNodeOrNull<NakamaManager>("/root/Main/NakamaManager");
-			// On decline, the server is told only while the challenge is still open. A finished or
+			// On decline, the server is told only while the challenge is still open. A taken, finished or
 			// unknown challenge just gets an informational alert.
 			nakama?.ChallengeStatus(code, status =>
 			{
 				LoadingOverlay.Hide();
-				if (status == "waiting" || status == "playing")
+				if (status == "open")
 				{
 					ShowAlert(TrArgs("Du hast eine Herausforderung abgelehnt.", ("Du hast eine Einmischung abgelehnt.", "Du hast eine Herausforderung abgelehnt.")));
 					nakama?.ChallengeDecline(code);
