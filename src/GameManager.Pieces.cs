@@ -1,4 +1,5 @@
 using Godot;
+using DuoBlock2.Scripts;
 using System;
 using System.Collections.Generic;
 

@@ -586,8 +586,8 @@ public partial class TournamentManager : Control
         var hint = new Label();
         hint.Text = string.Format(
             Tr("Weise jedem Sitz ein Gerät zu. Tastatur: {0} = Oben-Sitz, {1} = Unten-Sitz."),
-            KeyLabels.AreaFromProfile("Player1", top: true),
-            KeyLabels.AreaFromProfile("Player1", top: false));
+            KeyLabels.AreaFromProfile("Player1", isUpper: true),
+            KeyLabels.AreaFromProfile("Player1", isUpper: false));
         hint.HorizontalAlignment = HorizontalAlignment.Center;
         vbox.AddChild(hint);
 
@@ -705,8 +705,8 @@ public partial class TournamentManager : Control
         {
             error = string.Format(
                 Localization.T("Die Tastatur kann nur einen Oben-Sitz ({0}) und einen Unten-Sitz ({1}) bedienen."),
-                KeyLabels.AreaFromProfile("Player1", top: true),
-                KeyLabels.AreaFromProfile("Player1", top: false));
+                KeyLabels.AreaFromProfile("Player1", isUpper: true),
+                KeyLabels.AreaFromProfile("Player1", isUpper: false));
             return false;
         }
 
