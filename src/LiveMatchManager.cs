@@ -230,7 +230,7 @@ public partial class LiveMatchManager : Node {
         // With online play disallowed, every call fails at once through its callback and nothing
         // is sent.
         if (!PrivacySettings.OnlineAllowed) { done?.Invoke(false, null); return; }
-        string vid = DeviceId();
+        string vid = CommunityGoalManager.Instance?.VoterId ?? DeviceId(); // dieselbe Stimmen-ID wie Lobby-Aufrufe
         // Without a device identity nothing is sent.
         if (string.IsNullOrEmpty(vid)) { done?.Invoke(false, null); return; }
         var http = new HttpRequest();
@@ -252,7 +252,7 @@ public partial class LiveMatchManager : Node {
             bool ok = code >= 200 && code < 300 && dict != null && dict.TryGetValue("ok", out Variant okv) && okv.AsBool();
             done?.Invoke(ok, dict);
         };
-        // Key and device id are written into the caller's dictionary itself, so a reused payload
+        // Key and voter id are written into the caller's dictionary itself, so a reused payload
         // carries them too.
         payload["app_key"] = "YOUR_APP_KEY";
         payload["voter"] = vid;

@@ -2,45 +2,6 @@ using Godot;
 
 public partial class MainMenu : Control
 {
-    [Signal]
-    public delegate void PlayReplayRequestedEventHandler(string path);
-
-    [Signal]
-    public delegate void QuitGameEventHandler();
-
-    [Signal]
-    public delegate void ShowAchievementsEventHandler();
-
-    [Signal]
-    public delegate void ShowHotSeatEventHandler();
-
-    [Signal]
-    public delegate void ShowLocalMultiplayerEventHandler();
-
-    [Signal]
-    public delegate void ShowOnlineMenuEventHandler();
-
-    [Signal]
-    public delegate void ShowProfileMenuEventHandler();
-
-    [Signal]
-    public delegate void ShowSettingsEventHandler();
-
-    [Signal]
-    public delegate void ShowStatsEventHandler();
-
-    [Signal]
-    public delegate void ShowTournamentSetupEventHandler();
-
-    [Signal]
-    public delegate void StartGameEventHandler(GameMode mode);
-
-    [Signal]
-    public delegate void TutorialRequestedEventHandler();
-
-    [Signal]
-    public delegate void VerifyReplayRequestedEventHandler(string path);
-
     // === BESTENLISTE (V2): alle Modi in einer Ansicht, Dropdown wählt welche ===
     private void ShowGlobalLeaderboard()
     {
@@ -419,5 +380,35 @@ public partial class MainMenu : Control
         LoadGlobalLB();
         RequestMaster();
         DisplayServer.WindowSetTitle(Tr("🏆 Bestenliste"));
+    }
+
+    // A text shown in a dialog of its own, as ShowAlert shows it.
+    private void ShowUiDialog(string text) => ShowAlert(text);
+
+    // Asks the version master (version.json) once per session, as CheckForUpdate does; a build
+    // below min_supported gets the expiry dialog there.
+    private void RequestMaster() => CheckForUpdate();
+
+    /// <summary>
+    /// Shows dialog centred at the size last saved under key (defaultSize the first time), kept
+    /// inside the window, and saves its size again when it is closed.
+    /// </summary>
+    private void AnchorAndSave(AcceptDialog dialog, string key, Vector2 defaultSize)
+    {
+        const string sizesPath = "user://dialog_sizes.cfg";
+        var cfg = new ConfigFile();
+        // A missing file leaves the config empty, so the default size is used.
+        cfg.Load(sizesPath);
+        int width = cfg.GetValue(key, "width", (int)defaultSize.X).AsInt32();
+        int height = cfg.GetValue(key, "height", (int)defaultSize.Y).AsInt32();
+        dialog.PopupCentered(new Vector2I(width, height));
+        ClampDialogToViewport(dialog);
+        dialog.VisibilityChanged += () =>
+        {
+            if (dialog.Visible) return;
+            cfg.SetValue(key, "width", dialog.Size.X);
+            cfg.SetValue(key, "height", dialog.Size.Y);
+            cfg.Save(sizesPath);
+        };
     }
 }

@@ -20,7 +20,6 @@ public partial class MainMenu : Control
     private Button _marathonButton;
     private Button _sprintButton;
     private Button _challengeButton;
-    private Button _dailyButton;
     private Button _multiplayerButton;
     private Button _localMultiplayerButton; // Lokaler 2-Spieler Modus
     private Button _tournamentButton;
@@ -63,30 +62,17 @@ public partial class MainMenu : Control
     public static bool PendingOpenManual;
 
     #region News-/Feedback-Button
-    private Button _voteButton;
     private Button _newsContactButton;
     private Button _newsHeadlineButton;
     private PanelContainer _newsPanel;
-    private PanelContainer _dailyStamp;
-    private int _dailyStatsWinners;
-    private Godot.Collections.Array _dailyTopToday;
-    private ulong _lastDailyStatsFetchMs;
     #endregion
-    private static Theme _menuDialogTheme;
-    private const string HowToFlagPath = "user://howto_seen.cfg";
     private const int HelpPageTips = 5;
     #region Community-Ziel-Leiste
-    private ProgressBar _communityProgressBar;
-    private Label _communityProgressLabel;
-    private Label _communityContributionLabel;
-    private Label _communityStatusLabel;
-    private Label _communityLiveDot;
     private int _communityMyRank;
     private ulong _communityRankFetchedMs;
     #endregion
 
     #region Live-Anwesenheit
-    private VBoxContainer _cornerStack;
     private const string PresenceUrl = "https://duoblock.example/api/presence.php";
     private Timer _presenceTimer;
     private bool _inviteDialogOpen;
@@ -117,22 +103,6 @@ public partial class MainMenu : Control
     private Button _tipTicker;
     private Button _rivalLine;
     private ulong _rivalFetchedMs;
-    #endregion
-    #region Signale
-
-    [Signal] public delegate void StartGameEventHandler();
-    [Signal] public delegate void TutorialRequestedEventHandler();
-    [Signal] public delegate void ShowSettingsEventHandler();
-    [Signal] public delegate void ShowStatsEventHandler();
-    [Signal] public delegate void ShowOnlineMenuEventHandler();
-    [Signal] public delegate void ShowLocalMultiplayerEventHandler(); // Lokaler 2-Spieler Modus
-    [Signal] public delegate void ShowAchievementsEventHandler();
-    [Signal] public delegate void PlayReplayRequestedEventHandler();
-    [Signal] public delegate void VerifyReplayRequestedEventHandler();
-    [Signal] public delegate void ShowProfileMenuEventHandler();
-    [Signal] public delegate void ShowHotSeatEventHandler();
-    [Signal] public delegate void ShowTournamentSetupEventHandler();
-    [Signal] public delegate void QuitGameEventHandler();
     #endregion
 
     #region Spielerstreifen + Duo-Turm
@@ -385,12 +355,12 @@ public partial class MainMenu : Control
     }
 
     /// <summary>
-    /// Builds a new leaderboard dialog per call. Its state lives in a LeaderboardView, so several
-    /// openings do not share fields.
+    /// Builds a new leaderboard dialog per call. Its state lives in an hh (the twin of
+    /// LeaderboardView that holds the methods), so several openings do not share fields.
     /// </summary>
     private void ShowLeaderboardDialog()
     {
-        var view = new LeaderboardView { menu = this };
+        var view = new hh { menu = this };
         view.dialog = new AcceptDialog
         {
             Title = Tr("🏆 Bestenliste"),
@@ -439,7 +409,7 @@ public partial class MainMenu : Control
         var center = new CenterContainer();
         center.AddChild(playButton);
         view.dailyHead.AddChild(center);
-        playButton.Pressed += view.PlayTodaysDaily;
+        playButton.Pressed += view.StartDailyFromBoard;
 
         // A viewport height of 720 gives 380, which is used as is. A height of 500 gives 160,
         // raised to 180.
@@ -474,12 +444,12 @@ public partial class MainMenu : Control
         view.pendingDuelName = "";
         view.myVoter = CommunityGoalManager.Instance?.VoterId ?? "";
 
-        // Handlers are wired before LoadEntries sends the first request, so its completion is not
+        // Handlers are wired before LoadList sends the first request, so its completion is not
         // missed.
         view.http.RequestCompleted += view.OnEntriesLoaded;
         view.modeSelect.ItemSelected += view.OnModeSelected;
         view.UpdateDailyHead();
-        view.LoadEntries();
+        view.LoadList();
         view.dialog.VisibilityChanged += view.OnDialogVisibilityChanged;
         view.dialog.PopupCentered();
         ClampDialogToViewport(view.dialog);
@@ -491,7 +461,7 @@ public partial class MainMenu : Control
     /// </summary>
     private void ShowContributorsDialog()
     {
-        var view = new ContributorsView { menu = this };
+        var view = new hh { menu = this };
         view.dialog = new AcceptDialog
         {
             Title = Tr("🏅 Beitragende — Community-Ziel"),

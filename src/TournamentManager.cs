@@ -70,7 +70,7 @@ public partial class TournamentManager : Control
     
     public override void _Ready()
     {
-        SetFullRect();
+        this.SetFullRect();
         InitializeComponents();
         CreateUI();
         SetupConnections();
