@@ -71,6 +71,7 @@ namespace Godot
         }
         public void ReleaseFocus() { var vp = GetViewport(); if (vp != null && vp._focus == this) vp._focus = null; }
         public Rect2 GetRect() => new(Position, Size);
+        public Vector2 GetCombinedMinimumSize() => CustomMinimumSize;
         public Rect2 GetGlobalRect() { var p = Position; for (var n = GetParent(); n != null; n = n.GetParent()) if (n is Control c) p += c.Position; return new(p, Size); }
         public Vector2 GlobalPosition { get => GetGlobalRect().Position; set => Position += value - GetGlobalRect().Position; }
     }
@@ -123,6 +124,7 @@ namespace Godot
             {
                 if (_wvisible == value) return;
                 _wvisible = value;
+                UpdateExclusive();
                 StandIn.Guard(() => _Notification((int)NotificationVisibilityChanged));
                 EmitSignal(SignalName.VisibilityChanged);
             }
@@ -133,7 +135,31 @@ namespace Godot
         public void PopupCentered(Vector2I? minsize = null) { if (minsize is Vector2I m && (m.X > 0 || m.Y > 0)) Size = new(Math.Max(Size.X, m.X), Math.Max(Size.Y, m.Y)); Popup(); }
         public void PopupCenteredRatio(float ratio = 0.8f) => Popup();
         public void PopupCenteredClamped(Vector2I? minsize = null, float fallbackRatio = 0.75f) => Popup();
-        public bool IsExclusiveHolder() => Exclusive && Visible && IsInsideTree() && this != GetTree()?.Root;
+        internal Window _exclusiveChild;
+        Window TransientParent() { for (var n = GetParent(); n != null; n = n.GetParent()) if (n is Window w) return w; return null; }
+        /// <summary>
+        /// As the engine: a shown exclusive window becomes the exclusive child of its parent window, which then passes its
+        /// input to it; a parent holds one exclusive child at a time (a second one is refused with the engine's error).
+        /// </summary>
+        internal void UpdateExclusive(bool leaving = false)
+        {
+            var parent = TransientParent();
+            if (parent == null) return;
+            if (_wvisible && Exclusive && IsInsideTree() && !leaving)
+            {
+                var other = parent._exclusiveChild;
+                if (other != null && other != this && GodotObject.IsInstanceValid(other) && other._wvisible && other.IsInsideTree())
+                    GD.PrintErr("ERROR: Transient parent has another exclusive child.");
+                else parent._exclusiveChild = this;
+            }
+            else if (parent._exclusiveChild == this) parent._exclusiveChild = null;
+        }
+        internal Window ExclusiveChild => _exclusiveChild != null && GodotObject.IsInstanceValid(_exclusiveChild) && _exclusiveChild._wvisible && _exclusiveChild.IsInsideTree() ? _exclusiveChild : null;
+        public override void _Notification(int what)
+        {
+            base._Notification(what);
+            if (what == NotificationEnterTree || what == NotificationExitTree) UpdateExclusive(what == NotificationExitTree);
+        }
     }
 
     public partial class BaseButton

@@ -76,11 +76,11 @@ namespace Godot
                 Deliver(tree, e);
             }
         }
-        /// <summary>The window that holds input now: the last visible exclusive window in the tree, else the root.</summary>
+        /// <summary>Stand-in: the window that holds input now (the root's exclusive child, and its own, ...), else the root.</summary>
         public static Node InputScope(SceneTree tree)
         {
-            Node scope = tree.Root;
-            foreach (var n in tree.Root.Walk()) if (n is Window w && w.IsExclusiveHolder()) scope = w;
+            Window scope = tree.Root;
+            for (int i = 0; i < 64 && scope.ExclusiveChild is Window child; i++) scope = child;
             return scope;
         }
         static void Deliver(SceneTree tree, InputEvent e)
