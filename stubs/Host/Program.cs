@@ -3,8 +3,9 @@
 // runs the main loop on the simulated clock and reads commands on stdin (ARCHITECTURE.md, "The host's text screen"):
 //   key NAME | press NAME-OR-TEXT | type TEXT | select NAME INDEX | wait SECONDS | screen | quit
 // GetTree().Quit(code) ends the process with that exit code; `quit` and the end of input close the window (after the end
-// of input the game first runs on for up to 10 simulated seconds, so that a run that ends by itself, e.g. --duoverify,
-// can finish). On exit every node leaves the tree (_ExitTree), as in the engine.
+// of input the game first runs on, so that a run that ends by itself, e.g. --duoverify, can finish: 30 simulated minutes
+// when game arguments were given, else 10 seconds; env HOST_EOF_SECONDS sets it). On exit every node leaves the tree
+// (_ExitTree), as in the engine.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -59,8 +60,11 @@ public static class HostProgram
                 default: Say($"unknown command '{cmd}' (key, press, type, select, wait, screen, quit)"); break;
             }
         }
-        // End of input: let the game run on for a while in case it ends by itself, then close the window.
-        if (!Step(600)) _tree.CloseRequest();
+        // End of input: let the game run on in case it ends by itself (a run with game arguments, e.g. --duoverify, for up
+        // to 30 simulated minutes, else 10 seconds; env HOST_EOF_SECONDS sets it), then close the window.
+        double eofSeconds = double.TryParse(Environment.GetEnvironmentVariable("HOST_EOF_SECONDS"), NumberStyles.Float, CultureInfo.InvariantCulture, out var e) ? e
+            : args.Length > 0 ? 1800 : 10;
+        if (!Step(Math.Max(1, (int)(eofSeconds * 60)))) _tree.CloseRequest();
         return Exit();
     }
 
