@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using GameState = DuoBlock2.Logic.Core.GameState;
 using DuoBlock2.Scripts;
 
 public partial class Main : Node
@@ -35,7 +34,7 @@ public partial class Main : Node
     private TetromnioCursor _tetromnioCursor;
     
     // Versionsmarke und Alpha-Laufzeit
-    public const string Version = "0.1.23-alpha";
+    public const string Version = GameVersion.Version;
     public const string BuildDateUtc = "2026-07-17";
     public const int AlphaExpiryDays = 60;
     /// <summary>Effektive UI-Skalierung, gesetzt von ApplyUiScale.</summary>
@@ -193,6 +192,20 @@ public partial class Main : Node
         var liveMatchManager = new LiveMatchManager();
         liveMatchManager.Name = "LiveMatchManager";
         AddChild(liveMatchManager);
+        var nakamaManager = new NakamaManager();
+        nakamaManager.Name = "NakamaManager";
+        AddChild(nakamaManager);
+        var scoreDataManager = new ScoreDataManager();
+        scoreDataManager.Name = "ScoreDataManager";
+        AddChild(scoreDataManager);
+
+        // Standort + Live-Wetter (WeatherManager findet LocationManager als Geschwister)
+        var locationManager = new LocationManager();
+        locationManager.Name = "LocationManager";
+        AddChild(locationManager);
+        var weatherManager = new WeatherManager();
+        weatherManager.Name = "WeatherManager";
+        AddChild(weatherManager);
         
         // Create achievement manager
         _achievementManager = new AchievementManager();
@@ -248,6 +261,13 @@ public partial class Main : Node
         
         // Show main menu initially
         ShowMainMenu();
+        // Revanche nach Szenenwechsel: den vom Server gemeldeten Modus gleich starten
+        if (NewRunSettings.PreselectModeId >= 0)
+        {
+            var preselected = (GameMode)NewRunSettings.PreselectModeId;
+            NewRunSettings.PreselectModeId = -1;
+            Callable.From(() => StartGameNow(preselected)).CallDeferred();
+        }
     }
     
     /// <summary>
@@ -1163,7 +1183,7 @@ public partial class Main : Node
 
         // Frage 4: Echtwetter-Hintergrund
         var weatherCheck = new CheckBox() { Text = Tr("Echtwetter-Hintergrund (nutzt grobe IP-Ortung)") };
-        weatherCheck.ButtonPressed = DuoBlock2.Scripts.PrivacySettings.LiveWeatherEnabled;
+        weatherCheck.ButtonPressed = PrivacySettings.LiveWeatherEnabled;
         weatherCheck.TooltipText = Tr("Fragt Standort (per IP) und Wetter bei externen Diensten ab,\num den Spielhintergrund ans echte Wetter anzupassen. Standard: aus.");
         content.AddChild(weatherCheck);
         var weatherNote = new Label() { Text = Tr("Dein Spielhintergrund folgt dann Tageszeit und echtem Wetter."), AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(440, 0) };
@@ -1198,7 +1218,7 @@ public partial class Main : Node
             if (name.Length >= 2)
                 GetNodeOrNull<ProfileManager>("ProfileManager")?.UpdateProfile(name);
             // Echtwetter-Hintergrund übernehmen
-            DuoBlock2.Scripts.PrivacySettings.SetLiveWeather(weatherCheck.ButtonPressed);
+            PrivacySettings.SetLiveWeather(weatherCheck.ButtonPressed);
             MusicManager.Instance?.SetStyle(choice);
             // With style 2 the style is set but the menu track isn't started here.
             if (choice != 2) // Stille: Musik bewusst NICHT starten (U8)

@@ -8,8 +8,6 @@ using System.Collections.Generic;
 
 public partial class MainMenu : Control
 {
-    private const string TournamentApiUrl = "https://tournament.example/api/tournament.php";
-
     // =====================================================================
     // 🏟️ RAUM-MATCH (0.479): Gruppen bis 16 Spieler, gleicher Seed.
     // Host erstellt → 5-Stelligen Code teilen → alle tetrisen parallel →
@@ -195,6 +193,9 @@ public partial class MainMenu : Control
 
         var statusLabel = MakeWrapLabel(Tr("Warte auf Mitspieler ..."), 420, 13, new Color(0.55f, 0.8f, 1f));
         root.AddChild(statusLabel);
+        // The chat is sent and drawn by gr.SendChat, the waiting room's chat, on this lobby's fields.
+        var lobbyChat = new gr { menu = this, code = code, myVoter = myVoter, chatBox = chatBox, chatScroll = chatScroll, chatEdit = chatEdit };
+        void SendLobbyChat() => lobbyChat.SendChat();
         chatSend.Pressed += SendLobbyChat;
         chatEdit.TextSubmitted += (_) => SendLobbyChat();
 
@@ -262,6 +263,7 @@ public partial class MainMenu : Control
                 // The validity check is repeated in the callback because the dialog can be freed
                 // while the request is pending.
                 if (ok && RoomOk(data) && GodotObject.IsInstanceValid(dialog)) refresh(data["room"].AsGodotDictionary());
+                if (ok && RoomOk(data) && GodotObject.IsInstanceValid(dialog) && data.ContainsKey("chat")) lobbyChat.RenderChat(data["chat"]);
             });
         };
         var tickTimer = new Timer { WaitTime = 0.25, Autostart = true };
@@ -285,6 +287,11 @@ public partial class MainMenu : Control
                 }
             });
         };
+        // Once the run is under way the lobby closes; its poll and tick timers go with it.
+        void FinishRoomMatch(string roomCode) {
+            GD.Print($"🏟️ Raum-Match {roomCode} läuft — Lobby geschlossen");
+            if (GodotObject.IsInstanceValid(dialog)) dialog.QueueFree();
+        }
         dialog.VisibilityChanged += () => {
             // Only the poll timer is stopped here. The tick timer keeps running until the dialog
             // itself is freed.
@@ -374,5 +381,34 @@ public partial class MainMenu : Control
             http.QueueFree();
             done(false, null);
         }
+    }
+
+    /// <summary>
+    /// The awaitable form of TournamentPost for the hub and board: it returns the server's reply
+    /// and always adds "res" = {status: HTTP code} (0 when no answer came), so callers can tell a
+    /// paused service (503) from other failures.
+    /// </summary>
+    private System.Threading.Tasks.Task<Godot.Collections.Dictionary> TournamentPost(Godot.Collections.Dictionary payload) {
+        payload["app_key"] = "YOUR_APP_KEY";
+        payload["voter"] = CommunityGoalManager.Instance?.VoterId ?? "";
+        var reply = new System.Threading.Tasks.TaskCompletionSource<Godot.Collections.Dictionary>();
+        var http = new HttpRequest { Timeout = 10.0 };
+        AddChild(http);
+        http.RequestCompleted += (result, code, headers, body) => {
+            http.QueueFree();
+            var data = new Godot.Collections.Dictionary();
+            if (result == (long)HttpRequest.Result.Success && code == 200) {
+                var parsed = Json.ParseString(Encoding.UTF8.GetString(body));
+                if (parsed.VariantType == Variant.Type.Dictionary) data = parsed.AsGodotDictionary();
+            }
+            data["res"] = new Godot.Collections.Dictionary { ["status"] = code };
+            reply.SetResult(data);
+        };
+        if (http.Request(TournamentApiUrl, new[] { "Content-Type: application/json" },
+                HttpClient.Method.Post, Json.Stringify(payload)) != Error.Ok) {
+            http.QueueFree();
+            reply.SetResult(new Godot.Collections.Dictionary { ["res"] = new Godot.Collections.Dictionary { ["status"] = 0 } });
+        }
+        return reply.Task;
     }
 }
