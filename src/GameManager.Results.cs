@@ -1,7 +1,6 @@
 using Godot;
 using DuoBlock2.Scripts;
 using System;
-using DuoBlock2.Scripts;
 
 /// <summary>
 /// GameManager: Laufende, Duo-Wert und die Meldung des Ergebnisses an Statistik, Erfolge,

@@ -1,7 +1,6 @@
 using Godot;
 using DuoBlock2.Scripts;
 using System;
-using DuoBlock2.Scripts;
 using System.Collections.Generic;
 
 /// <summary>
