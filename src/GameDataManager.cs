@@ -552,12 +552,8 @@ public partial class GameDataManager : Node
     {
         if (_statisticsService == null) return;
         
-        // Update core statistics locally immediately for responsiveness
-        _statisticsService.IncrementStat("total_games_played", 1);
-        // Play time is added in whole seconds. FormatTime reads this total back in GetGameSummary.
-        _statisticsService.IncrementStat("total_play_time", summary.PlayTimeSeconds);
-        _statisticsService.IncrementStat("total_score", summary.Score);
-        _statisticsService.IncrementStat("total_lines_cleared", summary.LinesCleared);
+        // The totals (games, play time in whole seconds, score, lines, Tetris clears) were already
+        // added by UserStatisticsService.ProcessGameSession when the result manager ended the session.
         
         // Update personal bests
         var currentHighScore = _statisticsService.GetStat<int>("highest_score", 0);
@@ -565,9 +561,6 @@ public partial class GameDataManager : Node
         {
             _statisticsService.SetStat("highest_score", summary.Score);
         }
-        
-        // Update Tetris statistics
-        _statisticsService.IncrementStat("tetris_clears", summary.TetrisCount);
         
         // Update mode-specific personal bests
         switch (summary.GameMode)

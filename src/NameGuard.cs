@@ -40,8 +40,8 @@ public static class NameGuard
         long need = RenameCooldownDays * 86400L;
         if (elapsed >= need) return true;
         // Rounds partial days up. For example, 10 days and 1 hour elapsed leaves 19 days 23 hours,
-        // which is shown as 20.
-        daysLeft = (int)((need - elapsed) / 86400) + 1;
+        // which is shown as 20; right after a rename it shows 30.
+        daysLeft = (int)((need - elapsed + 86399) / 86400);
         return false;
     }
 

@@ -258,7 +258,7 @@ public partial class ProfileMenu : Control
 
     private void ShowRenameDialog()
     {
-        var dialog = new AcceptDialog { Title = Tr("✏️ Namen ändern"), OkButtonText = Tr("✔ Speichern") };
+        var dialog = new AcceptDialog { Title = Tr("✏️ Namen ändern"), OkButtonText = Tr("✔ Speichern"), DialogHideOnOk = false };
         AddChild(dialog);
 
         var box = new VBoxContainer();
@@ -289,14 +289,15 @@ public partial class ProfileMenu : Control
             if (name.Length < 3)
             {
                 hint.Text = Tr("Mindestens 3 Zeichen, bitte.");
-                // AcceptDialog hides itself when OK is pressed, so each rejected input re-opens
-                // the dialog deferred to keep the hint visible and the text editable.
+                // OK does not hide this dialog (it would be freed on hiding), so a rejected input
+                // keeps the hint visible and the text editable; the deferred popup re-centres it.
                 dialog.CallDeferred(Window.MethodName.PopupCentered);
                 return;
             }
             // Gleicher Name: nichts zu tun, Dialog schließt still.
             if (name == currentName)
             {
+                dialog.Hide();
                 return;
             }
             if (NameGuard.IsBlocked(name))
@@ -316,6 +317,7 @@ public partial class ProfileMenu : Control
             }
             // The profile is ensured to exist before UpdateProfile, since a null CurrentUser would
             // otherwise drop the new name.
+            dialog.Hide();
             EnsureLocalProfile();
             _profileManager?.UpdateProfile(name, null);
             // Only a real rename starts the 30-day cooldown; the first naming leaves it untouched.

@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
+using Xunit;
+
+
+/// <summary>
+/// Local jobs (J31-J43) run from Main as the host creates it, behind the alpha dialog: the menus'
+/// own signals and buttons, the GameManagers they create per player, and what the screens then show.
+/// </summary>
+public class LocalPlayJobsTests
+{
+    // ---- helpers -------------------------------------------------------------------------------
+
+    static IEnumerable<Node> Walk(Node n)
+    {
+        yield return n;
+        foreach (var c in n.GetChildren(true)) foreach (var d in Walk(c)) yield return d;
+    }
+
+    static bool Shown(Node n)
+    {
+        for (var x = n; x != null; x = x.GetParent())
+            if (x is CanvasItem ci && !ci.Visible || x is Window w && !w.Visible) return false;
+        return true;
+    }
+
+    /// <summary>The visible texts below a node, as the player reads them.</summary>
+    static string Texts(Node node) => string.Join("\n", Walk(node).Where(Shown).Select(n => n switch
+    {
+        Label l => l.Text, Button b => b.Text, RichTextLabel r => r.Text, LineEdit e => e.Text, _ => null
+    }).Where(t => !string.IsNullOrEmpty(t)));
+
+    /// <summary>Presses the visible button whose text contains the given text.</summary>
+    static void Press(Node root, string text)
+    {
+        var button = Walk(root).OfType<BaseButton>().Where(Shown)
+            .First(b => (b as Button)?.Text?.Contains(text) == true);
+        button.EmitSignal(BaseButton.SignalName.Pressed);
+    }
+
+    static T Visible<T>(Node root) where T : Node => Walk(root).OfType<T>().Last(Shown);
+
+    /// <summary>Sets up an OptionButton as its scene file would (the scenes are not in the project) and selects an item.</summary>
+    static void Choose(OptionButton option, int index, params string[] items)
+    {
+        if (option.ItemCount == 0) foreach (var item in items) option.AddItem(item);
+        option.Select(index);
+        option.EmitSignal(OptionButton.SignalName.ItemSelected, (long)index);
+    }
+
+    /// <summary>Drops the pieces of one board straight down, a frame between drops, until it ends.</summary>
+    static void DropUntilEnd(GameFixture game, GameManager gm, int maxDrops = 400)
+    {
+        for (int i = 0; i < maxDrops && gm.CurrentState == GameState.Playing; i++)
+        {
+            gm.HardDropTop();
+            gm.HardDropBottom();
+            game.Tree.Step();
+        }
+    }
+
+    /// <summary>A Marathon run as the main menu starts it, played to its end, then back to the menu.</summary>
+    static GameManager PlayMarathon(GameFixture game)
+    {
+        var menu = game.Get<MainMenu>("MainMenu");
+        menu.EmitSignal(MainMenu.SignalName.StartGame, (int)GameMode.Marathon);
+        game.Tree.Step();
+        var firstRun = Walk(game.Main).OfType<AcceptDialog>().FirstOrDefault(d => d.Visible && d.OkButtonText.Contains("Direkt losspielen"));
+        firstRun?.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        var gm = game.Get<GameManager>("GameManager");
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        game.Tree.RunSeconds(2);
+        DropUntilEnd(game, gm);
+        Assert.Equal(GameState.GameEnded, gm.CurrentState);
+        game.Get<GameRenderer>("GameScene/GameRenderer").EmitSignal(GameRenderer.SignalName.ReturnToMainMenu);
+        game.Tree.Step();
+        return gm;
+    }
+
+    static GameFixture NewGame()
+    {
+        // The tower is static: a fresh process would load it from the fresh user:// folder.
+        typeof(DuoTowerManager).GetProperty("CurrentFloor").SetValue(null, -1);
+        var game = new GameFixture();
+        game.Tree.Step();
+        game.Tree.Step(); // the deferred game data services
+        return game;
+    }
+
+    // ---- one test per job ----------------------------------------------------------------------
+
+    [Fact]
+    public void J34_StatisticsScreenShowsTheFinishedRun()
+    {
+        using var game = NewGame();
+        var gm = PlayMarathon(game);
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowStats);
+        game.Tree.Step();
+        var screen = Texts(game.Get<UserStatisticsMenu>("UserStatisticsMenu"));
+        Assert.Contains($"Spiele gespielt\n1\n", screen);
+        Assert.Contains($"Höchster Score\n{gm.Score:N0}\n", screen);
+        Assert.Contains($"Gesamtscore\n{gm.Score:N0}\n", screen);
+    }
+
+    [Fact]
+    public void J35_AchievementsScreenShowsWhatARunUnlocked()
+    {
+        using var game = NewGame();
+        PlayMarathon(game);
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowAchievements);
+        game.Tree.Step();
+        var screen = Texts(game.Get<AchievementMenu>("AchievementMenu"));
+        Assert.Matches(@"Erste Schritte[\s\S]*✔ FREI", screen);
+        Assert.DoesNotContain("(0/", screen.Split('\n').First(l => l.Contains("abgeschlossen")));
+    }
+
+    [Fact]
+    public void J37_DuoTowerClimbsAFloorOnTheMenuCard()
+    {
+        using var game = NewGame();
+        int before = DuoTowerManager.FloorsDone;
+        PlayMarathon(game);
+        Assert.True(DuoTowerManager.FloorsDone > before);
+        Assert.Contains($"Etage {DuoTowerManager.FloorsDone} von {DuoTowerManager.TotalFloors}", Texts(game.Get<MainMenu>("MainMenu")));
+        Assert.Contains($"\"floor\":{DuoTowerManager.FloorsDone}", System.IO.File.ReadAllText(System.IO.Path.Combine(StandIn.UserDir, "duo_tower.json")).Replace(" ", ""));
+    }
+
+    [Fact]
+    public void J31_ProfileShowsNameAndTotals()
+    {
+        using var game = NewGame();
+        var gm = PlayMarathon(game);
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowProfileMenu);
+        game.Tree.Step();
+        var profile = game.Get<ProfileMenu>("ProfileMenu");
+        Assert.True(profile.Visible);
+        var screen = Texts(profile);
+        Assert.Contains("Gast-Spieler", screen);
+        Assert.Contains($"🎮 1 Spiele", screen);
+        Assert.Contains($"{gm.Score:N0} Punkte gesamt", screen);
+    }
+
+    [Fact]
+    public void J32_RenameIsRefusedWithin30Days()
+    {
+        using var game = NewGame();
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowProfileMenu);
+        game.Tree.Step();
+        var profile = game.Get<ProfileMenu>("ProfileMenu");
+
+        void Rename(string name)
+        {
+            Press(profile, "Namen ändern");
+            var dialog = Visible<AcceptDialog>(profile);
+            Visible<LineEdit>(dialog).Text = name;
+            dialog.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
+            game.Tree.Step();
+        }
+
+        Rename("Annika");
+        Assert.Equal("Annika", game.Get<ProfileManager>("ProfileManager").CurrentUser.DisplayName);
+        Assert.Contains("Annika", Texts(profile));
+
+        Rename("Bernadette");
+        Assert.Equal("Annika", game.Get<ProfileManager>("ProfileManager").CurrentUser.DisplayName);
+        var refused = Visible<AcceptDialog>(profile);
+        Assert.Contains("Namensänderung erst wieder in 30 Tagen", Texts(refused));
+    }
+}
