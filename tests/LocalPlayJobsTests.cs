@@ -169,4 +169,76 @@ public class LocalPlayJobsTests
         var refused = Visible<AcceptDialog>(profile);
         Assert.Contains("Namensänderung erst wieder in 30 Tagen", Texts(refused));
     }
+
+    /// <summary>Turns the top piece until its two rows nearest the middle line can be filled around it, then fills them (a two-line clear set up by hand).</summary>
+    static void SetUpTwoLineClear(GameManager gm)
+    {
+        for (int turn = 0; turn < 4; turn++)
+        {
+            var landed = gm.TopTetromino.Clone();
+            while (gm.Board.CanPlaceInTopArea(landed, landed.Position + Vector2I.Down)) landed.Position += Vector2I.Down;
+            var cells = landed.GetOccupiedCells();
+            int low = cells.Max(c => c.Y);
+            var lowCols = cells.Where(c => c.Y == low).Select(c => c.X).ToHashSet();
+            var upCols = cells.Where(c => c.Y == low - 1).Select(c => c.X).ToHashSet();
+            if (upCols.Count > 0 && lowCols.IsSubsetOf(upCols))
+            {
+                var grid = (int[,])typeof(GameBoard).GetField("_grid", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(gm.Board);
+                for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
+                {
+                    if (!lowCols.Contains(x)) grid[low, x] = 1;
+                    if (!upCols.Contains(x)) grid[low - 1, x] = 1;
+                }
+                return;
+            }
+            gm.RotateTopTetromino(true);
+        }
+        throw new InvalidOperationException("no orientation for a two-line clear");
+    }
+
+    [Fact]
+    public void J39_SplitScreenRaceWithOneSeedSendsPressureOnATwoLineClear()
+    {
+        using var game = NewGame();
+        var local = game.Get<LocalMultiplayerMenu>("LocalMultiplayerMenu");
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowLocalMultiplayer);
+        game.Tree.Step();
+        Assert.True(local.Visible);
+        StandIn.ConnectJoypad(0); // player 2 needs a controller on a PC
+        Choose(local.GetNode<OptionButton>("%ModeSelector"), 0, "Horizontal", "Vertikal", "Grid", "Duo-Battle");
+        Choose(local.GetNode<OptionButton>("%GameTypeSelector"), 0, "Marathon", "Sprint", "Versus");
+        var count = local.GetNode<SpinBox>("%PlayerCountSelector");
+        count.MinValue = 2; count.MaxValue = 4; count.Value = 2;
+        var names = Walk(local.GetNode("%PlayerNamesContainer")).OfType<LineEdit>().ToList();
+        names[0].Text = "Anna"; names[1].Text = "Ben";
+        local.GetNode<Button>("%StartGameButton").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+
+        var split = game.Get<LocalSplitScreenManager>("LocalSplitScreenManager");
+        Assert.True(split.Visible && !local.Visible);
+        var boards = split.GetChildren().OfType<GameManager>().ToList();
+        Assert.Equal(2, boards.Count);
+        var (p1, p2) = (boards[0], boards[1]);
+        Assert.Equal(p1.CurrentRunSeed, p2.CurrentRunSeed);
+        Assert.Equal(p1.TopTetromino.Type, p2.TopTetromino.Type);
+
+        SetUpTwoLineClear(p1);
+        int p2TopStones = p2.Board.TopPlayedStones;
+        p1.HardDropTop();
+        game.Tree.Step();
+        Assert.Equal(2, p1.Lines);
+        Assert.True(p2.Board.TopPlayedStones > p2TopStones);          // gaps: pressure on the same half
+        Assert.Equal(GameBoard.BOARD_WIDTH - 2, Enumerable.Range(0, GameBoard.BOARD_WIDTH).Count(x => p2.Board.GetCellValue(x, p2.Board.MiddleLine) == 8)); // a garbage row with 2 gaps
+        Assert.Contains("Anna erhöht den Druck", Texts(split));
+
+        DropUntilEnd(game, p2);
+        game.Tree.RunSeconds(2);
+        Assert.Contains("Anna gewinnt das Match!", Texts(split));
+        var saved = System.IO.File.ReadAllText(System.IO.Path.Combine(StandIn.UserDir, "local_matches.json"));
+        Assert.Contains("Anna", saved);
+        Assert.Contains("\"Ben\"", System.IO.File.ReadAllText(System.IO.Path.Combine(StandIn.UserDir, "player_stats.json")));
+        Press(split, "Weiter");
+        game.Tree.Step();
+        Assert.True(game.Get<MainMenu>("MainMenu").Visible);
+    }
 }

@@ -122,7 +122,8 @@ namespace Godot
             }
         }
 
-        public static Collections.Array<int> GetConnectedJoypads() => new();
+        public static Collections.Array<int> GetConnectedJoypads() => new(StandIn.ConnectedJoypads);
+        internal static void RaiseJoyConnectionChanged(long device, bool connected) => JoyConnectionChanged?.Invoke(device, connected);
         public static bool IsJoyButtonPressed(int device, JoyButton button) => false;
         public static float GetJoyAxis(int device, JoyAxis axis) => 0;
         public static string GetJoyName(int device) => "";

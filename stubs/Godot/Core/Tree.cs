@@ -38,6 +38,10 @@ namespace Godot
         public static string[] CmdlineArgs { get; set; } = System.Array.Empty<string>();
         /// <summary>When true, exceptions from game callbacks propagate; when false (default) they are printed as the engine does.</summary>
         public static bool RethrowErrors { get; set; }
+        /// <summary>Device ids of the joypads Input reports as connected (default: none); cleared by Reset.</summary>
+        public static List<int> ConnectedJoypads { get; } = new();
+        /// <summary>Stand-in driver: plugs in a joypad and raises Input.JoyConnectionChanged as the engine does.</summary>
+        public static void ConnectJoypad(int device) { ConnectedJoypads.Add(device); Input.RaiseJoyConnectionChanged(device, true); }
         /// <summary>Simulated seconds since start; advanced by SceneTree.Step.</summary>
         public static double Clock { get; internal set; }
         /// <summary>Frames run so far.</summary>
@@ -56,6 +60,7 @@ namespace Godot
         {
             lock (Lock) { Deferred.Clear(); MainThreadPosts.Clear(); }
             Input.ResetState();
+            ConnectedJoypads.Clear();
             Clock = 0; Frames = 0;
             SceneTree.Current = null;
         }
