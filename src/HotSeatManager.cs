@@ -221,7 +221,6 @@ public partial class HotSeatManager : Control
         }
 
         _currentPlayer = 0;
-        _gameActive = true;
         _waitingForSwitch = false;
         // Applies the first player's timing here because CompleteSwitchToPlayer, which normally
         // does this, does not run for the opening turn.
@@ -235,8 +234,10 @@ public partial class HotSeatManager : Control
             _trackingStats = true;
         }
 
-        // Start first player's game
+        // Start first player's game. The match counts as active only afterwards, so the two
+        // opening spawns of StartGame are not taken as a placed piece that ends the first turn.
         _gameManager.StartGame(gameMode);
+        _gameActive = true;
         UpdatePlayerDisplay();
 
         EmitSignal(SignalName.PlayerSwitch, _currentPlayer, _playerNames[_currentPlayer]);

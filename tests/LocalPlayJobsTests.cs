@@ -241,4 +241,55 @@ public class LocalPlayJobsTests
         game.Tree.Step();
         Assert.True(game.Get<MainMenu>("MainMenu").Visible);
     }
+
+    /// <summary>A key press handed to one node's _Input, as the engine would (the alpha dialog holds the real keyboard).</summary>
+    static void Key(GameFixture game, Node node, Key key)
+    {
+        node._Input(new InputEventKey { Keycode = key, Pressed = true });
+        game.Tree.Step();
+    }
+
+    [Fact]
+    public void J41_HotSeatSwitchKeepsEachPlayersTotals()
+    {
+        using var game = NewGame();
+        var menu = game.Get<HotSeatMenu>("HotSeatMenu");
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowHotSeat);
+        game.Tree.Step();
+        Assert.True(menu.Visible);
+        Choose(menu.GetNode<OptionButton>("%HotSeatModeSelector"), 0, "Jeder Stein", "Jede Reihe", "Game Over", "Zeit");
+        Choose(menu.GetNode<OptionButton>("%GameTypeSelector"), 0, "Marathon", "Sprint", "Time Attack");
+        var count = menu.GetNode<SpinBox>("%PlayerCountSpinner");
+        count.MinValue = 2; count.MaxValue = 4; count.Value = 2;
+        var names = Walk(menu.GetNode("%PlayerNamesContainer")).OfType<LineEdit>().ToList();
+        names[0].Text = "Anna"; names[1].Text = "Ben";
+        menu.GetNode<Button>("%StartGameButton").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+
+        var hotSeat = game.Get<HotSeatManager>("HotSeatManager");
+        Assert.True(hotSeat.Visible);
+        var gm = hotSeat.GetNode<GameManager>("HotSeatGameManager");
+        Assert.Contains("Anna ist dran!", Texts(hotSeat));
+
+        gm.HardDropTop();                       // Anna places a piece: the next one spawns, Ben's turn comes
+        int anna = gm.Score;
+        Assert.True(anna > 0);
+        game.Tree.Step();
+        Assert.Contains("Wechsel zu Ben", Texts(hotSeat));
+        Assert.Equal(GameState.Paused, gm.CurrentState);
+        Key(game, hotSeat, Godot.Key.Space);              // skip the wait
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Assert.Contains("Ben ist dran!", Texts(hotSeat));
+        Assert.Equal(0, gm.Score);               // Ben starts from his own total
+
+        gm.HardDropBottom();
+        int ben = gm.Score;
+        game.Tree.RunSeconds(2.5);               // the wait runs out by itself
+        Assert.Contains("Anna ist dran!", Texts(hotSeat));
+        Assert.Equal(anna, gm.Score);            // Anna's total is back
+        Assert.Contains($"Punkte: {anna:N0}", Texts(hotSeat));
+        gm.HardDropTop();
+        game.Tree.RunSeconds(2.5);
+        Assert.Equal(ben, gm.Score);
+    }
 }
