@@ -1655,9 +1655,10 @@ public partial class Main : Node
 
     private void OnBackToMainFromLocalGame()
     {
-        // The match is stopped before the screen is hidden.
+        // The match is stopped before the screen is hidden. A local tournament match returns to its
+        // tournament screen.
         _localSplitScreenManager?.StopMatch();
-        ShowMainMenu();
+        if (_tournamentManager.Visible) ShowTournamentManager(); else ShowMainMenu();
     }
 
     private void OnBackToMainFromLeaderboard()

@@ -914,6 +914,8 @@ public partial class TournamentManager : Control
     
     private void ShowSplitScreenMatch()
     {
+        // The boards of the match lie under this screen; only the match header stays on top.
+        if (_splitScreenManager != null) _splitScreenManager.Visible = true;
         _tournamentOverview.Visible = false;
         _bracketDisplay.Visible = false;
         _matchStatus.Visible = true;

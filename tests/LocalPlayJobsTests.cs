@@ -29,7 +29,8 @@ public class LocalPlayJobsTests
     /// <summary>The visible texts below a node, as the player reads them.</summary>
     static string Texts(Node node) => string.Join("\n", Walk(node).Where(Shown).Select(n => n switch
     {
-        Label l => l.Text, Button b => b.Text, RichTextLabel r => r.Text, LineEdit e => e.Text, _ => null
+        Label l => l.Text, Button b => b.Text, RichTextLabel r => r.Text, LineEdit e => e.Text,
+        ItemList list => string.Join("\n", Enumerable.Range(0, list.ItemCount).Select(list.GetItemText)), _ => null
     }).Where(t => !string.IsNullOrEmpty(t)));
 
     /// <summary>Presses the visible button whose text contains the given text.</summary>
@@ -291,5 +292,75 @@ public class LocalPlayJobsTests
         gm.HardDropTop();
         game.Tree.RunSeconds(2.5);
         Assert.Equal(ben, gm.Score);
+    }
+
+    /// <summary>Fills the setup steps of the tournament menu as a player does and presses start.</summary>
+    static TournamentSetupMenu SetUpTournament(GameFixture game, string name, int type, params string[] players)
+    {
+        var setup = game.Get<TournamentSetupMenu>("TournamentSetupMenu");
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowTournamentSetup);
+        game.Tree.Step();
+        Assert.True(setup.Visible);
+        var count = setup.GetNode<SpinBox>("%PlayerCountSpinner");
+        count.MinValue = 2; count.MaxValue = 16; count.Value = players.Length;
+        var inputs = Walk(setup.GetNode("%PlayersContainer")).OfType<LineEdit>().Where(Shown).ToList();
+        Assert.Equal(players.Length, inputs.Count);
+        for (int i = 0; i < players.Length; i++) inputs[i].Text = players[i];
+        Press(setup, "Weiter →");
+        var nameInput = setup.GetNode<LineEdit>("%TournamentNameInput");
+        nameInput.Text = name;
+        nameInput.EmitSignal(LineEdit.SignalName.TextChanged, name);
+        Choose(setup.GetNode<OptionButton>("%TournamentTypeSelector"), type, "K.-o.", "Doppel-K.-o.", "Jeder gegen jeden");
+        Choose(setup.GetNode<OptionButton>("%TournamentFormatSelector"), 0, "Best of 1", "Best of 3", "Best of 5", "Best of 7");
+        Choose(setup.GetNode<OptionButton>("%GameTypeSelector"), 0, "Marathon", "Sprint", "Time Attack", "Versus");
+        Press(setup, "Weiter →");
+        return setup;
+    }
+
+    [Fact]
+    public void J42_TournamentSetupStartsTheTournamentWithItsPlayers()
+    {
+        using var game = NewGame();
+        var setup = SetUpTournament(game, "Sofa-Cup", 0, "Anna", "Ben", "Cem", "Dana");
+        Assert.Matches(@"Sofa-Cup[\s\S]*Matches gesamt: 3[\s\S]*Anna\n• Ben\n• Cem\n• Dana", Texts(setup));
+        setup.GetNode<Button>("%StartTournamentButton").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+
+        var tournament = game.Get<TournamentManager>("TournamentManager");
+        Assert.True(tournament.Visible && !setup.Visible);
+        Assert.Contains("Sofa-Cup", Texts(tournament));
+        Assert.Contains("Als Nächstes: Anna gegen Ben", Texts(tournament));
+        Assert.Contains("Dana", System.IO.File.ReadAllText(System.IO.Path.Combine(StandIn.UserDir, "known_players.cfg")));
+    }
+
+    [Fact]
+    public void J43_FourPlayerKnockoutReachesAWinner()
+    {
+        using var game = NewGame();
+        var setup = SetUpTournament(game, "Sofa-Cup", 0, "Anna", "Ben", "Cem", "Dana");
+        setup.GetNode<Button>("%StartTournamentButton").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        var tournament = game.Get<TournamentManager>("TournamentManager");
+        var split = game.Get<LocalSplitScreenManager>("LocalSplitScreenManager");
+
+        // Each match: player 2's board fills up first, so player 1 goes on.
+        foreach (var (p1, p2) in new[] { ("Anna", "Ben"), ("Cem", "Dana"), ("Anna", "Cem") })
+        {
+            Assert.Contains($"Als Nächstes: {p1} gegen {p2}", Texts(tournament));
+            Press(tournament, "Nächstes Match starten");
+            game.Tree.Step();
+            Assert.True(split.Visible);
+            var boards = split.GetChildren().OfType<GameManager>().ToList();
+            Assert.Equal(2, boards.Count);
+            DropUntilEnd(game, boards[1]);
+            game.Tree.RunSeconds(2);
+            Assert.Contains($"{p1} gewinnt das Match!", Texts(split));
+            Press(split, "Weiter");
+            game.Tree.Step();
+            Assert.True(tournament.Visible && !split.Visible);
+        }
+        var results = Texts(tournament);
+        Assert.Contains("Turnierergebnisse", results);
+        Assert.Matches(@"Anna[\s\S]*1\. Anna \(2-0\)", results);
     }
 }
