@@ -83,8 +83,9 @@ public class LocalPlayJobsTests
 
     static GameFixture NewGame()
     {
-        // The tower is static: a fresh process would load it from the fresh user:// folder.
+        // The tower and the roster are static: a fresh process would load them from the fresh user:// folder.
         typeof(DuoTowerManager).GetProperty("CurrentFloor").SetValue(null, -1);
+        typeof(LocalPlayerRoster).GetField("_cache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
         var game = new GameFixture();
         game.Tree.Step();
         game.Tree.Step(); // the deferred game data services
@@ -362,5 +363,61 @@ public class LocalPlayJobsTests
         var results = Texts(tournament);
         Assert.Contains("Turnierergebnisse", results);
         Assert.Matches(@"Anna[\s\S]*1\. Anna \(2-0\)", results);
+    }
+
+    /// <summary>Opens a name slot's ▾ picker and clicks the entry with this text.</summary>
+    static void Pick(MenuButton picker, string entry)
+    {
+        picker.EmitSignal(MenuButton.SignalName.AboutToPopup);
+        var popup = picker.GetPopup();
+        int index = Enumerable.Range(0, popup.ItemCount).First(i => popup.GetItemText(i) == entry);
+        popup.EmitSignal(PopupMenu.SignalName.IndexPressed, (long)index);
+    }
+
+    static float Das(InputManager input) =>
+        (float)typeof(InputManager).GetField("_dasDelay", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(input);
+
+    [Fact]
+    public void J40_NewRosterPlayerWithOwnTimingPlaysAndIsKnownLater()
+    {
+        using var game = NewGame();
+        var local = game.Get<LocalMultiplayerMenu>("LocalMultiplayerMenu");
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowLocalMultiplayer);
+        StandIn.ConnectJoypad(0);
+        Choose(local.GetNode<OptionButton>("%ModeSelector"), 3, "Horizontal", "Vertikal", "Grid", "Duo-Battle");
+        var count = local.GetNode<SpinBox>("%PlayerCountSelector");
+        count.MinValue = 2; count.MaxValue = 4; count.Value = 2;
+        game.Tree.Step();
+        var row2 = local.GetNode("%PlayerNamesContainer").GetChildren().OfType<HBoxContainer>().Where(Shown).ElementAt(1);
+
+        Pick(row2.GetChildren().OfType<MenuButton>().Single(), "➕ Neuer Spieler …");
+        var dialog = Visible<AcceptDialog>(local);
+        Visible<LineEdit>(dialog).Text = "Cem";
+        dialog.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        Assert.Equal("Cem", row2.GetChildren().OfType<LineEdit>().Single().Text);
+
+        Press(row2, "⏱");
+        var timing = Visible<AcceptDialog>(local);
+        var spins = Walk(timing).OfType<SpinBox>().ToList();
+        spins[0].Value = 80; spins[1].Value = 10;
+        Assert.Contains("Wirksam für Cem: DAS 80 ms · ARR 10 ms", Texts(timing));
+        timing.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        var saved = System.IO.File.ReadAllText(System.IO.Path.Combine(StandIn.UserDir, "local_players.cfg"));
+        Assert.Contains("Cem_das=80", saved.Replace(" ", ""));
+
+        local.GetNode<Button>("%StartGameButton").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        var split = game.Get<LocalSplitScreenManager>("LocalSplitScreenManager");
+        Assert.Contains("Cem spielt UNTEN", Texts(split));
+        Assert.Equal(0.08f, Das(split.GetNode<InputManager>("CoopInputManager_Bottom")), 3);
+
+        // Known later: the hot-seat menu offers Cem in its name picker.
+        split.EmitSignal(LocalSplitScreenManager.SignalName.BackToMenu);
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowHotSeat);
+        var hotSeatRow = game.Get<HotSeatMenu>("HotSeatMenu").GetNode("%PlayerNamesContainer").GetChildren().OfType<HBoxContainer>().ElementAt(1);
+        Pick(hotSeatRow.GetChildren().OfType<MenuButton>().Single(), "Cem");
+        Assert.Equal("Cem", hotSeatRow.GetChildren().OfType<LineEdit>().Single().Text);
     }
 }
