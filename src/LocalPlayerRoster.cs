@@ -139,7 +139,8 @@ public static class LocalPlayerRoster
     /// <summary>Lokaler Multiplayer: Handling auf den gerade aktivierten Spieler umstellen (Tasten bleiben global).</summary>
     public static void ApplyTiming(Node anyNode, string playerName)
     {
-        var input = anyNode?.GetTree()?.Root?.FindChild("InputManager", true, false) as InputManager;
+        // The screen's own InputManager (e.g. the hot seat's) steers the run; the main one only without it.
+        var input = anyNode?.FindChild("*InputManager", true, false) as InputManager ?? anyNode?.GetTree()?.Root?.FindChild("InputManager", true, false) as InputManager;
         if (input == null) return;
         var cfg = input.GetInputSettings();
         // The globals come from the stored input settings, not from the timing currently applied.
@@ -152,7 +153,7 @@ public static class LocalPlayerRoster
     /// <summary>Nach den Läufen wieder die globalen Handling-Zeiten scharf schalten.</summary>
     public static void RestoreGlobalTiming(Node anyNode)
     {
-        var input = anyNode?.GetTree()?.Root?.FindChild("InputManager", true, false) as InputManager;
+        var input = anyNode?.FindChild("*InputManager", true, false) as InputManager ?? anyNode?.GetTree()?.Root?.FindChild("InputManager", true, false) as InputManager;
         var cfg = input?.GetInputSettings();
         // If the node or the settings are missing, the current timing is left as it is.
         if (input == null || cfg == null) return;

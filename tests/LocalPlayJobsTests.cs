@@ -251,26 +251,31 @@ public class LocalPlayJobsTests
         game.Tree.Step();
     }
 
-    [Fact]
-    public void J41_HotSeatSwitchKeepsEachPlayersTotals()
+    /// <summary>The hot-seat menu as a player fills it (mode index as in the scene's selector), then start.</summary>
+    static (HotSeatManager, GameManager) StartHotSeat(GameFixture game, int mode, params string[] players)
     {
-        using var game = NewGame();
         var menu = game.Get<HotSeatMenu>("HotSeatMenu");
         game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowHotSeat);
         game.Tree.Step();
         Assert.True(menu.Visible);
-        Choose(menu.GetNode<OptionButton>("%HotSeatModeSelector"), 0, "Jeder Stein", "Jede Reihe", "Game Over", "Zeit");
+        Choose(menu.GetNode<OptionButton>("%HotSeatModeSelector"), mode, "Jeder Stein", "Jede Reihe", "Game Over", "Zeit");
         Choose(menu.GetNode<OptionButton>("%GameTypeSelector"), 0, "Marathon", "Sprint", "Time Attack");
         var count = menu.GetNode<SpinBox>("%PlayerCountSpinner");
-        count.MinValue = 2; count.MaxValue = 4; count.Value = 2;
+        count.MinValue = 2; count.MaxValue = 4; count.Value = players.Length;
         var names = Walk(menu.GetNode("%PlayerNamesContainer")).OfType<LineEdit>().ToList();
-        names[0].Text = "Anna"; names[1].Text = "Ben";
+        for (int i = 0; i < players.Length; i++) names[i].Text = players[i];
         menu.GetNode<Button>("%StartGameButton").EmitSignal(BaseButton.SignalName.Pressed);
         game.Tree.Step();
-
         var hotSeat = game.Get<HotSeatManager>("HotSeatManager");
         Assert.True(hotSeat.Visible);
-        var gm = hotSeat.GetNode<GameManager>("HotSeatGameManager");
+        return (hotSeat, hotSeat.GetNode<GameManager>("HotSeatGameManager"));
+    }
+
+    [Fact]
+    public void J41_HotSeatSwitchKeepsEachPlayersTotals()
+    {
+        using var game = NewGame();
+        var (hotSeat, gm) = StartHotSeat(game, 0, "Anna", "Ben");
         Assert.Contains("Anna ist dran!", Texts(hotSeat));
 
         gm.HardDropTop();                       // Anna places a piece: the next one spawns, Ben's turn comes
@@ -419,5 +424,29 @@ public class LocalPlayJobsTests
         var hotSeatRow = game.Get<HotSeatMenu>("HotSeatMenu").GetNode("%PlayerNamesContainer").GetChildren().OfType<HBoxContainer>().ElementAt(1);
         Pick(hotSeatRow.GetChildren().OfType<MenuButton>().Single(), "Cem");
         Assert.Equal("Cem", hotSeatRow.GetChildren().OfType<LineEdit>().Single().Text);
+    }
+
+    // ---- rules and branches the jobs rest on ---------------------------------------------------
+
+    [Fact]
+    public void HotSeatTurnsByTimeUseTheActivePlayersOwnTimingOnTheHotSeatInput()
+    {
+        using var game = NewGame();
+        LocalPlayerRoster.SetTiming("Cem", 80, 10); // as the roster's ⏱ dialog stores it
+        var timeRow = game.Get<HotSeatMenu>("HotSeatMenu").GetNode<SpinBox>("%TimeSwitchSpinner");
+        timeRow.MaxValue = 300; timeRow.Value = 5;
+        var (hotSeat, gm) = StartHotSeat(game, 3, "Anna", "Cem");
+        var input = hotSeat.GetInputManager();
+        float global = Das(input);
+
+        game.Tree.RunSeconds(4);
+        Assert.Contains("Anna ist dran!", Texts(hotSeat));
+        Assert.Contains("Wechsel in 1s", Texts(hotSeat));
+        game.Tree.RunSeconds(3.5);                     // 5 s turn, then the 2 s handover
+        Assert.Contains("Cem ist dran!", Texts(hotSeat));
+        Assert.Equal(0.08f, Das(input), 3);
+        game.Tree.RunSeconds(7.5);
+        Assert.Contains("Anna ist dran!", Texts(hotSeat));
+        Assert.Equal(global, Das(input), 3);
     }
 }
