@@ -369,10 +369,10 @@ public partial class TournamentManager : Control
     {
         if (_splitScreenManager != null)
         {
-            // Both signals are connected only when the manager was found. Without it no match
-            // result ever arrives.
+            // Connected only when the manager was found. Without it no match result ever arrives.
+            // CoopGameEnded is connected only while a sequential team match runs: any listener
+            // replaces the co-op end overlay ("Nochmal" / "Zum Menü") of a normal co-op game.
             _splitScreenManager.GameEnded += OnMatchGameEnded;
-            _splitScreenManager.CoopGameEnded += OnTeamCoopGameEnded;
         }
     }
     
@@ -528,6 +528,8 @@ public partial class TournamentManager : Control
                 // unsigned 32-bit, so the modulo keeps the cast result in 0..int.MaxValue-1 and
                 // never negative.
                 _teamMatchSeed = unchecked((int)(GD.Randi() % int.MaxValue));
+                _splitScreenManager.CoopGameEnded -= OnTeamCoopGameEnded;
+                _splitScreenManager.CoopGameEnded += OnTeamCoopGameEnded;
 
                 ShowSplitScreenMatch();
                 // The seed must be set before StartLocalGame so this run uses it. StartTeam2Game
@@ -754,6 +756,7 @@ public partial class TournamentManager : Control
         else
         {
             _teamMatchPhase = 0;
+            _splitScreenManager.CoopGameEnded -= OnTeamCoopGameEnded;
             GD.Print($"Team 2 ({_currentMatch.Player2.Name}): {score} vs. {_team1Score} Punkte");
             // Ties go to team 1
             OnMatchGameEnded(score > _team1Score ? 2 : 1);

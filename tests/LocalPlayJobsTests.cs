@@ -9,8 +9,26 @@ using Xunit;
 /// Local jobs (J31-J43) run from Main as the host creates it, behind the alpha dialog: the menus'
 /// own signals and buttons, the GameManagers they create per player, and what the screens then show.
 /// </summary>
-public class LocalPlayJobsTests
+public class LocalPlayJobsTests : IDisposable
 {
+    /// <summary>
+    /// The game's static state, as a fresh process would have it: Settings keeps its first node as the
+    /// instance, the tower and the roster load their user:// files once, and menus set GameManager's globals.
+    /// </summary>
+    static void ResetStatics()
+    {
+        const System.Reflection.BindingFlags Static = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        typeof(Settings).GetField("_instance", Static).SetValue(null, null);
+        typeof(DuoTowerManager).GetProperty("CurrentFloor").SetValue(null, -1);
+        typeof(LocalPlayerRoster).GetField("_cache", Static).SetValue(null, null);
+        GameManager.GlobalRebalanceOnClear = true;
+        GameManager.GlobalVersusAttackMode = 3;
+        HotSeatManager.GlobalTimeSwitchSeconds = 45f;
+    }
+
+    public LocalPlayJobsTests() => ResetStatics();
+    public void Dispose() => ResetStatics();
+
     // ---- helpers -------------------------------------------------------------------------------
 
     static IEnumerable<Node> Walk(Node n)
@@ -83,9 +101,6 @@ public class LocalPlayJobsTests
 
     static GameFixture NewGame()
     {
-        // The tower and the roster are static: a fresh process would load them from the fresh user:// folder.
-        typeof(DuoTowerManager).GetProperty("CurrentFloor").SetValue(null, -1);
-        typeof(LocalPlayerRoster).GetField("_cache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
         var game = new GameFixture();
         game.Tree.Step();
         game.Tree.Step(); // the deferred game data services
@@ -448,5 +463,44 @@ public class LocalPlayJobsTests
         game.Tree.RunSeconds(7.5);
         Assert.Contains("Anna ist dran!", Texts(hotSeat));
         Assert.Equal(global, Das(input), 3);
+    }
+
+    [Fact]
+    public void CoopOverlayPausesRestartsWithTheSameSeatsAndLeavesToTheMenu()
+    {
+        using var game = NewGame();
+        var local = game.Get<LocalMultiplayerMenu>("LocalMultiplayerMenu");
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowLocalMultiplayer);
+        StandIn.ConnectJoypad(0);
+        Choose(local.GetNode<OptionButton>("%ModeSelector"), 3, "Horizontal", "Vertikal", "Grid", "Duo-Battle");
+        var count = local.GetNode<SpinBox>("%PlayerCountSelector");
+        count.MinValue = 2; count.MaxValue = 4; count.Value = 2;
+        var names = Walk(local.GetNode("%PlayerNamesContainer")).OfType<LineEdit>().ToList();
+        names[0].Text = "Anna"; names[1].Text = "Ben";
+        local.GetNode<Button>("%StartGameButton").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        var split = game.Get<LocalSplitScreenManager>("LocalSplitScreenManager");
+        var coop = split.GetNode<GameManager>("CoopGameManager");
+
+        Key(game, split, Godot.Key.Escape);
+        Assert.Equal(GameState.Paused, coop.CurrentState);
+        Assert.Contains("⏸ Pause", Texts(split));
+        Press(split, "▶ Weiter");
+        game.Tree.Step();
+        Assert.Equal(GameState.Playing, coop.CurrentState);
+
+        DropUntilEnd(game, coop);
+        Assert.Contains($"Gemeinsamer Lauf beendet\nAnna + Ben\n{coop.Score:N0} Punkte", Texts(split));
+        Press(split, "Nochmal");
+        game.Tree.Step();
+        var again = split.GetChildren().OfType<GameManager>().Last();
+        Assert.NotSame(coop, again);
+        Assert.Equal(GameState.Playing, again.CurrentState);
+        Assert.Contains("Ben spielt UNTEN (Controller 1)", Texts(split));
+
+        DropUntilEnd(game, again);
+        Press(split, "Zum Menü");
+        game.Tree.Step();
+        Assert.True(game.Get<MainMenu>("MainMenu").Visible && !split.Visible);
     }
 }
