@@ -470,9 +470,10 @@ public partial class MainMenu : Control
 				gm.UpdateScore(0);
 			}
 			var nakamaDaily = GetNodeOrNull<NakamaManager>("/root/Main/NakamaManager");
-			// Only requests the status. The game start is driven by whatever handles the server's
-			// reply, not by this handler.
+			// Requests the status (today's board, refreshed in the background), then uses up the
+			// attempt and starts the run.
 			nakamaDaily?.RequestDailyStatus();
+			new DailyReadyDialog { menu = this, readyDialog = readyDialog, quota = quota, topBox = topBox }.StartAttempt();
 		};
 
 		readyDialog.VisibilityChanged += () =>

@@ -1,0 +1,110 @@
+using System.Linq;
+using Godot;
+using Xunit;
+
+/// <summary>The menu jobs (J1-J5, J13-J37, J59 and settings) from Main as the host creates it, behind the alpha dialog.</summary>
+public class MenuJobsTests
+{
+    static MainMenu Menu(GameFixture g) => g.Get<MainMenu>("MainMenu");
+
+    static void Press(Node root, string name) => root.GetNode<BaseButton>("%" + name).EmitSignal(BaseButton.SignalName.Pressed);
+
+    /// <summary>The visible button under <paramref name="root"/> whose text contains <paramref name="text"/>.</summary>
+    static Button Button(Node root, string text) =>
+        root.FindChildren("*", "Button", true, false).OfType<Button>().Last(b => (b.Text + b.GetNodeOrNull<Label>("TwoLineBox/Head")?.Text).Contains(text) && b.IsVisibleInTree());
+
+    /// <summary>The newest shown dialog under <paramref name="root"/> whose title contains <paramref name="title"/>.</summary>
+    static AcceptDialog Dialog(Node root, string title) =>
+        root.FindChildren("*", "AcceptDialog", true, false).OfType<AcceptDialog>().Last(d => d.Title.Contains(title) && d.Visible);
+
+    static string Texts(Node root) =>
+        string.Join("\n", root.FindChildren("*", "", true, false).Select(n => n switch { Label l => l.Text, Button b => b.Text, RichTextLabel r => r.Text, _ => null }).Where(t => t != null));
+
+    [Fact]
+    public void J1_MarathonLevelDialogStartsTheRun()
+    {
+        using var game = new GameFixture();
+        var menu = Menu(game);
+        menu.MarkFirstRunSeen();
+        game.Get<UserStatisticsService>("UserStatisticsService").SetStat("max_takt_reached", 7);
+        Press(menu, "MarathonButton");
+        var dialog = Dialog(menu, "Marathon");
+        Assert.True(Button(dialog, "Takt 10").Disabled);
+        Button(dialog, "Takt 5").EmitSignal(BaseButton.SignalName.Pressed);
+        Button(dialog, "Los!").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.RunFrames(5);
+        var gm = game.Get<GameManager>("GameManager");
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Assert.Equal(GameMode.Marathon, gm.CurrentMode);
+        Assert.Equal(5, gm.StartTaktThisRun);
+        Assert.False(menu.Visible);
+    }
+
+    static GameManager Run(GameFixture g) { g.Tree.RunFrames(5); return g.Get<GameManager>("GameManager"); }
+
+    [Fact]
+    public void J2_SprintDialogStartsATimedRun()
+    {
+        using var game = new GameFixture();
+        var menu = Menu(game);
+        menu.MarkFirstRunSeen();
+        Press(menu, "SprintButton");
+        Button(Dialog(menu, "Sprint"), "5 Minuten").EmitSignal(BaseButton.SignalName.Pressed);
+        var gm = Run(game);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Assert.Equal(GameMode.Sprint, gm.CurrentMode);
+        Assert.Equal(300f, gm.SprintTimeLimit);
+    }
+
+    [Fact]
+    public void J3_CustomChallengeRunsOnTheSharedSeedAndRules()
+    {
+        using var game = new GameFixture();
+        var menu = Menu(game);
+        menu.MarkFirstRunSeen();
+        Press(menu, "ChallengeButton");
+        var dialog = Dialog(menu, "Herausforderung");
+        dialog.FindChildren("*", "LineEdit", true, false).OfType<LineEdit>().Single().Text = "4711";
+        Button(dialog, "Level 10").EmitSignal(BaseButton.SignalName.Pressed);
+        var rebalance = dialog.FindChildren("*", "CheckBox", true, false).OfType<CheckBox>().Single();
+        rebalance.ButtonPressed = false;
+        Button(dialog, "Herausforderung starten").EmitSignal(BaseButton.SignalName.Pressed);
+        var gm = Run(game);
+        Assert.Equal(GameMode.Challenge, gm.CurrentMode);
+        Assert.Equal(4711, gm.CurrentRunSeed);
+        Assert.Equal(10, gm.StartTaktThisRun);
+        Assert.False(GameManager.GlobalRebalanceOnClear);
+    }
+
+    [Fact]
+    public void J4_DailyShowsObjectiveAndQuotaAndStartsAnAttempt()
+    {
+        using var game = new GameFixture();
+        var menu = Menu(game);
+        menu.MarkFirstRunSeen();
+        DailyAttempts.TryConsumeAttempt();
+        Press(menu, "DailyButton");
+        var dialog = Dialog(menu, "Daily Challenge");
+        var today = ServerTime.UtcToday;
+        string title = DailyObjective.CreateForSeed(today.Year * 10000 + today.Month * 100 + today.Day).GetTitle();
+        Assert.Contains(title, Texts(dialog));
+        Assert.Contains("Noch 2 von 3", Texts(dialog));
+        Button(dialog, "Bereit").EmitSignal(BaseButton.SignalName.Pressed);
+        var gm = Run(game);
+        Assert.Equal(GameMode.DailyChallenge, gm.CurrentMode);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Assert.Equal(2, DailyAttempts.GetUsedToday());
+    }
+
+    [Fact]
+    public void J5_ZenButtonStartsAZenRun()
+    {
+        using var game = new GameFixture();
+        var menu = Menu(game);
+        menu.MarkFirstRunSeen();
+        Button(menu, "Zen").EmitSignal(BaseButton.SignalName.Pressed);
+        var gm = Run(game);
+        Assert.Equal(GameMode.Zen, gm.CurrentMode);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+    }
+}
