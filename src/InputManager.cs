@@ -1698,8 +1698,9 @@ public partial class InputManager : Node
     // Liefert die Taste, die einer Aktion zugeordnet ist (für die Anzeige).
     public string GetKeyLabelFor(InputAction action)
     {
-        // Returns the first key found in dictionary order, or "?" when the action has no key.
-        foreach (var kv in _keyboardMappings)
+        // Returns the last key found in dictionary order (saved overrides come after the defaults),
+        // or "?" when the action has no key.
+        foreach (var kv in _keyboardMappings.Reverse())
             if (kv.Value == action)
                 return OS.GetKeycodeString(kv.Key);
         return "?";

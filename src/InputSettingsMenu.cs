@@ -334,12 +334,14 @@ public partial class InputSettingsMenu : Control
             _dasDelayLabel.Text = $"{value:F0}ms";
             if (_inputSettings != null)
                 _inputSettings.DasDelay = (float)value / 1000.0f;
+            if (_inputSettings != null) _inputManager?.SetTimingSettings(_inputSettings.DasDelay, _inputSettings.ArrRate);
         };
         
         _arrRateSlider.ValueChanged += (value) => {
             _arrRateLabel.Text = $"{value:F0}ms";
             if (_inputSettings != null)
                 _inputSettings.ArrRate = (float)value / 1000.0f;
+            if (_inputSettings != null) _inputManager?.SetTimingSettings(_inputSettings.DasDelay, _inputSettings.ArrRate);
         };
         
         _deadZoneSlider.ValueChanged += (value) => {
@@ -348,6 +350,7 @@ public partial class InputSettingsMenu : Control
             _deadZoneLabel.Text = $"{value * 100:F0}%";
             if (_inputSettings != null)
                 _inputSettings.DeadZone = (float)value;
+            _inputManager?.SetDeadZone((float)value);
         };
         
         _vibrationCheckbox.Toggled += (pressed) => {
@@ -356,12 +359,14 @@ public partial class InputSettingsMenu : Control
             _vibrationSlider.Editable = pressed;
             if (_inputSettings != null)
                 _inputSettings.VibrationEnabled = pressed;
+            if (_inputSettings != null) _inputManager?.SetVibrationSettings(pressed, _inputSettings.VibrationStrength);
         };
         
         _vibrationSlider.ValueChanged += (value) => {
             _vibrationLabel.Text = $"{value * 100:F0}%";
             if (_inputSettings != null)
                 _inputSettings.VibrationStrength = (float)value;
+            if (_inputSettings != null) _inputManager?.SetVibrationSettings(_inputSettings.VibrationEnabled, (float)value);
         };
         
         _testVibrationButton.Pressed += OnTestVibrationPressed;

@@ -266,8 +266,8 @@ public partial class MainMenu : Control
             GetViewport().SetInputAsHandled();
         }
         
-        // Keyboard support
-        if (@event is InputEventKey keyEvent && keyEvent.Pressed)
+        // Keyboard support (keys that are not ui_accept/ui_cancel, which were handled above)
+        else if (@event is InputEventKey keyEvent && keyEvent.Pressed)
         {
             // The return skips the gamepad branch, which only matters for key events anyway.
             HandleInputAction(keyEvent);

@@ -107,4 +107,109 @@ public class MenuJobsTests
         Assert.Equal(GameMode.Zen, gm.CurrentMode);
         Assert.Equal(GameState.Playing, gm.CurrentState);
     }
+
+    static void Click(Node root, string text) => Button(root, text).EmitSignal(BaseButton.SignalName.Pressed);
+
+    /// <summary>A second start of the game on the same user:// folder (what the next launch reads back).</summary>
+    static (SceneTree Tree, Main Main) StartAgain(GameFixture first)
+    {
+        string dir = StandIn.UserDir;
+        first.Tree.Finish();
+        StandIn.Reset();
+        StandIn.UserDir = dir;
+        var tree = new SceneTree();
+        var main = new Main { Name = "Main" };
+        tree.Root.AddChild(main);
+        tree.Step();
+        return (tree, main);
+    }
+
+    /// <summary>Records one short Marathon run through the game, so a replay file lies in user://replays_v2.</summary>
+    static string RecordRun(GameFixture game)
+    {
+        var menu = Menu(game);
+        menu.MarkFirstRunSeen();
+        Settings.Instance.DiscoveryCardsEnabled = false; // no explanation card pausing the scripted run
+        Press(menu, "MarathonButton");
+        var gm = Run(game);
+        for (int i = 0; i < 6; i++) { gm.HardDropTop(); gm.HardDropBottom(); game.Tree.RunFrames(3); }
+        gm.EndRunManually();
+        game.Tree.RunFrames(5);
+        return System.IO.Directory.GetFiles(System.IO.Path.Combine(StandIn.UserDir, "replays_v2"), "*.duoreplay").Single();
+    }
+
+    static void BackToMenu(GameFixture game)
+    {
+        game.Main.Call("ShowMainMenu");
+        game.Tree.RunFrames(2);
+    }
+
+    [Fact]
+    public void J14_ManualShowsThePlayersKeysAndStartsTheTutorial()
+    {
+        using var game = new GameFixture();
+        System.IO.File.WriteAllText(System.IO.Path.Combine(StandIn.UserDir, "input_settings.json"), "{}");
+        var im = game.Get<InputManager>("InputManager");
+        im.GetInputSettings().KeyboardMappings["SinglePlayer"]["TopMoveLeft"] = "Left";
+        im.SaveSettings();
+        var (tree, main) = StartAgain(game);
+        var menu = main.GetNode<MainMenu>("MainMenu");
+        Press(menu, "HelpButton");
+        var manual = Dialog(menu, "Spielanleitung");
+        for (int i = 0; i < 4; i++) Click(manual, "Weiter");
+        Assert.Contains("Left/D: Bewegen", Texts(manual));
+        bool tutorial = false;
+        menu.TutorialRequested += () => tutorial = true;
+        Click(manual, "Tutorial starten");
+        Assert.True(tutorial);
+        tree.Finish();
+    }
+
+    [Fact]
+    public void J16_CreditsOpenFromTheSubmenu()
+    {
+        using var game = new GameFixture();
+        var menu = Menu(game);
+        Click(menu, "Credits");
+        Assert.NotEmpty(Texts(Dialog(menu, "Credits")).Trim());
+    }
+
+    [Fact]
+    public void J17_J18_ReplayListWatchesAndVerifiesARecordedRun()
+    {
+        using var game = new GameFixture();
+        RecordRun(game);
+        BackToMenu(game);
+        var menu = Menu(game);
+        Press(menu, "ReplayViewerButton");
+        Click(Dialog(menu, "Replays"), "Ansehen");
+        game.Tree.RunFrames(3);
+        Assert.True(game.Get<ReplayPlayerV2>("ReplayPlayerV2").IsPlaying);
+        game.Get<ReplayPlayerV2>("ReplayPlayerV2").Stop();
+        BackToMenu(game);
+        Press(menu, "ReplayViewerButton");
+        Click(Dialog(menu, "Replays"), "⚡");
+        game.Tree.RunSeconds(20);
+        Assert.Contains("VERIFIZIERT", Texts(game.Main));
+    }
+
+    [Fact]
+    public void J20_ReChallengeOwnRunPlaysTheSameSeedWithAGhost()
+    {
+        using var game = new GameFixture();
+        RecordRun(game);
+        var gm = game.Get<GameManager>("GameManager");
+        int seed = gm.CurrentRunSeed;
+        BackToMenu(game);
+        var menu = Menu(game);
+        Press(menu, "ReplayViewerButton");
+        Click(Dialog(menu, "Replays"), "⚔");
+        game.Tree.RunFrames(3);
+        foreach (var d in menu.FindChildren("*", "ConfirmationDialog", true, false).OfType<ConfirmationDialog>().Where(d => d.Visible))
+            d.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        Run(game);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Assert.Equal(seed, gm.CurrentRunSeed);
+        Assert.NotEqual("", GameManager.ActiveGhostReplayText);
+    }
 }
