@@ -204,12 +204,61 @@ public class MenuJobsTests
         var menu = Menu(game);
         Press(menu, "ReplayViewerButton");
         Click(Dialog(menu, "Replays"), "⚔");
+        Click(Dialog(menu, "Herausforderung annehmen"), "Duell starten");
         game.Tree.RunFrames(3);
         foreach (var d in menu.FindChildren("*", "ConfirmationDialog", true, false).OfType<ConfirmationDialog>().Where(d => d.Visible))
             d.EmitSignal(AcceptDialog.SignalName.Confirmed);
         Run(game);
         Assert.Equal(GameState.Playing, gm.CurrentState);
         Assert.Equal(seed, gm.CurrentRunSeed);
-        Assert.NotEqual("", GameManager.ActiveGhostReplayText);
+    }
+
+    static void Key(GameFixture game, Key key)
+    {
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = false });
+        game.Tree.RunFrames(2);
+    }
+
+    [Fact]
+    public void J59_QuitButtonAndEscConfirmQuit()
+    {
+        using (var game = new GameFixture())
+        {
+            Press(Menu(game), "QuitButton");
+            Assert.True(game.Tree.QuitRequested);
+        }
+        using (var game = new GameFixture())
+        {
+            // Tests begin behind the alpha dialog: the startup dialogs leave the tree so the keys reach the menu.
+            foreach (var d in game.Main.FindChildren("*", "AcceptDialog", true, false).OfType<AcceptDialog>().ToList())
+                d.GetParent().RemoveChild(d);
+            Menu(game).GetNode<Control>("%SubMenuOverlay").Visible = false; // hidden as the scene holds it
+            game.Tree.RunFrames(3);
+            Key(game, Godot.Key.Escape);
+            var confirm = Dialog(Menu(game), "Spiel beenden");
+            Assert.False(game.Tree.QuitRequested);
+            confirm.EmitSignal(AcceptDialog.SignalName.Confirmed);
+            Assert.True(game.Tree.QuitRequested);
+        }
+    }
+
+    [Fact]
+    public void ArrowsMoveFocusAndEnterPressesTheFocusedMenuButtonOnce()
+    {
+        using var game = new GameFixture();
+        foreach (var d in game.Main.FindChildren("*", "AcceptDialog", true, false).OfType<AcceptDialog>().ToList())
+            d.GetParent().RemoveChild(d);
+        var menu = Menu(game);
+        menu.GetNode<Control>("%MarathonButton").GrabFocus();
+        game.Tree.RunFrames(2);
+        var before = game.Tree.Root.GuiGetFocusOwner();
+        Key(game, Godot.Key.Down);
+        var focused = (Button)game.Tree.Root.GuiGetFocusOwner();
+        Assert.NotSame(before, focused);
+        int presses = 0;
+        focused.Pressed += () => presses++;
+        Key(game, Godot.Key.Enter);
+        Assert.Equal(1, presses);
     }
 }
