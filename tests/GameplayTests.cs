@@ -498,7 +498,7 @@ public class GameplayTests : IDisposable
             Assert.Equal(0, cli._tree.ExitCode);
             Assert.Contains("VERIFIZIERT", cli.ScreenText());
         }
-        finally { File.Delete(file); }
+        finally { File.Delete(file); StandIn.UserDir = _userDir; } // the outer fixture cleans its own folder
     }
 
     // ----------------------------------------------------------------- rules
