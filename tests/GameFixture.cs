@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
+using System.Reflection;
 using Godot;
 
 /// <summary>
@@ -17,6 +17,11 @@ public sealed class GameFixture : IDisposable
     public GameFixture(string httpHost = null, params string[] args)
     {
         StandIn.Reset();
+        // Each fixture is a new start of the game: what the game keeps for the whole process goes.
+        // DiscoveryManager keeps what it loaded from user://; Settings keeps its first node as the instance.
+        typeof(DiscoveryManager).GetField("_cfg", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, null);
+        typeof(DiscoveryManager).GetField("_cardOpen", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, false);
+        typeof(Settings).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, null);
         StandIn.UserDir = Path.Combine(Path.GetTempPath(), "duo-tests-" + Guid.NewGuid().ToString("N"));
         StandIn.HttpHost = httpHost;
         StandIn.CmdlineArgs = args;

@@ -59,11 +59,6 @@ public class GameplayTests : IDisposable
         ReplayRecorderV2.Abort();
         ReplayPlayerV2.CliVerifyDone = null;
         SfxManager.Muted = false;
-        // DiscoveryManager keeps what it loaded from user:// for the whole process; each test has its own folder
-        typeof(DiscoveryManager).GetField("_cfg", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, null);
-        typeof(DiscoveryManager).GetField("_cardOpen", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, false);
-        // Settings keeps the first node as the instance for the whole process (later copies free themselves)
-        typeof(Settings).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, null);
     }
 
     /// <summary>Start as the menu does (StartGame signal → Main), with a fixed seed for the piece order.</summary>
