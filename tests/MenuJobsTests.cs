@@ -261,4 +261,109 @@ public class MenuJobsTests
         Key(game, Godot.Key.Enter);
         Assert.Equal(1, presses);
     }
+
+    /// <summary>PrivacySettings keeps its state in statics read once per process: as on a fresh install (or, after writes, as the next process reads the file).</summary>
+    static void PrivacyAsNewProcess(bool freshInstall)
+    {
+        var t = typeof(PrivacySettings);
+        if (freshInstall)
+            foreach (var (name, value) in new[] { ("LiveWeatherEnabled", false), ("ConsentShown", false), ("OnlineFeaturesEnabled", true) })
+                t.GetProperty(name).SetValue(null, value);
+        else
+            t.GetMethod("Load", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+    }
+
+    [Fact]
+    public void J13_FirstStartQuestionsAreSavedAndNotAskedAgain()
+    {
+        PrivacyAsNewProcess(true);
+        using var game = new GameFixture();
+        var welcome = Dialog(game.Main, "Willkommen");
+        welcome.FindChildren("*", "LineEdit", true, false).OfType<LineEdit>().Single().Text = "Mia";
+        var choices = welcome.FindChildren("*", "OptionButton", true, false).OfType<OptionButton>().ToList();
+        choices[0].Select(1);
+        choices[1].Select(0);
+        welcome.FindChildren("*", "CheckBox", true, false).OfType<CheckBox>().Single().ButtonPressed = true;
+        welcome.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        Assert.Equal("Mia", game.Get<ProfileManager>("ProfileManager").CurrentUser.DisplayName);
+        Assert.True(PrivacySettings.LiveWeatherEnabled);
+        var (tree, main) = StartAgain(game);
+        var s = Settings.Instance;
+        Assert.Equal((1, 0, true, "Mia"), (s.MusicStyle, s.ExperienceLevel, s.CalmStartEnabled, s.PlayerName));
+        Assert.DoesNotContain(main.FindChildren("*", "AcceptDialog", true, false).OfType<AcceptDialog>(), d => d.Title.Contains("Willkommen"));
+        tree.Finish();
+    }
+
+    [Fact]
+    public void J29_PrivacyConsentIsKeptForTheNextStart()
+    {
+        PrivacyAsNewProcess(true);
+        using var game = new GameFixture();
+        var menu = Menu(game);
+        var consent = Dialog(menu, "Deine Daten");
+        var checks = consent.FindChildren("*", "CheckBox", true, false).OfType<CheckBox>().ToList();
+        checks.First(c => c.Text.Contains("Community")).ButtonPressed = false;
+        checks.First(c => c.Text.Contains("Echtwetter")).ButtonPressed = true;
+        Click(consent, "Datenschutzerklärung lesen");
+        Assert.NotNull(Dialog(menu, "Datenschutzerklärung"));
+        consent.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        Assert.False(PrivacySettings.OnlineAllowed);
+        var (tree, main) = StartAgain(game);
+        PrivacyAsNewProcess(false);
+        Assert.Equal((true, false, true), (PrivacySettings.ConsentShown, PrivacySettings.OnlineFeaturesEnabled, PrivacySettings.LiveWeatherEnabled));
+        tree.Finish();
+    }
+
+    [Fact]
+    public void J30_VersionDialogShowsTheServersVersionAfterTheCheck()
+    {
+        PrivacyAsNewProcess(true);
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        var menu = Menu(game);
+        Click(menu, "v0.1.23-alpha");
+        Assert.Contains("noch nicht geprüft", Texts(Dialog(menu, "Version")));
+        Dialog(menu, "Deine Daten").EmitSignal(AcceptDialog.SignalName.Confirmed);
+        var (tree, main) = StartAgain(game);
+        PrivacyAsNewProcess(false);
+        tree.RunSeconds(2);
+        menu = main.GetNode<MainMenu>("MainMenu");
+        Click(menu, "v0.1.23-alpha");
+        Assert.Contains("Aktuelle Alpha: v0.1.23-alpha — ✅ du bist aktuell", Texts(Dialog(menu, "Version")));
+        tree.Finish();
+    }
+
+    [Fact]
+    public void J35_J36_AchievementsListAndReset()
+    {
+        using var game = new GameFixture();
+        var manager = game.Get<AchievementManager>("AchievementManager");
+        var first = manager.GetAllAchievements()[0];
+        manager.ForceUnlockAchievement(first.Id);
+        Press(Menu(game), "AchievementsButton");
+        var screen = game.Get<AchievementMenu>("AchievementMenu");
+        Assert.True(screen.Visible);
+        Assert.Contains($"(1/{manager.GetAllAchievements().Count})", Texts(screen));
+        Press(screen, "ResetButton");
+        Dialog(screen, "zurücksetzen").EmitSignal(AcceptDialog.SignalName.Confirmed);
+        Assert.Empty(manager.GetUnlockedAchievements());
+        Assert.Contains($"(0/{manager.GetAllAchievements().Count})", Texts(screen));
+    }
+
+    [Fact]
+    public void J37_PlayerStripAndDuoTowerDialog()
+    {
+        using var game = new GameFixture();
+        var stats = game.Get<UserStatisticsService>("UserStatisticsService");
+        stats.SetStat("duo_wert_avg", 640);
+        stats.SetStat("total_lines_cleared", 200);
+        stats.SetStat("total_score", 12345);
+        var menu = Menu(game);
+        menu.Visible = false;
+        menu.Visible = true;
+        Assert.Contains("Duo-Wert Ø 640", Texts(menu));
+        Assert.Contains(League.Display(menu, 640, 200, -1), Texts(menu));
+        Click(menu, "Alle Etagen ansehen");
+        Assert.Contains(DuoTowerManager.Floors[0].Title, Texts(Dialog(menu, "Duo-Turm")));
+    }
 }
