@@ -116,6 +116,12 @@ public class MenuJobsTests
         string dir = StandIn.UserDir;
         first.Tree.Finish();
         StandIn.Reset();
+        // As GameFixture does for a new start: what the game keeps for the whole process goes.
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        typeof(DiscoveryManager).GetField("_cfg", flags)?.SetValue(null, null);
+        typeof(DiscoveryManager).GetField("_cardOpen", flags)?.SetValue(null, false);
+        typeof(Settings).GetField("_instance", flags)?.SetValue(null, null);
+        PrivacyAsNewProcess(false);
         StandIn.UserDir = dir;
         var tree = new SceneTree();
         var main = new Main { Name = "Main" };
@@ -309,7 +315,6 @@ public class MenuJobsTests
         consent.EmitSignal(AcceptDialog.SignalName.Confirmed);
         Assert.False(PrivacySettings.OnlineAllowed);
         var (tree, main) = StartAgain(game);
-        PrivacyAsNewProcess(false);
         Assert.Equal((true, false, true), (PrivacySettings.ConsentShown, PrivacySettings.OnlineFeaturesEnabled, PrivacySettings.LiveWeatherEnabled));
         tree.Finish();
     }
@@ -325,7 +330,6 @@ public class MenuJobsTests
         Assert.Contains("noch nicht geprüft", Texts(Dialog(menu, "Version")));
         Dialog(menu, "Deine Daten").EmitSignal(AcceptDialog.SignalName.Confirmed);
         var (tree, main) = StartAgain(game);
-        PrivacyAsNewProcess(false);
         tree.RunSeconds(2);
         menu = main.GetNode<MainMenu>("MainMenu");
         Click(menu, "v0.1.23-alpha");
@@ -365,5 +369,58 @@ public class MenuJobsTests
         Assert.Contains(League.Display(menu, 640, 200, -1), Texts(menu));
         Click(menu, "Alle Etagen ansehen");
         Assert.Contains(DuoTowerManager.Floors[0].Title, Texts(Dialog(menu, "Duo-Turm")));
+    }
+
+    /// <summary>
+    /// The settings screen as Main created it. Without the scene file the stand-in makes its selectors direct children of
+    /// the menu, so RestructureTabs moves the menu itself (the selectors' row) into its graphics tab: put back where Main added it.
+    /// </summary>
+    static SettingsMenu SettingsScreen(Main main)
+    {
+        var menu = (SettingsMenu)typeof(Main).GetField("_settingsMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(main);
+        if (menu.GetParent() != main) { menu.GetParent()?.RemoveChild(menu); main.AddChild(menu); }
+        return menu;
+    }
+
+    [Fact]
+    public void J23_J24_J26_SettingsAreSavedAndReadBackByTheNextStart()
+    {
+        using var game = new GameFixture();
+        var settings = SettingsScreen(game.Main);
+        Press(Menu(game), "SettingsButton");
+        Assert.True(settings.Visible);
+        void Select(OptionButton o, int index) { o.Select(index); o.EmitSignal(OptionButton.SignalName.ItemSelected, index); }
+        Select(settings.GetNode<OptionButton>("%LanguageSelector"), 1);
+        Select(settings.GetNode<OptionButton>("%WindowModeSelector"), 1);
+        var scale = settings.FindChildren("*", "OptionButton", true, false).OfType<OptionButton>().First(o => o.GetItemIndex(150) >= 0);
+        Select(scale, scale.GetItemIndex(150));
+        settings.GetNode<CheckBox>("%VsyncCheck").ButtonPressed = false;
+        settings.GetNode<HSlider>("%MasterSlider").Value = 0.5;
+        TranslationServer.SetLocale("de"); // the locale a new process starts with is not the saved one
+        var (tree, main) = StartAgain(game);
+        var s = Settings.Instance;
+        Assert.Equal(("en", 1.5f, true, false, 0.5f), (s.Language, s.UiScale, s.Fullscreen, s.VSync, s.MasterVolume));
+        Assert.Equal(("en", 1.5f), ((string)TranslationServer.GetLocale(), main.GetWindow().ContentScaleFactor));
+        tree.Finish();
+    }
+
+    [Fact]
+    public void J27_J28_RemappedKeyAndHandlingAreSavedForTheNextStart()
+    {
+        using var game = new GameFixture();
+        var settings = SettingsScreen(game.Main);
+        Press(Menu(game), "SettingsButton");
+        var input = settings.FindChildren("*", "InputSettingsMenu", true, false).OfType<InputSettingsMenu>().Single();
+        var keyButton = input.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.GetParent() is HBoxContainer row && row.GetChild(0) is Label);
+        keyButton.EmitSignal(BaseButton.SignalName.Pressed);
+        input._Input(new InputEventKey { Keycode = Godot.Key.F7, Pressed = true });
+        Assert.Equal("F7", keyButton.Text);
+        input.GetNode<HSlider>("%DASDelaySlider").Value = 90;
+        settings.EmitSignal(SettingsMenu.SignalName.BackToMain);
+        var (tree, main) = StartAgain(game);
+        var im = main.GetNode<InputManager>("InputManager");
+        Assert.True(im.GetKeyboardMappings().ContainsKey(Godot.Key.F7));
+        Assert.Equal(0.09f, im.GetInputSettings().DasDelay, 3);
+        tree.Finish();
     }
 }

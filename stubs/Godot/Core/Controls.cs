@@ -175,10 +175,12 @@ namespace Godot
                 if (value && ButtonGroup != null && GetTree() is SceneTree tree)
                     foreach (var other in tree.Root.Walk().OfType<BaseButton>().Where(o => o != this && o.ButtonGroup == ButtonGroup && o._pressed).ToList())
                         other.ButtonPressed = false;
-                if (ToggleMode) EmitSignal(SignalName.Toggled, value);
+                if (Toggles) EmitSignal(SignalName.Toggled, value);
             }
         }
         public void SetPressedNoSignal(bool pressed) => _pressed = pressed;
+        /// <summary>Stand-in: a CheckBox is a toggle button from its constructor on (Godot sets toggle_mode there).</summary>
+        internal bool Toggles => ToggleMode || this is CheckBox;
     }
 
     public partial class Popup

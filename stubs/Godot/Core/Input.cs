@@ -116,7 +116,7 @@ namespace Godot
             if (dir != 0 && focus != null && focus is not LineEdit && focus is not Godot.Range && tree.Root.MoveFocus(scope, dir)) { tree.Root._inputHandled = true; return; }
             if (focus is BaseButton b && !b.Disabled && b.IsVisibleInTree() && e.IsActionPressed("ui_accept"))
             {
-                if (b.ToggleMode) b.ButtonPressed = !b.ButtonPressed;
+                if (b.Toggles) b.ButtonPressed = !b.ButtonPressed;
                 b.EmitSignal(BaseButton.SignalName.Pressed);
                 tree.Root._inputHandled = true;
             }
