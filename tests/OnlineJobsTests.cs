@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Godot;
+using Xunit;
+
+/// <summary>
+/// The online jobs (J11-J57 of the job map) from Main as the host creates it, against the server
+/// stand-in (stubs/Server), through the menus' own methods and signals behind the alpha dialog.
+/// </summary>
+public class OnlineJobsTests
+{
+    // ---------- helpers (this file only) ----------
+
+    static readonly System.IO.StringWriter LogWriter = new();
+    static string Log => LogWriter.ToString();
+    static OnlineJobsTests() { if (Environment.GetEnvironmentVariable("ONLINE_TEST_LOG") == "1") Console.SetOut(LogWriter); }
+
+    /// <summary>Gives consent the way the game's first-start dialog does (its Confirmed), or turns online back on.</summary>
+    static void Consent(GameFixture game)
+    {
+        var dialog = All<AcceptDialog>(game.Main).FirstOrDefault(d => d.Title.Contains("Deine Daten") && d.Visible);
+        if (dialog != null) dialog.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        else PrivacySettings.SetOnlineFeatures(true);
+        Assert.True(PrivacySettings.OnlineAllowed);
+    }
+
+    static IEnumerable<T> All<T>(Node root) where T : Node
+    {
+        foreach (var child in root.GetChildren())
+        {
+            if (child is T t) yield return t;
+            foreach (var n in All<T>(child)) yield return n;
+        }
+    }
+
+    /// <summary>Runs frames until the condition holds (each frame waits for the HTTP requests in flight).</summary>
+    static void Until(GameFixture game, Func<bool> done, Func<string> what = null, double seconds = 10)
+    {
+        for (int i = 0; i < seconds * 60 && !done(); i++) game.Tree.Step();
+        Assert.True(done(), what?.Invoke() ?? "");
+    }
+
+    static object Call(object target, string method, params object[] args)
+    {
+        var m = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+            .First(x => x.Name == method && x.GetParameters().Length == args.Length);
+        return m.Invoke(target, args);
+    }
+
+    static AcceptDialog Dialog(GameFixture game, string titlePart) =>
+        All<AcceptDialog>(game.Main).LastOrDefault(d => d.Visible && d.Title.Contains(titlePart));
+
+    static Button ButtonIn(Node root, string textPart) =>
+        All<Button>(root).First(b => b.Text.Contains(textPart));
+
+    static string Texts(Node root) =>
+        string.Join("\n", All<Control>(root).Select(c => c is Label l ? l.Text : c is Button b ? b.Text : c is LineEdit e ? e.Text : null).Where(s => !string.IsNullOrEmpty(s)));
+
+    /// <summary>Plays one Marathon run to its end through GameManager (the run is archived and ranked by CommunityGoalManager).</summary>
+    static void PlayRun(GameFixture game, int drops)
+    {
+        var gm = game.Get<GameManager>("GameManager");
+        gm.StartGame(GameMode.Marathon);
+        for (int i = 0; i < drops && gm.CurrentState == GameState.Playing; i++)
+        {
+            if (i % 2 == 0) gm.HardDropTop(); else gm.HardDropBottom();
+            game.Tree.Step();
+        }
+        gm.EndRunManually();
+        game.Tree.RunFrames(5);
+    }
+
+    // ---------- J53 global leaderboard and rival line ----------
+
+    [Fact]
+    public void J53_LeaderboardShowsAnotherPlayersRunAndTheRivalLine()
+    {
+        using var server = new ServerFixture();
+        string otherName;
+        using (var other = new GameFixture(server.Url))
+        {
+            Consent(other);
+            otherName = LiveMatchManager.Instance.PlayerDisplayName();
+            PlayRun(other, 30);
+        }
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        PlayRun(game, 10);
+        var menu = game.Get<MainMenu>("MainMenu");
+        ButtonIn(menu, "Bestenliste").EmitSignal(BaseButton.SignalName.Pressed);
+        var dialog = Dialog(game, "Bestenliste");
+        Until(game, () => Texts(dialog).Contains("Dein Rang"), () => Texts(dialog) + "\n----\n" + Log);
+        Assert.Contains(otherName, Texts(dialog));
+
+        // Back in the menu, the rival line names the player ranked above.
+        dialog.Hide();
+        game.Tree.RunSeconds(91);
+        menu.Visible = false;
+        menu.Visible = true;
+        var rival = All<Button>(menu).First(b => b.TooltipText.Contains("Platz holen"));
+        Until(game, () => rival.Visible, () => rival.Text);
+        Assert.Contains(otherName, rival.Text);
+    }
+}
