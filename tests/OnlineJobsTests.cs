@@ -103,4 +103,62 @@ public class OnlineJobsTests
         Until(game, () => rival.Visible, () => rival.Text);
         Assert.Contains(otherName, rival.Text);
     }
+
+    // ---------- J44 live match ----------
+
+    /// <summary>The second player's calls: the game's own client with the other player's voter id.</summary>
+    static void AsOther(string voter, Action calls)
+    {
+        var goal = CommunityGoalManager.Instance;
+        string me = goal.VoterId;
+        goal.AdoptVoterId(voter);
+        calls();
+        goal.AdoptVoterId(me);
+    }
+
+    static void StartFirstRunDirectly(GameFixture game)
+    {
+        var first = Dialog(game, "Zum ersten Mal");
+        first?.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        game.Tree.Step();
+    }
+
+    [Fact]
+    public void J44_LiveMatchCreateJoinReadyCountdownAndOpponentLive()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowLiveMatchDialog");
+        ButtonIn(Dialog(game, "Online spielen"), "Live-Match erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Dialog(game, "Live-Match Lobby") != null);
+        var lobby = Dialog(game, "Live-Match Lobby");
+        string code = All<LineEdit>(lobby).First().Text;
+        Assert.Equal(5, code.Length);
+
+        const string opp = "0pp0nent0000aaaa";
+        bool joined = false;
+        AsOther(opp, () => LiveMatchManager.Instance.JoinMatch(code, (ok, d) => joined = ok));
+        Until(game, () => joined);
+        Until(game, () => Texts(lobby).Contains("ist da"), () => Texts(lobby));
+        bool oppReady = false;
+        AsOther(opp, () => LiveMatchManager.Instance.Ready(code, (ok, d) => oppReady = ok));
+        Until(game, () => oppReady);
+        var ready = ButtonIn(lobby, "BEREIT!");
+        Until(game, () => !ready.Disabled);
+        ready.EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(lobby).Contains("START IN"), () => Texts(lobby));
+        Until(game, () => GameManager.ActiveLiveMatchCode == code || Dialog(game, "Zum ersten Mal") != null);
+        StartFirstRunDirectly(game);
+        var gm = game.Get<GameManager>("GameManager");
+        Until(game, () => gm.CurrentState == GameState.Playing && gm.CurrentMode == GameMode.Challenge);
+
+        // The opponent plays: its relayed score shows live beside the own board.
+        bool relayed = false;
+        AsOther(opp, () => LiveMatchManager.Instance.Beacon(code, 1234, 3, 1, "playing", 0, (ok, d) => relayed = ok));
+        Until(game, () => relayed);
+        Until(game, () => Texts(game.Main).Contains("1,234 P") || Texts(game.Main).Contains("1.234 P"), () => Texts(game.Main));
+        Assert.NotEmpty(All<LiveOpponentView>(game.Main));
+    }
 }
