@@ -52,6 +52,8 @@ public partial class MainMenu : Control
 					ShowAlert(TrArgs("Diese Herausforderung ist nicht mehr offen.", ("Diese Einmischung ist nicht mehr offen.", "Diese Herausforderung ist nicht mehr offen.")));
 					return;
 				}
+				// Open: join the live match over match.php and wait in its lobby.
+				if (status == "open") { new InviteDialogHandler { menu = this, code = code, dialog = dialog }.Accept(); return; }
 				var gm = GameManager.Instance;
 				if (gm != null)
 				{

@@ -161,4 +161,37 @@ public class OnlineJobsTests
         Until(game, () => Texts(game.Main).Contains("1,234 P") || Texts(game.Main).Contains("1.234 P"), () => Texts(game.Main));
         Assert.NotEmpty(All<LiveOpponentView>(game.Main));
     }
+
+    // ---------- J46 presence lobby and challenge, J47 answer the challenge ----------
+
+    [Fact]
+    public void J46_J47_LobbyShowsWhoIsOnlineChallengeArrivesAndIsAccepted()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        const string opp = "0pp0nent0000bbbb";
+        AsOther(opp, () => Call(menu, "PresenceBeat", new object[] { null }));
+        game.Tree.Step();
+
+        Call(menu, "ShowLobbyDialog");
+        var lobby = Dialog(game, "Online-Lobby");
+        Until(game, () => Texts(lobby).Contains("Gerade online: 1"), () => Texts(lobby));
+        ButtonIn(lobby, "Herausfordern").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Dialog(game, "Live-Match Lobby") != null);
+        string code = All<LineEdit>(Dialog(game, "Live-Match Lobby")).First().Text;
+
+        // J47: the challenged player's next beat brings the invite; accepting joins the match.
+        var goal = CommunityGoalManager.Instance;
+        string host = goal.VoterId;
+        goal.AdoptVoterId(opp);
+        Call(menu, "PresenceBeat", new object[] { null });
+        Until(game, () => All<ConfirmationDialog>(menu).Any(d => d.Visible && d.Title.Contains("Herausforderung")));
+        All<ConfirmationDialog>(menu).First(d => d.Visible && d.Title.Contains("Herausforderung")).EmitSignal(AcceptDialog.SignalName.Confirmed);
+        Until(game, () => All<AcceptDialog>(menu).Count(d => d.Visible && d.Title.Contains("Live-Match Lobby")) == 2, () => Log);
+        goal.AdoptVoterId(host);
+        var hostLobby = Dialog(game, "Live-Match Lobby");
+        Until(game, () => Texts(hostLobby).Contains("#0PP0NE ist da"), () => Texts(hostLobby));
+    }
 }
