@@ -58,18 +58,27 @@ public class OnlineJobsTests
     static string Texts(Node root) =>
         string.Join("\n", All<Control>(root).Select(c => c is Label l ? l.Text : c is Button b ? b.Text : c is LineEdit e ? e.Text : null).Where(s => !string.IsNullOrEmpty(s)));
 
-    /// <summary>Plays one Marathon run to its end through GameManager (the run is archived and ranked by CommunityGoalManager).</summary>
+    /// <summary>Plays one Marathon run to its end, started from the menu (the run is archived and ranked by CommunityGoalManager).</summary>
     static void PlayRun(GameFixture game, int drops)
     {
         var gm = game.Get<GameManager>("GameManager");
-        gm.StartGame(GameMode.Marathon);
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.StartGame, (int)GameMode.Marathon);
+        game.Tree.Step();
+        StartFirstRunDirectly(game);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Drop(game, drops);
+        gm.EndRunManually();
+        game.Tree.RunFrames(5);
+    }
+
+    static void Drop(GameFixture game, int drops)
+    {
+        var gm = game.Get<GameManager>("GameManager");
         for (int i = 0; i < drops && gm.CurrentState == GameState.Playing; i++)
         {
             if (i % 2 == 0) gm.HardDropTop(); else gm.HardDropBottom();
             game.Tree.Step();
         }
-        gm.EndRunManually();
-        game.Tree.RunFrames(5);
     }
 
     // ---------- J53 global leaderboard and rival line ----------
@@ -193,5 +202,50 @@ public class OnlineJobsTests
         goal.AdoptVoterId(host);
         var hostLobby = Dialog(game, "Live-Match Lobby");
         Until(game, () => Texts(hostLobby).Contains("#0PP0NE ist da"), () => Texts(hostLobby));
+    }
+
+    // ---------- J11 online duel from the result screen, J52 open duels and duel codes ----------
+
+    [Fact]
+    public void J11_J52_DuelFromTheResultScreenIsOnTheBoardAndIsTakenByAnotherPlayer()
+    {
+        using var server = new ServerFixture();
+        string duelCode, creator;
+        using (var a = new GameFixture(server.Url))
+        {
+            Consent(a);
+            creator = LiveMatchManager.Instance.PlayerDisplayName();
+            PlayRun(a, 40);
+            var duel = All<Button>(a.Main).FirstOrDefault(b => b.Visible && b.Text == "Online-Duell");
+            Assert.True(duel != null, string.Join("|", All<Button>(a.Main).Select(b => b.Text)) + Log);
+            duel.EmitSignal(BaseButton.SignalName.Pressed);
+            Until(a, () => Dialog(a, "Online-Duell erstellen") != null);
+            ButtonIn(Dialog(a, "Online-Duell erstellen"), "5 Linien").EmitSignal(BaseButton.SignalName.Pressed);
+            Until(a, () => All<LineEdit>(a.Main).Any(e => e.Text.StartsWith("DUEL-")), () => Log);
+            duelCode = All<LineEdit>(a.Main).First(e => e.Text.StartsWith("DUEL-")).Text;
+        }
+
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "JoinChallenge", "");
+        var dialog = Dialog(game, "Herausforderung annehmen");
+        Until(game, () => Texts(dialog).Contains(creator), () => Texts(dialog));
+        var input = All<LineEdit>(dialog).First(e => e.PlaceholderText == "DUO1:...");
+        input.Text = duelCode;
+        ButtonIn(dialog, "Duell starten").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(game.Main).Contains("Ziel:"), () => Texts(dialog));
+        Assert.Contains(creator, Texts(game.Main));
+
+        // Ready: the same pieces; the finished run settles the duel against the creator's score.
+        All<ConfirmationDialog>(menu).Last(d => d.Visible && d.Title.Contains("Bereit?")).EmitSignal(AcceptDialog.SignalName.Confirmed);
+        game.Tree.Step();
+        StartFirstRunDirectly(game);
+        var gm = game.Get<GameManager>("GameManager");
+        Assert.Equal(duelCode.Substring(5), GameManager.ActiveOnlineDuelCode);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Drop(game, 12);
+        gm.EndRunManually();
+        Until(game, () => Texts(game.Main).Contains("Duell verloren"), () => Log);
     }
 }
