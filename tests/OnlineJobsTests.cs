@@ -248,4 +248,52 @@ public class OnlineJobsTests
         gm.EndRunManually();
         Until(game, () => Texts(game.Main).Contains("Duell verloren"), () => Log);
     }
+
+    // ---------- J33 account ----------
+
+    /// <summary>Reads the server's log up to the mail it "sends" with the reset code.</summary>
+    static string MailedResetCode(ServerFixture server)
+    {
+        var process = (System.Diagnostics.Process)typeof(ServerFixture).GetField("_process", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(server);
+        while (process.StandardOutput.ReadLine() is string line)
+            if (line.Contains("reset code for")) return line.Substring(line.LastIndexOf(' ') + 1);
+        return "";
+    }
+
+    static void FillAndConfirm(AcceptDialog dialog, params (string placeholder, string text)[] fields)
+    {
+        foreach (var (placeholder, text) in fields)
+            All<LineEdit>(dialog).First(e => e.PlaceholderText.StartsWith(placeholder)).Text = text;
+        dialog.EmitSignal(AcceptDialog.SignalName.Confirmed);
+    }
+
+    [Fact]
+    public void J33_AccountRegisterLogoutResetAndLogin()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var profile = game.Get<ProfileMenu>("ProfileMenu");
+        var account = AccountManager.Instance;
+
+        ButtonIn(profile, "Konto erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        FillAndConfirm(Dialog(game, "Konto erstellen"), ("E-Mail", "duo@example.org"), ("Passwort", "erstes-passwort"), ("Anzeigename", "Duofan"));
+        Until(game, () => account.IsLoggedIn, () => Texts(profile));
+        Until(game, () => Texts(profile).Contains("Angemeldet als Duofan"), () => Texts(profile));
+
+        ButtonIn(profile, "Abmelden").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        Assert.False(account.IsLoggedIn);
+
+        ButtonIn(profile, "Anmelden").EmitSignal(BaseButton.SignalName.Pressed);
+        All<LinkButton>(Dialog(game, "Anmelden")).First(b => b.Text.Contains("Passwort vergessen")).EmitSignal(BaseButton.SignalName.Pressed);
+        var reset = Dialog(game, "Passwort zurücksetzen");
+        FillAndConfirm(reset, ("E-Mail", "duo@example.org"));
+        Until(game, () => All<LineEdit>(reset).Any(e => e.Visible && e.PlaceholderText.StartsWith("Code")), () => Texts(reset));
+        FillAndConfirm(reset, ("Code", MailedResetCode(server)), ("Neues Passwort", "zweites-passwort"));
+        Until(game, () => Dialog(game, "Anmelden") != null, () => Texts(reset));
+        FillAndConfirm(Dialog(game, "Anmelden"), ("E-Mail", "duo@example.org"), ("Passwort", "zweites-passwort"));
+        Until(game, () => account.IsLoggedIn, () => Texts(profile));
+        Assert.Equal("Duofan", account.AccountName);
+    }
 }
