@@ -296,4 +296,35 @@ public class OnlineJobsTests
         Until(game, () => account.IsLoggedIn, () => Texts(profile));
         Assert.Equal("Duofan", account.AccountName);
     }
+
+    // ---------- J19 share a replay, J21 community replays ----------
+
+    [Fact]
+    public void J19_J21_SharedReplayIsListedForOthersAndOpensToWatch()
+    {
+        using var server = new ServerFixture();
+        string sharer;
+        using (var a = new GameFixture(server.Url))
+        {
+            Consent(a);
+            sharer = LiveMatchManager.Instance.PlayerDisplayName();
+            // Sharing needs the community service seen online (its report runs each minute).
+            a.Tree.RunSeconds(61);
+            Assert.True(CommunityGoalManager.Instance.IsOnline);
+            PlayRun(a, 30);
+            var share = All<Button>(a.Main).First(b => b.Text == "Replay teilen");
+            share.EmitSignal(BaseButton.SignalName.Pressed);
+            Until(a, () => share.Text == "Geteilt!", () => share.Text);
+        }
+
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowCommunityReplaysDialog");
+        var dialog = Dialog(game, "Community-Replays");
+        Until(game, () => Texts(dialog).Contains(sharer), () => Texts(dialog));
+        ButtonIn(dialog, "Ansehen").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => menu.GetNodeOrNull("ProfileLoadDialog") != null, () => Texts(dialog));
+        Assert.Contains("hash=", System.IO.File.ReadAllText(System.IO.Path.Combine(OS.GetUserDataDir(), "download_game.json")));
+    }
 }
