@@ -327,4 +327,59 @@ public class OnlineJobsTests
         Until(game, () => menu.GetNodeOrNull("ProfileLoadDialog") != null, () => Texts(dialog));
         Assert.Contains("hash=", System.IO.File.ReadAllText(System.IO.Path.Combine(OS.GetUserDataDir(), "download_game.json")));
     }
+
+    // ---------- J48 group room ----------
+
+    /// <summary>The second player's in-game beacon through LiveMatchManager, sent once its relay is free.</summary>
+    static Godot.Collections.Dictionary RelayAsOther(GameFixture game, string voter, Action<Action<bool, Godot.Collections.Dictionary>> relay)
+    {
+        var busy = typeof(LiveMatchManager).GetField("_relayBusy", BindingFlags.Instance | BindingFlags.NonPublic);
+        Godot.Collections.Dictionary reply = null;
+        bool sent = false;
+        Until(game, () =>
+        {
+            if (!sent && !(bool)busy.GetValue(LiveMatchManager.Instance))
+            {
+                sent = true;
+                AsOther(voter, () => relay((ok, d) => reply = ok ? d : new Godot.Collections.Dictionary()));
+            }
+            return reply != null;
+        });
+        return reply;
+    }
+
+    [Fact]
+    public void J48_GroupRoomLobbyStartLiveRowsAndResult()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowRoomHubDialog");
+        ButtonIn(Dialog(game, "Gruppen-Raum"), "Raum erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Dialog(game, "Raum-Lobby") != null);
+        var lobby = Dialog(game, "Raum-Lobby");
+        string code = All<Label>(lobby).First().Text;
+
+        const string opp = "0pp0nent0000cccc";
+        bool joined = false;
+        AsOther(opp, () => Call(menu, "RoomPost", new Godot.Collections.Dictionary { ["action"] = "join", ["code"] = code, ["name"] = "Mitspielerin" },
+            (Action<bool, Godot.Collections.Dictionary>)((ok, d) => joined = ok)));
+        Until(game, () => joined);
+        var go = ButtonIn(lobby, "Los geht's!");
+        Until(game, () => !go.Disabled && Texts(lobby).Contains("Mitspielerin"), () => Texts(lobby));
+        go.EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => GameManager.ActiveRoomCode == code || Dialog(game, "Zum ersten Mal") != null);
+        StartFirstRunDirectly(game);
+        var gm = game.Get<GameManager>("GameManager");
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+
+        // The other player's beacon shows in the room panel beside the board.
+        RelayAsOther(game, opp, cb => LiveMatchManager.Instance.RelayRoom(code, 4321, 5, "playing", null, cb));
+        Until(game, () => Texts(game.Main).Contains("Mitspielerin") && Texts(game.Main).Contains("4,321"), () => Texts(game.Main));
+        RelayAsOther(game, opp, cb => LiveMatchManager.Instance.RelayRoom(code, 4321, 5, "dead", null, cb));
+        Drop(game, 4);
+        gm.EndRunManually();
+        Until(game, () => Texts(game.Main).Contains("Raum-Ergebnis"), () => Texts(game.Main));
+    }
 }
