@@ -382,4 +382,46 @@ public class OnlineJobsTests
         gm.EndRunManually();
         Until(game, () => Texts(game.Main).Contains("Raum-Ergebnis"), () => Texts(game.Main));
     }
+
+    // ---------- J49 online knockout tournament ----------
+
+    [Fact]
+    public void J49_TournamentCreateJoinDrawPlayAndWin()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        // A tournament needs a public name: the first-start welcome asks for it.
+        var welcome = Dialog(game, "Willkommen");
+        All<LineEdit>(welcome).First().Text = "Turnierfan";
+        welcome.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowTournamentHubDialog");
+        ButtonIn(Dialog(game, "Online-Turnier"), "Turnier erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Dialog(game, "Turnier ") != null, () => Log);
+        var board = Dialog(game, "Turnier ");
+        string code = board.Title.Substring(board.Title.LastIndexOf(' ') + 1);
+
+        const string opp = "0pp0nent0000dddd";
+        bool joined = false;
+        AsOther(opp, () => Call(menu, "TournamentPost", new Godot.Collections.Dictionary { ["action"] = "join", ["code"] = code, ["voter_id"] = opp, ["player_name"] = "Gegnerin" },
+            (Action<bool, Godot.Collections.Dictionary>)((ok, d) => joined = ok)));
+        Until(game, () => joined);
+        Until(game, () => Texts(board).Contains("Gegnerin"), () => Texts(board));
+        ButtonIn(board, "Auslosen & starten").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => All<Button>(board).Any(b => b.Text.Contains("Dein Match spielen")), () => Texts(board));
+        ButtonIn(board, "Dein Match spielen").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        StartFirstRunDirectly(game);
+        var gm = game.Get<GameManager>("GameManager");
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Assert.Equal(code, GameManager.ActiveTournamentCode);
+
+        RelayAsOther(game, opp, cb => LiveMatchManager.Instance.RelayTournament(code, 10, 0, "playing", null, cb));
+        RelayAsOther(game, opp, cb => LiveMatchManager.Instance.RelayTournament(code, 10, 0, "dead", null, cb));
+        Until(game, () => Texts(game.Main).Contains("Gegner Gegnerin: 10"), () => Texts(game.Main));
+        Drop(game, 12);
+        gm.EndRunManually();
+        Until(game, () => Texts(game.Main).Contains("DU hast das Turnier gewonnen"), () => Texts(game.Main));
+    }
 }
