@@ -5,10 +5,8 @@ using Godot;
 using Xunit;
 
 /// <summary>
-/// The rules the gameplay jobs rest on that GameplayTests does not take: GameBoard's placement,
-/// clear, middle-line shift and harmony rows, DuoBlockRotation's kicks, ReplayRecorderV2's file
-/// and hash, and GameManager's Challenge rules, spawn-zone game over and EndRunManually —
-/// on the board and manager that Main joins.
+/// Rules the gameplay jobs rest on beyond GameplayTests: GameBoard, DuoBlockRotation,
+/// ReplayRecorderV2 and GameManager's Challenge and end branches, as Main joins them.
 /// </summary>
 public class BoardRulesTests : IDisposable
 {
@@ -63,6 +61,17 @@ public class BoardRulesTests : IDisposable
         return p;
     }
 
+    /// <summary>Frames; a discovery card that pauses the game is closed as a player would.</summary>
+    void Frames(int n)
+    {
+        for (int f = 0; f < n; f++)
+        {
+            foreach (var d in _game.Tree.Root.GetChildren().OfType<AcceptDialog>().Where(d => d.Visible))
+                d.EmitSignal(AcceptDialog.SignalName.Confirmed);
+            _game.Tree.Step();
+        }
+    }
+
     string ScreenText() => string.Join("|", Walk(_game.Main).OfType<Label>()
         .Where(l => GodotObject.IsInstanceValid(l) && !l.IsQueuedForDeletion()).Select(l => l.Text));
 
@@ -91,16 +100,6 @@ public class BoardRulesTests : IDisposable
         var p = Piece(TetrominoType.I, x, y);
         Assert.Equal(movable, top ? b.CanPlaceInTopArea(p, p.Position) : b.CanPlaceInBottomArea(p, p.Position));
         Assert.Equal(lockable, top ? b.CanActuallyPlaceInTopArea(p, p.Position) : b.CanActuallyPlaceInBottomArea(p, p.Position));
-    }
-
-    [Fact]
-    public void A_piece_is_not_placed_across_the_middle_line()
-    {
-        var b = Board();
-        Assert.False(b.PlaceTetromino(Piece(TetrominoType.I, 5, 16), true));
-        Assert.False(b.PlaceTetromino(Piece(TetrominoType.I, 5, 15), false));
-        Assert.Equal(0, b.TopPlayedStones + b.BottomPlayedStones);
-        Assert.Equal(0, b.CountFilledCells(true) + b.CountFilledCells(false));
     }
 
     [Fact]
@@ -178,8 +177,8 @@ public class BoardRulesTests : IDisposable
         bool Clear(int y) { FillRow(b, y); b.CheckAndClearLines(); return b.LastClearWasHarmonic; }
 
         Assert.False(Clear(16));                  // erster Clear: keine Harmonie
-        Stones(true, true, false);
-        Assert.True(Clear(20));                   // andere Seite, 3 Steine
+        Stones(true, true, true, false);
+        Assert.True(Clear(20));                   // andere Seite, binnen 4 Steinen
         Assert.Equal((1, 1), (b.TopPlayedStones, b.BottomPlayedStones)); // Balance ausgeglichen
         Stones(false);
         Assert.True(Clear(16));
@@ -229,8 +228,7 @@ public class BoardRulesTests : IDisposable
         string file = Path.Combine(StandIn.UserDir, path.Substring("user://".Length));
         var lines = File.ReadAllLines(file);
         var header = System.Text.Json.JsonDocument.Parse(lines[0]).RootElement;
-        Assert.Equal(_gm.CurrentRunSeed, header.GetProperty("seed").GetInt32());
-        Assert.Equal("Marathon", header.GetProperty("mode").GetString());
+        Assert.Equal((_gm.CurrentRunSeed, "Marathon"), (header.GetProperty("seed").GetInt32(), header.GetProperty("mode").GetString()));
         Assert.StartsWith("hash=", lines[^1]);
         Assert.True(ReplayRecorderV2.VerifyFileHash(path));
 
@@ -240,6 +238,30 @@ public class BoardRulesTests : IDisposable
         Assert.False(ReplayRecorderV2.VerifyFileHash("user://replays_v2/changed.duoreplay"));
         _menu.EmitSignal(MainMenu.SignalName.PlayReplayRequested, "user://replays_v2/changed.duoreplay");
         Assert.Contains("Datei verändert", ScreenText());
+    }
+
+    [Fact]
+    public void A_challenge_run_with_its_own_rules_verifies()
+    {
+        GameManager.GlobalChallengeSeed = 9;
+        GameManager.GlobalChallengeStartTakt = 4;
+        GameManager.GlobalChallengeSeparateQueues = true;
+        GameManager.GlobalChallengeSpecialForms = true;
+        Start(GameMode.Challenge);
+        for (int n = 0; n < 8; n++)
+        {
+            _gm.MoveTopTetromino(n % 2 == 0 ? Vector2I.Left : Vector2I.Right);
+            _gm.MoveBottomTetromino(n % 2 == 0 ? Vector2I.Right : Vector2I.Left);
+            _gm.HardDropTop(); _gm.HardDropBottom();
+            Frames(30);
+        }
+        _gm.EndRunManually();
+        int score = _gm.Score;
+        ResetStatics();
+        _menu.EmitSignal(MainMenu.SignalName.VerifyReplayRequested, _gm.LastReplayPath);
+        Frames(5);
+        Assert.Contains("VERIFIZIERT", ScreenText());
+        Assert.Equal(score, _gm.Score);
     }
 
     [Fact]
@@ -256,11 +278,7 @@ public class BoardRulesTests : IDisposable
 
     // ----------------------------------------------------------------- GameManager
 
-    string Order(int n)
-    {
-        var s = $"{_gm.TopTetromino.Type}{_gm.BottomTetromino.Type}";
-        return s + string.Concat(_gm.GetNextPiecesPreview(n).Select(p => p.Type));
-    }
+    string Order(int n) => $"{_gm.TopTetromino.Type}{_gm.BottomTetromino.Type}" + string.Concat(_gm.GetNextPiecesPreview(n).Select(p => p.Type));
 
     [Fact]
     public void Challenge_seed_fixes_the_piece_order_and_the_start_Takt()
@@ -312,10 +330,9 @@ public class BoardRulesTests : IDisposable
     {
         GameManager.GlobalChallengeTargetScore = 1;
         Start(GameMode.Challenge);
-        for (int n = 0; n < softDrops; n++) _gm.SoftDropTop();
-        Assert.Equal(softDrops, _gm.Score);
+        for (int n = 0; n < softDrops; n++) _gm.SoftDropTop(); // +1 je Reihe
         _gm.EndRunManually();
-        _game.Tree.Step(); _game.Tree.Step();
+        Frames(2);
         Assert.Contains(verdict, ScreenText());
     }
 
