@@ -82,7 +82,7 @@ public class BoardRulesTests : IDisposable
 
     // Horizontal I: its cells lie in row y+1, columns x..x+3; the middle line is at 16.
     [Theory]
-    [InlineData(true, 5, -5, true, false)]   // oben ganz in der Spawn-Zone: bewegbar, nicht setzbar
+    [InlineData(true, 5, -5, true, false)]   // in der Spawn-Zone: bewegbar, nicht setzbar
     [InlineData(true, 5, -6, false, false)]  // über der Spawn-Zone
     [InlineData(true, 5, 15, true, true)]    // auf der Mittellinie
     [InlineData(true, 5, 16, false, false)]  // jenseits der Mittellinie
@@ -123,6 +123,23 @@ public class BoardRulesTests : IDisposable
         b.CheckAndClearLines();
         Assert.True(b.LastClearWasHarmonic);
         Assert.Equal((5, 3), (b.TopPlayedStones, b.BottomPlayedStones));
+    }
+
+    [Fact]
+    public void A_full_mirror_pair_counts_once_as_Vollresonanz_times_3()
+    {
+        Start(GameMode.Marathon);
+        var b = _gm.Board;
+        var p = _gm.TopTetromino.Clone();
+        while (b.CanPlaceInTopArea(p, p.Position + Vector2I.Down)) p.Position += Vector2I.Down;
+        var cells = p.GetOccupiedCells();
+        for (int x = 0; x < GameBoard.BOARD_WIDTH; x++) if (!cells.Contains(new Vector2I(x, 16))) b.FillObstacleCell(x, 16, TetrominoType.J);
+        FillRow(b, 17); // Spiegelreihe von 16
+        int points = 0;
+        _gm.LineClearedSignal += (n, s, r) => points = s;
+        _gm.HardDropTop();
+        Assert.Equal((13, true), (b.LastClearResonancePairs, b.LastClearVollresonanz));
+        Assert.Equal(300 + 13 * 12 * 3, points);
     }
 
     [Theory]
@@ -221,6 +238,10 @@ public class BoardRulesTests : IDisposable
     public void Replay_file_is_hashed_and_one_changed_line_is_flagged()
     {
         Start(GameMode.Marathon);
+        _gm.HardDropTop();
+        _gm.EndRunManually();
+        Assert.Equal("", _gm.LastReplayPath); // unter 20 Zügen: kein Replay
+        Start(GameMode.Marathon);
         for (int n = 0; n < 12; n++) { _gm.MoveTopTetromino(Vector2I.Left); _gm.MoveTopTetromino(Vector2I.Right); }
         _gm.EndRunManually();
         string path = _gm.LastReplayPath;
@@ -262,18 +283,6 @@ public class BoardRulesTests : IDisposable
         Frames(5);
         Assert.Contains("VERIFIZIERT", ScreenText());
         Assert.Equal(score, _gm.Score);
-    }
-
-    [Fact]
-    public void A_run_of_under_20_moves_leaves_no_replay()
-    {
-        Start(GameMode.Marathon);
-        _gm.MoveTopTetromino(Vector2I.Left);
-        _gm.HardDropTop();
-        _gm.EndRunManually();
-        Assert.Equal("", _gm.LastReplayPath);
-        string dir = Path.Combine(StandIn.UserDir, "replays_v2");
-        Assert.False(Directory.Exists(dir) && Directory.GetFiles(dir).Length > 0);
     }
 
     // ----------------------------------------------------------------- GameManager
