@@ -13,7 +13,7 @@ public class LocalPlayJobsTests : IDisposable
 {
     /// <summary>
     /// The game's static state, as a fresh process would have it: Settings keeps its first node as the
-    /// instance, the tower and the roster load their user:// files once, and menus set GameManager's globals.
+    /// instance, the tower and the roster load their user:// files once, and menus and matches set GameManager's globals.
     /// </summary>
     static void ResetStatics()
     {
@@ -21,9 +21,8 @@ public class LocalPlayJobsTests : IDisposable
         typeof(Settings).GetField("_instance", Static).SetValue(null, null);
         typeof(DuoTowerManager).GetProperty("CurrentFloor").SetValue(null, -1);
         typeof(LocalPlayerRoster).GetField("_cache", Static).SetValue(null, null);
-        GameManager.GlobalRebalanceOnClear = true;
-        GameManager.GlobalVersusAttackMode = 3;
-        HotSeatManager.GlobalTimeSwitchSeconds = 45f;
+        typeof(GameManager).TypeInitializer.Invoke(null, null);     // Global*, Active*Code, ... as declared
+        typeof(HotSeatManager).TypeInitializer.Invoke(null, null);
     }
 
     public LocalPlayJobsTests() => ResetStatics();
