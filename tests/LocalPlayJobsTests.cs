@@ -502,4 +502,37 @@ public class LocalPlayJobsTests : IDisposable
         game.Tree.Step();
         Assert.True(game.Get<MainMenu>("MainMenu").Visible && !split.Visible);
     }
+
+    [Fact]
+    public void TeamTournamentPlaysBothTeamsOnTheSameRackAndTheHigherScoreWins()
+    {
+        using var game = NewGame();
+        var setup = SetUpTournament(game, "Team-Cup", 0, "Anna", "Ben", "Cem", "Dana");
+        var team = Walk(setup).OfType<CheckBox>().First(c => c.Text.Contains("Team-Turnier"));
+        team.ButtonPressed = true;
+        setup.GetNode<Button>("%StartTournamentButton").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        var tournament = game.Get<TournamentManager>("TournamentManager");
+        var split = game.Get<LocalSplitScreenManager>("LocalSplitScreenManager");
+        Assert.Contains("Als Nächstes: Anna & Ben gegen Cem & Dana", Texts(tournament));
+
+        Press(tournament, "Nächstes Match starten");
+        game.Tree.Step();
+        var team1 = split.GetNode<GameManager>("CoopGameManager");
+        Assert.Contains("Anna spielt OBEN", Texts(split));
+        int seed = team1.CurrentRunSeed;
+        team1.HardDropTop();                      // team 1 scores a little more than nothing, then tops out
+        DropUntilEnd(game, team1);
+        Assert.DoesNotContain("Nochmal", Texts(split));  // the tournament hands over instead
+        var handover = Visible<AcceptDialog>(tournament);
+        Assert.Contains("Jetzt seid ihr dran: Cem & Dana", handover.DialogText);
+        handover.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        var team2 = split.GetChildren().OfType<GameManager>().Last();
+        Assert.Contains("Cem spielt OBEN", Texts(split));
+        Assert.Equal(seed, team2.CurrentRunSeed);
+        team2.EndRunManually();                   // team 2 gives up at 0 points
+        game.Tree.Step();
+        Assert.Contains("Champion\nAnna & Ben", Texts(tournament));
+    }
 }
