@@ -308,7 +308,7 @@ public partial class ProfileMenu : Control
             }
             // The placeholder guest name counts as "no name yet" both as the literal and in its
             // translated form, so the first real name is never blocked by the cooldown.
-            bool firstTime = string.IsNullOrEmpty(currentName) || currentName == "Gast" || currentName == Tr("Gast");
+            bool firstTime = string.IsNullOrEmpty(currentName) || currentName == "Gast-Spieler" || currentName == Tr("Gast-Spieler");
             if (!firstTime && !NameGuard.CanRenameNow(out int waitDays))
             {
                 hint.Text = string.Format(Tr("Namensänderung erst wieder in {0} Tagen (1× pro Monat)."), waitDays);

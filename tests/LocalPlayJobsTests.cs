@@ -167,23 +167,25 @@ public class LocalPlayJobsTests : IDisposable
         game.Tree.Step();
         var profile = game.Get<ProfileMenu>("ProfileMenu");
 
-        void Rename(string name)
-        {
-            Press(profile, "Namen ändern");
-            var dialog = Visible<AcceptDialog>(profile);
-            Visible<LineEdit>(dialog).Text = name;
-            dialog.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
-            game.Tree.Step();
-        }
+        Rename(game, profile, "Annika");              // the first own name replaces the guest name freely
+        Rename(game, profile, "Bernadette");          // a real rename starts the 30 days
+        Assert.Equal("Bernadette", game.Get<ProfileManager>("ProfileManager").CurrentUser.DisplayName);
+        Assert.Contains("Bernadette", Texts(profile));
 
-        Rename("Annika");
-        Assert.Equal("Annika", game.Get<ProfileManager>("ProfileManager").CurrentUser.DisplayName);
-        Assert.Contains("Annika", Texts(profile));
-
-        Rename("Bernadette");
-        Assert.Equal("Annika", game.Get<ProfileManager>("ProfileManager").CurrentUser.DisplayName);
-        var refused = Visible<AcceptDialog>(profile);
+        var refused = Rename(game, profile, "Carla");
+        Assert.Equal("Bernadette", game.Get<ProfileManager>("ProfileManager").CurrentUser.DisplayName);
         Assert.Contains("Namensänderung erst wieder in 30 Tagen", Texts(refused));
+    }
+
+    /// <summary>The profile's rename dialog: type the name, press OK; returns the dialog.</summary>
+    static AcceptDialog Rename(GameFixture game, ProfileMenu profile, string name)
+    {
+        Press(profile, "Namen ändern");
+        var dialog = Visible<AcceptDialog>(profile);
+        Visible<LineEdit>(dialog).Text = name;
+        dialog.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        return dialog;
     }
 
     /// <summary>Turns the top piece until its two rows nearest the middle line can be filled around it, then fills them (a two-line clear set up by hand).</summary>
@@ -534,5 +536,30 @@ public class LocalPlayJobsTests : IDisposable
         team2.EndRunManually();                   // team 2 gives up at 0 points
         game.Tree.Step();
         Assert.Contains("Champion\nAnna & Ben", Texts(tournament));
+    }
+
+    [Fact]
+    public void RenameRefusesShortAndBlockedNamesAndKeepsTheDialogOpen()
+    {
+        using var game = NewGame();
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowProfileMenu);
+        game.Tree.Step();
+        var profile = game.Get<ProfileMenu>("ProfileMenu");
+        var names = game.Get<ProfileManager>("ProfileManager");
+
+        var dialog = Rename(game, profile, "  Al ");
+        Assert.True(dialog.Visible);
+        Assert.Contains("Mindestens 3 Zeichen", Texts(dialog));
+        Visible<LineEdit>(dialog).Text = "SystemAdmin";
+        dialog.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        Assert.Contains("nicht erlaubt", Texts(dialog));
+        Assert.Equal("Gast-Spieler", names.CurrentUser.DisplayName);
+        Visible<LineEdit>(dialog).Text = "Alma";
+        dialog.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        Assert.False(dialog.Visible);
+        Assert.Equal("Alma", names.CurrentUser.DisplayName);
+        Assert.False(System.IO.File.Exists(System.IO.Path.Combine(StandIn.UserDir, "rename_meta.cfg")));
     }
 }
