@@ -189,7 +189,9 @@ public class LocalPlayJobsTests : IDisposable
     }
 
     /// <summary>Turns the top piece until its two rows nearest the middle line can be filled around it, then fills them (a two-line clear set up by hand).</summary>
-    static void SetUpTwoLineClear(GameManager gm)
+    static void SetUpTwoLineClear(GameManager gm) => SetUpClear(gm, 2);
+
+    static void SetUpClear(GameManager gm, int lines)
     {
         for (int turn = 0; turn < 4; turn++)
         {
@@ -205,7 +207,7 @@ public class LocalPlayJobsTests : IDisposable
                 for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
                 {
                     if (!lowCols.Contains(x)) grid[low, x] = 1;
-                    if (!upCols.Contains(x)) grid[low - 1, x] = 1;
+                    if (lines == 2 && !upCols.Contains(x)) grid[low - 1, x] = 1;
                 }
                 return;
             }
@@ -214,10 +216,9 @@ public class LocalPlayJobsTests : IDisposable
         throw new InvalidOperationException("no orientation for a two-line clear");
     }
 
-    [Fact]
-    public void J39_SplitScreenRaceWithOneSeedSendsPressureOnATwoLineClear()
+    /// <summary>Anna (keyboard) against Ben (controller 0), side by side, Marathon; attackItem = the optional attack selector's item.</summary>
+    static (LocalSplitScreenManager, GameManager, GameManager) StartSplitRace(GameFixture game, int attackItem = -1)
     {
-        using var game = NewGame();
         var local = game.Get<LocalMultiplayerMenu>("LocalMultiplayerMenu");
         game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowLocalMultiplayer);
         game.Tree.Step();
@@ -225,6 +226,13 @@ public class LocalPlayJobsTests : IDisposable
         StandIn.ConnectJoypad(0); // player 2 needs a controller on a PC
         Choose(local.GetNode<OptionButton>("%ModeSelector"), 0, "Horizontal", "Vertikal", "Grid", "Duo-Battle");
         Choose(local.GetNode<OptionButton>("%GameTypeSelector"), 0, "Marathon", "Sprint", "Versus");
+        if (attackItem >= 0)
+        {
+            var attack = new OptionButton { Name = "AttackModeSelector", UniqueNameInOwner = true };
+            local.GetNode("%MenuContainer").AddChild(attack);
+            attack.Owner = local;
+            Choose(attack, attackItem, "Löcher", "Müll", "Beides", "Aus");
+        }
         var count = local.GetNode<SpinBox>("%PlayerCountSelector");
         count.MinValue = 2; count.MaxValue = 4; count.Value = 2;
         var names = Walk(local.GetNode("%PlayerNamesContainer")).OfType<LineEdit>().ToList();
@@ -236,7 +244,17 @@ public class LocalPlayJobsTests : IDisposable
         Assert.True(split.Visible && !local.Visible);
         var boards = split.GetChildren().OfType<GameManager>().ToList();
         Assert.Equal(2, boards.Count);
-        var (p1, p2) = (boards[0], boards[1]);
+        return (split, boards[0], boards[1]);
+    }
+
+    static int GarbageCells(GameManager gm) => Enumerable.Range(0, GameBoard.BOARD_HEIGHT)
+        .Sum(y => Enumerable.Range(0, GameBoard.BOARD_WIDTH).Count(x => gm.Board.GetCellValue(x, y) == 8));
+
+    [Fact]
+    public void J39_SplitScreenRaceWithOneSeedSendsPressureOnATwoLineClear()
+    {
+        using var game = NewGame();
+        var (split, p1, p2) = StartSplitRace(game);
         Assert.Equal(p1.CurrentRunSeed, p2.CurrentRunSeed);
         Assert.Equal(p1.TopTetromino.Type, p2.TopTetromino.Type);
 
@@ -561,5 +579,24 @@ public class LocalPlayJobsTests : IDisposable
         Assert.False(dialog.Visible);
         Assert.Equal("Alma", names.CurrentUser.DisplayName);
         Assert.False(System.IO.File.Exists(System.IO.Path.Combine(StandIn.UserDir, "rename_meta.cfg")));
+    }
+
+    [Fact]
+    public void AttackModeGapsOnlySendsNoGarbageAndASingleLineSendsNothing()
+    {
+        using var game = NewGame();
+        var (split, p1, p2) = StartSplitRace(game, attackItem: 0);   // item 0 = gaps only
+        Assert.Equal(1, GameManager.GlobalVersusAttackMode);
+
+        SetUpClear(p1, 1);
+        p1.HardDropTop();
+        Assert.Equal(1, p1.Lines);
+        Assert.Equal(0, p2.Board.TopPlayedStones + p2.Board.BottomPlayedStones);
+
+        SetUpClear(p1, 2);
+        p1.HardDropTop();
+        Assert.Equal(3, p1.Lines);
+        Assert.Equal(1, p2.Board.TopPlayedStones);
+        Assert.Equal(0, GarbageCells(p2));
     }
 }
