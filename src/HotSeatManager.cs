@@ -456,6 +456,7 @@ public partial class HotSeatManager : Control
 
     private void ShowFinalResults(int winner)
     {
+        GetNodeOrNull<AchievementManager>("/root/Main/AchievementManager")?.TrackHotSeatWin();
         // Print final results
         string resultText = string.Format(Tr("{0} gewinnt!\n\nEndstände:\n"), _playerNames[winner]);
         for (int i = 0; i < _totalPlayers; i++)

@@ -680,6 +680,7 @@ public partial class LocalSplitScreenManager : Control
 	{
 		int finalScore = _coopGameManager?.Score ?? 0;
 		GD.Print($"Koop-Spiel beendet: {finalScore} Punkte");
+		GetNodeOrNull<AchievementManager>("/root/Main/AchievementManager")?.TrackMultiplayerGame(true);
 		EmitSignal(SignalName.CoopGameEnded, finalScore);
 		// The local overlay is shown only when no listener handles CoopGameEnded, so a connected
 		// caller can present its own end screen.
@@ -1156,6 +1157,7 @@ public partial class LocalSplitScreenManager : Control
 
 		// Save match
 		_statsManager.FinishMatch(winnerPlayer, _matchTime);
+		GetNodeOrNull<AchievementManager>("/root/Main/AchievementManager")?.TrackMultiplayerGame(true);
 
 		// Gibt es einen Sieger, zählen die zurückgehaltenen Linien ALLER Spieler
 		// gemeinsam in den Community-Beitrag.

@@ -845,6 +845,7 @@ public partial class TournamentManager : Control
     private void OnTournamentCompleted()
     {
         EmitSignal(SignalName.TournamentCompleted, _currentTournament.TournamentId);
+        GetNodeOrNull<AchievementManager>("/root/Main/AchievementManager")?.TrackTournamentWin();
         
         // Update results display
         if (_currentTournament.Champion != null)

@@ -599,4 +599,29 @@ public class LocalPlayJobsTests : IDisposable
         Assert.Equal(1, p2.Board.TopPlayedStones);
         Assert.Equal(0, GarbageCells(p2));
     }
+
+    [Fact]
+    public void LocalMatchesUnlockTheirAchievements()
+    {
+        using var game = NewGame();
+        var setup = SetUpTournament(game, "Duell", 0, "Anna", "Ben");
+        setup.GetNode<Button>("%StartTournamentButton").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        var tournament = game.Get<TournamentManager>("TournamentManager");
+        Press(tournament, "Nächstes Match starten");
+        game.Tree.Step();
+        var split = game.Get<LocalSplitScreenManager>("LocalSplitScreenManager");
+        DropUntilEnd(game, split.GetChildren().OfType<GameManager>().Last());
+        game.Tree.Step();
+        Assert.Contains("Champion\nAnna", Texts(tournament));
+
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowAchievements);
+        game.Tree.Step();
+        var achievements = game.Get<AchievementMenu>("AchievementMenu");
+        Press(achievements, "Mehrspieler");
+        game.Tree.Step();
+        var screen = Texts(achievements);
+        Assert.Matches(@"Geselliger Typ\n[^\n]*\n✔ FREI", screen);
+        Assert.Matches(@"Turniersieger\n[^\n]*\n✔ FREI", screen);
+    }
 }
