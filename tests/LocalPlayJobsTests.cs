@@ -624,4 +624,27 @@ public class LocalPlayJobsTests : IDisposable
         Assert.Matches(@"Geselliger Typ\n[^\n]*\n✔ FREI", screen);
         Assert.Matches(@"Turniersieger\n[^\n]*\n✔ FREI", screen);
     }
+
+    [Fact]
+    public void SplitScreenPauseHoldsBothBoardsAndEndLeavesToTheMenu()
+    {
+        using var game = NewGame();
+        var (split, p1, p2) = StartSplitRace(game);
+        game.Tree.RunSeconds(1);
+        Press(split, "Pause");
+        float t1 = p1.GameTime, t2 = p2.GameTime;
+        game.Tree.RunSeconds(2);
+        Assert.Equal((GameState.Paused, GameState.Paused), (p1.CurrentState, p2.CurrentState));
+        Assert.Equal((t1, t2), (p1.GameTime, p2.GameTime));
+        Assert.Contains("Pausiert", Texts(split));
+        Key(game, split, Godot.Key.Escape);          // Esc resumes all boards
+        Assert.Equal((GameState.Playing, GameState.Playing), (p1.CurrentState, p2.CurrentState));
+
+        Press(split, "Beenden");
+        game.Tree.Step();
+        Assert.True(game.Get<MainMenu>("MainMenu").Visible && !split.Visible);
+        Assert.Equal((GameState.Menu, GameState.Menu), (p1.CurrentState, p2.CurrentState));
+        var matches = System.IO.Path.Combine(StandIn.UserDir, "local_matches.json");
+        Assert.DoesNotContain("Anna", System.IO.File.Exists(matches) ? System.IO.File.ReadAllText(matches) : "");  // an abandoned match is no result
+    }
 }
