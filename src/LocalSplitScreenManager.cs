@@ -299,6 +299,13 @@ public partial class LocalSplitScreenManager : Control
 		
 		// Apply controller assignments from menu
 		ApplyControllerAssignments();
+		// Handling per player from the roster (0 = global), as for the co-op seats
+		var (gDas, gArr) = LocalPlayerRoster.GlobalTiming(this);
+		for (int i = 0; i < playerCount; i++)
+		{
+			var (das, arr) = LocalPlayerRoster.TimingFor(_playerNames[i], gDas, gArr);
+			_inputManagers[i].SetTimingSettings(das, arr);
+		}
 		
 		// FAIR RACE: Every player gets the same tetromino sequence!
 		// Use current time as seed to ensure different games each time

@@ -647,4 +647,15 @@ public class LocalPlayJobsTests : IDisposable
         var matches = System.IO.Path.Combine(StandIn.UserDir, "local_matches.json");
         Assert.DoesNotContain("Anna", System.IO.File.Exists(matches) ? System.IO.File.ReadAllText(matches) : "");  // an abandoned match is no result
     }
+
+    [Fact]
+    public void VersusBoardsUseEachPlayersOwnTiming()
+    {
+        using var game = NewGame();
+        LocalPlayerRoster.SetTiming("Ben", 120, 20);   // as the roster's ⏱ dialog stores it
+        var (split, p1, p2) = StartSplitRace(game);
+        var inputs = split.GetInputManagers();
+        Assert.Equal(LocalPlayerRoster.GlobalTiming(split).das, Das(inputs[0]), 3);
+        Assert.Equal(0.12f, Das(inputs[1]), 3);
+    }
 }
