@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Godot;
 
 /// <summary>
@@ -18,10 +20,7 @@ public sealed class GameFixture : IDisposable
     {
         StandIn.Reset();
         // Each fixture is a new start of the game: what the game keeps for the whole process goes.
-        // DiscoveryManager keeps what it loaded from user://; Settings keeps its first node as the instance.
-        typeof(DiscoveryManager).GetField("_cfg", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, null);
-        typeof(DiscoveryManager).GetField("_cardOpen", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, false);
-        typeof(Settings).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, null);
+        GameStatics.Restore();
         StandIn.UserDir = Path.Combine(Path.GetTempPath(), "duo-tests-" + Guid.NewGuid().ToString("N"));
         StandIn.HttpHost = httpHost;
         StandIn.CmdlineArgs = args;
@@ -61,5 +60,31 @@ public sealed class ServerFixture : IDisposable
     public void Dispose()
     {
         try { _process.Kill(true); } catch (InvalidOperationException) { }
+    }
+}
+
+/// <summary>
+/// The game's static fields as they are when the test assembly loads (a fresh process), put back
+/// before each start: a setting, an instance or a run code that one test leaves must not reach the next.
+/// </summary>
+static class GameStatics
+{
+    private static readonly List<(FieldInfo field, object value)> Initial = new();
+
+    [ModuleInitializer]
+    internal static void Capture()
+    {
+        foreach (var type in typeof(Main).Assembly.GetTypes())
+        {
+            if (type.ContainsGenericParameters) continue;
+            foreach (var field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                if (!field.IsLiteral && !field.IsInitOnly)
+                    Initial.Add((field, field.GetValue(null)));
+        }
+    }
+
+    public static void Restore()
+    {
+        foreach (var (field, value) in Initial) field.SetValue(null, value);
     }
 }
