@@ -349,8 +349,8 @@ public partial class GameRenderer : Control
 			return;
 		}
 		// Compares by reference, not text, so assigning a new string with the same content still
-		// rebuilds the ghost view.
-		if (!ReferenceEquals(_ghostSeenRef, txt))
+		// rebuilds the ghost view; only once the run plays, whose seed the ghost is checked against.
+		if (!ReferenceEquals(_ghostSeenRef, txt) && _gameManager.CurrentState == GameState.Playing)
 		{
 			_ghostSeenRef = txt;
 			if (_ghostView != null && GodotObject.IsInstanceValid(_ghostView)) _ghostView.QueueFree();

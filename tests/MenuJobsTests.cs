@@ -217,6 +217,7 @@ public class MenuJobsTests
         Run(game);
         Assert.Equal(GameState.Playing, gm.CurrentState);
         Assert.Equal(seed, gm.CurrentRunSeed);
+        Assert.NotNull(game.Main.GetNodeOrNull("GameScene/GameRenderer/GhostView"));
     }
 
     static void Key(GameFixture game, Key key)
