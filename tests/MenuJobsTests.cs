@@ -3,8 +3,22 @@ using Godot;
 using Xunit;
 
 /// <summary>The menu jobs (J1-J5, J13-J37, J59 and settings) from Main as the host creates it, behind the alpha dialog.</summary>
-public class MenuJobsTests
+public class MenuJobsTests : System.IDisposable
 {
+    // PrivacySettings lives in statics for the whole test process: each test leaves it as it found it.
+    readonly (bool, bool, bool) _privacy = (PrivacySettings.LiveWeatherEnabled, PrivacySettings.ConsentShown, PrivacySettings.OnlineFeaturesEnabled);
+    public void Dispose()
+    {
+        RestorePrivacy(_privacy);
+        GameManager.ActiveGhostReplayText = ""; // a re-challenge leaves its ghost for the next run of the process
+        GameManager.ActiveGhostName = "";
+    }
+    internal static void RestorePrivacy((bool Weather, bool Consent, bool Online) p)
+    {
+        foreach (var (name, value) in new[] { ("LiveWeatherEnabled", p.Weather), ("ConsentShown", p.Consent), ("OnlineFeaturesEnabled", p.Online) })
+            typeof(PrivacySettings).GetProperty(name).SetValue(null, value);
+    }
+
     static MainMenu Menu(GameFixture g) => g.Get<MainMenu>("MainMenu");
 
     static void Press(Node root, string name) => root.GetNode<BaseButton>("%" + name).EmitSignal(BaseButton.SignalName.Pressed);
@@ -111,7 +125,7 @@ public class MenuJobsTests
     static void Click(Node root, string text) => Button(root, text).EmitSignal(BaseButton.SignalName.Pressed);
 
     /// <summary>A second start of the game on the same user:// folder (what the next launch reads back).</summary>
-    static (SceneTree Tree, Main Main) StartAgain(GameFixture first)
+    internal static (SceneTree Tree, Main Main) StartAgain(GameFixture first)
     {
         string dir = StandIn.UserDir;
         first.Tree.Finish();
@@ -168,6 +182,7 @@ public class MenuJobsTests
         menu.TutorialRequested += () => tutorial = true;
         Click(manual, "Tutorial starten");
         Assert.True(tutorial);
+        main.GetNodeOrNull<TutorialDirector>("TutorialDirector")?.Abort();
         tree.Finish();
     }
 
