@@ -35,6 +35,14 @@ public static class DailyAttempts
         return (bool)Load().GetValue(TodayKey(), "won", false);
     }
 
+    /// <summary>Heutiges Tagesziel als geschafft vermerken (liest WonToday).</summary>
+    public static void MarkWonToday()
+    {
+        var cfg = Load();
+        cfg.SetValue(TodayKey(), "won", true);
+        cfg.Save(ConfigPath);
+    }
+
     /// <summary>
     /// Zählt einen Versuch für heute. Liefert false, wenn alle Versuche des Tages verbraucht sind.
     /// </summary>

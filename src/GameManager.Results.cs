@@ -49,6 +49,7 @@ public partial class GameManager
             gdm.UpdateGameProgress(_topScore, _bottomScore, TopLinesThisRun, BottomLinesThisRun, Level);
             gdm.EndGame(true);
         }
+        if (CurrentDailyObjective?.Status == DailyObjectiveStatus.Won) DailyAttempts.MarkWonToday();
         var achievements = GetNodeOrNull<AchievementManager>("/root/Main/AchievementManager");
         achievements?.TrackGameModeCompleted(CurrentMode);
         if (IsSprintMode) achievements?.TrackSpeedRun(CurrentMode, GameTime);
