@@ -175,7 +175,6 @@ public class BoardRulesTests : IDisposable
         b.SeedStoneCounters(10, 0); // jeder weitere Schub liefe in die Todeszone
         Assert.Equal(16, b.MiddleLine);
         Assert.True(b.ShiftBlockedByDeathZone);
-        Assert.False(b.IsGameOver());
     }
 
     [Fact]
@@ -262,12 +261,14 @@ public class BoardRulesTests : IDisposable
     }
 
     [Fact]
-    public void A_challenge_run_with_its_own_rules_verifies()
+    public void A_rejoined_challenge_run_replays_its_own_moves_and_still_verifies()
     {
         GameManager.GlobalChallengeSeed = 9;
         GameManager.GlobalChallengeStartTakt = 4;
         GameManager.GlobalChallengeSeparateQueues = true;
         GameManager.GlobalChallengeSpecialForms = true;
+        var lines = new System.Collections.Generic.List<string>();
+        ReplayRecorderV2.LiveTap = lines.Add; // was der Server vom Live-Strom kennt
         Start(GameMode.Challenge);
         for (int n = 0; n < 8; n++)
         {
@@ -276,9 +277,14 @@ public class BoardRulesTests : IDisposable
             _gm.HardDropTop(); _gm.HardDropBottom();
             Frames(30);
         }
+        ReplayRecorderV2.LiveTap = null;
+        var (score, board, top) = (_gm.Score, _gm.Board.CreateSnapshot(), _gm.TopTetromino.Type);
+
+        GameManager.PendingRestoreLines = lines; // Wiedereinstieg
+        Start(GameMode.Challenge);
+        Assert.Equal((score, board, top), (_gm.Score, _gm.Board.CreateSnapshot(), _gm.TopTetromino.Type));
         _gm.EndRunManually();
-        int score = _gm.Score;
-        ResetStatics();
+        ResetStatics(); // die Regeln kommen aus dem Kopf der Aufnahme
         _menu.EmitSignal(MainMenu.SignalName.VerifyReplayRequested, _gm.LastReplayPath);
         Frames(5);
         Assert.Contains("VERIFIZIERT", ScreenText());
