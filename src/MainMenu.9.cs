@@ -52,6 +52,8 @@ public partial class MainMenu : Control
 					ShowAlert(TrArgs("Diese Herausforderung ist nicht mehr offen.", ("Diese Einmischung ist nicht mehr offen.", "Diese Herausforderung ist nicht mehr offen.")));
 					return;
 				}
+				// Open: join the live match over match.php and wait in its lobby.
+				if (status == "open") { new InviteDialogHandler { menu = this, code = code, dialog = dialog }.Accept(); return; }
 				var gm = GameManager.Instance;
 				if (gm != null)
 				{
@@ -470,9 +472,10 @@ public partial class MainMenu : Control
 				gm.UpdateScore(0);
 			}
 			var nakamaDaily = GetNodeOrNull<NakamaManager>("/root/Main/NakamaManager");
-			// Only requests the status. The game start is driven by whatever handles the server's
-			// reply, not by this handler.
+			// Requests the status (today's board, refreshed in the background), then uses up the
+			// attempt and starts the run.
 			nakamaDaily?.RequestDailyStatus();
+			new DailyReadyDialog { menu = this, readyDialog = readyDialog, quota = quota, topBox = topBox }.StartAttempt();
 		};
 
 		readyDialog.VisibilityChanged += () =>

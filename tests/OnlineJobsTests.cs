@@ -1,0 +1,427 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Godot;
+using Xunit;
+
+/// <summary>
+/// The online jobs (J11-J57 of the job map) from Main as the host creates it, against the server
+/// stand-in (stubs/Server), through the menus' own methods and signals behind the alpha dialog.
+/// </summary>
+public class OnlineJobsTests
+{
+    // ---------- helpers (this file only) ----------
+
+    static readonly System.IO.StringWriter LogWriter = new();
+    static string Log => LogWriter.ToString();
+    static OnlineJobsTests() { if (Environment.GetEnvironmentVariable("ONLINE_TEST_LOG") == "1") Console.SetOut(LogWriter); }
+
+    /// <summary>Gives consent the way the game's first-start dialog does (its Confirmed), or turns online back on.</summary>
+    static void Consent(GameFixture game)
+    {
+        var dialog = All<AcceptDialog>(game.Main).FirstOrDefault(d => d.Title.Contains("Deine Daten") && d.Visible);
+        if (dialog != null) dialog.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        else PrivacySettings.SetOnlineFeatures(true);
+        Assert.True(PrivacySettings.OnlineAllowed);
+    }
+
+    static IEnumerable<T> All<T>(Node root) where T : Node
+    {
+        foreach (var child in root.GetChildren())
+        {
+            if (child is T t) yield return t;
+            foreach (var n in All<T>(child)) yield return n;
+        }
+    }
+
+    /// <summary>Runs frames until the condition holds (each frame waits for the HTTP requests in flight).</summary>
+    static void Until(GameFixture game, Func<bool> done, Func<string> what = null, double seconds = 10)
+    {
+        for (int i = 0; i < seconds * 60 && !done(); i++) game.Tree.Step();
+        Assert.True(done(), what?.Invoke() ?? "");
+    }
+
+    static object Call(object target, string method, params object[] args)
+    {
+        var m = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+            .First(x => x.Name == method && x.GetParameters().Length == args.Length);
+        return m.Invoke(target, args);
+    }
+
+    static AcceptDialog Dialog(GameFixture game, string titlePart) =>
+        All<AcceptDialog>(game.Main).LastOrDefault(d => d.Visible && d.Title.Contains(titlePart));
+
+    static Button ButtonIn(Node root, string textPart) =>
+        All<Button>(root).First(b => b.Text.Contains(textPart));
+
+    static string Texts(Node root) =>
+        string.Join("\n", All<Control>(root).Select(c => c is Label l ? l.Text : c is Button b ? b.Text : c is LineEdit e ? e.Text : null).Where(s => !string.IsNullOrEmpty(s)));
+
+    /// <summary>Plays one Marathon run to its end, started from the menu (the run is archived and ranked by CommunityGoalManager).</summary>
+    static void PlayRun(GameFixture game, int drops)
+    {
+        var gm = game.Get<GameManager>("GameManager");
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.StartGame, (int)GameMode.Marathon);
+        game.Tree.Step();
+        StartFirstRunDirectly(game);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Drop(game, drops);
+        gm.EndRunManually();
+        game.Tree.RunFrames(5);
+    }
+
+    static void Drop(GameFixture game, int drops)
+    {
+        var gm = game.Get<GameManager>("GameManager");
+        for (int i = 0; i < drops && gm.CurrentState == GameState.Playing; i++)
+        {
+            if (i % 2 == 0) gm.HardDropTop(); else gm.HardDropBottom();
+            game.Tree.Step();
+        }
+    }
+
+    // ---------- J53 global leaderboard and rival line ----------
+
+    [Fact]
+    public void J53_LeaderboardShowsAnotherPlayersRunAndTheRivalLine()
+    {
+        using var server = new ServerFixture();
+        string otherName;
+        using (var other = new GameFixture(server.Url))
+        {
+            Consent(other);
+            otherName = LiveMatchManager.Instance.PlayerDisplayName();
+            PlayRun(other, 30);
+        }
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        PlayRun(game, 10);
+        var menu = game.Get<MainMenu>("MainMenu");
+        ButtonIn(menu, "Bestenliste").EmitSignal(BaseButton.SignalName.Pressed);
+        var dialog = Dialog(game, "Bestenliste");
+        Until(game, () => Texts(dialog).Contains("Dein Rang"), () => Texts(dialog) + "\n----\n" + Log);
+        Assert.Contains(otherName, Texts(dialog));
+
+        // Back in the menu, the rival line names the player ranked above.
+        dialog.Hide();
+        game.Tree.RunSeconds(91);
+        menu.Visible = false;
+        menu.Visible = true;
+        var rival = All<Button>(menu).First(b => b.TooltipText.Contains("Platz holen"));
+        Until(game, () => rival.Visible, () => rival.Text);
+        Assert.Contains(otherName, rival.Text);
+    }
+
+    // ---------- J44 live match ----------
+
+    /// <summary>The second player's calls: the game's own client with the other player's voter id.</summary>
+    static void AsOther(string voter, Action calls)
+    {
+        var goal = CommunityGoalManager.Instance;
+        string me = goal.VoterId;
+        goal.AdoptVoterId(voter);
+        calls();
+        goal.AdoptVoterId(me);
+    }
+
+    static void StartFirstRunDirectly(GameFixture game)
+    {
+        var first = Dialog(game, "Zum ersten Mal");
+        first?.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        game.Tree.Step();
+    }
+
+    [Fact]
+    public void J44_LiveMatchCreateJoinReadyCountdownAndOpponentLive()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowLiveMatchDialog");
+        ButtonIn(Dialog(game, "Online spielen"), "Live-Match erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Dialog(game, "Live-Match Lobby") != null);
+        var lobby = Dialog(game, "Live-Match Lobby");
+        string code = All<LineEdit>(lobby).First().Text;
+        Assert.Equal(5, code.Length);
+
+        const string opp = "0pp0nent0000aaaa";
+        bool joined = false;
+        AsOther(opp, () => LiveMatchManager.Instance.JoinMatch(code, (ok, d) => joined = ok));
+        Until(game, () => joined);
+        Until(game, () => Texts(lobby).Contains("ist da"), () => Texts(lobby));
+        bool oppReady = false;
+        AsOther(opp, () => LiveMatchManager.Instance.Ready(code, (ok, d) => oppReady = ok));
+        Until(game, () => oppReady);
+        var ready = ButtonIn(lobby, "BEREIT!");
+        Until(game, () => !ready.Disabled);
+        ready.EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(lobby).Contains("START IN"), () => Texts(lobby));
+        Until(game, () => GameManager.ActiveLiveMatchCode == code || Dialog(game, "Zum ersten Mal") != null);
+        StartFirstRunDirectly(game);
+        var gm = game.Get<GameManager>("GameManager");
+        Until(game, () => gm.CurrentState == GameState.Playing && gm.CurrentMode == GameMode.Challenge);
+
+        // The opponent plays: its relayed score shows live beside the own board.
+        bool relayed = false;
+        AsOther(opp, () => LiveMatchManager.Instance.Beacon(code, 1234, 3, 1, "playing", 0, (ok, d) => relayed = ok));
+        Until(game, () => relayed);
+        Until(game, () => Texts(game.Main).Contains("1,234 P") || Texts(game.Main).Contains("1.234 P"), () => Texts(game.Main));
+        Assert.NotEmpty(All<LiveOpponentView>(game.Main));
+    }
+
+    // ---------- J46 presence lobby and challenge, J47 answer the challenge ----------
+
+    [Fact]
+    public void J46_J47_LobbyShowsWhoIsOnlineChallengeArrivesAndIsAccepted()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        const string opp = "0pp0nent0000bbbb";
+        AsOther(opp, () => Call(menu, "PresenceBeat", new object[] { null }));
+        game.Tree.Step();
+
+        Call(menu, "ShowLobbyDialog");
+        var lobby = Dialog(game, "Online-Lobby");
+        Until(game, () => Texts(lobby).Contains("Gerade online: 1"), () => Texts(lobby));
+        ButtonIn(lobby, "Herausfordern").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Dialog(game, "Live-Match Lobby") != null);
+        string code = All<LineEdit>(Dialog(game, "Live-Match Lobby")).First().Text;
+
+        // J47: the challenged player's next beat brings the invite; accepting joins the match.
+        var goal = CommunityGoalManager.Instance;
+        string host = goal.VoterId;
+        goal.AdoptVoterId(opp);
+        Call(menu, "PresenceBeat", new object[] { null });
+        Until(game, () => All<ConfirmationDialog>(menu).Any(d => d.Visible && d.Title.Contains("Herausforderung")));
+        All<ConfirmationDialog>(menu).First(d => d.Visible && d.Title.Contains("Herausforderung")).EmitSignal(AcceptDialog.SignalName.Confirmed);
+        Until(game, () => All<AcceptDialog>(menu).Count(d => d.Visible && d.Title.Contains("Live-Match Lobby")) == 2, () => Log);
+        goal.AdoptVoterId(host);
+        var hostLobby = Dialog(game, "Live-Match Lobby");
+        Until(game, () => Texts(hostLobby).Contains("#0PP0NE ist da"), () => Texts(hostLobby));
+    }
+
+    // ---------- J11 online duel from the result screen, J52 open duels and duel codes ----------
+
+    [Fact]
+    public void J11_J52_DuelFromTheResultScreenIsOnTheBoardAndIsTakenByAnotherPlayer()
+    {
+        using var server = new ServerFixture();
+        string duelCode, creator;
+        using (var a = new GameFixture(server.Url))
+        {
+            Consent(a);
+            creator = LiveMatchManager.Instance.PlayerDisplayName();
+            PlayRun(a, 40);
+            var duel = All<Button>(a.Main).FirstOrDefault(b => b.Visible && b.Text == "Online-Duell");
+            Assert.True(duel != null, string.Join("|", All<Button>(a.Main).Select(b => b.Text)) + Log);
+            duel.EmitSignal(BaseButton.SignalName.Pressed);
+            Until(a, () => Dialog(a, "Online-Duell erstellen") != null);
+            ButtonIn(Dialog(a, "Online-Duell erstellen"), "5 Linien").EmitSignal(BaseButton.SignalName.Pressed);
+            Until(a, () => All<LineEdit>(a.Main).Any(e => e.Text.StartsWith("DUEL-")), () => Log);
+            duelCode = All<LineEdit>(a.Main).First(e => e.Text.StartsWith("DUEL-")).Text;
+        }
+
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "JoinChallenge", "");
+        var dialog = Dialog(game, "Herausforderung annehmen");
+        Until(game, () => Texts(dialog).Contains(creator), () => Texts(dialog));
+        var input = All<LineEdit>(dialog).First(e => e.PlaceholderText == "DUO1:...");
+        input.Text = duelCode;
+        ButtonIn(dialog, "Duell starten").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(game.Main).Contains("Ziel:"), () => Texts(dialog));
+        Assert.Contains(creator, Texts(game.Main));
+
+        // Ready: the same pieces; the finished run settles the duel against the creator's score.
+        All<ConfirmationDialog>(menu).Last(d => d.Visible && d.Title.Contains("Bereit?")).EmitSignal(AcceptDialog.SignalName.Confirmed);
+        game.Tree.Step();
+        StartFirstRunDirectly(game);
+        var gm = game.Get<GameManager>("GameManager");
+        Assert.Equal(duelCode.Substring(5), GameManager.ActiveOnlineDuelCode);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Drop(game, 12);
+        gm.EndRunManually();
+        Until(game, () => Texts(game.Main).Contains("Duell verloren"), () => Log);
+    }
+
+    // ---------- J33 account ----------
+
+    /// <summary>Reads the server's log up to the mail it "sends" with the reset code.</summary>
+    static string MailedResetCode(ServerFixture server)
+    {
+        var process = (System.Diagnostics.Process)typeof(ServerFixture).GetField("_process", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(server);
+        while (process.StandardOutput.ReadLine() is string line)
+            if (line.Contains("reset code for")) return line.Substring(line.LastIndexOf(' ') + 1);
+        return "";
+    }
+
+    static void FillAndConfirm(AcceptDialog dialog, params (string placeholder, string text)[] fields)
+    {
+        foreach (var (placeholder, text) in fields)
+            All<LineEdit>(dialog).First(e => e.PlaceholderText.StartsWith(placeholder)).Text = text;
+        dialog.EmitSignal(AcceptDialog.SignalName.Confirmed);
+    }
+
+    [Fact]
+    public void J33_AccountRegisterLogoutResetAndLogin()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var profile = game.Get<ProfileMenu>("ProfileMenu");
+        var account = AccountManager.Instance;
+
+        ButtonIn(profile, "Konto erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        FillAndConfirm(Dialog(game, "Konto erstellen"), ("E-Mail", "duo@example.org"), ("Passwort", "erstes-passwort"), ("Anzeigename", "Duofan"));
+        Until(game, () => account.IsLoggedIn, () => Texts(profile));
+        Until(game, () => Texts(profile).Contains("Angemeldet als Duofan"), () => Texts(profile));
+
+        ButtonIn(profile, "Abmelden").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        Assert.False(account.IsLoggedIn);
+
+        ButtonIn(profile, "Anmelden").EmitSignal(BaseButton.SignalName.Pressed);
+        All<LinkButton>(Dialog(game, "Anmelden")).First(b => b.Text.Contains("Passwort vergessen")).EmitSignal(BaseButton.SignalName.Pressed);
+        var reset = Dialog(game, "Passwort zurücksetzen");
+        FillAndConfirm(reset, ("E-Mail", "duo@example.org"));
+        Until(game, () => All<LineEdit>(reset).Any(e => e.Visible && e.PlaceholderText.StartsWith("Code")), () => Texts(reset));
+        FillAndConfirm(reset, ("Code", MailedResetCode(server)), ("Neues Passwort", "zweites-passwort"));
+        Until(game, () => Dialog(game, "Anmelden") != null, () => Texts(reset));
+        FillAndConfirm(Dialog(game, "Anmelden"), ("E-Mail", "duo@example.org"), ("Passwort", "zweites-passwort"));
+        Until(game, () => account.IsLoggedIn, () => Texts(profile));
+        Assert.Equal("Duofan", account.AccountName);
+    }
+
+    // ---------- J19 share a replay, J21 community replays ----------
+
+    [Fact]
+    public void J19_J21_SharedReplayIsListedForOthersAndOpensToWatch()
+    {
+        using var server = new ServerFixture();
+        string sharer;
+        using (var a = new GameFixture(server.Url))
+        {
+            Consent(a);
+            sharer = LiveMatchManager.Instance.PlayerDisplayName();
+            // Sharing needs the community service seen online (its report runs each minute).
+            a.Tree.RunSeconds(61);
+            Assert.True(CommunityGoalManager.Instance.IsOnline);
+            PlayRun(a, 30);
+            var share = All<Button>(a.Main).First(b => b.Text == "Replay teilen");
+            share.EmitSignal(BaseButton.SignalName.Pressed);
+            Until(a, () => share.Text == "Geteilt!", () => share.Text);
+        }
+
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowCommunityReplaysDialog");
+        var dialog = Dialog(game, "Community-Replays");
+        Until(game, () => Texts(dialog).Contains(sharer), () => Texts(dialog));
+        ButtonIn(dialog, "Ansehen").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => menu.GetNodeOrNull("ProfileLoadDialog") != null, () => Texts(dialog));
+        Assert.Contains("hash=", System.IO.File.ReadAllText(System.IO.Path.Combine(OS.GetUserDataDir(), "download_game.json")));
+    }
+
+    // ---------- J48 group room ----------
+
+    /// <summary>The second player's in-game beacon through LiveMatchManager, sent once its relay is free.</summary>
+    static Godot.Collections.Dictionary RelayAsOther(GameFixture game, string voter, Action<Action<bool, Godot.Collections.Dictionary>> relay)
+    {
+        var busy = typeof(LiveMatchManager).GetField("_relayBusy", BindingFlags.Instance | BindingFlags.NonPublic);
+        Godot.Collections.Dictionary reply = null;
+        bool sent = false;
+        Until(game, () =>
+        {
+            if (!sent && !(bool)busy.GetValue(LiveMatchManager.Instance))
+            {
+                sent = true;
+                AsOther(voter, () => relay((ok, d) => reply = ok ? d : new Godot.Collections.Dictionary()));
+            }
+            return reply != null;
+        });
+        return reply;
+    }
+
+    [Fact]
+    public void J48_GroupRoomLobbyStartLiveRowsAndResult()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowRoomHubDialog");
+        ButtonIn(Dialog(game, "Gruppen-Raum"), "Raum erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Dialog(game, "Raum-Lobby") != null);
+        var lobby = Dialog(game, "Raum-Lobby");
+        string code = All<Label>(lobby).First().Text;
+
+        const string opp = "0pp0nent0000cccc";
+        bool joined = false;
+        AsOther(opp, () => Call(menu, "RoomPost", new Godot.Collections.Dictionary { ["action"] = "join", ["code"] = code, ["name"] = "Mitspielerin" },
+            (Action<bool, Godot.Collections.Dictionary>)((ok, d) => joined = ok)));
+        Until(game, () => joined);
+        var go = ButtonIn(lobby, "Los geht's!");
+        Until(game, () => !go.Disabled && Texts(lobby).Contains("Mitspielerin"), () => Texts(lobby));
+        go.EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => GameManager.ActiveRoomCode == code || Dialog(game, "Zum ersten Mal") != null);
+        StartFirstRunDirectly(game);
+        var gm = game.Get<GameManager>("GameManager");
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+
+        // The other player's beacon shows in the room panel beside the board.
+        RelayAsOther(game, opp, cb => LiveMatchManager.Instance.RelayRoom(code, 4321, 5, "playing", null, cb));
+        Until(game, () => Texts(game.Main).Contains("Mitspielerin") && Texts(game.Main).Contains("4,321"), () => Texts(game.Main));
+        RelayAsOther(game, opp, cb => LiveMatchManager.Instance.RelayRoom(code, 4321, 5, "dead", null, cb));
+        Drop(game, 4);
+        gm.EndRunManually();
+        Until(game, () => Texts(game.Main).Contains("Raum-Ergebnis"), () => Texts(game.Main));
+    }
+
+    // ---------- J49 online knockout tournament ----------
+
+    [Fact]
+    public void J49_TournamentCreateJoinDrawPlayAndWin()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        // A tournament needs a public name: the first-start welcome asks for it.
+        var welcome = Dialog(game, "Willkommen");
+        All<LineEdit>(welcome).First().Text = "Turnierfan";
+        welcome.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowTournamentHubDialog");
+        ButtonIn(Dialog(game, "Online-Turnier"), "Turnier erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Dialog(game, "Turnier ") != null, () => Log);
+        var board = Dialog(game, "Turnier ");
+        string code = board.Title.Substring(board.Title.LastIndexOf(' ') + 1);
+
+        const string opp = "0pp0nent0000dddd";
+        bool joined = false;
+        AsOther(opp, () => Call(menu, "TournamentPost", new Godot.Collections.Dictionary { ["action"] = "join", ["code"] = code, ["voter_id"] = opp, ["player_name"] = "Gegnerin" },
+            (Action<bool, Godot.Collections.Dictionary>)((ok, d) => joined = ok)));
+        Until(game, () => joined);
+        Until(game, () => Texts(board).Contains("Gegnerin"), () => Texts(board));
+        ButtonIn(board, "Auslosen & starten").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => All<Button>(board).Any(b => b.Text.Contains("Dein Match spielen")), () => Texts(board));
+        ButtonIn(board, "Dein Match spielen").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        StartFirstRunDirectly(game);
+        var gm = game.Get<GameManager>("GameManager");
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Assert.Equal(code, GameManager.ActiveTournamentCode);
+
+        RelayAsOther(game, opp, cb => LiveMatchManager.Instance.RelayTournament(code, 10, 0, "playing", null, cb));
+        RelayAsOther(game, opp, cb => LiveMatchManager.Instance.RelayTournament(code, 10, 0, "dead", null, cb));
+        Until(game, () => Texts(game.Main).Contains("Gegner Gegnerin: 10"), () => Texts(game.Main));
+        Drop(game, 12);
+        gm.EndRunManually();
+        Until(game, () => Texts(game.Main).Contains("DU hast das Turnier gewonnen"), () => Texts(game.Main));
+    }
+}
