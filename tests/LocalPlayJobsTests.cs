@@ -4,7 +4,6 @@ using System.Linq;
 using Godot;
 using Xunit;
 
-
 /// <summary>
 /// Local jobs (J31-J43) run from Main as the host creates it, behind the alpha dialog: the menus'
 /// own signals and buttons, the GameManagers they create per player, and what the screens then show.
@@ -129,7 +128,7 @@ public class LocalPlayJobsTests : IDisposable
         game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowAchievements);
         game.Tree.Step();
         var screen = Texts(game.Get<AchievementMenu>("AchievementMenu"));
-        Assert.Matches(@"Erste Schritte[\s\S]*✔ FREI", screen);
+        Assert.Matches(@"Erste Schritte\n[^\n]*\n✔ FREI", screen);
         Assert.DoesNotContain("(0/", screen.Split('\n').First(l => l.Contains("abgeschlossen")));
     }
 
@@ -657,5 +656,20 @@ public class LocalPlayJobsTests : IDisposable
         var inputs = split.GetInputManagers();
         Assert.Equal(LocalPlayerRoster.GlobalTiming(split).das, Das(inputs[0]), 3);
         Assert.Equal(0.12f, Das(inputs[1]), 3);
+    }
+
+    [Fact]
+    public void RandomPlayersFillEverySlotWithDistinctNamesThatThenPlay()
+    {
+        using var game = NewGame();
+        var setup = SetUpTournament(game, "Los-Cup", 0, "A1", "A2", "A3", "A4");
+        setup.GetNode<Button>("%RandomizePlayersButton").EmitSignal(BaseButton.SignalName.Pressed);
+        var drawn = Walk(setup.GetNode("%PlayersContainer")).OfType<LineEdit>().Take(4).Select(e => e.Text).ToList();
+        Assert.Equal(4, drawn.Distinct().Count());
+        Assert.DoesNotContain("A1", drawn);
+        Assert.Contains($"• {drawn[0]}\n• {drawn[1]}\n• {drawn[2]}\n• {drawn[3]}", Texts(setup));
+        setup.GetNode<Button>("%StartTournamentButton").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        Assert.Contains($"Als Nächstes: {drawn[0]} gegen {drawn[1]}", Texts(game.Get<TournamentManager>("TournamentManager")));
     }
 }
