@@ -312,8 +312,8 @@ public partial class HotSeatManager : Control
     {
         if (!_gameActive) return;
 
-        // Clears the active flag before switching. Because SwitchToNextPlayer returns early when
-        // the match is inactive, the next player's turn is never started from this method.
+        // Clears the active flag first; only a game-over switch to a player who still has a turn
+        // sets it again, since SwitchToNextPlayer returns early while the match is inactive.
         _gameActive = false;
         SaveCurrentPlayerStats();
 
@@ -322,6 +322,7 @@ public partial class HotSeatManager : Control
             // Switch to next player who still has a turn
             if (_currentPlayer < _totalPlayers - 1)
             {
+                _gameActive = true;
                 SwitchToNextPlayer();
             }
             else
@@ -400,6 +401,10 @@ public partial class HotSeatManager : Control
         // player so each piece matches their assignment from here on out.
         LocalPlayerRoster.ApplyTiming(this, _playerNames[_currentPlayer]);
 
+        // A player whose turn follows a game over gets a fresh board.
+        if (_gameManager.CurrentState == GameState.GameEnded)
+            _gameManager.StartGame(_gameMode);
+
         // Restore current player's game state
         _gameManager.SetGameState(
             _playerScores[_currentPlayer],
@@ -446,7 +451,7 @@ public partial class HotSeatManager : Control
             return;
 
         _statsManager.UpdateMatchStats(
-            1,
+            _currentPlayer + 1,
             _playerScores[_currentPlayer],
             _playerLines[_currentPlayer],
             _playerLevels[_currentPlayer],

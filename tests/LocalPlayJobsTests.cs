@@ -672,4 +672,24 @@ public class LocalPlayJobsTests : IDisposable
         game.Tree.Step();
         Assert.Contains($"Als Nächstes: {drawn[0]} gegen {drawn[1]}", Texts(game.Get<TournamentManager>("TournamentManager")));
     }
+
+    [Fact]
+    public void HotSeatOnGameOverGivesTheNextPlayerAFreshBoardAndNamesTheWinner()
+    {
+        using var game = NewGame();
+        var (hotSeat, gm) = StartHotSeat(game, 2, "Anna", "Ben");
+        DropUntilEnd(game, gm);
+        int anna = gm.Score;
+        Assert.Contains("Wechsel zu Ben", Texts(hotSeat));
+        Key(game, hotSeat, Godot.Key.Space);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Assert.Contains("Ben ist dran!", Texts(hotSeat));
+        Assert.Equal(0, gm.Score);
+        gm.EndRunManually();                       // Ben stops at 0 points
+        game.Tree.RunSeconds(3.5);
+        Assert.True(game.Get<MainMenu>("MainMenu").Visible);
+        var stats = System.IO.File.ReadAllText(System.IO.Path.Combine(StandIn.UserDir, "local_matches.json"));
+        Assert.Contains("\"WinnerPlayer\": 1", stats);
+        Assert.Contains($"\"Player1Score\": {anna}", stats);
+    }
 }
