@@ -435,4 +435,44 @@ public class OnlineJobsTests : IDisposable
         gm.EndRunManually();
         Until(game, () => Texts(game.Main).Contains("DU hast das Turnier gewonnen"), () => Texts(game.Main));
     }
+
+    // ---------- J55 vote, J56 feedback ----------
+
+    [Fact]
+    public void J55_VotesOfTwoPlayersCountForTheirCandidate()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        void Vote()
+        {
+            Call(menu, "ShowVotingDialog");
+            var dialog = Dialog(game, "Community-Ziel wählen");
+            Until(game, () => All<Button>(dialog).Any(b => b.Text.Contains("Abstimmen")), () => Texts(dialog));
+            All<Button>(dialog).First(b => b.Text.Contains("Abstimmen")).EmitSignal(BaseButton.SignalName.Pressed);
+            Until(game, () => Texts(dialog).Contains("Danke für deine Stimme"), () => Texts(dialog));
+            dialog.Hide();
+        }
+        AsOther("0pp0nent0000eeee", Vote);
+        Vote();
+        Call(menu, "ShowVotingDialog");
+        var again = Dialog(game, "Community-Ziel wählen");
+        Until(game, () => Texts(again).Contains("2 Stimmen"), () => Texts(again));
+    }
+
+    [Fact]
+    public void J56_FeedbackIsSentAndTheFieldEmptied()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        Call(game.Get<MainMenu>("MainMenu"), "ShowSubmitDialog", true);
+        var dialog = Dialog(game, "Feedback senden");
+        var text = All<TextEdit>(dialog).First();
+        text.Text = "Die Mittellinie ist super.";
+        ButtonIn(dialog, "Absenden").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(dialog).Contains("Dein Feedback ist angekommen"), () => Texts(dialog));
+        Assert.Equal("", text.Text);
+    }
 }
