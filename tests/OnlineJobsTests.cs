@@ -475,4 +475,30 @@ public class OnlineJobsTests : IDisposable
         Until(game, () => Texts(dialog).Contains("Dein Feedback ist angekommen"), () => Texts(dialog));
         Assert.Equal("", text.Text);
     }
+
+    // ---------- J30 version and updates, J57 news ----------
+
+    [Fact]
+    public void J30_J57_VersionCheckAndNewsFromTheServer()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "CheckForUpdate", true);
+        game.Tree.Step();
+        All<Button>(menu).First(b => b.Text.StartsWith("v0.1.23-alpha")).EmitSignal(BaseButton.SignalName.Pressed);
+        var version = Dialog(game, "Version");
+        Assert.Contains("Aktuelle Alpha: v0.1.23-alpha — ✅ du bist aktuell", Texts(version));
+        version.Hide();
+
+        // Back in the menu the news are fetched; the headline opens the archive.
+        menu.Visible = false;
+        menu.Visible = true;
+        var headline = All<Button>(menu).First(b => b.TooltipText == "Anklicken: alle Neuigkeiten lesen");
+        Until(game, () => headline.Text.Contains("Server läuft"), () => headline.Text);
+        headline.EmitSignal(BaseButton.SignalName.Pressed);
+        var news = Dialog(game, "Alle Neuigkeiten");
+        Assert.Contains("Neuigkeiten erscheinen hier.", Texts(news));
+    }
 }
