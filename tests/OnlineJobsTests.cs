@@ -501,4 +501,28 @@ public class OnlineJobsTests : IDisposable
         var news = Dialog(game, "Alle Neuigkeiten");
         Assert.Contains("Neuigkeiten erscheinen hier.", Texts(news));
     }
+
+    // ---------- J54 contributors ----------
+
+    [Fact]
+    public void J54_ContributorsListRanksTheLinesOfAllPlayers()
+    {
+        using var server = new ServerFixture();
+        string helper;
+        using (var a = new GameFixture(server.Url))
+        {
+            Consent(a);
+            helper = LiveMatchManager.Instance.PlayerDisplayName();
+            CommunityGoalManager.Instance.AddLines(25);
+            Until(a, () => CommunityGoalManager.Instance.IsOnline);
+        }
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        CommunityGoalManager.Instance.AddLines(5);
+        Until(game, () => CommunityGoalManager.Instance.GlobalLines == 30, () => CommunityGoalManager.Instance.GlobalLines.ToString());
+        Call(game.Get<MainMenu>("MainMenu"), "ShowContributorsDialog");
+        var dialog = Dialog(game, "Beitragende");
+        Until(game, () => Texts(dialog).Contains("Dein Platz: #2"), () => Texts(dialog));
+        Assert.Contains(helper + "\n25\n0.3 %", Texts(dialog));
+    }
 }
