@@ -61,7 +61,7 @@ public class OnlineJobsTests : IDisposable
     }
 
     static AcceptDialog Dialog(GameFixture game, string titlePart) =>
-        All<AcceptDialog>(game.Main).LastOrDefault(d => d.Visible && d.Title.Contains(titlePart));
+        All<AcceptDialog>(game.Tree.Root).LastOrDefault(d => d.Visible && d.Title.Contains(titlePart));
 
     static Button ButtonIn(Node root, string textPart) =>
         All<Button>(root).First(b => b.Text.Contains(textPart));
@@ -143,12 +143,9 @@ public class OnlineJobsTests : IDisposable
         game.Tree.Step();
     }
 
-    [Fact]
-    public void J44_LiveMatchCreateJoinReadyCountdownAndOpponentLive()
+    /// <summary>J44's path: create from the online dialog, the opponent joins and is ready, own ready, countdown, start.</summary>
+    static string StartLiveMatchAgainst(GameFixture game, string opp)
     {
-        using var server = new ServerFixture();
-        using var game = new GameFixture(server.Url);
-        Consent(game);
         var menu = game.Get<MainMenu>("MainMenu");
         Call(menu, "ShowLiveMatchDialog");
         ButtonIn(Dialog(game, "Online spielen"), "Live-Match erstellen").EmitSignal(BaseButton.SignalName.Pressed);
@@ -157,7 +154,6 @@ public class OnlineJobsTests : IDisposable
         string code = All<LineEdit>(lobby).First().Text;
         Assert.Equal(5, code.Length);
 
-        const string opp = "0pp0nent0000aaaa";
         bool joined = false;
         AsOther(opp, () => LiveMatchManager.Instance.JoinMatch(code, (ok, d) => joined = ok));
         Until(game, () => joined);
@@ -173,6 +169,17 @@ public class OnlineJobsTests : IDisposable
         StartFirstRunDirectly(game);
         var gm = game.Get<GameManager>("GameManager");
         Until(game, () => gm.CurrentState == GameState.Playing && gm.CurrentMode == GameMode.Challenge);
+        return code;
+    }
+
+    [Fact]
+    public void J44_LiveMatchCreateJoinReadyCountdownAndOpponentLive()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        const string opp = "0pp0nent0000aaaa";
+        string code = StartLiveMatchAgainst(game, opp);
 
         // The opponent plays: its relayed score shows live beside the own board.
         bool relayed = false;
@@ -180,6 +187,82 @@ public class OnlineJobsTests : IDisposable
         Until(game, () => relayed);
         Until(game, () => Texts(game.Main).Contains("1,234 P") || Texts(game.Main).Contains("1.234 P"), () => Texts(game.Main));
         Assert.NotEmpty(All<LiveOpponentView>(game.Main));
+    }
+
+    // ---------- J50 resume an unfinished live match ----------
+
+    [Fact]
+    public void J50_UnfinishedLiveMatchIsOfferedAndTheBoardRestored()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        string code = StartLiveMatchAgainst(game, "0pp0nent0000ffff");
+        Drop(game, 12);
+        game.Tree.RunSeconds(3);   // the beacons carry the moves to the server
+
+        // The app is left mid-match; at the next menu start the match is offered again.
+        var gm = game.Get<GameManager>("GameManager");
+        int scoreBefore = gm.Score;
+        gm.CurrentState = GameState.Menu;
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "CheckOpenLiveMatch");
+        Until(game, () => Dialog(game, "Offenes Live-Match gefunden") != null);
+        ButtonIn(Dialog(game, "Offenes Live-Match gefunden"), "Wieder einsteigen").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => gm.CurrentState == GameState.Playing, () => Texts(game.Main));
+        Assert.Equal(code, GameManager.ActiveLiveMatchCode);
+        Assert.True(scoreBefore > 0);
+        Assert.Equal(scoreBefore, gm.Score);
+    }
+
+    // ---------- J51 match history and ghost rematch, J45 rematch ----------
+
+    [Fact]
+    public void J45_J51_FinishedMatchInHistoryGhostRematchAndRematch()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        game.Tree.CurrentScene = game.Main;
+        const string opp = "0pp0nent0000gggg";
+        string code = StartLiveMatchAgainst(game, opp);
+        var gm = game.Get<GameManager>("GameManager");
+        Drop(game, 12);
+        gm.EndRunManually();
+        // The opponent's run is archived too (here: a copy of the same pieces' run) and reported finished.
+        long oppRun = 0;
+        AsOther(opp, () => CommunityGoalManager.Instance.UploadReplayFile(gm.LastReplayPath, "Challenge", 5, 0, 0, false, (ok, id) => oppRun = id));
+        Until(game, () => oppRun > 0);
+        RelayAsOther(game, opp, cb => LiveMatchManager.Instance.Relay(code, 5, 0, 1, "finished", oppRun, 0, cb));
+        Until(game, () => Texts(game.Main).Contains("GEWONNEN"), () => Texts(game.Main));
+
+        // J45: both ask for a rematch; the same code starts the next round.
+        var rematch = All<Button>(game.Main).FirstOrDefault(b => b.Text == "Revanche");
+        Assert.True(rematch != null, Texts(game.Main));
+        rematch.EmitSignal(BaseButton.SignalName.Pressed);
+        bool asked = false;
+        AsOther(opp, () => LiveMatchManager.Instance.Rematch(code, (ok, d) => asked = ok));
+        Until(game, () => asked);
+        game.Tree.RunSeconds(3);
+        var main = (Main)game.Tree.CurrentScene;
+        Assert.NotSame(game.Main, main);
+        var newGm = main.GetNode<GameManager>("GameManager");
+        Until(game, () => newGm.CurrentState == GameState.Playing, () => Log);
+        Assert.Equal(code, GameManager.ActiveLiveMatchCode);
+        gm = newGm;
+        newGm.EndRunManually();
+        game.Tree.Step();
+
+        // J51: the history lists the match; "Nochmal" plays the same pieces again.
+        var menu = main.GetNode<MainMenu>("MainMenu");
+        Call(menu, "ShowMatchHistoryDialog");
+        var history = Dialog(game, "Meine Online-Matches");
+        Until(game, () => Texts(history).Contains("#0PP0NE"), () => Texts(history));
+        int seed = GameManager.GlobalChallengeSeed;
+        All<Button>(history).First(b => b.Text.Contains("Nochmal")).EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        Assert.Equal(seed, gm.CurrentRunSeed);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
     }
 
     // ---------- J46 presence lobby and challenge, J47 answer the challenge ----------
