@@ -116,13 +116,14 @@ namespace Godot
             if (dir != 0 && focus != null && focus is not LineEdit && focus is not Godot.Range && tree.Root.MoveFocus(scope, dir)) { tree.Root._inputHandled = true; return; }
             if (focus is BaseButton b && !b.Disabled && b.IsVisibleInTree() && e.IsActionPressed("ui_accept"))
             {
-                if (b.ToggleMode) b.ButtonPressed = !b.ButtonPressed;
+                if (b.Toggles) b.ButtonPressed = !b.ButtonPressed;
                 b.EmitSignal(BaseButton.SignalName.Pressed);
                 tree.Root._inputHandled = true;
             }
         }
 
-        public static Collections.Array<int> GetConnectedJoypads() => new();
+        public static Collections.Array<int> GetConnectedJoypads() => new(StandIn.ConnectedJoypads);
+        internal static void RaiseJoyConnectionChanged(long device, bool connected) => JoyConnectionChanged?.Invoke(device, connected);
         public static bool IsJoyButtonPressed(int device, JoyButton button) => false;
         public static float GetJoyAxis(int device, JoyAxis axis) => 0;
         public static string GetJoyName(int device) => "";
