@@ -9,19 +9,8 @@ using Xunit;
 /// The online jobs (J11-J57 of the job map) from Main as the host creates it, against the server
 /// stand-in (stubs/Server), through the menus' own methods and signals behind the alpha dialog.
 /// </summary>
-public class OnlineJobsTests : IDisposable
+public class OnlineJobsTests
 {
-    /// <summary>
-    /// Main's statics outlive a test's tree: Settings keeps its first node as the instance (a later Settings
-    /// frees itself) and the match codes stay set. Cleared after each test, so later tests start as the host does.
-    /// </summary>
-    public void Dispose()
-    {
-        typeof(Settings).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-        GameManager.ActiveLiveMatchCode = GameManager.ActiveRoomCode = GameManager.ActiveTournamentCode = GameManager.ActiveOnlineDuelCode = "";
-        GameManager.ActiveGhostReplayText = GameManager.ActiveGhostName = "";
-    }
-
     // ---------- helpers (this file only) ----------
 
     static readonly System.IO.StringWriter LogWriter = new();
