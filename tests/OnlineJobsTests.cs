@@ -597,4 +597,51 @@ public class OnlineJobsTests
         Until(game, () => Texts(dialog).Contains("Dein Platz: #2"), () => Texts(dialog));
         Assert.Contains(helper + "\n25\n0.3 %", Texts(dialog));
     }
+
+    // ---------- J28 timing pushed to the account, J40 guest login and guest link ----------
+
+    [Fact]
+    public void J28_J40_TimingFollowsTheAccountToAGuestLoginAndTheQrLink()
+    {
+        using var server = new ServerFixture();
+        using (var a = new GameFixture(server.Url))
+        {
+            Consent(a);
+            bool registered = false;
+            AccountManager.Instance.Register("gast@example.org", "gast-passwort", "Gastfreund", (ok, _) => registered = ok);
+            Until(a, () => registered);
+            // J28: the handling tab saves when it is left; a logged-in account gets DAS/ARR.
+            // (Instanced as SettingsMenu's controls tab does; under the stand-in SettingsMenu leaves the tree, see report.)
+            var input = GD.Load<PackedScene>("res://Scenes/Menus/InputSettingsMenu.tscn").Instantiate<InputSettingsMenu>();
+            a.Main.AddChild(input);
+            input.Visible = true;
+            All<HSlider>(input).First(sl => sl.Name == "DASDelaySlider").Value = 85;
+            input.Visible = false;
+            a.Tree.Step();
+        }
+
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        var slot = new LineEdit();
+        menu.AddChild(slot);
+        typeof(LocalPlayerRoster).GetMethod("ShowGuestLoginDialog", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { menu, slot, null });
+        var login = Dialog(game, "Gast-Anmeldung");
+        var edits = All<LineEdit>(login).ToList();
+        edits[0].Text = "gast@example.org";
+        edits[1].Text = "gast-passwort";
+        ButtonIn(login, "Anmelden").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => GuestSession.DasMs == 85, () => Texts(login) + " das=" + GuestSession.DasMs);
+        Assert.Contains("Gastfreund", slot.Text);
+
+        // The QR link: a guest signs in on the phone with the same account and shows up here.
+        typeof(LocalPlayerRoster).GetMethod("ShowQrJoinDialog", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { menu });
+        var qr = Dialog(game, "Gäste per QR");
+        Until(game, () => Texts(qr).Contains("Code: "), () => Texts(qr));
+        string code = Texts(qr).Split('\n').First(l => l.StartsWith("Code: ")).Substring(6);
+        using (var phone = new System.Net.Http.HttpClient())
+            phone.PostAsync(server.Url + "/api/join.php", new System.Net.Http.StringContent(
+                "{\"code\":\"" + code + "\",\"email\":\"gast@example.org\",\"password\":\"gast-passwort\"}")).Wait();
+        Until(game, () => Texts(qr).Contains("Angemeldet (1): Gastfreund"), () => Texts(qr));
+    }
 }
