@@ -644,4 +644,132 @@ public class OnlineJobsTests
                 "{\"code\":\"" + code + "\",\"email\":\"gast@example.org\",\"password\":\"gast-passwort\"}")).Wait();
         Until(game, () => Texts(qr).Contains("Angemeldet (1): Gastfreund"), () => Texts(qr));
     }
+
+    // ---------- the client's error paths ----------
+
+    /// <summary>Opens the live-match, leaderboard and contributors dialogs and returns what each says after the answer.</summary>
+    static (string live, string board, string contributors) OpenOnlineDialogs(GameFixture game)
+    {
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowLiveMatchDialog");
+        var online = Dialog(game, "Online spielen");
+        ButtonIn(online, "Live-Match erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.RunFrames(3);
+        Call(menu, "ShowLeaderboardDialog");
+        var board = Dialog(game, "Bestenliste");
+        game.Tree.RunFrames(3);
+        Call(menu, "ShowContributorsDialog");
+        var contributors = Dialog(game, "Beitragende");
+        game.Tree.RunFrames(3);
+        return (Texts(online), Texts(board), Texts(contributors));
+    }
+
+    [Fact]
+    public void ServerDownEachDialogSaysSoAndAccountLoginFails()
+    {
+        // A closed port: every request fails to connect.
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var game = new GameFixture($"http://127.0.0.1:{port}");
+        Consent(game);
+        var (live, board, contributors) = OpenOnlineDialogs(game);
+        Assert.Contains("Server nicht erreichbar", live);
+        Assert.Contains("Bestenliste derzeit nicht erreichbar.", board);
+        Assert.Contains("Beitragende derzeit nicht erreichbar.", contributors);
+        string error = null;
+        AccountManager.Instance.Login("duo@example.org", "irgendwas-langes", (ok, e) => error = ok ? "" : e);
+        Until(game, () => error != null);
+        Assert.Equal("Server nicht erreichbar — später erneut versuchen.", error);
+    }
+
+    [Fact]
+    public void BadJsonIsTreatedAsNoAnswer()
+    {
+        var listener = new System.Net.HttpListener();
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = System.Threading.Tasks.Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var ctx = await listener.GetContextAsync();
+                var bytes = System.Text.Encoding.UTF8.GetBytes("<html>Wartungsarbeiten</html>");
+                ctx.Response.StatusCode = 200;
+                ctx.Response.OutputStream.Write(bytes);
+                ctx.Response.Close();
+            }
+        });
+        try
+        {
+            using var game = new GameFixture($"http://127.0.0.1:{port}");
+            Consent(game);
+            var (live, board, contributors) = OpenOnlineDialogs(game);
+            Assert.Contains("Server nicht erreichbar", live);
+            Assert.Contains("Lade Liste...", board);
+            Assert.Contains("Beitragende derzeit nicht erreichbar.", contributors);
+            string error = null;
+            AccountManager.Instance.Login("duo@example.org", "irgendwas-langes", (ok, e) => error = ok ? "" : e);
+            Until(game, () => error != null);
+            Assert.Equal("Das hat nicht geklappt — später erneut versuchen.", error);
+        }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
+    public void ServerRefusalsShowTheirReason()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+
+        Call(menu, "ShowLiveMatchDialog");
+        var online = Dialog(game, "Online spielen");
+        All<LineEdit>(online).First().Text = "ZZZZZ";
+        ButtonIn(online, "Beitreten").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(online).Contains("Match nicht gefunden, schon voll oder vorbei."), () => Texts(online));
+        online.Hide();
+
+        Call(menu, "ShowRoomHubDialog");
+        var room = Dialog(game, "Gruppen-Raum");
+        All<LineEdit>(room).First().Text = "ZZZZZ";
+        ButtonIn(room, "Beitreten").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(room).Contains("Kein Raum mit diesem Code gefunden."), () => Texts(room));
+        room.Hide();
+
+        Call(menu, "JoinChallenge", "DUEL-ZZZZZZ");
+        var duel = Dialog(game, "Herausforderung annehmen");
+        ButtonIn(duel, "Duell starten").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(duel).Contains("Duell nicht gefunden"), () => Texts(duel));
+
+        string error = null;
+        AccountManager.Instance.Login("niemand@example.org", "falsches-passwort", (ok, e) => error = ok ? "" : e);
+        Until(game, () => error != null);
+        Assert.Equal("E-Mail oder Passwort stimmen nicht.", error);
+    }
+
+    [Fact]
+    public void WithoutConsentNothingIsSent()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Assert.False(PrivacySettings.OnlineAllowed);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowLiveMatchDialog");
+        Assert.Contains("Online-Funktionen sind in den Einstellungen (Datenschutz) deaktiviert.", Texts(Dialog(game, "Online spielen")));
+        bool? created = null;
+        LiveMatchManager.Instance.CreateMatch((ok, d) => created = ok);
+        bool? duels = null;
+        CommunityGoalManager.Instance.FetchOpenDuels((ok, a) => duels = ok);
+        game.Tree.RunFrames(3);
+        Assert.False(created);
+        Assert.False(duels);
+        Assert.False(CommunityGoalManager.Instance.IsOnline);
+    }
 }
