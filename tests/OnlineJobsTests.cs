@@ -772,4 +772,25 @@ public class OnlineJobsTests
         Assert.False(duels);
         Assert.False(CommunityGoalManager.Instance.IsOnline);
     }
+
+    // ---------- J29 live weather and location ----------
+
+    [Fact]
+    public void J29_LiveWeatherOptInFetchesLocationThenWeather()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        var consent = Dialog(game, "Deine Daten");
+        All<CheckBox>(consent).First(c => c.Text.Contains("Echtwetter")).ButtonPressed = true;
+        consent.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        Assert.True(PrivacySettings.LiveWeatherEnabled);
+
+        var location = game.Get<LocationManager>("LocationManager");
+        var weather = game.Get<WeatherManager>("WeatherManager");
+        location.RequestLocationUpdate();   // the half-hourly tick
+        // The forecast's wind is kept only from a real answer (the fallback leaves it at -1).
+        Until(game, () => location.IsLocationAvailable && WeatherManager.LatestWindKmh >= 0);
+        Assert.False(string.IsNullOrEmpty(location.CurrentLocation.City));
+        Assert.True(weather.CurrentWeather.IsValid);
+    }
 }
