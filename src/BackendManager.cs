@@ -1202,8 +1202,6 @@ public partial class BackendManager : Node
         // Store callback for this request
         var requestId = GetHashCode() + (int)GD.Randi();
         _pendingCallbacks[requestId] = callback;
-        SetMeta("request_callback_id", requestId);
-        SetMeta("request_endpoint", endpoint);
         
         var httpMethod = method switch
         {
@@ -1226,6 +1224,13 @@ public partial class BackendManager : Node
                 Success = false,
                 Message = "Request failed"
             });
+        }
+        else
+        {
+            // Only a request that was sent owns the id; a refused one (busy) must not take it
+            // from the request still running.
+            SetMeta("request_callback_id", requestId);
+            SetMeta("request_endpoint", endpoint);
         }
         
         // The returned task is already complete, so awaiting callers resume before the server
@@ -1285,8 +1290,6 @@ public partial class BackendManager : Node
         // Store callback for this request
         var requestId = GetHashCode() + (int)GD.Randi();
         _pendingCallbacks[requestId] = callback;
-        SetMeta("request_callback_id", requestId);
-        SetMeta("request_endpoint", endpoint);
         
         var httpMethod = method switch
         {
@@ -1306,6 +1309,13 @@ public partial class BackendManager : Node
                 Success = false,
                 Message = "Request failed"
             });
+        }
+        else
+        {
+            // Only a request that was sent owns the id; a refused one (busy) must not take it
+            // from the request still running.
+            SetMeta("request_callback_id", requestId);
+            SetMeta("request_endpoint", endpoint);
         }
         
         return Task.CompletedTask;

@@ -15,7 +15,7 @@ public class OnlineJobsTests
 
     static readonly System.IO.StringWriter LogWriter = new();
     static string Log => LogWriter.ToString();
-    static OnlineJobsTests() { if (Environment.GetEnvironmentVariable("ONLINE_TEST_LOG") == "1") Console.SetOut(LogWriter); }
+    static OnlineJobsTests() { if (Environment.GetEnvironmentVariable("ONLINE_TEST_LOG") == "1") { Console.SetOut(LogWriter); Console.SetError(LogWriter); } }
 
     /// <summary>Gives consent the way the game's first-start dialog does (its Confirmed), or turns online back on.</summary>
     static void Consent(GameFixture game)
@@ -792,5 +792,34 @@ public class OnlineJobsTests
         Until(game, () => location.IsLocationAvailable && WeatherManager.LatestWindKmh >= 0);
         Assert.False(string.IsNullOrEmpty(location.CurrentLocation.City));
         Assert.True(weather.CurrentWeather.IsValid);
+    }
+
+    // ---------- J34 statistics sync ----------
+
+    [Fact]
+    public void J34_StatisticsSyncCarriesStatsToAnotherDevice()
+    {
+        using var server = new ServerFixture();
+        using (var a = new GameFixture(server.Url))
+        {
+            Consent(a);
+            var backend = a.Get<BackendManager>("BackendManager");
+            backend.RegisterUser("duofan", "stats@example.org", "stats-passwort", "Duofan");
+            Until(a, () => backend.IsLoggedIn);
+            a.Tree.RunSeconds(1);
+            var stats = a.Get<UserStatisticsService>("UserStatisticsService");
+            stats.IncrementStat("total_lines_cleared", 42);
+            // What the statistics screen's sync button runs (the screen itself finds no service, see report).
+            stats.SyncStatsWithBackend();
+            a.Tree.RunSeconds(3);
+        }
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var backend2 = game.Get<BackendManager>("BackendManager");
+        backend2.LoginUser("stats@example.org", "stats-passwort");
+        // Logging in syncs on its own, while the profile and leaderboards load beside it.
+        Until(game, () => backend2.IsLoggedIn);
+        game.Tree.RunSeconds(3);
+        Assert.True(42 == game.Get<UserStatisticsService>("UserStatisticsService").GetStat<int>("total_lines_cleared"), Log);
     }
 }
