@@ -256,14 +256,10 @@ public class OnlineJobsTests
 
     // ---------- J46 presence lobby and challenge, J47 answer the challenge ----------
 
-    [Fact]
-    public void J46_J47_LobbyShowsWhoIsOnlineChallengeArrivesAndIsAccepted()
+    /// <summary>J46's path: the other player is seen in the lobby and challenged; then his next beat (as him) brings the invite.</summary>
+    static (string host, ConfirmationDialog invite) ChallengeUntilInviteArrives(GameFixture game, string opp)
     {
-        using var server = new ServerFixture();
-        using var game = new GameFixture(server.Url);
-        Consent(game);
         var menu = game.Get<MainMenu>("MainMenu");
-        const string opp = "0pp0nent0000bbbb";
         AsOther(opp, () => Call(menu, "PresenceBeat", new object[] { null }));
         game.Tree.Step();
 
@@ -272,19 +268,47 @@ public class OnlineJobsTests
         Until(game, () => Texts(lobby).Contains("Gerade online: 1"), () => Texts(lobby));
         ButtonIn(lobby, "Herausfordern").EmitSignal(BaseButton.SignalName.Pressed);
         Until(game, () => Dialog(game, "Live-Match Lobby") != null);
-        string code = All<LineEdit>(Dialog(game, "Live-Match Lobby")).First().Text;
 
-        // J47: the challenged player's next beat brings the invite; accepting joins the match.
         var goal = CommunityGoalManager.Instance;
         string host = goal.VoterId;
         goal.AdoptVoterId(opp);
         Call(menu, "PresenceBeat", new object[] { null });
         Until(game, () => All<ConfirmationDialog>(menu).Any(d => d.Visible && d.Title.Contains("Herausforderung")));
-        All<ConfirmationDialog>(menu).First(d => d.Visible && d.Title.Contains("Herausforderung")).EmitSignal(AcceptDialog.SignalName.Confirmed);
-        Until(game, () => All<AcceptDialog>(menu).Count(d => d.Visible && d.Title.Contains("Live-Match Lobby")) == 2, () => Log);
-        goal.AdoptVoterId(host);
+        return (host, All<ConfirmationDialog>(menu).First(d => d.Visible && d.Title.Contains("Herausforderung")));
+    }
+
+    [Fact]
+    public void J46_J47_LobbyShowsWhoIsOnlineChallengeArrivesAndIsAccepted()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var (host, invite) = ChallengeUntilInviteArrives(game, "0pp0nent0000bbbb");
+        // J47: accepting joins the match; both lobbies are open and the host sees the opponent.
+        invite.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Until(game, () => All<AcceptDialog>(menu).Count(d => d.Visible && d.Title.Contains("Live-Match Lobby")) == 2);
+        CommunityGoalManager.Instance.AdoptVoterId(host);
         var hostLobby = Dialog(game, "Live-Match Lobby");
         Until(game, () => Texts(hostLobby).Contains("#0PP0NE ist da"), () => Texts(hostLobby));
+    }
+
+    [Fact]
+    public void J47_DecliningClearsTheInvite()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var (_, invite) = ChallengeUntilInviteArrives(game, "0pp0nent0000hhhh");
+        invite.EmitSignal(ConfirmationDialog.SignalName.Canceled);
+        invite.Hide();
+        Until(game, () => Dialog(game, "Hinweis") != null);
+        Assert.Contains("Du hast eine Herausforderung abgelehnt.", Texts(Dialog(game, "Hinweis")));
+        game.Tree.Step();
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "PresenceBeat", new object[] { null });
+        game.Tree.RunFrames(3);
+        Assert.DoesNotContain(All<ConfirmationDialog>(menu), d => d.Visible && d.Title.Contains("Herausforderung"));
     }
 
     // ---------- J11 online duel from the result screen, J52 open duels and duel codes ----------
