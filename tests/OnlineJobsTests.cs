@@ -15,7 +15,7 @@ public class OnlineJobsTests
 
     static readonly System.IO.StringWriter LogWriter = new();
     static string Log => LogWriter.ToString();
-    static OnlineJobsTests() { if (Environment.GetEnvironmentVariable("ONLINE_TEST_LOG") == "1") Console.SetOut(LogWriter); }
+    static OnlineJobsTests() { if (Environment.GetEnvironmentVariable("ONLINE_TEST_LOG") == "1") { Console.SetOut(LogWriter); Console.SetError(LogWriter); } }
 
     /// <summary>Gives consent the way the game's first-start dialog does (its Confirmed), or turns online back on.</summary>
     static void Consent(GameFixture game)
@@ -50,7 +50,7 @@ public class OnlineJobsTests
     }
 
     static AcceptDialog Dialog(GameFixture game, string titlePart) =>
-        All<AcceptDialog>(game.Main).LastOrDefault(d => d.Visible && d.Title.Contains(titlePart));
+        All<AcceptDialog>(game.Tree.Root).LastOrDefault(d => d.Visible && d.Title.Contains(titlePart));
 
     static Button ButtonIn(Node root, string textPart) =>
         All<Button>(root).First(b => b.Text.Contains(textPart));
@@ -132,12 +132,9 @@ public class OnlineJobsTests
         game.Tree.Step();
     }
 
-    [Fact]
-    public void J44_LiveMatchCreateJoinReadyCountdownAndOpponentLive()
+    /// <summary>J44's path: create from the online dialog, the opponent joins and is ready, own ready, countdown, start.</summary>
+    static string StartLiveMatchAgainst(GameFixture game, string opp)
     {
-        using var server = new ServerFixture();
-        using var game = new GameFixture(server.Url);
-        Consent(game);
         var menu = game.Get<MainMenu>("MainMenu");
         Call(menu, "ShowLiveMatchDialog");
         ButtonIn(Dialog(game, "Online spielen"), "Live-Match erstellen").EmitSignal(BaseButton.SignalName.Pressed);
@@ -146,7 +143,6 @@ public class OnlineJobsTests
         string code = All<LineEdit>(lobby).First().Text;
         Assert.Equal(5, code.Length);
 
-        const string opp = "0pp0nent0000aaaa";
         bool joined = false;
         AsOther(opp, () => LiveMatchManager.Instance.JoinMatch(code, (ok, d) => joined = ok));
         Until(game, () => joined);
@@ -162,6 +158,17 @@ public class OnlineJobsTests
         StartFirstRunDirectly(game);
         var gm = game.Get<GameManager>("GameManager");
         Until(game, () => gm.CurrentState == GameState.Playing && gm.CurrentMode == GameMode.Challenge);
+        return code;
+    }
+
+    [Fact]
+    public void J44_LiveMatchCreateJoinReadyCountdownAndOpponentLive()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        const string opp = "0pp0nent0000aaaa";
+        string code = StartLiveMatchAgainst(game, opp);
 
         // The opponent plays: its relayed score shows live beside the own board.
         bool relayed = false;
@@ -171,16 +178,88 @@ public class OnlineJobsTests
         Assert.NotEmpty(All<LiveOpponentView>(game.Main));
     }
 
-    // ---------- J46 presence lobby and challenge, J47 answer the challenge ----------
+    // ---------- J50 resume an unfinished live match ----------
 
     [Fact]
-    public void J46_J47_LobbyShowsWhoIsOnlineChallengeArrivesAndIsAccepted()
+    public void J50_UnfinishedLiveMatchIsOfferedAndTheBoardRestored()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
         Consent(game);
+        string code = StartLiveMatchAgainst(game, "0pp0nent0000ffff");
+        Drop(game, 12);
+        game.Tree.RunSeconds(3);   // the beacons carry the moves to the server
+
+        // The app is left mid-match; at the next menu start the match is offered again.
+        var gm = game.Get<GameManager>("GameManager");
+        int scoreBefore = gm.Score;
+        gm.CurrentState = GameState.Menu;
         var menu = game.Get<MainMenu>("MainMenu");
-        const string opp = "0pp0nent0000bbbb";
+        Call(menu, "CheckOpenLiveMatch");
+        Until(game, () => Dialog(game, "Offenes Live-Match gefunden") != null);
+        ButtonIn(Dialog(game, "Offenes Live-Match gefunden"), "Wieder einsteigen").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => gm.CurrentState == GameState.Playing, () => Texts(game.Main));
+        Assert.Equal(code, GameManager.ActiveLiveMatchCode);
+        Assert.True(scoreBefore > 0);
+        Assert.Equal(scoreBefore, gm.Score);
+    }
+
+    // ---------- J51 match history and ghost rematch, J45 rematch ----------
+
+    [Fact]
+    public void J45_J51_FinishedMatchInHistoryGhostRematchAndRematch()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        game.Tree.CurrentScene = game.Main;
+        const string opp = "0pp0nent0000gggg";
+        string code = StartLiveMatchAgainst(game, opp);
+        var gm = game.Get<GameManager>("GameManager");
+        Drop(game, 12);
+        gm.EndRunManually();
+        // The opponent's run is archived too (here: a copy of the same pieces' run) and reported finished.
+        long oppRun = 0;
+        AsOther(opp, () => CommunityGoalManager.Instance.UploadReplayFile(gm.LastReplayPath, "Challenge", 5, 0, 0, false, (ok, id) => oppRun = id));
+        Until(game, () => oppRun > 0);
+        RelayAsOther(game, opp, cb => LiveMatchManager.Instance.Relay(code, 5, 0, 1, "finished", oppRun, 0, cb));
+        Until(game, () => Texts(game.Main).Contains("GEWONNEN"), () => Texts(game.Main));
+
+        // J45: both ask for a rematch; the same code starts the next round.
+        var rematch = All<Button>(game.Main).FirstOrDefault(b => b.Text == "Revanche");
+        Assert.True(rematch != null, Texts(game.Main));
+        rematch.EmitSignal(BaseButton.SignalName.Pressed);
+        bool asked = false;
+        AsOther(opp, () => LiveMatchManager.Instance.Rematch(code, (ok, d) => asked = ok));
+        Until(game, () => asked);
+        game.Tree.RunSeconds(3);
+        var main = (Main)game.Tree.CurrentScene;
+        Assert.NotSame(game.Main, main);
+        var newGm = main.GetNode<GameManager>("GameManager");
+        Until(game, () => newGm.CurrentState == GameState.Playing, () => Log);
+        Assert.Equal(code, GameManager.ActiveLiveMatchCode);
+        gm = newGm;
+        newGm.EndRunManually();
+        game.Tree.Step();
+
+        // J51: the history lists the match; "Nochmal" plays the same pieces again.
+        var menu = main.GetNode<MainMenu>("MainMenu");
+        Call(menu, "ShowMatchHistoryDialog");
+        var history = Dialog(game, "Meine Online-Matches");
+        Until(game, () => Texts(history).Contains("#0PP0NE"), () => Texts(history));
+        int seed = GameManager.GlobalChallengeSeed;
+        All<Button>(history).First(b => b.Text.Contains("Nochmal")).EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        Assert.Equal(seed, gm.CurrentRunSeed);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+    }
+
+    // ---------- J46 presence lobby and challenge, J47 answer the challenge ----------
+
+    /// <summary>J46's path: the other player is seen in the lobby and challenged; then his next beat (as him) brings the invite.</summary>
+    static (string host, ConfirmationDialog invite) ChallengeUntilInviteArrives(GameFixture game, string opp)
+    {
+        var menu = game.Get<MainMenu>("MainMenu");
         AsOther(opp, () => Call(menu, "PresenceBeat", new object[] { null }));
         game.Tree.Step();
 
@@ -189,19 +268,47 @@ public class OnlineJobsTests
         Until(game, () => Texts(lobby).Contains("Gerade online: 1"), () => Texts(lobby));
         ButtonIn(lobby, "Herausfordern").EmitSignal(BaseButton.SignalName.Pressed);
         Until(game, () => Dialog(game, "Live-Match Lobby") != null);
-        string code = All<LineEdit>(Dialog(game, "Live-Match Lobby")).First().Text;
 
-        // J47: the challenged player's next beat brings the invite; accepting joins the match.
         var goal = CommunityGoalManager.Instance;
         string host = goal.VoterId;
         goal.AdoptVoterId(opp);
         Call(menu, "PresenceBeat", new object[] { null });
         Until(game, () => All<ConfirmationDialog>(menu).Any(d => d.Visible && d.Title.Contains("Herausforderung")));
-        All<ConfirmationDialog>(menu).First(d => d.Visible && d.Title.Contains("Herausforderung")).EmitSignal(AcceptDialog.SignalName.Confirmed);
-        Until(game, () => All<AcceptDialog>(menu).Count(d => d.Visible && d.Title.Contains("Live-Match Lobby")) == 2, () => Log);
-        goal.AdoptVoterId(host);
+        return (host, All<ConfirmationDialog>(menu).First(d => d.Visible && d.Title.Contains("Herausforderung")));
+    }
+
+    [Fact]
+    public void J46_J47_LobbyShowsWhoIsOnlineChallengeArrivesAndIsAccepted()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var (host, invite) = ChallengeUntilInviteArrives(game, "0pp0nent0000bbbb");
+        // J47: accepting joins the match; both lobbies are open and the host sees the opponent.
+        invite.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Until(game, () => All<AcceptDialog>(menu).Count(d => d.Visible && d.Title.Contains("Live-Match Lobby")) == 2);
+        CommunityGoalManager.Instance.AdoptVoterId(host);
         var hostLobby = Dialog(game, "Live-Match Lobby");
         Until(game, () => Texts(hostLobby).Contains("#0PP0NE ist da"), () => Texts(hostLobby));
+    }
+
+    [Fact]
+    public void J47_DecliningClearsTheInvite()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var (_, invite) = ChallengeUntilInviteArrives(game, "0pp0nent0000hhhh");
+        invite.EmitSignal(ConfirmationDialog.SignalName.Canceled);
+        invite.Hide();
+        Until(game, () => Dialog(game, "Hinweis") != null);
+        Assert.Contains("Du hast eine Herausforderung abgelehnt.", Texts(Dialog(game, "Hinweis")));
+        game.Tree.Step();
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "PresenceBeat", new object[] { null });
+        game.Tree.RunFrames(3);
+        Assert.DoesNotContain(All<ConfirmationDialog>(menu), d => d.Visible && d.Title.Contains("Herausforderung"));
     }
 
     // ---------- J11 online duel from the result screen, J52 open duels and duel codes ----------
@@ -423,5 +530,320 @@ public class OnlineJobsTests
         Drop(game, 12);
         gm.EndRunManually();
         Until(game, () => Texts(game.Main).Contains("DU hast das Turnier gewonnen"), () => Texts(game.Main));
+    }
+
+    // ---------- J55 vote, J56 feedback ----------
+
+    [Fact]
+    public void J55_VotesOfTwoPlayersCountForTheirCandidate()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        void Vote()
+        {
+            Call(menu, "ShowVotingDialog");
+            var dialog = Dialog(game, "Community-Ziel wählen");
+            Until(game, () => All<Button>(dialog).Any(b => b.Text.Contains("Abstimmen")), () => Texts(dialog));
+            All<Button>(dialog).First(b => b.Text.Contains("Abstimmen")).EmitSignal(BaseButton.SignalName.Pressed);
+            Until(game, () => Texts(dialog).Contains("Danke für deine Stimme"), () => Texts(dialog));
+            dialog.Hide();
+        }
+        AsOther("0pp0nent0000eeee", Vote);
+        Vote();
+        Call(menu, "ShowVotingDialog");
+        var again = Dialog(game, "Community-Ziel wählen");
+        Until(game, () => Texts(again).Contains("2 Stimmen"), () => Texts(again));
+    }
+
+    [Fact]
+    public void J56_FeedbackIsSentAndTheFieldEmptied()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        Call(game.Get<MainMenu>("MainMenu"), "ShowSubmitDialog", true);
+        var dialog = Dialog(game, "Feedback senden");
+        var text = All<TextEdit>(dialog).First();
+        text.Text = "Die Mittellinie ist super.";
+        ButtonIn(dialog, "Absenden").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(dialog).Contains("Dein Feedback ist angekommen"), () => Texts(dialog));
+        Assert.Equal("", text.Text);
+    }
+
+    // ---------- J30 version and updates, J57 news ----------
+
+    [Fact]
+    public void J30_J57_VersionCheckAndNewsFromTheServer()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "CheckForUpdate", true);
+        game.Tree.Step();
+        All<Button>(menu).First(b => b.Text.StartsWith("v0.1.23-alpha")).EmitSignal(BaseButton.SignalName.Pressed);
+        var version = Dialog(game, "Version");
+        Assert.Contains("Aktuelle Alpha: v0.1.23-alpha — ✅ du bist aktuell", Texts(version));
+        version.Hide();
+
+        // Back in the menu the news are fetched; the headline opens the archive.
+        menu.Visible = false;
+        menu.Visible = true;
+        var headline = All<Button>(menu).First(b => b.TooltipText == "Anklicken: alle Neuigkeiten lesen");
+        Until(game, () => headline.Text.Contains("Server läuft"), () => headline.Text);
+        headline.EmitSignal(BaseButton.SignalName.Pressed);
+        var news = Dialog(game, "Alle Neuigkeiten");
+        Assert.Contains("Neuigkeiten erscheinen hier.", Texts(news));
+    }
+
+    // ---------- J54 contributors ----------
+
+    [Fact]
+    public void J54_ContributorsListRanksTheLinesOfAllPlayers()
+    {
+        using var server = new ServerFixture();
+        string helper;
+        using (var a = new GameFixture(server.Url))
+        {
+            Consent(a);
+            helper = LiveMatchManager.Instance.PlayerDisplayName();
+            CommunityGoalManager.Instance.AddLines(25);
+            Until(a, () => CommunityGoalManager.Instance.IsOnline);
+        }
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        CommunityGoalManager.Instance.AddLines(5);
+        Until(game, () => CommunityGoalManager.Instance.GlobalLines == 30, () => CommunityGoalManager.Instance.GlobalLines.ToString());
+        Call(game.Get<MainMenu>("MainMenu"), "ShowContributorsDialog");
+        var dialog = Dialog(game, "Beitragende");
+        Until(game, () => Texts(dialog).Contains("Dein Platz: #2"), () => Texts(dialog));
+        Assert.Contains(helper + "\n25\n0.3 %", Texts(dialog));
+    }
+
+    // ---------- J28 timing pushed to the account, J40 guest login and guest link ----------
+
+    [Fact]
+    public void J28_J40_TimingFollowsTheAccountToAGuestLoginAndTheQrLink()
+    {
+        using var server = new ServerFixture();
+        using (var a = new GameFixture(server.Url))
+        {
+            Consent(a);
+            bool registered = false;
+            AccountManager.Instance.Register("gast@example.org", "gast-passwort", "Gastfreund", (ok, _) => registered = ok);
+            Until(a, () => registered);
+            // J28: the handling tab saves when it is left; a logged-in account gets DAS/ARR.
+            // (Instanced as SettingsMenu's controls tab does; under the stand-in SettingsMenu leaves the tree, see report.)
+            var input = GD.Load<PackedScene>("res://Scenes/Menus/InputSettingsMenu.tscn").Instantiate<InputSettingsMenu>();
+            a.Main.AddChild(input);
+            input.Visible = true;
+            All<HSlider>(input).First(sl => sl.Name == "DASDelaySlider").Value = 85;
+            input.Visible = false;
+            a.Tree.Step();
+        }
+
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+        var slot = new LineEdit();
+        menu.AddChild(slot);
+        typeof(LocalPlayerRoster).GetMethod("ShowGuestLoginDialog", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { menu, slot, null });
+        var login = Dialog(game, "Gast-Anmeldung");
+        var edits = All<LineEdit>(login).ToList();
+        edits[0].Text = "gast@example.org";
+        edits[1].Text = "gast-passwort";
+        ButtonIn(login, "Anmelden").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => GuestSession.DasMs == 85, () => Texts(login) + " das=" + GuestSession.DasMs);
+        Assert.Contains("Gastfreund", slot.Text);
+
+        // The QR link: a guest signs in on the phone with the same account and shows up here.
+        typeof(LocalPlayerRoster).GetMethod("ShowQrJoinDialog", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { menu });
+        var qr = Dialog(game, "Gäste per QR");
+        Until(game, () => Texts(qr).Contains("Code: "), () => Texts(qr));
+        string code = Texts(qr).Split('\n').First(l => l.StartsWith("Code: ")).Substring(6);
+        using (var phone = new System.Net.Http.HttpClient())
+            phone.PostAsync(server.Url + "/api/join.php", new System.Net.Http.StringContent(
+                "{\"code\":\"" + code + "\",\"email\":\"gast@example.org\",\"password\":\"gast-passwort\"}")).Wait();
+        Until(game, () => Texts(qr).Contains("Angemeldet (1): Gastfreund"), () => Texts(qr));
+    }
+
+    // ---------- the client's error paths ----------
+
+    /// <summary>Opens the live-match, leaderboard and contributors dialogs and returns what each says after the answer.</summary>
+    static (string live, string board, string contributors) OpenOnlineDialogs(GameFixture game)
+    {
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowLiveMatchDialog");
+        var online = Dialog(game, "Online spielen");
+        ButtonIn(online, "Live-Match erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.RunFrames(3);
+        Call(menu, "ShowLeaderboardDialog");
+        var board = Dialog(game, "Bestenliste");
+        game.Tree.RunFrames(3);
+        Call(menu, "ShowContributorsDialog");
+        var contributors = Dialog(game, "Beitragende");
+        game.Tree.RunFrames(3);
+        return (Texts(online), Texts(board), Texts(contributors));
+    }
+
+    [Fact]
+    public void ServerDownEachDialogSaysSoAndAccountLoginFails()
+    {
+        // A closed port: every request fails to connect.
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var game = new GameFixture($"http://127.0.0.1:{port}");
+        Consent(game);
+        var (live, board, contributors) = OpenOnlineDialogs(game);
+        Assert.Contains("Server nicht erreichbar", live);
+        Assert.Contains("Bestenliste derzeit nicht erreichbar.", board);
+        Assert.Contains("Beitragende derzeit nicht erreichbar.", contributors);
+        string error = null;
+        AccountManager.Instance.Login("duo@example.org", "irgendwas-langes", (ok, e) => error = ok ? "" : e);
+        Until(game, () => error != null);
+        Assert.Equal("Server nicht erreichbar — später erneut versuchen.", error);
+    }
+
+    [Fact]
+    public void BadJsonIsTreatedAsNoAnswer()
+    {
+        var listener = new System.Net.HttpListener();
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = System.Threading.Tasks.Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var ctx = await listener.GetContextAsync();
+                var bytes = System.Text.Encoding.UTF8.GetBytes("<html>Wartungsarbeiten</html>");
+                ctx.Response.StatusCode = 200;
+                ctx.Response.OutputStream.Write(bytes);
+                ctx.Response.Close();
+            }
+        });
+        try
+        {
+            using var game = new GameFixture($"http://127.0.0.1:{port}");
+            Consent(game);
+            var (live, board, contributors) = OpenOnlineDialogs(game);
+            Assert.Contains("Server nicht erreichbar", live);
+            Assert.Contains("Lade Liste...", board);
+            Assert.Contains("Beitragende derzeit nicht erreichbar.", contributors);
+            string error = null;
+            AccountManager.Instance.Login("duo@example.org", "irgendwas-langes", (ok, e) => error = ok ? "" : e);
+            Until(game, () => error != null);
+            Assert.Equal("Das hat nicht geklappt — später erneut versuchen.", error);
+        }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
+    public void ServerRefusalsShowTheirReason()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var menu = game.Get<MainMenu>("MainMenu");
+
+        Call(menu, "ShowLiveMatchDialog");
+        var online = Dialog(game, "Online spielen");
+        All<LineEdit>(online).First().Text = "ZZZZZ";
+        ButtonIn(online, "Beitreten").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(online).Contains("Match nicht gefunden, schon voll oder vorbei."), () => Texts(online));
+        online.Hide();
+
+        Call(menu, "ShowRoomHubDialog");
+        var room = Dialog(game, "Gruppen-Raum");
+        All<LineEdit>(room).First().Text = "ZZZZZ";
+        ButtonIn(room, "Beitreten").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(room).Contains("Kein Raum mit diesem Code gefunden."), () => Texts(room));
+        room.Hide();
+
+        Call(menu, "JoinChallenge", "DUEL-ZZZZZZ");
+        var duel = Dialog(game, "Herausforderung annehmen");
+        ButtonIn(duel, "Duell starten").EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => Texts(duel).Contains("Duell nicht gefunden"), () => Texts(duel));
+
+        string error = null;
+        AccountManager.Instance.Login("niemand@example.org", "falsches-passwort", (ok, e) => error = ok ? "" : e);
+        Until(game, () => error != null);
+        Assert.Equal("E-Mail oder Passwort stimmen nicht.", error);
+    }
+
+    [Fact]
+    public void WithoutConsentNothingIsSent()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Assert.False(PrivacySettings.OnlineAllowed);
+        var menu = game.Get<MainMenu>("MainMenu");
+        Call(menu, "ShowLiveMatchDialog");
+        Assert.Contains("Online-Funktionen sind in den Einstellungen (Datenschutz) deaktiviert.", Texts(Dialog(game, "Online spielen")));
+        bool? created = null;
+        LiveMatchManager.Instance.CreateMatch((ok, d) => created = ok);
+        bool? duels = null;
+        CommunityGoalManager.Instance.FetchOpenDuels((ok, a) => duels = ok);
+        game.Tree.RunFrames(3);
+        Assert.False(created);
+        Assert.False(duels);
+        Assert.False(CommunityGoalManager.Instance.IsOnline);
+    }
+
+    // ---------- J29 live weather and location ----------
+
+    [Fact]
+    public void J29_LiveWeatherOptInFetchesLocationThenWeather()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        var consent = Dialog(game, "Deine Daten");
+        All<CheckBox>(consent).First(c => c.Text.Contains("Echtwetter")).ButtonPressed = true;
+        consent.EmitSignal(AcceptDialog.SignalName.Confirmed);
+        Assert.True(PrivacySettings.LiveWeatherEnabled);
+
+        var location = game.Get<LocationManager>("LocationManager");
+        var weather = game.Get<WeatherManager>("WeatherManager");
+        location.RequestLocationUpdate();   // the half-hourly tick
+        // The forecast's wind is kept only from a real answer (the fallback leaves it at -1).
+        Until(game, () => location.IsLocationAvailable && WeatherManager.LatestWindKmh >= 0);
+        Assert.False(string.IsNullOrEmpty(location.CurrentLocation.City));
+        Assert.True(weather.CurrentWeather.IsValid);
+    }
+
+    // ---------- J34 statistics sync ----------
+
+    [Fact]
+    public void J34_StatisticsSyncCarriesStatsToAnotherDevice()
+    {
+        using var server = new ServerFixture();
+        using (var a = new GameFixture(server.Url))
+        {
+            Consent(a);
+            var backend = a.Get<BackendManager>("BackendManager");
+            backend.RegisterUser("duofan", "stats@example.org", "stats-passwort", "Duofan");
+            Until(a, () => backend.IsLoggedIn);
+            a.Tree.RunSeconds(1);
+            var stats = a.Get<UserStatisticsService>("UserStatisticsService");
+            stats.IncrementStat("total_lines_cleared", 42);
+            // What the statistics screen's sync button runs (the screen itself finds no service, see report).
+            stats.SyncStatsWithBackend();
+            a.Tree.RunSeconds(3);
+        }
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var backend2 = game.Get<BackendManager>("BackendManager");
+        backend2.LoginUser("stats@example.org", "stats-passwort");
+        // Logging in syncs on its own, while the profile and leaderboards load beside it.
+        Until(game, () => backend2.IsLoggedIn);
+        game.Tree.RunSeconds(3);
+        Assert.True(42 == game.Get<UserStatisticsService>("UserStatisticsService").GetStat<int>("total_lines_cleared"), Log);
     }
 }
