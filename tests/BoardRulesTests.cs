@@ -16,7 +16,6 @@ public class BoardRulesTests : IDisposable
 
     public BoardRulesTests()
     {
-        ResetStatics();
         _game = new GameFixture();
         StandIn.RethrowErrors = true;
         _menu = _game.Get<MainMenu>("MainMenu");
@@ -27,19 +26,6 @@ public class BoardRulesTests : IDisposable
     {
         StandIn.RethrowErrors = false;
         _game.Dispose();
-        ResetStatics();
-    }
-
-    static void ResetStatics()
-    {
-        GameManager.GlobalStartLevel = 1;
-        GameManager.GlobalLevelLayout = LevelLayoutType.Classic;
-        GameManager.GlobalChallengeSeed = 0;
-        GameManager.GlobalChallengeStartTakt = 0;
-        GameManager.GlobalChallengeTargetScore = 0;
-        GameManager.GlobalChallengeSeparateQueues = false;
-        GameManager.GlobalChallengeSpecialForms = false;
-        ReplayRecorderV2.Abort();
     }
 
     /// <summary>Start as the menu does (StartGame signal → Main).</summary>
@@ -284,7 +270,8 @@ public class BoardRulesTests : IDisposable
         Start(GameMode.Challenge);
         Assert.Equal((score, board, top), (_gm.Score, _gm.Board.CreateSnapshot(), _gm.TopTetromino.Type));
         _gm.EndRunManually();
-        ResetStatics(); // die Regeln kommen aus dem Kopf der Aufnahme
+        // die Regeln kommen aus dem Kopf der Aufnahme
+        (GameManager.GlobalChallengeSeed, GameManager.GlobalChallengeStartTakt, GameManager.GlobalChallengeSeparateQueues, GameManager.GlobalChallengeSpecialForms) = (0, 0, false, false);
         _menu.EmitSignal(MainMenu.SignalName.VerifyReplayRequested, _gm.LastReplayPath);
         Frames(5);
         Assert.Contains("VERIFIZIERT", ScreenText());

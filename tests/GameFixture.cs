@@ -35,6 +35,7 @@ public sealed class GameFixture : IDisposable
     public void Dispose()
     {
         Tree.Finish();
+        GameStatics.Restore();
         try { Directory.Delete(StandIn.UserDir, true); } catch (IOException) { }
     }
 }

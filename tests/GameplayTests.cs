@@ -25,7 +25,6 @@ public class GameplayTests : IDisposable
 
     GameplayTests(string[] args)
     {
-        ResetStatics();
         _game = new GameFixture(null, args ?? Array.Empty<string>());
         StandIn.RethrowErrors = true;
         _userDir = StandIn.UserDir;
@@ -40,25 +39,6 @@ public class GameplayTests : IDisposable
     {
         StandIn.RethrowErrors = false;
         _game.Dispose();
-        ResetStatics();
-    }
-
-    static void ResetStatics()
-    {
-        GameManager.GlobalStartLevel = 1;
-        GameManager.GlobalLevelLayout = LevelLayoutType.Classic;
-        GameManager.GlobalRebalanceOnClear = true;
-        GameManager.GlobalChallengeSeed = 0;
-        GameManager.GlobalChallengeStartTakt = 0;
-        GameManager.GlobalChallengeRotation = true;
-        GameManager.GlobalChallengeSeparateQueues = false;
-        GameManager.GlobalChallengeSpecialForms = false;
-        GameManager.SprintGlobalTimeLimit = 120f;
-        GameManager.PendingTutorialRun = false;
-        GameManager.PendingRestoreLines = null;
-        ReplayRecorderV2.Abort();
-        ReplayPlayerV2.CliVerifyDone = null;
-        SfxManager.Muted = false;
     }
 
     /// <summary>Start as the menu does (StartGame signal → Main), with a fixed seed for the piece order.</summary>
