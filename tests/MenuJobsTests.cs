@@ -131,10 +131,7 @@ public class MenuJobsTests : System.IDisposable
         first.Tree.Finish();
         StandIn.Reset();
         // As GameFixture does for a new start: what the game keeps for the whole process goes.
-        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
-        typeof(DiscoveryManager).GetField("_cfg", flags)?.SetValue(null, null);
-        typeof(DiscoveryManager).GetField("_cardOpen", flags)?.SetValue(null, false);
-        typeof(Settings).GetField("_instance", flags)?.SetValue(null, null);
+        GameStatics.Restore();
         PrivacyAsNewProcess(false);
         StandIn.UserDir = dir;
         var tree = new SceneTree();
