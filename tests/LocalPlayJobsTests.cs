@@ -412,6 +412,18 @@ public class LocalPlayJobsTests : IDisposable
         popup.EmitSignal(PopupMenu.SignalName.IndexPressed, (long)index);
     }
 
+    /// <summary>The local-multiplayer menu from the main menu, set to Duo-Battle (co-op) for two players, player 2 on a controller.</summary>
+    static LocalMultiplayerMenu OpenCoopForTwo(GameFixture game)
+    {
+        var local = game.Get<LocalMultiplayerMenu>("LocalMultiplayerMenu");
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowLocalMultiplayer);
+        StandIn.ConnectJoypad(0);
+        Choose(local.GetNode<OptionButton>("%ModeSelector"), 3, "Horizontal", "Vertikal", "Grid", "Duo-Battle");
+        var count = local.GetNode<SpinBox>("%PlayerCountSelector");
+        count.MinValue = 2; count.MaxValue = 4; count.Value = 2;
+        return local;
+    }
+
     static float Das(InputManager input) =>
         (float)typeof(InputManager).GetField("_dasDelay", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(input);
 
@@ -419,12 +431,7 @@ public class LocalPlayJobsTests : IDisposable
     public void J40_NewRosterPlayerWithOwnTimingPlaysAndIsKnownLater()
     {
         using var game = NewGame();
-        var local = game.Get<LocalMultiplayerMenu>("LocalMultiplayerMenu");
-        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowLocalMultiplayer);
-        StandIn.ConnectJoypad(0);
-        Choose(local.GetNode<OptionButton>("%ModeSelector"), 3, "Horizontal", "Vertikal", "Grid", "Duo-Battle");
-        var count = local.GetNode<SpinBox>("%PlayerCountSelector");
-        count.MinValue = 2; count.MaxValue = 4; count.Value = 2;
+        var local = OpenCoopForTwo(game);
         game.Tree.Step();
         var row2 = local.GetNode("%PlayerNamesContainer").GetChildren().OfType<HBoxContainer>().Where(Shown).ElementAt(1);
 
@@ -487,12 +494,7 @@ public class LocalPlayJobsTests : IDisposable
     public void CoopOverlayPausesRestartsWithTheSameSeatsAndLeavesToTheMenu()
     {
         using var game = NewGame();
-        var local = game.Get<LocalMultiplayerMenu>("LocalMultiplayerMenu");
-        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowLocalMultiplayer);
-        StandIn.ConnectJoypad(0);
-        Choose(local.GetNode<OptionButton>("%ModeSelector"), 3, "Horizontal", "Vertikal", "Grid", "Duo-Battle");
-        var count = local.GetNode<SpinBox>("%PlayerCountSelector");
-        count.MinValue = 2; count.MaxValue = 4; count.Value = 2;
+        var local = OpenCoopForTwo(game);
         var names = Walk(local.GetNode("%PlayerNamesContainer")).OfType<LineEdit>().ToList();
         names[0].Text = "Anna"; names[1].Text = "Ben";
         local.GetNode<Button>("%StartGameButton").EmitSignal(BaseButton.SignalName.Pressed);
