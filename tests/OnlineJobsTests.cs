@@ -663,6 +663,7 @@ public class OnlineJobsTests
         var qr = Dialog(game, "Gäste per QR");
         Until(game, () => Texts(qr).Contains("Code: "), () => Texts(qr));
         string code = Texts(qr).Split('\n').First(l => l.StartsWith("Code: ")).Substring(6);
+        Assert.NotNull(All<TextureRect>(qr).Single().Texture);
         using (var phone = new System.Net.Http.HttpClient())
             phone.PostAsync(server.Url + "/api/join.php", new System.Net.Http.StringContent(
                 "{\"code\":\"" + code + "\",\"email\":\"gast@example.org\",\"password\":\"gast-passwort\"}")).Wait();
