@@ -128,8 +128,8 @@ public partial class AgingSystem : EnhancementSystem
         {
             // Cells outside the board are skipped and never tracked, while occupiedCells.Length in
             // the log below still counts them.
-            if (cellPos.Y >= 0 && cellPos.Y < GameBoard.BOARD_HEIGHT && 
-                cellPos.X >= 0 && cellPos.X < GameBoard.BOARD_WIDTH)
+            if (cellPos.Y >= 0 && cellPos.Y < GameBoard.TotalHeight && 
+                cellPos.X >= 0 && cellPos.X < GameBoard.TotalWidth)
             {
                 var agedBlock = new AgedBlock
                 {
@@ -230,8 +230,8 @@ public partial class AgingSystem : EnhancementSystem
             {
                 var checkPos = new Vector2I(pos.X + dx, pos.Y + dy);
                 
-                if (checkPos.X < 0 || checkPos.X >= GameBoard.BOARD_WIDTH ||
-                    checkPos.Y < 0 || checkPos.Y >= GameBoard.BOARD_HEIGHT)
+                if (checkPos.X < 0 || checkPos.X >= GameBoard.TotalWidth ||
+                    checkPos.Y < 0 || checkPos.Y >= GameBoard.TotalHeight)
                     return false;
                     
                 // Must be entirely in top or bottom area
@@ -285,7 +285,7 @@ public partial class AgingSystem : EnhancementSystem
         // Check for aged blocks being cleared and calculate bonus
         foreach (var lineY in clearedLines)
         {
-            for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
+            for (int x = 0; x < GameBoard.TotalWidth; x++)
             {
                 var pos = new Vector2I(x, lineY);
                 if (_agedBlocks.TryGetValue(pos, out var agedBlock))
@@ -472,7 +472,7 @@ public partial class AgingSystem : EnhancementSystem
             var newPos = new Vector2I(oldPos.X, oldPos.Y + yOffset);
             
             // Only keep aged blocks that are still within bounds
-            if (newPos.Y >= 0 && newPos.Y < GameBoard.BOARD_HEIGHT)
+            if (newPos.Y >= 0 && newPos.Y < GameBoard.TotalHeight)
             {
                 agedBlock.Position = newPos;
                 updatedAgedBlocks[newPos] = agedBlock;
@@ -488,7 +488,7 @@ public partial class AgingSystem : EnhancementSystem
             var newPos = new Vector2I(oldPos.X, oldPos.Y + yOffset);
             
             // Only keep zones that are still fully within bounds
-            if (newPos.Y >= 0 && newPos.Y + PRESERVATION_SIZE <= GameBoard.BOARD_HEIGHT)
+            if (newPos.Y >= 0 && newPos.Y + PRESERVATION_SIZE <= GameBoard.TotalHeight)
             {
                 zone.TopLeft = newPos;
                 updatedZones[newPos] = zone;

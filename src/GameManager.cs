@@ -156,13 +156,13 @@ public partial class GameManager : Node
 
     // Regeln (Hilfe-Texte): Takt alle 12 Linien oder 90 s, die Uhr hebt höchstens bis Takt 7,
     // ab Takt 21 steht das Tempo; Stille nach 4 s, Gleichklang binnen 1,5 s; max. 3 Ladungen.
-    public const int LinesPerTakt = 12;
-    public const float SecondsPerTakt = 90f;
-    public const int ClockTaktCap = 7;
-    public const int MaxSpeedTakt = 21;
-    public const float StilleSeconds = 4f;
-    public const float GleichklangSeconds = 1.5f;
-    public const int MaxSwapCharges = 3;
+    private const int LinesPerTakt = 12;
+    private const float SecondsPerTakt = 90f;
+    private const int ClockTaktCap = 7;
+    private const int MaxSpeedTakt = 21;
+    private const float StilleSeconds = 4f;
+    private const float GleichklangSeconds = 1.5f;
+    private const int MaxSwapCharges = 3;
     private static readonly Vector2I TopSpawn = new Vector2I(5, GameBoard.TOP_SPAWN_START);
     private static readonly Vector2I BottomSpawn = new Vector2I(5, GameBoard.BOTTOM_SPAWN_START);
 

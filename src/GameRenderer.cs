@@ -54,10 +54,17 @@ public partial class GameRenderer : Godot.Control
 	private Godot.Label _weatherLabel;
 	private bool _showDebugHud = false;
 
+	/// <summary>
+	/// Set when a relayout is pending so that several size changes in one frame collapse into a
+	/// single layout pass.
+	/// </summary>
 	private bool _relayoutQueued = false;
 
 	// Orientierung — ein Farbband pro Spieler neben dem Spielfeld.
 	private Godot.Texture2D _pillarTex;
+	/// <summary>
+	/// Guards the lazy load so a missing pillar texture is looked up once, not on every draw.
+	/// </summary>
 	private bool _pillarTexChecked;
 
 	// Stress-Feedback — Angriff getroffen = rote Flash.
@@ -110,7 +117,10 @@ public partial class GameRenderer : Godot.Control
 	private int _livePausesUsed = 0;
 	private float _livePauseLeft = 0f;
 	private bool _livePauseTracking = false; // nur der angesteuerte Renderer tickt
-	private ulong _livePauseExitMs = 0;
+	/// <summary>
+	/// Holds the tick of the last Finish/Exit so a repeated request in the same window is ignored.
+	/// </summary>
+	private ulong _livePauseExitMs = 0; // one-shot Finish/Exit guard (ms tick)
 	private const int LivePauseMax = 3;
 	private const float LivePauseSeconds = 60f;
 	// Countdown-Anzeige der laufenden Pause
@@ -135,10 +145,19 @@ public partial class GameRenderer : Godot.Control
 	private bool _rematchPolling;
 
 	// Duell→Menü — bringt Main wieder zum MainMenu.
+	/// <summary>
+	/// Raised to hand control back to the main menu; the renderer does not switch scenes itself.
+	/// Godot generates the ReturnToMainMenu signal from this delegate; the name must keep the
+	/// EventHandler suffix.
+	/// </summary>
 	[Signal]
 	public delegate void ReturnToMainMenuEventHandler();
 
 	// Board settings — werden jedes Mal neu berechnet!
+	/// <summary>
+	/// Starts at the model's fixed cell size and is replaced when the layout is recalculated, so
+	/// drawing must read this field rather than the constant.
+	/// </summary>
 	private float _cellSize = 20f;
 	private float _boardOffsetX = 50f;
 	private float _boardOffsetY = 50f;

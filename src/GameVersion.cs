@@ -1,7 +1,7 @@
 /// <summary>
-/// Installierte Version für den Update-Abgleich mit version.json (auch Main.Version).
+/// Installierte Version für den Update-Abgleich mit version.json (die von Main.Version).
 /// </summary>
 public static class GameVersion
 {
-    public const string Version = "0.1.23-alpha";
+    public const string Version = Main.Version;
 }

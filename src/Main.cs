@@ -34,7 +34,7 @@ public partial class Main : Node
     private TetromnioCursor _tetromnioCursor;
     
     // Versionsmarke und Alpha-Laufzeit
-    public const string Version = GameVersion.Version;
+    public const string Version = "0.1.23-alpha";
     public const string BuildDateUtc = "2026-07-17";
     public const int AlphaExpiryDays = 60;
     /// <summary>Effektive UI-Skalierung, gesetzt von ApplyUiScale.</summary>
