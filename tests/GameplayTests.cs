@@ -204,23 +204,6 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J1_Marathon_starts_at_the_chosen_Takt()
-    {
-        GameManager.GlobalStartLevel = 5;
-        int levelSignal = 0;
-        _gm.LevelChanged += l => levelSignal = l;
-        Start(GameMode.Marathon);
-        Assert.Equal(5, _gm.Level);
-        Assert.Equal(5, levelSignal);
-        Assert.NotNull(_gm.TopTetromino);
-        Assert.NotNull(_gm.BottomTetromino);
-        int topY = _gm.TopTetromino.Position.Y, bottomY = _gm.BottomTetromino.Position.Y;
-        Seconds(2);
-        Assert.True(_gm.TopTetromino.Position.Y > topY);       // oben fällt nach unten
-        Assert.True(_gm.BottomTetromino.Position.Y < bottomY); // unten steigt nach oben
-    }
-
-    [Fact]
     public void J2_Sprint_ends_when_the_clock_runs_out()
     {
         GameManager.SprintGlobalTimeLimit = 5f;

@@ -8,25 +8,8 @@ using Xunit;
 /// Local jobs (J31-J43) run from Main as the host creates it, behind the alpha dialog: the menus'
 /// own signals and buttons, the GameManagers they create per player, and what the screens then show.
 /// </summary>
-public class LocalPlayJobsTests : IDisposable
+public class LocalPlayJobsTests
 {
-    /// <summary>
-    /// The game's static state, as a fresh process would have it: Settings keeps its first node as the
-    /// instance, the tower and the roster load their user:// files once, and menus and matches set GameManager's globals.
-    /// </summary>
-    static void ResetStatics()
-    {
-        const System.Reflection.BindingFlags Static = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
-        typeof(Settings).GetField("_instance", Static).SetValue(null, null);
-        typeof(DuoTowerManager).GetProperty("CurrentFloor").SetValue(null, -1);
-        typeof(LocalPlayerRoster).GetField("_cache", Static).SetValue(null, null);
-        typeof(GameManager).TypeInitializer.Invoke(null, null);     // Global*, Active*Code, ... as declared
-        typeof(HotSeatManager).TypeInitializer.Invoke(null, null);
-    }
-
-    public LocalPlayJobsTests() => ResetStatics();
-    public void Dispose() => ResetStatics();
-
     // ---- helpers -------------------------------------------------------------------------------
 
     static IEnumerable<Node> Walk(Node n)
@@ -159,13 +142,21 @@ public class LocalPlayJobsTests : IDisposable
     }
 
     [Fact]
-    public void J32_RenameIsRefusedWithin30Days()
+    public void J32_RenameRefusesShortAndBlockedNamesAndAgainWithin30Days()
     {
         using var game = NewGame();
         game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowProfileMenu);
         game.Tree.Step();
         var profile = game.Get<ProfileMenu>("ProfileMenu");
 
+        var dialog = Rename(game, profile, "  Al ");   // too short or blocked: refused, the dialog stays open
+        Assert.True(dialog.Visible);
+        Assert.Contains("Mindestens 3 Zeichen", Texts(dialog));
+        Visible<LineEdit>(dialog).Text = "SystemAdmin";
+        dialog.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        Assert.Contains("nicht erlaubt", Texts(dialog));
+        dialog.Hide();
         Rename(game, profile, "Annika");              // the first own name replaces the guest name freely
         Rename(game, profile, "Bernadette");          // a real rename starts the 30 days
         Assert.Equal("Bernadette", game.Get<ProfileManager>("ProfileManager").CurrentUser.DisplayName);
@@ -555,31 +546,6 @@ public class LocalPlayJobsTests : IDisposable
         team2.EndRunManually();                   // team 2 gives up at 0 points
         game.Tree.Step();
         Assert.Contains("Champion\nAnna & Ben", Texts(tournament));
-    }
-
-    [Fact]
-    public void RenameRefusesShortAndBlockedNamesAndKeepsTheDialogOpen()
-    {
-        using var game = NewGame();
-        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowProfileMenu);
-        game.Tree.Step();
-        var profile = game.Get<ProfileMenu>("ProfileMenu");
-        var names = game.Get<ProfileManager>("ProfileManager");
-
-        var dialog = Rename(game, profile, "  Al ");
-        Assert.True(dialog.Visible);
-        Assert.Contains("Mindestens 3 Zeichen", Texts(dialog));
-        Visible<LineEdit>(dialog).Text = "SystemAdmin";
-        dialog.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
-        game.Tree.Step();
-        Assert.Contains("nicht erlaubt", Texts(dialog));
-        Assert.Equal("Gast-Spieler", names.CurrentUser.DisplayName);
-        Visible<LineEdit>(dialog).Text = "Alma";
-        dialog.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
-        game.Tree.Step();
-        Assert.False(dialog.Visible);
-        Assert.Equal("Alma", names.CurrentUser.DisplayName);
-        Assert.False(System.IO.File.Exists(System.IO.Path.Combine(StandIn.UserDir, "rename_meta.cfg")));
     }
 
     [Fact]

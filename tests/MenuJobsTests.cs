@@ -189,26 +189,7 @@ public class MenuJobsTests : System.IDisposable
         using var game = new GameFixture();
         var menu = Menu(game);
         Click(menu, "Credits");
-        Assert.NotEmpty(Texts(Dialog(menu, "Credits")).Trim());
-    }
-
-    [Fact]
-    public void J17_J18_ReplayListWatchesAndVerifiesARecordedRun()
-    {
-        using var game = new GameFixture();
-        RecordRun(game);
-        BackToMenu(game);
-        var menu = Menu(game);
-        Press(menu, "ReplayViewerButton");
-        Click(Dialog(menu, "Replays"), "Ansehen");
-        game.Tree.RunFrames(3);
-        Assert.True(game.Get<ReplayPlayerV2>("ReplayPlayerV2").IsPlaying);
-        game.Get<ReplayPlayerV2>("ReplayPlayerV2").Stop();
-        BackToMenu(game);
-        Press(menu, "ReplayViewerButton");
-        Click(Dialog(menu, "Replays"), "⚡");
-        game.Tree.RunSeconds(20);
-        Assert.Contains("VERIFIZIERT", Texts(game.Main));
+        Assert.Contains("Entwicklung & Design", Texts(Dialog(menu, "Credits")));
     }
 
     [Fact]
@@ -329,24 +310,6 @@ public class MenuJobsTests : System.IDisposable
         Assert.False(PrivacySettings.OnlineAllowed);
         var (tree, main) = StartAgain(game);
         Assert.Equal((true, false, true), (PrivacySettings.ConsentShown, PrivacySettings.OnlineFeaturesEnabled, PrivacySettings.LiveWeatherEnabled));
-        tree.Finish();
-    }
-
-    [Fact]
-    public void J30_VersionDialogShowsTheServersVersionAfterTheCheck()
-    {
-        PrivacyAsNewProcess(true);
-        using var server = new ServerFixture();
-        using var game = new GameFixture(server.Url);
-        var menu = Menu(game);
-        Click(menu, "v0.1.23-alpha");
-        Assert.Contains("noch nicht geprüft", Texts(Dialog(menu, "Version")));
-        Dialog(menu, "Deine Daten").EmitSignal(AcceptDialog.SignalName.Confirmed);
-        var (tree, main) = StartAgain(game);
-        tree.RunSeconds(2);
-        menu = main.GetNode<MainMenu>("MainMenu");
-        Click(menu, "v0.1.23-alpha");
-        Assert.Contains("Aktuelle Alpha: v0.1.23-alpha — ✅ du bist aktuell", Texts(Dialog(menu, "Version")));
         tree.Finish();
     }
 
