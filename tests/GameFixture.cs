@@ -40,20 +40,21 @@ public sealed class GameFixture : IDisposable
     }
 }
 
-/// <summary>The server stand-in (stubs/Server) on a free loopback port, for the online tests.</summary>
+/// <summary>The server stand-in (stubs/Server) on a free loopback port, for the online tests; with the
+/// data folder given, or else the one beside it.</summary>
 public sealed class ServerFixture : IDisposable
 {
     public readonly string Url;
     private readonly Process _process;
 
-    public ServerFixture()
+    public ServerFixture(string dataDir = null)
     {
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
         int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         string dll = Path.Combine(AppContext.BaseDirectory, "server", "Server.dll");
-        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port}") { RedirectStandardOutput = true, UseShellExecute = false });
+        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port}" + (dataDir == null ? "" : $" \"{dataDir}\"")) { RedirectStandardOutput = true, UseShellExecute = false });
         while (_process.StandardOutput.ReadLine() is string line && !line.StartsWith("listening")) { }
         Url = $"http://127.0.0.1:{port}";
     }

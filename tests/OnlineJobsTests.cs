@@ -575,27 +575,37 @@ public class OnlineJobsTests
     // ---------- J30 version and updates, J57 news ----------
 
     [Fact]
-    public void J30_J57_VersionCheckAndNewsFromTheServer()
+    public void J30_J57_VersionCheckAndNewsFromTheServersDataFiles()
     {
-        using var server = new ServerFixture();
+        // The operator's data folder: a newer alpha is out, and one news item.
+        string data = System.IO.Directory.CreateTempSubdirectory("duo-data-").FullName;
+        void Publish(string file, string json) => System.IO.File.WriteAllText(System.IO.Path.Combine(data, file), json);
+        Publish("version.json", """{"latest": "0.2.0-alpha", "min_supported": "0.1.0"}""");
+        Publish("announcements.json", """{"messages": [{"title": "Turnier am Sonntag", "text": "Anmeldung im Menü.", "date": "2026-12-13"}]}""");
+        using var server = new ServerFixture(data);
         using var game = new GameFixture(server.Url);
         Consent(game);
         var menu = game.Get<MainMenu>("MainMenu");
         Call(menu, "CheckForUpdate", true);
-        game.Tree.Step();
+        Until(game, () => All<Button>(menu).Any(b => b.Visible && b.Text == "⬆️ Neue Alpha v0.2.0-alpha verfügbar!"), () => Texts(menu));
         All<Button>(menu).First(b => b.Text.StartsWith("v0.1.23-alpha")).EmitSignal(BaseButton.SignalName.Pressed);
         var version = Dialog(game, "Version");
-        Assert.Contains("Aktuelle Alpha: v0.1.23-alpha — ✅ du bist aktuell", Texts(version));
+        Assert.Contains("Aktuelle Alpha: v0.2.0-alpha — ⬆️ Update verfügbar!", Texts(version));
         version.Hide();
+
+        // The operator raises the minimum: the next check stops this build, with no restart of the server.
+        Publish("version.json", """{"latest": "0.2.0-alpha", "min_supported": "0.2.0"}""");
+        Call(menu, "CheckForUpdate", true);
+        Until(game, () => Texts(menu).Contains("Diese Version (v0.1.23-alpha) wird vom Server nicht mehr unterstützt (mindestens: v0.2.0)."), () => Texts(menu));
 
         // Back in the menu the news are fetched; the headline opens the archive.
         menu.Visible = false;
         menu.Visible = true;
         var headline = All<Button>(menu).First(b => b.TooltipText == "Anklicken: alle Neuigkeiten lesen");
-        Until(game, () => headline.Text.Contains("Server läuft"), () => headline.Text);
+        Until(game, () => headline.Text.Contains("Turnier am Sonntag"), () => headline.Text);
         headline.EmitSignal(BaseButton.SignalName.Pressed);
-        var news = Dialog(game, "Alle Neuigkeiten");
-        Assert.Contains("Neuigkeiten erscheinen hier.", Texts(news));
+        Assert.Contains("Anmeldung im Menü.", Texts(Dialog(game, "Alle Neuigkeiten")));
+        System.IO.Directory.Delete(data, true);
     }
 
     // ---------- J54 contributors ----------

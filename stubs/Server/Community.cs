@@ -1,5 +1,5 @@
 // STAND-IN (see Program.cs): replays, leaderboard, duels, community goal, goal votes, suggestions,
-// guest link, accounts (auth.php, user_settings.php), version/news, and the geo-IP and weather services.
+// guest link, accounts (auth.php, user_settings.php), and the geo-IP and weather services.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -275,22 +275,19 @@ static partial class Server
     }
 
     // ===== goal_votes.php and suggestions.php ====================================================
-    static readonly (string Id, string Icon, string Name)[] Candidates =
-    {
-        ("tower", "🏰", "Duo-Turm: neue Etagen"), ("themes", "🎨", "Neue Farbthemen"), ("music", "🎵", "Neue Musikstücke"),
-        ("modes", "🧩", "Neuer Spielmodus"), ("coop", "🤝", "Mehr Koop-Modi"),
-    };
     static readonly Dictionary<(string Round, string Voter), string> Votes = new();   // one vote per voter and round
     static readonly List<JsonObject> SuggestionBox = new();
 
     static Reply GoalVotes(string action, JsonObject b)
     {
         string round = S(b, "round", "vote_round_1");
+        // The candidates [{id, icon, name}] are the operator's, from the data folder.
+        var candidates = Data("candidates.json").AsArray().Select(c => c.AsObject()).ToList();
         if (action == "vote")
         {
             string cand = S(b, "candidate"), voter = S(b, "voter");
             // A refused vote is not a 200: the dialog shows its failure text on anything else.
-            if (voter == "" || !Candidates.Any(c => c.Id == cand)) return Fail("bad vote", 400);
+            if (voter == "" || !candidates.Any(c => S(c, "id") == cand)) return Fail("bad vote", 400);
             Votes[(round, voter)] = cand;
         }
         else if (action != "list") return Fail("unknown action");
@@ -298,9 +295,10 @@ static partial class Server
         return R(new JsonObject
         {
             ["ok"] = true,
-            ["candidates"] = Arr(Candidates.Where(c => search == "" || c.Name.ToLowerInvariant().Contains(search)).Select(c => (JsonNode)new JsonObject
+            ["candidates"] = Arr(candidates.Where(c => search == "" || S(c, "name").ToLowerInvariant().Contains(search)).Select(c =>
             {
-                ["id"] = c.Id, ["icon"] = c.Icon, ["name"] = c.Name, ["votes"] = Votes.Count(v => v.Key.Round == round && v.Value == c.Id),
+                c["votes"] = Votes.Count(v => v.Key.Round == round && v.Value == S(c, "id"));
+                return c.DeepClone();
             })),
         });
     }
@@ -412,21 +410,6 @@ static partial class Server
             members.Add(new JsonObject { ["name"] = a.Name, ["voter_id"] = a.VoterId, ["das_ms"] = a.DasMs, ["arr_ms"] = a.ArrMs });
         return AuthOk(new JsonObject());
     }
-
-    // ===== version.json and announcements.php ====================================================
-    static readonly DateTime Started = DateTime.UtcNow;
-
-    static Reply Version() => R(new JsonObject
-    {
-        ["latest"] = "0.1.23-alpha", ["min_supported"] = "0.1.0", ["note"] = "Stand-in server", ["url"] = "", ["url_mac"] = "", ["url_linux"] = "",
-    });
-
-    static Reply Announcements() => R(new JsonObject
-    {
-        ["messages"] = new JsonArray(
-            new JsonObject { ["title"] = "Server läuft", ["text"] = "Live-Matches, Räume, Turniere und Duelle sind erreichbar.", ["date"] = Started.ToString("yyyy-MM-dd") },
-            new JsonObject { ["title"] = "Willkommen", ["text"] = "Neuigkeiten erscheinen hier.", ["date"] = Started.AddDays(-1).ToString("yyyy-MM-dd") }),
-    });
 
     // ===== geo-IP ("/") and weather ("/v1/forecast"): computed from the request ===================
     static readonly (string City, string Country, double Lat, double Lon)[] Places =

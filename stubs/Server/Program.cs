@@ -4,8 +4,11 @@
 // BackendManager) and for the two outside web services the client calls: the geo-IP lookup (path "/")
 // and the weather forecast (path "/v1/forecast"). The engine stand-in sends every HttpRequest of the
 // game to GODOT_HTTP_HOST keeping path, query, method, headers and body, so requests are routed by
-// path only. Everything is kept in memory for the life of the process; nothing is written to disk.
-// Start: dotnet run --project stubs/Server -- [port]   (or env PORT; default 8787), listens on 127.0.0.1.
+// path only. What players send is kept in memory for the life of the process; nothing is written to disk.
+// What the operator publishes (version.json, announcements.json, candidates.json) is read from the data
+// folder on each request, so an edit counts at once.
+// Start: dotnet run --project stubs/Server -- [port [data folder]]   (or env PORT; default 8787; the data
+// folder defaults to data/ beside the server, copied there from stubs/Server/data), listens on 127.0.0.1.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -15,11 +18,13 @@ using System.Text.Json.Nodes;
 static partial class Server
 {
     static readonly object Gate = new();
+    static string DataDir;
     static readonly JsonSerializerOptions JsonOut = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     static void Main(string[] args)
     {
         int port = int.Parse(args.Length > 0 ? args[0] : (Environment.GetEnvironmentVariable("PORT") ?? "8787"));
+        DataDir = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "data");
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port));
@@ -83,13 +88,16 @@ static partial class Server
             "/api/join.php" => GuestJoin(b),
             "/api/auth.php" => Auth(action, b),
             "/api/user_settings.php" => UserSettings(action, b),
-            "/api/version.json" => Version(),
-            "/api/announcements.php" => Announcements(),
+            "/api/version.json" => R(Data("version.json")),
+            "/api/announcements.php" => R(Data("announcements.json")),
             _ => R(new JsonObject { ["ok"] = false, ["error"] = "not found" }, 404),
         };
     }
 
     // ---- small helpers ----------------------------------------------------------------------
+
+    /// <summary>A JSON file of the data folder, read anew on each request.</summary>
+    static JsonNode Data(string name) => JsonNode.Parse(File.ReadAllText(Path.Combine(DataDir, name)));
 
     static Reply Fail(string error, int status = 200) => R(new JsonObject { ["ok"] = false, ["error"] = error }, status);
 
