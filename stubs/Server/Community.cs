@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 static partial class Server
 {
     // ===== replays.php ===========================================================================
-    class SharedReplay { public long Id; public string Name, Data, At; public long Score, Lines, Duo, Rules; public bool Public; }
+    class SharedReplay { public long Id; public string Name, Data, At, Ms; public JsonNode Mode; public long Score, Lines, Duo, Rules; public bool Public; }
     static readonly List<SharedReplay> SharedReplays = new();
 
     static Reply Replays(string action, JsonObject b)
@@ -19,6 +19,7 @@ static partial class Server
                 var r = new SharedReplay
                 {
                     Id = SharedReplays.Count + 1, Name = S(b, "name", "Spieler"), Data = S(b, "data"), At = Stamp(DateTime.UtcNow),
+                    Mode = b["mode"]?.DeepClone() ?? 0, Ms = S(b, "ms"),
                     Score = L(b, "score"), Lines = L(b, "lines"), Duo = L(b, "duo"), Rules = L(b, "rules"), Public = B(b, "public", true),
                 };
                 if (r.Data == "") return Fail("no data");
@@ -28,15 +29,14 @@ static partial class Server
                 SharedReplays.Add(r);
                 return R(new JsonObject { ["ok"] = true, ["id"] = r.Id });
             case "list":
-                // "mode" here is the kind of run the list offers (0 = watch along, 1 = time race);
-                // uploads are plain runs, so it is 0 and "ms" (the race band) is empty.
+                // "mode" and "ms" (the race band) are those that the upload carried.
                 return R(new JsonObject
                 {
                     ["ok"] = true,
                     ["replays"] = Arr(Enumerable.Reverse(SharedReplays).Where(x => x.Public).Take(100).Select(x => (JsonNode)new JsonObject
                     {
                         ["id"] = x.Id, ["name"] = x.Name, ["score"] = x.Score, ["duo"] = x.Duo,
-                        ["mode"] = 0, ["ms"] = "", ["at"] = x.At, ["rules"] = x.Rules,
+                        ["mode"] = x.Mode.DeepClone(), ["ms"] = x.Ms, ["at"] = x.At, ["rules"] = x.Rules,
                     })),
                 });
             case "replay":
