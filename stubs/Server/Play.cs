@@ -119,15 +119,15 @@ static partial class Server
                     mt.RematchWanted.Add(voter);
                     if (mt.RematchWanted.Count == 2)
                     {
-                        // Both asked: the same code and seed start the next round right away.
-                        mt.Status = "running"; mt.Winner = 0; mt.StartAt = NowMs; mt.Rematched = true;
+                        // Both asked: the same code starts the next round right away, with fresh pieces (a new seed).
+                        mt.Status = "running"; mt.Winner = 0; mt.StartAt = NowMs; mt.Rematched = true; mt.Seed = NewSeed();
                         foreach (var p in new[] { mt.Host, mt.Guest })
                         { p.Ready = true; p.PState = "playing"; p.Score = p.Lines = p.Takt = 0; p.ReplayId = 0; p.LastSeen = NowMs; p.Ops.Clear(); }
                     }
                 }
                 bool go = mt.Rematched && mt.Status == "running" && mt.RematchWanted.Contains(voter);
                 // mode_id 3 is the mode a live match runs in (GameMode.Challenge).
-                return R(new JsonObject { ["ok"] = true, ["target"] = new JsonObject { ["status"] = go ? "started" : "waiting", ["mode_id"] = 3 } });
+                return R(new JsonObject { ["ok"] = true, ["target"] = new JsonObject { ["status"] = go ? "started" : "waiting", ["mode_id"] = 3, ["seed"] = mt.Seed } });
         }
         return Fail("unknown action");
     }
