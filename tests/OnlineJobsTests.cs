@@ -488,6 +488,12 @@ public class OnlineJobsTests
         Drop(game, 4);
         gm.EndRunManually();
         Until(game, () => Texts(game.Main).Contains("Raum-Ergebnis"), () => Texts(game.Main));
+
+        // The winner's credit is booked to his community contribution: the contributors list (J54) shows it.
+        Assert.Contains("Sieger: Mitspielerin — bekommt 5 Linien", Texts(game.Main));
+        Call(menu, "ShowContributorsDialog");
+        var contributors = Dialog(game, "Beitragende");
+        Until(game, () => Texts(contributors).Contains("Mitspielerin\n5\n"), () => Texts(contributors));
     }
 
     // ---------- J49 online knockout tournament ----------

@@ -323,12 +323,15 @@ static partial class Server
         return Fail("unknown action");
     }
 
-    /// <summary>A running room is done once nobody is playing any more; the best score wins.</summary>
+    /// <summary>A running room is done once nobody is playing any more; the best score wins and
+    /// gets the lines of all players credited to his community contribution.</summary>
     static void SettleRoom(GameRoom r)
     {
         if (r.State != "running" || r.Players.Any(p => p.PState == "playing")) return;
         r.State = "done";
-        r.WinnerVoter = r.Players.Where(p => p.PState != "left").OrderByDescending(p => p.Score).FirstOrDefault()?.Voter ?? "";
+        var winner = r.Players.Where(p => p.PState != "left").OrderByDescending(p => p.Score).FirstOrDefault();
+        r.WinnerVoter = winner?.Voter ?? "";
+        if (winner != null) Contribute(winner.Voter, winner.Name, r.Players.Sum(p => p.Lines));
     }
 
     static JsonObject RoomView(GameRoom r)
@@ -358,7 +361,7 @@ static partial class Server
     {
         public int Round, Seed;
         public string P1 = "", P2 = "", P1Name = "", P2Name = "", P1State = "", P2State = "", Winner = "";   // state "" not started / playing / done
-        public long P1Score, P2Score;
+        public long P1Score, P2Score, P1Lines, P2Lines;
         public Dictionary<string, Dictionary<int, string>> Ops = new();
     }
     class Tourney
@@ -445,8 +448,8 @@ static partial class Server
                     if (mine.Winner == "" && (p1 ? mine.P1State : mine.P2State) != "done")
                     {
                         string st = S(b, "pstate", "playing") == "playing" ? "playing" : "done";
-                        if (p1) { mine.P1Score = L(b, "score"); mine.P1State = st; }
-                        else { mine.P2Score = L(b, "score"); mine.P2State = st; }
+                        if (p1) { mine.P1Score = L(b, "score"); mine.P1Lines = L(b, "lines"); mine.P1State = st; }
+                        else { mine.P2Score = L(b, "score"); mine.P2Lines = L(b, "lines"); mine.P2State = st; }
                         if (!mine.Ops.TryGetValue(voter, out var store)) mine.Ops[voter] = store = new();
                         StoreOps(store, b);
                         if (mine.P1State == "done" && mine.P2State == "done")
@@ -496,7 +499,13 @@ static partial class Server
         var round = t.Matches.Where(m => m.Round == t.Round).ToList();
         if (t.Status != "running" || round.Any(m => m.Winner == "")) return;
         var winners = round.Select(m => m.Winner).ToList();
-        if (winners.Count <= 1) { t.Status = "done"; t.WinnerVoter = winners.FirstOrDefault() ?? ""; return; }
+        if (winners.Count <= 1)
+        {
+            // The tournament's winner gets the lines of all its matches credited to his community contribution.
+            t.Status = "done"; t.WinnerVoter = winners.FirstOrDefault() ?? "";
+            if (t.WinnerVoter != "") Contribute(t.WinnerVoter, t.Players.Find(p => p.Voter == t.WinnerVoter)?.Name ?? "", t.Matches.Sum(m => m.P1Lines + m.P2Lines));
+            return;
+        }
         NextRound(t, winners);
     }
 
