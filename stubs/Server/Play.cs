@@ -501,9 +501,11 @@ static partial class Server
         var winners = round.Select(m => m.Winner).ToList();
         if (winners.Count <= 1)
         {
-            // The tournament's winner gets the lines of all its matches credited to his community contribution.
+            // The tournament's winner gets the lines of all its matches credited to his community contribution
+            // (under the name he reports there, if he has one).
             t.Status = "done"; t.WinnerVoter = winners.FirstOrDefault() ?? "";
-            if (t.WinnerVoter != "") Contribute(t.WinnerVoter, t.Players.Find(p => p.Voter == t.WinnerVoter)?.Name ?? "", t.Matches.Sum(m => m.P1Lines + m.P2Lines));
+            string w = t.WinnerVoter;
+            if (w != "") Contribute(w, Contributors.ContainsKey(w) ? "" : t.Players.Find(p => p.Voter == w).Name, t.Matches.Sum(m => m.P1Lines + m.P2Lines));
             return;
         }
         NextRound(t, winners);
