@@ -258,6 +258,8 @@ public partial class GameRenderer : Control
                 // current setting.
                 if (rowLaunch > 0) GameManager.LiveLaunchMs = rowLaunch;
                 if (rowStep > 0) GameManager.LiveStepMs = (int)rowStep;
+                // Frische Steine: der Seed der neuen Runde, den beide spielen.
+                if (target.TryGetValue("seed", out var rowSeed)) GameManager.GlobalChallengeSeed = (int)rowSeed.AsInt64();
                 // Live-Code für die nächste Runde umhängen.
                 GameManager.ActiveLiveMatchCode = code;
                 PreLaunch.Clear();

@@ -225,7 +225,8 @@ public class OnlineJobsTests
         RelayAsOther(game, opp, cb => LiveMatchManager.Instance.Relay(code, 5, 0, 1, "finished", oppRun, 0, cb));
         Until(game, () => Texts(game.Main).Contains("GEWONNEN"), () => Texts(game.Main));
 
-        // J45: both ask for a rematch; the same code starts the next round.
+        // J45: both ask for a rematch; the same code starts the next round, with fresh pieces.
+        int firstSeed = gm.CurrentRunSeed;
         var rematch = All<Button>(game.Main).FirstOrDefault(b => b.Text == "Revanche");
         Assert.True(rematch != null, Texts(game.Main));
         rematch.EmitSignal(BaseButton.SignalName.Pressed);
@@ -238,6 +239,7 @@ public class OnlineJobsTests
         var newGm = main.GetNode<GameManager>("GameManager");
         Until(game, () => newGm.CurrentState == GameState.Playing, () => Log);
         Assert.Equal(code, GameManager.ActiveLiveMatchCode);
+        Assert.NotEqual(firstSeed, newGm.CurrentRunSeed);
         gm = newGm;
         newGm.EndRunManually();
         game.Tree.Step();
@@ -247,10 +249,9 @@ public class OnlineJobsTests
         Call(menu, "ShowMatchHistoryDialog");
         var history = Dialog(game, "Meine Online-Matches");
         Until(game, () => Texts(history).Contains("#0PP0NE"), () => Texts(history));
-        int seed = GameManager.GlobalChallengeSeed;
         All<Button>(history).First(b => b.Text.Contains("Nochmal")).EmitSignal(BaseButton.SignalName.Pressed);
         game.Tree.Step();
-        Assert.Equal(seed, gm.CurrentRunSeed);
+        Assert.Equal(firstSeed, gm.CurrentRunSeed);   // the finished first round; the rematch is still open
         Assert.Equal(GameState.Playing, gm.CurrentState);
     }
 
