@@ -603,10 +603,19 @@ namespace Godot
             if (n == null && p != null && p.StartsWith("%") && !p.Contains('/') && typeof(Node).IsAssignableFrom(typeof(T)) && !typeof(T).IsAbstract && typeof(T).GetConstructor(System.Type.EmptyTypes) != null)
             {
                 // Stand-in for the scene file the project does not hold: the unique node is created where it is asked for.
+                // An engine control sits in a plain container of its own (a scene's row), which the game may move as it
+                // moves a scene's; a node of the game's own classes (a scene instanced in the scene) sits right under the asker.
+                Node parent = this;
+                if (typeof(Control).IsAssignableFrom(typeof(T)) && typeof(T).Assembly == typeof(Node).Assembly)
+                {
+                    parent = new HBoxContainer();
+                    AddChild(parent);
+                    parent.Owner = Owner ?? this;
+                }
                 var created = (Node)Activator.CreateInstance(typeof(T));
                 created.Name = p.Substring(1);
                 created.UniqueNameInOwner = true;
-                AddChild(created);
+                parent.AddChild(created);
                 created.Owner = Owner ?? this;
                 return created as T;
             }
