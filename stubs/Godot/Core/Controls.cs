@@ -135,26 +135,21 @@ namespace Godot
         public void PopupCentered(Vector2I? minsize = null) { if (minsize is Vector2I m && (m.X > 0 || m.Y > 0)) Size = new(Math.Max(Size.X, m.X), Math.Max(Size.Y, m.Y)); Popup(); }
         public void PopupCenteredRatio(float ratio = 0.8f) => Popup();
         public void PopupCenteredClamped(Vector2I? minsize = null, float fallbackRatio = 0.75f) => Popup();
-        internal Window _exclusiveChild;
+        readonly List<Window> _exclusiveChildren = new();
         Window TransientParent() { for (var n = GetParent(); n != null; n = n.GetParent()) if (n is Window w) return w; return null; }
         /// <summary>
         /// As the engine: a shown exclusive window becomes the exclusive child of its parent window, which then passes its
-        /// input to it; a parent holds one exclusive child at a time (a second one is refused with the engine's error).
+        /// input to it; shown over another exclusive one, the newest holds input (since Godot 4.2) until it closes, then the
+        /// one before it again.
         /// </summary>
         internal void UpdateExclusive(bool leaving = false)
         {
             var parent = TransientParent();
             if (parent == null) return;
-            if (_wvisible && Exclusive && IsInsideTree() && !leaving)
-            {
-                var other = parent._exclusiveChild;
-                if (other != null && other != this && GodotObject.IsInstanceValid(other) && other._wvisible && other.IsInsideTree())
-                    GD.PrintErr("ERROR: Transient parent has another exclusive child.");
-                else parent._exclusiveChild = this;
-            }
-            else if (parent._exclusiveChild == this) parent._exclusiveChild = null;
+            parent._exclusiveChildren.Remove(this);
+            if (_wvisible && Exclusive && IsInsideTree() && !leaving) parent._exclusiveChildren.Add(this);
         }
-        internal Window ExclusiveChild => _exclusiveChild != null && GodotObject.IsInstanceValid(_exclusiveChild) && _exclusiveChild._wvisible && _exclusiveChild.IsInsideTree() ? _exclusiveChild : null;
+        internal Window ExclusiveChild => _exclusiveChildren.LastOrDefault(w => GodotObject.IsInstanceValid(w) && w._wvisible && w.IsInsideTree());
         public override void _Notification(int what)
         {
             base._Notification(what);
@@ -175,12 +170,28 @@ namespace Godot
                 if (value && ButtonGroup != null && GetTree() is SceneTree tree)
                     foreach (var other in tree.Root.Walk().OfType<BaseButton>().Where(o => o != this && o.ButtonGroup == ButtonGroup && o._pressed).ToList())
                         other.ButtonPressed = false;
-                if (Toggles) EmitSignal(SignalName.Toggled, value);
+                if (ToggleMode) EmitSignal(SignalName.Toggled, value);
             }
         }
         public void SetPressedNoSignal(bool pressed) => _pressed = pressed;
-        /// <summary>Stand-in: a CheckBox is a toggle button from its constructor on (Godot sets toggle_mode there).</summary>
-        internal bool Toggles => ToggleMode || this is CheckBox;
+    }
+
+    public partial class CheckBox
+    {
+        /// <summary>As in the engine: a CheckBox is a toggle button (toggle_mode is set in its constructor).</summary>
+        public CheckBox() { ToggleMode = true; }
+    }
+
+    public partial class MenuButton
+    {
+        readonly PopupMenu _popup = new() { Name = "PopupMenu" };
+        /// <summary>As in the engine: the button holds its PopupMenu as an internal child; pressing it opens the popup (about_to_popup first) or closes it.</summary>
+        public MenuButton()
+        {
+            AddChild(_popup, false, InternalMode.Front);
+            Pressed += () => { if (_popup.Visible) { _popup.Hide(); return; } EmitSignal(SignalName.AboutToPopup); _popup.Popup(); };
+        }
+        public PopupMenu GetPopup() => _popup;
     }
 
     public partial class Popup

@@ -1,4 +1,4 @@
-// Stand-in for the Godot engine (GodotSharp 4.4.1): Input, InputMap and input events. No joypads are connected.
+// Stand-in for the Godot engine (GodotSharp 4.4.1): Input, InputMap and input events. Joypads are connected only by StandIn.ConnectJoypad (the host's `joy N`).
 // Events given to Input.ParseInputEvent are delivered on the next frame: _Input, _ShortcutInput, _UnhandledKeyInput,
 // _UnhandledInput, each in reverse tree order, and only inside the topmost visible exclusive window when one is shown.
 using System;
@@ -11,6 +11,7 @@ namespace Godot
     {
         static readonly HashSet<Key> s_keys = new();
         static readonly HashSet<MouseButton> s_mouse = new();
+        static readonly HashSet<(int Device, JoyButton Button)> s_joyButtons = new();
         static readonly Dictionary<string, (float Strength, ulong Frame, bool Pressed)> s_actions = new();
         static readonly Queue<InputEvent> s_events = new();
         public static event JoyConnectionChangedEventHandler JoyConnectionChanged;
@@ -52,6 +53,9 @@ namespace Godot
                 case InputEventMouseButton m:
                     if (m.Pressed) s_mouse.Add(m.ButtonIndex); else s_mouse.Remove(m.ButtonIndex);
                     break;
+                case InputEventJoypadButton j:
+                    if (j.Pressed) s_joyButtons.Add((j.Device, j.ButtonIndex)); else s_joyButtons.Remove((j.Device, j.ButtonIndex));
+                    break;
                 case InputEventAction act:
                     SetAction(act.Action, act.Pressed, act.Pressed ? Math.Max(act.Strength, 1f) : 0);
                     break;
@@ -62,7 +66,7 @@ namespace Godot
         }
         public static void FlushBufferedEvents() { }
 
-        internal static void ResetState() { s_keys.Clear(); s_mouse.Clear(); s_actions.Clear(); lock (s_events) s_events.Clear(); s_inFrame = false; }
+        internal static void ResetState() { s_keys.Clear(); s_mouse.Clear(); s_joyButtons.Clear(); s_actions.Clear(); lock (s_events) s_events.Clear(); s_inFrame = false; }
         internal static void BeginFrame() => s_inFrame = true;
         internal static void EndFrame() => s_inFrame = false;
 
@@ -110,13 +114,14 @@ namespace Godot
         {
             if (!e.IsPressed()) return;
             if (scope is AcceptDialog dlg && dlg.DialogCloseOnEscape && e.IsActionPressed("ui_cancel")) { dlg.EmitSignal(Window.SignalName.CloseRequested); tree.Root._inputHandled = true; return; }
-            var focus = tree.Root.GuiGetFocusOwner();
+            var vp = scope as Viewport ?? tree.Root;
+            var focus = vp.GuiGetFocusOwner();
             int dir = e.IsActionPressed("ui_down", true) || e.IsActionPressed("ui_right", true) || e.IsActionPressed("ui_focus_next", true, true) ? 1
                 : e.IsActionPressed("ui_up", true) || e.IsActionPressed("ui_left", true) || e.IsActionPressed("ui_focus_prev", true, true) ? -1 : 0;
-            if (dir != 0 && focus != null && focus is not LineEdit && focus is not Godot.Range && tree.Root.MoveFocus(scope, dir)) { tree.Root._inputHandled = true; return; }
+            if (dir != 0 && focus != null && focus is not LineEdit && focus is not Godot.Range && vp.MoveFocus(scope, dir)) { tree.Root._inputHandled = true; return; }
             if (focus is BaseButton b && !b.Disabled && b.IsVisibleInTree() && e.IsActionPressed("ui_accept"))
             {
-                if (b.Toggles) b.ButtonPressed = !b.ButtonPressed;
+                if (b.ToggleMode) b.ButtonPressed = !b.ButtonPressed;
                 b.EmitSignal(BaseButton.SignalName.Pressed);
                 tree.Root._inputHandled = true;
             }
@@ -124,7 +129,7 @@ namespace Godot
 
         public static Collections.Array<int> GetConnectedJoypads() => new(StandIn.ConnectedJoypads);
         internal static void RaiseJoyConnectionChanged(long device, bool connected) => JoyConnectionChanged?.Invoke(device, connected);
-        public static bool IsJoyButtonPressed(int device, JoyButton button) => false;
+        public static bool IsJoyButtonPressed(int device, JoyButton button) => s_joyButtons.Contains((device, button));
         public static float GetJoyAxis(int device, JoyAxis axis) => 0;
         public static string GetJoyName(int device) => "";
         public static bool IsJoyKnown(int device) => false;
