@@ -1,7 +1,10 @@
 // The host: runs the game on the engine stand-in (stubs/Godot) in place of the Godot engine, with a text screen.
 // It creates the scene tree with the main scene's script `Main` under /root, passes its arguments to OS.GetCmdlineArgs(),
 // runs the main loop on the simulated clock and reads commands on stdin (ARCHITECTURE.md, "The host's text screen"):
-//   key NAME | press NAME-OR-TEXT | type TEXT | select NAME INDEX | wait SECONDS | screen | quit
+//   key NAME [SECONDS] | press NAME-OR-TEXT | focus NAME | type TEXT | select NAME INDEX | set NAME VALUE | tab NAME INDEX
+//   | joy N | button N NAME | items NAME A|B|C | range NAME MIN MAX STEP | wait SECONDS | screen | quit
+// `items` and `range` stand in for the part of a scene (.tscn, not in the project) that gives a list its items or a range
+// its bounds; every other command goes through the input rules of a player (an exclusive dialog holds them).
 // GetTree().Quit(code) ends the process with that exit code; `quit` and the end of input close the window (after the end
 // of input the game first runs on, so that a run that ends by itself, e.g. --duoverify, can finish: 30 simulated minutes
 // when game arguments were given, else 10 seconds; env HOST_EOF_SECONDS sets it). On exit every node leaves the tree
@@ -47,9 +50,16 @@ public static class HostProgram
                 case "press": if (Press(arg)) return Exit(); break;
                 case "type": if (Type(arg)) return Exit(); break;
                 case "select": if (Select(arg)) return Exit(); break;
+                case "focus": if (Focus(arg)) return Exit(); break;
+                case "set": if (Set(arg)) return Exit(); break;
+                case "tab": if (Tab(arg)) return Exit(); break;
+                case "joy": if (Joy(arg)) return Exit(); break;
+                case "button": if (JoyButtonPress(arg)) return Exit(); break;
+                case "items": Items(arg); break;
+                case "range": RangeBounds(arg); break;
                 case "wait":
                     if (!double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) || s < 0) { Say($"wait: not a number of seconds: '{arg}'"); break; }
-                    if (Step(Math.Max(1, (int)Math.Round(s * 60)))) return Exit();
+                    if (Step(Frames(s))) return Exit();
                     break;
                 case "screen": Screen(); break;
                 case "quit":
@@ -57,7 +67,7 @@ public static class HostProgram
                     _tree.CloseRequest();
                     if (_tree.QuitRequested || Step(1)) return Exit();
                     break;
-                default: Say($"unknown command '{cmd}' (key, press, type, select, wait, screen, quit)"); break;
+                default: Say($"unknown command '{cmd}' (key, press, focus, type, select, set, tab, joy, button, items, range, wait, screen, quit)"); break;
             }
         }
         // End of input: let the game run on in case it ends by itself (a run with game arguments, e.g. --duoverify, for up
@@ -77,6 +87,11 @@ public static class HostProgram
         return _tree.QuitRequested ? _tree.ExitCode : 0;
     }
 
+    static int Frames(double seconds) => Math.Max(1, (int)Math.Round(seconds * 60));
+    static bool Num(string s, out double v) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
+    /// <summary>Splits "NAME REST" at the last space (names may hold spaces, the last word is the value).</summary>
+    static (string Name, string Value) Last(string arg) { int sp = arg.LastIndexOf(' '); return sp < 0 ? (arg, "") : (arg.Substring(0, sp).Trim(), arg.Substring(sp + 1)); }
+
     /// <summary>Runs frames on the simulated clock; true once the game asked to quit.</summary>
     static bool Step(int frames)
     {
@@ -86,10 +101,13 @@ public static class HostProgram
 
     // ---- commands ----
 
-    static bool Key(string name)
+    /// <summary>Presses a key and releases it one frame later, or after SECONDS of holding it.</summary>
+    static bool Key(string arg)
     {
-        var key = ParseKey(name);
-        if (key == null) { Say($"key: unknown key '{name}'"); return false; }
+        var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var key = parts.Length is 1 or 2 ? ParseKey(parts[0]) : null;
+        double hold = 0;
+        if (key == null || (parts.Length == 2 && (!Num(parts[1], out hold) || hold < 0))) { Say($"key: usage 'key NAME [SECONDS]' with a key name: '{arg}'"); return false; }
         foreach (var pressed in new[] { true, false })
         {
             var k = key.Value;
@@ -98,6 +116,30 @@ public static class HostProgram
                 Keycode = k, PhysicalKeycode = k, KeyLabel = k, Pressed = pressed,
                 Unicode = k >= Godot.Key.Space && k <= Godot.Key.Asciitilde ? (long)k : 0,
             });
+            if (Step(pressed ? Frames(hold) : 1)) return true;
+        }
+        return false;
+    }
+
+    /// <summary>Connects joypad N (a device stand-in: the engine reports it as plugged in).</summary>
+    static bool Joy(string arg)
+    {
+        if (!int.TryParse(arg, out var device) || device < 0) { Say("joy: usage 'joy N'"); return false; }
+        if (StandIn.ConnectedJoypads.Contains(device)) { Say($"joy: joypad {device} is already connected"); return false; }
+        StandIn.ConnectJoypad(device);
+        return Step(1);
+    }
+
+    /// <summary>Presses and releases a button (a JoyButton name, e.g. A, Start, DpadLeft) of a connected joypad.</summary>
+    static bool JoyButtonPress(string arg)
+    {
+        var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length != 2 || !int.TryParse(parts[0], out var device) || !Enum.TryParse<JoyButton>(parts[1], true, out var button) || !Enum.IsDefined(button))
+        { Say($"button: usage 'button N NAME' with a joypad button name: '{arg}'"); return false; }
+        if (!StandIn.ConnectedJoypads.Contains(device)) { Say($"button: joypad {device} is not connected (joy {device})"); return false; }
+        foreach (var pressed in new[] { true, false })
+        {
+            Input.ParseInputEvent(new InputEventJoypadButton { Device = device, ButtonIndex = button, Pressed = pressed });
             if (Step(1)) return true;
         }
         return false;
@@ -127,9 +169,9 @@ public static class HostProgram
             foreach (var d in Walk(c)) yield return d;
         }
     }
-    static T Find<T>(string nameOrText, Func<T, string> text) where T : Node
+    static T Find<T>(string nameOrText, Func<T, string> text, Func<T, bool> where = null) where T : Node
     {
-        var all = Reachable().OfType<T>().ToList();
+        var all = Reachable().OfType<T>().Where(where ?? (_ => true)).ToList();
         return all.FirstOrDefault(n => n.Name == nameOrText) ?? all.FirstOrDefault(n => text(n) == nameOrText)
             ?? all.FirstOrDefault(n => string.Equals(n.Name, nameOrText, StringComparison.OrdinalIgnoreCase) || string.Equals(text(n)?.Trim(), nameOrText, StringComparison.OrdinalIgnoreCase));
     }
@@ -150,10 +192,21 @@ public static class HostProgram
         return Step(1);
     }
 
+    /// <summary>Gives a control the focus of its window (as a click does), e.g. a text field before `type`.</summary>
+    static bool Focus(string name)
+    {
+        var c = Find<Control>(name, x => x is Button b ? b.Text : "");
+        if (c == null) return Held($"focus: no visible control '{name}'");
+        if (c.FocusMode == Control.FocusModeEnum.None) { Say($"focus: '{name}' takes no focus"); return false; }
+        c.GrabFocus();
+        return Step(1);
+    }
+
     static bool Type(string text)
     {
         var edits = Reachable().OfType<LineEdit>().Where(e => e.Editable).ToList();
-        var focus = _tree.Root.GuiGetFocusOwner() as LineEdit;
+        // The window that holds input has its own focus (a dialog's field, not the one behind it).
+        var focus = ((Viewport)Input.InputScope(_tree)).GuiGetFocusOwner() as LineEdit;
         var edit = focus != null && edits.Contains(focus) ? focus : edits.Count == 1 ? edits[0] : null;
         if (edit == null) return Held(edits.Count == 0 ? "type: no visible text field" : "type: several text fields and none has the focus");
         if (edit.MaxLength > 0 && text.Length > edit.MaxLength) text = text.Substring(0, edit.MaxLength);
@@ -166,10 +219,16 @@ public static class HostProgram
 
     static bool Select(string arg)
     {
-        int sp = arg.LastIndexOf(' ');
-        if (sp < 0 || !int.TryParse(arg.Substring(sp + 1), out var index)) { Say("select: usage 'select NAME INDEX'"); return false; }
-        var name = arg.Substring(0, sp).Trim();
-        var node = Find<Control>(name, _ => "");
+        var (name, value) = Last(arg);
+        if (!int.TryParse(value, out var index)) { Say("select: usage 'select NAME INDEX'"); return false; }
+        var node = Find<Node>(name, x => x is MenuButton mb ? mb.Text : "", x => x is OptionButton or ItemList or PopupMenu or MenuButton);
+        // A MenuButton is clicked open first (the game may fill its popup on about_to_popup), then its item is clicked.
+        if (node is MenuButton menu)
+        {
+            if (menu.Disabled) { Say($"select: button '{name}' is disabled"); return false; }
+            if (!menu.GetPopup().Visible) { menu.EmitSignal(BaseButton.SignalName.Pressed); if (Step(1)) return true; }
+            node = menu.GetPopup();
+        }
         switch (node)
         {
             case OptionButton ob when index >= 0 && index < ob.ItemCount:
@@ -180,10 +239,63 @@ public static class HostProgram
                 il.Select(index);
                 il.EmitSignal("item_selected", index);
                 break;
-            case OptionButton or ItemList: Say($"select: index {index} out of range"); return false;
-            default: return Held($"select: no visible OptionButton or ItemList '{name}'");
+            case PopupMenu pm when index >= 0 && index < pm.ItemCount:
+                pm.EmitSignal("id_pressed", pm.GetItemId(index));
+                pm.EmitSignal(PopupMenu.SignalName.IndexPressed, index);
+                pm.Hide();
+                break;
+            case OptionButton or ItemList or PopupMenu: Say($"select: index {index} out of range"); return false;
+            default: return Held($"select: no visible OptionButton, ItemList, PopupMenu or MenuButton '{name}'");
         }
         return Step(1);
+    }
+
+    /// <summary>Sets a Range (slider, SpinBox) as a drag or a typed number does: value_changed when the value changes.</summary>
+    static bool Set(string arg)
+    {
+        var (name, value) = Last(arg);
+        if (!Num(value, out var v)) { Say("set: usage 'set NAME VALUE'"); return false; }
+        var r = Find<Godot.Range>(name, _ => "");
+        if (r == null) return Held($"set: no visible Range '{name}'");
+        if (r is Slider { Editable: false }) { Say($"set: '{name}' is not editable"); return false; }
+        r.Value = v;
+        return Step(1);
+    }
+
+    static bool Tab(string arg)
+    {
+        var (name, value) = Last(arg);
+        if (!int.TryParse(value, out var index)) { Say("tab: usage 'tab NAME INDEX'"); return false; }
+        var tc = Find<TabContainer>(name, _ => "");
+        if (tc == null) return Held($"tab: no visible TabContainer '{name}'");
+        if (index < 0 || index >= tc.GetTabCount()) { Say($"tab: index {index} out of range ({tc.GetTabCount()} tabs)"); return false; }
+        tc.CurrentTab = index;
+        return Step(1);
+    }
+
+    // ---- the scene's own data (items, ranges), which the project's missing .tscn files would give ----
+
+    static void Items(string arg)
+    {
+        int sp = arg.IndexOf(' ');
+        if (sp < 0) { Say("items: usage 'items NAME A|B|C'"); return; }
+        var name = arg.Substring(0, sp);
+        var ob = Find<OptionButton>(name, _ => "");
+        if (ob == null) { Held($"items: no visible OptionButton '{name}'"); return; }
+        if (ob.ItemCount > 0) { Say($"items: '{name}' has its items already"); return; }
+        foreach (var item in arg.Substring(sp + 1).Split('|')) ob.AddItem(item.Trim());
+    }
+
+    static void RangeBounds(string arg)
+    {
+        var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        double min = 0, max = 0, step = 0;
+        if (parts.Length != 4 || !Num(parts[1], out min) || !Num(parts[2], out max) || !Num(parts[3], out step) || max < min || step < 0) { Say("range: usage 'range NAME MIN MAX STEP'"); return; }
+        var r = Find<Godot.Range>(parts[0], _ => "");
+        if (r == null) { Held($"range: no visible Range '{parts[0]}'"); return; }
+        r.Step = step;
+        r.MinValue = min;
+        r.MaxValue = max;
     }
 
     // ---- screen ----
@@ -214,6 +326,7 @@ public static class HostProgram
     static string Describe(Node n) => n switch
     {
         AcceptDialog d => $"title={Q(d.Title)} text={Q(d.DialogText)}" + (d.Exclusive ? " (exclusive)" : ""),
+        PopupMenu pm => $"items=[{string.Join(", ", Enumerable.Range(0, pm.ItemCount).Select(i => Q(pm.GetItemText(i))))}]",
         Window w => w.Title is { Length: > 0 } t ? $"title={Q(t)}" : "",
         OptionButton ob => $"selected={ob.Selected} {Q(ob.Selected >= 0 ? ob.GetItemText(ob.Selected) : "")} items=[{string.Join(", ", Enumerable.Range(0, ob.ItemCount).Select(i => Q(ob.GetItemText(i))))}]",
         CheckBox cb => $"{Q(cb.Text)} pressed={cb.ButtonPressed.ToString().ToLowerInvariant()}",
