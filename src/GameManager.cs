@@ -98,6 +98,9 @@ public partial class GameManager : Node
             // Partie ohne Ende verlassen → Aufnahme verwerfen
             if (value == GameState.Menu && _state != GameState.GameEnded && _recording) ReplayRecorderV2.Abort();
             _state = value;
+            // Tasten folgen dem Lauf: Spielen → InGame, Pause → Paused, Menü → MainMenu (das Live-Gegnerfeld nicht)
+            if (!IsPuppet && value != GameState.GameEnded)
+                InputContextManager.Instance?.SetContext(value == GameState.Playing ? InputContext.InGame : value == GameState.Paused ? InputContext.Paused : InputContext.MainMenu);
         }
     }
     public global::GameMode CurrentMode { get; private set; } = global::GameMode.Marathon;

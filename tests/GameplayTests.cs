@@ -326,6 +326,60 @@ public class GameplayTests : IDisposable
         Assert.Equal(GameState.Playing, _gm.CurrentState);
     }
 
+    /// <summary>A key as the host's `key` command sends it (pressed, a frame, released, a frame); held for <paramref name="hold"/> seconds.</summary>
+    void Key(Key k, double hold = 0)
+    {
+        foreach (var pressed in new[] { true, false })
+        {
+            Input.ParseInputEvent(new InputEventKey { Keycode = k, PhysicalKeycode = k, KeyLabel = k, Pressed = pressed });
+            Frames(pressed ? Math.Max(1, (int)Math.Round(hold * 60)) : 1);
+        }
+    }
+
+    /// <summary>Tests begin behind the alpha dialog: the startup dialogs leave the tree so the keys reach the game.</summary>
+    void RemoveStartupDialogs()
+    {
+        foreach (var d in _main.FindChildren("*", "AcceptDialog", true, false).OfType<AcceptDialog>().ToList()) d.GetParent().RemoveChild(d);
+    }
+
+    [Fact]
+    public void J9_Keys_move_turn_drop_and_restart_the_pieces()
+    {
+        RemoveStartupDialogs();
+        Start(GameMode.Marathon, 11);
+        var top = _gm.TopTetromino;
+        int x = top.Position.X, y = top.Position.Y;
+        Key(Godot.Key.A);
+        Assert.Equal(x - 1, top.Position.X);
+        Key(Godot.Key.E);
+        Assert.Equal(1, top.Rotation);
+        Key(Godot.Key.S);
+        Assert.Equal(y + 1, top.Position.Y);
+        Assert.Equal(1, _gm.Score);
+        Key(Godot.Key.W);
+        Assert.Equal(1, _gm.Board.TopPlayedStones);
+        Key(Godot.Key.R); // ein Tippen startet nicht neu
+        Assert.Equal(1, _gm.Board.TopPlayedStones);
+        Key(Godot.Key.R, 1.3); // gehalten → neuer Lauf
+        Assert.Equal(0, _gm.Board.TopPlayedStones);
+        Assert.Equal(GameState.Playing, _gm.CurrentState);
+    }
+
+    [Fact]
+    public void A_key_reaches_a_split_screen_board()
+    {
+        RemoveStartupDialogs();
+        _main.GetNode("LocalMultiplayerMenu").EmitSignal(LocalMultiplayerMenu.SignalName.StartLocalGame,
+            (int)LocalMultiplayerMode.SplitScreenHorizontal, (int)GameMode.Marathon, new[] { "Anna", "Ben" }, 2);
+        Frames(1);
+        var p1 = _main.GetNode("LocalSplitScreenManager").GetChildren().OfType<GameManager>().First();
+        Assert.Equal(GameState.Playing, p1.CurrentState);
+        int y = p1.TopTetromino.Position.Y;
+        Key(Godot.Key.S);
+        Assert.Equal(y + 1, p1.TopTetromino.Position.Y);
+        Assert.Equal(1, p1.Score);
+    }
+
     [Fact]
     public void J10_Game_over_then_new_game_from_the_result_screen()
     {
