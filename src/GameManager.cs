@@ -97,6 +97,8 @@ public partial class GameManager : Node
         {
             // Partie ohne Ende verlassen → Aufnahme verwerfen
             if (value == GameState.Menu && _state != GameState.GameEnded && _recording) ReplayRecorderV2.Abort();
+            // Zurück ins Menü: Live-Match, Raum und Turnier sind für diesen Spieler vorbei, der nächste Lauf ist solo
+            if (value == GameState.Menu && !IsPuppet) ActiveLiveMatchCode = ActiveRoomCode = ActiveTournamentCode = "";
             _state = value;
             // Tasten folgen dem Lauf: Spielen → InGame, Pause → Paused, Menü → MainMenu (das Live-Gegnerfeld nicht)
             if (!IsPuppet && value != GameState.GameEnded)

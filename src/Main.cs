@@ -1039,6 +1039,7 @@ public partial class Main : Node
         GD.Print("Returning to main menu from Game Over screen");
         _gameScene.Visible = false;
         ShowMainMenu();
+        _gameManager.CurrentState = GameState.Menu;
     }
 
     // ─────────────────────────────────────────────

@@ -204,6 +204,25 @@ public class OnlineJobsTests
         Assert.Equal(scoreBefore, gm.Score);
     }
 
+    [Fact]
+    public void AfterALiveMatchTheMenusNextMarathonIsSolo()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        StartLiveMatchAgainst(game, "0pp0nent0000hhhh");
+        var gm = game.Get<GameManager>("GameManager");
+        int matchSeed = gm.CurrentRunSeed;
+        gm.EndRunManually();
+        game.Tree.Step();
+        ButtonIn(game.Main, "Zum Hauptmenü").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.StartGame, (int)GameMode.Marathon);
+        game.Tree.RunSeconds(2);
+        Assert.Equal(GameState.Playing, gm.CurrentState);
+        Assert.NotEqual(matchSeed, gm.CurrentRunSeed);
+        Assert.Empty(All<LiveOpponentView>(game.Main));
+    }
+
     // ---------- J51 match history and ghost rematch, J45 rematch ----------
 
     [Fact]
