@@ -436,7 +436,9 @@ public partial class GameManager
         if (CurrentMode == global::GameMode.Zen)
         {
             Board.ZenClearSide(side == 1);
-            Score -= Score * 5 / 100;
+            // −5 % auch auf den Seiten-Ständen, aus denen Sitzung und Statistik den Lauf lesen
+            int cut = Score * 5 / 100, topCut = _topScore * 5 / 100;
+            Score -= cut; _topScore -= topCut; _bottomScore -= cut - topCut;
             EmitSignal(SignalName.ScoreChanged, Score);
             EmitSignal(SignalName.ZenOverflow, side);
             GD.Print($"🧘 Zen: Seite {(side == 1 ? "oben" : "unten")} geräumt");
