@@ -882,6 +882,10 @@ public partial class TutorialDirector : Node
             _hudLabel.QueueFree();
         _hudLabel = null;
 
+        if (_taskPanel != null && GodotObject.IsInstanceValid(_taskPanel))
+            _taskPanel.QueueFree();
+        _taskPanel = null;
+
         if (_taskLayer != null && GodotObject.IsInstanceValid(_taskLayer))
             _taskLayer.QueueFree();
         _taskLayer = null;
