@@ -326,6 +326,7 @@ public partial class MainMenu : Control
 							string logPath = System.IO.Path.Combine(OS.GetUserDataDir(), "download_game.json");
 							using var lf = FileAccess.Open(logPath, FileAccess.ModeFlags.Write);
 							lf.StoreString((string)dlog);
+							lf.Close(); // schließen, bevor der Dialog die Datei liest
 							var loadDialog9 = new LoadGameDialog(new Ghost());
 							loadDialog9.Name = "ProfileLoadDialog";
 							AddChild(loadDialog9);
