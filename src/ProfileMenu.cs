@@ -349,6 +349,7 @@ public partial class ProfileMenu : Control
         {
             Title = register ? Tr("✨ Konto erstellen") : Tr("🔑 Anmelden"),
             OkButtonText = register ? Tr("✨ Erstellen") : Tr("🔑 Anmelden"),
+            DialogHideOnOk = false, // Hinweise zeigt der offene Dialog; Erfolg schließt ihn
         };
         AddChild(dialog);
 
@@ -521,6 +522,7 @@ public partial class ProfileMenu : Control
     private void ShowPasswordResetDialog(string prefillEmail)
     {
         var dialog = new AcceptDialog { Title = Tr("🔁 Passwort zurücksetzen"), OkButtonText = Tr("📨 Code anfordern") };
+        dialog.DialogHideOnOk = false; // Hinweise und die Code-Stufe zeigt der offene Dialog; Erfolg schließt ihn
         AddChild(dialog);
 
         var box = new VBoxContainer();

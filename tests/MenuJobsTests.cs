@@ -240,6 +240,24 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
+    public void J33_ATooShortPasswordKeepsTheAccountDialogOpenWithItsHint()
+    {
+        using var game = new GameFixture();
+        Dialog(game.Main, "Deine Daten").EmitSignal(AcceptDialog.SignalName.Confirmed); // consent: accounts are online
+        Menu(game).EmitSignal(MainMenu.SignalName.ShowProfileMenu);
+        game.Tree.Step();
+        var profile = game.Get<ProfileMenu>("ProfileMenu");
+        Button(profile, "Konto erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        var dialog = Dialog(profile, "Konto erstellen");
+        var fields = dialog.FindChildren("*", "LineEdit", true, false).OfType<LineEdit>().ToList();
+        fields[0].Text = "duo@example.org"; fields[1].Text = "kurz"; fields[2].Text = "Duofan";
+        dialog.GetOkButton().EmitSignal(BaseButton.SignalName.Pressed); // OK, as the player clicks it
+        game.Tree.RunFrames(2);
+        Assert.True(GodotObject.IsInstanceValid(dialog) && dialog.Visible);
+        Assert.Contains("mindestens 8 Zeichen", Texts(dialog));
+    }
+
+    [Fact]
     public void J59_QuitButtonAndEscConfirmQuit()
     {
         using (var game = new GameFixture())
