@@ -581,6 +581,7 @@ public partial class InputSettingsMenu : Control
     private void OnTestVibrationPressed()
     {
         GD.Print("Testing vibration...");
+        _inputManager?.TestVibration();
     }
     
     private void OnResetPressed()
