@@ -166,7 +166,7 @@ namespace Godot
         public Node GetFirstNodeInGroup(StringName group) => NodesInGroup(group).FirstOrDefault();
         public bool HasGroup(StringName name) => _groups.TryGetValue(name, out var l) && l.Count > 0;
         public int GetNodeCountInGroup(StringName group) => NodesInGroup(group).Count;
-        public void CallGroup(StringName group, StringName method, params Variant[] args) { foreach (var n in NodesInGroup(group)) n.Call(method, args); }
+        public void CallGroup(StringName group, StringName method, params Variant[] args) { foreach (var n in NodesInGroup(group)) if (n.HasMethod(method)) n.Call(method, args); } // as in Godot, a node without the method is passed over
         public void CallGroup(StringName group, StringName method, ReadOnlySpan<Variant> args) => CallGroup(group, method, args.ToArray());
         public void SetGroup(StringName group, string property, Variant value) { foreach (var n in NodesInGroup(group)) n.Set(property, value); }
 
