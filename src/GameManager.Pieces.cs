@@ -166,9 +166,9 @@ public partial class GameManager
             cells++;
         }
         if (cells > 0) { if (isTop) _lastRotateTop = false; else _lastRotateBottom = false; }
-        // Wiedergabe: nur fallen lassen — das folgende lk setzt den Stein
-        if (IsReplayPlayback) return;
         AddScore(cells * 2, isTop);
+        // Wiedergabe: fallen lassen und zählen — das folgende lk setzt den Stein
+        if (IsReplayPlayback) return;
         Rec(isTop ? "ht" : "hb", cells);
         PlaySfx("harddrop");
         CommitLock(isTop);

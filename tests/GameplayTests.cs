@@ -432,6 +432,7 @@ public class GameplayTests : IDisposable
     public void J17_Replay_plays_the_recorded_run_back()
     {
         PlayFortressRun();
+        _gm.HardDropBottom(); // drop points after the last clear: no cl op brings the score along
         _gm.EndRunManually();
         string path = _gm.LastReplayPath;
         int score = _gm.Score, lines = _gm.Lines;
