@@ -289,9 +289,11 @@ public partial class GameManager : Node
         bool newcomer = marathonAssist && (Settings.Instance?.ExperienceLevel ?? -1) == 0 && GamesPlayed() < 3;
         bool wanders = Settings.Instance?.MiddleLineWanders ?? true;
         bool calmSetting = Settings.Instance?.CalmStartEnabled ?? false;
-        MiddleLineLockWasAuto = newcomer && wanders;
+        // Die Tutorial-Aufgabe 3 braucht eine wandernde Linie: dort verankert "Neu dabei" sie nicht.
+        bool autoAnchor = newcomer && !TutorialRunActive;
+        MiddleLineLockWasAuto = autoAnchor && wanders;
         CalmStartWasAuto = newcomer && !calmSetting;
-        Board.ShiftsLocked = marathonAssist && (!wanders || newcomer);
+        Board.ShiftsLocked = marathonAssist && (!wanders || autoAnchor);
         _calmStart = marathonAssist && (calmSetting || newcomer);
 
         // Start-Takt

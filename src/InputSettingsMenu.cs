@@ -530,6 +530,7 @@ public partial class InputSettingsMenu : Control
                 _inputSettings.KeyboardMappings[_currentPlayerConfig][actionKey] = keyEvent.Keycode.ToString();
             }
             
+            ApplyMappings();
             _isWaitingForInput = false;
             RefreshKeyMappingButtons();
             
@@ -547,12 +548,24 @@ public partial class InputSettingsMenu : Control
                 _inputSettings.GamepadMappings[_currentControllerLayout][actionKey] = joypadEvent.ButtonIndex.ToString();
             }
             
+            ApplyMappings();
             _isWaitingForInput = false;
             RefreshControllerMappingButtons();
             
             // Mark event as handled
             GetViewport().SetInputAsHandled();
         }
+    }
+
+    /// <summary>
+    /// Saves the new mapping and has the InputManager rebuild its key and button tables from it,
+    /// so the mapping works in the next run, as it does after a restart.
+    /// </summary>
+    private void ApplyMappings()
+    {
+        _inputManager.SaveSettings();
+        _inputManager.LoadSettings();
+        _inputSettings = _inputManager.GetInputSettings();
     }
 
     private void OnPlayerSelectChanged(long index)

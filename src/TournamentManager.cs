@@ -837,8 +837,10 @@ public partial class TournamentManager : Control
         }
         else
         {
-            // Match continues
+            // Match continues: back to the overview, whose start button picks this match again
             GD.Print($"Match continues: {_currentMatch.GetMatchDescription()}");
+            ShowTournamentOverview();
+            UpdateTournamentDisplay();
         }
     }
     

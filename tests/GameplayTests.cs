@@ -411,6 +411,19 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
+    public void Tutorial_middle_line_moves_for_a_newcomer()
+    {
+        Settings.Instance.ExperienceLevel = 0; // "Ich bin neu dabei"
+        _menu.EmitSignal(MainMenu.SignalName.TutorialRequested);
+        Walk(_main).OfType<Button>().First(b => b.Text == "⌨️ Tastatur" && b.IsVisibleInTree()).EmitSignal(BaseButton.SignalName.Pressed);
+        Walk(_main).OfType<Button>().First(b => b.Text == "▶️ Fortfahren" && b.IsVisibleInTree()).EmitSignal(BaseButton.SignalName.Pressed);
+        int line = _gm.Board.MiddleLine;
+        for (int i = 0; i < 3; i++) Press(InputAction.TopHardDrop); // drei Steine mehr oben
+        Assert.Equal(line - 1, _gm.Board.MiddleLine);
+        _main.GetNode<TutorialDirector>("TutorialDirector").Abort();
+    }
+
+    [Fact]
     public void J15_First_middle_line_shift_shows_its_discovery_card_once()
     {
         Start(GameMode.Marathon);

@@ -325,7 +325,9 @@ public class LocalPlayJobsTests
     }
 
     /// <summary>Fills the setup steps of the tournament menu as a player does and presses start.</summary>
-    static TournamentSetupMenu SetUpTournament(GameFixture game, string name, int type, params string[] players)
+    static TournamentSetupMenu SetUpTournament(GameFixture game, string name, int type, params string[] players) => SetUpTournament(game, name, type, 0, players);
+
+    static TournamentSetupMenu SetUpTournament(GameFixture game, string name, int type, int format, params string[] players)
     {
         var setup = game.Get<TournamentSetupMenu>("TournamentSetupMenu");
         game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowTournamentSetup);
@@ -341,7 +343,7 @@ public class LocalPlayJobsTests
         nameInput.Text = name;
         nameInput.EmitSignal(LineEdit.SignalName.TextChanged, name);
         Choose(setup.GetNode<OptionButton>("%TournamentTypeSelector"), type, "K.-o.", "Doppel-K.-o.", "Jeder gegen jeden");
-        Choose(setup.GetNode<OptionButton>("%TournamentFormatSelector"), 0, "Best of 1", "Best of 3", "Best of 5", "Best of 7");
+        Choose(setup.GetNode<OptionButton>("%TournamentFormatSelector"), format, "Best of 1", "Best of 3", "Best of 5", "Best of 7");
         Choose(setup.GetNode<OptionButton>("%GameTypeSelector"), 0, "Marathon", "Sprint", "Time Attack", "Versus");
         Press(setup, "Weiter →");
         return setup;
@@ -392,6 +394,26 @@ public class LocalPlayJobsTests
         var results = Texts(tournament);
         Assert.Contains("Turnierergebnisse", results);
         Assert.Matches(@"Anna[\s\S]*1\. Anna \(2-0\)", results);
+    }
+
+    [Fact]
+    public void BestOf3MatchGoesOnToItsNextGameUntilItHasAChampion()
+    {
+        using var game = NewGame();
+        var setup = SetUpTournament(game, "Sofa-Cup", 0, 1, "Anna", "Ben");
+        setup.GetNode<Button>("%StartTournamentButton").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        var tournament = game.Get<TournamentManager>("TournamentManager");
+        var split = game.Get<LocalSplitScreenManager>("LocalSplitScreenManager");
+        foreach (int loser in new[] { 1, 0, 1 }) // Ben, Anna, Ben: 2 - 1
+        {
+            Assert.Contains("Als Nächstes: Anna gegen Ben", Texts(tournament));
+            Press(tournament, "Nächstes Match starten");
+            game.Tree.Step();
+            DropUntilEnd(game, split.GetChildren().OfType<GameManager>().ToList()[loser]);
+            game.Tree.Step();
+        }
+        Assert.Contains("Champion\nAnna", Texts(tournament));
     }
 
     /// <summary>Opens a name slot's ▾ picker and clicks the entry with this text.</summary>

@@ -399,7 +399,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J27_J28_RemappedKeyAndHandlingAreSavedForTheNextStart()
+    public void J27_J28_RemappedKeyWorksAtOnceAndWithTheHandlingIsSavedForTheNextStart()
     {
         using var game = new GameFixture();
         var settings = SettingsScreen(game.Main);
@@ -409,6 +409,7 @@ public class MenuJobsTests : System.IDisposable
         keyButton.EmitSignal(BaseButton.SignalName.Pressed);
         input._Input(new InputEventKey { Keycode = Godot.Key.F7, Pressed = true });
         Assert.Equal("F7", keyButton.Text);
+        Assert.True(game.Get<InputManager>("InputManager").GetKeyboardMappings().ContainsKey(Godot.Key.F7)); // in the next run already
         input.GetNode<HSlider>("%DASDelaySlider").Value = 90;
         settings.EmitSignal(SettingsMenu.SignalName.BackToMain);
         var (tree, main) = StartAgain(game);

@@ -1,7 +1,7 @@
 // The host: runs the game on the engine stand-in (stubs/Godot) in place of the Godot engine, with a text screen.
 // It creates the scene tree with the main scene's script `Main` under /root, passes its arguments to OS.GetCmdlineArgs(),
 // runs the main loop on the simulated clock and reads commands on stdin (ARCHITECTURE.md, "The host's text screen"):
-//   key NAME [SECONDS] | press NAME-OR-TEXT | focus NAME | type TEXT | select NAME INDEX | set NAME VALUE | tab NAME INDEX
+//   key NAME [SECONDS] | press NAME-OR-TEXT | focus NAME | type TEXT (LineEdit or TextEdit) | select NAME INDEX | set NAME VALUE | tab NAME INDEX
 //   | joy N | button N NAME | items NAME A|B|C | range NAME MIN MAX STEP | wait SECONDS | screen | quit
 // `items` and `range` stand in for the part of a scene (.tscn, not in the project) that gives a list its items or a range
 // its bounds; every other command goes through the input rules of a player (an exclusive dialog holds them).
@@ -202,18 +202,27 @@ public static class HostProgram
         return Step(1);
     }
 
+    /// <summary>Types into the focused (or only) text field of the window holding input: a LineEdit is then submitted
+    /// (Enter), a multi-line TextEdit is not.</summary>
     static bool Type(string text)
     {
-        var edits = Reachable().OfType<LineEdit>().Where(e => e.Editable).ToList();
+        var edits = Reachable().OfType<Control>().Where(e => e is LineEdit { Editable: true } or TextEdit).ToList();
         // The window that holds input has its own focus (a dialog's field, not the one behind it).
-        var focus = ((Viewport)Input.InputScope(_tree)).GuiGetFocusOwner() as LineEdit;
+        var focus = ((Viewport)Input.InputScope(_tree)).GuiGetFocusOwner();
         var edit = focus != null && edits.Contains(focus) ? focus : edits.Count == 1 ? edits[0] : null;
         if (edit == null) return Held(edits.Count == 0 ? "type: no visible text field" : "type: several text fields and none has the focus");
-        if (edit.MaxLength > 0 && text.Length > edit.MaxLength) text = text.Substring(0, edit.MaxLength);
-        edit.Text = text;
-        edit.EmitSignal(LineEdit.SignalName.TextChanged, text);
+        if (edit is TextEdit box)
+        {
+            box.Text = text;
+            box.EmitSignal("text_changed");
+            return Step(1);
+        }
+        var line = (LineEdit)edit;
+        if (line.MaxLength > 0 && text.Length > line.MaxLength) text = text.Substring(0, line.MaxLength);
+        line.Text = text;
+        line.EmitSignal(LineEdit.SignalName.TextChanged, text);
         if (Step(1)) return true;
-        edit.EmitSignal(LineEdit.SignalName.TextSubmitted, text);
+        line.EmitSignal(LineEdit.SignalName.TextSubmitted, text);
         return Step(1);
     }
 
