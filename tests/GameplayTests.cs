@@ -386,6 +386,9 @@ public class GameplayTests : IDisposable
         Assert.Equal(0, _gm.Score);
     }
 
+    /// <summary>Presses the visible button with this text, as a click does.</summary>
+    void Click(string text) => Walk(_main).OfType<Button>().First(b => b.Text == text && b.IsVisibleInTree()).EmitSignal(BaseButton.SignalName.Pressed);
+
     [Fact]
     public void J12_Tutorial_run_drives_its_tasks()
     {
@@ -395,10 +398,9 @@ public class GameplayTests : IDisposable
         var director = _main.GetNode<TutorialDirector>("TutorialDirector");
         Assert.True(_tree.Paused); // erste Karte: Steuerung wählen
 
-        Button Find(string text) => Walk(_main).OfType<Button>().First(b => b.Text == text && b.IsVisibleInTree());
-        Find("⌨️ Tastatur").EmitSignal(BaseButton.SignalName.Pressed);
+        Click("⌨️ Tastatur");
         Assert.Equal(InputManager.AreaRestriction.TopOnly, _im.ControlledArea); // Aufgabe 1: nur oben
-        Find("▶️ Fortfahren").EmitSignal(BaseButton.SignalName.Pressed);
+        Click("▶️ Fortfahren");
         Assert.False(_tree.Paused);
 
         Press(InputAction.BottomHardDrop); // gesperrt: unten spielt die KI
@@ -415,8 +417,8 @@ public class GameplayTests : IDisposable
     {
         Settings.Instance.ExperienceLevel = 0; // "Ich bin neu dabei"
         _menu.EmitSignal(MainMenu.SignalName.TutorialRequested);
-        Walk(_main).OfType<Button>().First(b => b.Text == "⌨️ Tastatur" && b.IsVisibleInTree()).EmitSignal(BaseButton.SignalName.Pressed);
-        Walk(_main).OfType<Button>().First(b => b.Text == "▶️ Fortfahren" && b.IsVisibleInTree()).EmitSignal(BaseButton.SignalName.Pressed);
+        Click("⌨️ Tastatur");
+        Click("▶️ Fortfahren");
         int line = _gm.Board.MiddleLine;
         for (int i = 0; i < 3; i++) Press(InputAction.TopHardDrop); // drei Steine mehr oben
         Assert.Equal(line - 1, _gm.Board.MiddleLine);
