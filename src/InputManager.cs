@@ -668,9 +668,12 @@ public partial class InputManager : Node
             return;
         }
 
-        // Face buttons don't trigger actions via button events.
+        // Face buttons steer the bottom piece through ProcessFaceButtonsAsAlternative.
         if (IsFaceButton(joypadEvent.ButtonIndex))
+        {
+            ProcessFaceButtonsAsAlternative();
             return;
+        }
 
         // Check if this is a one-time action or repeatable
         bool pressed = joypadEvent.Pressed;

@@ -348,6 +348,36 @@ public class GameplayTests : IDisposable
         Assert.Equal(GameState.Playing, _gm.CurrentState);
     }
 
+    /// <summary>A joypad button as the host's `button` command sends it; held for <paramref name="hold"/> seconds.</summary>
+    void Button(JoyButton b, double hold = 0)
+    {
+        foreach (var pressed in new[] { true, false })
+        {
+            Input.ParseInputEvent(new InputEventJoypadButton { Device = 1, ButtonIndex = b, Pressed = pressed });
+            Frames(pressed ? Math.Max(1, (int)Math.Round(hold * 60)) : 1);
+        }
+    }
+
+    [Fact]
+    public void Face_buttons_steer_the_bottom_piece_and_a_held_Y_places_one()
+    {
+        RemoveStartupDialogs();
+        StandIn.ConnectJoypad(1);
+        Start(GameMode.Marathon, 11);
+        Seconds(0.5); // the InputManager takes the connected pad; the drop's debounce counts from the engine's start
+        var bottom = _gm.BottomTetromino;
+        int x = bottom.Position.X;
+        Button(JoyButton.X);
+        Assert.Equal(x - 1, bottom.Position.X);
+        Button(JoyButton.A);
+        Assert.Equal(1, _gm.Score);
+        Button(JoyButton.Y, 1);
+        Assert.Equal(1, _gm.Board.BottomPlayedStones);
+        Button(JoyButton.Y);
+        Assert.Equal(2, _gm.Board.BottomPlayedStones);
+        Assert.Equal(0, _gm.Board.TopPlayedStones);
+    }
+
     [Fact]
     public void A_key_reaches_a_split_screen_board()
     {

@@ -2,7 +2,7 @@
 // It creates the scene tree with the main scene's script `Main` under /root, passes its arguments to OS.GetCmdlineArgs(),
 // runs the main loop on the simulated clock and reads commands on stdin (ARCHITECTURE.md, "The host's text screen"):
 //   key NAME [SECONDS] | press NAME-OR-TEXT | focus NAME | type TEXT (LineEdit or TextEdit) | select NAME INDEX | set NAME VALUE | tab NAME INDEX
-//   | joy N | button N NAME | items NAME A|B|C | range NAME MIN MAX STEP | wait SECONDS | screen | quit
+//   | joy N | button N NAME [SECONDS] | axis N AXIS VALUE [SECONDS] | items NAME A|B|C | range NAME MIN MAX STEP | wait SECONDS | screen | quit
 // `items` and `range` stand in for the part of a scene (.tscn, not in the project) that gives a list its items or a range
 // its bounds; every other command goes through the input rules of a player (an exclusive dialog holds them).
 // GetTree().Quit(code) ends the process with that exit code; `quit` and the end of input close the window (after the end
@@ -55,6 +55,7 @@ public static class HostProgram
                 case "tab": if (Tab(arg)) return Exit(); break;
                 case "joy": if (Joy(arg)) return Exit(); break;
                 case "button": if (JoyButtonPress(arg)) return Exit(); break;
+                case "axis": if (JoyAxisMotion(arg)) return Exit(); break;
                 case "items": Items(arg); break;
                 case "range": RangeBounds(arg); break;
                 case "wait":
@@ -67,7 +68,7 @@ public static class HostProgram
                     _tree.CloseRequest();
                     if (_tree.QuitRequested || Step(1)) return Exit();
                     break;
-                default: Say($"unknown command '{cmd}' (key, press, focus, type, select, set, tab, joy, button, items, range, wait, screen, quit)"); break;
+                default: Say($"unknown command '{cmd}' (key, press, focus, type, select, set, tab, joy, button, axis, items, range, wait, screen, quit)"); break;
             }
         }
         // End of input: let the game run on in case it ends by itself (a run with game arguments, e.g. --duoverify, for up
@@ -130,17 +131,38 @@ public static class HostProgram
         return Step(1);
     }
 
-    /// <summary>Presses and releases a button (a JoyButton name, e.g. A, Start, DpadLeft) of a connected joypad.</summary>
+    /// <summary>Presses a button (a JoyButton name, e.g. A, Start, DpadLeft) of a connected joypad and releases it one
+    /// frame later, or after SECONDS of holding it.</summary>
     static bool JoyButtonPress(string arg)
     {
         var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (parts.Length != 2 || !int.TryParse(parts[0], out var device) || !Enum.TryParse<JoyButton>(parts[1], true, out var button) || !Enum.IsDefined(button))
-        { Say($"button: usage 'button N NAME' with a joypad button name: '{arg}'"); return false; }
+        double hold = 0;
+        if (parts.Length is not (2 or 3) || !int.TryParse(parts[0], out var device) || !Enum.TryParse<JoyButton>(parts[1], true, out var button) || !Enum.IsDefined(button)
+            || (parts.Length == 3 && (!Num(parts[2], out hold) || hold < 0)))
+        { Say($"button: usage 'button N NAME [SECONDS]' with a joypad button name: '{arg}'"); return false; }
         if (!StandIn.ConnectedJoypads.Contains(device)) { Say($"button: joypad {device} is not connected (joy {device})"); return false; }
         foreach (var pressed in new[] { true, false })
         {
             Input.ParseInputEvent(new InputEventJoypadButton { Device = device, ButtonIndex = button, Pressed = pressed });
-            if (Step(1)) return true;
+            if (Step(pressed ? Frames(hold) : 1)) return true;
+        }
+        return false;
+    }
+
+    /// <summary>Moves an axis (a JoyAxis name, e.g. LeftX, RightY, TriggerLeft) of a connected joypad to VALUE (-1..1), holds
+    /// it one frame or SECONDS, then moves it back to 0.</summary>
+    static bool JoyAxisMotion(string arg)
+    {
+        var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        double value = 0, hold = 0;
+        if (parts.Length is not (3 or 4) || !int.TryParse(parts[0], out var device) || !Enum.TryParse<JoyAxis>(parts[1], true, out var axis) || !Enum.IsDefined(axis)
+            || !Num(parts[2], out value) || value < -1 || value > 1 || (parts.Length == 4 && (!Num(parts[3], out hold) || hold < 0)))
+        { Say($"axis: usage 'axis N AXIS VALUE [SECONDS]' with a joypad axis name and a value from -1 to 1: '{arg}'"); return false; }
+        if (!StandIn.ConnectedJoypads.Contains(device)) { Say($"axis: joypad {device} is not connected (joy {device})"); return false; }
+        foreach (var v in new[] { value, 0 })
+        {
+            Input.ParseInputEvent(new InputEventJoypadMotion { Device = device, Axis = axis, AxisValue = (float)v });
+            if (Step(v != 0 ? Frames(hold) : 1)) return true;
         }
         return false;
     }

@@ -1,4 +1,4 @@
-// Stand-in for the Godot engine (GodotSharp 4.4.1): Input, InputMap and input events. Joypads are connected only by StandIn.ConnectJoypad (the host's `joy N`).
+// Stand-in for the Godot engine (GodotSharp 4.4.1): Input, InputMap and input events. Joypads are connected only by StandIn.ConnectJoypad (the host's `joy N`); GetJoyAxis answers the last motion event of that axis.
 // Events given to Input.ParseInputEvent are delivered on the next frame: _Input, _ShortcutInput, _UnhandledKeyInput,
 // _UnhandledInput, each in reverse tree order, and only inside the topmost visible exclusive window when one is shown.
 using System;
@@ -12,6 +12,7 @@ namespace Godot
         static readonly HashSet<Key> s_keys = new();
         static readonly HashSet<MouseButton> s_mouse = new();
         static readonly HashSet<(int Device, JoyButton Button)> s_joyButtons = new();
+        static readonly Dictionary<(int Device, JoyAxis Axis), float> s_joyAxes = new();
         static readonly Dictionary<string, (float Strength, ulong Frame, bool Pressed)> s_actions = new();
         static readonly Queue<InputEvent> s_events = new();
         public static event JoyConnectionChangedEventHandler JoyConnectionChanged;
@@ -56,6 +57,9 @@ namespace Godot
                 case InputEventJoypadButton j:
                     if (j.Pressed) s_joyButtons.Add((j.Device, j.ButtonIndex)); else s_joyButtons.Remove((j.Device, j.ButtonIndex));
                     break;
+                case InputEventJoypadMotion jm:
+                    s_joyAxes[(jm.Device, jm.Axis)] = jm.AxisValue;
+                    break;
                 case InputEventAction act:
                     SetAction(act.Action, act.Pressed, act.Pressed ? Math.Max(act.Strength, 1f) : 0);
                     break;
@@ -66,7 +70,7 @@ namespace Godot
         }
         public static void FlushBufferedEvents() { }
 
-        internal static void ResetState() { s_keys.Clear(); s_mouse.Clear(); s_joyButtons.Clear(); s_actions.Clear(); lock (s_events) s_events.Clear(); s_inFrame = false; }
+        internal static void ResetState() { s_keys.Clear(); s_mouse.Clear(); s_joyButtons.Clear(); s_joyAxes.Clear(); s_actions.Clear(); lock (s_events) s_events.Clear(); s_inFrame = false; }
         internal static void BeginFrame() => s_inFrame = true;
         internal static void EndFrame() => s_inFrame = false;
 
@@ -130,7 +134,7 @@ namespace Godot
         public static Collections.Array<int> GetConnectedJoypads() => new(StandIn.ConnectedJoypads);
         internal static void RaiseJoyConnectionChanged(long device, bool connected) => JoyConnectionChanged?.Invoke(device, connected);
         public static bool IsJoyButtonPressed(int device, JoyButton button) => s_joyButtons.Contains((device, button));
-        public static float GetJoyAxis(int device, JoyAxis axis) => 0;
+        public static float GetJoyAxis(int device, JoyAxis axis) => s_joyAxes.GetValueOrDefault((device, axis));
         public static string GetJoyName(int device) => "";
         public static bool IsJoyKnown(int device) => false;
         public static void StartJoyVibration(int device, float weakMagnitude, float strongMagnitude, float duration = 0) { }
