@@ -310,13 +310,15 @@ public class GameplayTests : IDisposable
     }
 
     /// <summary>A key as the host's `key` command sends it (pressed, a frame, released, a frame); held for <paramref name="hold"/> seconds.</summary>
-    void Key(Key k, double hold = 0)
+    void Key(Key k, double hold = 0) => Hold(new InputEventKey { Keycode = k, PhysicalKeycode = k, KeyLabel = k, Pressed = true },
+        new InputEventKey { Keycode = k, PhysicalKeycode = k, KeyLabel = k, Pressed = false }, hold);
+
+    void Hold(InputEvent down, InputEvent up, double hold)
     {
-        foreach (var pressed in new[] { true, false })
-        {
-            Input.ParseInputEvent(new InputEventKey { Keycode = k, PhysicalKeycode = k, KeyLabel = k, Pressed = pressed });
-            Frames(pressed ? Math.Max(1, (int)Math.Round(hold * 60)) : 1);
-        }
+        Input.ParseInputEvent(down);
+        Frames(Math.Max(1, (int)Math.Round(hold * 60)));
+        Input.ParseInputEvent(up);
+        Frames(1);
     }
 
     /// <summary>Tests begin behind the alpha dialog: the startup dialogs leave the tree so the keys reach the game.</summary>
@@ -349,14 +351,8 @@ public class GameplayTests : IDisposable
     }
 
     /// <summary>A joypad button as the host's `button` command sends it; held for <paramref name="hold"/> seconds.</summary>
-    void Button(JoyButton b, double hold = 0)
-    {
-        foreach (var pressed in new[] { true, false })
-        {
-            Input.ParseInputEvent(new InputEventJoypadButton { Device = 1, ButtonIndex = b, Pressed = pressed });
-            Frames(pressed ? Math.Max(1, (int)Math.Round(hold * 60)) : 1);
-        }
-    }
+    void Button(JoyButton b, double hold = 0) => Hold(new InputEventJoypadButton { Device = 1, ButtonIndex = b, Pressed = true },
+        new InputEventJoypadButton { Device = 1, ButtonIndex = b, Pressed = false }, hold);
 
     [Fact]
     public void Face_buttons_steer_the_bottom_piece_and_a_held_Y_places_one()

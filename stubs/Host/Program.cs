@@ -109,17 +109,22 @@ public static class HostProgram
         var key = parts.Length is 1 or 2 ? ParseKey(parts[0]) : null;
         double hold = 0;
         if (key == null || (parts.Length == 2 && (!Num(parts[1], out hold) || hold < 0))) { Say($"key: usage 'key NAME [SECONDS]' with a key name: '{arg}'"); return false; }
-        foreach (var pressed in new[] { true, false })
+        var k = key.Value;
+        InputEventKey Event(bool pressed) => new()
         {
-            var k = key.Value;
-            Input.ParseInputEvent(new InputEventKey
-            {
-                Keycode = k, PhysicalKeycode = k, KeyLabel = k, Pressed = pressed,
-                Unicode = k >= Godot.Key.Space && k <= Godot.Key.Asciitilde ? (long)k : 0,
-            });
-            if (Step(pressed ? Frames(hold) : 1)) return true;
-        }
-        return false;
+            Keycode = k, PhysicalKeycode = k, KeyLabel = k, Pressed = pressed,
+            Unicode = k >= Godot.Key.Space && k <= Godot.Key.Asciitilde ? (long)k : 0,
+        };
+        return Hold(Event(true), Event(false), hold);
+    }
+
+    /// <summary>Sends the press (or motion), runs one frame or HOLD seconds, sends the release and runs a frame; true once the game asked to quit.</summary>
+    static bool Hold(InputEvent down, InputEvent up, double hold)
+    {
+        Input.ParseInputEvent(down);
+        if (Step(Frames(hold))) return true;
+        Input.ParseInputEvent(up);
+        return Step(1);
     }
 
     /// <summary>Connects joypad N (a device stand-in: the engine reports it as plugged in).</summary>
@@ -141,12 +146,8 @@ public static class HostProgram
             || (parts.Length == 3 && (!Num(parts[2], out hold) || hold < 0)))
         { Say($"button: usage 'button N NAME [SECONDS]' with a joypad button name: '{arg}'"); return false; }
         if (!StandIn.ConnectedJoypads.Contains(device)) { Say($"button: joypad {device} is not connected (joy {device})"); return false; }
-        foreach (var pressed in new[] { true, false })
-        {
-            Input.ParseInputEvent(new InputEventJoypadButton { Device = device, ButtonIndex = button, Pressed = pressed });
-            if (Step(pressed ? Frames(hold) : 1)) return true;
-        }
-        return false;
+        return Hold(new InputEventJoypadButton { Device = device, ButtonIndex = button, Pressed = true },
+            new InputEventJoypadButton { Device = device, ButtonIndex = button, Pressed = false }, hold);
     }
 
     /// <summary>Moves an axis (a JoyAxis name, e.g. LeftX, RightY, TriggerLeft) of a connected joypad to VALUE (-1..1), holds
@@ -159,12 +160,8 @@ public static class HostProgram
             || !Num(parts[2], out value) || value < -1 || value > 1 || (parts.Length == 4 && (!Num(parts[3], out hold) || hold < 0)))
         { Say($"axis: usage 'axis N AXIS VALUE [SECONDS]' with a joypad axis name and a value from -1 to 1: '{arg}'"); return false; }
         if (!StandIn.ConnectedJoypads.Contains(device)) { Say($"axis: joypad {device} is not connected (joy {device})"); return false; }
-        foreach (var v in new[] { value, 0 })
-        {
-            Input.ParseInputEvent(new InputEventJoypadMotion { Device = device, Axis = axis, AxisValue = (float)v });
-            if (Step(v != 0 ? Frames(hold) : 1)) return true;
-        }
-        return false;
+        return Hold(new InputEventJoypadMotion { Device = device, Axis = axis, AxisValue = (float)value },
+            new InputEventJoypadMotion { Device = device, Axis = axis, AxisValue = 0 }, hold);
     }
 
     static Key? ParseKey(string name)
