@@ -303,16 +303,15 @@ public partial class AgingSystem : EnhancementSystem
                         agingMultiplier += (multiplier - 1.0f);
                         clearedAgedBlocks++;
                         // Despite its name, resistantBlocks holds the blocks that did clear; these
-                        // are the ones removed from _agedBlocks afterwards.
+                        // are removed from _agedBlocks afterwards.
                         resistantBlocks.Add(pos);
                         
                         GD.Print($"🕐 Cleared {category} block (age: {age} stones, mult: {multiplier:F1}x)");
                     }
                     else
                     {
-                        // A block that resists is kept in _agedBlocks at its old position even
-                        // though its line is reported cleared; only blocks in resistantBlocks are
-                        // removed below.
+                        // A block that resists still lowers the score below; its entry is removed
+                        // along with the cleared ones, since its line is cleared anyway.
                         blocksToReplace.Add((pos, agedBlock));
                     }
                 }
@@ -349,6 +348,11 @@ public partial class AgingSystem : EnhancementSystem
         foreach (var pos in resistantBlocks)
         {
             _agedBlocks.Remove(pos);
+        }
+        
+        foreach (var (resistPos, _) in blocksToReplace)
+        {
+            _agedBlocks.Remove(resistPos);
         }
         
         foreach (var zonePos in preservedZones)
