@@ -79,12 +79,11 @@ public partial class AlwaysVisibleEnhancementUI : Control
         // Background panel  
         var bg = new ColorRect();
         bg.Color = new Color(0, 0, 0, 0.7f);
-        bg.Position = new Vector2(-10, -10);
+        bg.Position = new Vector2(10, 10);
         bg.Size = new Vector2(300, 370);
-        _mainContainer.AddChild(bg);
-        // Index 0 makes it the first child, which in a VBoxContainer places it at the top of the
-        // stack.
-        _mainContainer.MoveChild(bg, 0); // Send to back
+        AddChild(bg);
+        // Index 0 makes it the first child, so it is drawn before (behind) the main container.
+        MoveChild(bg, 0); // Send to back
         
         // Title
         var title = new Label();
