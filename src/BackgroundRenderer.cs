@@ -393,7 +393,8 @@ public partial class BackgroundRenderer : Control
         var mountainPoints = new List<Vector2>();
         
         // Add scroll offset for parallax
-        float offset = _scrollOffset * layer.Parallax;
+        float layerWidth = viewportSize.X * layer.Scale;
+        float offset = Mathf.PosMod(_scrollOffset * layer.Parallax, layerWidth);
         
         // The polygon is closed by an extra point at the bottom left and another at the bottom
         // right, so the fill reaches the bottom of the screen.
@@ -404,9 +405,14 @@ public partial class BackgroundRenderer : Control
             mountainPoints.Add(new Vector2(point.Position.X - offset, point.Position.Y));
         }
         
-        // This bottom-right corner uses the same width times scale as the last generated point, so
+        foreach (var point in layer.Points)
+        {
+            mountainPoints.Add(new Vector2(point.Position.X + layerWidth - offset, point.Position.Y));
+        }
+        
+        // This bottom-right corner uses the same x as the last point of the second copy, so
         // the closing edge drops straight down.
-        mountainPoints.Add(new Vector2(viewportSize.X * layer.Scale - offset, viewportSize.Y));
+        mountainPoints.Add(new Vector2(layerWidth * 2 - offset, viewportSize.Y));
         
         if (mountainPoints.Count >= 3)
         {
