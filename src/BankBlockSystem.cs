@@ -218,8 +218,11 @@ public partial class BankBlockSystem : EnhancementSystem
                 if (isInBankLine)
                 {
                     // BANK-BLOCK IN GECLARTER LINIE = CASHOUT!
-                    banksToCashout.Add(bankBlock);
-                    banksToRemove.Add(bankPos);
+                    if (!banksToCashout.Contains(bankBlock))
+                    {
+                        banksToCashout.Add(bankBlock);
+                        banksToRemove.Add(bankPos);
+                    }
                 }
                 else
                 {
