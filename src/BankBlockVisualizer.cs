@@ -20,6 +20,7 @@ public partial class BankBlockVisualizer : Control
 
     // Para animación
     private float _pulseTime = 0f;
+    private readonly List<Vector2> _pendingCreationParticles = new List<Vector2>();
 
     // Método para configurar referencias
     public void SetGameComponents(GameManager gameManager, GameBoard gameBoard)
@@ -57,6 +58,10 @@ public partial class BankBlockVisualizer : Control
 
         DrawBankBlockOverlays();
         DrawBankBlockEffects();
+
+        foreach (var particleOrigin in _pendingCreationParticles)
+            CreateBankCreationParticles(particleOrigin);
+        _pendingCreationParticles.Clear();
     }
 
     // ========================================
@@ -229,7 +234,8 @@ public partial class BankBlockVisualizer : Control
         );
 
         // Efecto de creación de bank block
-        CreateBankCreationParticles(worldPos);
+        _pendingCreationParticles.Add(worldPos);
+        QueueRedraw();
     }
 
     private void CreateBankCreationParticles(Vector2 pos)
