@@ -262,9 +262,9 @@ public partial class ElementalSystem : EnhancementSystem
             // All same element
             type = CrystalType.Pure;
         }
-        else if (distinctElements.Count == 16)
+        else if (distinctElements.Count == Enum.GetValues(typeof(Element)).Length)
         {
-            // Every element is different
+            // Every element is present
             type = CrystalType.Multi;
         }
         else if (distinctElements.Count == 2 && 
