@@ -33,6 +33,7 @@ public partial class FusionBlockSystem : EnhancementSystem
 		public int FusionPower { get; set; }
 		public List<TetrominoType> ComponentTypes { get; set; } = new();
 		public float CreationTime { get; set; }
+		internal double CreationUnixTime { get; }
 		public bool IsCharged { get; set; }
 
 		public FusionBlock(Vector2I topLeft, FusionType type, List<TetrominoType> components)
@@ -40,7 +41,8 @@ public partial class FusionBlockSystem : EnhancementSystem
 			TopLeft = topLeft;
 			Type = type;
 			ComponentTypes = components;
-			CreationTime = (float)Godot.Time.GetUnixTimeFromSystem();
+			CreationUnixTime = Godot.Time.GetUnixTimeFromSystem();
+			CreationTime = (float)CreationUnixTime;
 			FusionPower = CalculateBasePower();
 		}
 
@@ -388,10 +390,10 @@ public partial class FusionBlockSystem : EnhancementSystem
 		// Age bonus - longer charging = more power
 		if (fusion.IsCharged)
 		{
-			// CreationTime is stored as a float of Unix seconds, so this difference is coarse.
+			// The difference is taken in double Unix seconds before narrowing, so it stays precise.
 			// Example: a Crystal block (500 x 4 = 2000) cleared 5 s after forming earns 2000 x 1.5
 			// = 3000.
-			float chargeTime = (float)Godot.Time.GetUnixTimeFromSystem() - fusion.CreationTime;
+			float chargeTime = (float)(Godot.Time.GetUnixTimeFromSystem() - fusion.CreationUnixTime);
 			float chargeMultiplier = 1.0f + (chargeTime * 0.1f); // +10% per second charged
 			bonus = (int)(bonus * chargeMultiplier);
 		}
