@@ -49,6 +49,7 @@ public partial class GameBoard : RefCounted
         GD.Print($"⚡ Versus-Druck: +{amount} auf Seite {(side == 1 ? "oben" : "unten")} → Top={TopPlayedStones}, Bottom={BottomPlayedStones}, Mittellinie={MiddleLine}");
     }
     public bool LastClearHadKeystone { get; private set; } = false;
+    private bool _lastClearHadSpecial = false;
     
     private int _stonesSinceLastClear = 999;
     public int MiddleLine { get; set; } = 16; // Start at 16
@@ -496,6 +497,12 @@ public partial class GameBoard : RefCounted
             if (isFull) fullLines.Add(y);
         }
         
+        // Special blocks are also read before compaction shifts the rows
+        _lastClearHadSpecial = false;
+        foreach (int lineY in fullLines)
+            for (int x = 0; x < BOARD_WIDTH; x++)
+                if (_isSpecial[lineY, x]) _lastClearHadSpecial = true;
+
         // Detect Schlussstein-Clear BEFORE clearing (marker disappears with line)
         LastClearHadKeystone = false;
         foreach (int lineY in fullLines)
@@ -748,16 +755,9 @@ public partial class GameBoard : RefCounted
         }
 
         // Check if any cleared lines contain special blocks
-        foreach (int line in clearedLines)
+        if (_lastClearHadSpecial)
         {
-            for (int x = 0; x < BOARD_WIDTH; x++)
-            {
-                if (_isSpecial[line, x])
-                {
-                    multiplier = 2; // Double score for special blocks
-                    break;
-                }
-            }
+            multiplier = 2; // Double score for special blocks
         }
         
         int finalScore = score * multiplier;
@@ -854,10 +854,10 @@ public partial class GameBoard : RefCounted
         {
             for (int x = 0; x < BOARD_WIDTH; x++)
             {
-                if (_grid[y, x] == 0 || _tetrominoTypes[y, x] == null)
+                if (_grid[y, x] == 0)
                     sb.Append('.');
                 else
-                    sb.Append(_tetrominoTypes[y, x].ToString()[0]); // 'I','J','L','O','S','T','Z'
+                    sb.Append(_tetrominoTypes[y, x]?.ToString()[0] ?? 'L'); // 'I','J','L','O','S','T','Z'
             }
             sb.Append('\n');
         }
