@@ -348,15 +348,15 @@ public partial class GameRenderer : Control
             DrawLine(new Vector2(_boardOffsetX + 18f, bondCenter.Y), new Vector2(_boardOffsetX + boardWidthLocalToControl - 18f, bondCenter.Y), new Color(0.72f, 0.96f, 1f, 0.18f), 2f);
             DrawLine(new Vector2(_boardOffsetX + 18f, bondCenter.Y), new Vector2(_boardOffsetX + 26f, bondCenter.Y - 6f), new Color(0.55f, 0.9f, 1f, 0.18f), 1f);
             DrawLine(new Vector2(_boardOffsetX + boardWidthLocalToControl - 18f, bondCenter.Y), new Vector2(_boardOffsetX + boardWidthLocalToControl - 10f, bondCenter.Y + 6f), new Color(0.55f, 0.9f, 1f, 0.18f), 1f);
-            // This walks corners 0..13 by 0..34, so x + 1 and y + 1 reach one past the last cell.
+            // This walks corners 0..13 by 0..34 and reads only the cells inside the board that meet at each corner.
             for (int y = 0; y <= 34; y++)
             {
                 for (int x = 0; x <= 13; x++)
                 {
-                    var c1 = board.GetCellValue(x, y) != 0;
-                    var c2 = board.GetCellValue(x + 1, y) != 0;
-                    var c3 = board.GetCellValue(x, y + 1) != 0;
-                    var c4 = board.GetCellValue(x + 1, y + 1) != 0;
+                    var c1 = x > 0 && y > 0 && board.GetCellValue(x - 1, y - 1) != 0;
+                    var c2 = x < 13 && y > 0 && board.GetCellValue(x, y - 1) != 0;
+                    var c3 = x > 0 && y < 34 && board.GetCellValue(x - 1, y) != 0;
+                    var c4 = x < 13 && y < 34 && board.GetCellValue(x, y) != 0;
                     int count = (c1 ? 1 : 0) + (c2 ? 1 : 0) + (c3 ? 1 : 0) + (c4 ? 1 : 0);
                     // A corner touched by exactly 1 or 3 filled cells is an outer or inner corner
                     // of a block outline. A count of 0, 2 or 4 means open space, a straight edge
