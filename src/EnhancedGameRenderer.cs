@@ -57,11 +57,16 @@ public partial class EnhancedGameRenderer : Godot.Control
     }
 
     /// <summary>
-    /// Subscribes to game signals on each call with no unsubscribe, so calling this twice with the
-    /// same manager doubles every effect.
+    /// Subscribes to the game signals of this manager, after leaving those of the one before, so a
+    /// second call with the same manager does not double any effect.
     /// </summary>
     public void SetGameManager(GameManager gameManager)
     {
+        if (_gameManager != null)
+        {
+            _gameManager.LineClearedSignal -= OnLineCleared;
+            _gameManager.TetrominoPlacedSignal -= OnTetrominoPlaced;
+        }
         _gameManager = gameManager;
         if (_gameManager != null)
         {

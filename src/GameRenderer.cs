@@ -816,6 +816,9 @@ public partial class GameRenderer : Godot.Control
 			_gameManager.GameEnded -= OnGameOver;
 			_gameManager.PiecesSwapped -= OnPiecesSwapped;
 			_gameManager.SwapFailed -= OnSwapFailed;
+			_gameManager.TetrominoPlacedSignal -= OnTetrominoPlacedFx;
+			_gameManager.ZenOverflow -= OnZenOverflow;
+			_gameManager.GleichklangBonus -= OnGleichklangBonus;
 		}
 
 		_gameManager = gameManager;
