@@ -253,7 +253,7 @@ public partial class GameSession : Resource
         return new BackendGameSession
         {
             SessionToken = SessionToken,
-            GameMode = GameMode.ToString().ToLower(), // Convert Sprint -> "sprint"
+            GameMode = GameMode.ToDatabaseString(), // Convert Sprint -> "sprint"
             Score = Score,
             LinesCleared = LinesCleared,
             LevelReached = LevelReached,
