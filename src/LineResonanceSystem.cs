@@ -28,6 +28,9 @@ public partial class LineResonanceSystem : EnhancementSystem
         public Dictionary<TetrominoType, int> TypeCounts { get; set; } = new();
         public float CreationTime { get; set; }
         public bool IsCharged { get; set; }
+        private readonly double _creationUnixTime;
+        
+        internal float GetChargingSeconds() => (float)(Time.GetUnixTimeFromSystem() - _creationUnixTime);
         
         public LineResonance(int lineY, ResonanceType type, Dictionary<TetrominoType, int> typeCounts)
         {
@@ -39,7 +42,8 @@ public partial class LineResonanceSystem : EnhancementSystem
             ComponentTypes = typeCounts.Keys.ToList();
             // Wall-clock seconds, used as the start of charging. The bonus grows with real time,
             // not with game ticks.
-            CreationTime = (float)Time.GetUnixTimeFromSystem();
+            _creationUnixTime = Time.GetUnixTimeFromSystem();
+            CreationTime = (float)_creationUnixTime;
             ResonancePower = CalculateBasePower();
         }
         
@@ -323,7 +327,7 @@ public partial class LineResonanceSystem : EnhancementSystem
             // Seconds since the row first filled. For example, a Pure row gives 2000 × 10 = 20000.
             // After 10 seconds the multiplier is 1 + 10 × 0.05 = 1.5, so the bonus is 30000. The
             // cast to int truncates any fraction.
-            float chargingTime = (float)Time.GetUnixTimeFromSystem() - resonance.CreationTime;
+            float chargingTime = resonance.GetChargingSeconds();
             float chargingMultiplier = 1.0f + (chargingTime * 0.05f); // +5% per second
             bonus = (int)(bonus * chargingMultiplier);
         }
