@@ -32,12 +32,14 @@ public partial class LiveMatchManager : Node {
     public int PendingOpsCount { get { return _opsOut.Count; } }
     public int SentOpsTotal { get { return _opsSentTotal; } }
     private int _opsSentTotal = 0;
+    private int _opsEpoch = 0;
 
     // Neues Match / neue Runde: Kanal leeren, Fortschritt vergessen.
-    public void ResetOpsStream() { _opsOut.Clear(); _opsSentTotal = 0; }
+    public void ResetOpsStream() { _opsOut.Clear(); _opsSentTotal = 0; _opsEpoch++; }
     /// <summary>Verankert den Strom an bekanntem Serverstand — weiter ab dort.</summary>
     public void PrimeOpsStream(int alreadyOnServer) {
         _opsOut.Clear();
+        _opsEpoch++;
         // Negative server counts are clamped to 0; the queue is emptied so only lines recorded
         // from now on follow the anchored index.
         _opsSentTotal = Math.Max(0, alreadyOnServer);
@@ -61,6 +63,7 @@ public partial class LiveMatchManager : Node {
         // At most 400 lines per call: with 1000 queued, three calls send 400, 400 and 200, and
         // ops_from goes 0, 400, 800.
         int sendCount = Math.Min(_opsOut.Count, 400);
+        int epoch = _opsEpoch;
         Dictionary b = new Dictionary {
             {"action","relay"}, {"code",code}, {"score",score}, {"lines",lines},
             {"takt",takt}, {"pstate",pstate}, {"replay_id",replayId}, {"after_idx",afterIdx},
@@ -75,10 +78,10 @@ public partial class LiveMatchManager : Node {
         }
         Post(b, (ok, d) => {
             _relayBusy = false;
-            // Drop only after success, and only if the queue still holds at least the batch;
-            // ResetOpsStream or PrimeOpsStream during the request can shrink it, and then nothing
+            // Drop only after success, only if neither ResetOpsStream nor PrimeOpsStream ran during
+            // the request, and only if the queue still holds at least the batch; otherwise nothing
             // is removed or counted.
-            if (ok && sendCount > 0 && _opsOut.Count >= sendCount) {
+            if (ok && sendCount > 0 && epoch == _opsEpoch && _opsOut.Count >= sendCount) {
                 _opsOut.RemoveRange(0, sendCount);
                 _opsSentTotal += sendCount;
             }
@@ -96,6 +99,7 @@ public partial class LiveMatchManager : Node {
         if (_relayBusy) return;
         _relayBusy = true;
         int sendCount = Math.Min(_opsOut.Count, 400);
+        int epoch = _opsEpoch;
         Dictionary b = new Dictionary {
             {"action","beacon"}, {"code",code}, {"score",score}, {"lines",lines}, {"pstate",pstate},
         };
@@ -109,7 +113,7 @@ public partial class LiveMatchManager : Node {
         }
         PostTo(RoomApiUrl, b, (ok, d) => {
             _relayBusy = false;
-            if (ok && sendCount > 0 && _opsOut.Count >= sendCount) {
+            if (ok && sendCount > 0 && epoch == _opsEpoch && _opsOut.Count >= sendCount) {
                 _opsOut.RemoveRange(0, sendCount);
                 _opsSentTotal += sendCount;
             }
@@ -125,6 +129,7 @@ public partial class LiveMatchManager : Node {
         if (_relayBusy) return;
         _relayBusy = true;
         int sendCount = Math.Min(_opsOut.Count, 400);
+        int epoch = _opsEpoch;
         Dictionary b = new Dictionary {
             {"action","beacon"}, {"code",code}, {"score",score}, {"lines",lines}, {"pstate",pstate},
         };
@@ -137,7 +142,7 @@ public partial class LiveMatchManager : Node {
         }
         PostTo(TournamentApiUrl, b, (ok, d) => {
             _relayBusy = false;
-            if (ok && sendCount > 0 && _opsOut.Count >= sendCount) {
+            if (ok && sendCount > 0 && epoch == _opsEpoch && _opsOut.Count >= sendCount) {
                 _opsOut.RemoveRange(0, sendCount);
                 _opsSentTotal += sendCount;
             }
