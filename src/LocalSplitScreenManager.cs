@@ -856,6 +856,7 @@ public partial class LocalSplitScreenManager : Control
 		hbox.SetFullRect();
 		hbox.Name = "SplitScreenHBox";
 		AddChild(hbox);
+		MoveChild(hbox, _sharedUIContainer.GetIndex());
 		hbox.Visible = true;
 		
 		// Hide the HSplitContainer that we were using before
@@ -931,6 +932,11 @@ public partial class LocalSplitScreenManager : Control
 
 	private void SetupHorizontalSplit()
 	{
+		foreach (var child in _horizontalSplitContainer.GetChildren())
+		{
+			_horizontalSplitContainer.RemoveChild(child);
+			child.QueueFree();
+		}
 		_horizontalSplitContainer.Visible = true;
 		
 		if (_playerCount == 2)
@@ -982,6 +988,7 @@ public partial class LocalSplitScreenManager : Control
 		
 		_gridContainer.Visible = true;
 		_gridContainer.Columns = columns;
+		ClearGridContainer();
 		
 		GD.Print($"Setting up {columns}x{rows} grid layout for {_playerCount} players");
 		
@@ -1001,6 +1008,18 @@ public partial class LocalSplitScreenManager : Control
 		}
 	}
 	
+	private void ClearGridContainer()
+	{
+		foreach (var child in _gridContainer.GetChildren())
+		{
+			_gridContainer.RemoveChild(child);
+			if (!(child is Control c && _playerContainers != null && System.Array.IndexOf(_playerContainers, c) >= 0))
+			{
+				child.QueueFree();
+			}
+		}
+	}
+
 	private void SetupFlexibleGrid()
 	{
 		// Create a smart grid that adapts to player count
@@ -1052,6 +1071,7 @@ public partial class LocalSplitScreenManager : Control
 		
 		_gridContainer.Visible = true;
 		_gridContainer.Columns = columns;
+		ClearGridContainer();
 		
 		var currentScreenSize = _responsiveLayoutManager.CurrentScreenSize;
 		var currentAspectRatio = _responsiveLayoutManager.CurrentAspectRatio;
@@ -1537,10 +1557,11 @@ public partial class LocalSplitScreenManager : Control
 	/// </summary>
 	private void OnAssignedControllerDisconnected(int deviceId, int playerNumber)
 	{
-		if (!_gameActive) return;
+		if (!_gameActive && !CoopActive) return;
 		
-		string name = playerNumber >= 1 && _playerNames != null && playerNumber <= _playerNames.Length
-			? _playerNames[playerNumber - 1]
+		var names = CoopActive ? _coopPlayerNames : _playerNames;
+		string name = playerNumber >= 1 && names != null && playerNumber <= names.Length
+			? names[playerNumber - 1]
 			: string.Format(Tr("Spieler {0}"), playerNumber);
 		
 		if (_gameManagers != null)
@@ -1557,9 +1578,10 @@ public partial class LocalSplitScreenManager : Control
 		if (_coopGameManager != null && GodotObject.IsInstanceValid(_coopGameManager) && _coopGameManager.CurrentState == GameState.Playing)
 		{
 			_coopGameManager.PauseGame();
+			ShowCoopOverlay(false);
 		}
 		
-		if (_pauseButton != null)
+		if (_gameActive && _pauseButton != null)
 		{
 			_pauseButton.Text = Tr("Resume");
 		}
