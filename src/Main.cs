@@ -964,13 +964,17 @@ public partial class Main : Node
         dialog.Canceled += () =>
         {
             decided = true;
-            GetNodeOrNull<PauseMenu>("GameScene/PauseMenu")?.Show();
+            GetTree().Paused = false;
+            GetNodeOrNull<Control>("GameScene/PauseMenu")?.Show();
         };
         dialog.VisibilityChanged += () =>
         {
             if (dialog.Visible) return;
             if (!decided)
-                GetNodeOrNull<PauseMenu>("GameScene/PauseMenu")?.Show();
+            {
+                GetTree().Paused = false;
+                GetNodeOrNull<Control>("GameScene/PauseMenu")?.Show();
+            }
             // The dialog is freed only here, after it has hidden, whichever way it closed.
             dialog.QueueFree();
         };
