@@ -429,6 +429,8 @@ public partial class MainMenu : Control
 			statusLabel.Text = menu.Tr("Lade Liste...");
 			string mode = modeKeys[Mathf.Clamp(modeSelect.Selected, 0, modeKeys.Length - 1)];
 			// Mode and voter are appended to the query string as they are, without escaping.
+			http.CancelRequest();
+			fetchingReplay = false; verifyAfterFetch = false; duelAfterFetch = false;
 			http.Request("https://duoblock.example/api/leaderboard.php?action=list&mode=" + mode + "&voter=" + myVoter);
 		}
 
@@ -615,6 +617,7 @@ public partial class MainMenu : Control
 				return;
 			}
 
+			if (fetchingReplay) { fetchingReplay = false; verifyAfterFetch = false; duelAfterFetch = false; statusLabel.Text = menu.Tr("Bestenliste derzeit nicht erreichbar."); return; }
 			// A reply without an entries array leaves the loading text in place.
 			if (!dict.TryGetValue("entries", out Variant entriesVar) || entriesVar.VariantType != Variant.Type.Array)
 				return;
@@ -853,7 +856,7 @@ public partial class MainMenu : Control
 			// The card closes before the request; the list dialog handles the reply.
 			if (aqf.card != null && GodotObject.IsInstanceValid(aqf.card))
 				aqf.card.QueueFree();
-			board.http.Request("https://duoblock.example/api/leaderboard.php?action=replay&id=" + fetchId);
+			if (board.http.Request("https://duoblock.example/api/leaderboard.php?action=replay&id=" + fetchId) != Error.Ok) { board.fetchingReplay = false; board.verifyAfterFetch = false; board.duelAfterFetch = false; }
 		}
 	}
 }

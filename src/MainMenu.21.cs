@@ -130,6 +130,7 @@ public partial class MainMenu : Control
                 return;
             }
 
+            if (fetchingReplay) { fetchingReplay = false; verifyAfterFetch = false; duelAfterFetch = false; statusLabel.Text = Tr("Bestenliste derzeit nicht erreichbar."); return; }
             // A reply without an entries array is ignored silently, leaving "Loading" in the
             // status line.
             if (!dict.TryGetValue("entries", out Variant ev) || ev.VariantType != Variant.Type.Array) return;
@@ -241,7 +242,7 @@ public partial class MainMenu : Control
                         fetchingReplay = true;
                         verifyAfterFetch = false;
                         statusLabel.Text = Tr("Lade Replay...");
-                        http.Request($"https://leaderboard.example/api/leaderboard.php?action=replay&id={fetchId}");
+                        if (http.Request($"https://leaderboard.example/api/leaderboard.php?action=replay&id={fetchId}") != Error.Ok) fetchingReplay = false;
                     };
                     actions.AddChild(playBtn);
                     var verifyBtn = new Button();
@@ -261,7 +262,7 @@ public partial class MainMenu : Control
                         pendingVerifyMode = modeForReport;
                         pendingVerifyVoter = entryVoterForReport;
                         statusLabel.Text = Tr("Lade Replay...");
-                        http.Request($"https://leaderboard.example/api/leaderboard.php?action=replay&id={fetchId}");
+                        if (http.Request($"https://leaderboard.example/api/leaderboard.php?action=replay&id={fetchId}") != Error.Ok) fetchingReplay = false;
                     };
                     actions.AddChild(verifyBtn);
                 }
@@ -282,6 +283,8 @@ public partial class MainMenu : Control
             // The voter id is escaped because it goes into the query string. The server uses it to
             // compute my_rank.
             string url = $"{baseUrl}&mode={mode}&voter={System.Uri.EscapeDataString(myVoter)}";
+            http.CancelRequest();
+            fetchingReplay = false; verifyAfterFetch = false; duelAfterFetch = false;
             http.Request(url);
         }
         // Detail card for one entry. The replay buttons share the fetch flags with the list's
@@ -342,7 +345,7 @@ public partial class MainMenu : Control
                     verifyAfterFetch = false;
                     statusLabel.Text = Tr("Lade Replay...");
                     card.QueueFree();
-                    http.Request($"https://leaderboard.example/api/leaderboard.php?action=replay&id={fetchId}");
+                    if (http.Request($"https://leaderboard.example/api/leaderboard.php?action=replay&id={fetchId}") != Error.Ok) fetchingReplay = false;
                 };
                 verifyBtn.Pressed += () =>
                 {
@@ -353,7 +356,7 @@ public partial class MainMenu : Control
                     pendingVerifyVoter = isMe ? "" : entryVoter;
                     statusLabel.Text = Tr("Lade Replay...");
                     card.QueueFree();
-                    http.Request($"https://leaderboard.example/api/leaderboard.php?action=replay&id={fetchId}");
+                    if (http.Request($"https://leaderboard.example/api/leaderboard.php?action=replay&id={fetchId}") != Error.Ok) fetchingReplay = false;
                 };
                 duelBtn.Pressed += () =>
                 {
@@ -365,7 +368,7 @@ public partial class MainMenu : Control
                     pendingDuelName = name;
                     statusLabel.Text = Tr("Lade Replay...");
                     card.QueueFree();
-                    http.Request($"https://leaderboard.example/api/leaderboard.php?action=replay&id={fetchId}");
+                    if (http.Request($"https://leaderboard.example/api/leaderboard.php?action=replay&id={fetchId}") != Error.Ok) { fetchingReplay = false; duelAfterFetch = false; }
                 };
             }
             // The card is freed only once it is hidden and the instance is still valid.
