@@ -330,9 +330,15 @@ public partial class MainMenu : Control
 							var loadDialog9 = new LoadGameDialog(new Ghost());
 							loadDialog9.Name = "ProfileLoadDialog";
 							AddChild(loadDialog9);
+							loadDialog9.VisibilityChanged += () =>
+							{
+								if (GodotObject.IsInstanceValid(loadDialog9) && loadDialog9.Visible) return;
+								duelAfterFetch = false;
+								fetching = false;
+							};
 							loadDialog9.PopupCentered(new Vector2I(800, 600));
-							// On success duelAfterFetch and fetching stay set, so no other Ansehen
-							// press is accepted while the dialog is still open.
+							// On success duelAfterFetch and fetching stay set until the load dialog
+							// closes, so no other Ansehen press is accepted while it is open.
 							dOk = true;
 						}
 						catch (Exception ex) { GD.PrintErr("[menu] Fehler beim Öffnen der heruntergeladenen Partie: ", ex.Message); }
