@@ -258,12 +258,14 @@ public partial class MainMenu : Control
             GD.Print("UI_ACCEPT detected");
             HandleSelectAction();
             GetViewport().SetInputAsHandled();
+            return;
         }
         else if (@event.IsActionPressed("ui_cancel"))
         {
             GD.Print("UI_CANCEL detected");
             HandleBackAction();
             GetViewport().SetInputAsHandled();
+            return;
         }
         
         // Keyboard support (keys that are not ui_accept/ui_cancel, which were handled above)
@@ -278,7 +280,7 @@ public partial class MainMenu : Control
         if (@event is InputEventJoypadButton joypadEvent && joypadEvent.Pressed)
         {
             // The gamepad A and B buttons may also be mapped to ui_accept and ui_cancel above. In
-            // that case this switch acts on the same press a second time.
+            // that case the press is handled above and never reaches this switch.
             HandleGamepadInput(joypadEvent);
         }
     }
