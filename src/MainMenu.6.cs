@@ -188,7 +188,12 @@ public partial class MainMenu : Control
         bool confirmed = false;
         // confirmed is set only by the OK button. Closing by the tutorial button or the window
         // close leaves it false, which lets the close handler tell these cases apart.
-        dialog.Confirmed += () => confirmed = true;
+        dialog.DialogHideOnOk = false;
+        dialog.Confirmed += () =>
+        {
+            confirmed = true;
+            dialog.Hide();
+        };
         // Hiding is the only close path that reports back. OK, the tutorial button and the
         // window's close button all end here. The report runs before QueueFree, so
         // OnHowToPlayClosed still sees a live dialog.
