@@ -832,11 +832,11 @@ public partial class MenuTetroBackground : Control
         if (inputEvent is InputEventJoypadButton joyEvent)
         {
             int deviceId = joyEvent.Device;
-            // The wall-clock time in seconds is stored as a float, which is coarse at Unix-epoch
-            // size. The 0.1 s gap is only approximate.
-            float currentTime = (float)Time.GetUnixTimeFromSystem();
+            // The time since engine start in seconds is stored as a float. Only presses are
+            // rate-limited, so releases always get through.
+            float currentTime = Time.GetTicksMsec() / 1000f;
 
-            if (_controllerLastInputTime.ContainsKey(deviceId))
+            if (joyEvent.Pressed && _controllerLastInputTime.ContainsKey(deviceId))
             {
                 if (currentTime - _controllerLastInputTime[deviceId] < CONTROLLER_INPUT_RATE_LIMIT)
                 {
@@ -859,7 +859,7 @@ public partial class MenuTetroBackground : Control
         else if (inputEvent is InputEventJoypadMotion joyMotion)
         {
             int deviceId = joyMotion.Device;
-            float currentTime = (float)Time.GetUnixTimeFromSystem();
+            float currentTime = Time.GetTicksMsec() / 1000f;
 
             if (_controllerLastInputTime.ContainsKey(deviceId))
             {
@@ -1352,6 +1352,12 @@ public partial class MenuTetroBackground : Control
 
         var borderColor = _joinNotificationTimer > 0 ? new Color(0f, 1f, 0f, 0.9f) : new Color(0.5f, 0.5f, 0.5f, 0.8f);
         DrawRect(textRect, borderColor, false, 2.0f);
+
+        var font = ThemeDB.FallbackFont;
+        for (int i = 0; i < lines.Length; i++)
+        {
+            DrawString(font, statsPos + new Vector2(0, 15 + i * 20), lines[i], HorizontalAlignment.Left, -1, 16, textColor);
+        }
 
         if (_multiplayerMenuMode && _joinNotificationTimer > 0)
         {
