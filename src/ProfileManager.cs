@@ -217,6 +217,10 @@ public partial class ProfileManager : Node
             // SaveProfile picks the file by provider and returns early once CurrentUser is null.
             SaveProfile();
             var previousProvider = CurrentProvider;
+            if (previousProvider != AuthProvider.Guest && FileAccess.FileExists(PROFILE_SAVE_FILE))
+            {
+                DirAccess.RemoveAbsolute(ProjectSettings.GlobalizePath(PROFILE_SAVE_FILE));
+            }
             CurrentUser = null;
             CurrentProvider = AuthProvider.None;
             IsLoggedIn = false;
