@@ -155,10 +155,10 @@ public partial class Settings : Node
         if (error != Error.Ok)
         {
             GD.Print("Keine Settings-Datei gefunden, verwende Standardwerte");
-            // A missing or unreadable file is replaced by one holding the current defaults. The
-            // method returns here without calling ApplySettings, so nothing is pushed to window,
-            // audio, input or locale on this path.
+            // A missing or unreadable file is replaced by one holding the current defaults, and
+            // those defaults are applied before the method returns.
             SaveSettings();  // Erstelle initiale Datei
+            ApplySettings();
             return;
         }
         
@@ -544,6 +544,7 @@ public partial class Settings : Node
         Resolution = new Vector2I(1280, 720);
         VSync = true;
         MaxFps = 60;
+        MonitorIndex = -1;
         
         DasDelay = 0.167f;
         ArrRate = 0.033f;
@@ -551,6 +552,10 @@ public partial class Settings : Node
         ShowGrid = true;
         AllowSpecialForms = true;
         AllowAreaRotation = true;
+        EffectsEnabled = true;
+        BackgroundQuality = -1;
+        BlockStyle = 1;
+        UiScale = 0.0f;
         
         Language = "de";
         
