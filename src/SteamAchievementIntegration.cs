@@ -325,9 +325,9 @@ public partial class SteamAchievementIntegration : Node
                 if (currentTier != null)
                 {
                     var progress = CalculateStatValue(localAchievement, currentTier);
-                    // The int overload of SetStat is used here, because CalculateStatValue returns
-                    // int.
-                    _steamManager.SetStat(mapping.SteamStatName, progress);
+                    // The int overload of UpdateSteamStat is used here, because CalculateStatValue
+                    // returns int.
+                    UpdateSteamStat(mapping.SteamStatName, progress);
                 }
             }
         }
