@@ -592,6 +592,7 @@ public partial class SteamMultiplayerMenu : Control
 	{
 		if (!_steamManager.IsOnline) return;
 
+		OnGameModeSelected(_gameModeSelect.Selected);
 		_quickMatchStatus.Text = "Suche nach verfügbaren Spielen...";
 		_quickMatchStatus.Modulate = Colors.Yellow;
 
@@ -601,11 +602,14 @@ public partial class SteamMultiplayerMenu : Control
 		// Warte kurz auf Lobby-Liste, dann trete der besten bei
 		GetTree().CreateTimer(2.0).Timeout += () =>
 		{
-			if (_availableLobbies.Count > 0)
+			var candidates = _availableLobbies
+				.Where(l => l.PlayerCount < l.MaxPlayers && l.GameMode == _selectedGameMode.ToString())
+				.ToList();
+			if (candidates.Count > 0)
 			{
 				// Picks the lowest ping. With equal pings, OrderBy keeps the list's original
 				// order.
-				var bestLobby = _availableLobbies.OrderBy(l => l.Ping).First();
+				var bestLobby = candidates.OrderBy(l => l.Ping).First();
 				_steamManager.JoinLobby(bestLobby.LobbyId);
 			}
 			else
@@ -667,6 +671,8 @@ public partial class SteamMultiplayerMenu : Control
 			2 => 8,
 			_ => 2
 		};
+
+		OnGameModeSelected(_lobbyGameModeSelect.Selected);
 
 		// Erstelle Steam-Lobby
 		_steamManager.CreateLobby(lobbyType, maxPlayers);
@@ -735,6 +741,7 @@ public partial class SteamMultiplayerMenu : Control
 	private void OnPlayerJoinedLobby(ulong steamId, string playerName)
 	{
 		UpdatePlayerList();
+		UpdateLobbyInfo();
 		AddChatMessage("System", $"{playerName} ist der Lobby beigetreten", Colors.Cyan);
 	}
 
