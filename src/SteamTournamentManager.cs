@@ -279,7 +279,7 @@ public partial class SteamTournamentManager : Node
         if (tournament == null) return;
         
         // Validate reporter is participant or organizer
-        if (winnerSteamId != _steamManager.SteamId && 
+        if (tournament.OrganizerSteamId != _steamManager.SteamId && 
             match.Player1SteamId != _steamManager.SteamId && 
             match.Player2SteamId != _steamManager.SteamId)
         {
@@ -388,10 +388,10 @@ public partial class SteamTournamentManager : Node
                     };
                     
                     tournament.Matches.Add(match);
-                    // The bracket is built in full up front, so later-round matches are filled
-                    // with the higher seed of each pair at generation time. Match ids and
+                    // The bracket is built in full up front, so later-round matches get an empty
+                    // seat for each winner at generation time. Match ids and
                     // scheduled times for every round come from this pass.
-                    nextRoundPlayers.Add(player1); // Assume player1 will win for advancement placeholder
+                    nextRoundPlayers.Add(new SteamTournamentPlayer()); // Empty seat filled on advancement
                     matchNumber++;
                 }
                 else if (player1 != null)
