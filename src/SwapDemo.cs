@@ -62,13 +62,13 @@ public partial class SwapDemo : Control
         float dockRowA = 8.4f;         // position after the swap
         // The piece follows the swap path until k reaches 1, then the fall path; both share
         // dockRowA, so the switch at 1.6 s has no jump.
-        float panelRow = k < 1 ? Mathf.Lerp(eventRow, dockRowA, k) : Mathf.Lerp(dockRowA, DockRow + 1f, k2);
+        float panelRow = k < 1 ? Mathf.Lerp(eventRow, dockRowA, k) : Mathf.Lerp(dockRowA, (float)DockRow, k2);
         // The colour flips at the halfway point, when the piece crosses the seam.
         Color panelColor = k < 0.5f ? TopColor : BottomColor;
         Block(9, panelRow, panelColor);
         Block(8, panelRow, panelColor);
         Block(10, panelRow, panelColor);
-        Block(9, panelRow - 1, panelColor);
+        Block(9, panelRow + 1, panelColor);
 
         // Vertical 4-stone in col 3, wobbling below the seam until the tap: swaps above it, then falls into the gap.
         shake = t < TapTime ? Mathf.Sin(t * 4f + 1.7f) * 0.10f : 0f;
