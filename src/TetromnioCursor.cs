@@ -789,9 +789,9 @@ public partial class TetromnioCursor : Node2D
     public void Enable()
     {
         Visible = true;
-        // Hidden mode also hides the custom hardware cursor set with SetCustomMouseCursor. Enable
-        // therefore leaves only this node's own drawing visible.
-        Input.MouseMode = Input.MouseModeEnum.Hidden;
+        // Visible mode shows the custom hardware cursor set with SetCustomMouseCursor, which is
+        // the cursor's only visual.
+        Input.MouseMode = Input.MouseModeEnum.Visible;
     }
 
     public void Disable()
