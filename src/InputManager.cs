@@ -48,6 +48,7 @@ public partial class InputManager : Node
     private bool _isTouching;
     private float _touchStartTime;
     private bool _touchHandled;
+    private int _touchIndex = -1;
 
     private InputSettings _inputSettings;
 
@@ -932,6 +933,8 @@ public partial class InputManager : Node
     {
         if (touchEvent.Pressed)
         {
+            if (_isTouching && touchEvent.Index != _touchIndex) return;
+            _touchIndex = touchEvent.Index;
             _touchStartPos = touchEvent.Position;
             // Touch times are kept in seconds since engine start, the same clock as the debounce.
             _touchStartTime = (float)Time.GetTicksMsec() / 1000f;
@@ -940,6 +943,7 @@ public partial class InputManager : Node
             return;
         }
 
+        if (_isTouching && touchEvent.Index != _touchIndex) return;
         if (_isTouching && !_touchHandled)
         {
             ProcessTouchGesture(touchEvent.Position);
@@ -949,7 +953,7 @@ public partial class InputManager : Node
 
     private void HandleTouchDrag(InputEventScreenDrag dragEvent)
     {
-        if (!_isTouching || _touchHandled) return;
+        if (!_isTouching || _touchHandled || dragEvent.Index != _touchIndex) return;
 
         Vector2 dragDelta = dragEvent.Position - _touchStartPos;
         // A drag counts once it moves more than 50 px from its start. _touchHandled then

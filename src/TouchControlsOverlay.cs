@@ -32,6 +32,7 @@ public partial class TouchControlsOverlay : Control
 	// Gesture Recognition
 	private Vector2 _gestureStartPos;
 	private bool _isGesturing = false;
+	private int _gestureIndex = -1;
 	private float _gestureStartTime;
 	private float _gestureThreshold = 80.0f; // Increased threshold for better gesture detection
 	private float _touchSensitivity = 1.0f;
@@ -108,7 +109,7 @@ public partial class TouchControlsOverlay : Control
 		// Clearing the last action about 0.45 s (0.15 + 0.3) after the last swipe lets the same
 		// swipe direction fire again, since ProcessDragGesture skips repeats of the remembered
 		// action.
-		if (currentTime - _lastGestureTime > GESTURE_COOLDOWN + 0.3f)
+		if (!_isGesturing && currentTime - _lastGestureTime > GESTURE_COOLDOWN + 0.3f)
 		{
 			_lastTriggeredAction = InputAction.None;
 		}
@@ -429,6 +430,8 @@ public partial class TouchControlsOverlay : Control
 			// Check if touch is on a button first - if so, ignore swipe gestures
 			if (IsTouchOnButton(touchEvent.Position))
 			{
+				if (!touchEvent.Pressed && touchEvent.Index == _gestureIndex)
+					_isGesturing = false;
 				GD.Print($"Touch ignored - on button at {touchEvent.Position}");
 				return;
 			}
@@ -445,7 +448,10 @@ public partial class TouchControlsOverlay : Control
 	{
 		if (touchEvent.Pressed)
 		{
+			if (_isGesturing && touchEvent.Index != _gestureIndex)
+				return;
 			// Start gesture tracking
+			_gestureIndex = touchEvent.Index;
 			_gestureStartPos = touchEvent.Position;
 			_gestureStartTime = (float)Time.GetTicksMsec() / 1000.0f;
 			_isGesturing = true;
@@ -456,6 +462,8 @@ public partial class TouchControlsOverlay : Control
 		}
 		else
 		{
+			if (_isGesturing && touchEvent.Index != _gestureIndex)
+				return;
 			// End gesture - CRITICAL: Stop any continuous movement
 			if (_isDraggingContinuously)
 			{
@@ -479,6 +487,8 @@ public partial class TouchControlsOverlay : Control
 	
 	private void HandleDragGesture(InputEventScreenDrag dragEvent)
 	{
+		if (_isGesturing && dragEvent.Index != _gestureIndex)
+			return;
 		float currentTime = (float)Time.GetTicksMsec() / 1000.0f;
 		_lastDragTime = currentTime; // Update drag timestamp
 		_lastDragPosition = dragEvent.Position;
