@@ -579,6 +579,14 @@ public partial class TournamentManager : Control
         // The dialog's own OK button is relabelled as cancel. Only the added start button begins
         // the duel.
         dialog.OkButtonText = Tr("Abbrechen");
+        Action cancelSeatAssignment = () =>
+        {
+            _currentMatch.State = MatchState.Pending;
+            UpdateTournamentDisplay();
+            dialog.QueueFree();
+        };
+        dialog.Confirmed += cancelSeatAssignment;
+        dialog.Canceled += cancelSeatAssignment;
         AddChild(dialog);
 
         var vbox = new VBoxContainer();
