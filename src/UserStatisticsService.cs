@@ -783,7 +783,7 @@ public partial class UserStatisticsService : Node
 				var localValue = _localStats.ContainsKey(statName) ? _localStats[statName] : 0;
 
 				// For "best" or "highest" type stats, take the maximum
-				if (IsMaximumStat(statName))
+				if (IsMaximumStat(statName) && !IsMinimumStat(statName))
 				{
 					var localDouble = Convert.ToDouble(localValue);
 					var backendDouble = Convert.ToDouble(actualValue);
@@ -835,7 +835,7 @@ public partial class UserStatisticsService : Node
 
 	private bool IsMinimumStat(string statName)
 	{
-		return statName.Contains("best_") && (statName.Contains("time") || statName.Contains("speed"));
+		return statName.StartsWith("best_") && (statName.Contains("time") || statName.Contains("speed"));
 	}
 
 	private async Task UploadLocalStatsToBackend()
