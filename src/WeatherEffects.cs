@@ -153,6 +153,7 @@ public partial class WeatherEffects : Control
         _fogDensity = intensity * 0.4f;
         _fogColor = new Color(0.8f, 0.8f, 0.8f, _fogDensity);
         _spawnRate = intensity * 5f; // Occasional mist particles
+        _maxParticles = (int)(_spawnRate * 12.0f); // Rate times the longest mist lifetime
         _gravityDirection = Vector2.Zero; // Floating particles
         _particleSpeed = 10.0f + (intensity * 5.0f);
         _windForce = intensity * 5.0f;
@@ -205,9 +206,9 @@ public partial class WeatherEffects : Control
     {
         var particle = new WeatherParticle();
 
-        if (_currentWeather == WeatherCondition.Fog || _currentWeather == WeatherCondition.Mist)
+        if (_currentWeather == WeatherCondition.Fog || _currentWeather == WeatherCondition.Mist || _currentWeather == WeatherCondition.Clouds)
         {
-            // Fog particles spawn across the screen
+            // Fog and cloud particles spawn across the screen
             particle.Position = new Vector2(
                 GD.Randf() * _spawnArea.X,
                 GD.Randf() * _spawnArea.Y
@@ -249,7 +250,7 @@ public partial class WeatherEffects : Control
     {
         var size = _currentWeather switch
         {
-            WeatherCondition.Rain or WeatherCondition.Drizzle => GD.Randf() * 2.0f + 1.0f,
+            WeatherCondition.Rain or WeatherCondition.Drizzle or WeatherCondition.Thunderstorm => GD.Randf() * 2.0f + 1.0f,
             WeatherCondition.Snow => GD.Randf() * 4.0f + 2.0f,
             WeatherCondition.Mist or WeatherCondition.Fog => GD.Randf() * 20.0f + 10.0f,
             _ => GD.Randf() * 3.0f + 2.0f
@@ -261,7 +262,7 @@ public partial class WeatherEffects : Control
     {
         var lifetime = _currentWeather switch
         {
-            WeatherCondition.Rain or WeatherCondition.Drizzle => 3.0f + GD.Randf() * 2.0f,
+            WeatherCondition.Rain or WeatherCondition.Drizzle or WeatherCondition.Thunderstorm => 3.0f + GD.Randf() * 2.0f,
             WeatherCondition.Snow => 5.0f + GD.Randf() * 3.0f,
             WeatherCondition.Mist or WeatherCondition.Fog => 8.0f + GD.Randf() * 4.0f,
             _ => 4.0f + GD.Randf() * 2.0f
@@ -394,6 +395,7 @@ public partial class WeatherEffects : Control
         {
             case WeatherCondition.Rain:
             case WeatherCondition.Drizzle:
+            case WeatherCondition.Thunderstorm:
                 // Rain drops as short streaks
                 var dropEnd = pos + particle.Velocity.Normalized() * (particle.Size * 3.0f);
                 DrawLine(pos, dropEnd, color, particle.Size * 0.5f);
