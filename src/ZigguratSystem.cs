@@ -31,9 +31,9 @@ public partial class ZigguratSystem : EnhancementSystem
             Purity = purity;
             TypeCounts = typeCounts;
             ComponentTypes = typeCounts.Keys.ToList();
-            // Wall-clock seconds, not game time, so the later charge bonus keeps growing while the
-            // game is paused.
-            CreationTime = (float)Time.GetUnixTimeFromSystem();
+            // Real seconds since engine start, not game time, so the later charge bonus keeps
+            // growing while the game is paused.
+            CreationTime = (float)(Time.GetTicksMsec() / 1000.0);
             
             // Calculate ziggurat power based on type and purity
             ZigguratPower = CalculateBasePower();
@@ -442,7 +442,7 @@ public partial class ZigguratSystem : EnhancementSystem
         // Apply charge bonus
         if (ziggurat.IsCharged)
         {
-            float chargeTime = (float)Time.GetUnixTimeFromSystem() - ziggurat.CreationTime;
+            float chargeTime = (float)(Time.GetTicksMsec() / 1000.0) - ziggurat.CreationTime;
             // The bonus has no cap and grows by 10% per real second, so after 20 seconds the
             // factor is 3.0.
             float chargeBonus = 1.0f + (chargeTime * 0.1f); // Bonus increases over time after completion
@@ -461,7 +461,7 @@ public partial class ZigguratSystem : EnhancementSystem
         {
             if (ziggurat.IsCharged)
             {
-                float chargeTime = (float)Time.GetUnixTimeFromSystem() - ziggurat.CreationTime;
+                float chargeTime = (float)(Time.GetTicksMsec() / 1000.0) - ziggurat.CreationTime;
             }
         }
     }
