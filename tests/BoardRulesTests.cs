@@ -92,6 +92,13 @@ public class BoardRulesTests : IDisposable
     public void Clears_on_both_sides_close_up_toward_the_middle_line_and_rebalance()
     {
         var b = Board();
+        var gold = Piece(TetrominoType.I, 0, 15);
+        gold.IsSpecial = true;
+        b.PlaceTetromino(gold, true); // goldenes I in Reihe 16
+        for (int x = 4; x < GameBoard.BOARD_WIDTH; x++) b.FillObstacleCell(x, 16, TetrominoType.J);
+        Assert.Equal(new[] { 16 }, b.CheckAndClearLines());
+        Assert.Equal(100 * 2, b.CalculateLineScore(new() { 16 })); // Gold in der Linie ×2
+
         b.SeedStoneCounters(4, 4);
         FillRow(b, 15); FillRow(b, 16); FillRow(b, 20);
         b.FillObstacleCell(0, 14, TetrominoType.T);

@@ -236,6 +236,14 @@ public class GameplayTests : IDisposable
         Assert.Equal(drop * 2 - drop * 2 * 5 / 100, _gm.Score); // −5 % Punkte
         _gm.EndRunManually(); // "Lauf beenden & werten"
         Assert.Equal(GameState.GameEnded, _gm.CurrentState);
+
+        // Ein zweiter Zen-Lauf aus dem Menü zeigt das Banner einmal
+        Seconds(1);
+        Click("Zum Hauptmenü");
+        Start(GameMode.Zen);
+        for (int y = 0; y <= 14; y++) _gm.Board.FillObstacleCell(0, y, TetrominoType.L);
+        Press(InputAction.BottomHardDrop);
+        Assert.Single(Walk(_main).OfType<Label>(), l => l.Text.Contains("Feld geleert") && !l.IsQueuedForDeletion());
     }
 
     [Fact]

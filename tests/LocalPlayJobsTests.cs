@@ -522,6 +522,13 @@ public class LocalPlayJobsTests
         game.Tree.Step();
         Assert.Equal(GameState.Playing, coop.CurrentState);
 
+        // Bens Controller (unten) geht verloren: der gemeinsame Lauf hält an
+        split.GetNode<InputManager>("CoopInputManager_Bottom").EmitSignal(InputManager.SignalName.AssignedControllerDisconnected, 0, 1);
+        Assert.Equal(GameState.Paused, coop.CurrentState);
+        Assert.Contains("⏸ Pause", Texts(split));
+        Press(split, "▶ Weiter");
+        game.Tree.Step();
+
         DropUntilEnd(game, coop);
         Assert.Contains($"Gemeinsamer Lauf beendet\nAnna + Ben\n{coop.Score:N0} Punkte", Texts(split));
         Press(split, "Nochmal");
@@ -619,6 +626,9 @@ public class LocalPlayJobsTests
     {
         using var game = NewGame();
         var (split, p1, p2) = StartSplitRace(game);
+        Node bar = Walk(split).OfType<Button>().First(b => b.Text == "Pause");
+        while (bar.GetParent() != split) bar = bar.GetParent();
+        Assert.True(split.GetNode("SplitScreenHBox").GetIndex() < bar.GetIndex()); // the boards lie under the bar, Pause/Beenden stay clickable
         game.Tree.RunSeconds(1);
         Press(split, "Pause");
         float t1 = p1.GameTime, t2 = p2.GameTime;

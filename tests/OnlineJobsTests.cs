@@ -103,6 +103,13 @@ public class OnlineJobsTests
         Until(game, () => Texts(dialog).Contains("Dein Rang"), () => Texts(dialog) + "\n----\n" + Log);
         Assert.Contains(otherName, Texts(dialog));
 
+        // A row's ▶ and at once another mode (no Sprint runs yet): that mode's list still loads.
+        All<Button>(dialog).First(b => b.Text == "▶").EmitSignal(BaseButton.SignalName.Pressed);
+        var modes = All<OptionButton>(dialog).First();
+        modes.Select(1);
+        modes.EmitSignal(OptionButton.SignalName.ItemSelected, 1L);
+        Until(game, () => !Texts(dialog).Contains("Lade") && Texts(dialog).Contains("Noch keine Einträge"), () => Texts(dialog));
+
         // Back in the menu, the rival line names the player ranked above.
         dialog.Hide();
         game.Tree.RunSeconds(91);
@@ -176,6 +183,16 @@ public class OnlineJobsTests
         Until(game, () => relayed);
         Until(game, () => Texts(game.Main).Contains("1,234 P") || Texts(game.Main).Contains("1.234 P"), () => Texts(game.Main));
         Assert.NotEmpty(All<LiveOpponentView>(game.Main));
+
+        // Esc, "Aufgeben & Hauptmenü", then "Weiterspielen": back in the pause menu, the game runs on.
+        game.Main._Input(new InputEventKey { Keycode = Key.Escape, Pressed = true });
+        var pause = game.Main.GetNode<PauseMenu>("GameScene/PauseMenu");
+        ButtonIn(pause, "Aufgeben & Hauptmenü").EmitSignal(BaseButton.SignalName.Pressed);
+        var forfeit = All<ConfirmationDialog>(game.Main).Last(d => d.Visible && d.Title.Contains("Live-Match aufgeben?"));
+        forfeit.GetCancelButton().EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        Assert.True(pause.Visible);
+        Assert.False(game.Tree.Paused);
     }
 
     // ---------- J50 resume an unfinished live match ----------
@@ -453,6 +470,17 @@ public class OnlineJobsTests
         ButtonIn(dialog, "Ansehen").EmitSignal(BaseButton.SignalName.Pressed);
         Until(game, () => menu.GetNodeOrNull("ProfileLoadDialog") != null, () => Texts(dialog));
         Assert.Contains("hash=", System.IO.File.ReadAllText(System.IO.Path.Combine(OS.GetUserDataDir(), "download_game.json")));
+
+        // Closed again; after re-sorting the list, Ansehen opens the run once more.
+        menu.GetNode<AcceptDialog>("ProfileLoadDialog").EmitSignal(Window.SignalName.CloseRequested);
+        game.Tree.Step();
+        var sort = All<OptionButton>(dialog).First();
+        sort.Select(1);
+        sort.EmitSignal(OptionButton.SignalName.ItemSelected, 1L);
+        game.Tree.Step();
+        Assert.Null(menu.GetNodeOrNull("ProfileLoadDialog"));
+        All<Button>(dialog).First(b => b.Text == "Ansehen" && !b.Disabled).EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => menu.GetNodeOrNull("ProfileLoadDialog") != null, () => Texts(dialog));
     }
 
     // ---------- J48 group room ----------
@@ -873,6 +901,14 @@ public class OnlineJobsTests
             // What the statistics screen's sync button runs (the screen itself finds no service, see report).
             stats.SyncStatsWithBackend();
             a.Tree.RunSeconds(3);
+            // A faster sprint time beats the slower one already on the server.
+            stats.UpdateMinStat("best_sprint_time", 95);
+            stats.SyncStatsWithBackend();
+            a.Tree.RunSeconds(3);
+            stats.UpdateMinStat("best_sprint_time", 80);
+            stats.SyncStatsWithBackend();
+            a.Tree.RunSeconds(3);
+            Assert.Equal(80, stats.GetStat<int>("best_sprint_time"));
         }
         using var game = new GameFixture(server.Url);
         Consent(game);
