@@ -106,7 +106,7 @@ public partial class MainMenu : Control
             dialog.QueueFree();
         }
 
-        // This half names the waiting room's parts differently from the half in MainMenu.18.cs:
+        // This half names the waiting room's parts differently from the half in MainMenu.DialogHandlers.cs:
         // amx is the menu, ani draws the room, anc the chat.
         internal MainMenu amx => menu;
 
