@@ -330,8 +330,8 @@ public partial class LiveOpponentView : Control
     public override void _Draw()
     {
         float zoneW = 13 * Cell, bodyH = 34 * Cell;
-        float hh = HeaderHNow;
-        var bg = new Rect2(0, 0, zoneW + 10, hh + bodyH + 8);
+        float headerHeight = HeaderHNow;
+        var bg = new Rect2(0, 0, zoneW + 10, headerHeight + bodyH + 8);
         DrawRect(bg, new Color(0.04f, 0.06f, 0.11f, 0.92f));
         DrawRect(bg, new Color(1f, 0.84f, 0.42f, 0.35f), false, 1f);
         var font = GetThemeDefaultFont();
@@ -341,7 +341,7 @@ public partial class LiveOpponentView : Control
         if (_statusLine != "") { hy += 14f; DrawString(font, new Vector2(6, hy), _statusLine, HorizontalAlignment.Left, -1, 10, new Color(0.62f, 0.68f, 0.8f)); }
         if (_puppet == null || !GodotObject.IsInstanceValid(_puppet) || _puppet.Board == null) return;
         var b = _puppet.Board;
-        float ox = 5, oy = hh;
+        float ox = 5, oy = headerHeight;
         // The boundary is drawn below the middle-line row, so that row counts as part of the top
         // zone, just as y <= MiddleLine does when coloring cells.
         float hy2 = oy + (b.MiddleLine + 1) * Cell;

@@ -7,7 +7,7 @@ using GodotDictionary = Godot.Collections.Dictionary;
 public partial class MainMenu : Control
 {
 	/// <summary>Turnier-Lobby: zeichnet Teilnehmer, Runden und den eigenen nächsten Schritt aus dem Serverstand.</summary>
-	private sealed partial class gy
+	private sealed partial class TournamentBoardView
 	{
 		/// <summary>
 		/// Rebuilds the lobby from a full server snapshot each time, so the old rows and buttons
@@ -39,7 +39,7 @@ public partial class MainMenu : Control
 			if (status == "open")
 			{
 				Label header = new Label();
-				header.Text = string.Format(aoo.Tr("Lobby — {0} von {1} Teilnehmern"),
+				header.Text = string.Format(menu.Tr("Lobby — {0} von {1} Teilnehmern"),
 					players.Count, (int)tour["size_cap"].AsDouble());
 				header.AddThemeFontSizeOverride("font_size", 15);
 				content.AddChild(header);
@@ -48,7 +48,7 @@ public partial class MainMenu : Control
 					GodotDictionary player = playerVar.AsGodotDictionary();
 					bool isMe = player["voter"].AsString() == myVoter;
 					Label row = new Label();
-					row.Text = string.Format(aoo.Tr("{0}  ·  Duo {1} · Best {2:N0} · {3:N0} L"),
+					row.Text = string.Format(menu.Tr("{0}  ·  Duo {1} · Best {2:N0} · {3:N0} L"),
 						player["name"].AsString(),
 						(int)player["duo_avg"].AsDouble(),
 						(long)player["best_score"].AsDouble(),
@@ -60,12 +60,12 @@ public partial class MainMenu : Control
 					content.AddChild(row);
 				}
 				statusLabel.Text = string.Format(
-					aoo.Tr("Regeln: {0} min pro Match · Start-Takt {1} · Auslosung zufällig, Freilose füllen auf."),
+					menu.Tr("Regeln: {0} min pro Match · Start-Takt {1} · Auslosung zufällig, Freilose füllen auf."),
 					RoomVal(rules, "time_limit_min", 5).AsInt32(),
 					RoomVal(rules, "start_takt", 1).AsInt32());
 				if (isHost)
 				{
-					Button startButton = new Button { Text = aoo.Tr("🎲 Auslosen & starten") };
+					Button startButton = new Button { Text = menu.Tr("🎲 Auslosen & starten") };
 					startButton.CustomMinimumSize = new Vector2(280f, 44f);
 					startButton.ThemeTypeVariation = "PrimaryButton";
 					// At least two players are needed to draw pairings, so the button stays
@@ -77,7 +77,7 @@ public partial class MainMenu : Control
 						// It is enabled again only if the request or the server reply fails; on
 						// success the new snapshot replaces the button.
 						startButton.Disabled = true;
-						aoo.TournamentPost(new GodotDictionary { ["action"] = "start", ["code"] = code },
+						menu.TournamentPost(new GodotDictionary { ["action"] = "start", ["code"] = code },
 							(ok, d) =>
 							{
 								if (ok && RoomOk(d))
@@ -101,8 +101,8 @@ public partial class MainMenu : Control
 				Label roundLabel = new Label
 				{
 					Text = roundNo == round && status == "running"
-						? string.Format(aoo.Tr("Runde {0} — läuft"), roundNo)
-						: string.Format(aoo.Tr("Runde {0}"), roundNo)
+						? string.Format(menu.Tr("Runde {0} — läuft"), roundNo)
+						: string.Format(menu.Tr("Runde {0}"), roundNo)
 				};
 				roundLabel.AddThemeFontSizeOverride("font_size", 15);
 				roundLabel.AddThemeColorOverride("font_color", new Color(1f, 0.84f, 0.42f));
@@ -154,10 +154,10 @@ public partial class MainMenu : Control
 					}
 				}
 				statusLabel.Text = winnerVoter == myVoter
-					? aoo.Tr("🏆 DU bist Turniersieger! Die Linien aller Matches gehen als dein Community-Beitrag ein.")
-					: string.Format(aoo.Tr("🏆 Turniersieger: {0}"), winnerName);
+					? menu.Tr("🏆 DU bist Turniersieger! Die Linien aller Matches gehen als dein Community-Beitrag ein.")
+					: string.Format(menu.Tr("🏆 Turniersieger: {0}"), winnerName);
 				TournamentMemory.Forget();
-				leaveButton.Text = aoo.Tr("Schließen");
+				leaveButton.Text = menu.Tr("Schließen");
 				return;
 			}
 
@@ -184,7 +184,7 @@ public partial class MainMenu : Control
 				{
 					Button playButton = new Button
 					{
-						Text = string.Format(aoo.Tr("▶\uFE0F Dein Match spielen (Runde {0})"), round)
+						Text = string.Format(menu.Tr("▶\uFE0F Dein Match spielen (Runde {0})"), round)
 					};
 					playButton.CustomMinimumSize = new Vector2(300f, 46f);
 					playButton.ThemeTypeVariation = "PrimaryButton";
@@ -201,19 +201,19 @@ public partial class MainMenu : Control
 							dialog.Hide();
 							dialog.QueueFree();
 						}
-						aoo.StartTournamentMatch(code, (int)seed, rules);
+						menu.StartTournamentMatch(code, (int)seed, rules);
 					};
 					actionWrap.AddChild(playButton);
-					statusLabel.Text = aoo.Tr("Dein Gegner wartet — gleiche Steine, der Score entscheidet.");
+					statusLabel.Text = menu.Tr("Dein Gegner wartet — gleiche Steine, der Score entscheidet.");
 					return;
 				}
-				statusLabel.Text = aoo.Tr("Endmeldung abgegeben — warte auf den Gegner.");
+				statusLabel.Text = menu.Tr("Endmeldung abgegeben — warte auf den Gegner.");
 				return;
 			}
 			// An unset status text stays as it was for a player whose match in this round is
 			// already decided. That case only shows the round results.
 			if (myMatch == null)
-				statusLabel.Text = aoo.Tr("Du bist nicht mehr im Rennen — zuschauen oder verlassen.");
+				statusLabel.Text = menu.Tr("Du bist nicht mehr im Rennen — zuschauen oder verlassen.");
 		}
 
 		/// <summary>Fragt den Turnierstand ab, solange die Lobby offen und sichtbar ist.</summary>
@@ -224,7 +224,7 @@ public partial class MainMenu : Control
 			if (busy || closed || !GodotObject.IsInstanceValid(dialog) || !dialog.Visible)
 				return;
 			busy = true;
-			aoo.TournamentPost(new GodotDictionary { ["action"] = "state", ["code"] = code },
+			menu.TournamentPost(new GodotDictionary { ["action"] = "state", ["code"] = code },
 				(ok, d) =>
 				{
 					// Cleared before the ok check, so a failed request does not stop later polls.
@@ -239,7 +239,7 @@ public partial class MainMenu : Control
 			// Set before the leave request, so state replies that arrive afterwards are ignored by
 			// Render. The leave request's reply is ignored.
 			closed = true;
-			aoo.TournamentPost(new GodotDictionary { ["action"] = "leave", ["code"] = code },
+			menu.TournamentPost(new GodotDictionary { ["action"] = "leave", ["code"] = code },
 				(_, _) => { });
 			TournamentMemory.Forget();
 			if (GodotObject.IsInstanceValid(dialog))
@@ -319,7 +319,7 @@ public partial class MainMenu : Control
 			GodotDictionary data = parsed.AsGodotDictionary();
 			if (!data.TryGetValue("entries", out Variant entriesVar))
 				return;
-			hg board = default;
+			RivalBoard board = default;
 			board.entries = entriesVar.AsGodotArray();
 			// With fewer than two entries there is no rival to name.
 			if (board.entries.Count < 2)
@@ -344,23 +344,23 @@ public partial class MainMenu : Control
 			if (myRank == 1)
 			{
 				line = string.Format(menu.Tr("🏅 Du führst den Marathon mit {0:N0} an — {1} ist dir mit {2:N0} auf den Fersen."),
-					myBest, NameAt(1, ref board), nz(1, ref board));
+					myBest, NameAt(1, ref board), RivalScoreAt(1, ref board));
 			}
 			else if (myRank >= 2 && myRank - 2 < board.entries.Count)
 			{
 				line = string.Format(menu.Tr("🏅 {0} ist im Marathon besser als du — hol dir Platz {1} mit über {2:N0} Punkten!"),
-					NameAt(myRank - 2, ref board), myRank - 1, nz(myRank - 2, ref board));
+					NameAt(myRank - 2, ref board), myRank - 1, RivalScoreAt(myRank - 2, ref board));
 			}
 			else
 			{
 				line = string.Format(menu.Tr("🏅 {0} ist im Marathon besser als du — ein Listenplatz braucht über {1:N0} Punkte!"),
-					NameAt(board.entries.Count - 1, ref board), nz(board.entries.Count - 1, ref board));
+					NameAt(board.entries.Count - 1, ref board), RivalScoreAt(board.entries.Count - 1, ref board));
 			}
 			menu._rivalLine.Text = line;
 			menu._rivalLine.Visible = true;
 		}
 
-		internal string NameAt(int idx, ref hg board)
+		internal string NameAt(int idx, ref RivalBoard board)
 		{
 			string name = board.entries[idx].AsGodotDictionary().TryGetValue("name", out Variant nameVar)
 				? nameVar.AsString()
@@ -373,7 +373,7 @@ public partial class MainMenu : Control
 	}
 
 	/// <summary>Ranglisten-Dialog: Liste laden, Zellen füllen, Eintragskarte zeigen.</summary>
-	private sealed partial class hh
+	private sealed partial class LeaderboardDialogState
 	{
 		public AcceptDialog dialog;
 		public MainMenu menu;
@@ -438,8 +438,8 @@ public partial class MainMenu : Control
 			int entryRules, string entryVersion, string createdAt, int verifyState, int serverCheck, long replayId,
 			string entryVoter, bool isMe)
 		{
-			hi entry = new hi();
-			entry.aqc = this;
+			EntryCard entry = new EntryCard();
+			entry.board = this;
 			entry.isMe = isMe;
 			entry.entryVoter = entryVoter;
 			entry.name = name;
@@ -471,13 +471,13 @@ public partial class MainMenu : Control
 			gridWrap.AddChild(entry.grid);
 			box.AddChild(gridWrap);
 
-			entry.aqd(menu.Tr("🏆 Punkte"), $"{score:N0}");
-			entry.aqd(menu.Tr("📏 Linien"), $"{entryLines:N0}");
+			entry.AddRow(menu.Tr("🏆 Punkte"), $"{score:N0}");
+			entry.AddRow(menu.Tr("📏 Linien"), $"{entryLines:N0}");
 			// Play time is shown as m:ss; 125 s gives "2:05". Zero or unknown time is left out.
 			if (durS > 0)
-				entry.aqd(menu.Tr("⏱\uFE0F Spielzeit"), $"{durS / 60}:{durS % 60:D2}");
+				entry.AddRow(menu.Tr("⏱\uFE0F Spielzeit"), $"{durS / 60}:{durS % 60:D2}");
 			if (duo > 0)
-				entry.aqd(menu.Tr("💠 Duo-Wert des Laufs"), $"{duo}");
+				entry.AddRow(menu.Tr("💠 Duo-Wert des Laufs"), $"{duo}");
 
 			string verifyLabel = menu.Tr("Prüfstatus");
 			string verifyText;
@@ -489,23 +489,23 @@ public partial class MainMenu : Control
 				verifyText = menu.Tr("☑ Server-geprüft");
 			else
 				verifyText = menu.Tr("⏳ offen — prüf ihn mit ⚡!");
-			entry.aqd(verifyLabel, verifyText);
+			entry.AddRow(verifyLabel, verifyText);
 
 			if (!string.IsNullOrEmpty(entryVersion))
-				entry.aqd(menu.Tr("Version"), $"v{entryVersion} · rules {entryRules}");
+				entry.AddRow(menu.Tr("Version"), $"v{entryVersion} · rules {entryRules}");
 			// Only the date part, the first 10 characters, is shown. Shorter values are skipped to
 			// avoid an out-of-range Substring.
 			if (!string.IsNullOrEmpty(createdAt) && createdAt.Length >= 10)
-				entry.aqd(menu.Tr("📅 Gespielt am"), createdAt.Substring(0, 10));
+				entry.AddRow(menu.Tr("📅 Gespielt am"), createdAt.Substring(0, 10));
 			if (assistRun)
-				entry.aqd("🌊", menu.Tr("mit Ruhigem Start gespielt"));
+				entry.AddRow("🌊", menu.Tr("mit Ruhigem Start gespielt"));
 
 			// Watch, verify and challenge all need a stored replay, so without one the card shows
 			// only statistics.
 			if (replayId > 0)
 			{
-				hj replay = new hj();
-				replay.aqf = entry;
+				EntryReplayActions replay = new EntryReplayActions();
+				replay.entry = entry;
 				HBoxContainer actions = new HBoxContainer();
 				actions.AddThemeConstantOverride("separation", 8);
 				CenterContainer actionsWrap = new CenterContainer();
@@ -515,7 +515,7 @@ public partial class MainMenu : Control
 
 				Button watchButton = new Button { Text = menu.Tr("▶ Ansehen") };
 				watchButton.CustomMinimumSize = new Vector2(110f, 38f);
-				watchButton.Pressed += replay.aqg;
+				watchButton.Pressed += replay.Watch;
 				actions.AddChild(watchButton);
 
 				Button verifyButton = new Button { Text = menu.Tr("⚡ Prüfen") };
@@ -523,30 +523,30 @@ public partial class MainMenu : Control
 				// The mode is captured when the card opens, so changing the selector afterwards
 				// does not change which board a check reports to.
 				replay.modeForReport = modeKeys[Mathf.Clamp(modeSelect.Selected, 0, modeKeys.Length - 1)];
-				verifyButton.Pressed += replay.aqh;
+				verifyButton.Pressed += replay.Verify;
 				actions.AddChild(verifyButton);
 
 				Button duelButton = new Button
 				{
-					Text = replay.aqf.isMe
+					Text = replay.entry.isMe
 						? menu.Tr("⚔\uFE0F Nochmal schlagen")
 						: menu.Tr("⚔\uFE0F Herausfordern")
 				};
 				duelButton.TooltipText = menu.Tr("Exakt dieselben Steine — sein Lauf läuft sichtbar als Geist mit. Schlag die Punktzahl!");
 				duelButton.CustomMinimumSize = new Vector2(150f, 38f);
 				duelButton.ThemeTypeVariation = "PrimaryButton";
-				duelButton.Pressed += replay.aqi;
+				duelButton.Pressed += replay.Duel;
 				actions.AddChild(duelButton);
 			}
 
 			// Hooked up before the popup so closing the card runs the handler.
-			entry.card.VisibilityChanged += entry.aqe;
+			entry.card.VisibilityChanged += entry.OnVisibilityChanged;
 			entry.card.PopupCentered();
 		}
 	}
 
 	/// <summary>Ranglisten-Dialog: Antworten auswerten, Modus wechseln, schließen.</summary>
-	private sealed partial class hh
+	private sealed partial class LeaderboardDialogState
 	{
 		/// <summary>
 		/// Reply of the one request node: a replay fetched for ▶, ⚡ or ⚔ while fetchingReplay is
@@ -695,14 +695,14 @@ public partial class MainMenu : Control
 				if (replayId > 0)
 				{
 					// The row's buttons fetch through the same handlers as the entry card.
-					hj replay = new hj
+					EntryReplayActions replay = new EntryReplayActions
 					{
-						aqf = new hi { aqc = this, isMe = isMe, entryVoter = entryVoter, name = name },
+						entry = new EntryCard { board = this, isMe = isMe, entryVoter = entryVoter, name = name },
 						fetchId = replayId,
 						modeForReport = modeKeys[Mathf.Clamp(modeSelect.Selected, 0, modeKeys.Length - 1)]
 					};
 					Button playButton = new Button { Text = "▶", TooltipText = menu.Tr("Beleg-Replay ansehen"), CustomMinimumSize = new Vector2(40f, 30f) };
-					playButton.Pressed += replay.aqg;
+					playButton.Pressed += replay.Watch;
 					actions.AddChild(playButton);
 					Button verifyButton = new Button
 					{
@@ -710,7 +710,7 @@ public partial class MainMenu : Control
 						TooltipText = menu.Tr("DuoVerify: Lauf in Sekunden nachsimulieren und prüfen — dein Urteil wird automatisch an die Liste gemeldet (✅)"),
 						CustomMinimumSize = new Vector2(40f, 30f)
 					};
-					verifyButton.Pressed += replay.aqh;
+					verifyButton.Pressed += replay.Verify;
 					actions.AddChild(verifyButton);
 				}
 			}
@@ -773,9 +773,9 @@ public partial class MainMenu : Control
 	}
 
 	/// <summary>Eintragskarte eines Ranglisten-Eintrags: Werte-Zeilen und Schließen.</summary>
-	private sealed class hi
+	private sealed class EntryCard
 	{
-		public hh aqc;
+		public LeaderboardDialogState board;
 		public bool isMe;
 		public string entryVoter;
 		public string name;
@@ -783,7 +783,7 @@ public partial class MainMenu : Control
 		public GridContainer grid;
 
 		/// <summary>One row of the card's two-column grid: label left, value right.</summary>
-		internal void aqd(string label, string value)
+		internal void AddRow(string label, string value)
 		{
 			Label labelCell = new Label { Text = label };
 			labelCell.AddThemeFontSizeOverride("font_size", 13);
@@ -794,7 +794,7 @@ public partial class MainMenu : Control
 			grid.AddChild(valueCell);
 		}
 
-		internal void aqe()
+		internal void OnVisibilityChanged()
 		{
 			if (!card.Visible)
 				card.QueueFree();
@@ -802,16 +802,16 @@ public partial class MainMenu : Control
 	}
 
 	/// <summary>Replay-Knöpfe eines Eintrags: ansehen, prüfen, herausfordern.</summary>
-	private sealed class hj
+	private sealed class EntryReplayActions
 	{
-		public hi aqf;
+		public EntryCard entry;
 		public long fetchId;
 		public string modeForReport;
 
 		/// <summary>▶: fetches the replay to play it.</summary>
-		internal void aqg()
+		internal void Watch()
 		{
-			hh board = aqf.aqc;
+			LeaderboardDialogState board = entry.board;
 			// One fetch at a time, as the board's single request node serves every reply.
 			if (board.fetchingReplay)
 				return;
@@ -822,9 +822,9 @@ public partial class MainMenu : Control
 		}
 
 		/// <summary>⚡: fetches the replay to verify it; the verdict is reported for this entry.</summary>
-		internal void aqh()
+		internal void Verify()
 		{
-			hh board = aqf.aqc;
+			LeaderboardDialogState board = entry.board;
 			if (board.fetchingReplay)
 				return;
 			board.fetchingReplay = true;
@@ -832,30 +832,30 @@ public partial class MainMenu : Control
 			board.duelAfterFetch = false;
 			board.pendingVerifyMode = modeForReport;
 			// The own entry is reported with an empty voter.
-			board.pendingVerifyVoter = aqf.isMe ? "" : aqf.entryVoter;
+			board.pendingVerifyVoter = entry.isMe ? "" : entry.entryVoter;
 			RequestReplay();
 		}
 
 		/// <summary>⚔: fetches the replay to play the same pieces against it as a ghost.</summary>
-		internal void aqi()
+		internal void Duel()
 		{
-			hh board = aqf.aqc;
+			LeaderboardDialogState board = entry.board;
 			if (board.fetchingReplay)
 				return;
 			board.fetchingReplay = true;
 			board.verifyAfterFetch = false;
 			board.duelAfterFetch = true;
-			board.pendingDuelName = aqf.name;
+			board.pendingDuelName = entry.name;
 			RequestReplay();
 		}
 
 		private void RequestReplay()
 		{
-			hh board = aqf.aqc;
+			LeaderboardDialogState board = entry.board;
 			board.statusLabel.Text = board.menu.Tr("Lade Replay...");
 			// The card closes before the request; the list dialog handles the reply.
-			if (aqf.card != null && GodotObject.IsInstanceValid(aqf.card))
-				aqf.card.QueueFree();
+			if (entry.card != null && GodotObject.IsInstanceValid(entry.card))
+				entry.card.QueueFree();
 			if (board.http.Request("https://duoblock.example/api/leaderboard.php?action=replay&id=" + fetchId) != Error.Ok) { board.fetchingReplay = false; board.verifyAfterFetch = false; board.duelAfterFetch = false; }
 		}
 	}

@@ -143,7 +143,7 @@ public partial class MainMenu : Control
 					visible.Add(e);
 			// Sort key per selector id: 0 uses "at", 1 "score", 2 "duo". Filtering happens first,
 			// so only the rows that match the name filter are sorted.
-			visible.Sort(new LbCompareP(mode == 0 ? "at" : mode == 1 ? "score" : "duo"));
+			visible.Sort(new SharedRunComparer(mode == 0 ? "at" : mode == 1 ? "score" : "duo"));
 			// QueueFree only removes the old rows at the end of the frame, so old and new rows are
 			// briefly children together; each Render rebuilds the whole list.
 			foreach (Node c in list.GetChildren()) c.QueueFree();
@@ -707,10 +707,10 @@ public partial class MainMenu : Control
 	}
 	#endregion
 	/// <summary>Sortiert geteilte Läufe absteigend nach einem Zahlenfeld ("at", "score" oder "duo").</summary>
-	private sealed class LbCompareP : IComparer<Godot.Collections.Dictionary>
+	private sealed class SharedRunComparer : IComparer<Godot.Collections.Dictionary>
 	{
 		private readonly string _key;
-		public LbCompareP(string key) { _key = key; }
+		public SharedRunComparer(string key) { _key = key; }
 		public int Compare(Godot.Collections.Dictionary a, Godot.Collections.Dictionary b) => ReadLong(b, _key).CompareTo(ReadLong(a, _key));
 	}
 }

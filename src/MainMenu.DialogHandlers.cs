@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 public partial class MainMenu : Control
 {
-    private sealed partial class fw
+    private sealed partial class CommunityReplaysDialogState
     {
         /// <summary>
         /// Rebuilds the whole list on every call, so sorting, filtering and fresh server data all
@@ -26,30 +26,30 @@ public partial class MainMenu : Control
             switch (sortSelect.Selected)
             {
                 case 1:
-                    shownEntries.Sort((a, b) => mg(b, "score").CompareTo(mg(a, "score")));
+                    shownEntries.Sort((a, b) => ReplayEntryNum(b, "score").CompareTo(ReplayEntryNum(a, "score")));
                     break;
                 case 2:
-                    shownEntries.Sort((a, b) => mg(b, "duo").CompareTo(mg(a, "duo")));
+                    shownEntries.Sort((a, b) => ReplayEntryNum(b, "duo").CompareTo(ReplayEntryNum(a, "duo")));
                     break;
                 default:
-                    shownEntries.Sort((a, b) => mg(b, "id").CompareTo(mg(a, "id")));
+                    shownEntries.Sort((a, b) => ReplayEntryNum(b, "id").CompareTo(ReplayEntryNum(a, "id")));
                     break;
             }
             // Telling "nothing matches" apart from "nothing shared yet" needs both counts; the
             // filter only empties the copy.
             if (shownEntries.Count == 0 && entries.Count > 0)
-                statusLabel.Text = aks.Tr("Kein Treffer für diesen Filter.");
+                statusLabel.Text = menu.Tr("Kein Treffer für diesen Filter.");
             else if (entries.Count == 0)
-                statusLabel.Text = aks.Tr("Noch keine geteilten Läufe — sei die/der Erste! (🌐 Teilen im Replay-Dialog)");
+                statusLabel.Text = menu.Tr("Noch keine geteilten Läufe — sei die/der Erste! (🌐 Teilen im Replay-Dialog)");
             else
                 statusLabel.Text = "";
             foreach (var entry in shownEntries)
             {
-                long id = mg(entry, "id");
+                long id = ReplayEntryNum(entry, "id");
                 string name = entry.TryGetValue("name", out var nv) ? nv.AsString() : "?";
                 string mode = entry.TryGetValue("mode", out var mv) ? mv.AsString() : "";
-                long score = mg(entry, "score");
-                long duo = mg(entry, "duo");
+                long score = ReplayEntryNum(entry, "score");
+                long duo = ReplayEntryNum(entry, "duo");
                 string version = entry.TryGetValue("version", out var vv) ? vv.AsString() : "";
                 var row = new HBoxContainer();
                 row.AddThemeConstantOverride("separation", 8);
@@ -63,7 +63,7 @@ public partial class MainMenu : Control
                 info.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
                 row.AddChild(info);
                 var watchBtn = new Button();
-                watchBtn.Text = aks.Tr("▶ Ansehen");
+                watchBtn.Text = menu.Tr("▶ Ansehen");
                 watchBtn.CustomMinimumSize = new Vector2(104, 32);
                 // Per-row copies of id and name are what the button handlers capture and read when
                 // pressed.
@@ -77,13 +77,13 @@ public partial class MainMenu : Control
                     // Must be reset here, or a watch request made after a duel request would start
                     // a duel instead.
                     duelAfterFetch = false;
-                    statusLabel.Text = aks.Tr("Lade Replay...");
+                    statusLabel.Text = menu.Tr("Lade Replay...");
                     http.Request($"https://community.example/api/replays.php?action=fetch&id={fetchId}", null, HttpClient.Method.Get, "");
                 };
                 row.AddChild(watchBtn);
                 var duelBtn = new Button();
                 duelBtn.Text = "⚔\uFE0F";
-                duelBtn.TooltipText = aks.Tr("Nachspielen: exakt dieselben Steine, schlag die Punktzahl dieses Laufs!");
+                duelBtn.TooltipText = menu.Tr("Nachspielen: exakt dieselben Steine, schlag die Punktzahl dieses Laufs!");
                 duelBtn.CustomMinimumSize = new Vector2(40, 32);
                 string ghostName = name;
                 duelBtn.Pressed += () =>
@@ -92,7 +92,7 @@ public partial class MainMenu : Control
                     fetching = true;
                     duelAfterFetch = true;
                     duelGhostName = ghostName;
-                    statusLabel.Text = aks.Tr("Lade Replay...");
+                    statusLabel.Text = menu.Tr("Lade Replay...");
                     http.Request($"https://community.example/api/replays.php?action=fetch&id={fetchId}", null, HttpClient.Method.Get, "");
                 };
                 row.AddChild(duelBtn);
@@ -119,7 +119,7 @@ public partial class MainMenu : Control
             // work again.
             if (result != 0 || code != 200)
             {
-                statusLabel.Text = aks.Tr("Community-Replays derzeit nicht erreichbar.");
+                statusLabel.Text = menu.Tr("Community-Replays derzeit nicht erreichbar.");
                 fetching = false;
                 return;
             }
@@ -154,7 +154,7 @@ public partial class MainMenu : Control
                             string duelCode = TryBuildDuelCodeFromReplay(path);
                             if (duelCode == null)
                             {
-                                statusLabel.Text = aks.Tr("Dieses Replay trägt noch nicht alle Duell-Daten (zu altes Format).");
+                                statusLabel.Text = menu.Tr("Dieses Replay trägt noch nicht alle Duell-Daten (zu altes Format).");
                                 // The dialog stays open here, so the player can pick another
                                 // replay; the using block still closes the file.
                                 return;
@@ -164,11 +164,11 @@ public partial class MainMenu : Control
                             GameManager.ActiveGhostReplayText = data.AsString();
                             GameManager.ActiveGhostName = duelGhostName;
                             dialog.Hide();
-                            aks.JoinChallenge(duelCode);
+                            menu.JoinChallenge(duelCode);
                             return;
                         }
                         dialog.Hide();
-                        aks.EmitSignal(MainMenu.SignalName.PlayReplayRequested, path);
+                        menu.EmitSignal(MainMenu.SignalName.PlayReplayRequested, path);
                     }
                 }
             }
@@ -267,7 +267,7 @@ public partial class MainMenu : Control
             var title = new Label { Text = menu.Tr("🏆 Heute vorn"), HorizontalAlignment = HorizontalAlignment.Center };
             title.LabelSettings = new LabelSettings { FontSize = 12, FontColor = new Color(1f, 0.84f, 0.42f) };
             topBox.AddChild(title);
-            gg cells;
+            DailyTopGrid cells;
             cells.grid = new GridContainer();
             cells.grid.Columns = 4;
             cells.grid.AddThemeConstantOverride("h_separation", 12);
@@ -295,12 +295,12 @@ public partial class MainMenu : Control
                     3 => "🥉",
                     _ => $"{place}."
                 };
-                no(medal, 30, HorizontalAlignment.Left, false, ref cells);
-                no(name, 150, HorizontalAlignment.Left, true, ref cells);
+                AddDailyTopCell(medal, 30, HorizontalAlignment.Left, false, ref cells);
+                AddDailyTopCell(name, 150, HorizontalAlignment.Left, true, ref cells);
                 // Duration in seconds as m:ss, e.g. 125 becomes "2:05"; a win without a duration
                 // shows only the check mark.
-                no(won ? (dur > 0 ? $"✔ {dur / 60}:{dur % 60:D2}" : "✔") : "—", 60, HorizontalAlignment.Right, false, ref cells);
-                no($"{score:N0} P.", 80, HorizontalAlignment.Right, false, ref cells);
+                AddDailyTopCell(won ? (dur > 0 ? $"✔ {dur / 60}:{dur % 60:D2}" : "✔") : "—", 60, HorizontalAlignment.Right, false, ref cells);
+                AddDailyTopCell($"{score:N0} P.", 80, HorizontalAlignment.Right, false, ref cells);
             }
         }
 
@@ -421,7 +421,7 @@ public partial class MainMenu : Control
         }
     }
 
-    private sealed partial class gr
+    private sealed partial class RoomLobbyState
     {
         public string code;
         public Button copyButton;
@@ -619,7 +619,7 @@ public partial class MainMenu : Control
                 }
                 return;
             }
-            menu.RoomPost(new Godot.Collections.Dictionary { ["action"] = "state", ["code"] = code }, anl);
+            menu.RoomPost(new Godot.Collections.Dictionary { ["action"] = "state", ["code"] = code }, OnStateReply);
         }
     }
 }

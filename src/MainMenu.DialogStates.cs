@@ -8,7 +8,7 @@ public partial class MainMenu : Control
 	/// <summary>
 	/// Zustand des Abstimmungsdialogs für das Gemeinschaftsziel.
 	/// </summary>
-	private sealed partial class eq
+	private sealed partial class VoteDialogState
 	{
 		internal void OnVoteRequestCompleted(long result, long code, string[] headers, byte[] body)
 		{
@@ -17,7 +17,7 @@ public partial class MainMenu : Control
 			busy = false;
 			if (result != (long)HttpRequest.Result.Success || code != 200)
 			{
-				statusLabel.Text = agn.Tr("Abstimmung derzeit nicht erreichbar.");
+				statusLabel.Text = menu.Tr("Abstimmung derzeit nicht erreichbar.");
 				// The pending vote is dropped on any failure, so SaveVote only ever records a vote
 				// the server answered with a candidate list.
 				pendingVote = null;
@@ -38,7 +38,7 @@ public partial class MainMenu : Control
 			{
 				mgr.SaveVote(pendingVote);
 				pendingVote = null;
-				statusLabel.Text = agn.Tr("Danke für deine Stimme! 🗳\uFE0F");
+				statusLabel.Text = menu.Tr("Danke für deine Stimme! 🗳\uFE0F");
 			}
 			else
 			{
@@ -46,7 +46,7 @@ public partial class MainMenu : Control
 				// user.
 				statusLabel.Text = "";
 			}
-			agp(candidates.AsGodotArray());
+			RenderCandidates(candidates.AsGodotArray());
 		}
 
 		internal void OnFilterChanged(string text)
@@ -55,7 +55,7 @@ public partial class MainMenu : Control
 			// does nothing.
 			if (lastCandidates != null)
 			{
-				agp(lastCandidates);
+				RenderCandidates(lastCandidates);
 			}
 		}
 
@@ -74,7 +74,7 @@ public partial class MainMenu : Control
 	private sealed class VoteButtonState
 	{
 		public string candidateId;
-		public eq vote;
+		public VoteDialogState vote;
 
 		internal void SendVote()
 		{
@@ -88,7 +88,7 @@ public partial class MainMenu : Control
 			// Stored before sending so OnVoteRequestCompleted can persist exactly this candidate
 			// once the server confirms.
 			vote.pendingVote = candidateId;
-			vote.statusLabel.Text = vote.agn.Tr("Sende...");
+			vote.statusLabel.Text = vote.menu.Tr("Sende...");
 			var payload = new Godot.Collections.Dictionary
 			{
 				["action"] = "vote",
@@ -475,14 +475,14 @@ public partial class MainMenu : Control
 	/// <summary>
 	/// Zustand der Bestenliste mit Filter, Sortierung und Duell-Anbindung.
 	/// </summary>
-	private sealed partial class fw
+	private sealed partial class CommunityReplaysDialogState
 	{
 		public VBoxContainer list;
 		public LineEdit filterInput;
 		public System.Collections.Generic.List<Godot.Collections.Dictionary> entries;
 		public OptionButton sortSelect;
 		public Label statusLabel;
-		public MainMenu aks;
+		public MainMenu menu;
 		public bool fetching;
 		public bool duelAfterFetch;
 		public HttpRequest http;
@@ -493,9 +493,9 @@ public partial class MainMenu : Control
 	/// <summary>
 	/// Zustand des Abstimmungsdialogs: Felder und Kandidatenliste.
 	/// </summary>
-	private sealed partial class eq
+	private sealed partial class VoteDialogState
 	{
-		public MainMenu agn;
+		public MainMenu menu;
 		public CommunityGoalManager mgr;
 		public AcceptDialog dialog;
 		public HttpRequest http;
@@ -512,7 +512,7 @@ public partial class MainMenu : Control
 		/// Draws the candidates ({id, icon, name, votes}) whose name holds the filter text, each
 		/// with its own vote button.
 		/// </summary>
-		internal void agp(Godot.Collections.Array candidates)
+		internal void RenderCandidates(Godot.Collections.Array candidates)
 		{
 			lastCandidates = candidates;
 			foreach (Node child in listBox.GetChildren())
@@ -536,9 +536,9 @@ public partial class MainMenu : Control
 				var label = MakeWrapLabel($"{icon} {name}".Trim(), 320f, 14);
 				label.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 				row.AddChild(label);
-				row.AddChild(MakeWrapLabel(string.Format(agn.Tr("{0} Stimmen"), ReadInt(candidate, "votes", 0)), 80f, 12, new Color(0.7f, 0.76f, 0.86f, 1f)));
+				row.AddChild(MakeWrapLabel(string.Format(menu.Tr("{0} Stimmen"), ReadInt(candidate, "votes", 0)), 80f, 12, new Color(0.7f, 0.76f, 0.86f, 1f)));
 				var voteButton = new Button();
-				voteButton.Text = agn.Tr("🗳\uFE0F Abstimmen");
+				voteButton.Text = menu.Tr("🗳\uFE0F Abstimmen");
 				voteButton.CustomMinimumSize = new Vector2(120f, 32f);
 				voteButton.Pressed += new VoteButtonState { candidateId = candidate.TryGetValue("id", out Variant idValue) ? idValue.AsString() : "", vote = this }.SendVote;
 				row.AddChild(voteButton);
@@ -546,7 +546,7 @@ public partial class MainMenu : Control
 			}
 			if (shown == 0 && candidates.Count > 0)
 			{
-				statusLabel.Text = agn.Tr("Kein Treffer für diese Suche.");
+				statusLabel.Text = menu.Tr("Kein Treffer für diese Suche.");
 			}
 		}
 	}

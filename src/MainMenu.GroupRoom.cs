@@ -193,8 +193,8 @@ public partial class MainMenu : Control
 
         var statusLabel = MakeWrapLabel(Tr("Warte auf Mitspieler ..."), 420, 13, new Color(0.55f, 0.8f, 1f));
         root.AddChild(statusLabel);
-        // The chat is sent and drawn by gr.SendChat, the waiting room's chat, on this lobby's fields.
-        var lobbyChat = new gr { menu = this, code = code, myVoter = myVoter, chatBox = chatBox, chatScroll = chatScroll, chatEdit = chatEdit };
+        // The chat is sent and drawn by RoomLobbyState.SendChat, the waiting room's chat, on this lobby's fields.
+        var lobbyChat = new RoomLobbyState { menu = this, code = code, myVoter = myVoter, chatBox = chatBox, chatScroll = chatScroll, chatEdit = chatEdit };
         void SendLobbyChat() => lobbyChat.SendChat();
         chatSend.Pressed += SendLobbyChat;
         chatEdit.TextSubmitted += (_) => SendLobbyChat();

@@ -28,25 +28,25 @@ public partial class MainMenu : Control
     }
 
     /// <summary>The rival line's board reply: the "entries" array of the Marathon list.</summary>
-    private struct hg
+    private struct RivalBoard
     {
         public Godot.Collections.Array entries;
     }
 
     /// <summary>The grid that the daily top list fills row by row.</summary>
-    private struct gg
+    private struct DailyTopGrid
     {
         public GridContainer grid;
     }
 
     // Score of the board entry at idx, as ScoreAt reads it.
-    private static long nz(int idx, ref hg board) => ScoreAt(board.entries, idx);
+    private static long RivalScoreAt(int idx, ref RivalBoard board) => ScoreAt(board.entries, idx);
 
     // One cell of the daily top list, as AddGridLabel builds it.
-    private static void no(string text, int minX, HorizontalAlignment align, bool clip, ref gg cells) => AddGridLabel(cells.grid, text, minX, align, clip);
+    private static void AddDailyTopCell(string text, int minX, HorizontalAlignment align, bool clip, ref DailyTopGrid cells) => AddGridLabel(cells.grid, text, minX, align, clip);
 
     // A whole-number field of a community replay entry, read as ReadLong does (missing key gives 0).
-    private static long mg(Godot.Collections.Dictionary entry, string key) => ReadLong(entry, key);
+    private static long ReplayEntryNum(Godot.Collections.Dictionary entry, string key) => ReadLong(entry, key);
 
     // A number field of a lobby player, read as ReadInt does (missing key gives the fallback).
     private static int DictNum(Godot.Collections.Dictionary d, string key, int fallback) => ReadInt(d, key, fallback);

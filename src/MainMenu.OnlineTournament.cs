@@ -168,9 +168,9 @@ public partial class MainMenu : Control
 		v.AddChild(bottomRow);
 
 		bool busy = false, closed = false;
-		// The board is drawn by gy.Render, the tournament board's renderer, on this dialog's
+		// The board is drawn by TournamentBoardView.Render, the tournament board's renderer, on this dialog's
 		// controls; a leave here closes it there as well.
-		var board = new gy { code = code, dialog = dialog, content = content, actionWrap = actionWrap, myVoter = myVoter, aoo = this, statusLabel = statusLabel, leaveButton = leaveButton };
+		var board = new TournamentBoardView { code = code, dialog = dialog, content = content, actionWrap = actionWrap, myVoter = myVoter, menu = this, statusLabel = statusLabel, leaveButton = leaveButton };
 		void Render(Godot.Collections.Dictionary tour) { board.closed |= closed; board.Render(tour); }
 		// Draws the state passed in right away, so the board is filled before the first poll two
 		// seconds later.

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 public partial class MainMenu : Control
 {
     // ── Gruppen-Raum: Warteraum (Countdown, Start, Verlassen) ──
-    private sealed partial class gr
+    private sealed partial class RoomLobbyState
     {
         internal void OnRoomUpdate(bool ok, Godot.Collections.Dictionary d)
         {
@@ -15,10 +15,10 @@ public partial class MainMenu : Control
             {
                 return;
             }
-            ani(d["room"].AsGodotDictionary());
+            DrawRoom(d["room"].AsGodotDictionary());
             if (d.ContainsKey("chat"))
             {
-                anc(d["chat"]);
+                DrawChat(d["chat"]);
             }
         }
 
@@ -35,7 +35,7 @@ public partial class MainMenu : Control
             {
                 // Rounding up keeps the number shown above zero until the deadline is really
                 // reached. Example: 1200 ms left shows 2 and 300 ms left shows 1.
-                statusLabel.Text = string.Format(amx.Tr("Start in {0} ..."), (int)Math.Ceiling(remaining / 1000d));
+                statusLabel.Text = string.Format(Menu.Tr("Start in {0} ..."), (int)Math.Ceiling(remaining / 1000d));
                 return;
             }
             // started is set before the dialog is freed. Freeing the dialog fires
@@ -48,7 +48,7 @@ public partial class MainMenu : Control
                 {
                     dialog.QueueFree();
                 }
-                amx.StartRoomGame(code, seed, rules);
+                Menu.StartRoomGame(code, seed, rules);
             }
         }
 
@@ -57,15 +57,15 @@ public partial class MainMenu : Control
             startButton.Disabled = true;
             // The reply handler is created once and reused, so each start request passes the same
             // delegate.
-            if (ana == null)
+            if (startReply == null)
             {
-                ana = OnStartReply;
+                startReply = OnStartReply;
             }
-            amx.RoomPost(new Godot.Collections.Dictionary()
+            Menu.RoomPost(new Godot.Collections.Dictionary()
             {
                 ["action"] = "start",
                 ["code"] = code,
-            }, ana);
+            }, startReply);
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ public partial class MainMenu : Control
         {
             if (ok && MainMenu.RoomOk(d))
             {
-                ani(d["room"].AsGodotDictionary());
+                DrawRoom(d["room"].AsGodotDictionary());
                 return;
             }
             if (GodotObject.IsInstanceValid(startButton))
@@ -96,7 +96,7 @@ public partial class MainMenu : Control
             // reply is ignored, so a leave that fails still forgets the room on this side.
             if (!started)
             {
-                amx.RoomPost(new Godot.Collections.Dictionary()
+                Menu.RoomPost(new Godot.Collections.Dictionary()
                 {
                     ["action"] = "leave",
                     ["code"] = code,
@@ -107,19 +107,19 @@ public partial class MainMenu : Control
         }
 
         // This half names the waiting room's parts differently from the half in MainMenu.DialogHandlers.cs:
-        // amx is the menu, ani draws the room, anc the chat.
-        internal MainMenu amx => menu;
+        // Menu is the menu, DrawRoom draws the room, DrawChat the chat.
+        internal MainMenu Menu => menu;
 
-        internal void ani(Godot.Collections.Dictionary room) => RenderRoom(room);
+        internal void DrawRoom(Godot.Collections.Dictionary room) => RenderRoom(room);
 
-        internal void anc(Variant chat) => RenderChat(chat);
+        internal void DrawChat(Variant chat) => RenderChat(chat);
 
         /// <summary>Reply handlers kept once and passed to every start or kick request.</summary>
-        internal Action<bool, Godot.Collections.Dictionary> ana;
-        internal Action<bool, Godot.Collections.Dictionary> amy;
+        internal Action<bool, Godot.Collections.Dictionary> startReply;
+        internal Action<bool, Godot.Collections.Dictionary> kickReply;
 
         // Reply of the state poll from OnTick: room and chat are drawn as OnRoomUpdate does.
-        internal void anl(bool ok, Godot.Collections.Dictionary d) => OnRoomUpdate(ok, d);
+        internal void OnStateReply(bool ok, Godot.Collections.Dictionary d) => OnRoomUpdate(ok, d);
     }
 
     // ── Gruppen-Raum: Mitspieler entfernen ──
@@ -127,7 +127,7 @@ public partial class MainMenu : Control
     {
         public Button kickBtn;
         public string targetVoter;
-        public gr room;
+        public RoomLobbyState room;
 
         internal void Kick()
         {
@@ -141,17 +141,17 @@ public partial class MainMenu : Control
                 ["target"] = targetVoter,
             };
             // One shared kick reply handler is stored on the room and reused by every KickContext.
-            if (room.amy == null)
+            if (room.kickReply == null)
             {
-                room.amy = (ok, d) =>
+                room.kickReply = (ok, d) =>
                 {
                     if (ok && MainMenu.RoomOk(d))
                     {
-                        room.ani(d["room"].AsGodotDictionary());
+                        room.DrawRoom(d["room"].AsGodotDictionary());
                     }
                 };
             }
-            room.amx.RoomPost(request, room.amy);
+            room.Menu.RoomPost(request, room.kickReply);
         }
     }
 
@@ -556,7 +556,7 @@ public partial class MainMenu : Control
     }
 
     // ── Turnier-Tafel ──
-    private sealed partial class gy
+    private sealed partial class TournamentBoardView
     {
         public string code;
         public bool closed;
@@ -564,11 +564,11 @@ public partial class MainMenu : Control
         public VBoxContainer content;
         public CenterContainer actionWrap;
         public string myVoter;
-        public MainMenu aoo;
+        public MainMenu menu;
         public Label statusLabel;
         public Button leaveButton;
         public bool busy;
-        public Action<bool, Godot.Collections.Dictionary> aop;
+        public Action<bool, Godot.Collections.Dictionary> stateReply;
 
         internal void CopyCode()
         {

@@ -355,12 +355,12 @@ public partial class MainMenu : Control
     }
 
     /// <summary>
-    /// Builds a new leaderboard dialog per call. Its state lives in an hh (the twin of
+    /// Builds a new leaderboard dialog per call. Its state lives in a LeaderboardDialogState (the twin of
     /// LeaderboardView that holds the methods), so several openings do not share fields.
     /// </summary>
     private void ShowLeaderboardDialog()
     {
-        var view = new hh { menu = this };
+        var view = new LeaderboardDialogState { menu = this };
         view.dialog = new AcceptDialog
         {
             Title = Tr("🏆 Bestenliste"),
@@ -461,7 +461,7 @@ public partial class MainMenu : Control
     /// </summary>
     private void ShowContributorsDialog()
     {
-        var view = new hh { menu = this };
+        var view = new LeaderboardDialogState { menu = this };
         view.dialog = new AcceptDialog
         {
             Title = Tr("🏅 Beitragende — Community-Ziel"),
