@@ -307,7 +307,7 @@ public static class EnGaps
         en["Übersicht & Start"] = "Overview & start";
         en["← Schritt zurück"] = "← Step back";
 
-        // Sonstige #13-Reste
+        // Sonstige Reste
         en["Credits"] = "Credits";
         // These headings end in "\n\n" because the body text is appended right after them. The
         // markup must stay balanced because it is closed within the heading itself.

@@ -38,7 +38,7 @@ public partial class GameBoard : RefCounted
     public int LastClearSide => _lastClearSide;
     public bool ShiftBlockedByDeathZone { get; private set; } = false;
 
-    // AP-Schmiede (v2.28): Versus-Druck — gecancelter/Combo-Zeilen-Druck fließt
+    // Versus-Druck — gecancelter/Combo-Zeilen-Druck fließt
     // in den Stein-Zähler der angegriffenen Seite und bewegt so ihre Mittellinie
     // nach hinten (= das Lehrbuch-Save-Fenster).
     public void ApplyLinePressure(int side, int amount)
@@ -54,10 +54,10 @@ public partial class GameBoard : RefCounted
     private int _stonesSinceLastClear = 999;
     public int MiddleLine { get; set; } = 16; // Start at 16
     public bool RebalanceOnClear { get; set; } = true; // false = Test-Modus: Clears rebalancen Steinzähler nicht
-    public readonly List<int> LastClearMirrorRows = new(); // v2.26 Spiegel-Clear-Highlight
-    public int ActiveRules = 10; // v2.31: Harmonie-Rang-Einstellung (1 = Uralt-Regeln)
-    public bool PressureGoldEnabled = true; // AP-Schmiede (v2.31): Drucklinien-Goldregel setzen
-    // v2.31 Replay: verbuchter Zeilen-Shift vom jagenden Stapel spielen
+    public readonly List<int> LastClearMirrorRows = new(); // Spiegel-Clear-Highlight
+    public int ActiveRules = 10; // Harmonie-Rang-Einstellung (1 = Uralt-Regeln)
+    public bool PressureGoldEnabled = true; // Drucklinien-Goldregel setzen
+    // Replay: verbuchter Zeilen-Shift vom jagenden Stapel spielen
     public int PendingRecordedLine = -1;
     
     // AP-Mechaniken Phase 1
@@ -67,7 +67,7 @@ public partial class GameBoard : RefCounted
     private readonly bool[,] _isBankBlock; // 4x4 bank block visual state  
     private readonly bool[,] _isKeystone;  // AP: Schlussstein-Markierung (Goldstein)
     public bool IsCellKeystone(int x, int y) => x >= 0 && x < BOARD_WIDTH && y >= 0 && y < BOARD_HEIGHT && _isKeystone[y, x];
-    // AP-Schmiede (v2.31): Drucklinien-Gold
+    // Drucklinien-Gold
     public bool GoldJustCreated = false; // Frame-Flag für den Sample-Zähler
     public const int PressureSpace = 11; // ≤11 freie Zeilen auf einer Seite = "am Stapel"
     public const int GoldPerPhaseCap = 4;
@@ -443,7 +443,7 @@ public partial class GameBoard : RefCounted
         }
     }
 
-    // v2.15: Shift-Deckel — würde die vorgeschobene Mittellinie Steine in die Todeszone (Reihen 0-1 bzw. 32-33)
+    // Shift-Deckel — würde die vorgeschobene Mittellinie Steine in die Todeszone (Reihen 0-1 bzw. 32-33)
     // schieben? Dann wird der Schub um einen Schritt verkürzt (kein Schub als letzte Option).
     private bool ShiftWouldFillDeathZone(int offset)
     {
@@ -470,7 +470,7 @@ public partial class GameBoard : RefCounted
 
     // Callback for enhancement systems to update their object positions
     public Action<int> OnMiddleLineShift { get; set; }
-    private bool _isLineClearing = false; // v2.26: Shift während Clear-Animation verhindern
+    private bool _isLineClearing = false; // Shift während Clear-Animation verhindern
     
     private void NotifyEnhancementSystemsAboutShift(int yOffset)
     {
@@ -516,10 +516,10 @@ public partial class GameBoard : RefCounted
             if (LastClearHadKeystone) break;
         }
 
-        _isLineClearing = true; // v2.26: Zeilen-Shift während der Animation blocken
+        _isLineClearing = true; // Zeilen-Shift während der Animation blocken
         int midLine = MiddleLine;
 
-        // Spiegel-Resonanz (v2.26): für jede volle Reihe den Spiegelpartner jenseits der
+        // Spiegel-Resonanz: für jede volle Reihe den Spiegelpartner jenseits der
         // Mittellinie prüfen — ebenfalls voll oder teilweise besetzt → Resonanzpaare.
         LastClearResonancePairs = 0;
         LastClearVollresonanz = false;
@@ -554,7 +554,7 @@ public partial class GameBoard : RefCounted
             }
         }
 
-        // Kompaktierung (v2.26): entfernte Zeilen verlassen das Board, jede Seite rückt
+        // Kompaktierung: entfernte Zeilen verlassen das Board, jede Seite rückt
         // zur Mittellinie hin nach, die Mittellinie selbst bleibt stehen.
         CompactAfterClear(fullLines, midLine);
         MiddleLine = midLine;
@@ -626,12 +626,12 @@ public partial class GameBoard : RefCounted
             }
         }
         
-        _isLineClearing = false; // v2.26: Shifts wieder freigeben
+        _isLineClearing = false; // Shifts wieder freigeben
 
         return fullLines;
     }
 
-    // Kompaktierung (v2.26): nicht gelöschte Zeilen rücken je Seite zur Mittellinie nach
+    // Kompaktierung: nicht gelöschte Zeilen rücken je Seite zur Mittellinie nach
     private void CompactAfterClear(List<int> clearedLines, int mid)
     {
         var cleared = new HashSet<int>(clearedLines);
@@ -712,7 +712,7 @@ public partial class GameBoard : RefCounted
         }
     }
 
-    // Zeilen-Helper für die Kompaktierung (v2.26)
+    // Zeilen-Helper für die Kompaktierung
     private void CopyRow(int src, int dst)
     {
         for (int x = 0; x < BOARD_WIDTH; x++)
@@ -824,7 +824,7 @@ public partial class GameBoard : RefCounted
 
     public void SeedStoneCounters(int top, int bottom)
     {
-        // v2.15 Zugzwang-Übung: Steinzähler aus Start-Aufgabe vorbelegen; Mittellinien-Autoshift läuft normal mit.
+        // Zugzwang-Übung: Steinzähler aus Start-Aufgabe vorbelegen; Mittellinien-Autoshift läuft normal mit.
         TopPlayedStones = top;
         BottomPlayedStones = bottom;
         CheckMiddleLineMovement();
@@ -909,7 +909,7 @@ public partial class GameBoard : RefCounted
     }
     
     // =============================================================================
-    // AP-Mechaniken Phase 1: Obstacle-System Methods
+    // Obstacle-System Methods
     // =============================================================================
     
     /// <summary>
@@ -946,7 +946,7 @@ public partial class GameBoard : RefCounted
     }
     
     /// <summary>
-    /// AP-Mechaniken Phase 1: Check if cell is part of a bank block
+    /// Check if cell is part of a bank block
     /// **PHASE 1 VISUAL MARKING - NO GAMEPLAY FUNCTIONALITY YET**
     /// </summary>
     public bool IsCellBankBlock(int x, int y)
@@ -957,7 +957,7 @@ public partial class GameBoard : RefCounted
     }
     
     /// <summary>
-    /// AP-Mechaniken Phase 1: Mark cells as bank blocks (visual only - no physics/gameplay)
+    /// Mark cells as bank blocks (visual only - no physics/gameplay)
     /// Creates a 4x4 visual marker for preparation of later intelligent systems
     /// </summary>
     public void MarkBankBlock(Vector2I topLeft, int size = 4)
@@ -1014,8 +1014,8 @@ public partial class GameBoard : RefCounted
         LastClearResonancePairs = 0;
         LastClearVollresonanz = false;
         LastClearMirrorRows.Clear();
-        ShiftBlockedByDeathZone = false; // v2.29 MK2
-        // AP-Schmiede (v2.31): Goldstein-Markierungen löschen (Reset/neue Partie)
+        ShiftBlockedByDeathZone = false;
+        // Goldstein-Markierungen löschen (Reset/neue Partie)
         if (_isKeystone != null) System.Array.Clear(_isKeystone, 0, _isKeystone.Length);
     }
     

@@ -27,10 +27,10 @@ public partial class GameRenderer : Control
 
         // This is reassigned on every update, so it clears again if the opponent's state changes
         // away from "left".
-        GameManager.LiveOpponentLeft = oppState == "left"; // v4.1.2: aktuelle Runde defensiv zu Ende bringen
+        GameManager.LiveOpponentLeft = oppState == "left"; // aktuelle Runde defensiv zu Ende bringen
         _liveTitleLabel.Text = "⚡ " + oppName;
         _liveScoreLabel.Text = string.Format(Tr("{0:N0} P · {1} L"), oppScore, oppLines);
-        // v4.1.10: Frei-Ansage — Du vor / hinter dem Gegner (grün/rot/golden).
+        // Frei-Ansage — Du vor / hinter dem Gegner (grün/rot/golden).
         int myScorePFC = _gameManager?.Score ?? 0;
         // The colour is green when you lead, red when you trail and gold on an exact tie.
         _liveScoreColor = myScorePFC > oppScore
@@ -43,7 +43,7 @@ public partial class GameRenderer : Control
         // the end headline is never overwritten by the in-play status texts below.
         if (status == "done" && winner != 0)
         {
-            _liveDone = true;                           // v4.1.10: Fortschritts-Tabelle fest einfrieren
+            _liveDone = true;                           // Fortschritts-Tabelle fest einfrieren
             // Winner 1 belongs to the host and 2 to the guest. The code treats 3 as a draw, so a
             // draw never counts as iWon.
             bool iWon = (winner == 1 && role == "host") || (winner == 2 && role == "guest");
@@ -51,20 +51,20 @@ public partial class GameRenderer : Control
             // forfeit. This holds for both a win and a loss, but the forfeit wording only appears
             // in the win headline.
             bool forfeit = (winner != 3) && (oppState != "finished"); // echtes Aufgeben ≠ Highscore
-            // v4.1.1 (ADR-035c): eindeutige, schüler-lesbare Endanzeige — Gegner immer im Klartext
+            // eindeutige, schüler-lesbare Endanzeige — Gegner immer im Klartext
             string headline = (winner == 3) ? Tr("🤝 UNENTSCHIEDEN!")
                 : (iWon ? (forfeit ? Tr("🏆 SIEG — Gegner hat aufgegeben") : Tr("🏆 GEWONNEN!")) : Tr("😔 Verloren..."));
             string detail = string.Format(Tr("Du {0:N0} — {1}: {2:N0}"), myScorePFC, oppName, oppScore);
             _liveStatusLabel.Text = headline + "\n" + detail;
-            // v4.1.1: gleiche, echte Endanzeige im Highscore-/Revanche-Feld plus Toast
+            // gleiche, echte Endanzeige im Highscore-/Revanche-Feld plus Toast
             _liveResultText = headline + "\n" + detail;
             UpdateGameOverLiveResult();
-            // v4.1.5 (ADR-035f): Endstand sofort für Freizeichnen & Replay konservieren
+            // Endstand sofort für Freizeichnen & Replay konservieren
             SyncLiveInfoIntoView();
             ShowInfoToast(headline, 4.0f);
             // The match is forgotten only after the end result has been shown and synced into the
             // view.
-            LiveMatchManager.Instance?.ForgetActiveMatch(); // v4.1.1: Match beendet
+            LiveMatchManager.Instance?.ForgetActiveMatch(); // Match beendet
             return;
         }
         if (oppState == "finished")
@@ -86,7 +86,7 @@ public partial class GameRenderer : Control
                 : (staleS > 10 ? string.Format(Tr("📡 Verbindung stockt ({0}s)"), staleS) : Tr("spielt...")));
         }
         _liveOppView?.SetTitle(_liveTitleLabel.Text);
-        // v4.1.5 (ADR-035f): Gegner-Stand in das Feldobjekt schreiben
+        // Gegner-Stand in das Feldobjekt schreiben
         SyncLiveInfoIntoView();
     }
     
@@ -97,7 +97,7 @@ public partial class GameRenderer : Control
 
         int totalCells = 20 * GameBoard.BoardWidth; // 20 Zeilen pro Seite × 13 Spalten
 
-        // v3.0.3 FIX: Take/Give umkehren - Balken zeigt, wie es AUSGLEICHEN wird
+        // Take/Give umkehren - Balken zeigt, wie es AUSGLEICHEN wird
         // Positiver Balken = bekommt unten gewinnen, negativer Balken = bekommt oben gewinnen
         // Position: 50% = Mitte, 0% = komplett unten, 100% = komplett oben
         float balancePos = 50f + (float)balance / totalCells * 50f;
@@ -105,7 +105,7 @@ public partial class GameRenderer : Control
 
         _middleLineProgress.Value = balancePos;
 
-        // v2.3: Balken-Badge — Balance-Zahl + Tausch-Ladung auf einen Blick.
+        // Balken-Badge — Balance-Zahl + Tausch-Ladung auf einen Blick.
         if (_balanceValueLabel != null)
         {
             string badge;
@@ -120,7 +120,7 @@ public partial class GameRenderer : Control
                 badge += "\n" + Tr("🔄 leer");
             else
                 badge += "\n" + string.Format(Tr("🔄 ×{0} n. Stein"), _gameManager.SwapCharges);
-            // Roadmap 2.2: Harmonie-Fortschritt sichtbar machen
+            // Harmonie-Fortschritt sichtbar machen
             int harmonieRest = _gameManager.Board?.HarmonieWindowRemaining ?? 0;
             // The harmony countdown only shows while both a window remains and a bonus side is
             // set.
@@ -129,7 +129,7 @@ public partial class GameRenderer : Control
             _balanceValueLabel.Text = badge;
         }
 
-        // v4.1.10: Farbe NUR beim Zustandswechsel setzen (vorher jeden Frame → drehte blau)
+        // Farbe NUR beim Zustandswechsel setzen (vorher jeden Frame → drehte blau)
         int ms = (balancePos < 30f || balancePos > 70f) ? 2 : ((balancePos < 40f || balancePos > 60f) ? 1 : 0);
         if (ms != _balanceStyleState)
         {
@@ -195,7 +195,7 @@ public partial class GameRenderer : Control
         int[,] shape = tetromino.Shape;
         Color color = tetromino.IsSpecial ? new Color(1.0f, 0.85f, 0.5f) : new Color(0.8f, 0.82f, 0.88f);
         
-        // v3.4.2 FIX: Steine genau im 4×4 Grid zentrieren
+        // Steine genau im 4×4 Grid zentrieren
         const int gridSize = 4;
         
         // Zuerst berechne die Bounding Box der sichtbaren Zellen
@@ -314,7 +314,7 @@ public partial class GameRenderer : Control
     
     private void OnLevelChanged(int level)
     {
-        // v3.2 (ADR-030): Level = Takt. Bei Tempo-Cap wird der Takt sichtbar gefeiert.
+        // Level = Takt. Bei Tempo-Cap wird der Takt sichtbar gefeiert.
         if (_levelLabel != null)
         {
             _levelLabel.Text = (_gameManager?.IsAtMaxSpeed ?? false)
@@ -323,8 +323,8 @@ public partial class GameRenderer : Control
         }
     }
     
-    // === v2.3 SCORE-POPUP ===
-    // "+900" steigt am Räummittelpunkt auf — flüchtig, nur informativ (UI-6 Belohnung > Verlust).
+    // === SCORE-POPUP ===
+    // "+900" steigt am Räummittelpunkt auf — flüchtig, nur informativ (Belohnung > Verlust).
     private void ShowScorePopup(int score, int[] clearedLines, Color color)
     {
         if (score <= 0 || clearedLines == null || clearedLines.Length == 0) return;
@@ -364,7 +364,7 @@ public partial class GameRenderer : Control
     {
         CreateLineClearEffect(lineCount);
 
-        // v2.6: Score-Pop + Schlüsselstein-Kennung.
+        // Score-Pop + Schlüsselstein-Kennung.
         SpawnClearJuice(clearedLines, lineCount);
         var board = _gameManager?.Board;
         Color popColor = Colors.White;
@@ -392,7 +392,7 @@ public partial class GameRenderer : Control
             if (lineCount >= 4) ShowClearBanner("★ DUOCLEAR ★", new Color(0.85f, 0.92f, 1f));
         }
 
-        // v3.4 (ADR-027): Stille — leerer Doppel-Raum hinter dem Räumen.
+        // Stille — leerer Doppel-Raum hinter dem Räumen.
         if (_gameManager?.LastClearHadStille ?? false)
             GetTree().CreateTimer(0.25).Timeout += () =>
             {
@@ -400,7 +400,7 @@ public partial class GameRenderer : Control
                     ShowClearBanner(Tr("🌬️ STILLE — +20 %"), new Color(0.6f, 0.85f, 1f));
             };
 
-        // v3.6 (ADR-029): Drehmoment — blickdicht ×2 — Belohnung des Lesens (Projekt-Prinzip 9).
+        // Drehmoment — blickdicht ×2 — Belohnung des Lesens.
         if (_gameManager?.LastClearWasDrehmoment ?? false)
         {
             SfxManager.Instance?.Play("levelup", 1f);
@@ -411,7 +411,7 @@ public partial class GameRenderer : Control
             };
         }
 
-        // v4.1 (ADR-035 W4/W9): RESONANZ im SPIEGEL — zweite, lesbare Schicht:
+        // RESONANZ im SPIEGEL — zweite, lesbare Schicht:
         // ein fadendünner Flash deutet-und-räumt die gespiegelten Reihenpaare.
         if (board != null && board.LastClearResonancePairs > 0)
         {
@@ -419,7 +419,7 @@ public partial class GameRenderer : Control
             // clear's values even if the board's last-clear fields change in the meantime.
             string resText = board.LastClearVollresonanz ? Tr("🪞 VOLLRESONANZ!") : string.Format(Tr("🪞 RESONANZ — {0} Paare"), board.LastClearResonancePairs);
             Color resColor = new Color(0.9f, 0.72f, 1f);
-            // v4.1.9: nachgelagert zeichnen, sonst überdeckt der Druckgold-Banner/J5-Zahl den räumenden Doppelzeilen-Glow.
+            // nachgelagert zeichnen, sonst überdeckt der Druckgold-Banner/J5-Zahl den räumenden Doppelzeilen-Glow.
             GetTree().CreateTimer(0.4).Timeout += () =>
             {
                 if (GodotObject.IsInstanceValid(this))
@@ -433,7 +433,7 @@ public partial class GameRenderer : Control
         }
     }
 
-    // v4.1 (ADR-035 W4/W9 + v4.1.3 Nachbesserung): Spiegel-Flash — zartes Lichtband, überlagert ALLE geladenen
+    // Spiegel-Flash — zartes Lichtband, überlagert ALLE geladenen
     // Spielfeldecken für diese Raum-Aktion und löscht nach kurzem Nachleben. Gefehlt hatte der sichtbare
     // Effekt in JEDER Ansicht (Kernbefund: bestätigte Doppelzeile optisch unsichtbar).
     private void DrawResonanceFlash()
@@ -450,7 +450,7 @@ public partial class GameRenderer : Control
             DrawRect(rect, c);
         }
     }
-    // v2.7 ADR-021: Blockstil — Harmonie (farbenblind-sicher) bzw. Takt färbt die
+    // Blockstil — Harmonie (farbenblind-sicher) bzw. Takt färbt die
     // FARBFÜLLUNG; das Icon (TetrominoType → Texturkarte) bleibt identitätstragend.
     private Color ApplyBlockStyle(Color baseColor, int boardY)
     {
@@ -476,7 +476,7 @@ public partial class GameRenderer : Control
         return tint.Lerp(baseColor, 0.12f + 0.88f * t);
     }
 
-    // === v2.6 GAME FEEL ===
+    // === GAME FEEL ===
     private bool EffectsOn => (Settings.Instance?.EffectsEnabled ?? true) && !SfxManager.Muted;
 
     private void UpdateJuice(double delta)
@@ -488,10 +488,10 @@ public partial class GameRenderer : Control
         if (Mathf.Abs(_shakeX) < 0.1f) _shakeX = 0f;
         if (Mathf.Abs(_shakeY) < 0.1f) _shakeY = 0f;
 
-        // v3.0.3 UI Polish: Mittellinien-Puls klingt ab
+        // Mittellinien-Puls klingt ab
         _midlinePulse = Mathf.Max(0f, _midlinePulse - dt * 1.1f);
         
-        // v3.0.3 UI Polish: Takt-Tint wächst mit dem Level
+        // Takt-Tint wächst mit dem Level
         float targetTint = _gameManager?.CurrentState == GameState.Playing ? Mathf.Clamp(((_gameManager?.Level ?? 1) - 1) * 0.09f, 0f, 1f) : 0f;
         _taktTint = Mathf.Lerp(_taktTint, targetTint, dt * 1.5f);
 
@@ -532,7 +532,7 @@ public partial class GameRenderer : Control
         float bottomY = _boardOffsetY + GameBoard.BoardHeight * _cellSize;
         float mlY = _boardOffsetY + (_gameManager.Board.MiddleLine + 1) * _cellSize;
         
-        // v3.0.3 UI Polish: Board-Hintergrund tint bei hohem Level
+        // Board-Hintergrund tint bei hohem Level
         if (_taktTint > 0.01f)
         {
             DrawRect(new Rect2(_boardOffsetX, topY, boardW, bottomY - topY), new Color(1f, 0.5f, 0.2f, 0.045f * _taktTint));
@@ -563,7 +563,7 @@ public partial class GameRenderer : Control
             }
         if (_midlinePulse > 0.01f)
         {
-            // v3.0.3 UI Polish: Mittellinie pulsiert im Harmonie-Rhythmus
+            // Mittellinie pulsiert im Harmonie-Rhythmus
             float thick = 3f + 9f * _midlinePulse;
             DrawRect(new Rect2(_boardOffsetX - 6f, mlY - thick / 2f, boardW + 12f, thick), new Color(1f, 0.85f, 0.35f, 0.55f * _midlinePulse));
         }
@@ -588,7 +588,7 @@ public partial class GameRenderer : Control
                     Life = 0.7f, MaxLife = 0.7f,
                     Size = Mathf.Max(3f, _cellSize * 0.22f),
                     Col = new Color(1f, 0.9f, 0.6f, 1f),
-                    // v3.0: Räum-Funken werden zur Mittellinie gezogen
+                    // Räum-Funken werden zur Mittellinie gezogen
                     PullToLine = true
                 });
             }
@@ -622,12 +622,12 @@ public partial class GameRenderer : Control
 
     private void OnGleichklangBonus(int amount)
     {
-        if (TutorialDirector.MinimalHudActive) return; // ADR-020/TU-3: keine Momentum-Toasts
+        if (TutorialDirector.MinimalHudActive) return; // keine Momentum-Toasts
         ShowClearBanner(string.Format(Tr("🤝 GLEICHKLANG +{0}"), amount), new Color(0.8f, 0.95f, 0.7f));
     }
 
-    // v2.8 ADR-022: Zen-Überlauf.
-    // v4.1.3: Meldung ohne Fachbegriff — eine vollgelaufene Seite wird geräumt,
+    // Zen-Überlauf.
+    // Meldung ohne Fachbegriff — eine vollgelaufene Seite wird geräumt,
     // 5 % der Punkte gehen verloren.
     private void OnZenOverflow(int side)
     {
@@ -635,12 +635,12 @@ public partial class GameRenderer : Control
         ShowInfoToast(side == 1 ? Tr("Die obere Seite lief voll und wurde geräumt (−5 % Punkte).") : Tr("Die untere Seite lief voll und wurde geräumt (−5 % Punkte)."), 3.5f);
     }
 
-    // === v3.0 FOCUS-ASSIST ("Blickakzent" — Dimm-Prinzip) ===
+    // === FOCUS-ASSIST ("Blickakzent" — Dimm-Prinzip) ===
     private bool FocusAssistOn => (Settings.Instance?.FocusAssistEnabled ?? false) || (_gameManager?.CalmStartWasAuto ?? false);
 
     private void UpdateFocusAssist(double delta)
     {
-        // v3.0.7 (ADR-025): wirkt nur bei eingeschaltetem Blickakzent oder im automatischen
+        // wirkt nur bei eingeschaltetem Blickakzent oder im automatischen
         // Ruhigen Start — nicht in Replays.
         float targetTop = 0f, targetBottom = 0f;
         if (FocusAssistOn && _gameManager != null && _gameManager.CurrentState == GameState.Playing
@@ -672,8 +672,8 @@ public partial class GameRenderer : Control
             DrawRect(new Rect2(_boardOffsetX, midY, boardW, botY - midY), new Color(0f, 0f, 0.02f, _focusDimBottom));
     }
 
-    // v3.0.7 (ADR-025): englischer Fachbegriff wird übersetzt.
-    // v3.1.4 (ADR-031b): Meldung nur bei automatischem Ruhigen Start bzw. verankerter Linie,
+    // englischer Fachbegriff wird übersetzt.
+    // Meldung nur bei automatischem Ruhigen Start bzw. verankerter Linie,
     // einmal pro Partie.
     private void UpdateCalmStartToast()
     {
@@ -693,7 +693,7 @@ public partial class GameRenderer : Control
         {
             return;
         }
-        // v4.1.3 HOTFIX Nr.1: Auto-Calm kann die ECHTE Standardpartie umstellen — Frage aufdecken
+        // Auto-Calm kann die ECHTE Standardpartie umstellen — Frage aufdecken
         if (!_gameManager.CalmStartWasAuto && !_gameManager.MiddleLineLockWasAuto)
         {
             return;

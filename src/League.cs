@@ -63,7 +63,7 @@ public static class League
         return i.Icon + " " + tr.Tr(i.Name);
     }
 
-    #region Placement & persistente Liga (fw-js-leagues-is-data)
+    #region Placement & persistente Liga
 
     /// <summary>
     /// Effektive Liga: höchste Stufe, deren Untergrenze der Duo-Durchschnitt hält

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Godot;
 
 /// <summary>
-/// C.9.d: Echtzeit-Live-Feld des Gegners — ein lautloses Puppet spielt die gestreamten Ops so
+/// Echtzeit-Live-Feld des Gegners — ein lautloses Puppet spielt die gestreamten Ops so
 /// live ab wie der Gegner spielt. Die Ops tragen die Zeitpunkte aus dem Wettlauf. Der
 /// Anzeige-Takt = letzter vollständig erhaltener Zeitpunkt minus einem kleinen konstanten
 /// Puffer, der nur die Funk-Schwankung glättet (1,5 s). Kommt ein Zeitpunkt nicht, bleibt die
@@ -90,7 +90,7 @@ public partial class LiveOpponentView : Control
         AddChild(_puppet);
         _puppet.StartGame(GameMode.Challenge, seed, rules);
         if (_puppet.Board != null)
-            _puppet.Board.ExternalShiftControl = true;   // gleicher Zug wie CK.6 for-both
+            _puppet.Board.ExternalShiftControl = true;   // gleicher Zug wie for-both
         // When Setup runs from SetupGhost the queue is already filled, so the puppet starts
         // running right away.
         if (_queue.Count == 0) _puppet.ProcessMode = ProcessModeEnum.Disabled;  // bis Ops kommen
@@ -102,8 +102,8 @@ public partial class LiveOpponentView : Control
     /// Geister-Modus (Insel-Challenge): spielt einen gesicherten Stream AUTONOM ab — Seed und
     /// Regeln kommen aus dem Replay-Text, die Zeit ist die Spuluhr des Geister-Laufs (kein
     /// Auto-Ausgleich, kein Puffer-Takt-Ausgleich): identischer Replay + identische Uhr ⇒
-    /// identischer Verlauf (CK.5-Replay-Garantie), unabhängig vom Gegner — nur das KI-Timing
-    /// ist echt. Gleiche bytes ⇒ gleiche Vorschau (SPEC_DAILY §3.1c); Seed-Abweichung → false.
+    /// identischer Verlauf (Replay-Garantie), unabhängig vom Gegner — nur das KI-Timing
+    /// ist echt. Gleiche bytes ⇒ gleiche Vorschau; Seed-Abweichung → false.
     /// </summary>
     public bool SetupGhost(string replayText, string opponentName)
     {
@@ -289,7 +289,7 @@ public partial class LiveOpponentView : Control
             case "ra": _puppet.ReplayForceAreaRotate(); break;
             case "lk":
                 {
-                    // #238i: zum Lock-Zeitpunkt das echte Lock-Timing aus dem Abstand zum
+                    // zum Lock-Zeitpunkt das echte Lock-Timing aus dem Abstand zum
                     // vorigen Lock ableiten (langsamer Zug bzw. Lock-Paar beider Seiten).
                     long gapMs = _lastLkMs >= 0 ? ms - _lastLkMs : ms;
                     bool slowReal = gapMs >= 4000;

@@ -131,7 +131,7 @@ public partial class Main : Node
     {
         // ✅ DuoFall-Marke für Fenster + App-Icon (SVG-Tetromnio)
         GetWindow().Title = "DuoFall";
-        GetWindow().MinSize = new Vector2I(960, 540); // U3.6: nichts wird abgeschnitten
+        GetWindow().MinSize = new Vector2I(960, 540); // nichts wird abgeschnitten
         // This call only schedules work. Nothing here depends on the managers created below yet.
         MaybeStartCliVerify(); // vor allem anderen
         if (GD.Load<Texture2D>("res://icon.svg") is Texture2D appIcon)
@@ -759,12 +759,12 @@ public partial class Main : Node
     {
         var director = GetNodeOrNull<TutorialDirector>("TutorialDirector");
         director?.Abort();
-        _inputManager.ControlledArea = InputManager.AreaRestriction.Both; // U3.3
+        _inputManager.ControlledArea = InputManager.AreaRestriction.Both;
         ShowGameScene();
         _gameManager.StartGame(mode);
     }
 
-    /// <summary>U3.3: Geführtes Tutorial über dem normalen Marathon-Lauf.</summary>
+    /// <summary>Geführtes Tutorial über dem normalen Marathon-Lauf.</summary>
     private void StartTutorial()
     {
         // Set before StartGameNow, so the run it starts already carries the flag.

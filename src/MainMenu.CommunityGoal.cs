@@ -3,7 +3,7 @@ using Godot;
 using Godot.Collections;
 
 /// <summary>
-/// TIE-396: Main Menu Script
+/// Main Menu Script
 /// Beautiful, intuitive main menu for progression system
 /// </summary>
 public partial class MainMenu : Control
@@ -26,7 +26,7 @@ public partial class MainMenu : Control
 	// How-to-play flag - stored under user:// so it survives project edits
 	private const string HowToFlagPath = "user://howto_seen.cfg";
 
-	// phosphore-community worklist (central + read-only): a progress bar whose
+	// a progress bar whose
 	// inside IS the text - max readability, and the bar reads as a progress bar.
 	// Nearly free overlay (mouse_filter IGNORE).
 	private static Label PutTextInBar(ProgressBar bar, int fontSize = 12)
@@ -70,7 +70,7 @@ public partial class MainMenu : Control
 		return l;
 	}
 
-	// phosphore-community worklist (central + read-only): TOP-LEFT corner,
+	// TOP-LEFT corner,
 	// one compact card with stacked sections (own progress · one UNIFORM bar ·
 	// contribution · tasteful vote button). The right column no longer holds
 	// the community block. Pure overlay - no layout shift anywhere.
@@ -98,7 +98,7 @@ public partial class MainMenu : Control
 		vbox.AddThemeConstantOverride("separation", 5);
 		widget.AddChild(vbox);
 
-		// Header: title + live pulse dot (phosphore v1.17.1 - society/worklist.md)
+		// Header: title + live pulse dot
 		var header = new HBoxContainer();
 		vbox.AddChild(header);
 		var titleLabel = new Label();
@@ -180,12 +180,12 @@ public partial class MainMenu : Control
 		// Initial update
 		UpdateCommunityGoalWidget();
 
-		// TIE-969: "Aktuelles" card stacks below the Community-Ziel card.
+		// "Aktuelles" card stacks below the Community-Ziel card.
 		CreateNewsWidget();
 	}
 
 	/// <summary>
-	/// TIE-967: Parse a free-text seed into an int, voiceover-friendly and
+	/// Parse a free-text seed into an int, voiceover-friendly and
 	/// deterministic. Empty -> random seed. Digits within int range -> that
 	/// number. Anything else (words) -> a stable djb2-style hash so
 	/// "kitten" always maps to the same layout.
@@ -315,14 +315,14 @@ public partial class MainMenu : Control
 		SetTwoLineText(_dailyButton, Tr("Daily Challenge") + "\n" + status);
 
 		// Collector-fed quota ("wie viele haben es heute geschafft") + disable the
-		// button once today's attempts are spent (phosphore worklist).
+		// button once today's attempts are spent.
 		_dailyButton.Disabled = exhausted;
 		_dailyButton.TooltipText = DailyQuotaText();
 		// The stamp is attached to _dailyButton, so the null check above also guards it.
 		UpdateDailyStamp(won);
 	}
 
-	// "Erledigt"-Stempel am Daily-Kärtchen (phosphore-community worklist): wer das
+	// "Erledigt"-Stempel am Daily-Kärtchen: wer das
 	// Tagesrätsel schon gelöst hat, sieht es im Hauptmenü. Ein Panel-Sibling im
 	// Button (wie die Live-Punkte der Community-/News-Karten) statt Theme-Overrides.
 	private void UpdateDailyStamp(bool won)
@@ -397,7 +397,7 @@ public partial class MainMenu : Control
 	}
 
 	/// <summary>
-	/// phosphore-ui CRITICAL (TIE-976): centered popups are clipped by screen edges
+	/// phosphore-ui CRITICAL: centered popups are clipped by screen edges
 	/// - after the deferred layout resolves the real size, shrink off-viewport
 	/// dialogs to fit and re-center. Dialogs are never exact-fit to their content
 	/// (padding constants); this is the backstop if one still comes out too big.
@@ -478,7 +478,7 @@ public partial class MainMenu : Control
 		ShowHowToPlayDialog(true, onClosed, 0);
 	}
 
-	// ------------------------------------------------------------------ Credits (TIE-1031)
+	// ------------------------------------------------------------------ Credits
 
 	private void ShowCreditsDialog()
 	{

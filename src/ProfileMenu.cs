@@ -10,7 +10,7 @@ public partial class ProfileMenu : Control
 
     private ProfileManager _profileManager;
 
-    // v4.2: komplett GRIDLOS — eine zentrierte Spalte, dezente Abschnitts-Karten.
+    // komplett GRIDLOS — eine zentrierte Spalte, dezente Abschnitts-Karten.
     private CenterContainer _center;
     private VBoxContainer _content;
     private Label _nameLabel, _memberSinceLabel, _statsLabel, _communityLabel, _accountLabel;
@@ -178,7 +178,7 @@ public partial class ProfileMenu : Control
         // --- Titelbalken + Zurück im Streifen ---
         var title = new Label { Name = "TitleLabel", Text = Tr("👤 Profil & Konto"), HorizontalAlignment = HorizontalAlignment.Center };
         title.AddThemeFontSizeOverride("font_size", 26);
-        _content.AddChild(title); // Header des Zurück-Streifens (v4.7)
+        _content.AddChild(title); // Header des Zurück-Streifens
         // The title bar goes to the top of the column, above the header line.
         _content.MoveChild(title, 0);
         MenuTheme.ApplyDuoTitle(this);

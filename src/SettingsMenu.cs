@@ -451,7 +451,7 @@ public partial class SettingsMenu : Control
             if (s != null) { s.EffectsEnabled = pressed; s.SaveSettings(); }
         };
         _graphicsVBox.AddChild(_effectsCheck);
-        // Stein-Stil (Duo-Farbkonzept Phase 2):
+        // Stein-Stil (Duo-Farbkonzept):
         {
             HBoxContainer styleRow = new HBoxContainer();
             styleRow.AddThemeConstantOverride("separation", 10);

@@ -1,7 +1,7 @@
 using Godot;
 
 /// <summary>
-/// Animated scripted micro-simulations for the B1 tutorial steps.
+/// Animated scripted micro-simulations for the tutorial steps.
 /// Render-only Controls (no physics, no rules logic) that loop a short, canned scenario so the
 /// player literally sees the rule - far more readable than printed text alone.
 /// They never intercept mouse input (MouseFilterEnum.Ignore) and guard redraw with IsVisibleInTree.
