@@ -7,7 +7,7 @@ using Godot;
 using Xunit;
 
 /// <summary>
-/// Issue 3: a run of the game as Main joins it (GameManager "GameManager", InputManager,
+/// A run of the game as Main joins it (GameManager "GameManager", InputManager,
 /// ReplayPlayerV2 under /root/Main) on the engine stand-in — one test per job, then the rules
 /// those jobs rest on.
 /// </summary>
@@ -194,7 +194,7 @@ public class GameplayTests : IDisposable
     // ----------------------------------------------------------------- jobs
 
     [Fact]
-    public void J1_Marathon_through_input_clears_lines_and_scores_by_the_rule()
+    public void Marathon_through_input_clears_lines_and_scores_by_the_rule()
     {
         var (got, expected) = PlayFortressRun();
         Assert.Equal(GameState.Playing, _gm.CurrentState);
@@ -204,7 +204,7 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J2_Sprint_ends_when_the_clock_runs_out()
+    public void Sprint_ends_when_the_clock_runs_out()
     {
         GameManager.SprintGlobalTimeLimit = 5f;
         int ended = 0;
@@ -221,7 +221,7 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J5_Zen_clears_an_overflowing_side_instead_of_game_over()
+    public void Zen_clears_an_overflowing_side_instead_of_game_over()
     {
         Start(GameMode.Zen);
         int overflowSide = 0;
@@ -247,7 +247,7 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J7_Pause_stops_the_run_and_resume_continues_it()
+    public void Pause_stops_the_run_and_resume_continues_it()
     {
         Start(GameMode.Marathon);
         Seconds(1);
@@ -266,7 +266,7 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J8_Leaving_a_run_drops_its_recording_and_ending_it_writes_the_replay()
+    public void Leaving_a_run_drops_its_recording_and_ending_it_writes_the_replay()
     {
         Start(GameMode.Marathon);
         Seconds(2);
@@ -287,7 +287,7 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J9_In_run_controls_reach_the_pieces()
+    public void In_run_controls_reach_the_pieces()
     {
         Start(GameMode.Marathon, 11);
         var top = _gm.TopTetromino;
@@ -336,7 +336,7 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J9_Keys_move_turn_drop_and_restart_the_pieces()
+    public void Keys_move_turn_drop_and_restart_the_pieces()
     {
         RemoveStartupDialogs();
         Start(GameMode.Marathon, 11);
@@ -398,7 +398,7 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J10_Game_over_then_new_game_from_the_result_screen()
+    public void Game_over_then_new_game_from_the_result_screen()
     {
         Start(GameMode.Marathon);
         int ended = 0;
@@ -424,7 +424,7 @@ public class GameplayTests : IDisposable
     void Click(string text) => Walk(_main).OfType<Button>().First(b => b.Text == text && b.IsVisibleInTree()).EmitSignal(BaseButton.SignalName.Pressed);
 
     [Fact]
-    public void J12_Tutorial_run_drives_its_tasks()
+    public void Tutorial_run_drives_its_tasks()
     {
         _menu.EmitSignal(MainMenu.SignalName.TutorialRequested);
         Assert.True(_gm.TutorialRunActive);
@@ -460,7 +460,7 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J15_First_middle_line_shift_shows_its_discovery_card_once()
+    public void First_middle_line_shift_shows_its_discovery_card_once()
     {
         Start(GameMode.Marathon);
         for (int i = 0; i < 3; i++) Press(InputAction.TopHardDrop); // drei Steine mehr oben
@@ -478,7 +478,7 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J17_Replay_plays_the_recorded_run_back()
+    public void Replay_plays_the_recorded_run_back()
     {
         PlayFortressRun();
         _gm.HardDropBottom(); // drop points after the last clear: no cl op brings the score along
@@ -505,7 +505,7 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J18_DuoVerify_passes_a_recorded_run_and_fails_a_changed_one()
+    public void DuoVerify_passes_a_recorded_run_and_fails_a_changed_one()
     {
         PlayFortressRun();
         _gm.EndRunManually();
@@ -546,7 +546,7 @@ public class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void J22_Command_line_verify_checks_the_file_and_quits()
+    public void Command_line_verify_checks_the_file_and_quits()
     {
         PlayFortressRun();
         _gm.EndRunManually();

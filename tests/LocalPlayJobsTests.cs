@@ -5,7 +5,7 @@ using Godot;
 using Xunit;
 
 /// <summary>
-/// Local jobs (J31-J43) run from Main as the host creates it, behind the alpha dialog: the menus'
+/// Local jobs run from Main as the host creates it, behind the alpha dialog: the menus'
 /// own signals and buttons, the GameManagers they create per player, and what the screens then show.
 /// </summary>
 public class LocalPlayJobsTests
@@ -91,7 +91,7 @@ public class LocalPlayJobsTests
     // ---- one test per job ----------------------------------------------------------------------
 
     [Fact]
-    public void J34_StatisticsScreenShowsTheFinishedRun()
+    public void StatisticsScreenShowsTheFinishedRun()
     {
         using var game = NewGame();
         var gm = PlayMarathon(game);
@@ -104,7 +104,7 @@ public class LocalPlayJobsTests
     }
 
     [Fact]
-    public void J35_AchievementsScreenShowsWhatARunUnlocked()
+    public void AchievementsScreenShowsWhatARunUnlocked()
     {
         using var game = NewGame();
         PlayMarathon(game);
@@ -116,7 +116,7 @@ public class LocalPlayJobsTests
     }
 
     [Fact]
-    public void J37_DuoTowerClimbsAFloorOnTheMenuCard()
+    public void DuoTowerClimbsAFloorOnTheMenuCard()
     {
         using var game = NewGame();
         int before = DuoTowerManager.FloorsDone;
@@ -127,7 +127,7 @@ public class LocalPlayJobsTests
     }
 
     [Fact]
-    public void J31_ProfileShowsNameAndTotals()
+    public void ProfileShowsNameAndTotals()
     {
         using var game = NewGame();
         var gm = PlayMarathon(game);
@@ -142,7 +142,7 @@ public class LocalPlayJobsTests
     }
 
     [Fact]
-    public void J32_RenameRefusesShortAndBlockedNamesAndAgainWithin30Days()
+    public void RenameRefusesShortAndBlockedNamesAndAgainWithin30Days()
     {
         using var game = NewGame();
         game.Get<MainMenu>("MainMenu").EmitSignal(MainMenu.SignalName.ShowProfileMenu);
@@ -241,7 +241,7 @@ public class LocalPlayJobsTests
         .Sum(y => Enumerable.Range(0, GameBoard.BOARD_WIDTH).Count(x => gm.Board.GetCellValue(x, y) == 8));
 
     [Fact]
-    public void J39_SplitScreenRaceWithOneSeedSendsPressureOnATwoLineClear()
+    public void SplitScreenRaceWithOneSeedSendsPressureOnATwoLineClear()
     {
         using var game = NewGame();
         var (split, p1, p2) = StartSplitRace(game);
@@ -296,7 +296,7 @@ public class LocalPlayJobsTests
     }
 
     [Fact]
-    public void J41_HotSeatSwitchKeepsEachPlayersTotals()
+    public void HotSeatSwitchKeepsEachPlayersTotals()
     {
         using var game = NewGame();
         var (hotSeat, gm) = StartHotSeat(game, 0, "Anna", "Ben");
@@ -350,7 +350,7 @@ public class LocalPlayJobsTests
     }
 
     [Fact]
-    public void J42_TournamentSetupStartsTheTournamentWithItsPlayers()
+    public void TournamentSetupStartsTheTournamentWithItsPlayers()
     {
         using var game = NewGame();
         var setup = SetUpTournament(game, "Sofa-Cup", 0, "Anna", "Ben", "Cem", "Dana");
@@ -366,7 +366,7 @@ public class LocalPlayJobsTests
     }
 
     [Fact]
-    public void J43_FourPlayerKnockoutReachesAWinner()
+    public void FourPlayerKnockoutReachesAWinner()
     {
         using var game = NewGame();
         var setup = SetUpTournament(game, "Sofa-Cup", 0, "Anna", "Ben", "Cem", "Dana");
@@ -441,7 +441,7 @@ public class LocalPlayJobsTests
         (float)typeof(InputManager).GetField("_dasDelay", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(input);
 
     [Fact]
-    public void J40_NewRosterPlayerWithOwnTimingPlaysAndIsKnownLater()
+    public void NewRosterPlayerWithOwnTimingPlaysAndIsKnownLater()
     {
         using var game = NewGame();
         var local = OpenCoopForTwo(game);

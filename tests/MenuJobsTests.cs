@@ -2,7 +2,7 @@ using System.Linq;
 using Godot;
 using Xunit;
 
-/// <summary>The menu jobs (J1-J5, J13-J37, J59 and settings) from Main as the host creates it, behind the alpha dialog.</summary>
+/// <summary>The menu jobs and settings from Main as the host creates it, behind the alpha dialog.</summary>
 public class MenuJobsTests : System.IDisposable
 {
     // PrivacySettings lives in statics for the whole test process: each test leaves it as it found it.
@@ -35,7 +35,7 @@ public class MenuJobsTests : System.IDisposable
         string.Join("\n", root.FindChildren("*", "", true, false).Select(n => n switch { Label l => l.Text, Button b => b.Text, RichTextLabel r => r.Text, _ => null }).Where(t => t != null));
 
     [Fact]
-    public void J1_MarathonLevelDialogStartsTheRun()
+    public void MarathonLevelDialogStartsTheRun()
     {
         using var game = new GameFixture();
         var menu = Menu(game);
@@ -57,7 +57,7 @@ public class MenuJobsTests : System.IDisposable
     static GameManager Run(GameFixture g) { g.Tree.RunFrames(5); return g.Get<GameManager>("GameManager"); }
 
     [Fact]
-    public void J2_SprintDialogStartsATimedRun()
+    public void SprintDialogStartsATimedRun()
     {
         using var game = new GameFixture();
         var menu = Menu(game);
@@ -71,7 +71,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J3_CustomChallengeRunsOnTheSharedSeedAndRules()
+    public void CustomChallengeRunsOnTheSharedSeedAndRules()
     {
         using var game = new GameFixture();
         var menu = Menu(game);
@@ -91,7 +91,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J4_DailyShowsObjectiveAndQuotaAndStartsAnAttempt()
+    public void DailyShowsObjectiveAndQuotaAndStartsAnAttempt()
     {
         using var game = new GameFixture();
         var menu = Menu(game);
@@ -111,7 +111,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J5_ZenButtonStartsAZenRun()
+    public void ZenButtonStartsAZenRun()
     {
         using var game = new GameFixture();
         var menu = Menu(game);
@@ -162,7 +162,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J14_ManualShowsThePlayersKeysAndStartsTheTutorial()
+    public void ManualShowsThePlayersKeysAndStartsTheTutorial()
     {
         using var game = new GameFixture();
         System.IO.File.WriteAllText(System.IO.Path.Combine(StandIn.UserDir, "input_settings.json"), "{}");
@@ -184,7 +184,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J16_CreditsOpenFromTheSubmenu()
+    public void CreditsOpenFromTheSubmenu()
     {
         using var game = new GameFixture();
         var menu = Menu(game);
@@ -193,7 +193,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J20_ReChallengeOwnRunPlaysTheSameSeedWithAGhost()
+    public void ReChallengeOwnRunPlaysTheSameSeedWithAGhost()
     {
         using var game = new GameFixture();
         RecordRun(game);
@@ -221,7 +221,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J33_ATooShortPasswordKeepsTheAccountDialogOpenWithItsHint()
+    public void ATooShortPasswordKeepsTheAccountDialogOpenWithItsHint()
     {
         using var game = new GameFixture();
         Dialog(game.Main, "Deine Daten").EmitSignal(AcceptDialog.SignalName.Confirmed); // consent: accounts are online
@@ -239,7 +239,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J59_QuitButtonAndEscConfirmQuit()
+    public void QuitButtonAndEscConfirmQuit()
     {
         using (var game = new GameFixture())
         {
@@ -292,7 +292,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J13_FirstStartQuestionsAreSavedAndNotAskedAgain()
+    public void FirstStartQuestionsAreSavedAndNotAskedAgain()
     {
         PrivacyAsNewProcess(true);
         using var game = new GameFixture();
@@ -313,7 +313,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J29_PrivacyConsentIsKeptForTheNextStart()
+    public void PrivacyConsentIsKeptForTheNextStart()
     {
         PrivacyAsNewProcess(true);
         using var game = new GameFixture();
@@ -332,7 +332,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J35_J36_AchievementsListAndReset()
+    public void AchievementsListAndReset()
     {
         using var game = new GameFixture();
         var manager = game.Get<AchievementManager>("AchievementManager");
@@ -349,7 +349,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J37_PlayerStripAndDuoTowerDialog()
+    public void PlayerStripAndDuoTowerDialog()
     {
         using var game = new GameFixture();
         var stats = game.Get<UserStatisticsService>("UserStatisticsService");
@@ -377,7 +377,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J23_J24_J26_SettingsAreSavedAndReadBackByTheNextStart()
+    public void SettingsAreSavedAndReadBackByTheNextStart()
     {
         using var game = new GameFixture();
         var settings = SettingsScreen(game.Main);
@@ -399,7 +399,7 @@ public class MenuJobsTests : System.IDisposable
     }
 
     [Fact]
-    public void J27_J28_RemappedKeyWorksAtOnceAndWithTheHandlingIsSavedForTheNextStart()
+    public void RemappedKeyWorksAtOnceAndWithTheHandlingIsSavedForTheNextStart()
     {
         using var game = new GameFixture();
         var settings = SettingsScreen(game.Main);

@@ -6,7 +6,7 @@ using Godot;
 using Xunit;
 
 /// <summary>
-/// The online jobs (J11-J57 of the job map) from Main as the host creates it, against the server
+/// The online jobs from Main as the host creates it, against the server
 /// stand-in (stubs/Server), through the menus' own methods and signals behind the alpha dialog.
 /// </summary>
 public class OnlineJobsTests
@@ -81,10 +81,10 @@ public class OnlineJobsTests
         }
     }
 
-    // ---------- J53 global leaderboard and rival line ----------
+    // ---------- global leaderboard and rival line ----------
 
     [Fact]
-    public void J53_LeaderboardShowsAnotherPlayersRunAndTheRivalLine()
+    public void LeaderboardShowsAnotherPlayersRunAndTheRivalLine()
     {
         using var server = new ServerFixture();
         string otherName;
@@ -120,7 +120,7 @@ public class OnlineJobsTests
         Assert.Contains(otherName, rival.Text);
     }
 
-    // ---------- J44 live match ----------
+    // ---------- live match ----------
 
     /// <summary>The second player's calls: the game's own client with the other player's voter id.</summary>
     static void AsOther(string voter, Action calls)
@@ -139,7 +139,7 @@ public class OnlineJobsTests
         game.Tree.Step();
     }
 
-    /// <summary>J44's path: create from the online dialog, the opponent joins and is ready, own ready, countdown, start.</summary>
+    /// <summary>The live match's path: create from the online dialog, the opponent joins and is ready, own ready, countdown, start.</summary>
     static string StartLiveMatchAgainst(GameFixture game, string opp)
     {
         var menu = game.Get<MainMenu>("MainMenu");
@@ -169,7 +169,7 @@ public class OnlineJobsTests
     }
 
     [Fact]
-    public void J44_LiveMatchCreateJoinReadyCountdownAndOpponentLive()
+    public void LiveMatchCreateJoinReadyCountdownAndOpponentLive()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
@@ -195,10 +195,10 @@ public class OnlineJobsTests
         Assert.False(game.Tree.Paused);
     }
 
-    // ---------- J50 resume an unfinished live match ----------
+    // ---------- resume an unfinished live match ----------
 
     [Fact]
-    public void J50_UnfinishedLiveMatchIsOfferedAndTheBoardRestored()
+    public void UnfinishedLiveMatchIsOfferedAndTheBoardRestored()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
@@ -240,10 +240,10 @@ public class OnlineJobsTests
         Assert.Empty(All<LiveOpponentView>(game.Main));
     }
 
-    // ---------- J51 match history and ghost rematch, J45 rematch ----------
+    // ---------- match history and ghost rematch, rematch ----------
 
     [Fact]
-    public void J45_J51_FinishedMatchInHistoryGhostRematchAndRematch()
+    public void FinishedMatchInHistoryGhostRematchAndRematch()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
@@ -261,7 +261,7 @@ public class OnlineJobsTests
         RelayAsOther(game, opp, cb => LiveMatchManager.Instance.Relay(code, 5, 0, 1, "finished", oppRun, 0, cb));
         Until(game, () => Texts(game.Main).Contains("GEWONNEN"), () => Texts(game.Main));
 
-        // J45: both ask for a rematch; the same code starts the next round, with fresh pieces.
+        // Both ask for a rematch; the same code starts the next round, with fresh pieces.
         int firstSeed = gm.CurrentRunSeed;
         var rematch = All<Button>(game.Main).FirstOrDefault(b => b.Text == "Revanche");
         Assert.True(rematch != null, Texts(game.Main));
@@ -280,7 +280,7 @@ public class OnlineJobsTests
         newGm.EndRunManually();
         game.Tree.Step();
 
-        // J51: the history lists the match; "Nochmal" plays the same pieces again.
+        // The history lists the match; "Nochmal" plays the same pieces again.
         var menu = main.GetNode<MainMenu>("MainMenu");
         Call(menu, "ShowMatchHistoryDialog");
         var history = Dialog(game, "Meine Online-Matches");
@@ -291,9 +291,9 @@ public class OnlineJobsTests
         Assert.Equal(GameState.Playing, gm.CurrentState);
     }
 
-    // ---------- J46 presence lobby and challenge, J47 answer the challenge ----------
+    // ---------- presence lobby and challenge, answer the challenge ----------
 
-    /// <summary>J46's path: the other player is seen in the lobby and challenged; then his next beat (as him) brings the invite.</summary>
+    /// <summary>The challenge's path: the other player is seen in the lobby and challenged; then his next beat (as him) brings the invite.</summary>
     static (string host, ConfirmationDialog invite) ChallengeUntilInviteArrives(GameFixture game, string opp)
     {
         var menu = game.Get<MainMenu>("MainMenu");
@@ -315,13 +315,13 @@ public class OnlineJobsTests
     }
 
     [Fact]
-    public void J46_J47_LobbyShowsWhoIsOnlineChallengeArrivesAndIsAccepted()
+    public void LobbyShowsWhoIsOnlineChallengeArrivesAndIsAccepted()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
         Consent(game);
         var (host, invite) = ChallengeUntilInviteArrives(game, "0pp0nent0000bbbb");
-        // J47: accepting joins the match; both lobbies are open and the host sees the opponent.
+        // Accepting joins the match; both lobbies are open and the host sees the opponent.
         invite.EmitSignal(AcceptDialog.SignalName.Confirmed);
         var menu = game.Get<MainMenu>("MainMenu");
         Until(game, () => All<AcceptDialog>(menu).Count(d => d.Visible && d.Title.Contains("Live-Match Lobby")) == 2);
@@ -331,7 +331,7 @@ public class OnlineJobsTests
     }
 
     [Fact]
-    public void J47_DecliningClearsTheInvite()
+    public void DecliningClearsTheInvite()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
@@ -348,10 +348,10 @@ public class OnlineJobsTests
         Assert.DoesNotContain(All<ConfirmationDialog>(menu), d => d.Visible && d.Title.Contains("Herausforderung"));
     }
 
-    // ---------- J11 online duel from the result screen, J52 open duels and duel codes ----------
+    // ---------- online duel from the result screen, open duels and duel codes ----------
 
     [Fact]
-    public void J11_J52_DuelFromTheResultScreenIsOnTheBoardAndIsTakenByAnotherPlayer()
+    public void DuelFromTheResultScreenIsOnTheBoardAndIsTakenByAnotherPlayer()
     {
         using var server = new ServerFixture();
         string duelCode, creator;
@@ -393,7 +393,7 @@ public class OnlineJobsTests
         Until(game, () => Texts(game.Main).Contains("Duell verloren"), () => Log);
     }
 
-    // ---------- J33 account ----------
+    // ---------- account ----------
 
     /// <summary>Reads the server's log up to the mail it "sends" with the reset code.</summary>
     static string MailedResetCode(ServerFixture server)
@@ -412,7 +412,7 @@ public class OnlineJobsTests
     }
 
     [Fact]
-    public void J33_AccountRegisterLogoutResetAndLogin()
+    public void AccountRegisterLogoutResetAndLogin()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
@@ -441,10 +441,10 @@ public class OnlineJobsTests
         Assert.Equal("Duofan", account.AccountName);
     }
 
-    // ---------- J19 share a replay, J21 community replays ----------
+    // ---------- share a replay, community replays ----------
 
     [Fact]
-    public void J19_J21_SharedReplayIsListedForOthersAndOpensToWatch()
+    public void SharedReplayIsListedForOthersAndOpensToWatch()
     {
         using var server = new ServerFixture();
         string sharer;
@@ -483,7 +483,7 @@ public class OnlineJobsTests
         Until(game, () => menu.GetNodeOrNull("ProfileLoadDialog") != null, () => Texts(dialog));
     }
 
-    // ---------- J48 group room ----------
+    // ---------- group room ----------
 
     /// <summary>The second player's in-game beacon through LiveMatchManager, sent once its relay is free.</summary>
     static Godot.Collections.Dictionary RelayAsOther(GameFixture game, string voter, Action<Action<bool, Godot.Collections.Dictionary>> relay)
@@ -504,7 +504,7 @@ public class OnlineJobsTests
     }
 
     [Fact]
-    public void J48_GroupRoomLobbyStartLiveRowsAndResult()
+    public void GroupRoomLobbyStartLiveRowsAndResult()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
@@ -537,17 +537,17 @@ public class OnlineJobsTests
         gm.EndRunManually();
         Until(game, () => Texts(game.Main).Contains("Raum-Ergebnis"), () => Texts(game.Main));
 
-        // The winner's credit is booked to his community contribution: the contributors list (J54) shows it.
+        // The winner's credit is booked to his community contribution: the contributors list shows it.
         Assert.Contains("Sieger: Mitspielerin — bekommt 5 Linien", Texts(game.Main));
         Call(menu, "ShowContributorsDialog");
         var contributors = Dialog(game, "Beitragende");
         Until(game, () => Texts(contributors).Contains("Mitspielerin\n5\n"), () => Texts(contributors));
     }
 
-    // ---------- J49 online knockout tournament ----------
+    // ---------- online knockout tournament ----------
 
     [Fact]
-    public void J49_TournamentCreateJoinDrawPlayAndWin()
+    public void TournamentCreateJoinDrawPlayAndWin()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
@@ -586,10 +586,10 @@ public class OnlineJobsTests
         Until(game, () => Texts(game.Main).Contains("DU hast das Turnier gewonnen"), () => Texts(game.Main));
     }
 
-    // ---------- J55 vote, J56 feedback ----------
+    // ---------- vote, feedback ----------
 
     [Fact]
-    public void J55_VotesOfTwoPlayersCountForTheirCandidate()
+    public void VotesOfTwoPlayersCountForTheirCandidate()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
@@ -612,7 +612,7 @@ public class OnlineJobsTests
     }
 
     [Fact]
-    public void J56_FeedbackIsSentAndTheFieldEmptied()
+    public void FeedbackIsSentAndTheFieldEmptied()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
@@ -626,10 +626,10 @@ public class OnlineJobsTests
         Assert.Equal("", text.Text);
     }
 
-    // ---------- J30 version and updates, J57 news ----------
+    // ---------- version and updates, news ----------
 
     [Fact]
-    public void J30_J57_VersionCheckAndNewsFromTheServersDataFiles()
+    public void VersionCheckAndNewsFromTheServersDataFiles()
     {
         // The operator's data folder: a newer alpha is out, and one news item.
         string data = System.IO.Directory.CreateTempSubdirectory("duo-data-").FullName;
@@ -662,10 +662,10 @@ public class OnlineJobsTests
         System.IO.Directory.Delete(data, true);
     }
 
-    // ---------- J54 contributors ----------
+    // ---------- contributors ----------
 
     [Fact]
-    public void J54_ContributorsListRanksTheLinesOfAllPlayers()
+    public void ContributorsListRanksTheLinesOfAllPlayers()
     {
         using var server = new ServerFixture();
         string helper;
@@ -686,10 +686,10 @@ public class OnlineJobsTests
         Assert.Contains(helper + "\n25\n0.3 %", Texts(dialog));
     }
 
-    // ---------- J28 timing pushed to the account, J40 guest login and guest link ----------
+    // ---------- timing pushed to the account, guest login and guest link ----------
 
     [Fact]
-    public void J28_J40_TimingFollowsTheAccountToAGuestLoginAndTheQrLink()
+    public void TimingFollowsTheAccountToAGuestLoginAndTheQrLink()
     {
         using var server = new ServerFixture();
         using (var a = new GameFixture(server.Url))
@@ -698,7 +698,7 @@ public class OnlineJobsTests
             bool registered = false;
             AccountManager.Instance.Register("gast@example.org", "gast-passwort", "Gastfreund", (ok, _) => registered = ok);
             Until(a, () => registered);
-            // J28: the handling tab saves when it is left; a logged-in account gets DAS/ARR.
+            // The handling tab saves when it is left; a logged-in account gets DAS/ARR.
             // (Instanced as SettingsMenu's controls tab does; under the stand-in SettingsMenu leaves the tree, see report.)
             var input = GD.Load<PackedScene>("res://Scenes/Menus/InputSettingsMenu.tscn").Instantiate<InputSettingsMenu>();
             a.Main.AddChild(input);
@@ -862,10 +862,10 @@ public class OnlineJobsTests
         Assert.False(CommunityGoalManager.Instance.IsOnline);
     }
 
-    // ---------- J29 live weather and location ----------
+    // ---------- live weather and location ----------
 
     [Fact]
-    public void J29_LiveWeatherOptInFetchesLocationThenWeather()
+    public void LiveWeatherOptInFetchesLocationThenWeather()
     {
         using var server = new ServerFixture();
         using var game = new GameFixture(server.Url);
@@ -883,10 +883,10 @@ public class OnlineJobsTests
         Assert.True(weather.CurrentWeather.IsValid);
     }
 
-    // ---------- J34 statistics sync ----------
+    // ---------- statistics sync ----------
 
     [Fact]
-    public void J34_StatisticsSyncCarriesStatsToAnotherDevice()
+    public void StatisticsSyncCarriesStatsToAnotherDevice()
     {
         using var server = new ServerFixture();
         using (var a = new GameFixture(server.Url))
@@ -898,7 +898,7 @@ public class OnlineJobsTests
             a.Tree.RunSeconds(1);
             var stats = a.Get<UserStatisticsService>("UserStatisticsService");
             stats.IncrementStat("total_lines_cleared", 42);
-            // What the statistics screen's sync button runs (the screen itself finds no service, see report).
+            // What the statistics screen's sync button runs (the screen itself finds no service).
             stats.SyncStatsWithBackend();
             a.Tree.RunSeconds(3);
             // A faster sprint time beats the slower one already on the server.
