@@ -336,17 +336,17 @@ public partial class LiveOpponentView : Control
         DrawRect(bg, new Color(1f, 0.84f, 0.42f, 0.35f), false, 1f);
         var font = GetThemeDefaultFont();
         DrawString(font, new Vector2(6, 15), _title, HorizontalAlignment.Left, -1, 12, new Color(1f, 0.84f, 0.42f));
-        float hy = 15f;
-        if (_scoreLine != "") { hy += 19f; DrawString(font, new Vector2(6, hy), _scoreLine, HorizontalAlignment.Left, -1, 14, _scoreColor); }
-        if (_statusLine != "") { hy += 14f; DrawString(font, new Vector2(6, hy), _statusLine, HorizontalAlignment.Left, -1, 10, new Color(0.62f, 0.68f, 0.8f)); }
+        float textY = 15f;
+        if (_scoreLine != "") { textY += 19f; DrawString(font, new Vector2(6, textY), _scoreLine, HorizontalAlignment.Left, -1, 14, _scoreColor); }
+        if (_statusLine != "") { textY += 14f; DrawString(font, new Vector2(6, textY), _statusLine, HorizontalAlignment.Left, -1, 10, new Color(0.62f, 0.68f, 0.8f)); }
         if (_puppet == null || !GodotObject.IsInstanceValid(_puppet) || _puppet.Board == null) return;
         var b = _puppet.Board;
         float ox = 5, oy = headerHeight;
         // The boundary is drawn below the middle-line row, so that row counts as part of the top
         // zone, just as y <= MiddleLine does when coloring cells.
-        float hy2 = oy + (b.MiddleLine + 1) * Cell;
-        DrawRect(new Rect2(ox, oy, zoneW, hy2 - oy), new Color(0.2f, 0.4f, 0.7f, 0.06f));
-        DrawRect(new Rect2(ox, hy2, zoneW, oy + bodyH - hy2), new Color(0.8f, 0.5f, 0.2f, 0.06f));
+        float boundaryY = oy + (b.MiddleLine + 1) * Cell;
+        DrawRect(new Rect2(ox, oy, zoneW, boundaryY - oy), new Color(0.2f, 0.4f, 0.7f, 0.06f));
+        DrawRect(new Rect2(ox, boundaryY, zoneW, oy + bodyH - boundaryY), new Color(0.8f, 0.5f, 0.2f, 0.06f));
         for (int y = 0; y < 34; y++)
             for (int x = 0; x < 13; x++)
             {
@@ -356,7 +356,7 @@ public partial class LiveOpponentView : Control
             }
         DrawActive(_puppet.TopTetromino, ox, oy, b.MiddleLine);
         DrawActive(_puppet.BottomTetromino, ox, oy, b.MiddleLine);
-        DrawLine(new Vector2(ox, hy2), new Vector2(ox + zoneW, hy2), new Color(1f, 0.84f, 0.42f, 0.9f), 2f);
+        DrawLine(new Vector2(ox, boundaryY), new Vector2(ox + zoneW, boundaryY), new Color(1f, 0.84f, 0.42f, 0.9f), 2f);
         if (_desynced) DrawString(font, new Vector2(6, oy + bodyH - 4), Tr("Vorschau pausiert"), HorizontalAlignment.Left, -1, 10, new Color(0.95f, 0.62f, 0.28f));
         else if (_puppet.CurrentState != GameState.Playing) DrawString(font, new Vector2(6, oy + bodyH - 4), Tr("🏁"), HorizontalAlignment.Left, -1, 12, new Color(1f, 0.84f, 0.42f));
     }

@@ -32,7 +32,7 @@ public partial class StilleDemo : Control
     {
         float t = (float)_t;
         float ox = 8f, oy = 8f;
-        void Cell_(float col, float row, Color c) { DrawRect(new Rect2(ox + col * Cell + 1f, oy + row * Cell + 1f, Cell - 2f, Cell - 2f), c); }
+        void Block(float col, float row, Color c) { DrawRect(new Rect2(ox + col * Cell + 1f, oy + row * Cell + 1f, Cell - 2f, Cell - 2f), c); }
         float left = ox, w = Cols * Cell; int lineRow = 5; float lineY = oy + lineRow * Cell;
         DrawRect(new Rect2(ox - 4f, oy - 4f, w + 8f, Rows * Cell + 8f), new Color(.03f, .05f, .09f, .95f));
         bool idle = t < 4f;
@@ -43,14 +43,14 @@ public partial class StilleDemo : Control
         float bonusK = paying ? Mathf.Clamp((t - 5.2f) / 0.5f, 0f, 1f) : 0f;
         // Column 6 is left empty so the falling piece fills the gap and completes the row. Once
         // paying starts, the row is no longer drawn, which shows it as cleared.
-        if (!paying) { for (int x = 0; x < Cols; x++) if (x != 6) Cell_(x, lineRow - 1, clearing ? Colors.White : new Color(TopColor, .55f)); }
+        if (!paying) { for (int x = 0; x < Cols; x++) if (x != 6) Block(x, lineRow - 1, clearing ? Colors.White : new Color(TopColor, .55f)); }
         if (!paying)
         {
             // The small sine bob only plays while idle, so the piece visibly hovers. It stops once
             // placement starts, so the lerp ends exactly on row gy - 1.
             float wobble = idle ? Mathf.Sin(t * 2.2f) * .12f : 0f;
             float yo = Mathf.Lerp(lineRow - 4.2f + wobble, lineRow - 1f, placeK);
-            Cell_(6f, yo, clearing ? Colors.White : TopColor);
+            Block(6f, yo, clearing ? Colors.White : TopColor);
             if (idle)
             {
                 var sand = new Vector2(ox + 6.5f * Cell, oy + (lineRow - 3.7f) * Cell);
@@ -84,24 +84,24 @@ public partial class GleichklangDemo : Control
     {
         float t = (float)_t;
         float ox = 8f, oy = 8f;
-        void Cell_(float col, float row, Color c) { DrawRect(new Rect2(ox + col * Cell + 1f, oy + row * Cell + 1f, Cell - 2f, Cell - 2f), c); }
+        void Block(float col, float row, Color c) { DrawRect(new Rect2(ox + col * Cell + 1f, oy + row * Cell + 1f, Cell - 2f, Cell - 2f), c); }
         float left = ox, w = Cols * Cell; int lineRow = 5; float lineY = oy + lineRow * Cell;
         DrawRect(new Rect2(ox - 4f, oy - 4f, w + 8f, Rows * Cell + 8f), new Color(.03f, .05f, .09f, .95f));
-        const int h0 = 3, h1 = 9;
-        for (int x = 0; x < Cols; x++) if (x != h0 && x != h1) { Cell_(x, lineRow - 1, new Color(TopColor, .35f)); Cell_(x, lineRow, new Color(BottomColor, .35f)); }
+        const int topGap = 3, bottomGap = 9;
+        for (int x = 0; x < Cols; x++) if (x != topGap && x != bottomGap) { Block(x, lineRow - 1, new Color(TopColor, .35f)); Block(x, lineRow, new Color(BottomColor, .35f)); }
         // The bottom piece starts 0.6 s after the top one, so both land 2.6 s in. That is when the
         // link aura starts.
         float p0 = Mathf.Clamp(t / 2f, 0f, 1f), p1 = Mathf.Clamp((t - 0.6f) / 2f, 0f, 1f);
         float yTop = Mathf.Lerp(lineRow - 4.5f, lineRow - 1f, p0), yBot = Mathf.Lerp(lineRow + 3.5f, lineRow, p1);
-        Cell_(h0, yTop, TopColor); Cell_(h1, yBot, BottomColor);
+        Block(topGap, yTop, TopColor); Block(bottomGap, yBot, BottomColor);
         DrawLine(new Vector2(left, lineY), new Vector2(left + w, lineY), Gold, 3f);
         if (t >= 2.6f && t < 5f)
         {
             // Fade envelope: rises over 0.5 s from 2.6 s, holds, and falls over the last second
             // before 5 s. For example, t = 4.5 gives 1 × 0.5 = 0.5.
             float aura = Mathf.Clamp((t - 2.6f) * 2f, 0f, 1f) * Mathf.Clamp(5f - t, 0f, 1f);
-            var a = new Vector2(ox + (h0 + .5f) * Cell, oy + (lineRow - .5f) * Cell);
-            var b = new Vector2(ox + (h1 + .5f) * Cell, oy + (lineRow + .5f) * Cell);
+            var a = new Vector2(ox + (topGap + .5f) * Cell, oy + (lineRow - .5f) * Cell);
+            var b = new Vector2(ox + (bottomGap + .5f) * Cell, oy + (lineRow + .5f) * Cell);
             DrawLine(a, b, new Color(Gold, .7f * aura), 2f);
             for (int k = 0; k < 5; k++) { var pt = a.Lerp(b, k / 4f) + new Vector2(0, Mathf.Sin(t * 8f + k) * 3f); DrawCircle(pt, 2f, new Color(Gold, .8f * aura)); }
             float pop = .75f + .25f * Mathf.Sin(t * 9f);
@@ -129,7 +129,7 @@ public partial class ResonanzDemo : Control
     {
         float t = (float)_t;
         float ox = 8f, oy = 8f;
-        void Cell_(int col, float row, Color c) { DrawRect(new Rect2(ox + col * Cell + 1f, oy + row * Cell + 1f, Cell - 2f, Cell - 2f), c); }
+        void Block(int col, float row, Color c) { DrawRect(new Rect2(ox + col * Cell + 1f, oy + row * Cell + 1f, Cell - 2f, Cell - 2f), c); }
         float left = ox, w = Cols * Cell; int lineRow = 5; float lineY = oy + lineRow * Cell;
         DrawRect(new Rect2(ox - 4f, oy - 4f, w + 8f, Rows * Cell + 8f), new Color(.03f, .05f, .09f, .95f));
 
@@ -137,17 +137,17 @@ public partial class ResonanzDemo : Control
         // 3..4 WELLE burst / 4..7 wave travels (both sides) + wipes the next column
         bool gone = t < 2f;
         // Spring factor for the cascade-click pulse: 1.65 at t = 2 s, decaying by e^-9 per second,
-        // about 1.07 at t = 2.35 s. Before t = 2 the exponent is positive and kb grows past 1.65,
+        // about 1.07 at t = 2.35 s. Before t = 2 the exponent is positive and spring grows past 1.65,
         // but it is only drawn while the wave runs (t >= 3), where it has settled to about 1.0.
-        float kb = 1f + 0.65f * Mathf.Exp(-(t - 2f) * 9f);                            // cascade-click spring
+        float spring = 1f + 0.65f * Mathf.Exp(-(t - 2f) * 9f);                            // cascade-click spring
         // Reach of the wave in columns on each side of fileCol: 2 until 3 s, then one more column
         // per 0.3 s, capped at 3. So t = 3.0 gives 2, t = 3.3 gives 3, and from then on it stays
         // 3.
         int hits = t < 3f ? 2 : Mathf.Min(3, 2 + (int)((t - 3f) / 0.3f));
-        bool waveing = t >= 3f && t < 7f;
+        bool waving = t >= 3f && t < 7f;
         // The travelling pulse begins at 4 s, after the 3..4.5 s burst ring is already going. It
         // grows over 0.7 s, and the ring is hidden once wk reaches 1.
-        float wk = waveing ? Mathf.Clamp((t - 4f) / 0.7f, 0f, 1f) : 0f;
+        float wk = waving ? Mathf.Clamp((t - 4f) / 0.7f, 0f, 1f) : 0f;
         // LoopSeconds is 7 and _Process wraps when _t passes 7, so t >= 7 holds only for the frame
         // that lands exactly on 7. The white settle cells are therefore almost never seen.
         bool settle = t >= 7f;
@@ -159,23 +159,23 @@ public partial class ResonanzDemo : Control
             bool filledBand = MirrorFilled(x);
             bool clearing = x == fileCol && t >= 1.55f && t < 2.0f;
             bool hit = x <= fileCol + hits && x >= fileCol - hits;
-            bool stree = waveing && hit;
+            bool struck = waving && hit;
             if (!gone && filledBand)
             {
                 // fileCol is never drawn as a normal cell, so it reads as the gap the cleared file
                 // leaves.
-                if (x != fileCol) Cell_(x, lineRow - 1, clearing ? Colors.White : new Color(TopColor, .55f));
-                if (x != fileCol) Cell_(x, lineRow, settle && x != fileCol - 3 ? Colors.White : clearing ? Colors.White : new Color(BottomColor, .55f));
+                if (x != fileCol) Block(x, lineRow - 1, clearing ? Colors.White : new Color(TopColor, .55f));
+                if (x != fileCol) Block(x, lineRow, settle && x != fileCol - 3 ? Colors.White : clearing ? Colors.White : new Color(BottomColor, .55f));
             }
-            // kb grows each rectangle outward by kb pixels on every side, so the hit cells are
+            // spring grows each rectangle outward by spring pixels on every side, so the hit cells are
             // drawn larger than the normal Cell - 2 squares.
-            if (stree) { float pr = kb; DrawRect(new Rect2(ox + x * Cell + 1f - pr, oy + (lineRow - 1) * Cell + 1f - pr, Cell - 2f + 2 * pr, Cell - 2f + 2 * pr), new Color(BottomColor, .85f)); }
+            if (struck) { DrawRect(new Rect2(ox + x * Cell + 1f - spring, oy + (lineRow - 1) * Cell + 1f - spring, Cell - 2f + 2 * spring, Cell - 2f + 2 * spring), new Color(BottomColor, .85f)); }
         }
         DrawLine(new Vector2(left, lineY), new Vector2(left + w, lineY), Gold, 3f);
         // wave burst: ring from the routed file column outward
         if (t >= 3f && t < 4.5f) { var center = new Vector2(ox + (fileCol + .5f) * Cell, oy + lineRow * Cell); float rk = (t - 3f) / 1.5f; DrawArc(center, rk * 22f, 0f, Mathf.Tau, 26, new Color(Gold, (1f - rk) * .85f), 2f); }
         // travelling wave pulse sweeping both halves from the routed column outward
-        if (waveing && wk < 1f)
+        if (waving && wk < 1f)
         {
             var center = new Vector2(ox + (fileCol + .5f) * Cell, oy + (lineRow - .5f) * Cell);
             float r = wk * 30f;
@@ -202,7 +202,7 @@ public partial class DruckgoldDemo : Control
     {
         float t = (float)_t;
         float ox = 8f, oy = 8f;
-        void Cell_(float col, float row, Color c) { DrawRect(new Rect2(ox + col * Cell + 1f, oy + row * Cell + 1f, Cell - 2f, Cell - 2f), c); }
+        void Block(float col, float row, Color c) { DrawRect(new Rect2(ox + col * Cell + 1f, oy + row * Cell + 1f, Cell - 2f, Cell - 2f), c); }
         float left = ox, w = Cols * Cell; int lineRow = 5; float lineY = oy + lineRow * Cell;
         DrawRect(new Rect2(ox - 4f, oy - 4f, w + 8f, Rows * Cell + 8f), new Color(.03f, .05f, .09f, .95f));
         // Phases: calm line 0..2.4 s, pressure warning 2.4..5 s, collapse burst 5..6.2 s, then
@@ -214,15 +214,15 @@ public partial class DruckgoldDemo : Control
             // Warning ramp reaches full strength 0.5 s in. It drives both the red cell alpha and
             // the drop of the single piece.
             float k = Mathf.Clamp((t - 2.4f) * 2f, 0f, 1f);
-            Cell_(5f, lineRow - 1f, new Color(Pressure, .75f * k));
+            Block(5f, lineRow - 1f, new Color(Pressure, .75f * k));
             float drop = Mathf.Lerp(lineRow - 4.5f, lineRow - 1f, k);
-            Cell_(3f, drop, BottomColor);
+            Block(3f, drop, BottomColor);
             DrawLine(new Vector2(left, lineY), new Vector2(left + w, lineY), new Color(Pressure, k * .8f), 3f);
             DemoText.Center(this, Tr("einerlei Blöcke -> nur halber Auftrieb"), ox, w, lineY - 10f, 13, new Color(Pressure, .9f));
         }
         else if (collapsed)
         {
-            Cell_(3f, lineRow - 1f, BottomColor);
+            Block(3f, lineRow - 1f, BottomColor);
             for (int i = 0; i < 10; i++)
             {
                 // Ten spokes spin at 6 rad/s around the centre of the line, each 1.6 cells long.
