@@ -992,9 +992,9 @@ public partial class Main : Node
         if (_gameManager.CurrentState == DuoBlock2.Logic.Core.GameState.Playing)
         {
             _gameManager.PauseGame();
-            Control pauseMenu0 = GetNodeOrNull<Control>("GameScene/PauseMenu");
-            if (pauseMenu0 != null)
-                pauseMenu0.Visible = true;
+            Control pauseMenu = GetNodeOrNull<Control>("GameScene/PauseMenu");
+            if (pauseMenu != null)
+                pauseMenu.Visible = true;
         }
         else if (_gameManager.CurrentState == DuoBlock2.Logic.Core.GameState.Paused)
             OnResumeGame();

@@ -303,8 +303,8 @@ public partial class MainMenu : Control
 					fetching = false;
 					// A load dialog left from an earlier successful fetch is freed, so the next
 					// success can reuse the name ProfileLoadDialog.
-					var oldLoad9 = GetNodeOrNull("ProfileLoadDialog");
-					if (oldLoad9 != null) oldLoad9.Free();
+					var oldLoad = GetNodeOrNull("ProfileLoadDialog");
+					if (oldLoad != null) oldLoad.Free();
 					statusLabel.Text = Tr("Lauf konnte nicht geladen werden.");
 				}
 				return;
@@ -327,16 +327,16 @@ public partial class MainMenu : Control
 							using var lf = FileAccess.Open(logPath, FileAccess.ModeFlags.Write);
 							lf.StoreString((string)dlog);
 							lf.Close(); // schließen, bevor der Dialog die Datei liest
-							var loadDialog9 = new LoadGameDialog(new Ghost());
-							loadDialog9.Name = "ProfileLoadDialog";
-							AddChild(loadDialog9);
-							loadDialog9.VisibilityChanged += () =>
+							var loadDialog = new LoadGameDialog(new Ghost());
+							loadDialog.Name = "ProfileLoadDialog";
+							AddChild(loadDialog);
+							loadDialog.VisibilityChanged += () =>
 							{
-								if (GodotObject.IsInstanceValid(loadDialog9) && loadDialog9.Visible) return;
+								if (GodotObject.IsInstanceValid(loadDialog) && loadDialog.Visible) return;
 								duelAfterFetch = false;
 								fetching = false;
 							};
-							loadDialog9.PopupCentered(new Vector2I(800, 600));
+							loadDialog.PopupCentered(new Vector2I(800, 600));
 							// On success duelAfterFetch and fetching stay set until the load dialog
 							// closes, so no other Ansehen press is accepted while it is open.
 							dOk = true;

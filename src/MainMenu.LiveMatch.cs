@@ -43,10 +43,10 @@ public partial class MainMenu : Control
 			dialog.VisibilityChanged += () => { if (!dialog.Visible) dialog.QueueFree(); };
 			return;
 		}
-		var statusLabel3 = new Label();
-		statusLabel3.HorizontalAlignment = HorizontalAlignment.Center;
-		statusLabel3.LabelSettings = new LabelSettings { FontSize = 12, FontColor = new Color(0.62f, 0.68f, 0.8f) };
-		statusLabel3.Text = "";
+		var statusLabel = new Label();
+		statusLabel.HorizontalAlignment = HorizontalAlignment.Center;
+		statusLabel.LabelSettings = new LabelSettings { FontSize = 12, FontColor = new Color(0.62f, 0.68f, 0.8f) };
+		statusLabel.Text = "";
 		var onlBtn = new Button();
 		onlBtn.Text = _onlineNow.Count > 0 ? string.Format(Tr("🏛️ Wer ist gerade da? ({0} online)"), _onlineNow.Count) : Tr("🏛️ Wer ist gerade da?");
 		onlBtn.CustomMinimumSize = new Vector2(300, 40);
@@ -61,14 +61,14 @@ public partial class MainMenu : Control
 		createButton.CustomMinimumSize = new Vector2(300, 44);
 		createButton.Pressed += () => {
 			createButton.Disabled = true;
-			statusLabel3.Text = Tr("Erstelle Match auf dem Server...");
+			statusLabel.Text = Tr("Erstelle Match auf dem Server...");
 			// The callback can arrive after the dialog was closed, so every control touched inside
 			// it is checked with IsInstanceValid first. The button stays disabled until failure to
 			// stop duplicate matches from repeated clicks.
 			LiveMatchManager.Instance?.CreateMatch((ok, d) => {
 				if (!ok || d == null)
 				{
-					if (GodotObject.IsInstanceValid(statusLabel3)) statusLabel3.Text = Tr("❌ Server nicht erreichbar — später erneut versuchen.");
+					if (GodotObject.IsInstanceValid(statusLabel)) statusLabel.Text = Tr("❌ Server nicht erreichbar — später erneut versuchen.");
 					if (GodotObject.IsInstanceValid(createButton)) createButton.Disabled = false;
 					return;
 				}
@@ -98,13 +98,13 @@ public partial class MainMenu : Control
 			// same match. Anything other than exactly five characters is rejected locally without
 			// a request.
 			string code = codeInput.Text.Trim().ToUpperInvariant();
-			if (code.Length != 5) { statusLabel3.Text = Tr("Der Match-Code hat 5 Zeichen."); return; }
+			if (code.Length != 5) { statusLabel.Text = Tr("Der Match-Code hat 5 Zeichen."); return; }
 			joinButton.Disabled = true;
-			statusLabel3.Text = Tr("Trete bei...");
+			statusLabel.Text = Tr("Trete bei...");
 			LiveMatchManager.Instance?.JoinMatch(code, (ok, d) => {
 				if (!ok || d == null)
 				{
-					if (GodotObject.IsInstanceValid(statusLabel3)) statusLabel3.Text = Tr("❌ Match nicht gefunden, schon voll oder vorbei.");
+					if (GodotObject.IsInstanceValid(statusLabel)) statusLabel.Text = Tr("❌ Match nicht gefunden, schon voll oder vorbei.");
 					if (GodotObject.IsInstanceValid(joinButton)) joinButton.Disabled = false;
 					return;
 				}
@@ -119,8 +119,8 @@ public partial class MainMenu : Control
 		codeInput.TextSubmitted += _ => doJoin();
 		joinRow.AddChild(joinButton);
 		// 🏛️ ROOM-HUB: Raum-Matches 2–16, Turniere, Match-Verlauf, Challenge-Codes
-		box.AddChild(statusLabel3);
-		var sep3 = new HSeparator(); box.AddChild(sep3);
+		box.AddChild(statusLabel);
+		var sep = new HSeparator(); box.AddChild(sep);
 		var roomHubBtn = new Button();
 		roomHubBtn.Text = Tr("Gruppen-Raum (2-16 Spieler)");
 		roomHubBtn.CustomMinimumSize = new Vector2(300, 38);

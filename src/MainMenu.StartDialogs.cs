@@ -397,17 +397,17 @@ public partial class MainMenu : Control
 			foreach (var child in topBox.GetChildren())
 				child.QueueFree();
 
-			var nakama2 = GetNodeOrNull<NakamaManager>("/root/Main/NakamaManager");
+			var nakama = GetNodeOrNull<NakamaManager>("/root/Main/NakamaManager");
 			var auth = GetNodeOrNull<AccountManager>("/root/Main/AccountManager");
 			// The Nakama session user id is preferred. Without a session, the account user id
 			// is used if it holds a token; otherwise the id is empty.
-			string myId = nakama2?.session != null ? nakama2.session.user_id : (auth?.SessionToken != null ? auth.UserId : "");
+			string myId = nakama?.session != null ? nakama.session.user_id : (auth?.SessionToken != null ? auth.UserId : "");
 			int myIndex = -1;
-			if (nakama2 != null)
+			if (nakama != null)
 			{
-				for (int i = 0; i < nakama2.DailyLeaderboardPlayers.Count; i++)
+				for (int i = 0; i < nakama.DailyLeaderboardPlayers.Count; i++)
 				{
-					if (nakama2.DailyLeaderboardPlayers[i].ownerId == myId)
+					if (nakama.DailyLeaderboardPlayers[i].ownerId == myId)
 					{
 						myIndex = i;
 						break;
@@ -416,10 +416,10 @@ public partial class MainMenu : Control
 			}
 
 			var top = new List<LeaderboardEntry>();
-			if (nakama2 != null && nakama2.DailyLeaderboardPlayers.Count > 0)
+			if (nakama != null && nakama.DailyLeaderboardPlayers.Count > 0)
 			{
-				for (int i = 0; i < Math.Min(3, nakama2.DailyLeaderboardPlayers.Count); i++)
-					top.Add(nakama2.DailyLeaderboardPlayers[i]);
+				for (int i = 0; i < Math.Min(3, nakama.DailyLeaderboardPlayers.Count); i++)
+					top.Add(nakama.DailyLeaderboardPlayers[i]);
 			}
 			// Rows are added deferred, after the QueueFree calls above have removed the old
 			// children.

@@ -303,12 +303,12 @@ public partial class RoomPlayPanel : PanelContainer
         long pool = 0;
         string winnerName = "";
         string winnerVid = room.TryGetValue("winner_voter", out var wvv) ? wvv.AsString() : "";
-        int rank2 = 0;
+        int rank = 0;
         if (room.TryGetValue("players", out var plv))
-            foreach (Variant ppEntry2 in plv.AsGodotArray())
+            foreach (Variant ppEntry in plv.AsGodotArray())
             {
-                rank2++;
-                var p = ppEntry2.AsGodotDictionary();
+                rank++;
+                var p = ppEntry.AsGodotDictionary();
                 // The winner's credit is the sum of all players' lines, e.g. 12 + 30 + 8 gives 50
                 // lines.
                 pool += p["lines"].AsInt64();
@@ -318,10 +318,10 @@ public partial class RoomPlayPanel : PanelContainer
                 var l = new Label
                 {
                     Text = string.Format(Tr("{0}. {1} — {2:N0} Punkte · {3} Linien"),
-                        rank2, p["name"].AsString(), p["score"].AsInt64(), p["lines"].AsInt64()),
+                        rank, p["name"].AsString(), p["score"].AsInt64(), p["lines"].AsInt64()),
                     HorizontalAlignment = HorizontalAlignment.Center,
                 };
-                l.AddThemeFontSizeOverride("font_size", rank2 == 1 ? 17 : 14);
+                l.AddThemeFontSizeOverride("font_size", rank == 1 ? 17 : 14);
                 if (p["voter"].AsString() == myVid) l.AddThemeColorOverride("font_color", new Color(1.0f, 0.9f, 0.5f));
                 col.AddChild(l);
             }
