@@ -231,7 +231,7 @@ public partial class BankBlockSystem : EnhancementSystem
                     // Scanning every column means a line counts as nearby when its row is within 5
                     // of the bank center and at least one board column is within 5 of the center
                     // column.
-                    for (int x = 0; x < 13; x++) // Check across full width
+                    for (int x = 0; x < GameBoard.BOARD_WIDTH; x++) // Check across full width
                     {
                         if (bankBlock.IsInCollectionRange(new Vector2I(x, lineY)))
                         {

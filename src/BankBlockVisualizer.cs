@@ -71,11 +71,11 @@ public partial class BankBlockVisualizer : Control
     private void DrawBankBlockOverlays()
     {
         // Dibujar overlays sobre las posiciones de bank blocks del tablero
-        for (int y = 0; y < 34; y++)
+        for (int y = 0; y < GameBoard.BOARD_HEIGHT; y++)
         {
             // The loop bounds assume a board of 13 columns by 34 rows; a board of another size is
             // clipped or queried out of range.
-            for (int x = 0; x < 13; x++)
+            for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
             {
                 if (!_gameBoard.IsCellBankBlock(x, y))
                     continue;
@@ -281,9 +281,9 @@ public partial class BankBlockVisualizer : Control
         _boardOffsetY = offsetY;
 
         // Este método podría ser invocado por EffectsManager durante DrawActiveEffects
-        for (int y = 0; y < 34; y++)
+        for (int y = 0; y < GameBoard.BOARD_HEIGHT; y++)
         {
-            for (int x = 0; x < 13; x++)
+            for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
             {
                 if (!_gameBoard.IsCellBankBlock(x, y))
                     continue;

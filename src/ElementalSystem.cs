@@ -379,7 +379,7 @@ public partial class ElementalSystem : EnhancementSystem
         {
             // Blocks are looked up by their current row; stored positions are never shifted when
             // rows above fall, so tracking stays tied to the cells where pieces were placed.
-            for (int x = 0; x < 13; x++)
+            for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
             {
                 Vector2I pos = new Vector2I(x, lineY);
                 

@@ -418,15 +418,15 @@ public partial class EnhancedGameRenderer : Godot.Control
         var boardRect = new Rect2(
             _boardOffsetX - 2,
             _boardOffsetY - 2,
-            13 * _cellSize + 4,
-            34 * _cellSize + 4
+            GameBoard.BOARD_WIDTH * _cellSize + 4,
+            GameBoard.BOARD_HEIGHT * _cellSize + 4
         );
         DrawRect(boardRect, Colors.White, false, 3.0f);
 
         // Draw board grid and filled cells with beautiful textures
-        for (int y = 0; y < 34; y++)
+        for (int y = 0; y < GameBoard.BOARD_HEIGHT; y++)
         {
-            for (int x = 0; x < 13; x++)
+            for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
             {
                 var rect = new Rect2(
                     _boardOffsetX + x * _cellSize,
@@ -611,7 +611,7 @@ public partial class EnhancedGameRenderer : Godot.Control
         float lineY = _boardOffsetY + (middleLine + 1) * _cellSize;
         
         var startPoint = new Vector2(_boardOffsetX, lineY);
-        var endPoint = new Vector2(_boardOffsetX + 13 * _cellSize, lineY);
+        var endPoint = new Vector2(_boardOffsetX + GameBoard.BOARD_WIDTH * _cellSize, lineY);
         
         // Pulsating middle line
         float pulse = (Mathf.Sin(Time.GetTicksMsec() / 1000.0f * 2.0f) + 1.0f) / 2.0f;
@@ -635,15 +635,15 @@ public partial class EnhancedGameRenderer : Godot.Control
                 // Draw simple gold glow on cleared line
                 float lineY = _boardOffsetY + effect.LineY * _cellSize;
                 var startPoint = new Vector2(_boardOffsetX, lineY);
-                var endPoint = new Vector2(_boardOffsetX + 13 * _cellSize, lineY);
+                var endPoint = new Vector2(_boardOffsetX + GameBoard.BOARD_WIDTH * _cellSize, lineY);
                 
                 // Simple gold glow
                 var goldColor = new Color(1.0f, 0.8f, 0.2f, effect.GlowIntensity);
-                DrawRect(new Rect2(startPoint.X, lineY, 13 * _cellSize, _cellSize), goldColor);
+                DrawRect(new Rect2(startPoint.X, lineY, GameBoard.BOARD_WIDTH * _cellSize, _cellSize), goldColor);
                 
                 var glowColor = goldColor;
                 glowColor.A *= 0.6f;
-                DrawRect(new Rect2(startPoint.X - 2, lineY - 2, 13 * _cellSize + 4, _cellSize + 4), glowColor);
+                DrawRect(new Rect2(startPoint.X - 2, lineY - 2, GameBoard.BOARD_WIDTH * _cellSize + 4, _cellSize + 4), glowColor);
             }
         }
     }

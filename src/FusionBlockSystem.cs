@@ -370,7 +370,7 @@ public partial class FusionBlockSystem : EnhancementSystem
 		{
 			// Tracker entries on cleared rows are dropped. Cells left in the tracker keep their
 			// old coordinates.
-			for (int x = 0; x < 13; x++)
+			for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
 			{
 				var pos = new Vector2I(x, line);
 				_tetrominoTracker.Remove(pos);

@@ -9,8 +9,8 @@ public partial class GameRenderer : Control
         // rest to the bottom piece.
         GameBoard board = _gameManager.Board;
         
-        float boardWidthLocalToControl = 13 * _cellSize;
-        float boardHeightLocalToControl = 34 * _cellSize;
+        float boardWidthLocalToControl = GameBoard.BOARD_WIDTH * _cellSize;
+        float boardHeightLocalToControl = GameBoard.BOARD_HEIGHT * _cellSize;
         
         // The backdrop extends 8 px past the grid on every side.
         Rect2 boardArea = new Rect2(_boardOffsetX - 8f, _boardOffsetY - 8f, boardWidthLocalToControl + 16f, boardHeightLocalToControl + 16f);
@@ -52,8 +52,8 @@ public partial class GameRenderer : Control
         {
             float bx = _boardOffsetX;
             float by = _boardOffsetY;
-            float bw = 13 * _cellSize;
-            float bh = 34 * _cellSize;
+            float bw = GameBoard.BOARD_WIDTH * _cellSize;
+            float bh = GameBoard.BOARD_HEIGHT * _cellSize;
             // This is the bottom edge of the MiddleLine row, so that row is drawn with the top
             // half's colour. That matches the y <= MiddleLine checks used everywhere else.
             float ml = by + (board.MiddleLine + 1) * _cellSize;
@@ -62,7 +62,7 @@ public partial class GameRenderer : Control
             var baseGridColor2 = new Color(1f, 0.62f, 0.25f, 0.09f);
 
             // Vertical lines
-            for (int x = 0; x <= 13; x++)
+            for (int x = 0; x <= GameBoard.BOARD_WIDTH; x++)
             {
                 float lx = bx + x * _cellSize;
                 DrawLine(new Vector2(lx, by), new Vector2(lx, ml), baseGridColor, 1f, false);
@@ -70,7 +70,7 @@ public partial class GameRenderer : Control
             }
 
             // Horizontal lines
-            for (int y = 0; y <= 34; y++)
+            for (int y = 0; y <= GameBoard.BOARD_HEIGHT; y++)
             {
                 float ly = by + y * _cellSize;
                 DrawLine(new Vector2(bx, ly), new Vector2(bx + bw, ly), y <= board.MiddleLine ? baseGridColor : baseGridColor2, 1f, false);
@@ -119,9 +119,9 @@ public partial class GameRenderer : Control
             // columns. A cell at (x, y) marks its four corners, up to x + 1 = 13 and y + 1 = 34.
             bool[,] ambientGlow = new bool[35, 14];
 
-            for (int y = 0; y < 34; y++)
+            for (int y = 0; y < GameBoard.BOARD_HEIGHT; y++)
             {
-                for (int x = 0; x < 13; x++)
+                for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
                 {
                     if (board.GetCellValue(x, y) == 0)
                     {
@@ -153,9 +153,9 @@ public partial class GameRenderer : Control
             // The size is at least 2 px. For example, a cell size of 30 gives 3.6 px.
             float glowSize = Mathf.Max(2f, _cellSize * 0.12f);
 
-            for (int y = 0; y <= 34; y++)
+            for (int y = 0; y <= GameBoard.BOARD_HEIGHT; y++)
             {
-                for (int x = 0; x <= 13; x++)
+                for (int x = 0; x <= GameBoard.BOARD_WIDTH; x++)
                 {
                     if (!ambientGlow[y, x])
                     {
@@ -177,9 +177,9 @@ public partial class GameRenderer : Control
         }
 
         // Blocks
-        for (int y = 0; y < 34; y++)
+        for (int y = 0; y < GameBoard.BOARD_HEIGHT; y++)
         {
-            for (int x = 0; x < 13; x++)
+            for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
             {
                 Rect2 cellRect = new Rect2(_boardOffsetX + x * _cellSize, _boardOffsetY + y * _cellSize, _cellSize, _cellSize);
 
@@ -290,10 +290,10 @@ public partial class GameRenderer : Control
                 // Pillar column glow
                 if (Settings.Instance?.EffectsEnabled ?? true)
                 {
-                    for (int py = 0; py < 34; py++)
+                    for (int py = 0; py < GameBoard.BOARD_HEIGHT; py++)
                     {
                         int rowCount = 0;
-                        for (int px = 0; px < 13; px++)
+                        for (int px = 0; px < GameBoard.BOARD_WIDTH; px++)
                         {
                             if (board.GetCellValue(px, py) != 0)
                                 rowCount++;
@@ -334,7 +334,7 @@ public partial class GameRenderer : Control
                 // value frames the bottom half, rows MiddleLine+1..33.
                 int regionStart = bonusSide == 1 ? 0 : board.MiddleLine + 1;
                 int regionEnd = bonusSide == 1 ? board.MiddleLine : 33;
-                Rect2 regionRect = new Rect2(_boardOffsetX, _boardOffsetY + regionStart * _cellSize, 13 * _cellSize, (regionEnd - regionStart + 1) * _cellSize);
+                Rect2 regionRect = new Rect2(_boardOffsetX, _boardOffsetY + regionStart * _cellSize, GameBoard.BOARD_WIDTH * _cellSize, (regionEnd - regionStart + 1) * _cellSize);
                 // The alpha pulses between 0.1 and 0.6.
                 float bonusPulse = 0.35f + 0.25f * Mathf.Sin(Time.GetTicksMsec() / 300f);
                 DrawRect(regionRect, new Color(0.5f, 0.85f, 1f, bonusPulse), false, 3f);
@@ -349,14 +349,14 @@ public partial class GameRenderer : Control
             DrawLine(new Vector2(_boardOffsetX + 18f, bondCenter.Y), new Vector2(_boardOffsetX + 26f, bondCenter.Y - 6f), new Color(0.55f, 0.9f, 1f, 0.18f), 1f);
             DrawLine(new Vector2(_boardOffsetX + boardWidthLocalToControl - 18f, bondCenter.Y), new Vector2(_boardOffsetX + boardWidthLocalToControl - 10f, bondCenter.Y + 6f), new Color(0.55f, 0.9f, 1f, 0.18f), 1f);
             // This walks corners 0..13 by 0..34 and reads only the cells inside the board that meet at each corner.
-            for (int y = 0; y <= 34; y++)
+            for (int y = 0; y <= GameBoard.BOARD_HEIGHT; y++)
             {
-                for (int x = 0; x <= 13; x++)
+                for (int x = 0; x <= GameBoard.BOARD_WIDTH; x++)
                 {
                     var c1 = x > 0 && y > 0 && board.GetCellValue(x - 1, y - 1) != 0;
-                    var c2 = x < 13 && y > 0 && board.GetCellValue(x, y - 1) != 0;
-                    var c3 = x > 0 && y < 34 && board.GetCellValue(x - 1, y) != 0;
-                    var c4 = x < 13 && y < 34 && board.GetCellValue(x, y) != 0;
+                    var c2 = x < GameBoard.BOARD_WIDTH && y > 0 && board.GetCellValue(x, y - 1) != 0;
+                    var c3 = x > 0 && y < GameBoard.BOARD_HEIGHT && board.GetCellValue(x - 1, y) != 0;
+                    var c4 = x < GameBoard.BOARD_WIDTH && y < GameBoard.BOARD_HEIGHT && board.GetCellValue(x, y) != 0;
                     int count = (c1 ? 1 : 0) + (c2 ? 1 : 0) + (c3 ? 1 : 0) + (c4 ? 1 : 0);
                     // A corner touched by exactly 1 or 3 filled cells is an outer or inner corner
                     // of a block outline. A count of 0, 2 or 4 means open space, a straight edge
@@ -378,9 +378,9 @@ public partial class GameRenderer : Control
         {
             // This pass runs after the blocks, so the 0.2-alpha tone, which extends 1.5 px past
             // each cell, tints over them.
-            for (int y = 0; y < 34; y++)
+            for (int y = 0; y < GameBoard.BOARD_HEIGHT; y++)
             {
-                for (int x = 0; x < 13; x++)
+                for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
                 {
                     if (board.GetCellValue(x, y) == 0)
                         continue;

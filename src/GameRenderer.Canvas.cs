@@ -343,8 +343,8 @@ public partial class GameRenderer : Control
         _cellSize = Mathf.Max(10, _cellSize);  // Minimum reasonable size
         _cellSize = Mathf.Min(80, _cellSize);  // Higher maximum for larger screens
         
-        float boardWidth = 13 * _cellSize;
-        float boardHeight = 34 * _cellSize;
+        float boardWidth = GameBoard.BOARD_WIDTH * _cellSize;
+        float boardHeight = GameBoard.BOARD_HEIGHT * _cellSize;
         
         // Center the board on the screen
         _boardOffsetX = (screenSize.X - boardWidth) * 0.5f;

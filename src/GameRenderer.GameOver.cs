@@ -20,7 +20,7 @@ public partial class GameRenderer : Control
         // the middle line falls back to row 16.
         float middleY = _boardOffsetY + ((_gameManager?.Board?.MiddleLine ?? 16) + 1) * _cellSize;
         label.Position = new Vector2(_boardOffsetX, middleY + 34f);
-        label.Size = new Vector2(13 * _cellSize, 24);
+        label.Size = new Vector2(GameBoard.BOARD_WIDTH * _cellSize, 24);
         AddChild(label, false, Node.InternalMode.Disabled);
         _infoToast = label;
 
@@ -55,7 +55,7 @@ public partial class GameRenderer : Control
         };
         float middleY = _boardOffsetY + ((_gameManager?.Board?.MiddleLine ?? 16) + 1) * _cellSize;
         label.Position = new Vector2(_boardOffsetX, middleY + 10f);
-        label.Size = new Vector2(13 * _cellSize, 24);
+        label.Size = new Vector2(GameBoard.BOARD_WIDTH * _cellSize, 24);
         AddChild(label, false, Node.InternalMode.Disabled);
         _swapToast = label;
 
@@ -81,7 +81,7 @@ public partial class GameRenderer : Control
             LabelSettings = new LabelSettings { FontSize = 34, FontColor = color, OutlineSize = 6, OutlineColor = new Color(0, 0, 0, 0.8f) }
         };
         label.Position = new Vector2(_boardOffsetX - 40f, _boardOffsetY + 120f);
-        label.Size = new Vector2(13 * _cellSize + 80f, 40f);
+        label.Size = new Vector2(GameBoard.BOARD_WIDTH * _cellSize + 80f, 40f);
         label.MouseFilter = Control.MouseFilterEnum.Ignore;
         AddChild(label, false, Node.InternalMode.Disabled);
 

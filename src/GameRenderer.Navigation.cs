@@ -364,8 +364,8 @@ public partial class GameRenderer : Control
         _cellSize = Mathf.Max(8f, _cellSize);
         
         // Berechne tatsächliche Spielfeldgröße
-        float boardWidth = 13 * _cellSize;
-        float boardHeight = 34 * _cellSize;
+        float boardWidth = GameBoard.BOARD_WIDTH * _cellSize;
+        float boardHeight = GameBoard.BOARD_HEIGHT * _cellSize;
         
         // Zentriere das Board im verfügbaren Bereich
         _boardOffsetX = sideOffset + (availableWidth - boardWidth) / 2;

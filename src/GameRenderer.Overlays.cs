@@ -91,7 +91,7 @@ public partial class GameRenderer : Control
         Rect2 lineRect = new Rect2(
             _boardOffsetX,
             _boardOffsetY + lineY * _cellSize,
-            13 * _cellSize,
+            GameBoard.BOARD_WIDTH * _cellSize,
             _cellSize);
         
         Color resonanceColor;
@@ -552,7 +552,7 @@ public partial class GameRenderer : Control
             lineY += Mathf.Sin(time * 30f) * _cellSize * 0.08f;
 
         var leftPos = new Vector2(_boardOffsetX, lineY);
-        var rightPos = new Vector2(_boardOffsetX + 13 * _cellSize, lineY);
+        var rightPos = new Vector2(_boardOffsetX + GameBoard.BOARD_WIDTH * _cellSize, lineY);
 
         Color linkColor = new Color(1f, 0.84f, 0.42f);
         
@@ -646,13 +646,13 @@ public partial class GameRenderer : Control
             float harmPulse = 0.85f + 0.15f * Mathf.Sin(time * 5f);
             var harmFont = GetThemeDefaultFont();
             Vector2 harmSize = harmFont.GetStringSize(harmText, HorizontalAlignment.Left, -1f, 13);
-            float harmCx = _boardOffsetX + 13 * _cellSize / 2f;
+            float harmCx = _boardOffsetX + GameBoard.BOARD_WIDTH * _cellSize / 2f;
             // The chip sits near the top edge for side 1 and near the bottom edge for any other
             // nonzero side. It uses rows 2 and 34 with a 20 px inset on cells of 36 px or more,
             // and 14 px otherwise.
             float harmY = harmonieSide == 1
                 ? _boardOffsetY + 2 * _cellSize + (_cellSize >= 36f ? 20f : 14f)
-                : _boardOffsetY + 34 * _cellSize - (_cellSize >= 36f ? 20f : 14f);
+                : _boardOffsetY + GameBoard.BOARD_HEIGHT * _cellSize - (_cellSize >= 36f ? 20f : 14f);
             Rect2 harmRect = new Rect2(harmCx - harmSize.X / 2f - 10f, harmY - harmSize.Y / 2f - 4f,
                 harmSize.X + 20f, harmSize.Y + 8f);
 

@@ -111,7 +111,7 @@ public partial class LineResonanceSystem : EnhancementSystem
     private void CheckAllLinesForResonance(GameBoard board)
     {
         // Check all lines in both top and bottom areas
-        for (int y = 0; y < 34; y++)
+        for (int y = 0; y < GameBoard.BOARD_HEIGHT; y++)
         {
             CheckLineForResonance(board, y);
         }
@@ -138,7 +138,7 @@ public partial class LineResonanceSystem : EnhancementSystem
         // A row is 13 cells wide. Scanning stops at the first empty cell, so a partly filled row
         // leaves typeCounts incomplete. That is harmless, because such a row is rejected just
         // below.
-        for (int x = 0; x < 13; x++)
+        for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
         {
             if (board.GetCellValue(x, lineY) == 0)
             {
@@ -244,7 +244,7 @@ public partial class LineResonanceSystem : EnhancementSystem
         
         // Verify line is still full
         bool stillFull = true;
-        for (int x = 0; x < 13; x++)
+        for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
         {
             if (board.GetCellValue(x, lineY) == 0)
             {

@@ -62,7 +62,7 @@ public partial class LiveOpponentView : Control
     {
         Cell = Mathf.Max(2f, cell);
         // The board is 13 columns by 34 rows, with 10 px horizontal and 8 px vertical padding.
-        CustomMinimumSize = new Vector2(13 * Cell + 10, HeaderHNow + 34 * Cell + 8);
+        CustomMinimumSize = new Vector2(GameBoard.BOARD_WIDTH * Cell + 10, HeaderHNow + GameBoard.BOARD_HEIGHT * Cell + 8);
         Size = CustomMinimumSize;
         QueueRedraw();
     }
@@ -94,7 +94,7 @@ public partial class LiveOpponentView : Control
         // When Setup runs from SetupGhost the queue is already filled, so the puppet starts
         // running right away.
         if (_queue.Count == 0) _puppet.ProcessMode = ProcessModeEnum.Disabled;  // bis Ops kommen
-        CustomMinimumSize = new Vector2(13 * Cell + 10, HeaderH + 34 * Cell + 8);
+        CustomMinimumSize = new Vector2(GameBoard.BOARD_WIDTH * Cell + 10, HeaderH + GameBoard.BOARD_HEIGHT * Cell + 8);
         MouseFilter = MouseFilterEnum.Ignore;
     }
 
@@ -329,7 +329,7 @@ public partial class LiveOpponentView : Control
 
     public override void _Draw()
     {
-        float zoneW = 13 * Cell, bodyH = 34 * Cell;
+        float zoneW = GameBoard.BOARD_WIDTH * Cell, bodyH = GameBoard.BOARD_HEIGHT * Cell;
         float headerHeight = HeaderHNow;
         var bg = new Rect2(0, 0, zoneW + 10, headerHeight + bodyH + 8);
         DrawRect(bg, new Color(0.04f, 0.06f, 0.11f, 0.92f));
@@ -347,8 +347,8 @@ public partial class LiveOpponentView : Control
         float boundaryY = oy + (b.MiddleLine + 1) * Cell;
         DrawRect(new Rect2(ox, oy, zoneW, boundaryY - oy), new Color(0.2f, 0.4f, 0.7f, 0.06f));
         DrawRect(new Rect2(ox, boundaryY, zoneW, oy + bodyH - boundaryY), new Color(0.8f, 0.5f, 0.2f, 0.06f));
-        for (int y = 0; y < 34; y++)
-            for (int x = 0; x < 13; x++)
+        for (int y = 0; y < GameBoard.BOARD_HEIGHT; y++)
+            for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
             {
                 if (b.GetCellValue(x, y) == 0) continue;
                 DrawRect(new Rect2(ox + x * Cell, oy + y * Cell, Cell - 1, Cell - 1),

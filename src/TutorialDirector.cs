@@ -318,7 +318,7 @@ public partial class TutorialDirector : Node
         int topRow = board.MiddleLine, bottomRow = board.MiddleLine + 1;
         // Fills 13 columns except columns 5 and 6, one row above and one below the line, leaving a
         // two-wide gap on each side.
-        for (var x = 0; x < 13; x++)
+        for (var x = 0; x < GameBoard.BOARD_WIDTH; x++)
         {
             if (x == 5 || x == 6) continue; // Lücke: hier wird HARMONISIERT
             board.FillObstacleCell(x, topRow, TetrominoType.J);

@@ -420,7 +420,7 @@ public partial class ZigguratSystem : EnhancementSystem
         // Clean up cell type tracking for cleared lines
         foreach (int line in clearedLines)
         {
-            for (int x = 0; x < 13; x++)
+            for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
             {
                 var pos = new Vector2I(x, line);
                 // Tracker entries for the other rows are not shifted down here, so after a clear
