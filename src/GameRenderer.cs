@@ -214,12 +214,12 @@ public partial class GameRenderer : Godot.Control
 
 		// Initialize background elements
 		_backgroundRenderer = new HorizonBackground();
-		((Godot.Node)_backgroundRenderer).Name = "HorizonBackground";
+		_backgroundRenderer.Name = "HorizonBackground";
 		((Godot.CanvasItem)_backgroundRenderer).ZIndex = -1000;
 		AddChild(_backgroundRenderer);
 
 		var vignette = new VignetteOverlay();
-		((Godot.Node)vignette).Name = "VignetteOverlay";
+		vignette.Name = "VignetteOverlay";
 		AddChild(vignette);
 		// Moving the vignette to child index 0 makes it draw before the other children added here.
 		MoveChild(vignette, 0);
@@ -228,29 +228,29 @@ public partial class GameRenderer : Godot.Control
 		if (_rightPanel != null)
 		{
 			var card = new Godot.Panel();
-			((Godot.Node)card).Name = "RightPanelCard";
+			card.Name = "RightPanelCard";
 			var style = new Godot.StyleBoxFlat();
 			style.BgColor = new Godot.Color(0.04f, 0.06f, 0.11f, 0.85f);
 			style.SetCornerRadiusAll(12);
 			style.BorderColor = new Godot.Color(1.00f, 0.84f, 0.42f, 0.22f);
 			style.SetBorderWidthAll(1);
-			((Godot.Control)card).AddThemeStyleboxOverride("panel", style);
-			((Godot.Control)card).SetAnchorsPreset(Control.LayoutPreset.FullRect, false);
-			((Godot.Control)card).OffsetLeft = -10;
-			((Godot.Control)card).OffsetTop = -10;
-			((Godot.Control)card).OffsetRight = 10;
-			((Godot.Control)card).OffsetBottom = 10;
-			((Godot.Control)card).MouseFilter = Godot.Control.MouseFilterEnum.Ignore;
-			((Godot.Node)_rightPanel).AddChild((Godot.Node)card);
-			((Godot.Node)_rightPanel).MoveChild((Godot.Node)card, 0);
+			card.AddThemeStyleboxOverride("panel", style);
+			card.SetAnchorsPreset(Control.LayoutPreset.FullRect, false);
+			card.OffsetLeft = -10;
+			card.OffsetTop = -10;
+			card.OffsetRight = 10;
+			card.OffsetBottom = 10;
+			card.MouseFilter = Godot.Control.MouseFilterEnum.Ignore;
+			_rightPanel.AddChild(card);
+			_rightPanel.MoveChild(card, 0);
 
 			// Hud-Stats in den VBox, der die existierenden Labels hält
-			var vbox = ((Godot.Node)_rightPanel).GetNodeOrNull<Godot.VBoxContainer>(
+			var vbox = _rightPanel.GetNodeOrNull<Godot.VBoxContainer>(
 				"RightPanelContent/Background/Container");
 			if (vbox != null)
 			{
 				_hudStatsLabel = new Godot.Label();
-				((Godot.Node)_hudStatsLabel).Name = "HudStatsLabel";
+				_hudStatsLabel.Name = "HudStatsLabel";
 				_hudStatsLabel.HorizontalAlignment = Godot.HorizontalAlignment.Center;
 				_hudStatsLabel.LabelSettings = new Godot.LabelSettings
 				{
@@ -261,11 +261,11 @@ public partial class GameRenderer : Godot.Control
 				// Luft über dem Stats-Label
 				var gap = new Godot.Control();
 				gap.CustomMinimumSize = new Godot.Vector2(0, 8);
-				((Godot.Node)vbox).AddChild((Godot.Node)gap);
-				((Godot.Node)vbox).MoveChild((Godot.Node)gap, 0);
-				((Godot.Node)vbox).AddChild((Godot.Node)_hudStatsLabel);
-				((Godot.Node)vbox).MoveChild((Godot.Node)_hudStatsLabel, 1);
-				var midLine = ((Godot.Node)vbox).GetNodeOrNull<Godot.Label>(
+				vbox.AddChild(gap);
+				vbox.MoveChild(gap, 0);
+				vbox.AddChild(_hudStatsLabel);
+				vbox.MoveChild(_hudStatsLabel, 1);
+				var midLine = vbox.GetNodeOrNull<Godot.Label>(
 					"MiddleLineContainer/BalanceLabel");
 				midLine?.AddThemeFontSizeOverride("font_size", 13);
 			}
@@ -276,13 +276,13 @@ public partial class GameRenderer : Godot.Control
 
 		// Initialize swap effect manager
 		_swapEffectManager = new SwapEffectManager();
-		((Godot.Node)_swapEffectManager).Name = "SwapEffectManager";
+		_swapEffectManager.Name = "SwapEffectManager";
 		((Godot.CanvasItem)_swapEffectManager).ZIndex = 100;
 		AddChild(_swapEffectManager);
 
 		// Initialize enhanced graphics renderer (disabled by default)
 		_enhancedRenderer = new EnhancedGameRenderer();
-		((Godot.Node)_enhancedRenderer).Name = "EnhancedGameRenderer";
+		_enhancedRenderer.Name = "EnhancedGameRenderer";
 		// 50 is above the board and below the swap effects at 100.
 		_enhancedRenderer.ZIndex = 50;
 		((Godot.CanvasItem)_enhancedRenderer).Visible = _enhancedGraphicsEnabled;
@@ -683,29 +683,29 @@ public partial class GameRenderer : Godot.Control
 			hdrLbl.SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill;
 		}
 
-		((Godot.Control)_nextPieceContainer).AddThemeConstantOverride("separation", 8);
+		_nextPieceContainer.AddThemeConstantOverride("separation", 8);
 		// This builds _nextPiecesCount slots (6). Each is a styled PanelContainer holding one
 		// preview box.
 		for (int i = 0; i < _nextPiecesCount; i++)
 		{
 			// Slot bekommt ein eigenes Chrome
 			var slot = new Godot.PanelContainer();
-			((Godot.Node)slot).Name = $"NextSlot_{i}";
+			slot.Name = $"NextSlot_{i}";
 			var slotStyle = new Godot.StyleBoxFlat();
 			slotStyle.BgColor = new Godot.Color(0.03f, 0.05f, 0.1f, 0.75f);
 			slotStyle.SetCornerRadiusAll(8);
 			slotStyle.BorderColor = new Godot.Color(1, 1, 1, 0.07f);
 			slotStyle.SetBorderWidthAll(1);
 			((Godot.StyleBox)slotStyle).SetContentMarginAll(5);
-			((Godot.Control)slot).AddThemeStyleboxOverride("panel", slotStyle);
-			((Godot.Control)slot).SizeFlagsHorizontal = Godot.Control.SizeFlags.ShrinkCenter;
-			((Godot.Node)_nextPieceContainer).AddChild((Godot.Node)slot);
+			slot.AddThemeStyleboxOverride("panel", slotStyle);
+			slot.SizeFlagsHorizontal = Godot.Control.SizeFlags.ShrinkCenter;
+			_nextPieceContainer.AddChild(slot);
 
 			var gridNode = new NextPiecePreviewBox();
-			((Godot.Node)gridNode).Name = $"NextPieceGrid_{i}";
+			gridNode.Name = $"NextPieceGrid_{i}";
 			// The 60x60 minimum keeps a preview visible even before it has content to size it.
 			gridNode.CustomMinimumSize = new Godot.Vector2(60, 60);
-			((Godot.Node)slot).AddChild((Godot.Node)gridNode);
+			slot.AddChild(gridNode);
 		}
 	}
 
