@@ -465,26 +465,26 @@ public partial class SteamAchievementIntegration : Node
         // Based on achievement type, determine what stat to update
         switch (achievement.Id)
         {
-            // Every branch returns the RequiredValue of the current tier, so the stat sent equals
-            // that tier's target. Example: a tier requiring 100 sends 100.
+            // Every branch returns the achievement's current value, so the stat sent is the progress
+            // made so far, not the current tier's target.
             case "hundred_games":
             case "thousand_games":
-                return tier.RequiredValue;
+                return achievement.CurrentValue;
                 
             case "score_10k":
             case "score_100k":
             case "score_1m":
-                return tier.RequiredValue;
+                return achievement.CurrentValue;
                 
             case "tetris_master":
-                return tier.RequiredValue;
+                return achievement.CurrentValue;
                 
             case "multiplayer_wins_10":
             case "multiplayer_wins_100":
-                return tier.RequiredValue;
+                return achievement.CurrentValue;
                 
             default:
-                return tier.RequiredValue;
+                return achievement.CurrentValue;
         }
     }
 
