@@ -52,6 +52,8 @@ public partial class HotSeatManager : Control
 
     // Stats tracking
     private float _timeSinceSwitch = 0f;
+    /// <summary>The current player's line total when their turn began; the every-row mode counts from it.</summary>
+    private int _linesAtTurnStart = 0;
     private LocalStatsManager _statsManager;
     private bool _trackingStats = false;
 
@@ -208,8 +210,9 @@ public partial class HotSeatManager : Control
         _playerNames = playerNames;
         _totalPlayers = playerNames.Length;
 
-        // Reset switch timer
+        // Reset switch timer and the lines counted for the turn
         _timeSinceSwitch = 0f;
+        _linesAtTurnStart = 0;
 
         // Initialize player stats
         for (int i = 0; i < _totalPlayers; i++)
@@ -284,9 +287,9 @@ public partial class HotSeatManager : Control
         // Check if round-based switch should happen
         if (_currentMode == HotSeatMode.AlternateEveryRound)
         {
-            // Switch after 4 lines cleared (typical round length)
-            if (_gameManager.Lines > _playerLines[_currentPlayer] &&
-                (_gameManager.Lines - _playerLines[_currentPlayer]) >= 4)
+            // Switch after 4 lines cleared in this turn (typical round length)
+            if (_gameManager.Lines > _linesAtTurnStart &&
+                (_gameManager.Lines - _linesAtTurnStart) >= 4)
             {
                 SaveCurrentPlayerStats();
                 SwitchToNextPlayer();
@@ -396,6 +399,7 @@ public partial class HotSeatManager : Control
         _waitingForSwitch = false;
         _switchCountdownLabel.Visible = false;
         _timeSinceSwitch = 0f;
+        _linesAtTurnStart = _playerLines[_currentPlayer];
 
         // Refresh the cursed-block tuning for the newly active
         // player so each piece matches their assignment from here on out.

@@ -322,6 +322,20 @@ public class LocalPlayJobsTests
         gm.HardDropTop();
         game.Tree.RunSeconds(2.5);
         Assert.Equal(ben, gm.Score);
+
+        // Every row: the turn passes once the player has cleared four lines in it.
+        Press(hotSeat, "Beenden");
+        game.Tree.Step();
+        (hotSeat, gm) = StartHotSeat(game, 1, "Anna", "Ben");
+        SetUpTwoLineClear(gm);
+        gm.HardDropTop();
+        game.Tree.Step();
+        Assert.Contains("Anna ist dran!", Texts(hotSeat));
+        SetUpTwoLineClear(gm);
+        gm.HardDropTop();
+        game.Tree.Step();
+        Assert.Equal(4, gm.Lines);
+        Assert.Contains("Wechsel zu Ben", Texts(hotSeat));
     }
 
     /// <summary>Fills the setup steps of the tournament menu as a player does and presses start.</summary>
