@@ -451,7 +451,9 @@ public partial class HotSeatManager : Control
 
     private void UpdateStatsTracking()
     {
-        if (!_trackingStats || _statsManager == null)
+        // The stats manager holds only the first two players; it would file a third or fourth
+        // player's numbers under the second player.
+        if (!_trackingStats || _statsManager == null || _currentPlayer > 1)
             return;
 
         _statsManager.UpdateMatchStats(

@@ -705,5 +705,19 @@ public class LocalPlayJobsTests
         var stats = System.IO.File.ReadAllText(System.IO.Path.Combine(StandIn.UserDir, "local_matches.json"));
         Assert.Contains("\"WinnerPlayer\": 1", stats);
         Assert.Contains($"\"Player1Score\": {anna}", stats);
+
+        // A third player's turn leaves the second player's stored numbers alone.
+        (hotSeat, gm) = StartHotSeat(game, 2, "Anna", "Ben", "Cem");
+        gm.EndRunManually();
+        Key(game, hotSeat, Godot.Key.Space);
+        gm.HardDropTop();
+        int ben = gm.Score;
+        gm.EndRunManually();
+        Key(game, hotSeat, Godot.Key.Space);
+        Assert.Contains("Cem ist dran!", Texts(hotSeat));
+        DropUntilEnd(game, gm);
+        game.Tree.RunSeconds(3.5);
+        stats = System.IO.File.ReadAllText(System.IO.Path.Combine(StandIn.UserDir, "local_matches.json"));
+        Assert.Contains($"\"Player2Score\": {ben},", stats);
     }
 }
