@@ -534,8 +534,12 @@ public partial class ProfileManager : Node
             return; // Don't create new profile
         }
         
-        // Create a basic user profile from backend data
-        var userProfile = new UserProfile
+        // Signing in again to the account this device already holds keeps its saved profile and
+        // totals; any other account gets a basic user profile from backend data
+        var userProfile = IsLoggedIn && CurrentUser != null && CurrentProvider == AuthProvider.Email &&
+            (CurrentUser.UserId == username || CurrentUser.UserId == _backendManager?.CurrentUser?.UserId.ToString())
+            ? CurrentUser
+            : new UserProfile
         {
             UserId = username,
             DisplayName = !string.IsNullOrEmpty(username) ? username : "User",
@@ -548,7 +552,7 @@ public partial class ProfileManager : Node
         GD.Print($"ProfileManager: Created profile with DisplayName: '{userProfile.DisplayName}'");
         
         // The profile is saved and UserLoggedIn emitted before the full profile arrives, so
-        // listeners first see the username as both id and display name.
+        // listeners of a new profile first see the username as both id and display name.
         SetCurrentUser(userProfile, AuthProvider.Email);
         SaveProfile();
         

@@ -909,6 +909,12 @@ public class OnlineJobsTests
             stats.SyncStatsWithBackend();
             a.Tree.RunSeconds(3);
             Assert.Equal(80, stats.GetStat<int>("best_sprint_time"));
+            // Signing in again to the same account keeps the profile's totals on this device.
+            var profiles = a.Get<ProfileManager>("ProfileManager");
+            profiles.UpdateGameStats(new() { ["score"] = 500 });
+            backend.LoginUser("stats@example.org", "stats-passwort");
+            a.Tree.RunSeconds(3);
+            Assert.Equal((1, 500), (profiles.CurrentUser.TotalGamesPlayed, profiles.CurrentUser.BestScore));
         }
         using var game = new GameFixture(server.Url);
         Consent(game);
