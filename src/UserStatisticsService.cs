@@ -507,6 +507,8 @@ public partial class UserStatisticsService : Node
 	/// 🆔 Falls noch keine Datei unter der stabilen ID existiert, wird die
 	/// NEUESTE alte `user_statistics_<legacyId>.json` als Start übernommen —
 	/// Kopie, kein Umbenennen: so bleiben alle älteren Dateien unangetastet liegen.
+	/// Gibt es schon eine Datei unter einer anderen stabilen ID, ist das Gerät bereits
+	/// umgezogen: die neue ID gehört einem anderen Spieler und startet frisch.
 	/// </summary>
 	private static void MigrateNewestLegacyStats(string stableFileName)
 	{
@@ -515,11 +517,13 @@ public partial class UserStatisticsService : Node
 		string newest = null;
 		ulong newestTime = 0;
 		// Picks the legacy stats file with the latest modification time and skips the target file
-		// itself. If no legacy file exists, nothing is copied and loading starts fresh.
+		// itself. If no legacy file exists, or another stable-key file (another player's) does,
+		// nothing is copied and loading starts fresh.
 		foreach (var name in dir.GetFiles())
 		{
 			if (!name.StartsWith("user_statistics_") || !name.EndsWith(".json") ||
 				"user://" + name == stableFileName) continue;
+			if (name.StartsWith("user_statistics_v_")) return;
 			var modified = FileAccess.GetModifiedTime("user://" + name);
 			if (modified > newestTime) { newestTime = modified; newest = name; }
 		}

@@ -439,6 +439,16 @@ public class OnlineJobsTests
         FillAndConfirm(Dialog(game, "Anmelden"), ("E-Mail", "duo@example.org"), ("Passwort", "zweites-passwort"));
         Until(game, () => account.IsLoggedIn, () => Texts(profile));
         Assert.Equal("Duofan", account.AccountName);
+
+        // A second player who registers on this device starts with statistics of their own.
+        var stats = game.Get<UserStatisticsService>("UserStatisticsService");
+        stats.SetStat("total_lines_cleared", 42);
+        ButtonIn(profile, "Abmelden").EmitSignal(BaseButton.SignalName.Pressed);
+        game.Tree.Step();
+        ButtonIn(profile, "Konto erstellen").EmitSignal(BaseButton.SignalName.Pressed);
+        FillAndConfirm(Dialog(game, "Konto erstellen"), ("E-Mail", "zweite@example.org"), ("Passwort", "drittes-passwort"), ("Anzeigename", "Zweitfan"));
+        Until(game, () => Texts(profile).Contains("Angemeldet als Zweitfan"), () => Texts(profile));
+        Assert.Equal(0, stats.GetStat<int>("total_lines_cleared"));
     }
 
     // ---------- share a replay, community replays ----------
