@@ -73,6 +73,11 @@ public partial class MainMenu : Control
 		{
 			string name = GameManager.PublicPlayerName();
 			if (name.Length == 0) { statusLabel.Text = Tr("Erst einen Namen setzen (Profil)."); return; }
+			// The partner is stored even when the field is empty, so a cleared field also drops the
+			// last remembered partner; a team enters the bracket as "name ＆ partner 👥".
+			string partner = teamEdit.Text.StripEdges();
+			TournamentMemory.RememberPartner(partner);
+			if (partner.Length > 0) name += " ＆ " + partner + " 👥";
 			createButton.Disabled = true; statusLabel.Text = Tr("Erstelle Turnier...");
 			// The selected item ids carry the numeric values (4/8/16 players, 3/5/10 minutes), so
 			// the ids, not the indices, are sent.
@@ -105,6 +110,10 @@ public partial class MainMenu : Control
 			string name = GameManager.PublicPlayerName();
 			// Re-enables the button here because it was already disabled before the name check.
 			if (name.Length == 0) { statusLabel.Text = Tr("Erst einen Namen setzen (Profil)."); joinButton.Disabled = false; return; }
+			// Stored and sent as on create, so the match plays with the partner now in the field.
+			string partner = teamEdit.Text.StripEdges();
+			TournamentMemory.RememberPartner(partner);
+			if (partner.Length > 0) name += " ＆ " + partner + " 👥";
 			var data = await TournamentPost(new Godot.Collections.Dictionary
 			{
 				{ "action", "join" }, { "code", code }, { "voter_id", CommunityGoalManager.Instance?.VoterId ?? "" }, { "player_name", name }

@@ -567,7 +567,12 @@ public class OnlineJobsTests
         All<LineEdit>(welcome).First().Text = "Turnierfan";
         welcome.EmitSignal(AcceptDialog.SignalName.Confirmed);
         var menu = game.Get<MainMenu>("MainMenu");
+        // A partner remembered from an earlier team entry: the player clears the team field and plays alone.
+        TournamentMemory.RememberPartner("Altpartner");
         Call(menu, "ShowTournamentHubDialog");
+        var teamField = All<LineEdit>(Dialog(game, "Online-Turnier")).Last();
+        Assert.Equal("Altpartner", teamField.Text);
+        teamField.Text = "";
         ButtonIn(Dialog(game, "Online-Turnier"), "Turnier erstellen").EmitSignal(BaseButton.SignalName.Pressed);
         Until(game, () => Dialog(game, "Turnier ") != null, () => Log);
         var board = Dialog(game, "Turnier ");
