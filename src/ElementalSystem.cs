@@ -377,8 +377,8 @@ public partial class ElementalSystem : EnhancementSystem
         // Check for elemental bonuses on cleared lines
         foreach (int lineY in clearedLines)
         {
-            // Blocks are looked up by their current row; stored positions are never shifted when
-            // rows above fall, so tracking stays tied to the cells where pieces were placed.
+            // The cleared rows are the board's rows from before it closed up; the remaining
+            // blocks are moved with their rows further below.
             for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
             {
                 Vector2I pos = new Vector2I(x, lineY);
@@ -404,6 +404,26 @@ public partial class ElementalSystem : EnhancementSystem
         foreach (var pos in blocksToRemove)
         {
             _elementalBlocks.Remove(pos);
+        }
+        
+        // The board has already closed up toward the middle line (GameBoard.CompactAfterClear):
+        // a row above it moves down by the cleared rows between it and the line, a row below it
+        // moves up. The remaining blocks and crystals move with their rows.
+        int mid = board.MiddleLine;
+        int ShiftedRow(int y) => y <= mid ? y + clearedLines.Count(c => c > y && c <= mid) : y - clearedLines.Count(c => c > mid && c < y);
+        var keptBlocks = _elementalBlocks.Values.ToList();
+        _elementalBlocks.Clear();
+        foreach (var block in keptBlocks)
+        {
+            block.Position = new Vector2I(block.Position.X, ShiftedRow(block.Position.Y));
+            _elementalBlocks[block.Position] = block;
+        }
+        var keptCrystals = _crystalBlocks.Values.ToList();
+        _crystalBlocks.Clear();
+        foreach (var crystal in keptCrystals)
+        {
+            crystal.TopLeft = new Vector2I(crystal.TopLeft.X, ShiftedRow(crystal.TopLeft.Y));
+            _crystalBlocks[crystal.TopLeft] = crystal;
         }
         
         return baseScore + bonusPoints;
