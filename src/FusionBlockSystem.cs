@@ -368,13 +368,32 @@ public partial class FusionBlockSystem : EnhancementSystem
 		// Clean up tracking data for cleared lines
 		foreach (int line in clearedLines)
 		{
-			// Tracker entries on cleared rows are dropped. Cells left in the tracker keep their
-			// old coordinates.
+			// Tracker entries on cleared rows are dropped; the cells left in the tracker move with
+			// their rows below.
 			for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
 			{
 				var pos = new Vector2I(x, line);
 				_tetrominoTracker.Remove(pos);
 			}
+		}
+
+		// The board has already closed up toward the middle line (GameBoard.CompactAfterClear): a
+		// row above it moves down by the cleared rows between it and the line, a row below it moves
+		// up. The remaining tracked cells and fusion blocks move with their rows.
+		int mid = board.MiddleLine;
+		int ShiftedRow(int y) => y <= mid ? y + clearedLines.Count(c => c > y && c <= mid) : y - clearedLines.Count(c => c > mid && c < y);
+		var keptCells = _tetrominoTracker.ToList();
+		_tetrominoTracker.Clear();
+		foreach (var cell in keptCells)
+		{
+			_tetrominoTracker[new Vector2I(cell.Key.X, ShiftedRow(cell.Key.Y))] = cell.Value;
+		}
+		var keptFusions = _fusionBlocks.Values.ToList();
+		_fusionBlocks.Clear();
+		foreach (var fusion in keptFusions)
+		{
+			fusion.TopLeft = new Vector2I(fusion.TopLeft.X, ShiftedRow(fusion.TopLeft.Y));
+			_fusionBlocks[fusion.TopLeft] = fusion;
 		}
 
 		return baseScore + totalBonus;
