@@ -8,8 +8,8 @@ public partial class ZigguratSystem : EnhancementSystem
     public enum ZigguratPurity { Pure, Harmonic, Mixed }
     
     /// <summary>
-    /// One completed pyramid, keyed in the owning system by the base center it was found at; stays
-    /// registered until a cleared line crosses one of its levels.
+    /// One completed pyramid, keyed in the owning system by its base center, which moves with its
+    /// rows when lines are cleared; stays registered until a cleared line crosses one of its levels.
     /// </summary>
     public class Ziggurat
     {
@@ -423,10 +423,32 @@ public partial class ZigguratSystem : EnhancementSystem
             for (int x = 0; x < GameBoard.BOARD_WIDTH; x++)
             {
                 var pos = new Vector2I(x, line);
-                // Tracker entries for the other rows are not shifted down here, so after a clear
-                // they stay keyed to their old coordinates.
+                // Tracker entries for the other rows move with their rows below.
                 _cellTypeTracker.Remove(pos);
             }
+        }
+        
+        // The board has already closed up toward the middle line (GameBoard.CompactAfterClear): a
+        // row above it moves down by the cleared rows between it and the line, a row below it
+        // moves up. The remaining tracked cells and pyramids move with their rows.
+        int mid = board.MiddleLine;
+        int ShiftedRow(int y) => y <= mid ? y + clearedLines.Count(c => c > y && c <= mid) : y - clearedLines.Count(c => c > mid && c < y);
+        var keptCells = _cellTypeTracker.ToList();
+        _cellTypeTracker.Clear();
+        foreach (var cell in keptCells)
+        {
+            _cellTypeTracker[new Vector2I(cell.Key.X, ShiftedRow(cell.Key.Y))] = cell.Value;
+        }
+        var keptZiggurats = _ziggurats.Values.ToList();
+        _ziggurats.Clear();
+        foreach (var ziggurat in keptZiggurats)
+        {
+            foreach (var level in ziggurat.Levels)
+            {
+                level.TopLeft = new Vector2I(level.TopLeft.X, ShiftedRow(level.TopLeft.Y));
+            }
+            ziggurat.BaseCenter = new Vector2I(ziggurat.BaseCenter.X, ShiftedRow(ziggurat.BaseCenter.Y));
+            _ziggurats[ziggurat.BaseCenter] = ziggurat;
         }
         
         return baseScore + bonusScore;
