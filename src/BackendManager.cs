@@ -1001,6 +1001,13 @@ public partial class BackendManager : Node
         // The loop stops as soon as the connection drops, leaving the rest queued.
         while (_pendingStatUpdates.Count > 0 && IsOnline)
         {
+            // HttpRequest refuses a request while another one is running, so the next item leaves
+            // the queue only once the request before it has been answered.
+            if (_httpRequest.GetHttpClientStatus() != HttpClient.Status.Disconnected)
+            {
+                await Task.Delay(100);
+                continue;
+            }
             var statData = _pendingStatUpdates.Dequeue();
             // Each item is removed from the queue before its upload is awaited.
             await UploadStatistic(statData["stat_name"].ToString(), statData["value"]);
@@ -1014,6 +1021,12 @@ public partial class BackendManager : Node
     {
         while (_pendingAchievements.Count > 0 && IsOnline)
         {
+            // As for statistics: the next item waits until the request before it is answered.
+            if (_httpRequest.GetHttpClientStatus() != HttpClient.Status.Disconnected)
+            {
+                await Task.Delay(100);
+                continue;
+            }
             var achData = _pendingAchievements.Dequeue();
             var action = achData["action"].ToString();
             var achievementKey = achData["achievement_key"].ToString();
@@ -1036,6 +1049,12 @@ public partial class BackendManager : Node
     {
         while (_pendingGameSessions.Count > 0 && IsOnline)
         {
+            // As for statistics: the next item waits until the request before it is answered.
+            if (_httpRequest.GetHttpClientStatus() != HttpClient.Status.Disconnected)
+            {
+                await Task.Delay(100);
+                continue;
+            }
             var session = _pendingGameSessions.Dequeue();
             await UploadGameSession(session);
             await Task.Delay(100);

@@ -908,6 +908,11 @@ public class OnlineJobsTests
         {
             Consent(a);
             var backend = a.Get<BackendManager>("BackendManager");
+            // A statistic and an achievement queued before the login are both sent after it.
+            string unlocked = null;
+            backend.AchievementUnlocked += key => unlocked = key;
+            backend.UpdateStatistic("total_games_played", 3);
+            backend.UnlockAchievement("first_clear");
             backend.RegisterUser("duofan", "stats@example.org", "stats-passwort", "Duofan");
             Until(a, () => backend.IsLoggedIn);
             a.Tree.RunSeconds(1);
@@ -924,6 +929,7 @@ public class OnlineJobsTests
             stats.SyncStatsWithBackend();
             a.Tree.RunSeconds(3);
             Assert.Equal(80, stats.GetStat<int>("best_sprint_time"));
+            Assert.Equal("first_clear", unlocked);
             // Signing in again to the same account keeps the profile's totals on this device.
             var profiles = a.Get<ProfileManager>("ProfileManager");
             profiles.UpdateGameStats(new() { ["score"] = 500 });
