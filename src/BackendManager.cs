@@ -280,8 +280,10 @@ public partial class BackendManager : Node
                 IsLoggedIn = true;
                 EmitSignal(SignalName.UserLoggedIn, user.Username);
             }
-            else
+            else if (response.Message != "Request failed")
             {
+                // A verify refused because another request is still running ("Request failed")
+                // was never answered, so the saved login stays.
                 LogoutUser();
             }
         });
@@ -316,10 +318,11 @@ public partial class BackendManager : Node
                 GD.Print($"BackendManager: Stored token verified successfully for user: {user.Username}");
                 EmitSignal(SignalName.UserLoggedIn, user.Username);
             }
-            else
+            else if (response.Message != "Request failed")
             {
                 // A failed verify is followed by a refresh with the same token. Logout happens
-                // only when that refresh also fails.
+                // only when that refresh also fails. A verify refused because another request is
+                // still running ("Request failed") was never answered and changes nothing.
                 GD.Print("BackendManager: Stored token is invalid or expired, attempting refresh...");
                 // Try to refresh before giving up
                 bool refreshSucceeded = await TryRefreshToken();

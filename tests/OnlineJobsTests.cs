@@ -898,6 +898,26 @@ public class OnlineJobsTests
         Assert.True(weather.CurrentWeather.IsValid);
     }
 
+    // ---------- saved login ----------
+
+    [Fact]
+    public void SavedLoginIsKeptAndVerifiedAtTheNextStart()
+    {
+        using var server = new ServerFixture();
+        using var game = new GameFixture(server.Url);
+        Consent(game);
+        var backend = game.Get<BackendManager>("BackendManager");
+        backend.RegisterUser("wiederda", "saved@example.org", "saved-passwort", "Wiederda");
+        Until(game, () => backend.IsLoggedIn);
+        // A new start of the backend reads the saved login while its first ping is still running.
+        var restarted = new BackendManager { Name = "RestartedBackend" };
+        game.Main.AddChild(restarted);
+        Until(game, () => restarted.IsLoggedIn);
+        game.Tree.RunSeconds(1);
+        Assert.Equal(backend.AuthToken, restarted.AuthToken);
+        Assert.True(Godot.FileAccess.FileExists("user://backend_data.json"));
+    }
+
     // ---------- statistics sync ----------
 
     [Fact]
