@@ -431,7 +431,8 @@ public partial class BackendManager : Node
         if (!IsLoggedIn || !IsOnline || string.IsNullOrEmpty(AuthToken))
             return;
         
-        var now = DateTime.Now;
+        // The expiry is held in UTC (from the token's Unix time), so it is compared with UTC.
+        var now = DateTime.UtcNow;
         
         // Safety check: Ensure _tokenExpiresAt is not at boundary values that would overflow
         if (_tokenExpiresAt <= DateTime.MinValue.AddHours(1) || 
@@ -496,7 +497,7 @@ public partial class BackendManager : Node
         {
             GD.PrintErr($"BackendManager: Failed to extract token expiry: {e.Message}");
             // Set a default expiry time as fallback (1 hour from now)
-            _tokenExpiresAt = DateTime.Now.AddHours(1);
+            _tokenExpiresAt = DateTime.UtcNow.AddHours(1);
         }
     }
     

@@ -916,6 +916,15 @@ public class OnlineJobsTests
         game.Tree.RunSeconds(1);
         Assert.Equal(backend.AuthToken, restarted.AuthToken);
         Assert.True(Godot.FileAccess.FileExists("user://backend_data.json"));
+
+        // Three hours east of UTC, a token that ends in an hour is not refreshed at the minutely check.
+        string token = restarted.AuthToken;
+        string zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Etc/GMT-3");
+        TimeZoneInfo.ClearCachedData();
+        try { Call(restarted, "CheckTokenRefresh"); game.Tree.RunFrames(5); }
+        finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
+        Assert.Equal(token, restarted.AuthToken);
     }
 
     // ---------- statistics sync ----------
