@@ -448,6 +448,10 @@ public partial class BackendManager : Node
         if (now >= refreshWindow)
         {
             GD.Print("BackendManager: Token expiring soon, refreshing proactively...");
+            // The connection check pings in the same frame (every 30 s against every 60 s), and
+            // HttpRequest refuses a request while another one runs, so the refresh waits for it.
+            while (_httpRequest.GetHttpClientStatus() != HttpClient.Status.Disconnected)
+                await Task.Delay(100);
             bool refreshed = await TryRefreshToken();
             if (!refreshed)
             {

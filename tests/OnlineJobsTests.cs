@@ -925,6 +925,11 @@ public class OnlineJobsTests
         try { Call(restarted, "CheckTokenRefresh"); game.Tree.RunFrames(5); }
         finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
         Assert.Equal(token, restarted.AuthToken);
+
+        // Two minutes before its end, the token is refreshed at the next minutely check (the ping runs in the same frame).
+        typeof(BackendManager).GetField("_tokenExpiresAt", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(restarted, DateTime.UtcNow.AddMinutes(2));
+        game.Tree.RunSeconds(60);
+        Until(game, () => restarted.AuthToken != token);
     }
 
     // ---------- statistics sync ----------
