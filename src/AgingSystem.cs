@@ -1,6 +1,7 @@
 using Godot;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 /// <summary>
 /// Time & Preservation System - "Patina of Age" spatial mechanic.
@@ -378,6 +379,26 @@ public partial class AgingSystem : EnhancementSystem
             // The penalty never takes the score below half of baseScore. Example: baseScore 100,
             // multiplier 1.0, 8 resisting blocks gives 100 - 80 = 20, raised to 50.
             modifiedScore = Math.Max(baseScore/2, modifiedScore - resistancePenalty);
+        }
+        
+        // The board has already closed up toward the middle line (GameBoard.CompactAfterClear): a
+        // row above it moves down by the cleared rows between it and the line, a row below it
+        // moves up. The remaining aged blocks and preservation zones move with their rows.
+        int mid = board.MiddleLine;
+        int ShiftedRow(int y) => y <= mid ? y + clearedLines.Count(c => c > y && c <= mid) : y - clearedLines.Count(c => c > mid && c < y);
+        var keptBlocks = _agedBlocks.Values.ToList();
+        _agedBlocks.Clear();
+        foreach (var block in keptBlocks)
+        {
+            block.Position = new Vector2I(block.Position.X, ShiftedRow(block.Position.Y));
+            _agedBlocks[block.Position] = block;
+        }
+        var keptZones = _preservationZones.Values.ToList();
+        _preservationZones.Clear();
+        foreach (var zone in keptZones)
+        {
+            zone.TopLeft = new Vector2I(zone.TopLeft.X, ShiftedRow(zone.TopLeft.Y));
+            _preservationZones[zone.TopLeft] = zone;
         }
         
         return modifiedScore;
