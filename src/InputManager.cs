@@ -78,6 +78,12 @@ public partial class InputManager : Node
     /// </summary>
     private readonly HashSet<InputAction> _hardDropLatch = new HashSet<InputAction>();
 
+    /// <summary>
+    /// Actions a stick direction pressed. Only these are released when that stick returns to
+    /// neutral.
+    /// </summary>
+    private readonly HashSet<InputAction> _stickPressed = new HashSet<InputAction>();
+
     private GamepadLayoutPreset _gamepadLayout;
     private const float TriggerThreshold = 0.08f;
 
@@ -804,6 +810,7 @@ public partial class InputManager : Node
             }
 
             // Stick-Richtungen verhalten sich wie D-Pad-Tasten (Flanken + DAS/ARR).
+            _stickPressed.Add(action);
             ProcessDPadDirection(action, currentlyPressed);
         }
     }
@@ -1324,13 +1331,14 @@ public partial class InputManager : Node
         bool leftNeutral = Math.Abs(leftX) < _deadZone && Math.Abs(leftY) < _deadZone;
         bool rightNeutral = Math.Abs(rightX) < _deadZone && Math.Abs(rightY) < _deadZone;
 
-        // The held and last-state flags are shared by keyboard, D-Pad and stick. A neutral left
-        // stick therefore clears top movement whatever source set it.
+        // The held and last-state flags are shared by keyboard, D-Pad and stick. A neutral stick
+        // therefore clears only the actions that stick pressed, so held keys and buttons keep
+        // their auto-repeat.
         if (leftNeutral)
         {
             foreach (var action in new[] { InputAction.TopMoveLeft, InputAction.TopMoveRight, InputAction.TopSoftDrop, InputAction.TopHardDrop })
             {
-                if (_lastInputState.GetValueOrDefault(action, false))
+                if (_stickPressed.Remove(action) && _lastInputState.GetValueOrDefault(action, false))
                 {
                     _lastInputState[action] = false;
                     _inputHeld[action] = false;
@@ -1344,7 +1352,7 @@ public partial class InputManager : Node
         {
             foreach (var action in new[] { InputAction.BottomMoveLeft, InputAction.BottomMoveRight, InputAction.BottomSoftDrop, InputAction.BottomHardDrop })
             {
-                if (_lastInputState.GetValueOrDefault(action, false))
+                if (_stickPressed.Remove(action) && _lastInputState.GetValueOrDefault(action, false))
                 {
                     _lastInputState[action] = false;
                     _inputHeld[action] = false;
@@ -1535,13 +1543,12 @@ public partial class InputManager : Node
             || Input.IsJoyButtonPressed(_currentControllerDevice, JoyButton.DpadUp)
             || Input.IsJoyButtonPressed(_currentControllerDevice, JoyButton.DpadDown);
         // Face buttons act only while no D-Pad button is held, so the two cannot steer the bottom
-        // piece together.
-        if (dpadHeld) return;
-
-        bool xPressed = Input.IsJoyButtonPressed(_currentControllerDevice, JoyButton.X);
-        bool bPressed = Input.IsJoyButtonPressed(_currentControllerDevice, JoyButton.B);
-        bool aPressed = Input.IsJoyButtonPressed(_currentControllerDevice, JoyButton.A);
-        bool yPressed = Input.IsJoyButtonPressed(_currentControllerDevice, JoyButton.Y);
+        // piece together. While one is held they read as released, so a face button let go
+        // meanwhile does not stay held.
+        bool xPressed = !dpadHeld && Input.IsJoyButtonPressed(_currentControllerDevice, JoyButton.X);
+        bool bPressed = !dpadHeld && Input.IsJoyButtonPressed(_currentControllerDevice, JoyButton.B);
+        bool aPressed = !dpadHeld && Input.IsJoyButtonPressed(_currentControllerDevice, JoyButton.A);
+        bool yPressed = !dpadHeld && Input.IsJoyButtonPressed(_currentControllerDevice, JoyButton.Y);
 
         ProcessDPadDirection(InputAction.BottomMoveLeft, xPressed);
         ProcessDPadDirection(InputAction.BottomMoveRight, bPressed);

@@ -380,6 +380,21 @@ public class GameplayTests : IDisposable
         Button(JoyButton.Y);
         Assert.Equal(2, _gm.Board.BottomPlayedStones);
         Assert.Equal(0, _gm.Board.TopPlayedStones);
+        var top = _gm.TopTetromino;
+        int topX = top.Position.X;
+        Button(JoyButton.DpadLeft, 0.6); // held while the sticks rest: repeats after the DAS delay
+        Assert.True(top.Position.X < topX - 1);
+        topX = top.Position.X;
+        Key(Godot.Key.D, 0.6); // a held key repeats too
+        Assert.True(top.Position.X > topX + 1);
+        int score = _gm.Score;
+        foreach (var (b, down) in new[] { (JoyButton.A, true), (JoyButton.DpadRight, true), (JoyButton.A, false), (JoyButton.DpadRight, false) })
+        {
+            Input.ParseInputEvent(new InputEventJoypadButton { Device = 1, ButtonIndex = b, Pressed = down });
+            Frames(1);
+        }
+        Seconds(1); // A let go while the D-Pad was held: one soft drop, no more
+        Assert.Equal(score + 1, _gm.Score);
     }
 
     [Fact]
