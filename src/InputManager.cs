@@ -625,8 +625,8 @@ public partial class InputManager : Node
                 return;
             }
             
-            // Skip if already pressed (no auto-repeat)
-            if (_lastInputState[action]) return;
+            // Skip if already pressed or an OS key echo (no auto-repeat)
+            if (_lastInputState[action] || keyEvent.Echo) return;
             
             _lastInputState[action] = true;
             ExecuteAction(action);

@@ -356,6 +356,15 @@ public class GameplayTests : IDisposable
         Key(Godot.Key.R, 1.3); // gehalten → neuer Lauf
         Assert.Equal(0, _gm.Board.TopPlayedStones);
         Assert.Equal(GameState.Playing, _gm.CurrentState);
+        // W held through a pause: the key's OS repeats drop no further piece
+        Input.ParseInputEvent(new InputEventKey { Keycode = Godot.Key.W, Pressed = true });
+        Frames(1);
+        _gm.PauseGame();
+        _gm.ResumeGame();
+        Input.ParseInputEvent(new InputEventKey { Keycode = Godot.Key.W, Pressed = true, Echo = true });
+        Frames(1);
+        Assert.Equal(1, _gm.Board.TopPlayedStones);
+        Input.ParseInputEvent(new InputEventKey { Keycode = Godot.Key.W, Pressed = false });
     }
 
     /// <summary>A joypad button as the host's `button` command sends it; held for <paramref name="hold"/> seconds.</summary>
