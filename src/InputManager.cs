@@ -49,6 +49,10 @@ public partial class InputManager : Node
     private float _touchStartTime;
     private bool _touchHandled;
     private int _touchIndex = -1;
+    /// <summary>
+    /// The action a drag of the current touch pressed; it is released when the finger lifts.
+    /// </summary>
+    private InputAction _touchDragAction = InputAction.None;
 
     private InputSettings _inputSettings;
 
@@ -956,6 +960,11 @@ public partial class InputManager : Node
             ProcessTouchGesture(touchEvent.Position);
         }
         _isTouching = false;
+        if (_touchDragAction != InputAction.None)
+        {
+            ProcessInputAction(_touchDragAction, false);
+            _touchDragAction = InputAction.None;
+        }
     }
 
     private void HandleTouchDrag(InputEventScreenDrag dragEvent)
@@ -1011,12 +1020,12 @@ public partial class InputManager : Node
         {
             if (direction.X > 0.5f)
             {
-                ProcessInputAction(isTop ? InputAction.TopMoveRight : InputAction.BottomMoveRight, true);
+                ProcessInputAction(_touchDragAction = isTop ? InputAction.TopMoveRight : InputAction.BottomMoveRight, true);
                 return;
             }
             if (direction.X < -0.5f)
             {
-                ProcessInputAction(isTop ? InputAction.TopMoveLeft : InputAction.BottomMoveLeft, true);
+                ProcessInputAction(_touchDragAction = isTop ? InputAction.TopMoveLeft : InputAction.BottomMoveLeft, true);
                 return;
             }
         }
@@ -1024,14 +1033,14 @@ public partial class InputManager : Node
         {
             if (direction.Y > 0.5f)
             {
-                // Drags are sent as press only, with no release call. Hard drops stay latched
-                // after a drag.
-                ProcessInputAction(isTop ? InputAction.TopSoftDrop : InputAction.BottomSoftDrop, true);
+                // Drags are sent as press here; the release follows when the finger lifts, so a
+                // soft drop repeats only while the finger stays down.
+                ProcessInputAction(_touchDragAction = isTop ? InputAction.TopSoftDrop : InputAction.BottomSoftDrop, true);
                 return;
             }
             if (direction.Y < -0.5f)
             {
-                ProcessInputAction(isTop ? InputAction.TopHardDrop : InputAction.BottomHardDrop, true);
+                ProcessInputAction(_touchDragAction = isTop ? InputAction.TopHardDrop : InputAction.BottomHardDrop, true);
                 return;
             }
             _hardDropLatch.Remove(isTop ? InputAction.TopHardDrop : InputAction.BottomHardDrop);

@@ -315,6 +315,26 @@ public class GameplayTests : IDisposable
         Assert.Equal(0, _gm.Score);
         Assert.Equal(0, _gm.Board.TopPlayedStones);
         Assert.Equal(GameState.Playing, _gm.CurrentState);
+
+        // Swipes of 60 px in the top half: up hard-drops each time, down soft-drops one row as the finger lifts
+        RemoveStartupDialogs();
+        Frames(2); // a discovery card that came up is closed first
+        Swipe(new Vector2(640, 200), new Vector2(640, 140));
+        Swipe(new Vector2(640, 200), new Vector2(640, 140));
+        Assert.Equal(2, _gm.Board.TopPlayedStones);
+        int score = _gm.Score;
+        Swipe(new Vector2(640, 140), new Vector2(640, 200));
+        Seconds(1);
+        Assert.Equal(score + 1, _gm.Score);
+    }
+
+    void Swipe(Vector2 from, Vector2 to)
+    {
+        Input.ParseInputEvent(new InputEventScreenTouch { Index = 0, Position = from, Pressed = true });
+        Input.ParseInputEvent(new InputEventScreenDrag { Index = 0, Position = to });
+        Frames(1);
+        Input.ParseInputEvent(new InputEventScreenTouch { Index = 0, Position = to, Pressed = false });
+        Frames(1);
     }
 
     /// <summary>A key as the host's `key` command sends it (pressed, a frame, released, a frame); held for <paramref name="hold"/> seconds.</summary>
