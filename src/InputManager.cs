@@ -282,7 +282,7 @@ public partial class InputManager : Node
                 { Key.Right, InputAction.TopMoveRight },
                 { Key.Down, InputAction.TopSoftDrop },
                 { Key.Up, InputAction.TopHardDrop },
-                { Key.O, InputAction.TopRotateLeft },
+                { Key.Key0, InputAction.TopRotateLeft }, // not O: player 1 turns the bottom piece with it
                 { Key.P, InputAction.TopRotateRight },
                 
                 // Bottom Block Keys (NumPad layout)

@@ -62,14 +62,14 @@ public class InputSettings
         // Player1 gleich SinglePlayer
         KeyboardMappings["Player1"] = new Dictionary<string, string>(KeyboardMappings["SinglePlayer"]);
 
-        // Player 2: Pfeiltasten, O/P und der Ziffernblock
+        // Player 2: Pfeiltasten, 0/P und der Ziffernblock (O gehört Spieler 1)
         KeyboardMappings["Player2"] = new Dictionary<string, string>
         {
             ["TopMoveLeft"] = "Left",
             ["TopMoveRight"] = "Right",
             ["TopSoftDrop"] = "Down",
             ["TopHardDrop"] = "Up",
-            ["TopRotateLeft"] = "O",
+            ["TopRotateLeft"] = "Key0",
             ["TopRotateRight"] = "P",
             ["BottomMoveLeft"] = "Kp4",
             ["BottomMoveRight"] = "Kp6",

@@ -183,7 +183,7 @@ public partial class LocalMultiplayerMenu : Control
                 && ks.KeyboardMappings.TryGetValue(profile, out var m)
                 && m != null && m.TryGetValue(action, out var value)
                 && !string.IsNullOrEmpty(value))
-                return value.Replace("Kp", "Num "); // Godot-Name -> lesbar
+                return value.Replace("Kp", "Num ").Replace("Key", ""); // Godot-Name -> lesbar
             return fallback;
         }
 
@@ -203,7 +203,7 @@ public partial class LocalMultiplayerMenu : Control
                 AreaKeys(profile, "Top",
                     profile == "Player2" ? "Left" : "A", profile == "Player2" ? "Right" : "D",
                     profile == "Player2" ? "Down" : "S", profile == "Player2" ? "Up" : "W",
-                    profile == "Player2" ? "O" : "Q", profile == "Player2" ? "P" : "E"),
+                    profile == "Player2" ? "0" : "Q", profile == "Player2" ? "P" : "E"),
                 AreaKeys(profile, "Bottom",
                     profile == "Player2" ? "Num 4" : "J", profile == "Player2" ? "Num 6" : "L",
                     profile == "Player2" ? "Num 5" : "K", profile == "Player2" ? "Num 8" : "I",

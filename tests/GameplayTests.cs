@@ -439,6 +439,13 @@ public class GameplayTests : IDisposable
         Key(Godot.Key.S);
         Assert.Equal(y + 1, p1.TopTetromino.Position.Y);
         Assert.Equal(1, p1.Score);
+        var p2 = _main.GetNode("LocalSplitScreenManager").GetChildren().OfType<GameManager>().Last();
+        int p1Turn = p1.BottomTetromino.Rotation, p2Turn = p2.TopTetromino.Rotation;
+        Key(Godot.Key.O); // player 1 turns the bottom piece; player 2's pieces stay
+        Assert.NotEqual(p1Turn, p1.BottomTetromino.Rotation);
+        Assert.Equal(p2Turn, p2.TopTetromino.Rotation);
+        Key(Godot.Key.Key0); // player 2 turns the top piece left
+        Assert.NotEqual(p2Turn, p2.TopTetromino.Rotation);
     }
 
     [Fact]
