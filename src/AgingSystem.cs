@@ -381,11 +381,9 @@ public partial class AgingSystem : EnhancementSystem
             modifiedScore = Math.Max(baseScore/2, modifiedScore - resistancePenalty);
         }
         
-        // The board has already closed up toward the middle line (GameBoard.CompactAfterClear): a
-        // row above it moves down by the cleared rows between it and the line, a row below it
-        // moves up. The remaining aged blocks and preservation zones move with their rows.
-        int mid = board.MiddleLine;
-        int ShiftedRow(int y) => y <= mid ? y + clearedLines.Count(c => c > y && c <= mid) : y - clearedLines.Count(c => c > mid && c < y);
+        // The board has already closed up toward the middle line (RowAfterClear);
+        // the remaining aged blocks and preservation zones move with their rows.
+        int ShiftedRow(int y) => RowAfterClear(y, clearedLines, board.MiddleLine);
         var keptBlocks = _agedBlocks.Values.ToList();
         _agedBlocks.Clear();
         foreach (var block in keptBlocks)

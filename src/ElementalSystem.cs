@@ -406,11 +406,9 @@ public partial class ElementalSystem : EnhancementSystem
             _elementalBlocks.Remove(pos);
         }
         
-        // The board has already closed up toward the middle line (GameBoard.CompactAfterClear):
-        // a row above it moves down by the cleared rows between it and the line, a row below it
-        // moves up. The remaining blocks and crystals move with their rows.
-        int mid = board.MiddleLine;
-        int ShiftedRow(int y) => y <= mid ? y + clearedLines.Count(c => c > y && c <= mid) : y - clearedLines.Count(c => c > mid && c < y);
+        // The board has already closed up toward the middle line (RowAfterClear);
+        // the remaining blocks and crystals move with their rows.
+        int ShiftedRow(int y) => RowAfterClear(y, clearedLines, board.MiddleLine);
         var keptBlocks = _elementalBlocks.Values.ToList();
         _elementalBlocks.Clear();
         foreach (var block in keptBlocks)

@@ -1,5 +1,6 @@
 using Godot;
 using System.Collections.Generic;
+using System.Linq;
 
 public abstract partial class EnhancementSystem : RefCounted
 {
@@ -14,6 +15,14 @@ public abstract partial class EnhancementSystem : RefCounted
     
     // Methode um Punkte zu modifizieren
     public abstract int ModifyLineScore(GameBoard board, List<int> clearedLines, int baseScore);
+    
+    /// <summary>
+    /// The row a kept row y stands in once a clear has closed the board up toward the middle line
+    /// (GameBoard.CompactAfterClear): above the line it moves down by the cleared rows between it and
+    /// the line, below the line it moves up by those on its side.
+    /// </summary>
+    protected static int RowAfterClear(int y, List<int> clearedLines, int middleLine) =>
+        y <= middleLine ? y + clearedLines.Count(c => c > y && c <= middleLine) : y - clearedLines.Count(c => c > middleLine && c < y);
     
     // Optional: Update-Methode für zeitbasierte Effekte
     public virtual void Update(double deltaTime) {}

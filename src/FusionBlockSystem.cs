@@ -377,11 +377,9 @@ public partial class FusionBlockSystem : EnhancementSystem
 			}
 		}
 
-		// The board has already closed up toward the middle line (GameBoard.CompactAfterClear): a
-		// row above it moves down by the cleared rows between it and the line, a row below it moves
-		// up. The remaining tracked cells and fusion blocks move with their rows.
-		int mid = board.MiddleLine;
-		int ShiftedRow(int y) => y <= mid ? y + clearedLines.Count(c => c > y && c <= mid) : y - clearedLines.Count(c => c > mid && c < y);
+		// The board has already closed up toward the middle line (RowAfterClear);
+		// the remaining tracked cells and fusion blocks move with their rows.
+		int ShiftedRow(int y) => RowAfterClear(y, clearedLines, board.MiddleLine);
 		var keptCells = _tetrominoTracker.ToList();
 		_tetrominoTracker.Clear();
 		foreach (var cell in keptCells)
