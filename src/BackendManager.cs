@@ -100,6 +100,7 @@ public partial class BackendManager : Node
         AuthToken = authToken;
         CurrentUser = user;
         IsLoggedIn = true;
+        TryExtractTokenExpiry();
         
         // Save the new authentication data
         SaveLocalData();
@@ -904,6 +905,8 @@ public partial class BackendManager : Node
         CurrentUser = user;
         AuthToken = token;
         IsLoggedIn = true;
+        // The proactive refresh reads the new token's expiry.
+        TryExtractTokenExpiry();
         
         if (_autoUploadStats)
         {

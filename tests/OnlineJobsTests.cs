@@ -909,6 +909,9 @@ public class OnlineJobsTests
         var backend = game.Get<BackendManager>("BackendManager");
         backend.RegisterUser("wiederda", "saved@example.org", "saved-passwort", "Wiederda");
         Until(game, () => backend.IsLoggedIn);
+        // The new session knows when its token ends (in an hour), which the minutely refresh check reads.
+        var expiresAt = typeof(BackendManager).GetField("_tokenExpiresAt", BindingFlags.Instance | BindingFlags.NonPublic);
+        Assert.InRange((DateTime)expiresAt.GetValue(backend), DateTime.UtcNow.AddMinutes(55), DateTime.UtcNow.AddMinutes(65));
         // A new start of the backend reads the saved login while its first ping is still running.
         var restarted = new BackendManager { Name = "RestartedBackend" };
         game.Main.AddChild(restarted);
@@ -927,7 +930,7 @@ public class OnlineJobsTests
         Assert.Equal(token, restarted.AuthToken);
 
         // Two minutes before its end, the token is refreshed at the next minutely check (the ping runs in the same frame).
-        typeof(BackendManager).GetField("_tokenExpiresAt", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(restarted, DateTime.UtcNow.AddMinutes(2));
+        expiresAt.SetValue(restarted, DateTime.UtcNow.AddMinutes(2));
         game.Tree.RunSeconds(60);
         Until(game, () => restarted.AuthToken != token);
     }
