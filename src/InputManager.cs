@@ -87,6 +87,8 @@ public partial class InputManager : Node
     /// neutral.
     /// </summary>
     private readonly HashSet<InputAction> _stickPressed = new HashSet<InputAction>();
+    // Triggers pressed past TriggerThreshold and not yet let go.
+    private readonly HashSet<JoyAxis> _triggersHeld = new HashSet<JoyAxis>();
 
     private GamepadLayoutPreset _gamepadLayout;
     private const float TriggerThreshold = 0.08f;
@@ -780,8 +782,8 @@ public partial class InputManager : Node
         string analogAction = GetAnalogDirection(axis, axisValue);
         // GetAnalogDirection returns an empty string below the stick threshold, so this handler
         // never sees a stick release. Stick releases are detected in
-        // ProcessAnalogStickNeutralDetection on each frame.
-        if (string.IsNullOrEmpty(analogAction)) return;
+        // ProcessAnalogStickNeutralDetection on each frame; a trigger below its threshold is let go.
+        if (string.IsNullOrEmpty(analogAction)) { _triggersHeld.Remove(axis); return; }
 
 		// Im Layout "Digital" wirken nur die Trigger; Sticks bewegen nichts.
 		if (_gamepadLayout == GamepadLayoutPreset.Digital
@@ -799,13 +801,12 @@ public partial class InputManager : Node
 			else
 				currentlyPressed = Math.Abs(axisValue) > StickDirectionThreshold;
 
-			// Triggers rotate once per accepted motion event and do not use the edge state.
-			// Repeated motion events while the trigger stays pressed are limited only by the
-			// debounce.
+			// Triggers rotate once per press: the motion events that follow while the trigger
+			// stays pressed rotate no further.
 			if (analogAction == "LeftTrigger" || analogAction == "RightTrigger")
 			{
 				// Trigger drehen einmal pro Druck (entprellt).
-				if (!currentlyPressed) return;
+				if (!currentlyPressed || !_triggersHeld.Add(axis)) return;
 				// The left trigger maps to TopRotateRight, which falls under the 0.2 s critical
 				// debounce. The right trigger maps to BottomRotateRight, which gets 0.15 s.
 				if (IsInputTooFast(action)) return;
@@ -1896,6 +1897,7 @@ public partial class InputManager : Node
         {
             _lastInputState[action] = false;
         }
+        _triggersHeld.Clear();
         
         _inputBuffer.Clear();
         

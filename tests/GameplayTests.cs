@@ -424,6 +424,13 @@ public class GameplayTests : IDisposable
         }
         Seconds(1); // A let go while the D-Pad was held: one soft drop, no more
         Assert.Equal(score + 1, _gm.Score);
+        int turn = _gm.BottomTetromino.Rotation;
+        for (int i = 0; i <= 30; i++) // a pulled trigger streams motion events, then is let go: one turn
+        {
+            Input.ParseInputEvent(new InputEventJoypadMotion { Device = 1, Axis = JoyAxis.TriggerRight, AxisValue = i < 30 ? 0.5f + i / 100f : 0 });
+            Frames(1);
+        }
+        Assert.Equal((turn + 1) % 4, _gm.BottomTetromino.Rotation);
     }
 
     [Fact]
