@@ -1857,9 +1857,9 @@ public partial class InputManager : Node
     // set input settings (for external settings management)
     public void SetInputSettings(InputSettings settings)
     {
-        // LoadSettings reads the file again, so _inputSettings ends up as the object loaded from
-        // disk.
+        // LoadSettings reads the file again, so the given settings are saved to it first.
         _inputSettings = settings;
+        _inputSettings.SaveToFile("user://input_settings.json");
         // Apply all loaded settings
         LoadSettings(); // This will reinitialize mappings with new settings
     }
